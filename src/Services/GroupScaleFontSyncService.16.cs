@@ -1,0 +1,79 @@
+using Microsoft.Office.Interop.PowerPoint;
+using Microsoft.Win32;
+using System.Windows;
+
+namespace EVNERIA.Services
+{
+    internal static partial class GroupScaleFontSyncService
+    {
+        private static void TryScaleChartAxisFontsForAxisGroup(dynamic chart, int xlAxisType, int axisGroup, float ratio)
+        {
+            if (!GroupScaleFontSyncService.TryGetChartAxis(chart, xlAxisType, axisGroup, out dynamic value))
+            {
+                return;
+            }
+            try
+            {
+                // Turning off auto-scale first keeps the chart from resizing fonts on its own
+                // after the explicit change.
+                GroupScaleFontSyncService.TrySetAutoScaleFontMsoFalse(value);
+            }
+            catch
+            {
+            }
+            // Read before scaling so the axis title can fall back to the original tick size; stays
+            // null if the size is missing or not positive.
+            float? tickFontSize = null;
+            try
+            {
+                tickFontSize = GroupScaleFontSyncService.CoercePositiveFontPoints(((dynamic)value).TickLabels.Font.Size);
+            }
+            catch
+            {
+            }
+            try
+            {
+                GroupScaleFontSyncService.TryScaleFontSizeProperty(((dynamic)value).TickLabels.Font, ratio);
+            }
+            catch
+            {
+            }
+            try
+            {
+                // HasTitle is compared with -1, the COM value for true, so any other value skips
+                // the title.
+                if ((int)((dynamic)value).HasTitle == -1)
+                {
+                    dynamic axisTitle = ((dynamic)value).AxisTitle;
+                    GroupScaleFontSyncService.TryScaleAxisTitleWithTickFallback(value, axisTitle, ratio, 11f, tickFontSize);
+                }
+            }
+            catch
+            {
+            }
+        }
+
+        /// <summary>
+        /// Each chart part sits in its own try so one failing part does not stop the others.
+        /// </summary>
+        private static void TryScaleSeriesDataLabelsFonts(dynamic series, float ratio)
+        {
+            if (series == null)
+            {
+                return;
+            }
+            try
+            {
+                // Series without data labels are left as they are.
+                if ((int)((dynamic)series).HasDataLabels != -1)
+                {
+                    return;
+                }
+                GroupScaleFontSyncService.TryScaleFontSizeProperty(((dynamic)series).DataLabels.Font, ratio);
+            }
+            catch
+            {
+            }
+        }
+    }
+}

@@ -1,0 +1,70 @@
+namespace EVNERIA.Services
+{
+    internal static partial class GroupScaleFontSyncService
+    {
+        private static void TrySetAutoScaleFontMsoFalse(dynamic comObject)
+        {
+            if (comObject == null) return;
+            try
+            {
+                // 0 is tried first, presumably as the tri-state false; if the object rejects an
+                // int, the boolean form below is tried instead.
+                comObject.AutoScaleFont = 0;
+                return;
+            }
+            catch { }
+
+            try { comObject.AutoScaleFont = false; } catch { }
+        }
+
+        private static bool TryGetChartAxis(dynamic chart, int xlAxisType, int axisGroup, out dynamic axis)
+        {
+            axis = null;
+            if (chart == null) return false;
+            try
+            {
+                axis = chart.Axes(xlAxisType, axisGroup);
+                return axis != null;
+            }
+            catch
+            {
+                // Only the primary group retries with the one-argument overload; a missing
+                // secondary axis simply fails.
+                if (axisGroup == 1)
+                {
+                    try
+                    {
+                        axis = chart.Axes(xlAxisType);
+                        return axis != null;
+                    }
+                    catch { return false; }
+                }
+                return false;
+            }
+        }
+
+        private static void TryApplyAutoScaleFontFalseToAxisTitles(dynamic chart)
+        {
+            if (chart == null) return;
+            // Each type and group pair is probed; absent axes throw and are skipped.
+            var axisTypes = new[] { 1, 2, 3 };
+            var axisGroups = new[] { 1, 2 };
+            foreach (var xl in axisTypes)
+            {
+                foreach (var grp in axisGroups)
+                {
+                    if (!TryGetChartAxis(chart, xl, grp, out dynamic axis)) continue;
+                    try
+                    {
+                        // HasTitle is compared as an int, so only -1 (MsoTriState true) counts as
+                        // titled; anything else, or a failed cast, skips the axis.
+                        if ((int)axis.HasTitle != -1) continue;
+                        var title = axis.AxisTitle;
+                        TrySetAutoScaleFontMsoFalse(title);
+                    }
+                    catch { }
+                }
+            }
+        }
+    }
+}

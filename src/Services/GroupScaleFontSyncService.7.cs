@@ -1,0 +1,108 @@
+using System;
+using System.Globalization;
+using Microsoft.Office.Interop.PowerPoint;
+
+namespace EVNERIA.Services {
+    internal static partial class GroupScaleFontSyncService {
+        /// <summary>
+        /// Scales the fonts of a PowerPoint chart by ratio: title, axes of both groups, legend,
+        /// then each series' data labels. Each element is wrapped separately so one failure does
+        /// not stop the rest.
+        /// </summary>
+        private static void ScalePowerPointChartFonts(dynamic chart, float ratio) {
+            if ((chart == null))  {
+                return;
+            };
+            // Auto-scaling is turned off first so the chart does not rescale fonts again on top of
+            // the explicit sizes set below.
+            TrySetAutoScaleFontMsoFalse(chart);
+            TryApplyAutoScaleFontFalseToAxisTitles(chart);
+
+            // ---------------------------
+            // 图表整体标题（ChartTitle）
+            // ---------------------------
+            float? chartTitleFontSize = null;
+            try
+            {
+                // HasTitle comes back as an Office tri-state, where -1 means true. The title size
+                // is read before any scaling so the legend is given the unscaled value.
+                if ((int)chart.HasTitle == -1 && chart.ChartTitle != null)
+                {
+                    chartTitleFontSize = CoercePositiveFontPoints(chart.ChartTitle.Font.Size);
+                }
+            }
+            catch { }
+
+            try
+            {
+                dynamic chartTitle = chart.ChartTitle;
+                if (chartTitle != null)
+                {
+                    TrySetAutoScaleFontMsoFalse(chartTitle);
+                    bool hasTitle = false;
+                    try
+                    {
+                        hasTitle = (int)chart.HasTitle == -1;
+                    }
+                    catch { }
+                    // If HasTitle reads false or cannot be read, non-blank title text still counts
+                    // as a title.
+                    if (!hasTitle)
+                    {
+                        try
+                        {
+                            dynamic titleText = Convert.ToString(chartTitle.Text, CultureInfo.InvariantCulture);
+                            hasTitle = !string.IsNullOrWhiteSpace(titleText);
+                        }
+                        catch { }
+                    }
+                    if (hasTitle)
+                    {
+                        TryScaleChartTitleFonts(chartTitle, ratio);
+                    }
+                }
+            }
+            catch { }
+
+            // ---------------------------
+            // X/Y 轴标题与刻度标签字号
+            // ---------------------------
+            TryScaleChartAxisFontsForAxisGroup(chart, 1, 1, ratio);
+            // Each pair is axis type 1 to 3 with axis group 1 and 2; absent axes fail inside the
+            // helper.
+            TryScaleChartAxisFontsForAxisGroup(chart, 1, 2, ratio);
+            TryScaleChartAxisFontsForAxisGroup(chart, 2, 1, ratio);
+            TryScaleChartAxisFontsForAxisGroup(chart, 2, 2, ratio);
+            TryScaleChartAxisFontsForAxisGroup(chart, 3, 1, ratio);
+            TryScaleChartAxisFontsForAxisGroup(chart, 3, 2, ratio);
+
+            // ---------------------------
+            // 图例字号
+            // ---------------------------
+            try
+            {
+                if ((int)chart.HasLegend == -1)
+                {
+                    TrySetAutoScaleFontMsoFalse(chart.Legend);
+                    TryScaleLegendAllFonts(chart.Legend, ratio, chartTitleFontSize);
+                }
+            }
+            catch { }
+
+            // ---------------------------
+            // 各系列数据标签字号
+            // ---------------------------
+            try
+            {
+                dynamic seriesColl = chart.SeriesCollection;
+                int seriesCount = (int)seriesColl.Count;
+                // Office collections are 1-based, so the loop runs from 1 through Count.
+                for (int s = 1; s <= seriesCount; s++)
+                {
+                    TryScaleSeriesDataLabelsFonts(seriesColl.Item(s), ratio);
+                }
+            }
+            catch { }
+        }
+    }
+}

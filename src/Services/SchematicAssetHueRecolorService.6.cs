@@ -1,0 +1,9 @@
+namespace EVNERIA.Services
+{
+    /// <summary>
+    /// Static class with no members, so it holds no state.
+    /// </summary>
+    public static class SchematicAssetHueRecolorService
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace EVNERIA.Services;
+
+/// <summary>
+/// Empty static class with no members.
+/// </summary>
+internal static class ShapeThreeDFormatHelper {
+}
