@@ -72,7 +72,7 @@ namespace EVNERIA.Services
                         // A bare "dock_mso_" still counts as handled.
                         if (string.IsNullOrEmpty(mso)) return true;
                         // The editor window is brought to the front before the command runs.
-                        EVNERIA.PowerPointFocusHelper.TryActivateApplication(app);
+                        EVNERIA.Services.PowerPointFocusHelper.TryActivateApplication(app);
                         string err;
                         OfficeCommandBarsHelper.TryExecuteMso(app, mso, out err);
                         return true;

@@ -1,10 +1,5 @@
 using Microsoft.Office.Interop.PowerPoint;
 using System.Runtime.Versioning;
-using EVNERIA.Core;
-using EVNERIA.Core.UndoManager;
-using EVNERIA.Core.Constants;
-using EVNERIA.UI.Controls;
-using EVNERIA.Core.Diagnostics;
 
 namespace EVNERIA.Services
 {

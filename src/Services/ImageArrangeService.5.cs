@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using EVNERIA.UI;
-using EVNERIA.UI.Settings;
 using PowerPointShape = Microsoft.Office.Interop.PowerPoint.Shape;
 
 namespace EVNERIA.Services

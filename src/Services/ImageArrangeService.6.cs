@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using Microsoft.Office.Interop.PowerPoint;
-using PPTAddInOffice;
 using EVNERIA;
 
 namespace EVNERIA.Services

@@ -6,7 +6,6 @@ using Microsoft.Office.Interop.PowerPoint;
 using NetOffice.OfficeApi.Enums;
 using msApp = Microsoft.Office.Interop.PowerPoint.Application;
 using PowerPointNetOffice = NetOffice.PowerPointApi.Application;
-using PrecisePptPicture;
 
 namespace EVNERIA.Services
 {

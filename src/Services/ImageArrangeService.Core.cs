@@ -27,49 +27,6 @@ namespace EVNERIA.Services
         FullWidthRowMirror = 2
     }
 
-    internal sealed class ArrangeOptions
-    {
-        public ArrangeSortMode SortMode { get; set; } = ArrangeSortMode.LeftToRight;
-        public ArrangeLayoutMode ArrangeMode { get; set; } = ArrangeLayoutMode.PositionRowMirror;
-        public bool ExcludeNonPictureShapes { get; set; }
-        public int Columns { get; set; } = 1;
-        public double ColumnGapCm { get; set; }
-        public double RowGapCm { get; set; }
-        public double ImageWidthCm { get; set; }
-        public double ImageHeightCm { get; set; }
-        public double MaxGroupWidthCm { get; set; }
-        /// <summary>与「最大总宽」配套的左侧约束边距（按钮上的「左右边距」）。<see cref="MaxGroupWidthCm"/> 大于零时，用该边距裁切目标总宽；不足整宽时不拉伸，仅按比例缩小。</summary>
-        public double MaxGroupWidthFitLeftMarginPt { get; set; }
-        public double RowBandRelativeTolerance { get; set; } = 0.1;
-        /// <summary>为 <see langword="true"/> 时，行带高度容差取自（缩放后）图片的 **高度** 四分位距（P75−P25）而非总宽 IQR。</summary>
-        public bool AdaptiveRowBandTolerance { get; set; } = true;
-        public double BandOverlapFractionForSpan { get; set; } = 0.35;
-        public double RowTallVsSecondRatio { get; set; } = 1.22;
-        public double RowTallVsMedianRatio { get; set; } = 1.22;
-        /// <summary>为 <see langword="true"/> 时，先按「每行 1 图」与现有列宽做一次网格排版，再在该底图上套用金字塔行。
-        /// <para>一键次序：1×N 底图 → 行模糊匹配/应用 → 再缩放为目标 cm，避免行高/总宽仅被当作「参考」而模板未按行重算。</para></summary>
-        public bool SeedGridBeforePositionRow { get; set; } = true;
-
-        /// <summary>为 <see langword="true"/> 时排版沿用当前横向次序 (Left) 铺行，<b>不</b>按推断行数重排；用于「位置安排」不按列式排列图片时保持图序。</summary>
-        public bool PreserveShapeOrder { get; set; }
-
-        /// <summary>为 <see langword="true"/> 时，不把图片整理为下方伙伴行（保留当前版式），仅按伙伴排布重排结构框。用于「孤放大图」类图框就地微整。</summary>
-        public bool SkipRowPatternSeed { get; set; }
-
-        /// <summary>显式行式（每行图片数，如 2,2 或 1,3）；为空则继续按模板名/确认向导推断。</summary>
-        public string RowPatternText { get; set; }
-
-        /// <summary>每图 alt-text「源几何」记录（row/col/总宽），按目标行列对应整体排版，
-        /// 不再把整图当作一张图。为空/行列全 0 时沿用「行带就近匹配」的旧启发式。</summary>
-        public EVNERIA.FigureAltTextManager.FigureGeometry[] FigureGeometries { get; set; }
-
-        /// <summary>截图前可排版「源」幻灯片的参考总宽（点）。<c>null</c> 表示未从外部写入。</summary>
-        public double? RefGroupWidthPt { get; set; }
-
-        /// <summary>与 <see cref="RefGroupWidthPt"/> 成对的参考总高（点）。</summary>
-        public double? RefGroupHeightPt { get; set; }
-    }
-
     internal static partial class ImageArrangeService
     {
         private static Dictionary<Shape, PlannedLayoutRect> TryComputeConfirmedSidePillarRects(

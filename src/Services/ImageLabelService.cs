@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using EVNERIA.Forms;
 using EVNERIA.Services;
-using EVNERIA.Utils;
 using PowerPoint = Microsoft.Office.Interop.PowerPoint;
 
 namespace EVNERIA.Services

@@ -5,7 +5,6 @@ using System.Windows;
 using Ppt = Microsoft.Office.Interop.PowerPoint;
 using System.Text.RegularExpressions;
 using OpenCvSharp;
-using OpenCvSharp.Extensions;
 using System.Drawing;
 using System.Windows.Media;
 using Office = Microsoft.Office.Core;

@@ -23,7 +23,6 @@ using PptApp = Microsoft.Office.Interop.PowerPoint.Application;
 using PptPresentation = Microsoft.Office.Interop.PowerPoint.Presentation;
 using PptTextFrame = NetOffice.PowerPointApi.TextFrame;
 using OpenCvSharp;
-using OpenCvSharp.Extensions;
 using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Linq;

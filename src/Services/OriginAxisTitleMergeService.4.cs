@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Office.Interop.PowerPoint;
-using EVNERIA.Helpers;
 
 namespace EVNERIA.Services
 {

@@ -2,9 +2,8 @@ using Microsoft.Office.Interop.PowerPoint;
 
 namespace EVNERIA.Services
 {
-    internal static class OriginVectorToolsService
+    internal static partial class OriginVectorToolsService
     {
-        private const int MsoTrue = -1;
 
         private static bool TryGetLineRgb(Microsoft.Office.Interop.PowerPoint.Shape shape, out int rgb)
         {

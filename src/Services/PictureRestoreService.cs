@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Microsoft.Office.Interop.PowerPoint;
-using EVNERIA.Services.Imaging;
 using Application = Microsoft.Office.Interop.PowerPoint.Application;
 
 namespace EVNERIA.Services

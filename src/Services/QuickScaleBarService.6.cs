@@ -6,7 +6,6 @@ using Microsoft.Office.Interop.PowerPoint;
 using Point = System.Drawing.Point;
 using Screen = System.Windows.Forms.Screen;
 using Size = System.Drawing.Size;
-using EVNERIA.Helpers;
 
 namespace EVNERIA.Services
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using Microsoft.Office.Interop.PowerPoint;
-using EVNERIA.Helpers;
 
 namespace EVNERIA.Services
 {

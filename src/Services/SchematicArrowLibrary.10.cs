@@ -5,7 +5,6 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using Microsoft.Office.Interop.PowerPoint;
 using OpenCvSharp;
-using OpenCvSharp.Extensions;
 using MagickImage = ImageMagick.MagickImage;
 using MagickSize = ImageMagick.MagickSize;
 using MagickImageCollection = ImageMagick.MagickImageCollection;

@@ -13,7 +13,7 @@ using PowerPointSlide = Microsoft.Office.Interop.PowerPoint.Slide;
 
 namespace EVNERIA.Services
 {
-    public static class SchematicArrowLibrary
+    public static partial class SchematicArrowLibrary
     {
         // Shape fill colors can fall back to Automatic/theme colors on a copied shape.
         // Re-apply the absolute (non-theme) fill colors of the source shape, recursing

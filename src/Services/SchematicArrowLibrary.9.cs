@@ -1,4 +1,3 @@
-using PPTFactoryAddIn.Core.SchematicAssetCatalog;
 using System;
 using System.Windows;
 

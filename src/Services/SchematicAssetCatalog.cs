@@ -1,4 +1,3 @@
-using EVNERIA.ViewModels;
 
 namespace EVNERIA.Services {
 	/// <summary>단품 화살표 분류.</summary>

@@ -3,7 +3,7 @@ namespace EVNERIA.Services
     /// <summary>
     /// Static class with no members, so it holds no state.
     /// </summary>
-    public static class SchematicAssetHueRecolorService
+    public static partial class SchematicAssetHueRecolorService
     {
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Microsoft.Office.Interop.PowerPoint;
-using EVNERIA.Diagrams.Components;
 using EVNERIA.Services.Shape3D;
 
 namespace EVNERIA.Services

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Microsoft.Office.Interop.PowerPoint;
 using EVNERIA.Services.Cif;
-using EVNERIA.Services.OneClickObj;
 using EVNERIA.Services.Shape3D;
 
 namespace EVNERIA.Services

@@ -3,5 +3,5 @@ namespace EVNERIA.Services;
 /// <summary>
 /// Empty static class with no members.
 /// </summary>
-internal static class ShapeThreeDFormatHelper {
+internal static partial class ShapeThreeDFormatHelper {
 }

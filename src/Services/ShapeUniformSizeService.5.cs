@@ -7,9 +7,6 @@ namespace EVNERIA.Services
 
     internal static partial class ShapeUniformSizeService
     {
-        /// <summary>MsoTriState.msoTrue 的整数值。</summary>
-        private const int MsoTriStateTrue = -1;
-
         /// <summary>
         /// Throws before any copying starts, so a bad first object stops the whole operation.
         /// </summary>

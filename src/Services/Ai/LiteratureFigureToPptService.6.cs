@@ -4,7 +4,6 @@ using System.Drawing.Imaging;
 using System.Linq;
 using EVNERIA.Services;
 using Newtonsoft.Json;
-using EVNERIA.ViewModels;
 using Microsoft.Office.Interop.PowerPoint;
 
 namespace EVNERIA.Services.Ai

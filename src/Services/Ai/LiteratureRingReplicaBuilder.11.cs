@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Windows.Media;
 using Microsoft.Office.Interop.PowerPoint;
-using EVNERIA.Services.Ppt;
 
 namespace EVNERIA.Services.Ai
 {

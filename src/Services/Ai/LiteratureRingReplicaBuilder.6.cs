@@ -1,6 +1,5 @@
 using Microsoft.Office.Interop.PowerPoint;
 using Newtonsoft.Json.Linq;
-using EVNERIA.Types;
 
 namespace EVNERIA.Services.Ai
 {

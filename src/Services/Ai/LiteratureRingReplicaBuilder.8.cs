@@ -1,9 +1,6 @@
 using System;
 using System.Linq;
 using Microsoft.Office.Interop.PowerPoint;
-using EVNERIA.Models.Ai;
-using EVNERIA.Models.Analysis;
-using EVNERIA.Services.Analysis;
 using DrawColor = System.Drawing.Color;
 using Shape = Microsoft.Office.Interop.PowerPoint.Shape;
 using SystemFonts = System.Drawing.SystemFonts;

@@ -30,7 +30,7 @@ namespace EVNERIA.Services.Graphene
             }
 
             var opt = GrapheneStyleStore.LoadOrDefault();
-            EVNERIA.UI.Wpf.WpfApplicationHost.Ensure();
+            EVNERIA.Services.WpfApplicationHost.Ensure();
             var win = new EVNERIA.UI.Wpf.GrapheneOptionsWindow(opt, app);
             if (!EVNERIA.UI.Wpf.WpfWindowHelper.ShowDialog(win, app).GetValueOrDefault())
             {

@@ -4,16 +4,6 @@ using EVNERIA.Services.Cif;
 
 namespace EVNERIA.Services.Graphene
 {
-    /// <summary>嵌入图表时是否绘制碳球碳棒拓扑。</summary>
-    public enum GrapheneDisplayMode
-    {
-        /// <summary>不嵌入石墨烯拓扑。</summary>
-        NotShown = 0,
-
-        /// <summary>正放显示。</summary>
-        FrontView = 1
-    }
-
     /// <summary>
     /// 石墨烯碳球碳棒工具选项。<br/>
     /// 网格：columns=5, rows=3, edgeLength=50pt, atomRadius=12pt, bondWidth=4pt。

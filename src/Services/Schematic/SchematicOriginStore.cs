@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using Microsoft.Office.Interop.PowerPoint;
 using OpenCvSharp;
-using EVNERIA.Services.PictureVault;
 
 namespace EVNERIA.Services.Schematic
 {

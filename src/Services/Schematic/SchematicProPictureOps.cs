@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using OpenCvSharp;
-using EVNERIA.Core.Adjust;
 
 namespace EVNERIA.Services.Schematic
 {

@@ -6,7 +6,6 @@ using System.IO;
 using System.Windows.Forms;
 using Microsoft.Office.Interop.PowerPoint;
 using OpenCvSharp;
-using EVNERIA.SemLab;
 using EVNERIA.UI;
 using Application = Microsoft.Office.Interop.PowerPoint.Application;
 

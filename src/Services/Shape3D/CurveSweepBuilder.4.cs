@@ -9,7 +9,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Media.Media3D;
-using EVNERIA.Services.PowerPoint;
 using Application = System.Windows.Application;
 using Clipboard = System.Windows.Clipboard;
 using Point = System.Windows.Point;

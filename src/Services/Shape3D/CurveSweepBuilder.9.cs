@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using EVNERIA.Helpers;
 using PowerPoint = Microsoft.Office.Interop.PowerPoint;
 
 namespace EVNERIA.Services.Shape3D

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using PDF_to_PPT.Services;
 using PptShape = Microsoft.Office.Interop.PowerPoint.Shape;
 
 namespace EVNERIA.Services.Shape3D;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using PDF_to_PPT.Services;
 using PptApp = Microsoft.Office.Interop.PowerPoint.Application;
 using PptShape = Microsoft.Office.Interop.PowerPoint.Shape;
 using PptSlide = Microsoft.Office.Interop.PowerPoint.Slide;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using Microsoft.Office.Core;
 using Microsoft.Office.Interop.PowerPoint;
-using EVNERIA.Services.Image;
 
 namespace EVNERIA.Services.Shape3D
 {

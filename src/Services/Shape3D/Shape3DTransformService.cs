@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using Microsoft.Office.Interop.PowerPoint;
-using EVNERIA.Helpers;
 using EVNERIA.Services;
 
 namespace EVNERIA.Services.Shape3D

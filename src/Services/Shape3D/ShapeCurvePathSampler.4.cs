@@ -6,8 +6,6 @@ using System.Xml.Linq;
 using Microsoft.Office.Interop.PowerPoint;
 using PowerPointApplication = Microsoft.Office.Interop.PowerPoint.Application;
 using EVNERIA.Services;
-using EVNERIA.Services.PowerPoint;
-using EVNERIA.Services.PowerPointFormulaRenderer;
 
 namespace EVNERIA.Services.Shape3D
 {

@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using PowerPointApp = Microsoft.Office.Interop.PowerPoint.Application;
-using ShapeEx = EVNERIA.Services.Shape3D.ShapeThreeDFormatHelper;
+using ShapeEx = EVNERIA.Services.ShapeThreeDFormatHelper;
 
 namespace EVNERIA.Services.Shape3D
 {
