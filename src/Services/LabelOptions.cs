@@ -1,7 +1,6 @@
 using Microsoft.Office.Core;
 using Microsoft.Office.Interop.PowerPoint;
 using NetOffice.OfficeApi.Enums;
-using NetOffice.PowerPointApi.Enums;
 using PowerPointNetOffice = NetOffice.PowerPointApi.Application;
 using msApp = Microsoft.Office.Interop.PowerPoint.Application;
 using Office = Microsoft.Office.Core;

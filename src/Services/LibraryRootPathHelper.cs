@@ -7,7 +7,6 @@ using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
 using System.Text;
 using System.Windows.Forms;
-using HandyControl.Tools;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using Microsoft.Office.Interop.PowerPoint;
 using NetOffice;
-using NetOffice.PowerPointApi.Enums;
 
 namespace EVNERIA.Services
 {

@@ -1,4 +1,3 @@
-using HandyControl.Data;
 using System;
 using System.IO;
 using System.Net.Http;
@@ -12,12 +11,10 @@ using System.Drawing.Drawing2D;
 using Microsoft.Win32;
 using Microsoft.Office.Interop.PowerPoint;
 using HandyControl.Controls;
-using HandyControl.Tools.Extension;
 using NetOffice;
 using NetOffice.OfficeApi;
 using NetOffice.OfficeApi.Enums;
 using NetOffice.PowerPointApi;
-using NetOffice.PowerPointApi.Enums;
 using NewMessageBox = EVNERIA.MessageBox;
 using PptApp = Microsoft.Office.Interop.PowerPoint.Application;
 using PptPresentation = Microsoft.Office.Interop.PowerPoint.Presentation;

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Core = NetOffice.OfficeApi;
 using Ppt = NetOffice.PowerPointApi;
-using NetOffice.PowerPointApi.Enums;
 
 namespace EVNERIA.Services.Ai
 {

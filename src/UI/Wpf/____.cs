@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Input;
-using HandyControl.Tools;
 using EVNERIA.Services;
 using PowerPointApp = Microsoft.Office.Interop.PowerPoint.Application;
 
