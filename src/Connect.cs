@@ -623,8 +623,8 @@ namespace EVNERIA
         private EVNERIA.UI.SmartSelectionForm _smartSelectionForm;
         private EVNERIA.UI.VolumeSelectionForm _volumeSelectionForm;
         private EVNERIA.UI.Shape3DSuperScaleForm _superScaleForm;
-        private EVNERIA.UI.Wpf.SceneRenderWindow _sceneRenderWindow;
-        private EVNERIA.UI.Wpf.WpsWorkspaceWindow _wpsWorkspace;
+        private dynamic _sceneRenderWindow;
+        private dynamic _wpsWorkspace;
 
         #region IDTExtensibility2 实现
 
