@@ -114,7 +114,7 @@ namespace EVNERIA.UI
             }
         }
 
-        public static void StylePrimaryButton(Button button)
+        public static void StylePrimaryButton(this Button button)
         {
             if (button == null)
             {
@@ -136,7 +136,7 @@ namespace EVNERIA.UI
             button.Cursor = Cursors.Hand;
         }
 
-        public static void StyleSecondaryButton(Button button)
+        public static void StyleSecondaryButton(this Button button)
         {
             if (button == null)
             {
@@ -160,7 +160,7 @@ namespace EVNERIA.UI
             StylePrimaryButton(button);
         }
 
-        public static void StyleComboBox(ComboBox comboBox)
+        public static void StyleComboBox(this ComboBox comboBox)
         {
             if (comboBox == null)
             {
@@ -184,7 +184,7 @@ namespace EVNERIA.UI
             textBox.BorderStyle = BorderStyle.FixedSingle;
         }
 
-        public static void StyleNumericUpDown(NumericUpDown numeric)
+        public static void StyleNumericUpDown(this NumericUpDown numeric)
         {
             if (numeric == null)
             {
@@ -375,7 +375,7 @@ namespace EVNERIA.UI
             listBox.IntegralHeight = false;
         }
 
-        public static void StyleCheckBox(CheckBox checkBox)
+        public static void StyleCheckBox(this CheckBox checkBox)
         {
             if (checkBox == null)
             {
@@ -469,27 +469,63 @@ namespace EVNERIA.UI
         }
 
         /// <summary>对话框内容区卡片：白底 + 细边。</summary>
-        public static Panel CreateModernCard(bool autoSize = true)
+        /// <param name="addContentPadding">同 cardPadding：false 时卡片不留内边距。</param>
+        /// <param name="interactive">鼠标在卡片或其直接子控件上时边框改为主色。</param>
+        /// <param name="withShadow">右、下两边多画一道浅阴影。</param>
+        public static Panel CreateModernCard(bool autoSize = true, bool addContentPadding = true, bool cardPadding = true,
+            bool interactive = false, bool withShadow = false)
         {
             Panel card = new Panel
             {
                 AutoSize = autoSize,
                 Dock = autoSize ? DockStyle.Top : DockStyle.None,
                 BackColor = Surface,
-                Padding = new Padding(14, 12, 14, 12),
+                Padding = addContentPadding && cardPadding ? new Padding(14, 12, 14, 12) : Padding.Empty,
                 Margin = new Padding(0, 0, 0, 12)
             };
+            bool hot = false;
+            if (interactive)
+            {
+                EventHandler track = delegate
+                {
+                    bool over = card.ClientRectangle.Contains(card.PointToClient(Control.MousePosition));
+                    if (over != hot)
+                    {
+                        hot = over;
+                        card.Invalidate();
+                    }
+                };
+                card.MouseEnter += track;
+                card.MouseLeave += track;
+                card.ControlAdded += (_, e) =>
+                {
+                    e.Control.MouseEnter += track;
+                    e.Control.MouseLeave += track;
+                };
+            }
 
             // The border is drawn on each paint. The width and height are reduced by 1 because
             // DrawRectangle covers one extra pixel at the right and bottom, which would otherwise
             // be clipped.
             card.Paint += delegate(object _, PaintEventArgs e)
             {
-                using (Pen pen = new Pen(BorderSubtle))
+                using (Pen pen = new Pen(hot ? Accent : BorderSubtle))
                 {
                     Rectangle rect = card.ClientRectangle;
                     rect.Width -= 1;
                     rect.Height -= 1;
+                    if (withShadow)
+                    {
+                        // The border shrinks by 2 px so a soft shadow fits along the right and bottom edges.
+                        rect.Width -= 2;
+                        rect.Height -= 2;
+                        using (Pen shadow = new Pen(Color.FromArgb(203, 213, 225), 2f))
+                        {
+                            e.Graphics.DrawLine(shadow, rect.Right + 1, rect.Top + 3, rect.Right + 1, rect.Bottom + 1);
+                            e.Graphics.DrawLine(shadow, rect.Left + 3, rect.Bottom + 1, rect.Right + 1, rect.Bottom + 1);
+                        }
+                    }
+
                     e.Graphics.DrawRectangle(pen, rect);
                 }
             };
@@ -627,23 +663,33 @@ namespace EVNERIA.UI
             return host;
         }
 
-        public static void ConfigureStandardDialog(Form form, bool autoSize = true)
+        /// <param name="sizable">可拖动改变大小（带最大化按钮）；自动尺寸时只随内容变大、不收缩。</param>
+        /// <param name="fixedSize">false 与 sizable: true 相同。</param>
+        /// <param name="acceptActivation">显示后主动激活窗口，取得键盘焦点。</param>
+        public static void ConfigureStandardDialog(Form form, bool autoSize = true, bool sizable = false, bool fixedSize = true,
+            bool showMinimize = false, bool showInTaskbar = false, bool acceptActivation = false)
         {
             if (form == null)
             {
                 return;
             }
 
-            form.FormBorderStyle = FormBorderStyle.FixedDialog;
-            form.MinimizeBox = false;
-            form.MaximizeBox = false;
-            form.ShowInTaskbar = false;
+            bool resizable = sizable || !fixedSize;
+            form.FormBorderStyle = resizable ? FormBorderStyle.Sizable : FormBorderStyle.FixedDialog;
+            form.MinimizeBox = showMinimize;
+            form.MaximizeBox = resizable;
+            form.ShowInTaskbar = showInTaskbar;
             form.StartPosition = FormStartPosition.CenterScreen;
 
             if (autoSize)
             {
                 form.AutoSize = true;
-                form.AutoSizeMode = AutoSizeMode.GrowAndShrink;
+                form.AutoSizeMode = resizable ? AutoSizeMode.GrowOnly : AutoSizeMode.GrowAndShrink;
+            }
+
+            if (acceptActivation)
+            {
+                form.Shown += (_, __) => form.Activate();
             }
 
             // Padding.All is 0 only when all four sides are 0. Padding set unevenly by the caller

@@ -1,0 +1,11 @@
+// Stand-in of PowerPoint's object model (type PageSetup).
+namespace Microsoft.Office.Interop.PowerPoint
+{
+    public class PageSetup : ComObject
+    {
+        public dynamic Parent => Owner;
+        public float SlideWidth { get => Get(960f); set => Set(value); }
+        public float SlideHeight { get => Get(540f); set => Set(value); }
+        public int FirstSlideNumber { get => Get(1); set => Set(value); }
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in of PowerPoint's object model (type Table).
+namespace Microsoft.Office.Interop.PowerPoint
+{
+    public class Table : ComObject
+    {
+    }
+}

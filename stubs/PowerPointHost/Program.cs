@@ -1,0 +1,34 @@
+// Stand-in host (plays PowerPoint): starts the window; `--click <callback|controlId>` (repeatable) and `--exit-after` script a run.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using System.Windows.Forms;
+
+namespace PowerPointHost
+{
+    public static class Program
+    {
+        [STAThread]
+        public static int Main(string[] args)
+        {
+            var clicks = new Queue<string>();
+            bool exitAfter = false;
+            for (int i = 0; i < args.Length; i++)
+            {
+                if (args[i] == "--click" && i + 1 < args.Length) clicks.Enqueue(args[++i]);
+                else if (args[i] == "--exit-after") exitAfter = true;
+            }
+            try { File.Delete(HostLog.FilePath); } catch (IOException) { }
+            HostLog.Write("PowerPointHost " + string.Join(" ", args));
+            Application.EnableVisualStyles();
+            Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
+            Application.ThreadException += (s, e) => HostLog.Error("UI thread", e.Exception);
+            AppDomain.CurrentDomain.UnhandledException += (s, e) => HostLog.Error("unhandled", e.ExceptionObject as Exception ?? new Exception("" + e.ExceptionObject));
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            Application.Run(new HostForm(clicks, exitAfter));
+            HostLog.Write("exit: " + HostLog.ErrorCount + " error(s) logged");
+            return HostLog.ErrorCount == 0 ? 0 : 1;
+        }
+    }
+}
