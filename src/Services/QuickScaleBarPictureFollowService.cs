@@ -151,8 +151,8 @@ namespace EVNERIA.Services
             {
                 // Left and top are accumulated through FigureRegionExportHelper rather than read
                 // directly from the shape.
-                left = FigureRegionExportHelper.AccumulateLeftTop(pic, axisIsLeft: true);
-                top = FigureRegionExportHelper.AccumulateLeftTop(pic, axisIsLeft: false);
+                left = FigureRegionExportHelper.AccumulateLeftTop(pic, true);
+                top = FigureRegionExportHelper.AccumulateLeftTop(pic, false);
                 width = pic.Width;
                 height = pic.Height;
                 // Width and height of 0.5 pt or less are treated as unreadable, and the caller

@@ -246,5 +246,11 @@ namespace EVNERIA.Services
                 catch { }
             }
         }
+
+        private static int GetZOrderPositionSafe(Shape shape)
+        {
+            try { return shape.ZOrderPosition; }
+            catch { return 0; }
+        }
     }
 }

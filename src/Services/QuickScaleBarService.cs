@@ -313,10 +313,10 @@ namespace EVNERIA.Services
                         out var slide, out var line, out var box))
                     return false;
                 GroupScaleFontSyncService.TryStartNewUndoEntryBeforeRibbonOperation(app);
-                // The silent path forces the apply and skips the structural fast path. Any
-                // exception becomes a false result.
+                // The silent path skips a label that still matches and refuses a bar that would be
+                // clamped. Any exception becomes a false result.
                 return TryComputeCalibratedLengthFromSelectionBox(
-                    box, slide, line, interactiveErrors: false, forceApply: true, skipStructuralFastPath: true,
+                    box, slide, line, interactiveErrors: false, skipIfRoughlyMatchesTag: true, abortIfWouldClamp: true,
                     out _, out _);
             }
             catch
@@ -340,7 +340,7 @@ namespace EVNERIA.Services
 
                 GroupScaleFontSyncService.TryStartNewUndoEntryBeforeRibbonOperation(app);
                 return TryComputeCalibratedLengthFromSelectionBox(
-                    box, slide, line, interactiveErrors: false, forceApply: true, skipStructuralFastPath: false,
+                    box, slide, line, interactiveErrors: false, skipIfRoughlyMatchesTag: true, abortIfWouldClamp: false,
                     out _, out _);
             }
             catch

@@ -200,7 +200,7 @@ namespace EVNERIA.UI
             catch { /* ignore */ }
 
             _pickBar = LatheSlidePickBarForm.BeginPick(_app, this, instruction,
-                onFinish: () =>
+                onComplete: () =>
                 {
                     // The pick bar can report back after this dialog has been closed and disposed.
                     // In that case the callback does nothing.

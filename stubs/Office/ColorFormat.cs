@@ -9,7 +9,6 @@ namespace Microsoft.Office.Interop.PowerPoint
         public int RGB { get => Get(0); set { Set(value); Set(MsoThemeColorIndex.msoNotThemeColor, nameof(ObjectThemeColor)); Set(MsoColorType.msoColorTypeRGB, nameof(Type)); } }
         public MsoColorType Type => Get(MsoColorType.msoColorTypeRGB);
         public float Brightness { get => Get(0f); set => Set(value); }
-        public float TintAndShade { get => Get(0f); set => Set(value); }
         public MsoThemeColorIndex ObjectThemeColor
         {
             get => Get(MsoThemeColorIndex.msoNotThemeColor);

@@ -19,7 +19,6 @@ namespace Microsoft.Office.Interop.PowerPoint
         public GradientStops GradientStops => Part<GradientStops>();
         public MsoPatternType Pattern => Get(MsoPatternType.msoPatternMixed);
         public MsoPresetTexture PresetTexture => Get(MsoPresetTexture.msoPresetTextureMixed);
-        public MsoTriState RotateWithObject { get => Get(MsoTriState.msoTrue); set => Set(value); }
 
         void Use(MsoFillType type)
         {
@@ -43,6 +42,7 @@ namespace Microsoft.Office.Interop.PowerPoint
             Use(MsoFillType.msoFillGradient);
             Set(Style, nameof(GradientStyle));
             Set(Variant, nameof(GradientVariant));
+            Set(Style == MsoGradientStyle.msoGradientHorizontal ? 90f : Style == MsoGradientStyle.msoGradientDiagonalUp ? 315f : Style == MsoGradientStyle.msoGradientDiagonalDown ? 45f : 0f, nameof(GradientAngle));
             GradientStops.Reset(ForeColor.RGB, BackColor.RGB);
         }
 

@@ -22,7 +22,6 @@ namespace Microsoft.Office.Interop.PowerPoint
         public MsoTriState Underline { get => Get(MsoTriState.msoFalse); set => Put(value); }
         public MsoTriState Subscript { get => Get(MsoTriState.msoFalse); set => Put(value); }
         public MsoTriState Superscript { get => Get(MsoTriState.msoFalse); set => Put(value); }
-        public float BaselineOffset { get => Get(0f); set => Put(value); }
         public ColorFormat Color => Part<ColorFormat>();
 
         // Sized in the given unit, so the caller's units are points.

@@ -6,6 +6,5 @@ namespace Microsoft.Office.Interop.PowerPoint
         public dynamic Parent => Owner;
         public float SlideWidth { get => Get(960f); set => Set(value); }
         public float SlideHeight { get => Get(540f); set => Set(value); }
-        public int FirstSlideNumber { get => Get(1); set => Set(value); }
     }
 }

@@ -12,8 +12,6 @@ namespace Microsoft.Office.Interop.PowerPoint
         public float Contrast { get => Get(0.5f); set => Set(value); }
         public float Transparency { get => Get(0f); set => Set(value); }
         public MsoTriState TransparentBackground { get => Get(MsoTriState.msoFalse); set => Set(value); }
-        public void IncrementBrightness(float Increment) => Brightness += Increment;
-        public void IncrementContrast(float Increment) => Contrast += Increment;
 
         // Crops are in points of the picture's original size; cropping shrinks the shape on that side.
         public float CropLeft { get => Get(0f); set => Crop(value, true, true); }

@@ -17,7 +17,7 @@ namespace Microsoft.Office.Interop.PowerPoint
         internal static void Write(Presentation p, string path)
         {
             var root = new XElement("presentation", new XAttribute("nextSlideId", p.NextSlideId), Bag("props", p.Props), TagsOf(p.tags),
-                p.xmlParts.list.Select(x => new XElement("xmlPart", x.XML)),
+                p.xmlParts.list.Select(x => Text(new XElement("xmlPart"), x.XML)),
                 p.slides.Select(s => new XElement("slide", new XAttribute("id", s.id), new XAttribute("nextShapeId", s.NextShapeId),
                     Bag("props", s.Props), TagsOf(s.tags), Bag("background", s.BackgroundShape.Fill.Props), s.shapes.Select(ShapeOf))));
             root.Save(path);
@@ -31,7 +31,7 @@ namespace Microsoft.Office.Interop.PowerPoint
             var p = new Presentation { app = app, path = System.IO.Path.GetFullPath(path), NextSlideId = (int)root.Attribute("nextSlideId") };
             Load(p, root.Element("props"));
             p.tags = ReadTags(root);
-            foreach (var x in root.Elements("xmlPart")) p.xmlParts.Add(x.Value);
+            foreach (var x in root.Elements("xmlPart")) p.xmlParts.Add(Text(x));
             foreach (var xs in root.Elements("slide"))
             {
                 var s = new Slide { Presentation = p, id = (int)xs.Attribute("id") };
@@ -73,9 +73,19 @@ namespace Microsoft.Office.Interop.PowerPoint
 
         static string Join(params float[] v) => string.Join(" ", v.Select(x => x.ToString("R", Inv)));
 
-        static XElement TagsOf(Tags t) => new XElement("tags", t.list.Select(kv => new XElement("tag", new XAttribute("name", kv.Key), kv.Value)));
+        static XElement TagsOf(Tags t) => new XElement("tags", t.list.Select(kv => Text(new XElement("tag", new XAttribute("name", kv.Key)), kv.Value)));
 
-        static Tags ReadTags(XElement e) => new Tags { list = e.Element("tags").Elements("tag").Select(t => new KeyValuePair<string, string>((string)t.Attribute("name"), t.Value)).ToList() };
+        static Tags ReadTags(XElement e) => new Tags { list = e.Element("tags").Elements("tag").Select(t => new KeyValuePair<string, string>((string)t.Attribute("name"), Text(t))).ToList() };
+
+        // Text with control characters (PowerPoint's \r and \v breaks) is kept as base64, which XML leaves alone.
+        static XElement Text(XElement e, string s)
+        {
+            if (s.Any(c => c < ' ')) e.Add(new XAttribute("b64", 1), Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(s)));
+            else e.Value = s;
+            return e;
+        }
+
+        static string Text(XElement e) => e.Attribute("b64") != null ? System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(e.Value)) : e.Value;
 
         // A property bag: parts nest, lists keep their items, values keep their type.
         static XElement Bag(string name, Dictionary<string, object> props) => new XElement(name, props.Select(kv => Value(kv.Key, kv.Value)));
@@ -87,7 +97,7 @@ namespace Microsoft.Office.Interop.PowerPoint
             else if (v is byte[] b) e.Value = Convert.ToBase64String(b);
             else if (v is float[] fa) e.Value = Join(fa);
             else if (v is IList list) e.Add(list.Cast<object>().Select(x => Value(null, x)));
-            else e.Value = Convert.ToString(v, Inv);
+            else Text(e, Convert.ToString(v, Inv));
             return e;
         }
 
@@ -115,7 +125,7 @@ namespace Microsoft.Office.Interop.PowerPoint
                 return list;
             }
             if (type.IsEnum) return Enum.Parse(type, e.Value);
-            return Convert.ChangeType(e.Value, type, Inv);
+            return Convert.ChangeType(Text(e), type, Inv);
         }
     }
 }

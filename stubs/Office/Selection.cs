@@ -29,7 +29,8 @@ namespace Microsoft.Office.Interop.PowerPoint
             }
         }
         public SlideRange SlideRange => window.View.Current is Slide s ? new SlideRange(new[] { s }) : throw new COMException("Selection.SlideRange : Nothing appropriate is currently selected.");
-        public TextRange TextRange => text ?? throw new COMException("Selection.TextRange : Nothing appropriate is currently selected.");
+        public TextRange TextRange => text ?? (shapes.Count == 1 && shapes[0].HasTextFrame == Microsoft.Office.Core.MsoTriState.msoTrue ? shapes[0].TextFrame.TextRange
+            : throw new COMException("Selection.TextRange : Nothing appropriate is currently selected."));
 
         public void Unselect() => Change(new List<Shape>(), null, false);
 
@@ -54,6 +55,7 @@ namespace Microsoft.Office.Interop.PowerPoint
 
         void Change(List<Shape> next, TextRange range, bool slideSelection)
         {
+            if (next.SequenceEqual(shapes) && range == text && slideSelection == slides) return;
             shapes = next;
             text = range;
             slides = slideSelection;

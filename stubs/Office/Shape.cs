@@ -94,7 +94,7 @@ namespace Microsoft.Office.Interop.PowerPoint
         public PictureFormat PictureFormat => Format<PictureFormat>();
         public Adjustments Adjustments => Part<Adjustments>();
         public ConnectorFormat ConnectorFormat => type == MsoShapeType.msoLine ? Part<ConnectorFormat>() : throw new COMException("This shape is not a connector.");
-        public LinkFormat LinkFormat => Props.ContainsKey("LinkedFile") ? new LinkFormat { Owner = this } : throw new COMException("This shape is not linked.");
+        public LinkFormat LinkFormat => type == MsoShapeType.msoLinkedPicture ? Part<LinkFormat>() : throw new COMException("This shape is not linked.");
         public TextFrame TextFrame => HasTextFrame == MsoTriState.msoTrue ? Part<TextFrame>() : throw new COMException("This shape does not have a text frame.");
         public TextFrame2 TextFrame2 => new TextFrame2(TextFrame);
         public Model3DFormat Model3D => type == MsoShapeType.mso3DModel ? Part<Model3DFormat>() : throw new COMException("This shape is not a 3D model.");
@@ -246,6 +246,12 @@ namespace Microsoft.Office.Interop.PowerPoint
 
         public void Export(string PathName, PpShapeFormat Filter, int ScaleWidth = 0, int ScaleHeight = 0, PpExportMode ExportMode = PpExportMode.ppRelativeToSlide)
         {
+            // An EMF picture exports its own file as EMF.
+            if (Filter == PpShapeFormat.ppShapeFormatEMF && PictureData != null && PictureData.Length > 44 && System.Text.Encoding.ASCII.GetString(PictureData, 40, 4) == " EMF")
+            {
+                System.IO.File.WriteAllBytes(PathName, PictureData);
+                return;
+            }
             var page = slide.Presentation.PageSetup;
             float sx = ScaleWidth > 0 ? (ExportMode == PpExportMode.ppRelativeToSlide ? ScaleWidth / page.SlideWidth : ScaleWidth / Math.Max(1f, width)) : 96f / 72f;
             float sy = ScaleHeight > 0 ? (ExportMode == PpExportMode.ppRelativeToSlide ? ScaleHeight / page.SlideHeight : ScaleHeight / Math.Max(1f, height)) : sx;

@@ -46,15 +46,7 @@ namespace Microsoft.Office.Interop.PowerPoint
             Refit(shape, abs);
         }
 
-        public void SetPosition(int Index, float X1, float Y1)
-        {
-            var abs = Absolute(shape);
-            abs[Index - 1] = (X1, Y1);
-            Refit(shape, abs);
-        }
 
-        public void SetSegmentType(int Index, MsoSegmentType SegmentType) => List[Index - 1].Segment = SegmentType;
-        public void SetEditingType(int Index, MsoEditingType EditingType) => List[Index - 1].Editing = EditingType;
 
         internal static List<(float X, float Y)> Absolute(Shape s)
         {

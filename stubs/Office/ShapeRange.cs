@@ -176,7 +176,7 @@ namespace Microsoft.Office.Interop.PowerPoint
         internal static List<Shape> PickMany(List<Shape> list, object index)
         {
             if (index == null || index == System.Type.Missing) return list.ToList();
-            if (index is IEnumerable many && !(index is string)) return many.Cast<object>().Select(i => Pick(list, i)).ToList();
+            if (index is IEnumerable many && !(index is string)) return many.Cast<object>().Select(i => Pick(list, i)).Distinct().ToList();
             return new List<Shape> { Pick(list, index) };
         }
     }

@@ -48,7 +48,7 @@ namespace Microsoft.Office.Interop.PowerPoint
 
         public Shape AddShape(MsoAutoShapeType Type, float Left, float Top, float Width, float Height)
         {
-            var kind = Regex.Replace(Type.ToString().Replace("msoShape", ""), "(?<=[a-z])(?=[A-Z0-9])", " ");
+            var kind = Enum.IsDefined(typeof(MsoAutoShapeType), Type) ? Regex.Replace(Type.ToString().Replace("msoShape", ""), "(?<=[a-z])(?=[A-Z0-9])", " ") : "Shape";
             var s = slide.NewShape(MsoShapeType.msoAutoShape, Left, Top, Width, Height, kind);
             s.AutoShapeType = Type;
             return s;
@@ -80,7 +80,6 @@ namespace Microsoft.Office.Interop.PowerPoint
             s.PictureData = bytes;
             s.PictureW = w;
             s.PictureH = h;
-            if (LinkToFile == MsoTriState.msoTrue) s.Props["LinkedFile"] = Path.GetFullPath(FileName);
             return s;
         }
 

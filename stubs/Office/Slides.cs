@@ -22,7 +22,6 @@ namespace Microsoft.Office.Interop.PowerPoint
         public IEnumerator GetEnumerator() => pres.slides.ToList().GetEnumerator();
         public SlideRange Range(object Index = null) => new SlideRange(Index == null ? pres.slides.ToList()
             : Index is IEnumerable many && !(Index is string) ? many.Cast<object>().Select(i => Pick(pres.slides, i)).ToList() : new List<Slide> { Pick(pres.slides, Index) });
-        public Slide FindBySlideID(int SlideID) => pres.slides.FirstOrDefault(s => s.SlideID == SlideID) ?? throw new COMException("Slides.FindBySlideID : Invalid slide ID.");
 
         public Slide Add(int Index, PpSlideLayout Layout)
         {

@@ -25,7 +25,6 @@ namespace Microsoft.Office.Interop.PowerPoint
         public PpAutoSize AutoSize { get => Get(PpAutoSize.ppAutoSizeNone); set { Set(value); Fit(); } }
         public MsoTextOrientation Orientation { get => Get(MsoTextOrientation.msoTextOrientationHorizontal); set => Set(value); }
         public MsoVerticalAnchor VerticalAnchor { get => Get(Shape.type == MsoShapeType.msoTextBox ? MsoVerticalAnchor.msoAnchorTop : MsoVerticalAnchor.msoAnchorMiddle); set => Set(value); }
-        public void DeleteText() => Text = "";
 
         internal Font Font => Part<Font>();
         internal ParagraphFormat ParagraphFormat => Part<ParagraphFormat>();

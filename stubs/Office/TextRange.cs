@@ -83,11 +83,6 @@ namespace Microsoft.Office.Interop.PowerPoint
             return new TextRange(Frame, at, (NewText ?? "").Length);
         }
 
-        public TextRange InsertBefore(string NewText = "")
-        {
-            new TextRange(Frame, start, 0).Text = NewText;
-            return new TextRange(Frame, start, (NewText ?? "").Length);
-        }
 
         public void Delete() => Text = "";
         public void Select() => Frame.Shape.slide.Window().Selection.SelectText(this);

@@ -22,7 +22,6 @@ namespace Microsoft.Office.Interop.PowerPoint
         public float Z { get => Get(0f); set => Put(value); }
         public ColorFormat ExtrusionColor => Part<ColorFormat>();
         public MsoExtrusionColorType ExtrusionColorType { get => Get(MsoExtrusionColorType.msoExtrusionColorAutomatic); set => Put(value); }
-        public ColorFormat ContourColor => Part<ColorFormat>();
         public float ContourWidth { get => Get(0f); set => Put(value); }
         public MsoBevelType BevelTopType { get => Get(MsoBevelType.msoBevelNone); set => Put(value); }
         public float BevelTopInset { get => Get(6f); set => Put(value); }
@@ -41,7 +40,6 @@ namespace Microsoft.Office.Interop.PowerPoint
         public void IncrementRotationX(float Increment) => RotationX = Norm(RotationX + Increment);
         public void IncrementRotationY(float Increment) => RotationY = Norm(RotationY + Increment);
         public void IncrementRotationZ(float Increment) => RotationZ = Norm(RotationZ + Increment);
-        public void ResetRotation() { RotationX = 0; RotationY = 0; RotationZ = 0; }
 
         static float Norm(float a) { a %= 360f; return a < 0 ? a + 360f : a; }
     }

@@ -34,7 +34,7 @@ namespace Microsoft.Office.Interop.PowerPoint
         public MsoTriState ReadOnly { get => Get(MsoTriState.msoFalse); set => Set(value); }
         public DocumentWindows Windows => new DocumentWindows(window != null ? new[] { window } : new DocumentWindow[0]);
 
-        public DocumentWindow NewWindow() => window ?? (window = app.OpenWindow((Presentation)this));
+        internal DocumentWindow NewWindow() => window ?? (window = app.OpenWindow((Presentation)this));
 
         public void Save()
         {
@@ -50,7 +50,6 @@ namespace Microsoft.Office.Interop.PowerPoint
             Save();
         }
 
-        public void SaveCopyAs(string FileName, PpSaveAsFileType FileFormat = PpSaveAsFileType.ppSaveAsDefault, MsoTriState EmbedTrueTypeFonts = MsoTriState.msoTriStateMixed) => PresentationFile.Write((Presentation)this, FileName);
 
         public void Close()
         {

@@ -20,7 +20,6 @@ namespace Microsoft.Office.Interop.PowerPoint
         public dynamic Parent => Presentation;
         public Shapes Shapes => new Shapes(this);
         public int SlideIndex => Presentation.slides.IndexOf((Slide)this) + 1;
-        public int SlideNumber => SlideIndex;
         public int SlideID => id;
         public string Name { get => Get("Slide" + id); set => Set(value); }
         public Tags Tags => tags;
@@ -54,6 +53,7 @@ namespace Microsoft.Office.Interop.PowerPoint
                 s.Fill.ForeColor.RGB = 0xC47244;
                 s.Line.ForeColor.RGB = 0x8F522F;
                 s.TextFrame.TextRange.Font.Color.RGB = 0xFFFFFF;
+                s.TextFrame.TextRange.ParagraphFormat.Alignment = PpParagraphAlignment.ppAlignCenter;
             }
             else if (type == MsoShapeType.msoLine) s.Line.ForeColor.RGB = 0xC47244;
             else if (type != MsoShapeType.msoGroup)
@@ -90,11 +90,6 @@ namespace Microsoft.Office.Interop.PowerPoint
             Window()?.SlideRemoved((Slide)this);
         }
 
-        public void MoveTo(int toPos)
-        {
-            Presentation.slides.Remove((Slide)this);
-            Presentation.slides.Insert(toPos - 1, (Slide)this);
-        }
 
         internal Slide CloneInto(Presentation target)
         {

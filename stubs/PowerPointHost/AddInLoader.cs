@@ -20,16 +20,18 @@ namespace PowerPointHost
 
         public AddInLoader(object addIn) { AddIn = addIn; }
 
-        /// <summary>The class marked [ProgId(progId)] in the assembly, or null.</summary>
-        public static Type FindClass(string assemblyPath, string progId = AddInProgId)
+        /// <summary>The class marked [ProgId(progId)] in the assembly, or null with the types that did not load.</summary>
+        public static Type FindClass(string assemblyPath, out string notLoaded, string progId = AddInProgId)
         {
-            var asm = Assembly.LoadFrom(assemblyPath);
             Type[] types;
-            try { types = asm.GetTypes(); }
+            notLoaded = "";
+            try { types = Assembly.LoadFrom(assemblyPath).GetTypes(); }
             catch (ReflectionTypeLoadException ex)
             {
-                HostLog.Error("scanning " + Path.GetFileName(assemblyPath), ex);
+                // Under Mono the WPF types do not load; the class is found among the rest.
                 types = ex.Types.Where(t => t != null).ToArray();
+                notLoaded = string.Join(Environment.NewLine, ex.LoaderExceptions.Where(e => e != null)
+                    .Select(e => "  " + e.GetType().FullName + ": " + e.Message).Distinct().Take(20));
             }
             return types.FirstOrDefault(t => t.GetCustomAttributes(typeof(ProgIdAttribute), false)
                 .Cast<ProgIdAttribute>().Any(a => a.Value == progId));
@@ -41,8 +43,9 @@ namespace PowerPointHost
             assemblyPath = assemblyPath ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, AddInFile);
             if (!File.Exists(assemblyPath))
                 throw new FileNotFoundException("The add-in " + AddInFile + " is not next to the host.", assemblyPath);
-            var type = FindClass(assemblyPath)
-                ?? throw new TypeLoadException("No class with [ProgId(\"" + AddInProgId + "\")] in " + assemblyPath + ".");
+            var type = FindClass(assemblyPath, out var notLoaded)
+                ?? throw new TypeLoadException("No class with [ProgId(\"" + AddInProgId + "\")] in " + assemblyPath + "."
+                    + (notLoaded.Length > 0 ? " Types that did not load:" + Environment.NewLine + notLoaded : ""));
             HostLog.Write("creating " + type.FullName);
             var loader = new AddInLoader(Activator.CreateInstance(type));
             loader.Start(application);

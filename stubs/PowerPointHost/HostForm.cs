@@ -57,7 +57,7 @@ namespace PowerPointHost
             _split.Panel2.Controls.Add(body);
             Controls.Add(_split);
             Controls.Add(Commands());
-            Load += (s, e) => { body.SplitterDistance = Width * 3 / 5; _split.SplitterDistance = 220; };
+            Load += (s, e) => { body.SplitterDistance = Width * 3 / 5; _split.SplitterDistance = 240; };
         }
 
         // PowerPoint's own commands, as on its Home and Insert tabs.

@@ -8,8 +8,9 @@ namespace PowerPointHost
     public static class HostLog
     {
         static readonly object Gate = new object();
+        static StreamWriter _file;
 
-        public static string FilePath { get; set; } = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PowerPointHost.log");
+        public static string FilePath { get; } = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PowerPointHost.log");
 
         public static int ErrorCount { get; private set; }
 
@@ -19,7 +20,12 @@ namespace PowerPointHost
             lock (Gate)
             {
                 Console.WriteLine(line);
-                try { File.AppendAllText(FilePath, line + Environment.NewLine); } catch (IOException) { }
+                try
+                {
+                    _file = _file ?? new StreamWriter(FilePath, true) { AutoFlush = true };
+                    _file.WriteLine(line);
+                }
+                catch (IOException) { }
             }
         }
 
@@ -31,9 +37,6 @@ namespace PowerPointHost
             var text = "ERROR in " + where + ": ";
             for (var e = ex; e != null; e = e.InnerException)
                 text += (e == ex ? "" : " ---> ") + e.GetType().FullName + ": " + e.Message;
-            if (ex is ReflectionTypeLoadException rtl)
-                foreach (var le in rtl.LoaderExceptions)
-                    if (le != null) text += Environment.NewLine + "  loader: " + le.GetType().FullName + ": " + le.Message;
             Write(text + Environment.NewLine + ex.StackTrace);
         }
     }

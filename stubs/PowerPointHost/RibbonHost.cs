@@ -24,7 +24,7 @@ namespace PowerPointHost
         bool _dirtyAll, _posted;
         XElement _root;
 
-        public TabControl Tabs { get; } = new TabControl { Dock = DockStyle.Fill };
+        public TabControl Tabs { get; } = new TabControl { Dock = DockStyle.Fill, Multiline = true };
 
         /// <summary>Raised after each onAction/onChange callback (the add-in may have edited the slide).</summary>
         public event Action ActionDone;
@@ -40,8 +40,8 @@ namespace PowerPointHost
         public void Build(string xml)
         {
             _root = XDocument.Parse(xml).Root;
-            foreach (var e in _root.Descendants().Where(d => d.Attribute("id") != null))
-                _byId[d(e, "id")] = e;
+            foreach (var e in _root.Descendants().Where(x => x.Attribute("id") != null))
+                _byId[Attr(e, "id")] = e;
             foreach (var tab in _root.Descendants().Where(t => Kind(t) == "tab" && !t.Ancestors().Any(a => Kind(a) == "backstage")))
             {
                 var page = new TabPage();
@@ -54,13 +54,13 @@ namespace PowerPointHost
                     inner.Layout += (s, a) => Wrap(inner);
                     box.Controls.Add(inner);
                     foreach (var c in group.Elements()) AddControl(inner, c);
-                    Register(group, () => { box.Text = Label(group); box.Visible = Visible(group); });
+                    Register(group, () => { box.Text = Caption(group); box.Visible = Visible(group); });
                     flow.Controls.Add(box);
                 }
                 _pages.Add(new KeyValuePair<XElement, TabPage>(tab, page));
-                Register(tab, () => page.Text = Label(tab));
+                Register(tab, () => page.Text = Caption(tab));
             }
-            var onLoad = d(_root, "onLoad");
+            var onLoad = Attr(_root, "onLoad");
             if (onLoad != null) _addIn.Call(onLoad, this);
             RefreshAll();
         }
@@ -168,13 +168,12 @@ namespace PowerPointHost
                 case "comboBox":
                     var list = new ComboBox { DropDownStyle = Kind(e) == "dropDown" ? ComboBoxStyle.DropDownList : ComboBoxStyle.DropDown, Width = Width(e) };
                     var items = new List<KeyValuePair<string, string>>();
-                    list.SelectionChangeCommitted += (s, a) =>
+                    if (Kind(e) == "comboBox") OnTextCommit(list, e);
+                    else list.SelectionChangeCommitted += (s, a) =>
                     {
                         int i = list.SelectedIndex;
-                        if (i < 0 || i >= items.Count) return;
-                        if (Kind(e) == "dropDown") Act(e, items[i].Key, i); else Act(e, items[i].Value);
+                        if (i >= 0 && i < items.Count) Act(e, items[i].Key, i);
                     };
-                    if (Kind(e) == "comboBox") OnTextCommit(list, e);
                     Common(into, e, Pair(e, list), () =>
                     {
                         items = Items(e);
@@ -207,13 +206,13 @@ namespace PowerPointHost
                     var main = e.Elements().FirstOrDefault(c => Kind(c) != "menu");
                     if (main != null) AddControl(split, main);
                     var menu = e.Elements().FirstOrDefault(c => Kind(c) == "menu");
-                    if (menu != null) split.Controls.Add(MenuButton(menu, () => "▾"));
+                    if (menu != null) split.Controls.Add(MenuButton(menu, "▾"));
                     Common(into, e, split, null);
                     break;
                 case "menu":
                 case "dynamicMenu":
                 case "gallery":
-                    var mb = MenuButton(e, () => Label(e) + " ▾");
+                    var mb = MenuButton(e, "▾");
                     Common(into, e, mb, () => { mb.Text = Label(e) + " ▾"; mb.Image = Img(e); });
                     break;
                 default:
@@ -251,11 +250,12 @@ namespace PowerPointHost
             c.Enter += (s, a) => last = c.Text;
             c.KeyDown += (s, a) => { if (a.KeyCode == Keys.Enter) { last = c.Text; Act(e, c.Text); } };
             c.Leave += (s, a) => { if (last != null && last != c.Text) Act(e, c.Text); last = null; };
+            if (c is ComboBox list) list.SelectionChangeCommitted += (s, a) => { last = (string)list.SelectedItem; Act(e, last); };
         }
 
-        Button MenuButton(XElement e, Func<string> text)
+        Button MenuButton(XElement e, string text)
         {
-            var b = new Button { AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Text = text(), TextImageRelation = TextImageRelation.ImageBeforeText };
+            var b = new Button { AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Text = text, TextImageRelation = TextImageRelation.ImageBeforeText };
             var strip = new ContextMenuStrip();
             b.Click += (s, a) =>
             {
@@ -333,10 +333,10 @@ namespace PowerPointHost
         // onAction (onChange for edit and combo boxes) with the arguments Office passes for the control's kind.
         void Act(XElement e, params object[] extra)
         {
-            var cb = d(e, Kind(e) == "editBox" || Kind(e) == "comboBox" ? "onChange" : "onAction");
+            var cb = Attr(e, Kind(e) == "editBox" || Kind(e) == "comboBox" ? "onChange" : "onAction");
             if (cb == null)
             {
-                HostLog.Write("ribbon: " + Kind(e) + " " + Id(e) + " has no callback" + (d(e, "idMso") != null ? " (PowerPoint's own command)" : ""));
+                HostLog.Write("ribbon: " + Kind(e) + " " + Id(e) + " has no callback" + (Attr(e, "idMso") != null ? " (PowerPoint's own command)" : ""));
                 return;
             }
             _addIn.Call(cb, new object[] { Ctrl(e) }.Concat(extra).ToArray());
@@ -345,30 +345,31 @@ namespace PowerPointHost
 
         object Get(XElement e, string attr, params object[] extra)
         {
-            var cb = d(e, attr);
+            var cb = Attr(e, attr);
             return cb == null ? null : _addIn.Call(cb, new object[] { Ctrl(e) }.Concat(extra).ToArray());
         }
 
-        RibbonControl Ctrl(XElement e) => new RibbonControl(Id(e), d(e, "tag"), _context());
+        RibbonControl Ctrl(XElement e) => new RibbonControl(Id(e), Attr(e, "tag"), _context());
 
         string Label(XElement e) => Str(e, "getLabel", "label");
+        string Caption(XElement e) => Label(e) is var l && l.Length > 0 ? l : Id(e);
         string Text(XElement e) => Get(e, "getText") as string ?? "";
         bool Visible(XElement e) => Bool(e, "getVisible", "visible", true);
         bool Pressed(XElement e) => Get(e, "getPressed") is bool p && p;
 
-        string Str(XElement e, string getter, string attr) => d(e, getter) != null ? Get(e, getter) as string ?? "" : d(e, attr) ?? "";
+        string Str(XElement e, string getter, string attr) => Attr(e, getter) != null ? Get(e, getter) as string ?? "" : Attr(e, attr) ?? "";
 
         bool Bool(XElement e, string getter, string attr, bool dflt)
         {
-            if (d(e, getter) != null) return Get(e, getter) is bool b ? b : dflt;
-            var s = d(e, attr);
+            if (Attr(e, getter) != null) return Get(e, getter) is bool b ? b : dflt;
+            var s = Attr(e, attr);
             return s == null ? dflt : s == "true" || s == "1";
         }
 
         Image Img(XElement e)
         {
-            var pic = d(e, "getImage") != null ? Get(e, "getImage")
-                : d(e, "image") != null && d(_root, "loadImage") != null ? _addIn.Call(d(_root, "loadImage"), d(e, "image")) : null;
+            var pic = Attr(e, "getImage") != null ? Get(e, "getImage")
+                : Attr(e, "image") != null && Attr(_root, "loadImage") != null ? _addIn.Call(Attr(_root, "loadImage"), Attr(e, "image")) : null;
             return pic is Image img ? new Bitmap(img, 16, 16) : null;
         }
 
@@ -376,13 +377,13 @@ namespace PowerPointHost
         List<KeyValuePair<string, string>> Items(XElement e)
         {
             var items = e.Elements().Where(i => Kind(i) == "item")
-                .Select(i => new KeyValuePair<string, string>(d(i, "id"), d(i, "label") ?? d(i, "id"))).ToList();
-            if (d(e, "getItemCount") == null) return items;
+                .Select(i => new KeyValuePair<string, string>(Attr(i, "id"), Attr(i, "label") ?? Attr(i, "id"))).ToList();
+            if (Attr(e, "getItemCount") == null) return items;
             int n = Convert.ToInt32(Get(e, "getItemCount") ?? 0);
             for (int i = 0; i < n; i++)
             {
-                var id = d(e, "getItemID") != null ? Get(e, "getItemID", i) as string : null;
-                var label = d(e, "getItemLabel") != null ? Get(e, "getItemLabel", i) as string : null;
+                var id = Attr(e, "getItemID") != null ? Get(e, "getItemID", i) as string : null;
+                var label = Attr(e, "getItemLabel") != null ? Get(e, "getItemLabel", i) as string : null;
                 items.Add(new KeyValuePair<string, string>(id ?? "item" + i, label ?? id ?? ""));
             }
             return items;
@@ -390,14 +391,14 @@ namespace PowerPointHost
 
         int Selected(XElement e, List<KeyValuePair<string, string>> items)
         {
-            if (d(e, "getSelectedItemIndex") != null) return Convert.ToInt32(Get(e, "getSelectedItemIndex") ?? -1);
-            if (d(e, "getSelectedItemID") != null) { var id = Get(e, "getSelectedItemID") as string; return items.FindIndex(i => i.Key == id); }
+            if (Attr(e, "getSelectedItemIndex") != null) return Convert.ToInt32(Get(e, "getSelectedItemIndex") ?? -1);
+            if (Attr(e, "getSelectedItemID") != null) { var id = Get(e, "getSelectedItemID") as string; return items.FindIndex(i => i.Key == id); }
             return -1;
         }
 
         int Width(XElement e)
         {
-            var s = d(e, "sizeString");
+            var s = Attr(e, "sizeString");
             return s == null ? 100 : TextRenderer.MeasureText(s, SystemFonts.DefaultFont).Width + 24;
         }
 
@@ -431,7 +432,7 @@ namespace PowerPointHost
         static FlowLayoutPanel Flow() => new FlowLayoutPanel { AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Margin = new Padding(0) };
 
         static string Kind(XElement e) => e.Name.LocalName;
-        static string Id(XElement e) => d(e, "id") ?? d(e, "idQ") ?? d(e, "idMso") ?? "";
-        static string d(XElement e, string attr) => (string)e.Attribute(attr);
+        static string Id(XElement e) => Attr(e, "id") ?? Attr(e, "idQ") ?? Attr(e, "idMso") ?? "";
+        static string Attr(XElement e, string attr) => (string)e.Attribute(attr);
     }
 }

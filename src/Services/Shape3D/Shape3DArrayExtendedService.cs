@@ -207,7 +207,7 @@ namespace EVNERIA.Services.Shape3D
             var progField = options.Field ?? new ShapeFieldDomainOptions();
             // Before clamping, each later shape is turned back toward the origin's rotation, but
             // only when extents are clamped and the domain is active.
-            if (progField.Kind != ShapeFieldDomainKind.None && progField.Clamp && progField.ClampExtents)
+            if (progField.Kind != RandomizeDomainKind.None && progField.Clamp && progField.ClampExtents)
             {
                 var baseDom = ShapeFieldDomainApplyHelper.BuildFromAabb(progField, sequence, baseMinL, baseMinT, baseMaxR, baseMaxB, baseCx, baseCy);
                 if (baseDom.IsActive)

@@ -36,7 +36,7 @@ namespace EVNERIA.Services.Shape3D
                     : MeshDistributionMode.Surface,
                 Pattern = Pattern == Shape3DMeshDistributionService.DistributionPattern.Random
                     ? MeshDistributionPattern.Random
-                    : MeshDistributionPattern.Nested,
+                    : MeshDistributionPattern.Uniform,
                 Count = Count,
                 GroupAfter = GroupAfter,
                 AllowOverlap = AllowOverlap

@@ -205,7 +205,7 @@ namespace EVNERIA.Services.Shape3D
                     return (left + localX, top + localY);
                 }
 
-                case FreeformNodeCoordMode.ShapeLocal:
+                case FreeformNodeCoordMode.LocalTransform:
                 default:
                     LocalToSlide(shape, localX, localY, out var sx, out var sy);
                     return (sx, sy);

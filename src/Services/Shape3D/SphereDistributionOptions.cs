@@ -27,7 +27,7 @@ namespace EVNERIA.Services.Shape3D
             {
                 Mode = stored.SphereDistribMode == 1
                     ? SphereDistributionMode.Distribute
-                    : SphereDistributionMode.Align,
+                    : SphereDistributionMode.Copy,
                 RadiusPt = stored.SphereDistribRadiusPt > 0 ? stored.SphereDistribRadiusPt : Math.Max(20f, stored.DepthPt),
                 Count = Math.Max(2, stored.SphereDistribCount),
                 AutoRotate = stored.SphereAutoRotate,

@@ -186,7 +186,7 @@ namespace EVNERIA.Services.Shape3D
             {
                 // Duplicate mode moves each template to the first sample and adds copies for the
                 // rest, so each template yields Count shapes.
-                if (options.Mode == SphereDistributionMode.Duplicate)
+                if (options.Mode == SphereDistributionMode.Copy)
                 {
                     foreach (var template in templates)
                     {

@@ -155,13 +155,13 @@ namespace EVNERIA.Services.Shape3D
 
             internal SphereSpikeGrowthExportOptions ToOptions()
             {
-                // Any stored Mode other than GlobalSweep or GoldenSpiral, including unknown
-                // numbers, becomes TwoStageOuter.
-                var mode = (SphereSpikeGrowthMode)(Mode == (int)SphereSpikeGrowthMode.GlobalSweep
-                    ? (int)SphereSpikeGrowthMode.GlobalSweep
-                    : Mode == (int)SphereSpikeGrowthMode.GoldenSpiral
-                        ? (int)SphereSpikeGrowthMode.GoldenSpiral
-                        : (int)SphereSpikeGrowthMode.TwoStageOuter);
+                // Any stored Mode other than Elongate or RadialFade, including unknown
+                // numbers, becomes Appear.
+                var mode = (SphereSpikeGrowthMode)(Mode == (int)SphereSpikeGrowthMode.Elongate
+                    ? (int)SphereSpikeGrowthMode.Elongate
+                    : Mode == (int)SphereSpikeGrowthMode.RadialFade
+                        ? (int)SphereSpikeGrowthMode.RadialFade
+                        : (int)SphereSpikeGrowthMode.Appear);
                 // Zero or negative means unset and gives the default 5; values above 100 are
                 // capped at 100.
                 var start = StartLengthPercent <= 0f ? 5f : Math.Min(100f, StartLengthPercent);

@@ -18,7 +18,6 @@ namespace Microsoft.Office.Core
         public MsoTriState Italic { get => font.Italic; set => font.Italic = value; }
         public MsoTriState Subscript { get => font.Subscript; set => font.Subscript = value; }
         public MsoTriState Superscript { get => font.Superscript; set => font.Superscript = value; }
-        public float BaselineOffset { get => font.BaselineOffset; set => font.BaselineOffset = value; }
         public float Spacing { get => font.Props.TryGetValue("Spacing", out var v) ? (float)v : 0f; set => font.Props["Spacing"] = value; }
 
         // The text's fill colour is the font colour.

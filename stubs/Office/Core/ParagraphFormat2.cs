@@ -11,9 +11,7 @@ namespace Microsoft.Office.Core
 
         public dynamic Parent => Owner;
         public MsoParagraphAlignment Alignment { get => (MsoParagraphAlignment)(int)format.Alignment; set => format.Alignment = (PpParagraphAlignment)(int)value; }
-        public float SpaceWithin { get => format.SpaceWithin; set => format.SpaceWithin = value; }
         public float SpaceBefore { get => format.SpaceBefore; set => format.SpaceBefore = value; }
         public float SpaceAfter { get => format.SpaceAfter; set => format.SpaceAfter = value; }
-        public MsoTriState LineRuleWithin { get => format.LineRuleWithin; set => format.LineRuleWithin = value; }
     }
 }

@@ -20,6 +20,5 @@ namespace Microsoft.Office.Core
         public MsoAutoSize AutoSize { get => (MsoAutoSize)(int)frame.AutoSize; set => frame.AutoSize = (PpAutoSize)(int)value; }
         public MsoVerticalAnchor VerticalAnchor { get => frame.VerticalAnchor; set => frame.VerticalAnchor = value; }
         public MsoTextOrientation Orientation { get => frame.Orientation; set => frame.Orientation = value; }
-        public void DeleteText() => frame.DeleteText();
     }
 }

@@ -21,7 +21,6 @@ namespace Microsoft.Office.Core
         public TextRange2 Paragraphs(int Start = -1, int Length = -1) => new TextRange2(range.Paragraphs(Start, Length));
         public TextRange2 Runs(int Start = -1, int Length = -1) => new TextRange2(range.Runs(Start, Length));
         public TextRange2 InsertAfter(string NewText = "") => new TextRange2(range.InsertAfter(NewText));
-        public TextRange2 InsertBefore(string NewText = "") => new TextRange2(range.InsertBefore(NewText));
         public void Delete() => range.Delete();
         public void Select() => range.Select();
         public IEnumerator GetEnumerator() => new[] { this }.GetEnumerator();

@@ -178,12 +178,12 @@ namespace EVNERIA.Services.Shape3D.Mesh
         {
             if (mode == Shape3DMeshDistributionService.DistributionMode.Surface)
             {
-                return pattern == Shape3DMeshDistributionService.DistributionPattern.RegularLattice
+                return pattern == Shape3DMeshDistributionService.DistributionPattern.Uniform
                     ? SampleSurfaceFibonacci(radius, count)
                     : SampleSurfaceUniform(mesh, count);
             }
 
-            return pattern == Shape3DMeshDistributionService.DistributionPattern.RegularLattice
+            return pattern == Shape3DMeshDistributionService.DistributionPattern.Uniform
                 ? SampleVolumeRegular(radius, count)
                 : SampleVolumeUniform(radius, count);
         }
@@ -196,7 +196,7 @@ namespace EVNERIA.Services.Shape3D.Mesh
             int count,
             float minSeparationPt)
         {
-            if (pattern == Shape3DMeshDistributionService.DistributionPattern.RegularLattice)
+            if (pattern == Shape3DMeshDistributionService.DistributionPattern.Uniform)
             {
                 // The lattice is deterministic, so a larger pool is generated and thinned in
                 // order. For example, count 10 gives a pool of 100, and counts of 48 and above hit
@@ -674,7 +674,7 @@ namespace EVNERIA.Services.Shape3D.Mesh
             float capDeg,
             ReferenceGeometryDescriptor geometry)
         {
-            if (region == MeshDistributionRegion.FullSphere || points == null)
+            if (region == MeshDistributionRegion.Full || points == null)
                 return new List<MeshVector3>(points);
 
             float r = Math.Max(0.01f, geometry.PrimaryRadius);
