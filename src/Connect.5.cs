@@ -171,8 +171,8 @@ namespace EVNERIA
                 if (WpfWindowHelper.ShowDialog(wpf, Application, null) != true)
                     return;
 
-                // Only two placements exist. Index 0 means left, and any other clamped value means
-                // top.
+                // Only two placements exist. Index 0 means below, and any other clamped value means
+                // above.
                 _titPlacementIndex = ClampInt(wpf.PlacementIndex, 0, 1);
                 _titFontIndex = wpf.FontIndex;
                 _titSizeText = wpf.SizeText;
@@ -184,7 +184,7 @@ namespace EVNERIA
                 _titColorOle = wpf.FontColorOleRgb;
 
                 Services.TitlePlacement place =
-                    _titPlacementIndex <= 0 ? Services.TitlePlacement.Left : Services.TitlePlacement.Top;
+                    _titPlacementIndex <= 0 ? Services.TitlePlacement.Below : Services.TitlePlacement.Above;
                 Services.ImageTitleService.AddTitles(Application, BuildTitleOptions(place));
             }, true);
         }

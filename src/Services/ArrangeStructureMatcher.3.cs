@@ -373,7 +373,7 @@ namespace EVNERIA.Services
             {
                 var only = bands[0].Figures[0];
                 // With one band, one figure of aspect ≥ 2.2 is marked as footer whatever the band
-                // kind, unlike the header and footer path, which requires FullBleedImages.
+                // kind, unlike the header and footer path, which requires FullBleedRow.
                 if (only != null && only.Aspect >= 2.2)
                     only.Role = ArrangeFigureRole.FullBleedFooter;
             }
@@ -383,7 +383,7 @@ namespace EVNERIA.Services
             ArrangeLayoutBand band,
             ArrangeFigureRole role)
         {
-            if (band == null || band.Kind != ArrangeBandKind.FullBleedImages
+            if (band == null || band.Kind != ArrangeLayoutBandKind.FullBleedRow
                 || band.Figures == null || band.Figures.Count != 1)
                 return;
             var f = band.Figures[0];

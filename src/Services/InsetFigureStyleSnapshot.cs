@@ -4,7 +4,7 @@ namespace EVNERIA.Services
 {
     /// <summary>插图样式快照。</summary>
     [DataContract]
-    public sealed class InsetFigureStyleSnapshot
+    internal sealed class InsetFigureStyleSnapshot
     {
         [DataMember] public float LineWeightPt { get; set; } = 0.9f;
         [DataMember] public int MsoLineDashStyle { get; set; } = 2;

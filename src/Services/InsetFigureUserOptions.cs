@@ -4,7 +4,7 @@ namespace EVNERIA.Services
 {
     /// <summary>用户选择的插图选项。</summary>
     [DataContract]
-    public sealed class InsetFigureUserOptions
+    internal sealed class InsetFigureUserOptions
     {
         [DataMember] public InsetFigureAnchor Anchor { get; set; }
         /// <summary>

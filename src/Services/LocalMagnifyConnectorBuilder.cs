@@ -51,9 +51,9 @@ namespace EVNERIA.Services
                 return false;
             }
 
-            // In trapezoid outline style, a single line joins the midpoints of the two attachment
+            // In single-line style, one line joins the midpoints of the two attachment
             // edges.
-            if (opt.LocalConnectorStyle == InsetLocalConnectorStyle.TrapezoidOutline)
+            if (opt.LocalConnectorStyle == LocalMagnifyConnectorStyle.SingleLine)
             {
                 var midRect = Mid(tl, bl);
                 var midInset = Mid(tr, br);

@@ -6,7 +6,6 @@ using System.Windows;
 using Microsoft.Office.Interop.PowerPoint;
 using OpenCvSharp;
 using MagickImage = ImageMagick.MagickImage;
-using MagickSize = ImageMagick.MagickSize;
 using MagickImageCollection = ImageMagick.MagickImageCollection;
 using QuantizeSettings = ImageMagick.QuantizeSettings;
 using PowerPoint = Microsoft.Office.Interop.PowerPoint;

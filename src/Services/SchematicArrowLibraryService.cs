@@ -2,6 +2,7 @@ using System;
 using System.Windows.Forms;
 using Microsoft.Office.Interop.PowerPoint;
 using EVNERIA.UI;
+using Application = Microsoft.Office.Interop.PowerPoint.Application;
 
 namespace EVNERIA.Services
 {

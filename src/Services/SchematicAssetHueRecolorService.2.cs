@@ -1,6 +1,5 @@
 using System;
 using Microsoft.Office.Interop.PowerPoint;
-using static EVNERIA.Services.SchematicAssetService;
 
 namespace EVNERIA.Services
 {

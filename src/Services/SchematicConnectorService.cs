@@ -13,25 +13,25 @@ namespace EVNERIA.Services
     {
         ThinLine = 0,
         Library = 1,
-        ThickArrow = 2,
-        LibraryPreset = 3
+        BlockArrow = 2,
+        BlockDouble = 3
     }
 
-    /// <summary>折线方式：弧角 / 折线。</summary>
+    /// <summary>折线方式：肘形 / 直线。</summary>
     internal enum SchematicConnectorRoute
     {
         Elbow = 0,
-        Freeform = 1
+        Straight = 1
     }
 
     /// <summary>箭头样式。</summary>
     internal enum SchematicConnectorArrowStyle
     {
+        None = 0,
         /// <summary>终点三角</summary>
-        EndTriangle = 0,
-        StartTriangle = 1,
-        DoubleTriangle = 2,
-        None = 3
+        EndTriangle = 1,
+        EndStealth = 2,
+        BothTriangle = 3
     }
 
     internal sealed class SchematicConnectorOptions
@@ -73,7 +73,7 @@ namespace EVNERIA.Services
                 Look = SchematicConnectorLook.Library;
             // Only a lower bound is applied; there is no upper bound on the library index.
             if (LibraryShapeIndex < 1) LibraryShapeIndex = 1;
-            if ((int)Route < (int)SchematicConnectorRoute.Elbow || (int)Route > (int)SchematicConnectorRoute.Freeform)
+            if ((int)Route < (int)SchematicConnectorRoute.Elbow || (int)Route > (int)SchematicConnectorRoute.Straight)
                 Route = SchematicConnectorRoute.Elbow;
             if ((int)ArrowStyle < 0 || (int)ArrowStyle > 3)
                 ArrowStyle = SchematicConnectorArrowStyle.EndTriangle;

@@ -6,15 +6,15 @@ namespace EVNERIA.Services
     public enum SchematicModuleFrameLayout
     {
         /// <summary>水平等距：整组横向展开，组间距均衡</summary>
-        HorizontalSpread = 0,
+        Row = 0,
         /// <summary>垂直等距：整组纵向展开，组间距均衡</summary>
-        VerticalSpread = 1,
+        Column = 1,
     }
 
     public sealed class SchematicModuleFrameOptions
     {
         /// <summary>组合延展方式（水平 / 垂直）</summary>
-        public SchematicModuleFrameLayout Layout { get; set; } = SchematicModuleFrameLayout.HorizontalSpread;
+        public SchematicModuleFrameLayout Layout { get; set; } = SchematicModuleFrameLayout.Row;
         public int Count { get; set; } = 3;
         /// <summary>兼容旧配置：与 Count 同义，仅用于向后兼容</summary>
         public int Columns { get; set; } = 3;

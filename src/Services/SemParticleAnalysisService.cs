@@ -555,7 +555,7 @@ namespace EVNERIA.Services
             int next = 1;
             int rows = markers.Rows;
             int cols = markers.Cols;
-            labelsOut.Create(rows, cols, MatType.CV_32S);
+            labelsOut.Create(new OpenCvSharp.Size(cols, rows), MatType.CV_32S);
             labelsOut.SetTo(Scalar.All(0));
 
             var src = markers.GetGenericIndexer<int>();

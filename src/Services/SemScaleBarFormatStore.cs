@@ -75,7 +75,7 @@ internal static class SemScaleBarFormatStore
             0f,
             0f,
             0,
-            TextLineGapPt: 0f);
+            lineSpacing: 0f);
     }
 
     private static string GetPath()

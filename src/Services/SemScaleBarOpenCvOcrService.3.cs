@@ -341,7 +341,7 @@ namespace EVNERIA.Services
                     {
                         break;
                     }
-                    foreach (Tuple<int, int> run in CollectBrightRunsOnRow(bin, row))
+                    foreach (var run in CollectBrightRunsOnRow(bin, row))
                     {
                         int xa = run.Item1;
                         int xb = run.Item2;
@@ -488,7 +488,7 @@ namespace EVNERIA.Services
                 Cv2.Threshold(gray, bin, (double)thr, (double)byte.MaxValue, ThresholdTypes.Binary);
                 for (int row = 0; row < bin.Rows; row++)
                 {
-                    foreach (Tuple<int, int> run in CollectBrightRunsOnRow(bin, row))
+                    foreach (var run in CollectBrightRunsOnRow(bin, row))
                     {
                         int xa = run.Item1;
                         int xb = run.Item2;

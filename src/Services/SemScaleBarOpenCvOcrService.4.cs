@@ -31,11 +31,10 @@ namespace EVNERIA.Services
 
             trace.AppendLine("  vertical-tick refine = try");
 
-            // Try the CLAHE-enhanced image first and fall back to the raw gray image, since
-            // contrast enhancement can both reveal faint ticks and merge close ones.
-            bool ok = TryDetectVerticalTickScaleSpan(bgr, y0, fullW, roiH, out lengthPx, out p0, out p1, useClahe: true);
+            // Try with the extra Otsu edge passes first and fall back to plain Canny edges.
+            bool ok = TryDetectVerticalTickScaleSpan(bgr, y0, fullW, roiH, out lengthPx, out p0, out p1, true);
             if (!ok)
-                ok = TryDetectVerticalTickScaleSpan(bgr, y0, fullW, roiH, out lengthPx, out p0, out p1, useClahe: false);
+                ok = TryDetectVerticalTickScaleSpan(bgr, y0, fullW, roiH, out lengthPx, out p0, out p1, false);
 
             if (!ok)
             {

@@ -3,6 +3,7 @@ using System.IO;
 using System.Text.RegularExpressions;
 using OpenCvSharp;
 using Tesseract;
+using Rect = OpenCvSharp.Rect;
 
 namespace EVNERIA.Services
 {

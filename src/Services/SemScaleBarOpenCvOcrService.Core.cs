@@ -497,7 +497,7 @@ namespace EVNERIA.Services
                         // Runs wider than 24% of the image width are not taken as a scale bar.
                         if (segLen > capAllowPx)
                             continue;
-                        var cand = BuildStripCandidateFromSpan(mask, y0, y, sp.Item1, sp.Item2, roiH, requireEndCaps: false);
+                        var cand = BuildStripCandidateFromSpan(mask, y0, y, sp.Item1, sp.Item2, roiH, false);
                         if (!cand.HasEndCaps)
                             continue;
                         float roiMinX = Math.Min(cand.P0.X, cand.P1.X);
@@ -556,7 +556,7 @@ namespace EVNERIA.Services
                         if (segLen < minColParTol)
                             continue;
 
-                        var cand = BuildStripCandidateFromSpan(mask, y0, y, sp.Item1, sp.Item2, roiH, requireEndCaps: false);
+                        var cand = BuildStripCandidateFromSpan(mask, y0, y, sp.Item1, sp.Item2, roiH, false);
                         if (cand.LengthPx < lenMin || cand.LengthPx > lenMax)
                             continue;
 

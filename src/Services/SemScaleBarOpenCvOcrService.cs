@@ -97,7 +97,7 @@ namespace EVNERIA.Services
                 // A tick hit is only provisional. The green bar, a left tick span or mm end caps
                 // can still replace it when the tick span looks like the instrument's horizontal
                 // axis.
-                if (TryDetectVerticalTickScaleSpan(bgr, botEarly, w, botHEarly, out lengthPx, out p0, out p1, bottomOnly: true))
+                if (TryDetectVerticalTickScaleSpan(bgr, botEarly, w, botHEarly, out lengthPx, out p0, out p1, true))
                 {
                     float tickMinX = Math.Min(p0.X, p1.X);
                     float tickSpan = Math.Max(p0.X, p1.X) - tickMinX;
@@ -197,7 +197,7 @@ namespace EVNERIA.Services
             {
                 int th = Math.Max(6, (int)(h * frac));
                 int y0 = h - th;
-                if (TryDetectVerticalTickScaleSpan(bgr, y0, w, th, out lengthPx, out p0, out p1, bottomOnly: true)
+                if (TryDetectVerticalTickScaleSpan(bgr, y0, w, th, out lengthPx, out p0, out p1, true)
                     && IsRightSideVerticalTickSpan(p0, p1, w))
                 {
                     // A right-side span with more than 18 peaks is accepted only through the left
@@ -227,7 +227,7 @@ namespace EVNERIA.Services
             }
 
             int secondStripH = h - secondStripY;
-            if (TryDetectVerticalTickScaleSpan(bgr, secondStripY, w, secondStripH, out lengthPx, out p0, out p1, bottomOnly: true)
+            if (TryDetectVerticalTickScaleSpan(bgr, secondStripY, w, secondStripH, out lengthPx, out p0, out p1, true)
                 && IsRightSideVerticalTickSpan(p0, p1, w))
             {
                 if (LastVerticalTickPeakCount > 18 &&
@@ -243,8 +243,8 @@ namespace EVNERIA.Services
                 }
             }
 
-            // Left tick detection on the wide lower strip runs before the unrestricted (bottomOnly
-            // false) tick passes. The intent is that a left scale bar is taken before an
+            // Left tick detection on the wide lower strip runs before the tick passes without
+            // the extra Otsu edges. The intent is that a left scale bar is taken before an
             // instrument axis can match.
             if (TryDetectLeftVerticalTickScaleSpan(bgr, secondStripY, w, secondStripH, out lengthPx, out p0, out p1))
             {
@@ -257,7 +257,7 @@ namespace EVNERIA.Services
             // continues instead of returning the tick span.
             if (TryGetPreferredBottomInfoStrip(bgr, out int botY, out int botH)
                 && botH >= 4
-                && TryDetectVerticalTickScaleSpan(bgr, botY, w, botH, out lengthPx, out p0, out p1, bottomOnly: false))
+                && TryDetectVerticalTickScaleSpan(bgr, botY, w, botH, out lengthPx, out p0, out p1, false))
             {
                 if (Math.Min(p0.X, p1.X) > w * 0.25f
                     || LastVerticalTickPeakCount > 18)
@@ -275,14 +275,14 @@ namespace EVNERIA.Services
                 }
             }
 
-            // Repeats the bottom strip heights with bottomOnly false. Here a span is also rejected
+            // Repeats the bottom strip heights without the extra Otsu edges. Here a span is also rejected
             // when its centre lies right of 42% of the width.
             double[] moreBottomFractions = { 0.042, 0.055, 0.07, 0.085, 0.1, 0.125, 0.16 };
             foreach (double frac in moreBottomFractions)
             {
                 int th = Math.Max(6, (int)(h * frac));
                 int y0 = h - th;
-                if (TryDetectVerticalTickScaleSpan(bgr, y0, w, th, out lengthPx, out p0, out p1, bottomOnly: false))
+                if (TryDetectVerticalTickScaleSpan(bgr, y0, w, th, out lengthPx, out p0, out p1, false))
                 {
                     float tickMinX = Math.Min(p0.X, p1.X);
                     double tickCenterX = (Math.Min(p0.X, p1.X) + Math.Max(p0.X, p1.X)) * 0.5;
@@ -304,7 +304,7 @@ namespace EVNERIA.Services
                 }
             }
 
-            if (TryDetectVerticalTickScaleSpan(bgr, secondStripY, w, secondStripH, out lengthPx, out p0, out p1, bottomOnly: false))
+            if (TryDetectVerticalTickScaleSpan(bgr, secondStripY, w, secondStripH, out lengthPx, out p0, out p1, false))
             {
                 float tickMinX = Math.Min(p0.X, p1.X);
                 double tickCenterX = (Math.Min(p0.X, p1.X) + Math.Max(p0.X, p1.X)) * 0.5;

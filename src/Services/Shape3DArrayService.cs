@@ -286,7 +286,7 @@ namespace EVNERIA.Services
                 // Templates and copies are added to the selection together, and grouping needs at
                 // least two shapes in it. Any failure here leaves the array ungrouped but in
                 // place.
-                SmartSelectionService.ApplySelectionToShapes(app, all, addToSelection: true);
+                SmartSelectionService.ApplySelectionToShapes(app, all);
                 var selection = app.ActiveWindow?.Selection;
                 if (selection != null && selection.Type == Microsoft.Office.Interop.PowerPoint.PpSelectionType.ppSelectionShapes
                     && selection.ShapeRange.Count >= 2)

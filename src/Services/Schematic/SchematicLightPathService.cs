@@ -643,7 +643,7 @@ namespace EVNERIA.Services.Schematic
 
                     // A faint vertical guide marks FocusT along the beam when a width profile is
                     // in use.
-                    if (opt.WidthProfile != SchematicLightPathWidthProfile.None)
+                    if (opt.WidthProfile != SchematicLightPathWidthProfile.Parallel)
                     {
                         float sx = (x0 + (x1 - x0) * Clamp01(opt.FocusT)) * pxPerPt;
                         Cv2.Line(backdrop, new OpenCvSharp.Point((int)sx, 8), new OpenCvSharp.Point((int)sx, heightPx - 8), new Scalar(70, 70, 70), 1, LineTypes.AntiAlias);

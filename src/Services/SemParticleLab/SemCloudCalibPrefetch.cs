@@ -492,7 +492,7 @@ namespace EVNERIA.Services.SemParticleLab
                     var exportPath = Path.Combine(Path.GetTempPath(),
                         $"evneria-cloud-pre-{Guid.NewGuid():N}.png");
                     if (SemImageCalibrationService.TryExportPictureForCalibration(
-                            app, slide, pic, exportPath, out _, false)
+                            app, slide, pic, exportPath, out string _, false)
                         && File.Exists(exportPath))
                     {
                         path = exportPath;

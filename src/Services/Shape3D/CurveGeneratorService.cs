@@ -56,11 +56,11 @@ namespace EVNERIA.Services.Shape3D
                     rod,
                     diameterPt,
                     pathLength,
-                    pitchAngle: 0,
-                    depthAngle: 45,
-                    depth: 0.45,
-                    applyHolographic: true,
-                    applyMatteStrong: true))
+                    0,
+                    45,
+                    0.45,
+                    true,
+                    true))
             {
                 // If the 3D format cannot be applied, the bare polyline is removed so that no
                 // half-built rod stays on the slide.
@@ -197,7 +197,7 @@ namespace EVNERIA.Services.Shape3D
             }
             else
             {
-                if (!ShapeCurvePathSampler.TrySampleLatheProfilePath(profile, modelStepPt: 1.2f, out var points)
+                if (!ShapeCurvePathSampler.TrySampleLatheProfilePath(profile, spacingPt: 1.2f, out var points)
                     || points.Count < 2)
                 {
                     throw new InvalidOperationException("无法读取开放曲线路径，请确认曲线有效。");
@@ -281,7 +281,7 @@ namespace EVNERIA.Services.Shape3D
         {
             return ShapeCurvePathSampler.PickBestLatheProfileShape(
                 ShapePictureHelper.CollectSelectedShapes(app),
-                allowOpenPath: true);
+                excludeAxisLines: true);
         }
 
         private static Slide RequireSlide(Application app)

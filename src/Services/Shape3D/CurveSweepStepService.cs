@@ -84,7 +84,7 @@ namespace EVNERIA.Services.Shape3D
             if (anchor != null)
                 _session.DebugMarkers.Add(anchor);
 
-            var slice = CurveSweepBuilder.InsertSliceAtStation(_session.Slide, _session.Plan, 0, debugTint: true);
+            var slice = CurveSweepBuilder.InsertSliceAtStation(_session.Slide, _session.Plan, 0, useDebugFill: true);
             if (slice == null)
                 return Fail("无法在路径起点放置层片（定位偏差过大或复制失败）。");
 
@@ -145,7 +145,7 @@ namespace EVNERIA.Services.Shape3D
             // Integer halving picks the upper middle for even counts, for example index 5 of 10
             // stations.
             int mid = _session.Plan.Stations.Count / 2;
-            var slice = CurveSweepBuilder.InsertSliceAtStation(_session.Slide, _session.Plan, mid, debugTint: true);
+            var slice = CurveSweepBuilder.InsertSliceAtStation(_session.Slide, _session.Plan, mid, useDebugFill: true);
             if (slice == null)
                 return Fail("无法在路径中点放置层片。");
 
@@ -171,7 +171,7 @@ namespace EVNERIA.Services.Shape3D
             int had = _session.CreatedSlices.Count;
             for (int i = 0; i < _session.Plan.Stations.Count; i++)
             {
-                var slice = CurveSweepBuilder.InsertSliceAtStation(_session.Slide, _session.Plan, i, debugTint: true);
+                var slice = CurveSweepBuilder.InsertSliceAtStation(_session.Slide, _session.Plan, i, useDebugFill: true);
                 if (slice != null)
                 {
                     _session.CreatedSlices.Add(slice);
@@ -207,7 +207,7 @@ namespace EVNERIA.Services.Shape3D
             int n = CurveSweepBuilder.FinalizeSweepAssembly(
                 _session.Slide,
                 _session.CreatedSlices,
-                groupResult: true,
+                groupAfter: true,
                 out var assembledGroup,
                 _session.Plan);
 

@@ -163,14 +163,13 @@ namespace EVNERIA.Services.Shape3D
                 {
                     okInterval = LatheProfileShapeSlicer.TryMeasureBandRadiiFromShapeIntersect(
                         slide, profileShape, axisX, yTop, yBottom, out outerR, out innerR);
-                    // The second attempt measures with the freeform orthographic step enabled and
-                    // the static vertical corridor skipped. A band is dropped only when both
-                    // attempts fail.
+                    // The second attempt measures with relaxed merge timing. A band is dropped
+                    // only when both attempts fail.
                     if (!okInterval)
                     {
                         okInterval = LatheProfileShapeSlicer.TryMeasureBandRadiiFromShapeIntersect(
                             slide, profileShape, axisX, yTop, yBottom, out outerR, out innerR,
-                            skipFreeformOrthographic: false, skipStaticVerticalCorridor: true);
+                            relaxedMergeTiming: true);
                     }
                 }
                 else if (path != null)

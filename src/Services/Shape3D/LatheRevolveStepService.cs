@@ -99,7 +99,7 @@ namespace EVNERIA.Services.Shape3D
 
             var slide = (Slide)app.ActiveWindow.View.Slide;
             var selection = ShapePictureHelper.CollectSelectedShapes(app);
-            var profile = ShapeCurvePathSampler.PickBestLatheProfileShape(selection, requireFill: true);
+            var profile = ShapeCurvePathSampler.PickBestLatheProfileShape(selection, excludeAxisLines: true);
             if (profile == null)
             {
                 return Fail(ShapeCurvePathSampler.DescribeLatheSelectionFailure(selection));

@@ -672,8 +672,8 @@ namespace EVNERIA.Services.Shape3D
                     0d,
                     45d,
                     0.45,
-                    capStart: true,
-                    capEnd: true);
+                    true,
+                    true);
             }
 
             return rod;
@@ -995,8 +995,8 @@ namespace EVNERIA.Services.Shape3D
                     0d,
                     45d,
                     0.45,
-                    capStart: true,
-                    capEnd: true);
+                    true,
+                    true);
             }
 
             return rod;

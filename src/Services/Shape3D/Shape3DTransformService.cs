@@ -659,7 +659,7 @@ namespace EVNERIA.Services.Shape3D
                 return;
             }
 
-            _ = Shape3DCenterAlignService.TryGetSceneCenter(reference, out holdX, out holdY, out _);
+            Shape3DCenterAlignService.TryGetSceneCenter(reference, out holdX, out holdY, out _);
         }
 
         /// <summary>
@@ -710,7 +710,7 @@ namespace EVNERIA.Services.Shape3D
                 return;
             }
 
-            _ = Shape3DCenterAlignService.TryGetSceneCenter(reference, out anchorX, out anchorY, out _);
+            Shape3DCenterAlignService.TryGetSceneCenter(reference, out anchorX, out anchorY, out _);
         }
 
         private static bool TryApplyZRegression(Microsoft.Office.Interop.PowerPoint.Shape shape, Shape3DZRegressionMode mode)
@@ -748,7 +748,7 @@ namespace EVNERIA.Services.Shape3D
                 return;
             }
 
-            _ = Shape3DCenterAlignService.TryGetSceneCenter(shape, out holdX, out holdY, out _);
+            Shape3DCenterAlignService.TryGetSceneCenter(shape, out holdX, out holdY, out _);
         }
 
         /// <summary>Z 改变后锁定对应锚点，避免距底边/中/上高度回归时中心漂移。</summary>
@@ -766,7 +766,7 @@ namespace EVNERIA.Services.Shape3D
                 return;
             }
 
-            _ = Shape3DCenterAlignService.TryGetSceneCenter(shape, out float curX, out float curY, out _);
+            Shape3DCenterAlignService.TryGetSceneCenter(shape, out float curX, out float curY, out _);
             float dx = holdX - curX;
             float dy = holdY - curY;
             if (Math.Abs(dx) < 0.001f && Math.Abs(dy) < 0.001f)
@@ -778,7 +778,7 @@ namespace EVNERIA.Services.Shape3D
             // fresh measurement.
             shape.Left += dx;
             shape.Top += dy;
-            _ = Shape3DCenterAlignService.TryGetSceneCenter(shape, out curX, out curY, out _);
+            Shape3DCenterAlignService.TryGetSceneCenter(shape, out curX, out curY, out _);
             shape.Left += holdX - curX;
             shape.Top += holdY - curY;
         }

@@ -173,7 +173,7 @@ namespace EVNERIA.Services.Shape3D
             // cleared.
             if (applied.Count == 0)
                 return 0;
-            SmartSelectionService.ApplySelectionToShapes(app, applied, replaceInvert: false);
+            SmartSelectionService.ApplySelectionToShapes(app, applied);
             return applied.Count;
         }
 
@@ -259,7 +259,7 @@ namespace EVNERIA.Services.Shape3D
 
             if (applied.Count == 0)
                 return 0;
-            SmartSelectionService.ApplySelectionToShapes(app, applied, replaceInvert: false);
+            SmartSelectionService.ApplySelectionToShapes(app, applied);
             return applied.Count;
         }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using MsoBezierNodeType = Microsoft.Office.Interop.PowerPoint.MsoBezierNodeType;
 using Shape = Microsoft.Office.Interop.PowerPoint.Shape;
 
 namespace EVNERIA.Services.Shape3D

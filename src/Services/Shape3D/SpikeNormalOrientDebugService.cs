@@ -126,7 +126,7 @@ namespace EVNERIA.Services.Shape3D
             {
                 List<Shape> stack = new List<Shape>(created.Count + 1) { hub };
                 stack.AddRange(created);
-                LayerReorderBodyCenterHelper.ReorderStackByBodyCenterHeight(stack, null, downwardOrder: true);
+                LayerReorderBodyCenterHelper.ReorderStackByBodyCenterHeight(stack, null, invertHeight: true);
             }
             else
                 try { ((dynamic)hub).ZOrder(1); } catch { }

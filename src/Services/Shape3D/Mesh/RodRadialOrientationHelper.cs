@@ -46,7 +46,7 @@ namespace EVNERIA.Services.Shape3D.Mesh
                 Shape3DArrayPlacement.TrySetAbsoluteZ(shape, centerZ);
                 Shape3DCenterAlignService.LockSlideSceneCenter(shape, centerX, centerY);
                 return Shape3DLocalRotationHelper.TryApplyOneClickExtrusionDirection(
-                    shape, nx, ny, nz, 0f, centerX, centerY, isReferenceAligned: true);
+                    shape, nx, ny, nz, 0f, centerX, centerY, lockSceneCenter: true);
             }
 
             Shape3DSelectionHelper.EnsureThreeDVisible(shape);
@@ -66,7 +66,7 @@ namespace EVNERIA.Services.Shape3D.Mesh
             ShapeThreeDFormatHelper.TryEnsureOneClickPlanarRodScene(template, shape, lenPt, diaPt);
 
             return Shape3DLocalRotationHelper.TryApplyOneClickRodDirection(
-                shape, nx, ny, nz, centerX, centerY, isReferenceAligned: true);
+                shape, nx, ny, nz, centerX, centerY, lockSceneCenter: true);
         }
 
         /// <summary>一键3D：把克隆体长轴对准世界法线方向。</summary>
@@ -104,7 +104,7 @@ namespace EVNERIA.Services.Shape3D.Mesh
             ShapeThreeDFormatHelper.TryEnsureOneClickPlanarRodScene(template, duplicate, lengthPt, diameterPt);
 
             bool ok = Shape3DLocalRotationHelper.TryApplyOneClickRodDirection(
-                duplicate, nx, ny, nz, centerX, centerY, isReferenceAligned: false);
+                duplicate, nx, ny, nz, centerX, centerY, lockSceneCenter: false);
             // Z is set after the rotation here, unlike the sphere path where it is set before; the
             // returned result reflects only the rotation step.
             Shape3DArrayPlacement.TrySetAbsoluteZ(duplicate, centerZ);

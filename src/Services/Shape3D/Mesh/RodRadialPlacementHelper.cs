@@ -84,13 +84,13 @@ namespace EVNERIA.Services.Shape3D.Mesh
             if (Shape3DRodRotationHelper.IsLineFormatRod(template))
                 sh = ShapeThreeDFormatHelper.CreateOrientedLineRod(slide, nx, ny, nz, absCx, absCy, absCz, drawLen, templateDia, rgb);
             else
-                sh = ShapeThreeDFormatHelper.CreateOrientedCapsuleRod(slide, nx, ny, nz, absCx, absCy, absCz, drawLen, templateDia, rgb, lockZ: true);
+                sh = ShapeThreeDFormatHelper.CreateOrientedCapsuleRod(slide, nx, ny, nz, absCx, absCy, absCz, drawLen, templateDia, rgb, forMeshDistribution: true);
 
             if (sh == null)
                 return null;
 
             ShapeThreeDFormatHelper.TryCopyRodVisualFromTemplate(template, sh);
-            Shape3DLocalRotationHelper.TryApplyOneClickRodDirection(sh, nx, ny, nz, absCx, absCy, isReferenceAligned: false);
+            Shape3DLocalRotationHelper.TryApplyOneClickRodDirection(sh, nx, ny, nz, absCx, absCy, lockSceneCenter: false);
             // Z is set relative to the reference shape, using only the offset from its centre, not
             // the absolute value.
             Shape3DArrayPlacement.TrySetSceneCenterZRelativeToReference(sh, geometry.SourceShape, centerWorld.Z);

@@ -149,13 +149,13 @@ namespace EVNERIA.Services.Shape3D.Offline
             // changes which values count as valid.
             if (Quality < OfflineRenderQuality.Draft || Quality > OfflineRenderQuality.Ultra)
                 Quality = OfflineRenderQuality.High;
-            if (Camera < OfflineRenderCamera.Isometric || Camera > OfflineRenderCamera.EditorFree)
+            if (Camera < OfflineRenderCamera.Iso || Camera > OfflineRenderCamera.Perspective)
                 Camera = OfflineRenderCamera.Iso;
-            if (Lighting < OfflineRenderLighting.Studio || Lighting > OfflineRenderLighting.Dramatic)
+            if (Lighting < OfflineRenderLighting.Soft || Lighting > OfflineRenderLighting.Studio)
                 Lighting = OfflineRenderLighting.Studio;
-            if (Material < OfflineRenderMaterial.Auto || Material > OfflineRenderMaterial.Subsurface)
+            if (Material < OfflineRenderMaterial.Matte || Material > OfflineRenderMaterial.Subsurface)
                 Material = OfflineRenderMaterial.Auto;
-            if (Layout < OfflineRenderLayout.Single || Layout > OfflineRenderLayout.ExportGrid)
+            if (Layout < OfflineRenderLayout.Single || Layout > OfflineRenderLayout.Strip3)
                 Layout = OfflineRenderLayout.Single;
             if (Engine < OfflineRenderEngine.Helix || Engine > OfflineRenderEngine.PathTrace)
                 Engine = OfflineRenderEngine.Helix;
