@@ -55,7 +55,7 @@ namespace EVNERIA
                     GroupScaleFontSyncService.TryStartNewUndoEntryBeforeRibbonOperation(Application);
                     PorousSphereBuilderService.RunWithDialog(Application);
                 },
-                scaleTitleGap: true);
+                requireLicense: true);
         }
 
         /// <summary>WPS 浮动工具栏优先固定中文，避免套壳把系统语言判成英文后显示 English 文案。</summary>
@@ -163,7 +163,7 @@ namespace EVNERIA
             // The canvas guide shows only when explicitly stored as true; a null state or null
             // flag means off.
             _journalShowCanvas = js0 != null && js0.ShowJournalCanvasGuide == true;
-            RefreshJournalListFromStore(showHintOnError: false, preserveSelection: true);
+            RefreshJournalListFromStore(applyJournalExportDefaults: false, applyJournalArrangeDefaults: false);
             // Each event is unwired before it is wired, so a repeated load does not attach its
             // handlers twice.
             TryUnwireWindowSelectionChangeEvent();
@@ -607,7 +607,7 @@ namespace EVNERIA
                 {
                     RunLayoutPresetCompose();
                 },
-                scaleTitleGap: true);
+                requireLicense: true);
         }
 
         public void OnLayoutTplDeleteClick(Office.IRibbonControl control)

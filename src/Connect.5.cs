@@ -48,7 +48,7 @@ namespace EVNERIA
             // Journal defaults are pushed into the ribbon fields first, because
             // BuildArrangeOptionsFromRibbon and BuildLabelOptions below read those fields rather
             // than the journal itself.
-            ApplyJournalDefaultsToRibbonState(journal, applyToolArrange: false, applyGridLabels: true, forceWidthModeOnly: true);
+            ApplyJournalDefaultsToRibbonState(journal, applyWidthMode: true, applyExportSettings: false, applyArrangeSettings: false);
 
             // These ids are taken before arranging. They are the fallback label order when the
             // structure plan yields no ids.

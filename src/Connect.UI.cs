@@ -213,7 +213,7 @@ namespace EVNERIA
         /// callback. Pass requireLicense as false only for actions that must still work unlicensed,
         /// such as the module settings dialog.
         /// </summary>
-        private void SafeExecute(System.Action action, bool requireLicense = true)
+        private void SafeExecute(System.Action action, bool requireLicense = true, bool showErrorDialog = true)
         {
             try
             {
@@ -258,6 +258,7 @@ namespace EVNERIA
                     msg += "\n\n" + ex.InnerException.GetType().Name + ": " + ex.InnerException.Message;
                 }
 
+                if (showErrorDialog)
                 System.Windows.Forms.MessageBox.Show(
                     msg,
                     "FireLorvara",

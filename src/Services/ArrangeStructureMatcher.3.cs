@@ -58,8 +58,8 @@ namespace EVNERIA.Services
             if (flat == null || flat.Count < 3)
                 return null;
 
-            var left = TryBuildSidePillarPartnersPlusBottom(flat, medianH, pillarOnLeft: true, mixMirrored: false);
-            var right = TryBuildSidePillarPartnersPlusBottom(flat, medianH, pillarOnLeft: false, mixMirrored: false);
+            var left = TryBuildSidePillarPartnersPlusBottom(flat, medianH, pillarOnLeft: true, capPartnerRowsAtFour: false);
+            var right = TryBuildSidePillarPartnersPlusBottom(flat, medianH, pillarOnLeft: false, capPartnerRowsAtFour: false);
             var center = TryBuildCenterPillarPartners(flat, medianH);
             ArrangeStructurePlan? best = null;
             foreach (var c in new[] { left, right, center })

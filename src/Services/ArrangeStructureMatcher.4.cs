@@ -40,9 +40,9 @@ namespace EVNERIA.Services
                 yield return part;
         }
 
-        private static ArrangeLayoutBand ToFullBleedBand(List<Snap> row, bool isFooter)
+        private static ArrangeLayoutBand ToFullBleedBand(List<Snap> row, bool isFooterSlot)
         {
-            var role = isFooter ? ArrangeFigureRole.FooterStrip : ArrangeFigureRole.TitleHeader;
+            var role = isFooterSlot ? ArrangeFigureRole.FooterStrip : ArrangeFigureRole.TitleHeader;
             return new ArrangeLayoutBand
             {
                 Kind = ArrangeLayoutBandKind.FullBleedRow,

@@ -20,6 +20,7 @@ namespace EVNERIA.Services
             public double Bottom => Top + Height;
             public double Aspect => Width / Math.Max(Height, 1e-6);
             public double Area => Width * Height;
+            public double Center => Left + Width * 0.5;
         }
 
         internal static ArrangeStructurePlan TryMatchStackedBandsFromRects(

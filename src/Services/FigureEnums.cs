@@ -28,13 +28,14 @@ namespace EVNERIA.Services
         FooterStrip = FullBleedFooter,
     }
 
+    /// <summary>Every band that is not a side-pillar block is read as one row band.</summary>
     internal enum ArrangeLayoutBandKind
     {
         Row,
-        FullBleedRow,
         SidePillarBlock,
-        SplitBand,
-        FullWidth = FullBleedRow,
+        FullBleedRow = Row,
+        FullWidth = Row,
+        SplitBand = Row,
     }
 
     internal enum ArrangeSidePillarSlot

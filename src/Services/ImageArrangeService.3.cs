@@ -76,7 +76,7 @@ namespace EVNERIA.Services
             exclusiveLeft = pickLeft;
             // Shapes are compared by reference, so the same slide object is excluded even if equal
             // values appear twice.
-            List<Shape> restCandidates = shapes.Where(s => !ReferenceEquals(s, exclusiveLeft)).ToList();
+            List<Shape> restCandidates = shapes.Where(s => !ReferenceEquals(s, pickLeft)).ToList();
             if (restCandidates.Count == 0)
             {
                 exclusiveLeft = null;
@@ -275,7 +275,7 @@ namespace EVNERIA.Services
             }
 
             exclusiveRight = pick;
-            List<Shape> restCandidates = shapes.Where(s => !ReferenceEquals(s, exclusiveRight)).ToList();
+            List<Shape> restCandidates = shapes.Where(s => !ReferenceEquals(s, pick)).ToList();
             if (restCandidates.Count == 0)
             {
                 exclusiveRight = null;

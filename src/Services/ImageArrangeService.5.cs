@@ -14,6 +14,10 @@ namespace EVNERIA.Services
 {
     internal static partial class ImageArrangeService
     {
+        // Heights within this of the row's tallest tie with it; a tall is re-spanned only above this multiple of the row height.
+        private const double bandTieTolPt = 1.5;
+        private const double tallAtomicMinRatioVsStd = 1.12;
+
         /// <summary>按行布局计划。</summary>
         private static Dictionary<PowerPointShape, PlannedLayoutRect> ComputePositionRowLayoutPlan(
             IReadOnlyList<PowerPointShape> shapes,
@@ -265,8 +269,6 @@ namespace EVNERIA.Services
             Dictionary<PowerPointShape, (double w, double h)> targetWh = new Dictionary<PowerPointShape, (double w, double h)>();
             foreach (var s in shapes)
             {
-                if (!rowDominantTalls.Contains(s))
-                    continue;
                 if (pillarLeft != null && s == pillarLeft)
                 {
                     int eps = Math.Max(1, partnerRowEndExclusive);
@@ -417,6 +419,29 @@ namespace EVNERIA.Services
                             RowPlanPlaceInterleavedTalls(i, ref leftOcc);
                     }
                 }
+
+                void RowAtomicPlaceDualSidePillars(int ri, ref double[] occ, ref (double w, double h) twBar)
+                    => PlaceRowFrom(ri, anchorLeft + twBar.w + colGap, null);
+                void RowAtomicPlaceRightOfExclusiveCol(int ri, ref double[] occ, PowerPointShape side, (double w, double h) twSide)
+                    => PlaceRowFrom(ri, anchorLeft + twSide.w + colGap, null);
+                void RowAtomicPlaceLeftOfExclusive(int ri, ref double[] occ) => PlaceRowFrom(ri, anchorLeft, null);
+                void RowPlanPlaceInterleavedTalls(int ri, ref double[] occ) => PlaceRowFrom(ri, anchorLeft, occ);
+
+                // Talls first from x0, then the others left to right; a row without talls starts past occ[ri] when given.
+                void PlaceRowFrom(int ri, double x0, double[] occ)
+                {
+                    var ordered = rows[ri].Where(s => s != pillarLeft && s != pillarRight && s != exclusiveSideCol)
+                        .OrderBy(ShapeLeftPt).ToList();
+                    var talls = ordered.Where(rowDominantTalls.Contains).ToList();
+                    double x = x0;
+                    if (talls.Count == 0 && occ != null && ordered.Count > 0 && occ[ri] > 0.001)
+                        x = anchorLeft + occ[ri] + colGap;
+                    foreach (var s in talls.Concat(ordered.Where(s => !rowDominantTalls.Contains(s))))
+                    {
+                        planned[s] = new PlannedLayoutRect(x, rowYStart[ri], targetWh[s].w, targetWh[s].h);
+                        x += targetWh[s].w + colGap;
+                    }
+                }
             }
             else
             {
@@ -488,6 +513,7 @@ namespace EVNERIA.Services
             int RowMaxEpsilon(PowerPointShape s)
             {
                 int maxE = 1;
+                int RowGapEpsilon(int bi) => bi - bandOverlap[s].Min() + 1;
                 void Touch(int bi)
                 {
                     if (bandOverlap[s].Contains(bi))
@@ -732,6 +758,12 @@ namespace EVNERIA.Services
                 }
                 return maxHT;
             }
+
+            double ShapeLeftPt(PowerPointShape s) => snapByShape[s].Left;
+            double ShapeTopPt(PowerPointShape s) => snapByShape[s].Top;
+            double ShapeWidthPt(PowerPointShape s) => snapByShape[s].Width;
+            double ShapeHeightPt(PowerPointShape s) => snapByShape[s].Height;
+            double ShapeBottomPt(PowerPointShape s) => snapByShape[s].Top + snapByShape[s].Height;
         }
 
     }

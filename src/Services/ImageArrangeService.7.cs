@@ -13,6 +13,10 @@ namespace EVNERIA.Services
     {
         #region ---------- 合并排版（按目标区域规划，再逐块套完整图窗矩形） ----------
         private sealed partial class xg {
+        internal int rc, partnerRowEndExclusive; internal double wPt, colGap, rowGap, anchorLeft; internal bool dualSidePillars, exclusiveSideIsRight;
+        internal Shape pillarLeft, pillarRight, exclusiveSideCol, omitSpanW1, omitSpanW2; internal List<List<Shape>> rows;
+        internal Dictionary<Shape, System.ValueTuple<double, double>> targetWh; internal Dictionary<Shape, PlannedLayoutRect> planned;
+        internal Func<Shape, double> hbn, hbp, hbu, hbv, hbw; internal Func<Shape, bool> hbo, hcd; internal Func<Shape, int, bool> hcf; internal Func<int, Func<Shape, double>, Shape, Shape, double> hcg;
         /// <summary>
         /// Computes each row's span width first, before any row is resized, so every row's budget
         /// comes from the same starting widths; the lambda is cached in a field and built only

@@ -597,7 +597,7 @@ namespace EVNERIA.Services
         public static void CopyLargeImage(PpApplication app)
         {
             // Even when several pictures are selected, only the first is used.
-            var targets = ShapePictureHelper.CollectTargetPictures(app, lockAspectRatio: true);
+            var targets = ShapePictureHelper.CollectTargetPictures(app, excludeNonPictureShapes: true);
             if (targets.Count == 0) throw new InvalidOperationException("请先选中一张图片。");
 
             // 超高分辨率复制作用于单张图片：只取第一张。

@@ -166,6 +166,32 @@ namespace EVNERIA.Services
             }
         }
 
+        /// <summary>选择变化后：选中的标示矩形若已移动或缩放，立即刷新其局部放大图。</summary>
+        internal static void RefreshDecorLabelsAfterShapeSizeChange(PowerPoint.Application app)
+        {
+            var sel = app?.ActiveWindow?.Selection;
+            if (sel == null || sel.Type != PowerPoint.PpSelectionType.ppSelectionShapes)
+            {
+                return;
+            }
+
+            foreach (PowerPoint.Shape sh in sel.ShapeRange)
+            {
+                DecorBBox b, oldB;
+                if (IsMagnifyDecorRectangle(sh) && TryGetDecorBBox(sh, out b)
+                    && !(DecorSnapshots.TryGetValue(sh.Id, out oldB) && DecorBBoxNearlyEqual(oldB, b)))
+                {
+                    HandleAfterShapeSizeChange(sh);
+                }
+            }
+        }
+
+        /// <summary>选择变化（Connect 合并后调用）：不再单选主图时清空手动几何跟随的基线。</summary>
+        internal static void TryAttachEnvironmentCalibrationLabelAfterSelectionChange(PowerPoint.Application app)
+        {
+            InsetFigureManualGeometryFollowService.HandleWindowSelectionChanged(app);
+        }
+
         private static void ClearSnapshots()
         {
             DecorSnapshots.Clear();

@@ -83,9 +83,9 @@ namespace EVNERIA.Services
             {
                 if (!TryCropMagnifyRegionFromMain(main, aLeft, aTop, aW, aH, tx, crop, out var mw, out var mh,
                         out var cropNmAspect,
-                        sidePanelFixedLongSidePt: opt.LocalMagnifySameSizeAsMainRight ? mW : 0f,
-                        sidePanelFixedShortSidePt: opt.LocalMagnifySameSizeAsMainRight ? mH : 0f,
-                        preserveCircularMask: !opt.LocalMagnifySameSizeAsMainRight
+                        embedWidthPt: opt.LocalMagnifySameSizeAsMainRight ? mW : 0f,
+                        embedHeightPt: opt.LocalMagnifySameSizeAsMainRight ? mH : 0f,
+                        circularMask: !opt.LocalMagnifySameSizeAsMainRight
                                               && !useRectSample
                                               && opt.LocalSampleUseCircle))
                 {
@@ -500,7 +500,7 @@ namespace EVNERIA.Services
                 dynamic sh2 = slide;
                 try
                 {
-                    pic = (Shape)sh2.Shapes.AddPicture(tmp, 0, -1, pos.InsetL, pos.InsetT, iw, ih);
+                    pic = (Shape)sh2.Shapes.AddPicture(tmp, 0, -1, pos.L, pos.T, iw, ih);
                 }
                 catch (Exception ex)
                 {

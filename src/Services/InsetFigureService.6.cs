@@ -347,7 +347,7 @@ namespace EVNERIA.Services
             // refNm.
             float linePt = (float)Math.Max(4.0, refNm / nmpp / pxPerPt);
             QuickScaleBarService.InsertCalibratedReferenceBar(
-                app, picture, linePt, label, refNm, 0f, 0f, drawCalibrationFrame: false, slide);
+                app, picture, linePt, label, refNm, 0f, 0f, placeAtGuideRelative: false, slide);
         }
 
         /// <summary>主图尚无标定比例尺时补加，保证主图/放大格格式一致。</summary>
@@ -396,7 +396,7 @@ namespace EVNERIA.Services
                 nmpp * rasterWidthPx * 0.25, nmpp, insetSlideWidthPt, rasterWidthPx,
                 out lbl, out refNm, out linePt);
             QuickScaleBarService.InsertCalibratedReferenceBar(
-                app, insetPicture, linePt, lbl, refNm, 0f, 0f, drawCalibrationFrame: false, slide);
+                app, insetPicture, linePt, lbl, refNm, 0f, 0f, placeAtGuideRelative: false, slide);
         }
 
         private static void ResolveIntegerInsetScaleBar(

@@ -92,7 +92,7 @@ namespace EVNERIA.Services
                 return;
             }
 
-            var slide = app.ActiveWindow.View.Slide;
+            var slide = (Slide)app.ActiveWindow.View.Slide;
             var sel = app.ActiveWindow.Selection;
             if (sel.Type != PpSelectionType.ppSelectionShapes || sel.ShapeRange.Count < 1)
             {

@@ -480,8 +480,8 @@ namespace EVNERIA.Services
             {
                 return false;
             }
-            left = FigureRegionExportHelper.AccumulateLeftTop(sh, treatAsLeft: true);
-            top = FigureRegionExportHelper.AccumulateLeftTop(sh, treatAsLeft: false);
+            left = FigureRegionExportHelper.AccumulateLeftTop(sh, isX: true);
+            top = FigureRegionExportHelper.AccumulateLeftTop(sh, isX: false);
             return true;
         }
         /// <summary>

@@ -30,7 +30,7 @@ namespace EVNERIA.Services
 
             // The median fragment size is the reference font size used to judge whether a
             // normalized title is a plausible axis title and to spot stray charge fragments.
-            var medianFont = Median(fragments.Select(static f => f.Size).ToList());
+            var medianFont = Median(fragments.Select(static f => f.FontSize).ToList());
             // Charged candidates are collected once up front; a candidate is removed after it has
             // been paired, so one charged title is never consumed by two fragments.
             var chargedTitleCandidates = fragments.Where(static f => IsChargedAxisTitleCandidate(f.Text)).ToList();

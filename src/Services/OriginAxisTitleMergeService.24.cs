@@ -637,7 +637,7 @@ namespace EVNERIA.Services
                 slide,
                 targets,
                 fragments,
-                ignoreBreakRoots: true,
+                importScope: true,
                 deepRoots,
                 scope);
             if (written == 0)
@@ -646,7 +646,7 @@ namespace EVNERIA.Services
                     slide,
                     targets,
                     fragments,
-                    ignoreBreakRoots: false,
+                    importScope: false,
                     deepRoots,
                     scope);
             }

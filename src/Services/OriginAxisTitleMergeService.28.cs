@@ -118,11 +118,11 @@ namespace EVNERIA.Services
             if (slide == null || cluster == null || cluster.Count < 2)
                 return false;
 
-            double medianFontPt = Median(cluster.Select(f => f.FontPt).ToList());
+            double medianFontPt = Median(cluster.Select(f => f.FontSize).ToList());
             // Horizontal titles are read left to right with top as tie-break; vertical titles use
             // their own ordering.
             List<TextFragment> orderedRaw = horizontal
-                ? cluster.OrderBy(f => f.L).ThenBy(f => f.T).ToList()
+                ? cluster.OrderBy(f => f.Left).ThenBy(f => f.Top).ToList()
                 : OrderVerticalAxisTitleFragments(cluster);
 
             anchorName = PickMergeAnchorShapeName(orderedRaw, medianFontPt);
@@ -204,7 +204,7 @@ namespace EVNERIA.Services
 
             var captureKey = anchorName;
             var startFrag = orderedRaw.FirstOrDefault(f =>
-                string.Equals(f.ShapeKey, captureKey, StringComparison.OrdinalIgnoreCase));
+                string.Equals(f.ShapeName, captureKey, StringComparison.OrdinalIgnoreCase));
             // If no fragment owns the anchor name, the longest piece is used as the start.
             if (startFrag == null)
             {

@@ -15,7 +15,6 @@ using NetOffice;
 using NetOffice.OfficeApi;
 using NetOffice.OfficeApi.Enums;
 using NetOffice.PowerPointApi;
-using NewMessageBox = EVNERIA.MessageBox;
 using PptApp = Microsoft.Office.Interop.PowerPoint.Application;
 using PptPresentation = Microsoft.Office.Interop.PowerPoint.Presentation;
 using PptTextFrame = NetOffice.PowerPointApi.TextFrame;

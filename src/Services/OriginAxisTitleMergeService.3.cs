@@ -72,8 +72,8 @@ namespace EVNERIA.Services
             // Reordering by median font size comes before both gates because they check that the
             // cluster reads left to right.
             cluster = OrderHorizontalFragments(cluster, medianFont);
-            if (!ClusterPassesImportAxisTitleGate(cluster, mustReadLeftToRight: true)
-                || !ClusterPassesAxisTitleSafetyGate(cluster, mustReadLeftToRight: true))
+            if (!ClusterPassesImportAxisTitleGate(cluster, horizontal: true)
+                || !ClusterPassesAxisTitleSafetyGate(cluster, horizontal: true))
             {
                 return (working, 0);
             }
@@ -81,7 +81,7 @@ namespace EVNERIA.Services
             if (!TryMergeCluster(
                     slide,
                     cluster,
-                    mustReadLeftToRight: true,
+                    horizontal: true,
                     mergedFragments,
                     newly,
                     fragments,

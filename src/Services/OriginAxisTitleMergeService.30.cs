@@ -37,7 +37,7 @@ namespace EVNERIA.Services
 
             // The median height keeps one tall or short piece, such as a superscript, from skewing
             // ordering and spacing; heights 10, 10 and 6 give 10.
-            double lineHeight = Median(cluster.Select(item => item.Rect.Height).ToList());
+            double lineHeight = Median(cluster.Select(item => item.Height).ToList());
             var ordered = horizontal
                 ? OrderHorizontalFragments(cluster, lineHeight)
                 : OrderVerticalAxisTitleFragments(cluster);
@@ -68,7 +68,7 @@ namespace EVNERIA.Services
             {
                 string anchorKey = anchorName;
                 TextFragment anchorFragment = ordered.FirstOrDefault(item =>
-                    string.Equals(item.Name, anchorKey, StringComparison.Ordinal))
+                    string.Equals(item.ShapeName, anchorKey, StringComparison.Ordinal))
                     ?? ordered.FirstOrDefault();
                 merged = ResolveShapeForFragment(slide, searchRoots, shapeMap, anchorFragment)
                     ?? TryFindShapeByName(slide, searchRoots, anchorName);
@@ -95,7 +95,7 @@ namespace EVNERIA.Services
                     {
                         try
                         {
-                            object fontProfile = CaptureFontProfileFromTextRange(textRange);
+                            FontProfile fontProfile = CaptureFontProfileFromTextRange(textRange);
                             textRange.Text = previewText;
                             finalText = previewText;
                             ApplyFontProfile(textRange, fontProfile);
@@ -125,7 +125,7 @@ namespace EVNERIA.Services
                     {
                         // Setting Text resets formatting, so the font is captured first and
                         // re-applied after.
-                        object fontProfile = CaptureFontProfileFromTextRange(textRange);
+                        FontProfile fontProfile = CaptureFontProfileFromTextRange(textRange);
                         textRange.Text = polishedText;
                         finalText = polishedText;
                         ApplyFontProfile(textRange, fontProfile);

@@ -44,7 +44,7 @@ namespace EVNERIA.Services
                 }
 
                 string refPlain = (refShape.TextFrame.TextRange.Text ?? string.Empty).Trim();
-                PowerPointTextFontProfile refBody = CaptureAxisTitleBodyFont(refShape.TextFrame.TextRange, refPlain, null);
+                FontProfile refBody = CaptureAxisTitleBodyFont(refShape.TextFrame.TextRange, refPlain, null);
                 // The frame's body font size is preferred, with the fragment's recorded size used
                 // when no body font is captured.
                 refSt = refBody?.Size ?? verticalRef.FontSizePt;

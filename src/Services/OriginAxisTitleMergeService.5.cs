@@ -126,7 +126,7 @@ namespace EVNERIA.Services
                 // the median bottom edge is used instead.
                 if (bottomRow == null || bottomRow.Count < 2)
                 {
-                    var medianBottom = Median(fragments.Select(f => f.YMax).ToList());
+                    var medianBottom = Median(fragments.Select(f => f.Top + f.Height).ToList());
                     bottomRow = SelectBottomAxisTitleRow(fragments, medianBottom);
                 }
 

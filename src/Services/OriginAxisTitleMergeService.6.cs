@@ -39,7 +39,7 @@ namespace EVNERIA.Services
 
             // One median font size across all fragments is the shared reference for every row,
             // column and seed test below, so the thresholds scale with the chart's text size.
-            var medianFont = Median(fragments.Select(f => f.EstimatedFontSize).ToList());
+            var medianFont = Median(fragments.Select(f => f.FontSize).ToList());
             if (scope == AxisTitleMergeScope.Horizontal)
             {
                 // The scope pre-checks only bail out early; a passing check does not guarantee a
@@ -78,8 +78,8 @@ namespace EVNERIA.Services
             if (importScope && bottomRow.Count >= 2 && IsRamanShiftHorizontalTitleContext(bottomRow))
             {
                 var stacked = CoalesceBottomAxisTitleRow(bottomRow, bottomRow, medianFont);
-                if (stacked.Count >= 2 && ClusterPassesImportAxisTitleGate(stacked, preferHorizontal: true)
-                    && TryMergeCluster(slide, stacked, preferHorizontal: true, removeNames, added, fragments, searchRoots, shapeMap))
+                if (stacked.Count >= 2 && ClusterPassesImportAxisTitleGate(stacked, horizontal: true)
+                    && TryMergeCluster(slide, stacked, horizontal: true, removeNames, added, fragments, searchRoots, shapeMap))
                 {
                     mergedCount++;
                     if (scope == AxisTitleMergeScope.Both)
@@ -96,9 +96,9 @@ namespace EVNERIA.Services
             // Seeds are ranked strong label first, then larger font, then longer text; the sort is
             // stable, so ties keep the bottom row's order.
             var seedCandidates = bottomRow
-                .Where(IsHorizontalRotation)
+                .Where(f => IsHorizontalRotation(f.Rotation))
                 .OrderByDescending(IsStrongAxisTitleLabel)
-                .ThenByDescending(f => f.EstimatedFontSize)
+                .ThenByDescending(f => f.FontSize)
                 .ThenByDescending(f => f.Text?.Length ?? 0)
                 .ToList();
 
@@ -107,14 +107,14 @@ namespace EVNERIA.Services
             // coalesced path below is tried.
             if (seedCandidates.Count == 0 && !importScope)
             {
-                seedCandidates = bottomRow.OrderByDescending(f => f.EstimatedFontSize).Take(3).ToList();
+                seedCandidates = bottomRow.OrderByDescending(f => f.FontSize).Take(3).ToList();
             }
 
             if (seedCandidates.Count == 0 && importScope && bottomRow.Count >= 2)
             {
                 var stacked = CoalesceBottomAxisTitleRow(bottomRow, bottomRow, medianFont);
-                if (ClusterPassesImportAxisTitleGate(stacked, preferHorizontal: true)
-                    && TryMergeCluster(slide, stacked, preferHorizontal: true, removeNames, added, fragments, searchRoots, shapeMap))
+                if (ClusterPassesImportAxisTitleGate(stacked, horizontal: true)
+                    && TryMergeCluster(slide, stacked, horizontal: true, removeNames, added, fragments, searchRoots, shapeMap))
                 {
                     // This path returns a count of 1 and does not run the vertical pass even when
                     // scope is Both.
@@ -127,7 +127,7 @@ namespace EVNERIA.Services
             foreach (var seed in seedCandidates.Take(6))
             {
                 var candidates = FilterCandidatesNearTitleSeed(bottomRow, seed, medianFont)
-                    .Where(IsHorizontalRotation)
+                    .Where(f => IsHorizontalRotation(f.Rotation))
                     .ToList();
 
                 if (candidates.Count < 2)
@@ -138,12 +138,12 @@ namespace EVNERIA.Services
                 // The gate runs on the ordered cluster, so it judges the fragments in reading
                 // order.
                 var cluster = OrderHorizontalFragments(candidates, medianFont);
-                if (importScope && !ClusterPassesImportAxisTitleGate(cluster, preferHorizontal: true))
+                if (importScope && !ClusterPassesImportAxisTitleGate(cluster, horizontal: true))
                 {
                     continue;
                 }
 
-                if (TryMergeCluster(slide, cluster, preferHorizontal: true, removeNames, added, fragments, searchRoots, shapeMap))
+                if (TryMergeCluster(slide, cluster, horizontal: true, removeNames, added, fragments, searchRoots, shapeMap))
                 {
                     mergedCount++;
                     break;
@@ -209,12 +209,12 @@ namespace EVNERIA.Services
                     continue;
                 }
 
-                if (importScope && !ClusterPassesImportAxisTitleGate(cluster, preferHorizontal: false))
+                if (importScope && !ClusterPassesImportAxisTitleGate(cluster, horizontal: false))
                 {
                     continue;
                 }
 
-                if (TryMergeCluster(slide, cluster, preferHorizontal: false, removeNames, added, fragments, searchRoots, shapeMap))
+                if (TryMergeCluster(slide, cluster, horizontal: false, removeNames, added, fragments, searchRoots, shapeMap))
                 {
                     mergedCount++;
                     break;
@@ -231,10 +231,10 @@ namespace EVNERIA.Services
                 // the safety gate or the combined-text test is enough, while import scope requires
                 // its own gate alone.
                 if ((importScope
-                        ? ClusterPassesImportAxisTitleGate(cluster, preferHorizontal: false)
-                        : ClusterPassesAxisTitleSafetyGate(cluster, preferHorizontal: false)
+                        ? ClusterPassesImportAxisTitleGate(cluster, horizontal: false)
+                        : ClusterPassesAxisTitleSafetyGate(cluster, horizontal: false)
                           || TextLooksLikeVerticalAxisTitleCombined(combined))
-                    && TryMergeCluster(slide, cluster, preferHorizontal: false, removeNames, added, fragments, searchRoots, shapeMap))
+                    && TryMergeCluster(slide, cluster, horizontal: false, removeNames, added, fragments, searchRoots, shapeMap))
                 {
                     mergedCount++;
                 }
@@ -256,7 +256,7 @@ namespace EVNERIA.Services
                 return (working, 0);
             }
 
-            var medianFont = Median(fragments.Select(f => f.EstimatedFontSize).ToList());
+            var medianFont = Median(fragments.Select(f => f.FontSize).ToList());
             var removeNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             var added = new List<Shape>();
             var mergedCount = 0;
@@ -266,12 +266,12 @@ namespace EVNERIA.Services
             if (scope != AxisTitleMergeScope.Vertical)
             {
                 var bottomTitleFragments = SelectBottomAxisTitleRow(fragments, medianFont)
-                    .Where(IsHorizontalRotation)
+                    .Where(f => IsHorizontalRotation(f.Rotation))
                     .OrderBy(f => f.Left)
                     .ThenBy(f => f.Top)
                     .ToList();
                 if (bottomTitleFragments.Count >= 2
-                    && TryMergeCluster(slide, bottomTitleFragments, preferHorizontal: true, removeNames, added, fragments, searchRoots, shapeMap))
+                    && TryMergeCluster(slide, bottomTitleFragments, horizontal: true, removeNames, added, fragments, searchRoots, shapeMap))
                 {
                     mergedCount++;
                 }
@@ -280,16 +280,16 @@ namespace EVNERIA.Services
             if (scope != AxisTitleMergeScope.Horizontal)
             {
                 var leftTitleFragments = OrderVerticalAxisTitleFragments(SelectLeftAxisTitleColumn(fragments, medianFont)
-                    .Where(IsVerticalRotation)
+                    .Where(f => IsVerticalRotation(f.Rotation))
                     .ToList());
                 var combinedText = string.Join(" ", leftTitleFragments.Select(f => (f.Text ?? string.Empty).Trim()).Where(x => x.Length > 0));
                 // The vertical band needs at least two vertically rotated fragments plus one of
                 // three checks, including a test for single letters stacked top to bottom.
                 if (leftTitleFragments.Count >= 2
-                    && (ClusterPassesAxisTitleSafetyGate(leftTitleFragments, preferHorizontal: false)
+                    && (ClusterPassesAxisTitleSafetyGate(leftTitleFragments, horizontal: false)
                         || TextLooksLikeVerticalAxisTitleCombined(combinedText)
                         || LooksLikeStackedVerticalTitleLetters(leftTitleFragments))
-                    && TryMergeCluster(slide, leftTitleFragments, preferHorizontal: false, removeNames, added, fragments, searchRoots, shapeMap))
+                    && TryMergeCluster(slide, leftTitleFragments, horizontal: false, removeNames, added, fragments, searchRoots, shapeMap))
                 {
                     mergedCount++;
                 }

@@ -239,14 +239,14 @@ namespace EVNERIA.Services
             var roots = flat.Count > 0 ? ToShapeList(flat) : ToShapeList(shapes);
 
             TryAlignImportedHorizontalAxisTitleSizeToVertical(slide, roots);
-            // force: true makes the repair run even when the title already looks placed.
-            TryRepairVerticalAxisTitlePosition(slide, roots, force: true);
+            // matchMetafileLayout: true makes the repair run even when the title already looks placed.
+            TryRepairVerticalAxisTitlePosition(slide, roots, matchMetafileLayout: true);
 
             // The first repair may leave the title more than 14 pt off the middle of the tick
             // column, so one more forced pass runs. There is no third try. The cyErr result is not
             // used here.
             if (!IsVerticalAxisTitleCenteredOnTicks(slide, roots, out double cyErr, out _, maxCyErrorPt: 14.0))
-                TryRepairVerticalAxisTitlePosition(slide, roots, force: true);
+                TryRepairVerticalAxisTitlePosition(slide, roots, matchMetafileLayout: true);
         }
 
         /// <summary>纵轴标题纠偏：强制纠偏并度量前后误差。</summary>
@@ -260,14 +260,14 @@ namespace EVNERIA.Services
             var flat = OriginVectorToolsService.CollectFlattenedShapes(shapes);
             var roots = flat.Count > 0 ? ToShapeList(flat) : ToShapeList(shapes);
             IsVerticalAxisTitleCenteredOnTicks(slide, roots, out double cyBefore, out string beforeDetail, maxCyErrorPt: 14.0);
-            TryRepairVerticalAxisTitlePosition(slide, roots, force: true);
+            TryRepairVerticalAxisTitlePosition(slide, roots, matchMetafileLayout: true);
             bool ok = IsVerticalAxisTitleCenteredOnTicks(slide, roots, out double cyAfter, out string afterDetail, maxCyErrorPt: 14.0);
             // The second repair and measurement run only after a failed check. In that case the
             // reported "after" values come from the second pass, and "before" always comes from
             // the first measurement.
             if (!ok)
             {
-                TryRepairVerticalAxisTitlePosition(slide, roots, force: true);
+                TryRepairVerticalAxisTitlePosition(slide, roots, matchMetafileLayout: true);
                 ok = IsVerticalAxisTitleCenteredOnTicks(slide, roots, out cyAfter, out afterDetail, maxCyErrorPt: 14.0);
             }
 
@@ -290,10 +290,10 @@ namespace EVNERIA.Services
             detail = "未找到纵轴标题或刻度";
             if (slide == null || searchRoots == null) return false;
 
-            // Tick labels are gathered using group bounds. The title search below reads the pieces
-            // without that option, so the two lists can give different positions.
+            // Tick labels are gathered with tick and plot labels included. The title search below reads the pieces
+            // without them, so the two lists can differ.
             var col = TryGetLeftVerticalTickColumn(
-                CollectTextFragmentsFromRoots(searchRoots, useGroupBounds: true),
+                CollectTextFragmentsFromRoots(searchRoots, includeTickOrPlotLabels: true),
                 out var tickCys,
                 out double medianFont);
             if (!col)

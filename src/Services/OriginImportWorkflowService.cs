@@ -223,7 +223,7 @@ namespace EVNERIA.Services
                         // Selecting the targets first lets the arrange step see the same shapes as
                         // a user selection; the new selection replaces whatever was selected
                         // before.
-                        SmartSelectionService.ApplySelectionToShapes(app, arrangeTargets, replaceSelection: true);
+                        SmartSelectionService.ApplySelectionToShapes(app, arrangeTargets);
                         ImageArrangeService.Arrange(app, postContext.ArrangeAfter, arrangeTargets);
                     }
                     catch

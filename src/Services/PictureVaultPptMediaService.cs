@@ -6,6 +6,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using Microsoft.Office.Interop.PowerPoint;
+using Font = System.Drawing.Font;
 
 namespace EVNERIA.Services
 {

@@ -35,6 +35,16 @@ namespace EVNERIA.Services
         }
 
         /// <summary>
+        /// 选择变化（Connect 合并后调用）：清空图片跟踪缓存；离开标定比例尺正文编辑时按正文重排比例尺。
+        /// </summary>
+        internal static void TryAttachCalibrationLabelAfterQuickScaleSelectionChange(PowerPt.Application app)
+        {
+            HandleWindowSelectionChanged(app);
+            if (app?.ActiveWindow != null)
+                QuickScaleCalBarAutoRelengthService.OnWindowSelectionChange(app, app.ActiveWindow.Selection);
+        }
+
+        /// <summary>
         /// 图片尺寸变化后立即同步一次，避免必须再次选中图片。
         /// </summary>
         internal static void HandleAfterShapeSizeChange(PowerPt.Shape shp)

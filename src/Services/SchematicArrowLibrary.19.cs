@@ -153,7 +153,7 @@ namespace EVNERIA.Services
             {
                 try
                 {
-                    foreach (var e in ListEntries(app, cat.Id, expandMediaForPreview: false))
+                    foreach (var e in ListEntries(app, cat.Id, ensureThumbnails: false))
                     {
                         if (string.IsNullOrWhiteSpace(e.TagsCsv)) continue;
                         foreach (var part in e.TagsCsv.Split(new[] { ',', '，', ';', '；' }, StringSplitOptions.RemoveEmptyEntries))
@@ -218,7 +218,7 @@ namespace EVNERIA.Services
                 // Each category is listed at most once per call, however many keys point into it.
                 if (!cache.TryGetValue(catId, out var fromLib))
                 {
-                    fromLib = ListEntries(app, catId, expandMediaForPreview: false);
+                    fromLib = ListEntries(app, catId, ensureThumbnails: false);
                     cache[catId] = fromLib;
                 }
                 var hit = fromLib.FirstOrDefault(e => e.ShapeIndex == shapeIndex);

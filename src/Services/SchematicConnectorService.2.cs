@@ -177,7 +177,7 @@ namespace EVNERIA.Services
                 opt.ColorOleRgb,
                 opt.FancyBevel,
                 opt.RecolorLibraryArrow,
-                tag: "arrow");
+                categoryId: "arrow");
             // A failed paste falls back to a block arrow, which uses the same group id and tags.
             if (arrow == null)
                 return TryAddBlockArrow(slide, x1, y1, x2, y2, gid, fromId, toId, opt);

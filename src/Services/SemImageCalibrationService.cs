@@ -36,7 +36,7 @@ internal static class SemImageCalibrationService
     /// <summary>已接近全幅时跳过放大。</summary>
     private const float ExportBoostMinSlideCoverage = 0.82f;
     private const float ExportBoostSlideMarginFraction = 0.04f;
-    private static SemSlideLineLengthConfirmWindow? _lineLengthConfirmForm;
+    private static dynamic? _lineLengthConfirmForm;
 
     /// <summary>
     /// 从菜单打开标定：需选中一张或多张电镜图。

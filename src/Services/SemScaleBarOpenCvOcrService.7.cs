@@ -40,15 +40,15 @@ namespace EVNERIA.Services
             Rect roiBottomAndLower = new Rect(0, h - bottomH, Math.Min(stripW, w), bottomH);
             Rect roiLower = new Rect(0, stripY, Math.Min(stripW, w), stripH);
 
-            // The same lower strip is read inverted and non-inverted with different character
-            // heights, because the label may be light-on-dark or dark-on-light and its size is not
-            // known in advance.
+            // The same lower strip is read inverted and non-inverted at different zoom factors,
+            // because the label may be light-on-dark or dark-on-light and its size is not known in
+            // advance.
             string bothEnhanced = TryOcrBgrSubRect(
-                bgr, roiLower, tessDataParentDirectory, invertedMask: true, charHeightPt: 7.0, out engineError);
+                bgr, roiLower, tessDataParentDirectory, invertedOtsu: true, zoom: 7.0, out engineError);
             string left = TryOcrBgrSubRect(
-                bgr, roiLower, tessDataParentDirectory, invertedMask: false, charHeightPt: 5.5, out string ignoredError);
+                bgr, roiLower, tessDataParentDirectory, invertedOtsu: false, zoom: 5.5, out string ignoredError);
             string right = TryOcrBgrSubRect(
-                bgr, roiBottomAndLower, tessDataParentDirectory, invertedMask: true, charHeightPt: 6.0, out ignoredError);
+                bgr, roiBottomAndLower, tessDataParentDirectory, invertedOtsu: true, zoom: 6.0, out ignoredError);
             // The WinRT pass is independent of the Tesseract runtime, so the merge can still yield
             // text when Tesseract returns empty or fails.
             string winrt = SemWinRtOcrService.TryOcrInvertedBgrRegion(bgr, roiLower, out ignoredError);

@@ -72,6 +72,6 @@ internal static partial class ShapeThreeDFormatHelper
     /// </summary>
     internal static void ApplyPlanarBallStickGroupScene(Shape groupOrLeaf)
     {
-        ApplyPlanarBallStickGroupScene(groupOrLeaf, applyInitialView: false);
+        ApplyPlanarBallStickGroupScene(groupOrLeaf, allowPerspective: false);
     }
 }

@@ -72,7 +72,7 @@ namespace EVNERIA.Services
                 ShapeThreeDFormatHelper.TrySetPresetCamera(fmt, CameraOrthographicFront);
                 ShapeThreeDFormatHelper.TrySetPerspective(fmt, 0f);
                 ShapeThreeDFormatHelper.TryPresetLighting(fmt);
-                fmt.PresetMaterial = MsoPresetMaterialType.msoMaterialPlastic;
+                fmt.PresetMaterial = MsoPresetMaterial.msoMaterialPlastic;
                 ShapeThreeDFormatHelper.ResetThreeDRotations(fmt);
                 // Flat rotation is cleared along with the 3D rotations so the front camera sees
                 // the shape upright.

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows.Forms;
 using Microsoft.Office.Interop.PowerPoint;
 using PowerPoint = Microsoft.Office.Interop.PowerPoint;
+using Font = System.Drawing.Font;
 using EVNERIA.Services;
 
 namespace EVNERIA.UI

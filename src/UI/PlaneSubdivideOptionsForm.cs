@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using Microsoft.Office.Interop.PowerPoint;
 using EVNERIA.Services.PlaneSubdivide;
+using Application = Microsoft.Office.Interop.PowerPoint.Application;
 
 namespace EVNERIA.UI
 {

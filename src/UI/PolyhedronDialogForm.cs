@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using Microsoft.Office.Interop.PowerPoint;
 using EVNERIA.Services.Shape3D.Polyhedron;
+using Application = Microsoft.Office.Interop.PowerPoint.Application;
 
 namespace EVNERIA.UI
 {
@@ -232,7 +233,7 @@ namespace EVNERIA.UI
             // flag stays in Polygon.BallStick.
             o.DisplayMode = o.Polyhedron.BallStick
                 ? PolyhedronDisplayMode.BallStick
-                : PolyhedronDisplayMode.Outline;
+                : PolyhedronDisplayMode.Solid;
             return o;
         }
 

@@ -201,9 +201,9 @@ namespace EVNERIA.UI
                 }
 
                 // Intent and the entry id are decided here at close, not when the radio changes.
-                // EntryIdToUpdate is null whenever the intent is SaveNew.
+                // EntryIdToUpdate is null whenever the intent is CreateNew.
                 bool update = _rbUpdate.Checked && _canUpdate;
-                Intent = update ? LayoutTemplateSaveIntent.UpdateSelected : LayoutTemplateSaveIntent.SaveNew;
+                Intent = update ? LayoutTemplateSaveIntent.UpdateExisting : LayoutTemplateSaveIntent.CreateNew;
                 EntryIdToUpdate = update ? _entryIdToUpdate : null;
                 TemplateName = t;
             }

@@ -34,7 +34,7 @@ namespace EVNERIA.UI
             Text = "FireLorvara · 色阶";
             Font = UiTheme.DefaultUiFont;
             DialogIconHelper.TryApplyFormIcon(this, "summary_diagram");
-            SchematicModernDialog.ApplyShell(this, width: 500, height: 640);
+            SchematicModernDialog.ApplyShell(this, 500, 640);
 
             _channel = new ComboBox
             {

@@ -424,7 +424,7 @@ internal static class PsFormUtil
     }
 
     /// <summary>双彩虹条：上条固定 360° 基准光谱，下条为按当前色相偏移的光谱。</summary>
-    public static Control HueSpectrumCompareBars(Func<float> getHueDeg, Func<string> getChannelKey, Func<bool>? getColorize = null)
+    public static HueSpectrumComparePanel HueSpectrumCompareBars(Func<float> getHueDeg, Func<string> getChannelKey, Func<bool>? getColorize = null)
     {
         return new HueSpectrumComparePanel(getHueDeg, getChannelKey, getColorize)
         {

@@ -221,6 +221,7 @@ namespace Microsoft.Office.Interop.PowerPoint
 
         public ShapeRange Ungroup()
         {
+            if ((type == MsoShapeType.msoPicture || type == MsoShapeType.msoLinkedPicture) && EmfDrawing.IsEmf(PictureData)) return ConvertEmfToGroup();
             if (type != MsoShapeType.msoGroup) throw new COMException("This member can only be accessed for a group.");
             var list = Container;
             int at = list.IndexOf(this);
@@ -242,6 +243,23 @@ namespace Microsoft.Office.Interop.PowerPoint
             slide.Window()?.Selection.Forget(this);
             group?.FitToItems();
             return new ShapeRange(Items);
+        }
+
+        // As PowerPoint does, an EMF picture becomes one group of drawing shapes in its place.
+        ShapeRange ConvertEmfToGroup()
+        {
+            var made = EmfDrawing.Convert(this);
+            made.ForEach(s => slide.shapes.Remove(s));
+            if (made.Count == 0) throw new COMException("This picture holds no drawing to convert.");
+            var g = slide.NewShape(MsoShapeType.msoGroup, 0, 0, 0, 0, "Group", false);
+            g.group = group;
+            g.Items = made;
+            made.ForEach(s => s.group = g);
+            g.FitToItems();
+            var list = Container;
+            list[list.IndexOf(this)] = g;
+            slide.Window()?.Selection.Forget(this);
+            return new ShapeRange(new[] { g });
         }
 
         public void Export(string PathName, PpShapeFormat Filter, int ScaleWidth = 0, int ScaleHeight = 0, PpExportMode ExportMode = PpExportMode.ppRelativeToSlide)

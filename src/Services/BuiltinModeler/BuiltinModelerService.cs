@@ -12,7 +12,7 @@ internal static class BuiltinModelerService
 {
     private const int MsoShapeOval = 9;
     private const int MsoEditingAuto = 1;
-    private const int MsoSegmentLine = 1;
+    private const int MsoSegmentLine = 0;
     private const int MsoMaterialMatte = 1;
 
     public static void RunWithDialog(Microsoft.Office.Interop.PowerPoint.Application app)

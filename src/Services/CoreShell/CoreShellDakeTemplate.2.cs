@@ -1,5 +1,4 @@
 using HelixToolkit.Wpf;
-using CoreShellCommon = EVNERIA.Services.CoreShell.CoreShellCommon;
 using Media3D = System.Windows.Media.Media3D;
 
 namespace EVNERIA.Services.CoreShell

@@ -53,7 +53,7 @@ namespace EVNERIA.Services.Dna
             // The offline render works on the current selection, so the group must be selected
             // first.
             ShapeThreeDFormatHelper.TrySelectShape(group);
-            if (options.OutputMode != DnaHelixOutputMode.EditableOnly)
+            if (options.OutputMode != DnaHelixOutputMode.EditableShapes)
             {
                 TryOfflineRenderSelection(app, options, group);
             }

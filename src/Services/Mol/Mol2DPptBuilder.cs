@@ -62,7 +62,7 @@ namespace EVNERIA.Services.Mol
                     continue;
                 }
                 var p = layout[i];
-                if (options.Mode == Mol2DRenderMode.BallAndStick)
+                if (options.Mode == Mol2DRenderMode.CircleStick)
                 {
                     var circle = AddAtomCircle(slide, p, layout.AtomDiameterPt, GetAtomOleRgb(atom, options));
                     if (circle != null) shapes.Add(circle);
@@ -234,7 +234,7 @@ namespace EVNERIA.Services.Mol
                 return 0f;
             }
 
-            if (options.Mode == Mol2DRenderMode.BallAndStick)
+            if (options.Mode == Mol2DRenderMode.CircleStick)
             {
                 return layout.AtomDiameterPt * 0.5f + 0.45f;
             }
@@ -502,7 +502,7 @@ namespace EVNERIA.Services.Mol
             {
                 // Hydrogen gets a fixed light color for balls and a dark one for text, instead of
                 // the palette color.
-                return options.Mode == Mol2DRenderMode.BallAndStick ? 0xCBD5E1 : 0x334155;
+                return options.Mode == Mol2DRenderMode.CircleStick ? 0xCBD5E1 : 0x334155;
             }
 
             return ToOleRgb(ElementPalette.GetDefaultColor(atom.Element));

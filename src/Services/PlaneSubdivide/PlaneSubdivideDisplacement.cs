@@ -16,7 +16,7 @@ namespace EVNERIA.Services.PlaneSubdivide
         {
             // Zero height comes back for a null mesh or options, for mode None, and for an
             // amplitude of 0.01 or less, so a flat plane keeps Z at zero.
-            if (mesh == null || opt == null || opt.HeightMode == PlaneSubdivideHeightMode.None
+            if (mesh == null || opt == null || opt.HeightMode == PlaneSubdivideHeightMode.Flat
                 || opt.AmplitudePt <= 0.01f)
                 return 0f;
             opt.Normalize();

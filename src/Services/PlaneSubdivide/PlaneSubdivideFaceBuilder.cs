@@ -13,7 +13,7 @@ namespace EVNERIA.Services.PlaneSubdivide
     internal static class PlaneSubdivideFaceBuilder
     {
         private const int MsoEditingAuto = 1;
-        private const int MsoSegmentLine = 1;
+        private const int MsoSegmentLine = 0;
         private const int MaxTriangles = 2400;
 
         /// <summary>

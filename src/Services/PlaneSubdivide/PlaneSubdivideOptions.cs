@@ -51,7 +51,7 @@ namespace EVNERIA.Services.PlaneSubdivide
         /// displacement.
         /// </summary>
         internal bool UsesHeightDisplacement =>
-            HeightMode != PlaneSubdivideHeightMode.None && AmplitudePt > 0.01f;
+            HeightMode != PlaneSubdivideHeightMode.Flat && AmplitudePt > 0.01f;
 
         /// <summary>
         /// Clamps every numeric setting into its supported range; run it after loading or editing,

@@ -16,7 +16,7 @@ namespace EVNERIA.Services.PorousSphere
         /// </summary>
         private const int MsoShapeOval = 9;
         private const int MsoEditingAuto = 1;
-        private const int MsoSegmentLine = 1;
+        private const int MsoSegmentLine = 0;
         private const int MsoTriStateTrue = -1;
         private const int MsoTriStateFalse = 0;
 
@@ -70,7 +70,7 @@ namespace EVNERIA.Services.PorousSphere
 
             // The stitch mode is built by a separate service and skips the disk-subtraction path
             // entirely.
-            if (opt.BuildMode == PorousSphereBuildMode.PolymerGrainStitch)
+            if (opt.BuildMode == PorousSphereBuildMode.SphereStitch)
             {
                 return PorousSphereStitchService.GenerateOnSlide(slide, app, opt);
             }

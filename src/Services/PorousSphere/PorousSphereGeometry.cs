@@ -71,7 +71,7 @@ namespace EVNERIA.Services.PorousSphere
             g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
             g.Clear(System.Drawing.Color.FromArgb(248, 249, 251));
 
-            if (opt.BuildMode == PorousSphereBuildMode.UnitSurface)
+            if (opt.BuildMode == PorousSphereBuildMode.SphereStitch)
             {
                 DrawStitchPreview(g, bounds, opt);
                 return;

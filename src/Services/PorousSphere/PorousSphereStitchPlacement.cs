@@ -37,12 +37,10 @@ namespace EVNERIA.Services.PorousSphere
                 projected.Y,
                 projected.Z,
                 SphereDistributionAxis.Z,
-                applyRotation: true,
+                autoRotate: true,
                 face.TangentRotationDeg,
                 unitSizePt: face.UnitSizePt,
-                randomizeOrientation: false,
-                surfaceNormal: spinNormal,
-                skipOrientation: false);
+                explicitNormal: spinNormal);
         }
     }
 }

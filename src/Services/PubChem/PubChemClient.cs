@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Globalization;
 using System.Net;
 using System.Net.Http;
@@ -11,7 +12,8 @@ namespace EVNERIA.Services.PubChem
 {
     internal static class PubChemClient
     {
-        private const string BaseUrl = "https://pubchem.ncbi.nlm.nih.gov/rest/pug";
+        private const string DefaultBaseUrl = "https://pubchem.ncbi.nlm.nih.gov/rest/pug";
+        private static string BaseUrl => ConfigurationManager.AppSettings["PubChemBaseUrl"]?.Trim().TrimEnd('/') ?? DefaultBaseUrl;
         private static readonly HttpClient Http = CreateHttpClient();
 
         /// <summary>

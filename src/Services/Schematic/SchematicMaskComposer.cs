@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.IO;
 using OpenCvSharp;
+using Size = OpenCvSharp.Size;
 
 namespace EVNERIA.Services.Schematic
 {

@@ -115,7 +115,7 @@ namespace EVNERIA.Services.Schematic
                                 // Compare writes 255 or 0. The conversion below turns that into a
                                 // 1/0 selector: 1 picks the multiply branch where base ≤ 0.5, 0
                                 // picks screen.
-                                Cv2.Compare(baseF, new Scalar(0.5), lt, CmpType.LE);
+                                Cv2.Compare(baseF, new Scalar(0.5), lt, CmpTypes.LE);
                                 lt.ConvertTo(lt, MatType.CV_32FC1, 1.0 / 255.0);
                                 // Multiply branch: 2 * base * hp. With hp = 0.5 (flat area) this
                                 // returns base, so flat regions stay unchanged.

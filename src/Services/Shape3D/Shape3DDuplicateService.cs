@@ -7,7 +7,7 @@ namespace EVNERIA.Services.Shape3D
     /// <summary>3D 联立面板「复制」：原位 Duplicate（副本叠合在原图上方）。</summary>
     internal static class Shape3DDuplicateService
     {
-        internal static List<Shape> DuplicateInPlaceOnce(Application app, bool selectCreated)
+        internal static List<Shape> DuplicateInPlaceOnce(Application app, bool selectCreated = true)
             => DuplicateInPlace(app, 1, selectCreated);
 
         internal static List<Shape> DuplicateInPlace(Application app, int copiesPerShape, bool selectCreated)
@@ -45,7 +45,7 @@ namespace EVNERIA.Services.Shape3D
                 throw new InvalidOperationException("未能复制对象。");
 
             if (selectCreated)
-                SmartSelectionService.ApplySelectionToShapes(app, created, selectGroupWhenApplicable: true);
+                SmartSelectionService.ApplySelectionToShapes(app, created);
 
             return created;
         }

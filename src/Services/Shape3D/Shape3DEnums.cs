@@ -18,6 +18,7 @@ namespace EVNERIA.Services.Shape3D
         RotationX,
         RotationY,
         BottomHeight,
+        Z_Position,
     }
 
     internal enum LineScissorMode
@@ -113,6 +114,7 @@ namespace EVNERIA.Services.Shape3D
     {
         PrimarySelection,
         SelectionLeaves,
+        Auto,
     }
 
     internal enum Shape3DStandardView

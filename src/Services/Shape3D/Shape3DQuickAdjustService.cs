@@ -71,10 +71,10 @@ namespace EVNERIA.Services.Shape3D
                         ShapeThreeDFormatHelper.TryWriteThreeDPerspective(shape, 0f);
                         return true;
                     case Action.ClearBevelTop:
-                        ShapeThreeDFormatHelper.ClearBevelOnShape(shape, fromTop: true);
+                        ShapeThreeDFormatHelper.ClearBevelOnShape(shape, top: true);
                         return true;
                     case Action.ClearBevelBottom:
-                        ShapeThreeDFormatHelper.ClearBevelOnShape(shape, fromTop: false);
+                        ShapeThreeDFormatHelper.ClearBevelOnShape(shape, top: false);
                         return true;
                     case Action.BevelTopToBottom:
                         CopyBevel(td, fromTop: true);

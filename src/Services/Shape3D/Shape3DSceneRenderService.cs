@@ -42,7 +42,8 @@ namespace EVNERIA.Services.Shape3D
             Shape3DSceneSettings settings,
             Shape3DSceneApplyScope scope,
             bool recordUndo = true,
-            Shape3DSceneApplyTarget? targetOverride = null)
+            Shape3DSceneApplyTarget? targetOverride = null,
+            bool savePreference = false)
         {
             if (app == null)
             {
@@ -152,13 +153,14 @@ namespace EVNERIA.Services.Shape3D
             }
 
             // Throws when nothing changed, so the settings store is saved only after at least one
-            // shape was updated.
+            // shape was updated, and only for an explicit apply that asks for it.
             if (appliedCount == 0)
             {
                 throw new InvalidOperationException("未能应用场景渲染设置。");
             }
 
-            Shape3DSceneSettingsStore.Save(working);
+            if (savePreference)
+                Shape3DSceneSettingsStore.Save(working);
             return appliedCount;
         }
 

@@ -479,8 +479,8 @@ namespace EVNERIA.Services.Shape3D
 
             List<Microsoft.Office.Interop.PowerPoint.Shape> targets = Shape3DSelectionHelper.CollectTargets(app);
             GroupScaleFontSyncService.TryStartNewUndoEntryBeforeRibbonOperation(app);
-            // Direction None means one invisible rectangle around all targets, not one per shape.
-            if (direction == Shape3DPaddingDirection.None)
+            // Direction Batch means one invisible rectangle around all targets, not one per shape.
+            if (direction == Shape3DPaddingDirection.Batch)
             {
                 return ApplyBatchPadding(slide, targets);
             }

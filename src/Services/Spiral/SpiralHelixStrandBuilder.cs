@@ -70,8 +70,7 @@ namespace EVNERIA.Services.Spiral
                 pt.TangentY,
                 pt.TangentZ,
                 pt.X,
-                pt.Y,
-                applyIsometricView: false);
+                pt.Y);
         }
 
         internal static void AppendContinuousStrand(
@@ -154,8 +153,7 @@ namespace EVNERIA.Services.Spiral
                 mz,
                 seg,
                 diameterPt,
-                rgb,
-                applyIsometricView: true);
+                rgb);
         }
 
         private static List<SpiralHelixPath.HelixPoint> SubsamplePath(

@@ -145,7 +145,7 @@ namespace EVNERIA.Services.Spiral
         /// </summary>
         private static void AppendRodChain(Slide slide, float cx, float cy, SpiralToolOptions opt, int rgb, List<Shape> sink)
         {
-            var points = SpiralHelixPath.Sample(cx, cy, opt);
+            var points = SpiralHelixPath.Sample(cx, cy, opt, 0f);
             for (int i = 0; i < points.Count - 1; i++)
             {
                 TryAddRod(slide, points[i], points[i + 1], opt.RodDiameterPt, rgb, sink);
@@ -283,8 +283,7 @@ namespace EVNERIA.Services.Spiral
                 (a.Z + b.Z) * 0.5f,
                 len,
                 diameter,
-                rgb,
-                applyIsometric: true);
+                rgb);
             if (rod != null)
             {
                 sink.Add(rod);

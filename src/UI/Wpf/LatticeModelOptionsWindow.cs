@@ -215,7 +215,7 @@ namespace EVNERIA.UI.Wpf
             LatticeKind k = _working.Kind;
             bool grid = k == LatticeKind.SimpleCubic || k == LatticeKind.FaceCenteredCubic ||
                         k == LatticeKind.BodyCenteredCubic || k == LatticeKind.HexagonalClosePacked ||
-                        k == LatticeKind.AmorphousPacking;
+                        k == LatticeKind.BaseCenteredCubic;
             bool radial = k == LatticeKind.RadialLattice;
             bool pointBased = k == LatticeKind.SpiralArray || k == LatticeKind.UniformSurfacePoints ||
                               k == LatticeKind.GoldenLattice;

@@ -16,6 +16,8 @@ namespace EVNERIA.Services.Shape3D.Offline
     {
         Helix,
         PathTrace,
+        /// <summary>The raster (non path-traced) engine under the name the builders use.</summary>
+        Photoreal = Helix,
     }
 
     internal enum OfflineRenderLayout
@@ -61,5 +63,7 @@ namespace EVNERIA.Services.Shape3D.Offline
         Standard,
         High,
         Ultra,
+        /// <summary>"高清" under the name the preview step-down uses.</summary>
+        Fine = High,
     }
 }

@@ -278,7 +278,7 @@ namespace EVNERIA.Services.Shape3D.Offline
         public static BitmapSource RenderPathTraceSssSmoke(int size = 384, int spp = 24)
         {
             var scene = PathTrace.OfflinePathTraceSceneBuilder.BuildSssSmokeSphere(System.Windows.Media.Color.FromRgb(232, 138, 91));
-            var tracer = new PathTrace.OfflinePathTracer(scene, spp: spp, maxBounces: 6, seed: 7);
+            var tracer = new PathTrace.OfflinePathTracer(scene, spp: spp, maxDepth: 6, seed: 7);
             return tracer.Render(size, size,
                 new PathTrace.PtVec3(2.6, 2.1, 3.0),
                 PathTrace.PtVec3.Zero,
@@ -447,7 +447,7 @@ namespace EVNERIA.Services.Shape3D.Offline
             var tracer = new PathTrace.OfflinePathTracer(
                 ptScene,
                 spp: spp,
-                maxBounces: 7,
+                maxDepth: 7,
                 seed: 11 + (int)cameraKind * 17);
 
             return tracer.Render(size, size, camPos, target, up, orthoWidth, perspective, fovDeg, options.Exposure);

@@ -33,7 +33,7 @@ namespace EVNERIA.Services.Shape3D.Polyhedron
                 projected,
                 mesh.Edges,
                 style,
-                groupForRootOps: false,
+                rotationCenterCompensate: false,
                 scene: BallStickAssemblyScene.Planar);
         }
     }

@@ -58,7 +58,7 @@ namespace EVNERIA.Services.Shape3D.Polyhedron
                 Shape shape;
                 // The kind chosen in the dialog decides which option set is used; the other set is
                 // saved but ignored.
-                if (dlg.GenerateKind == PolyhedronGenerateKind.RegularPolygon)
+                if (dlg.GenerateKind == PolyhedronDialogGenerateKind.RegularPolygon)
                     shape = RegularPolygonBuilder.Build(typedSlide, centerX, centerY, opts.Polygon);
                 else
                     shape = BuildAssembledPolyhedron(typedSlide, centerX, centerY, opts.Polyhedron);
