@@ -363,7 +363,7 @@ namespace EVNERIA.Services
             System.Version parsed;
             if (System.Version.TryParse(t, out parsed))
             {
-                version = parsed;
+                version = new System.Version(parsed.Major, parsed.Minor, Math.Max(0, parsed.Build), Math.Max(0, parsed.Revision));
                 return true;
             }
 

@@ -791,8 +791,7 @@ namespace EVNERIA.Services
             dynamic dynPres = (Microsoft.Office.Interop.PowerPoint.Presentation)slide.Parent;
             try
             {
-                // The print range is also set to this slide. The explicit from/to index arguments
-                // below restrict the output again even if setting the range fails.
+                // The print range is set to this slide and passed below as the slide range to export.
                 dynPres.PrintOptions.Ranges.ClearAll();
                 dynPres.PrintOptions.Ranges.Add(dynSlide.SlideIndex, dynSlide.SlideIndex);
             }
@@ -804,16 +803,15 @@ namespace EVNERIA.Services
             try
             {
                 dynPres.ExportAsFixedFormat(
-                    PpFixedFormatType.ppFixedFormatTypePDF,
                     path,
+                    PpFixedFormatType.ppFixedFormatTypePDF,
                     PpFixedFormatIntent.ppFixedFormatIntentScreen,
                     0,
                     PpPrintHandoutOrder.ppPrintHandoutVerticalFirst,
                     PpPrintOutputType.ppPrintOutputSlides,
                     0,
-                    4,
-                    slide.SlideIndex,
-                    slide.SlideIndex);
+                    dynPres.PrintOptions.Ranges.Item(1),
+                    4);
             }
             catch (Exception ex)
             {

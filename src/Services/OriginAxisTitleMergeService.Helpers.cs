@@ -21,8 +21,10 @@ namespace EVNERIA.Services
             @"(?:intensity|raman|shift|capacity|voltage|potential|current|time|temperature|wavelength|wavenumber|energy|absorbance|transmittance|reflectance|frequency|cycle|density|concentration|pressure|strain|stress|mass|weight|counts|binding|angle|theta|magnetization|field|resistance|impedance|efficiency|retention|conductivity|强度|容量|电压|电位|电流|时间|温度|波长|波数|能量|频率|浓度|压力|循环)",
             RxIc);
 
+        // "ramanshift" only matches the compacted form, so a spaced "Raman shift (cm-1)" title does
+        // not also read as holding both axes' keywords.
         private static readonly Regex HorizontalAxisTitleKeywordRegex = new Regex(
-            @"(?:capacity|cycle\s*number|2\s*θ|2\s*theta|binding\s+energy|wavenumber|magnetic\s+field|\btime\b|temperature|strain|比容量|容量|循环)",
+            @"(?:ramanshift|capacity|cycle\s*number|2\s*θ|2\s*theta|binding\s+energy|wavenumber|magnetic\s+field|\btime\b|temperature|strain|比容量|容量|循环)",
             RxIc);
 
         private static readonly Regex GenericAxisTitlePhraseRegex = new Regex(
@@ -191,6 +193,9 @@ namespace EVNERIA.Services
             if (t.Length < 2 || IsLikelyTickOrPlotLabel(t) || IsLikelyAxisExponentText(t))
                 return false;
             int letters = t.Count(char.IsLetter);
+            // A whole bracketed unit such as "(s)" or "(a.u.)" is part of the title.
+            if (letters >= 1 && Regex.IsMatch(t, @"^[\(（][^\(\)（）]{1,12}[\)）]$"))
+                return true;
             if (letters < 2)
                 return false;
             // Much smaller text than the chart's body is a label inside the plot, not a title.

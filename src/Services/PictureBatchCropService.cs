@@ -53,16 +53,21 @@ namespace EVNERIA.Services
                 modeLabel = f.ModeLabel;
             }
 
-            if (preview)
-            {
-                var win = new UI.Wpf.BatchCropPreviewWindow(pictures[0], opt.AspectWOverH, pictures.Count, modeLabel);
-                if (UI.Wpf.WpfWindowHelper.ShowDialog(win, app, null) != true)
-                    return;
-                opt.CenterXPercent = win.CropCenterXPercent;
-                opt.CenterYPercent = win.CropCenterYPercent;
-            }
+            if (preview && !TryPreviewCenter(app, pictures, opt, modeLabel))
+                return;
 
             Apply(app, pictures, opt.AspectWOverH > 0 ? null : frame, opt);
+        }
+
+        /// <summary>The WPF preview lets the user drag the kept area; its centre applies to every picture.</summary>
+        private static bool TryPreviewCenter(Application app, IReadOnlyList<Shape> pictures, PictureBatchCropOptions opt, string modeLabel)
+        {
+            var win = new UI.Wpf.BatchCropPreviewWindow(pictures[0], opt.AspectWOverH, pictures.Count, modeLabel);
+            if (UI.Wpf.WpfWindowHelper.ShowDialog(win, app, null) != true)
+                return false;
+            opt.CenterXPercent = win.CropCenterXPercent;
+            opt.CenterYPercent = win.CropCenterYPercent;
+            return true;
         }
 
         /// <summary>

@@ -24,7 +24,6 @@ namespace EVNERIA.Services
             }
 
             options = options ?? new Shape3DArrayOptions();
-            options.ApplyUnifiedScale();
             ValidateOptions(options);
 
             var selected = ShapePictureHelper.CollectSelectedShapes(app);

@@ -840,7 +840,7 @@ namespace EVNERIA.UI
         {
             try
             {
-                int dpi = DeviceDpi;
+                int dpi = ReadDeviceDpi();
                 // A DPI of zero or less, or a throwing DeviceDpi, falls back to design pixels. At
                 // 144 DPI, 8 becomes 12. Results never drop below 1.
                 if (dpi <= 0 || dpi == 96)
@@ -851,6 +851,9 @@ namespace EVNERIA.UI
             {
                 return designPx;
             }
+
+            // Read in its own method so that a runtime without DeviceDpi (Mono) throws inside the try.
+            int ReadDeviceDpi() => DeviceDpi;
         }
 
         /// <summary>

@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using Microsoft.Office.Interop.PowerPoint;
 using EVNERIA.Services.PlaneSubdivide;
 using Application = Microsoft.Office.Interop.PowerPoint.Application;
+using Font = System.Drawing.Font;
 
 namespace EVNERIA.UI
 {

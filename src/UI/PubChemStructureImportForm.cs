@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using Microsoft.Office.Interop.PowerPoint;
 using EVNERIA.Services.PubChem;
+using Font = System.Drawing.Font;
 
 namespace EVNERIA.UI
 {

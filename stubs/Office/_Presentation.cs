@@ -23,6 +23,7 @@ namespace Microsoft.Office.Interop.PowerPoint
         public dynamic Parent => app;
         public Slides Slides => new Slides((Presentation)this);
         public PageSetup PageSetup => Part<PageSetup>();
+        public PrintOptions PrintOptions => Part<PrintOptions>();
         public Master SlideMaster => master ?? (master = new Master((Presentation)this));
         public Tags Tags => tags;
         public CustomXMLParts CustomXMLParts => xmlParts;
@@ -63,7 +64,9 @@ namespace Microsoft.Office.Interop.PowerPoint
             object PrintRange = null, int RangeType = 1, string SlideShowName = "", bool IncludeDocProperties = false, bool KeepIRMSettings = true, bool DocStructureTags = true, bool BitmapMissingFonts = true, bool UseISO19005_1 = false, object ExternalExporter = null)
         {
             if (FixedFormatType != PpFixedFormatType.ppFixedFormatTypePDF) throw new System.Runtime.InteropServices.COMException("Only PDF export is available.");
-            SlideRenderer.SavePdf(slides, Path);
+            // RangeType 4 (ppPrintSlideRange) prints the slides PrintRange names.
+            var r = RangeType == 4 ? PrintRange as PrintRange : null;
+            SlideRenderer.SavePdf(r == null ? slides : slides.Where(s => s.SlideIndex >= r.Start && s.SlideIndex <= r.End).ToList(), Path);
         }
     }
 }

@@ -14,6 +14,7 @@ namespace EVNERIA.StandInServers
                 ["particlelab"] = _ => new ParticleLabServer(),
                 ["license"] = _ => new LicenseServer(),
                 ["site"] = args => new SiteServer(args),
+                ["journals"] = args => new JournalLibraryServer(args),
                 ["pubchem"] = a => new PubChemServer(PubChemServer.FolderFrom(a)),
             };
 

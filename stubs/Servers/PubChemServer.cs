@@ -36,11 +36,11 @@ namespace EVNERIA.StandInServers
             }
         }
 
-        /// <summary>The folder is the value of the `pubchem-dir=` argument.</summary>
+        /// <summary>The folder is the value of the `pubchem-dir=` argument, else the pubchem-store folder beside the program.</summary>
         public static string FolderFrom(string[] args)
         {
             string arg = args.FirstOrDefault(a => a.StartsWith("pubchem-dir=", StringComparison.OrdinalIgnoreCase));
-            return arg?.Substring("pubchem-dir=".Length) ?? "pubchem-store";
+            return arg?.Substring("pubchem-dir=".Length) ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "pubchem-store");
         }
 
         protected override void Handle(HttpListenerContext ctx)

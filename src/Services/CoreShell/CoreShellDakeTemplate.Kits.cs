@@ -31,8 +31,8 @@ namespace EVNERIA.Services.CoreShell
             return (r * s, -r * c);
         });
 
-        /// <summary>Kits for every even aperture from 28° to 150°, made by stretching the 90° template around the centre.</summary>
-        private static readonly ApertureKit[] BakedKits = Enumerable.Range(14, 62).Select(i => 2f * i).Where(a => a != 90f)
+        /// <summary>Kits for every whole aperture from 28° to 150°, made by stretching the 90° template around the centre.</summary>
+        private static readonly ApertureKit[] BakedKits = Enumerable.Range(28, 123).Select(i => (float)i).Where(a => a != 90f)
             .Select(a => new ApertureKit(a, Remap(OuterQuarterCutNorm, a), Remap(VerticalFaceNorm, a), Remap(HorizontalFaceNorm, a), Remap(InnerLayer1Norm, a)))
             .ToArray();
 

@@ -192,12 +192,12 @@ namespace EVNERIA.Services.Lattice
 
             try
             {
-                // Shape ids are gathered into an array so the slide's Range can select every
-                // created shape at once.
-                var ids = new float[shapes.Count];
+                // Shape names are gathered into an array so the slide's Range can select every
+                // created shape at once (numbers would be read as indices, not ids).
+                var names = new object[shapes.Count];
                 for (int i = 0; i < shapes.Count; i++)
-                    ids[i] = shapes[i].Id;
-                dynamic group = ((dynamic)slide).Shapes.Range(ids).Group();
+                    names[i] = shapes[i].Name;
+                dynamic group = ((dynamic)slide).Shapes.Range(names).Group();
                 return (Shape)group;
             }
             catch

@@ -437,7 +437,7 @@ namespace EVNERIA.Services.Mol
                 }
                 // Range is selected by shape name. Duplicate names on the slide could make it pick
                 // other shapes.
-                Range range = slide.Shapes.Range(names);
+                ShapeRange range = slide.Shapes.Range(names);
                 return range.Group();
             }
             catch

@@ -752,8 +752,11 @@ namespace EVNERIA.Services.Schematic
             scale = Math.Max(1.02f, Math.Min(2.5f, scale));
             float cx = sh.Left + sh.Width * 0.5f;
             float cy = sh.Top + sh.Height * 0.5f;
-            sh.Width = sh.Width * scale;
-            sh.Height = sh.Height * scale;
+            // Both sizes are taken first: with the aspect ratio locked, setting Width already
+            // scales Height.
+            float w = sh.Width * scale, h = sh.Height * scale;
+            sh.Width = w;
+            sh.Height = h;
             // Left and Top are recomputed from the stored centre. For example, a 100×50 shape at
             // (0,0) scaled by 1.2 becomes 120×60 at (-10,-5).
             sh.Left = cx - sh.Width * 0.5f;

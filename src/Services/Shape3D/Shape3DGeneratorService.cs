@@ -60,7 +60,7 @@ namespace EVNERIA.Services.Shape3D
             PolyhedronKind kind,
             float centerX,
             float centerY,
-            float sizePt,
+            float sizePt = 100f,
             Polyhedron.PolyhedronDisplayMode mode = Polyhedron.PolyhedronDisplayMode.Solid)
         {
             var slide = RequireSlide(app);
@@ -82,10 +82,10 @@ namespace EVNERIA.Services.Shape3D
             Microsoft.Office.Interop.PowerPoint.Application app,
             float centerX,
             float centerY,
-            float maxRadius,
-            float height,
-            int slices,
-            float sliceHeight)
+            float maxRadius = 50f,
+            float height = 100f,
+            int slices = 0,
+            float sliceHeight = 0f)
         {
             var slide = RequireSlide(app);
             GroupScaleFontSyncService.TryStartNewUndoEntryBeforeRibbonOperation(app);

@@ -3,7 +3,7 @@ using System;
 namespace EVNERIA.Services.Shape3D
 {
     /// <summary>
-    /// PPT 三维角度与旋转矩阵互换。矩阵约定 M=Rz·Ry·Rx（列向量，X 向右、Y 向下）；本地轴=矩阵列向量。
+    /// PPT 三维角度与旋转矩阵互换。矩阵约定 M=Rz·Ry·Rx（列向量，X 向右、Y 向下、Z 朝向观察者）；本地轴=矩阵列向量。
     /// </summary>
     internal static class Shape3DLocalAxisMath
     {
@@ -69,7 +69,7 @@ namespace EVNERIA.Services.Shape3D
         private const float DegToRad = (float)(Math.PI / 180.0);
         private const float RadToDeg = (float)(180.0 / Math.PI);
 
-        /// <summary>单轴旋转矩阵（角度制）。</summary>
+        /// <summary>单轴旋转矩阵（角度制），按 PPT 格式面板角度的正方向。</summary>
         private static Matrix3 AxisRotation(LocalAxis axis, float deg)
         {
             float c = (float)Math.Cos(deg * DegToRad);
@@ -79,7 +79,8 @@ namespace EVNERIA.Services.Shape3D
                 case LocalAxis.X:
                     return new Matrix3 { M00 = 1f, M11 = c, M12 = -s, M21 = s, M22 = c };
                 case LocalAxis.Y:
-                    return new Matrix3 { M00 = c, M02 = s, M11 = 1f, M20 = -s, M22 = c };
+                    // PowerPoint's Y turn lifts +X toward the viewer (+Z), as a rod tilted by RotationY shows.
+                    return new Matrix3 { M00 = c, M02 = -s, M11 = 1f, M20 = s, M22 = c };
                 default:
                     return new Matrix3 { M00 = c, M01 = -s, M10 = s, M11 = c, M22 = 1f };
             }
@@ -95,7 +96,7 @@ namespace EVNERIA.Services.Shape3D
         /// <summary>把矩阵拆回 PPT 的 X/Y/Z 角度（0..360）；万向锁时 X 记 0。</summary>
         internal static void ToPptAngles(Matrix3 m, out float rotationX, out float rotationY, out float rotationZ)
         {
-            float sinY = Math.Max(-1f, Math.Min(1f, -m.M20));
+            float sinY = Math.Max(-1f, Math.Min(1f, m.M20));
             float y = (float)Math.Asin(sinY);
             float x, z;
             if (Math.Abs(sinY) < 0.99999f)
@@ -114,10 +115,13 @@ namespace EVNERIA.Services.Shape3D
             rotationZ = Normalize360(z * RadToDeg);
         }
 
-        /// <summary>绕形状自身（局部）轴旋转：M·R_axis。</summary>
+        /// <summary>
+        /// 绕形状自身（局部）轴旋转：M·R_axis。X / Y 的正向与格式面板角度相反（挤出约定：调用方对 X / Y
+        /// 步长取反后即与 PPT 原生增量同向），Z 同向。
+        /// </summary>
         internal static Matrix3 RotateLocal(Matrix3 m, LocalAxis axis, float deg)
         {
-            return Matrix3.Multiply(m, AxisRotation(axis, deg));
+            return Matrix3.Multiply(m, AxisRotation(axis, axis == LocalAxis.Z ? deg : -deg));
         }
 
         /// <summary>世界系增量：先 X，再 Y，再 Z（与 FromPptAngles 同序）。</summary>
@@ -146,14 +150,14 @@ namespace EVNERIA.Services.Shape3D
         }
 
         /// <summary>
-        /// 挤出体中心（正面后方 depth/2）经旋转后在幻灯片平面上相对形状框中心的偏移。
+        /// 挤出体中心（沿本地 +Z 挤出方向 depth/2 处）经旋转后在幻灯片平面上相对形状框中心的偏移。
         /// </summary>
         internal static void ProjectCenterOffset(Matrix3 m, float width, float height, float depth, out float offsetX, out float offsetY)
         {
             // The body is symmetric in X and Y about the face centre, so only the depth moves the
             // projected centre; width and height cancel out.
             float z;
-            TransformOffsetXYZ(m, 0f, 0f, -Math.Max(0f, depth) * 0.5f, out offsetX, out offsetY, out z);
+            TransformOffsetXYZ(m, 0f, 0f, Math.Max(0f, depth) * 0.5f, out offsetX, out offsetY, out z);
         }
 
         internal static void ExtractLocalAxes(Matrix3 m, out Axis3 axisX, out Axis3 axisY, out Axis3 axisZ)

@@ -19,6 +19,7 @@ namespace EVNERIA.Tests.Schematic
     internal sealed class ModalAnswerer : IDisposable
     {
         private readonly Timer _timer = new Timer { Interval = 40 };
+        private readonly HashSet<Form> _handled = new HashSet<Form>();
         public readonly List<string> Seen = new List<string>();
 
         public ModalAnswerer(Action<Form> fill = null, DialogResult answer = DialogResult.OK)
@@ -27,6 +28,8 @@ namespace EVNERIA.Tests.Schematic
             {
                 foreach (Form f in WinFormsApp.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible).ToList())
                 {
+                    // A form whose fill is still running (it opened a nested modal box) is answered once only.
+                    if (!_handled.Add(f)) continue;
                     var text = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
                     if (text != null)
                     {
@@ -36,10 +39,14 @@ namespace EVNERIA.Tests.Schematic
                         continue;
                     }
                     Seen.Add(f.GetType().Name);
-                    fill?.Invoke(f);
-                    if (!f.Visible) continue;
-                    if (f.AcceptButton is Button b) b.PerformClick();
-                    else f.DialogResult = DialogResult.OK;
+                    // Posted, so that a box the fill opens is answered by a later tick.
+                    f.BeginInvoke((Action)(() =>
+                    {
+                        fill?.Invoke(f);
+                        if (!f.Visible) return;
+                        if (f.AcceptButton is Button b) b.PerformClick();
+                        else f.DialogResult = DialogResult.OK;
+                    }));
                 }
             };
             _timer.Start();
@@ -97,5 +104,30 @@ namespace EVNERIA.Tests.Schematic
 
         public static List<T> All<T>(Control root) where T : Control
             => root.Controls.Cast<Control>().SelectMany(c => (c is T t ? new[] { t } : new T[0]).Concat(All<T>(c))).ToList();
+    }
+}
+namespace EVNERIA.Tests.Schematic
+{
+    internal static class SchematicFormKit
+    {
+        /// <summary>A dialog's private control, by field name.</summary>
+        public static T Field<T>(Form f, string name)
+            => (T)f.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
+
+        public static void Click(Form f, string text)
+            => SchematicTestKit.All<Button>(f).First(b => b.Text == text).PerformClick();
+
+        /// <summary>Mean absolute difference of the colour channels of two same-size pictures.</summary>
+        public static double Diff(Bitmap a, Bitmap b)
+        {
+            double sum = 0;
+            for (int y = 0; y < a.Height; y += 3)
+                for (int x = 0; x < a.Width; x += 3)
+                {
+                    Color p = a.GetPixel(x, y), q = b.GetPixel(x, y);
+                    sum += Math.Abs(p.R - q.R) + Math.Abs(p.G - q.G) + Math.Abs(p.B - q.B);
+                }
+            return sum / ((a.Width / 3 + 1) * (a.Height / 3 + 1) * 3.0);
+        }
     }
 }

@@ -1,0 +1,162 @@
+using System;
+using System.Linq;
+using EVNERIA.Services;
+using EVNERIA.Services.Shape3D;
+using Microsoft.Office.Core;
+using Microsoft.Office.Interop.PowerPoint;
+using Xunit;
+using Shape = Microsoft.Office.Interop.PowerPoint.Shape;
+
+namespace EVNERIA.Tests.Shape3DArrays
+{
+    /// <summary>The array and distribution jobs, called as their ribbon callbacks call them with the options their dialogs return.</summary>
+    [Collection("Shape3DArrays")]
+    public class ArrayJobTests
+    {
+        [Fact]
+        public void QuickArray_UnifiedScaleTwo_MakesSevenCopies()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            Kit.Box(slide, 100, 100).Select();
+
+            var options = new Shape3DArrayOptions { Scale = 2, CountX = 2, CountY = 2, CountZ = 2, DepthPt = 10, GroupAfter = true };
+            int n = Shape3DArrayService.CreateArray(app, options);
+
+            Assert.Equal(7, n);
+            var group = Assert.Single(slide.Shapes.Cast<Shape>());
+            Assert.Equal(MsoShapeType.msoGroup, group.Type);
+            Assert.Equal(8, group.GroupItems.Count);
+        }
+
+        [Fact]
+        public void AdvancedArray_CountsPerAxis_AreKept()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            Kit.Box(slide, 100, 100).Select();
+
+            var options = new Shape3DArrayOptions { CountX = 3, CountY = 1, CountZ = 1, GroupAfter = false };
+            int n = Shape3DArrayService.CreateArray(app, options);
+
+            Assert.Equal(2, n);
+            var lefts = slide.Shapes.Cast<Shape>().Select(s => s.Left).OrderBy(x => x).ToArray();
+            Assert.Equal(new[] { 100f, 140f, 180f }, lefts);
+        }
+
+        [Fact]
+        public void AlongLine_FivePlaces_EndsOnThePathEnds()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            var line = slide.Shapes.AddLine(100, 300, 500, 300);
+            var box = Kit.Box(slide, 50, 50, 20);
+            Kit.Select(slide, line, box);
+
+            int n = Shape3DArrayExtendedService.CreateAlongLine(app,
+                new PathDistributionOptions { Count = 5, GroupAfter = false }, groupAfter: false);
+
+            Assert.Equal(5, n);
+            var centers = slide.Shapes.Cast<Shape>().Where(s => s.Type != MsoShapeType.msoLine)
+                .Select(s => s.Left + s.Width / 2).OrderBy(x => x).ToArray();
+            Assert.Equal(5, centers.Length);
+            Assert.Equal(100f, centers[0], 0);
+            Assert.Equal(500f, centers[4], 0);
+        }
+
+        [Fact]
+        public void Orbit_FourCopiesAroundZ_SitOneRadiusFromTheCentre()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            Kit.Box(slide, 200, 200, 20).Select();
+
+            int n = Shape3DArrayExtendedService.CreateOrbit(app,
+                new OrbitDistributionOptions { Axis = Shape3DArrayExtendedService.OrbitAxis.Z, Count = 4, RadiusPt = 60 });
+
+            Assert.Equal(4, n);
+            var group = Assert.Single(slide.Shapes.Cast<Shape>());
+            foreach (Shape s in group.GroupItems)
+            {
+                float dx = s.Left + s.Width / 2 - 210, dy = s.Top + s.Height / 2 - 210;
+                Assert.Equal(60f, (float)Math.Sqrt(dx * dx + dy * dy), 0);
+            }
+        }
+
+        [Fact]
+        public void Progressive_TwoSelectedFilledToFour_CopiesTouchWithTheGap()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            var a = Kit.Box(slide, 100, 200, 20);
+            var b = Kit.Box(slide, 130, 200, 20);
+            Kit.Select(slide, a, b);
+
+            int n = Shape3DArrayExtendedService.CreateProgressive(app,
+                new ProgressiveDistributionOptions { Count = 4, StepXPt = 5, StepYPt = 0, StepZPt = 0, GroupAfter = false });
+
+            Assert.Equal(2, n);
+            var lefts = slide.Shapes.Cast<Shape>().Select(s => s.Left).OrderBy(x => x).ToArray();
+            Assert.Equal(4, lefts.Length);
+            Assert.Equal(new[] { 100f, 125f, 150f, 175f }, lefts);
+        }
+
+        [Fact]
+        public void Sphere_BoundToHub_PlacesCountSpikesOnTheHub()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            var hub = Kit.Ball(slide, 300, 200, 120);
+            var spike = Kit.Box(slide, 50, 50, 10);
+            spike.Height = 40;
+            Kit.Select(slide, spike, hub);
+
+            int n = SphereDistributionService.CreateFromOptions(app,
+                new SphereDistributionOptions { Count = 6, RadiusPt = 60, BindHub = true, Mode = SphereDistributionMode.Copy });
+
+            Assert.Equal(6, n);
+            Assert.Equal(7, slide.Shapes.Count);
+        }
+
+        [Fact]
+        public void ReferenceSphere_SurfaceMode_PlacesCountCopies()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            var reference = Kit.Ball(slide, 300, 200, 120);
+            var template = Kit.Box(slide, 50, 50, 10);
+            var options = new EVNERIA.Services.Shape3D.Mesh.MeshDistributionOptions
+            {
+                SlideId = slide.SlideID,
+                ReferenceShapeId = reference.Id,
+                TemplateShapeIds = { template.Id },
+                Count = 8,
+                GroupAfter = false
+            };
+
+            int n = Shape3DMeshDistributionService.CreateFromOptions(app, options);
+
+            Assert.Equal(8, n);
+        }
+
+        [Fact]
+        public void SpikeNormalDebug_CopiesTemplateAroundTheHub()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            var hub = Kit.Ball(slide, 300, 200, 100);
+            var spike = Kit.Box(slide, 50, 50, 10);
+            spike.Height = 30;
+
+            int n = SpikeNormalOrientDebugService.Run(app, new SpikeNormalOrientDebugService.Options
+            {
+                TemplateShapeId = spike.Id,
+                HubShapeId = hub.Id,
+                SlideId = slide.SlideID,
+                Count = 5
+            });
+
+            Assert.Equal(5, n);
+        }
+    }
+}

@@ -1,0 +1,168 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using EVNERIA.Services;
+using EVNERIA.Services.Shape3D;
+using EVNERIA.UI;
+using Microsoft.Office.Core;
+using Microsoft.Office.Interop.PowerPoint;
+using Xunit;
+using Shape = Microsoft.Office.Interop.PowerPoint.Shape;
+
+namespace EVNERIA.Tests.Shape3DArrays
+{
+    /// <summary>Animation export, volume select, lathe, sweep and scissor jobs on the stand-in slide.</summary>
+    [Collection("Shape3DArrays")]
+    public class ShapeJobTests
+    {
+        [Fact]
+        public void RotationExport_FourFrames_WritesPngsAndSlides()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            Kit.Box(slide, 200, 150, 60).Select();
+            string folder = Path.Combine(Path.GetTempPath(), "s3a_rot_" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                var r = Shape3DRotationExportService.Run(app, new Shape3DRotationExportOptions
+                {
+                    Axis = RotationAxis.Y, TotalAngleDeg = 360, FrameCount = 4,
+                    CreateSlides = true, ExportPngSequence = true
+                }, folder, null, null);
+
+                Assert.Equal(4, r.SlideCount);
+                Assert.Equal(new[] { "rot_001.png", "rot_002.png", "rot_003.png", "rot_004.png" },
+                    Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(x => x));
+                var pres = app.ActivePresentation;
+                Assert.Equal(4, pres.Slides.Count);
+                Assert.Equal(270f, pres.Slides[4].Shapes[1].ThreeD.RotationY, 1);
+            }
+            finally { if (Directory.Exists(folder)) Directory.Delete(folder, true); }
+        }
+
+        [Fact]
+        public void SpikeGrowth_Appear_TwoPerFrame_WritesOneFramePerStep()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            var hub = Kit.Ball(slide, 300, 200, 120);
+            var spike = Kit.Box(slide, 50, 50, 10);
+            spike.Height = 40;
+            Kit.Select(slide, spike, hub);
+            SphereDistributionService.CreateFromOptions(app,
+                new SphereDistributionOptions { Count = 6, RadiusPt = 60, BindHub = true, Mode = SphereDistributionMode.Copy });
+            hub.Select();
+            string folder = Path.Combine(Path.GetTempPath(), "s3a_spk_" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                var r = SphereSpikeGrowthExportService.Run(app, new SphereSpikeGrowthExportOptions
+                {
+                    Mode = SphereSpikeGrowthMode.Appear, SpikesPerFrame = 2, StartFromEmpty = true,
+                    CreateSlides = false, ExportPngSequence = true
+                }, folder, null, null);
+
+                Assert.Equal(6, r.SpikeCount);
+                Assert.Equal(4, r.FrameCount);
+                Assert.Equal(4, Directory.GetFiles(folder, "*.png").Length);
+            }
+            finally { if (Directory.Exists(folder)) Directory.Delete(folder, true); }
+        }
+
+        [Fact]
+        public void VolumeSelect_DefaultSphere_SelectsTheCoreOfTheGrid()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            var grid = (from y in Enumerable.Range(0, 3) from x in Enumerable.Range(0, 3)
+                        select Kit.Box(slide, 100 + x * 100, 100 + y * 100, 20)).ToArray();
+            Kit.Select(slide, grid);
+
+            using (var form = new VolumeSelectionForm(app))
+            {
+                form.Show();
+                Kit.Find<Button>(form, "选择").PerformClick();
+                form.Close();
+            }
+
+            var picked = app.ActiveWindow.Selection.ShapeRange.Cast<Shape>().Select(s => s.Name).ToArray();
+            Assert.Equal(new[] { grid[4].Name }, picked);
+        }
+
+        [Fact]
+        public void Lathe_SinPreset_BuildsAGroupOfRings()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+
+            int n = Shape3DGeneratorService.InsertLathe(app, 480, 270);
+
+            Assert.True(n > 2);
+            var group = Assert.Single(slide.Shapes.Cast<Shape>());
+            Assert.Equal(MsoShapeType.msoGroup, group.Type);
+            Assert.Equal(480f, group.Left + group.Width / 2, 0);
+        }
+
+        [Fact]
+        public void CurveLathe_OpenProfileAndAxis_RevolvesIntoRings()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            var fb = slide.Shapes.BuildFreeform(MsoEditingType.msoEditingAuto, 300, 100);
+            fb.AddNodes(MsoSegmentType.msoSegmentLine, MsoEditingType.msoEditingAuto, 360, 160);
+            fb.AddNodes(MsoSegmentType.msoSegmentLine, MsoEditingType.msoEditingAuto, 340, 260);
+            var profile = fb.ConvertToShape();
+            profile.Fill.Visible = MsoTriState.msoFalse;
+            var axis = slide.Shapes.AddLine(300, 80, 300, 280);
+            Kit.Select(slide, profile, axis);
+            var user = new LatheRevolveMeasureOptions();
+
+            int n = CurveGeneratorService.LatheFromSelection(app, user.ToRevolveOptions(), user);
+
+            Assert.True(n > 2);
+            Assert.Contains(slide.Shapes.Cast<Shape>(), s => s.Type == MsoShapeType.msoGroup);
+        }
+
+        [Fact]
+        public void CurveSweep_RodOnly_TurnsThePathIntoA3DRod()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            var fb = slide.Shapes.BuildFreeform(MsoEditingType.msoEditingAuto, 100, 100);
+            fb.AddNodes(MsoSegmentType.msoSegmentLine, MsoEditingType.msoEditingAuto, 200, 180);
+            fb.AddNodes(MsoSegmentType.msoSegmentLine, MsoEditingType.msoEditingAuto, 320, 120);
+            var path = fb.ConvertToShape();
+            path.Fill.Visible = MsoTriState.msoFalse;
+            path.Select();
+
+            int n = CurveGeneratorService.SweepRodFromSelection(app, 6f);
+
+            Assert.Equal(1, n);
+            var rod = slide.Shapes.Cast<Shape>().Last();
+            Assert.Equal(MsoTriState.msoTrue, rod.ThreeD.Visible);
+        }
+
+        [Fact]
+        public void LineScissor_CutAtTheMarker_SplitsTheLine()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            var line = slide.Shapes.AddLine(100, 200, 400, 200);
+            line.Select();
+            try
+            {
+                LineScissorSession.Activate(app);
+                var marker = slide.Shapes.Cast<Shape>().Single(s => s.Tags["EVNERIA_LINE_SCISSOR_MARK"] != "");
+                marker.Left = 250 - marker.Width / 2;
+                marker.Top = 200 - marker.Height / 2;
+                line.Select();
+
+                Assert.True(LineScissorSession.TryExecuteCutCommand(app));
+            }
+            finally { LineScissorSession.Deactivate(app); }
+
+            var lines = slide.Shapes.Cast<Shape>().Where(s => s.Tags["EVNERIA_LINE_SCISSOR_MARK"] == "").ToList();
+            Assert.Equal(2, lines.Count);
+        }
+    }
+}
