@@ -509,7 +509,7 @@ namespace EVNERIA
         {
             // The field is cleared before Close, so the Closed handler and any re-entrant call see
             // no workspace. Errors from Close are swallowed during shutdown.
-            UI.Wpf.WpsWorkspaceWindow window = _wpsWorkspace;
+            dynamic window = _wpsWorkspace;
             _wpsWorkspace = null;
             if (window == null)
             {

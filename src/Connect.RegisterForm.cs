@@ -850,7 +850,7 @@ namespace EVNERIA
             EVNERIA.Services.ColorScheme.ColorSchemeApplyMode mode = opt.ApplyMode;
             // 只对当前选中形状着色，不保存为默认。
             int n = EVNERIA.Services.ColorScheme.ColorSchemeApplier.ApplyToSelection(
-                Application, cols, persistDefault: false, mode: mode);
+                Application, cols, applyLine: false, mode: mode);
             // The message verb follows the apply mode so the count reads correctly.
             string verb = mode == EVNERIA.Services.ColorScheme.ColorSchemeApplyMode.HueShiftPreserveGradient
                 ? UiLanguageStore.UiText("旋色相", "hue-shifted")

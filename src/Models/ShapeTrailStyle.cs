@@ -3,8 +3,9 @@ using Microsoft.Office.Interop.PowerPoint;
 namespace EVNERIA.Models;
 
 /// <summary>
-/// GhostCopies is the only defined value, so it is the default 0.
+/// Values match the style combo's item order: 0 ghost copies, 1 comet blob.
 /// </summary>
 internal enum ShapeTrailStyle {
     GhostCopies,
+    CometBlob,
 }

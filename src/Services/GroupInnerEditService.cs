@@ -49,7 +49,7 @@ namespace EVNERIA.Services
             if (matched.Count == 0)
                 return 0;
 
-            SmartSelectionService.ApplySelectionToShapes(app, matched, preferChildShapeRange: true);
+            SmartSelectionService.ApplySelectionToShapes(app, matched);
             return matched.Count;
         }
 

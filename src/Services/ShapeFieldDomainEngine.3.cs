@@ -22,8 +22,8 @@ namespace EVNERIA.Services
                 dynamic dslide = slide;
                 var box = (Microsoft.Office.Interop.PowerPoint.Shape)dslide.Shapes.AddShape(1, layer.Left, layer.Top, boxW, boxH);
                 box.Name = namePrefix + "_半透明盒";
-                StyleVolumeGuideFill(box, rgb, isPreview: true);
-                ApplyVolumeGuideThreeD(box, boxZ, rgb, isPreview: true);
+                StyleVolumeGuideFill(box, rgb, true);
+                ApplyVolumeGuideThreeD(box, boxZ, rgb, true);
                 // Depth and z-order failures are swallowed so the label is still added.
                 try
                 {

@@ -80,7 +80,7 @@ namespace EVNERIA.Services
             public ShapeFieldDomainOptions Options { get; }
             public RuntimeLayer Primary { get; }
             public RuntimeLayer Secondary { get; }
-            public bool IsActive { get { return Options.Kind != RandomizeDomainFormulaKind.None; } }
+            public bool IsActive { get { return Options.Kind != RandomizeDomainKind.None; } }
             public bool IsVolume { get { return Primary.IsVolume || Secondary.IsVolume; } }
             public float CenterX { get { return Primary.CenterX; } }
             public float CenterY { get { return Primary.CenterY; } }

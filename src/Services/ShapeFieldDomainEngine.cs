@@ -52,7 +52,7 @@ namespace EVNERIA.Services
                 opt.Kind, minL, minT, maxR, maxB, minZ, maxZ, boxW, boxH, margin, opt, targets, fallbackSeed);
             // The secondary layer is built only when both a kind and a blend mode are set; its
             // seed is offset so the two noise fields differ.
-            RuntimeLayer secondary = opt.SecondaryKind == RandomizeDomainKind.None || opt.BlendMode == RandomizeDomainBlendMode.None
+            RuntimeLayer secondary = opt.SecondaryKind == RandomizeDomainKind.None || opt.BlendMode == DomainBlendMode.None
                 ? RuntimeLayer.Empty
                 : CreateLayer(opt.SecondaryKind, minL, minT, maxR, maxB, minZ, maxZ, boxW, boxH, margin, opt,
                     targets, fallbackSeed + 9176);
@@ -97,7 +97,7 @@ namespace EVNERIA.Services
                 string suffix = clearExisting ? "_P" : "_" + domain.Options.Kind.ToString();
                 DrawLayerGuide(slide, domain.Primary, GuideTag + suffix, 0xC0504D);
                 if (domain.Secondary.Kind != RandomizeDomainKind.None
-                    && domain.Options.BlendMode != RandomizeDomainBlendMode.None)
+                    && domain.Options.BlendMode != DomainBlendMode.None)
                 {
                     DrawLayerGuide(slide, domain.Secondary, GuideTag + suffix + "S", 0x548235);
                 }

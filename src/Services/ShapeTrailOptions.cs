@@ -56,8 +56,7 @@ internal sealed class ShapeTrailOptions {
 
     /// <summary>归一化参数（截断不合法值）。</summary>
     public void Normalize() {
-        // Range check admits 1 though no member has that value; anything outside 0-1 resets to
-        // GhostCopies.
+        // Anything outside 0-1 resets to GhostCopies.
         if ((int)Style < 0 || (int)Style > 1) {
             Style = ShapeTrailStyle.GhostCopies;
         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using EVNERIA.Models;
 using EVNERIA.Services.Shape3D;
 using EVNERIA.UI;
 using Office = Microsoft.Office.Interop;

@@ -16,8 +16,8 @@ namespace EVNERIA.Services
         private const int MsoTriStateTrue  = -1;
         private const int MsoTriStateFalse = 0;
 
-        private const int MsoMergeUnion    = 0;
-        private const int MsoMergeFragment = 2;
+        private const int MsoMergeUnion    = 1;
+        private const int MsoMergeFragment = 5;
 
         private const int MsoEditingAuto = 1;
         private const int MsoSegmentLine = 0;

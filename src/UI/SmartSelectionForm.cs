@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
  using EVNERIA.Services;
+using Application = Microsoft.Office.Interop.PowerPoint.Application;
 
 namespace EVNERIA.UI
 {

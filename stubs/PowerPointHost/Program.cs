@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -22,6 +23,7 @@ namespace PowerPointHost
             try { File.Delete(HostLog.FilePath); } catch (IOException) { }
             HostLog.Write("PowerPointHost " + string.Join(" ", args));
             Application.EnableVisualStyles();
+            LoadOpenCvBesideGdiPlus();
             Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
             Application.ThreadException += (s, e) => HostLog.Error("UI thread", e.Exception);
             AppDomain.CurrentDomain.UnhandledException += (s, e) => HostLog.Error("unhandled", e.ExceptionObject as Exception ?? new Exception("" + e.ExceptionObject));
@@ -29,6 +31,20 @@ namespace PowerPointHost
             Application.Run(new HostForm(clicks, exitAfter));
             HostLog.Write("exit: " + HostLog.ErrorCount + " error(s) logged");
             return HostLog.ErrorCount == 0 ? 0 : 1;
+        }
+
+        [DllImport("libc.so.6")]
+        private static extern IntPtr dlopen(string path, int flags);
+
+        // Under Mono libgdiplus brings Debian's libjpeg; OpenCV, loaded after it with RTLD_DEEPBIND
+        // (RTLD_LAZY | 8), keeps binding its own JPEG code instead of crashing in the other one.
+        private static void LoadOpenCvBesideGdiPlus()
+        {
+            var lib = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libOpenCvSharpExtern.so");
+            if (Environment.OSVersion.Platform != PlatformID.Unix || !File.Exists(lib))
+                return;
+            using (new System.Drawing.Bitmap(1, 1)) { }
+            dlopen(lib, 1 | 8);
         }
     }
 }

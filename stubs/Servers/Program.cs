@@ -16,6 +16,7 @@ namespace EVNERIA.StandInServers
                 ["site"] = args => new SiteServer(args),
                 ["journals"] = args => new JournalLibraryServer(args),
                 ["pubchem"] = a => new PubChemServer(PubChemServer.FolderFrom(a)),
+                ["ai"] = _ => new AiChatServer(),
             };
 
         public static void Main(string[] args)

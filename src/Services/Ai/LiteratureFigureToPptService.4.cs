@@ -38,10 +38,10 @@ namespace EVNERIA.Services.Ai
                 {
                     dynamic shapes = slideDyn.Shapes;
                     // 1 = msoEditingCorner；AddNodes 的 0 = msoSegmentLine
-                    var psh = shapes.BuildFreeform(1, pts[0].x, pts[0].y);
+                    var psh = shapes.BuildFreeform(1, pts[0].X, pts[0].Y);
                     for (int i = 1; i < pts.Count; i++)
                     {
-                        psh.AddNodes(0, 1, pts[i].x, pts[i].y);
+                        psh.AddNodes(0, 1, pts[i].X, pts[i].Y);
                     }
                     Microsoft.Office.Interop.PowerPoint.Shape sh;
                     sh = (Microsoft.Office.Interop.PowerPoint.Shape)psh.ConvertToShape();

@@ -49,7 +49,7 @@ namespace EVNERIA.Services.ColorScheme
 
     internal enum ColorSchemeColormapSpacing
     {
-        Equidistant,
+        Equal,
         Weighted,
     }
 

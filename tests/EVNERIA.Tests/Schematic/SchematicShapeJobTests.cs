@@ -83,30 +83,17 @@ namespace EVNERIA.Tests.Schematic
         }
 
         [Fact]
-        public void ModuleFrame_AddsChosenNumberOfCardsInARow()
-        {
-            var app = TestSlide.NewApp();
-            using (new ModalAnswerer(f =>
-            {
-                SchematicTestKit.All<NumericUpDown>(f)[0].Value = 4;
-                SchematicTestKit.All<CheckBox>(f).Single(c => c.Text == "插入后组合").Checked = false;
-            }))
-                SchematicModuleFrameService.RunWithDialog(app);
-
-            var cards = SchematicTestKit.Shapes(TestSlide.Of(app)).Where(s => s.Type == MsoShapeType.msoAutoShape).ToList();
-            Assert.Equal(4, cards.Count);
-            Assert.Single(cards.Select(c => Math.Round(c.Top)).Distinct());
-        }
-
-        [Fact]
         public void Legend_AddsASwatchPerSelectedFill()
         {
-            var (app, slide, _, _) = TwoBoxes();
+            var (app, slide, a, b) = TwoBoxes();
+            a.Line.Visible = b.Line.Visible = MsoTriState.msoFalse;
             using (new ModalAnswerer())
                 SchematicLegendService.RunWithDialog(app);
 
-            var swatches = SchematicTestKit.Shapes(slide).Skip(2).Where(s => s.Type == MsoShapeType.msoAutoShape).ToList();
-            Assert.Equal(new[] { 0x3050C0, 0x30A040 }, swatches.Select(s => s.Fill.ForeColor.RGB).Take(2));
+            var added = SchematicTestKit.Shapes(slide).Skip(2)
+                .SelectMany(s => s.Type == MsoShapeType.msoGroup ? s.GroupItems.Cast<Shape>() : new[] { s });
+            var swatches = added.Where(s => s.Tags[SchematicLegendService.TagLegend] == "swatch").ToList();
+            Assert.Equal(new[] { 0x3050C0, 0x30A040 }, swatches.Select(s => s.Fill.ForeColor.RGB));
         }
 
         [Fact]
@@ -157,6 +144,50 @@ namespace EVNERIA.Tests.Schematic
             Assert.Equal(a.Left + a.Width / 2, line.Left, 1);
             Assert.Equal(b.Left + b.Width / 2, line.Left + line.Width, 1);
             Assert.Equal(a.Top, line.Top, 1);
+        }
+
+        /// <summary>The arrow list of the connector dialog is cast to the arrow style, so its item order is the style's.</summary>
+        [Theory]
+        [InlineData(0, MsoArrowheadStyle.msoArrowheadNone, MsoArrowheadStyle.msoArrowheadNone)]
+        [InlineData(1, MsoArrowheadStyle.msoArrowheadNone, MsoArrowheadStyle.msoArrowheadTriangle)]
+        [InlineData(2, MsoArrowheadStyle.msoArrowheadNone, MsoArrowheadStyle.msoArrowheadStealth)]
+        [InlineData(3, MsoArrowheadStyle.msoArrowheadTriangle, MsoArrowheadStyle.msoArrowheadTriangle)]
+        public void Connector_ArrowChoice_GivesThoseHeads(int item, MsoArrowheadStyle begin, MsoArrowheadStyle end)
+        {
+            var (app, slide, _, _) = TwoBoxes();
+            using (new ModalAnswerer(f =>
+            {
+                var style = SchematicFormKit.Field<ComboBox>(f, "_cbStyle");
+                style.SelectedIndex = style.Items.Count - 1;
+                SchematicFormKit.Field<ComboBox>(f, "_cbArrow").SelectedIndex = item;
+            }))
+                SchematicConnectorService.RunWithDialog(app);
+
+            var line = SchematicTestKit.Shapes(slide)[2].Line;
+            Assert.Equal(begin, line.BeginArrowheadStyle);
+            Assert.Equal(end, line.EndArrowheadStyle);
+        }
+
+        /// <summary>The layout list of the module frame dialog is cast to the layout: row, column, then grid.</summary>
+        [Theory]
+        [InlineData(0, 1, 4)]
+        [InlineData(1, 4, 1)]
+        [InlineData(2, 2, 2)]
+        public void ModuleFrame_LayoutChoice_GivesRowsAndColumns(int item, int rows, int cols)
+        {
+            var app = TestSlide.NewApp();
+            using (new ModalAnswerer(f =>
+            {
+                SchematicTestKit.All<NumericUpDown>(f)[0].Value = 4;
+                SchematicFormKit.Field<ComboBox>(f, "_cbLayout").SelectedIndex = item;
+                SchematicFormKit.Field<NumericUpDown>(f, "_numCols").Value = 2;
+                SchematicFormKit.Field<CheckBox>(f, "_chkGroup").Checked = false;
+            }))
+                SchematicModuleFrameService.RunWithDialog(app);
+
+            var cards = SchematicTestKit.Shapes(TestSlide.Of(app)).Where(s => s.Type == MsoShapeType.msoAutoShape).ToList();
+            Assert.Equal(rows, cards.Select(c => Math.Round(c.Top)).Distinct().Count());
+            Assert.Equal(cols, cards.Select(c => Math.Round(c.Left)).Distinct().Count());
         }
 
         [Fact]

@@ -261,13 +261,13 @@ namespace EVNERIA.Tests.Shell
         }
 
         [Theory]
-        [InlineData(FloatingSelectionCategory.SinglePicture, null, true)]
-        [InlineData(FloatingSelectionCategory.SinglePicture, (int)PinnedFloatingVisibleContexts.MultiPictures, false)]
-        [InlineData(FloatingSelectionCategory.MultiThreeD, (int)(PinnedFloatingVisibleContexts.MultiThreeD | PinnedFloatingVisibleContexts.Mixed), true)]
-        [InlineData(FloatingSelectionCategory.Unknown, 0, true)]
-        public void PinnedCommand_ShownOnlyInItsContexts(FloatingSelectionCategory category, int? visibleIn, bool shown)
+        [InlineData((int)FloatingSelectionCategory.SinglePicture, null, true)]
+        [InlineData((int)FloatingSelectionCategory.SinglePicture, (int)PinnedFloatingVisibleContexts.MultiPictures, false)]
+        [InlineData((int)FloatingSelectionCategory.MultiThreeD, (int)(PinnedFloatingVisibleContexts.MultiThreeD | PinnedFloatingVisibleContexts.Mixed), true)]
+        [InlineData((int)FloatingSelectionCategory.Unknown, 0, true)]
+        public void PinnedCommand_ShownOnlyInItsContexts(int category, int? visibleIn, bool shown)
         {
-            Assert.Equal(shown, new PinnedFloatingCommand { CmdId = "x", VisibleIn = visibleIn }.IsVisibleFor(category));
+            Assert.Equal(shown, new PinnedFloatingCommand { CmdId = "x", VisibleIn = visibleIn }.IsVisibleFor((FloatingSelectionCategory)category));
         }
 
         [Fact]

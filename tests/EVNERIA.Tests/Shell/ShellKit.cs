@@ -7,6 +7,7 @@ using System.Windows.Forms;
 using Microsoft.Office.Interop.PowerPoint;
 using NetOffice.OfficeApi;
 using NetOffice.Tools.Native;
+using Application = Microsoft.Office.Interop.PowerPoint.Application;
 using Timer = System.Windows.Forms.Timer;
 
 namespace EVNERIA.Tests.Shell
