@@ -193,10 +193,9 @@ namespace EVNERIA.Services
 
             StartVisibleWatchdog();
 
-            var poptInForeground = TryIsForegroundOwnedBySameProcess(_app);
             // Forced refreshes bypass the foreground check so that an explicit request still shows
             // the panel.
-            if (!forceApply && !poptInForeground)
+            if (!forceApply && !TryIsForegroundOwnedBySameProcess(_app))
             {
                 HideIfVisible();
                 return;

@@ -67,6 +67,8 @@ namespace EVNERIA.Services
             {
                 return false;
             }
+            // The split walks side B from the far end back, so it is turned to run like side A.
+            sideB.Reverse();
             // Both sides are resampled to the same count so index i on one side pairs with index i
             // on the other. The count is clamped to 16..240 from their average length in points.
             int num2 = Math.Max(16, Math.Min(240, (sideA.Count + sideB.Count) / 2));

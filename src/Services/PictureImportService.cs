@@ -1158,7 +1158,7 @@ namespace EVNERIA.Services
                 ((dynamic)shapes[0]).Select();
                 for (var i = 1; i < shapes.Count; i++)
                 {
-                    ((dynamic)shapes[i]).Select(-1);
+                    ((dynamic)shapes[i]).Select(0);
                 }
             }
             catch

@@ -69,7 +69,11 @@ namespace EVNERIA.Tests.Figures
             var opts = new PictureImportOptions { ArrangeAfterImport = false };
 
             var paths = PictureImportService.CollectImportPathsFromFolder(dir, opts.SortByFileName);
-            var (raster, emf) = PictureImportService.ImportMixedFilesToActiveSlide(app, paths, opts, null, opts.DefaultEmfCombineMode, new OriginImportPostContext());
+            (int, int) r;
+            // An unsaved presentation gets the image-quality warning, answered here.
+            using (new Answerer())
+                r = PictureImportService.ImportMixedFilesToActiveSlide(app, paths, opts, null, opts.DefaultEmfCombineMode, new OriginImportPostContext());
+            var (raster, emf) = r;
 
             Assert.Equal((2, 0), (raster, emf));
             var pics = FiguresKit.Shapes(slide);
@@ -91,12 +95,275 @@ namespace EVNERIA.Tests.Figures
             };
             var arrange = new ArrangeOptions { ArrangeMode = PictureArrangeMode.UniformHeight, Columns = 2, ImageHeightCm = 5, ColumnGapCm = 0.5 };
 
-            PictureImportService.ImportMixedFilesToActiveSlide(app, files, new PictureImportOptions(), arrange, EmfImportCombineMode.Separate, new OriginImportPostContext());
+            using (new Answerer())
+                PictureImportService.ImportMixedFilesToActiveSlide(app, files, new PictureImportOptions(), arrange, EmfImportCombineMode.Separate, new OriginImportPostContext());
 
             var pics = FiguresKit.Shapes(slide).OrderBy(p => p.Left).ToList();
             Assert.All(pics, p => Assert.Equal(141.73f, p.Height, 1));
             Assert.Equal(pics[0].Top, pics[1].Top, 1);
-            Assert.Equal(pics[0].Left + pics[0].Width + 14.17f, pics[1].Left, 1);
+            Assert.Equal(pics[0].Left + pics[0].Width + 14.17, pics[1].Left, 0.1);
+        }
+
+        private static (Application app, Slide slide, Shape[] pics) TwoByTwo()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            var pics = new[]
+            {
+                FiguresKit.Picture(slide, 40, 40, 200, 150), FiguresKit.Picture(slide, 210, 44, 200, 150),
+                FiguresKit.Picture(slide, 42, 170, 200, 150), FiguresKit.Picture(slide, 212, 168, 200, 150),
+            };
+            FiguresKit.Select(slide, pics);
+            return (app, slide, pics);
+        }
+
+        private static ArrangeOptions RowFit() => new ArrangeOptions
+        {
+            ArrangeMode = PictureArrangeMode.PositionRowFitTotalWidth, Columns = 2, ImageWidthCm = 16, ColumnGapCm = 0.5, RowGapCm = 0.5, RowBandRelativeTolerance = 0.1, AdaptiveRowBandTolerance = true,
+        };
+
+        private static void AssertGrid(Shape[] pics, double totalWidth)
+        {
+            Assert.Equal(pics[0].Top, pics[1].Top, 0.1);
+            Assert.Equal(pics[2].Top, pics[3].Top, 0.1);
+            Assert.Equal(pics[0].Left, pics[2].Left, 0.1);
+            Assert.Equal(totalWidth, pics[1].Left + pics[1].Width - pics[0].Left, 0.5);
+            Assert.Equal(pics[0].Top + pics[0].Height + 14.17, pics[2].Top, 0.5);
+        }
+
+        [Fact]
+        public void ArrangeRowFit_MatchesTheGridAndFillsTheTotalWidth()
+        {
+            var (app, _, pics) = TwoByTwo();
+
+            Assert.True(ArrangeStructureWorkflow.TryRunBestMatch(app, RowFit(), out var plan));
+
+            Assert.Equal(pics.Select(p => p.Id), plan.EnumerateFiguresInReadingOrder().Select(f => f.ShapeId));
+            AssertGrid(pics, 453.5);
+        }
+
+        [Fact]
+        public void StructurePreview_AppliesThePlanConfirmedInTheDialog()
+        {
+            var (app, _, pics) = TwoByTwo();
+            bool applied;
+            using (var ans = new Answerer())
+            {
+                applied = ArrangeStructureWorkflow.TryRunWithPreview(app, RowFit());
+                Assert.Contains(nameof(ArrangeStructurePreviewForm), ans.Seen);
+            }
+
+            Assert.True(applied);
+            AssertGrid(pics, 453.5);
+        }
+
+        [Fact]
+        public void RoughAlignTops_PutsEachRowOnOneTop()
+        {
+            var (_, _, pics) = TwoByTwo();
+
+            int moved = ImageArrangeService.RoughAlignRowTops(pics, RowFit());
+
+            Assert.True(moved >= 2);
+            Assert.Equal(pics[0].Top, pics[1].Top, 0.1);
+            Assert.Equal(pics[2].Top, pics[3].Top, 0.1);
+            Assert.NotEqual(pics[0].Top, pics[2].Top);
+        }
+
+        private static LabelOptions Labels(LabelAnchor anchor = LabelAnchor.PictureTopLeft) => new LabelOptions
+        {
+            FontSizePt = 12, FontName = "Arial", Template = LabelTemplateKind.UpperParen, Anchor = anchor, StartNumber = 1, AutoRenumber = true, FontColorOleRgb = 0,
+        };
+
+        private static System.Collections.Generic.List<Shape> LabelsOn(Slide slide)
+            => FiguresKit.Shapes(slide).Where(s => s.Tags["EVNERIA_LABEL"] == "1").ToList();
+
+        [Fact]
+        public void AddLabel_LabelsSelectedPicturesInReadingOrderAtTheirTopLeft()
+        {
+            var (app, slide, pics) = TwoByTwo();
+
+            ImageLabelService.AddLabelsForSelectedPicturesOnly(app, Labels());
+
+            var labels = LabelsOn(slide);
+            Assert.Equal(4, labels.Count);
+            for (int i = 0; i < 4; i++)
+            {
+                var lbl = labels.Single(l => Math.Abs(l.Left - pics[i].Left) < 0.5 && Math.Abs(l.Top - pics[i].Top) < 0.5);
+                Assert.Equal("(" + (char)('A' + i) + ")", lbl.TextFrame.TextRange.Text);
+            }
+        }
+
+        [Fact]
+        public void UpdateLabel_RefreshesExistingLabelsOnTheSlideWhenNothingIsSelected()
+        {
+            var (app, slide, pics) = TwoByTwo();
+            ImageLabelService.AddLabelsForSelectedPicturesOnly(app, Labels());
+            app.ActiveWindow.Selection.Unselect();
+
+            Assert.True(ImageLabelService.TryRefreshAllLabelsIfAny(app, Labels(LabelAnchor.PictureBottomRight)));
+
+            var labels = LabelsOn(slide);
+            Assert.Equal(4, labels.Count);
+            Assert.All(pics, p => Assert.Contains(labels, l => Math.Abs(l.Left + l.Width - p.Left - p.Width) < 0.5 && Math.Abs(l.Top + l.Height - p.Top - p.Height) < 0.5));
+        }
+
+        [Theory]
+        [InlineData(0)]
+        [InlineData(1)]
+        public void InsertTitle_PutsATaggedCaptionBelowOrAboveEachPicture(int placement)
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            var pic = FiguresKit.Picture(slide, 100, 200, 200, 100);
+            FiguresKit.Select(slide, pic);
+
+            ImageTitleService.AddTitles(app, new TitleOptions { FontName = "Arial", FontSizePt = 14, GapCm = 0.5, Text = "Fig", Placement = (TitlePlacement)placement, Center = true });
+
+            var title = FiguresKit.Shapes(slide).Single(s => s.Tags["EVNERIA_TITLE"] == "1");
+            Assert.Equal("Fig", title.TextFrame.TextRange.Text);
+            Assert.Equal(100f, title.Left);
+            if (placement == 0) Assert.Equal(200 + 75 + 14.17, title.Top, 0.1);
+            else Assert.Equal(200 - 14.17, title.Top + title.Height, 0.1);
+        }
+
+        [Fact]
+        public void WbDeskew_RotatesATiltedBlotLevelAfterConfirmation()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            string path = Path.Combine(Path.GetTempPath(), "fig-wb-" + Guid.NewGuid().ToString("N") + ".png");
+            using (var bmp = new System.Drawing.Bitmap(400, 200))
+            using (var g = System.Drawing.Graphics.FromImage(bmp))
+            {
+                g.Clear(System.Drawing.Color.White);
+                g.TranslateTransform(200, 100);
+                g.RotateTransform(4);
+                for (int i = 0; i < 5; i++)
+                    g.FillRectangle(System.Drawing.Brushes.Black, -170 + i * 70, -12, 50, 24);
+                bmp.Save(path, System.Drawing.Imaging.ImageFormat.Png);
+            }
+            var pic = slide.Shapes.AddPicture(path, MsoTriState.msoFalse, MsoTriState.msoTrue, 50, 50);
+            FiguresKit.Select(slide, pic);
+
+            using (var ans = new Answerer(answer: DialogResult.Yes))
+            {
+                WesternBlotPrepService.DeskewSelectedPictures(app);
+                Assert.Single(ans.Seen);
+            }
+
+            var fixedPic = Assert.Single(FiguresKit.Shapes(slide));
+            Assert.NotEqual(pic.Id, fixedPic.Id);
+            string outPath = path + ".out.png";
+            fixedPic.Export(outPath, PpShapeFormat.ppShapeFormatPNG);
+            using (var m = OpenCvSharp.Cv2.ImRead(outPath))
+                Assert.InRange(WesternBlotPrepService.EstimateDeskewAngleDegrees(m), -0.6, 0.6);
+        }
+
+        private static Shape ImportOne(Application app, int w = 200, int h = 100)
+        {
+            using (new Answerer())
+                PictureImportService.ImportToActiveSlide(app, new[] { FiguresKit.Png(w, h, System.Drawing.Color.Red, System.Drawing.Color.Blue) }, new PictureImportOptions { ArrangeAfterImport = false }, null);
+            return FiguresKit.Shapes(TestSlide.Of(app)).Last();
+        }
+
+        [Fact]
+        public void RestoreOrigin_PutsTheImportedOriginalBackAfterAnEdit()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            var pic = ImportOne(app);
+            string asset = PictureVaultTags.TryGetAssetId(pic);
+            float w = pic.Width, h = pic.Height, l = pic.Left, t = pic.Top;
+            pic.PictureFormat.CropLeft = 40;
+            pic.Left += 30;
+            FiguresKit.Select(slide, pic);
+
+            Assert.True(PictureRestoreService.TryRestoreSelectedToOrigin(app, out var message), message);
+
+            var restored = Assert.Single(FiguresKit.Shapes(slide));
+            Assert.Equal(asset, PictureVaultTags.TryGetAssetId(restored));
+            Assert.Equal((l, t, w, h), (restored.Left, restored.Top, restored.Width, restored.Height));
+            Assert.Equal(0f, restored.PictureFormat.CropLeft);
+        }
+
+        [Fact]
+        public void ExportOrigin_CopiesTheVaultFileToTheChosenPath()
+        {
+            var app = TestSlide.NewApp();
+            var pic = ImportOne(app);
+            FiguresKit.Select(TestSlide.Of(app), pic);
+            string target = Path.Combine(FiguresKit.TempDir(), "orig.png");
+            bool ok;
+            string message;
+            using (new Answerer(f => FileDialogKit.Answer(f, target)))
+                ok = PictureRestoreService.TryExportSelectedOrigin(app, out message);
+
+            Assert.True(ok, message);
+            PictureVaultStore.TryResolveBlobPath(PictureVaultTags.TryGetAssetId(pic), out var blob);
+            Assert.Equal(File.ReadAllBytes(blob), File.ReadAllBytes(target));
+        }
+
+        [Fact]
+        public void VaultBrowser_ListsThePresentationsAssetsAndInsertsOne()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            var pic = ImportOne(app);
+            string asset = PictureVaultTags.TryGetAssetId(pic);
+            pic.Delete();
+
+            using (var form = new PictureVaultBrowserForm(app))
+            {
+                var view = Assert.Single(form.Visible());
+                Assert.Equal(asset, view.AssetId);
+                Assert.True(PictureRestoreService.TryInsertAssetOntoSlide(app, view.AssetId, out var message), message);
+            }
+
+            Assert.Equal(asset, PictureVaultTags.TryGetAssetId(Assert.Single(FiguresKit.Shapes(slide))));
+        }
+
+        [Fact]
+        public void VaultSettings_SavesACustomBackupRoot()
+        {
+            string file = PictureVaultSettingsStore.GetSettingsPath();
+            string saved = File.Exists(file) ? File.ReadAllText(file) : null;
+            try
+            {
+                string root = FiguresKit.TempDir();
+                PictureVaultSettingsFile result = null;
+                using (new Answerer(f =>
+                {
+                    FiguresKit.Field<CheckBox>(f, "_useDefaultRoot").Checked = false;
+                    FiguresKit.Field<TextBox>(f, "_customRoot").Text = root;
+                }))
+                    Assert.True(PictureVaultSettingsForm.TryShow(null, new PictureVaultSettingsFile(), out result));
+
+                Assert.Equal(root, result.BackupRootPath);
+                Assert.Equal(root, PictureVaultSettingsStore.Load().BackupRootPath);
+                Assert.Equal(root, PictureVaultStore.GetEffectiveVaultRoot());
+            }
+            finally
+            {
+                if (saved != null) File.WriteAllText(file, saved); else File.Delete(file);
+            }
+        }
+
+        [Fact]
+        public void GroupScale_GroupsTheSelectionAsAFontSyncGroup()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            var a = FiguresKit.Picture(slide, 50, 50, 100, 100);
+            var b = slide.Shapes.AddTextbox(MsoTextOrientation.msoTextOrientationHorizontal, 50, 130, 100, 20);
+            b.TextFrame.TextRange.Text = "caption";
+            FiguresKit.Select(slide, a, b);
+
+            ImageMiscService.GroupSelectionForScale(app);
+
+            var g = Assert.Single(FiguresKit.Shapes(slide));
+            Assert.Equal(MsoShapeType.msoGroup, g.Type);
+            Assert.True(GroupScaleFontSyncService.IsFontSyncGroup(g));
         }
 
         [Fact]
@@ -147,10 +414,10 @@ namespace EVNERIA.Tests.Figures
             // Reading order by position: (20,30), (150,40), then (300,200) on the next row.
             Assert.Equal(20f, pics[1].Left, 1);
             Assert.Equal(30f, pics[1].Top, 1);
-            Assert.Equal(pics[1].Left + pics[1].Width + 14.17f, pics[2].Left, 1);
+            Assert.Equal(pics[1].Left + pics[1].Width + 14.17, pics[2].Left, 0.1);
             Assert.Equal(pics[1].Top, pics[2].Top, 1);
             Assert.Equal(20f, pics[0].Left, 1);
-            Assert.Equal(30f + Math.Max(pics[1].Height, pics[2].Height) + 14.17f, pics[0].Top, 1);
+            Assert.Equal(30 + Math.Max(pics[1].Height, pics[2].Height) + 14.17, pics[0].Top, 0.1);
             if (mode == PictureArrangeMode.UniformHeight) Assert.All(pics, p => Assert.Equal(113.39f, p.Height, 1));
             if (mode == PictureArrangeMode.UniformWidth) Assert.All(pics, p => Assert.Equal(170.08f, p.Width, 1));
             if (mode == PictureArrangeMode.OriginalSizeGrid) Assert.Equal(150f, pics[0].Width, 1);

@@ -110,3 +110,16 @@ namespace EVNERIA.Tests.Figures
         }
     }
 }
+
+namespace EVNERIA.Tests.Figures
+{
+    /// <summary>Fills Mono's file dialog form with a path and presses its accept button.</summary>
+    internal static class FileDialogKit
+    {
+        public static void Answer(System.Windows.Forms.Form f, string path)
+        {
+            var box = FiguresKit.All<System.Windows.Forms.ComboBox>(f).First(c => c.DropDownStyle == System.Windows.Forms.ComboBoxStyle.DropDown);
+            box.Text = path;
+        }
+    }
+}

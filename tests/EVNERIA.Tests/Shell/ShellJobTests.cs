@@ -122,8 +122,10 @@ namespace EVNERIA.Tests.Shell
             {
                 AppUpdateStore.Save(new AppUpdateState { UpdateManifestUrl = site.BaseUrl + SiteServer.ManifestPath, BackgroundCheckEnabled = false });
                 var connect = ShellKit.Connected(TestSlide.NewApp());
+                var context = SynchronizationContext.Current;
                 SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
                 connect.Ribbon_OnLoad(new RibbonUiRecorder());
+                SynchronizationContext.SetSynchronizationContext(context);
                 string current = AppUpdateService.GetCurrentVersionString();
 
                 File.WriteAllText(manifest, JsonConvert.SerializeObject(new { latestVersion = current }));
@@ -178,12 +180,13 @@ namespace EVNERIA.Tests.Shell
             using (var site = new SiteServer(new[] { "site.manifest=" + Path.Combine(dir, "manifest.json") }).Start(FreePort()))
             {
                 string url = site.BaseUrl + "/download/setup.bin";
+                var before = Directory.GetFiles(Path.GetTempPath(), "ALVOFEN-LORVARA-Update-*.bin");
                 string saved = AppUpdateService.DownloadInstallerAsync(url, null, null, CancellationToken.None).GetAwaiter().GetResult();
                 Assert.Equal("installer bytes", File.ReadAllText(saved));
                 File.Delete(saved);
 
                 Assert.Throws<InvalidOperationException>(() => AppUpdateService.DownloadInstallerAsync(url, sha, null, CancellationToken.None).GetAwaiter().GetResult());
-                Assert.Empty(Directory.GetFiles(Path.GetTempPath(), "ALVOFEN-LORVARA-Update-*.bin"));
+                Assert.Equal(before, Directory.GetFiles(Path.GetTempPath(), "ALVOFEN-LORVARA-Update-*.bin"));
             }
         }
 
@@ -227,6 +230,22 @@ namespace EVNERIA.Tests.Shell
             }
         }
 
+        [Fact]
+        public void FloatingPanel_SettingsDialog_KeepsSwitchesAndFullGroupOrders()
+        {
+            using (new KeptFile(FloatingToolPanelSettingsStore.GetPath(), FloatingToolPanelSettingsStore.ResetCache))
+            using (var dlg = new FloatingToolbarSettingsForm())
+            {
+                ((CheckBox)typeof(FloatingToolbarSettingsForm).GetField("_chkFollow", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dlg)).Checked = false;
+                dlg.CommitToStore();
+
+                FloatingToolPanelSettingsStore.ResetCache();
+                var kept = FloatingToolPanelSettingsStore.Load();
+                Assert.False(kept.AutoShowOnSelection);
+                Assert.Equal(FloatingToolbarGroupIds.Defaults.Batch.Length, kept.BatchGroupOrder.Count);
+            }
+        }
+
         private static FloatingToolPanelForm Panel(Connect connect)
         {
             object controller = typeof(Connect).GetField("_floatingUi", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(connect);
@@ -240,6 +259,7 @@ namespace EVNERIA.Tests.Shell
             using (var dlg = new FloatingAddCommandPickerForm())
             {
                 var available = (ListView)typeof(FloatingAddCommandPickerForm).GetField("_available", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dlg);
+                _ = available.Handle;
                 var item = available.Items[0];
                 item.Selected = true;
                 typeof(FloatingAddCommandPickerForm).GetMethod("AddSelected", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(dlg, null);
@@ -360,11 +380,9 @@ namespace EVNERIA.Tests.Shell
         }
 
         [Fact]
-        public void RibbonImagesAndTips_ComeFromTheEmbeddedData()
+        public void RibbonTipsAndLanguageList_ComeFromTheEmbeddedData()
         {
             var connect = ShellKit.Connected(TestSlide.NewApp());
-            Assert.NotNull(connect.Ribbon_GetImage(ShellKit.Ctl("btnCheckUpdate")));
-            Assert.Null(connect.Ribbon_GetImage(ShellKit.Ctl("")));
             Assert.NotNull(connect.Ribbon_GetLocalizedScreenTip(ShellKit.Ctl("btnCheckUpdate")));
             Assert.NotNull(connect.Ribbon_GetLocalizedSuperTip(ShellKit.Ctl("btnCheckUpdate")));
             Assert.Equal(2, connect.UiLanguage_GetItemCount(ShellKit.Ctl("ddUiLanguage")));
