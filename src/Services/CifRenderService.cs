@@ -73,7 +73,7 @@ namespace EVNERIA.Services
         }
 
         /// <summary>Renders the viewport at width × height pixels, over the background colour unless it is transparent.</summary>
-        internal static BitmapSource RenderViewport(Viewport3D viewport, int width, int height, CifRenderOptions options)
+        internal static BitmapSource RenderViewport(Visual viewport, int width, int height, CifRenderOptions options)
         {
             if (viewport == null)
                 throw new ArgumentNullException(nameof(viewport));

@@ -11,7 +11,8 @@ namespace Microsoft.Office.Interop.PowerPoint
         public ColorFormat ForeColor => Part<ColorFormat>();
         public ColorFormat BackColor => Part<ColorFormat>();
         public float Transparency { get => Get(0f); set => Set(value); }
-        public MsoFillType Type => Get(MsoFillType.msoFillSolid);
+        // A fill hidden without a chosen type ("no fill") reads as mixed, as PowerPoint reports it.
+        public MsoFillType Type => Get(Visible == MsoTriState.msoFalse ? MsoFillType.msoFillMixed : MsoFillType.msoFillSolid);
         public MsoGradientStyle GradientStyle => Get(MsoGradientStyle.msoGradientMixed);
         public int GradientVariant => Get(0);
         public float GradientDegree => Get(0f);

@@ -104,15 +104,11 @@ namespace EVNERIA.Tests.Shape3DArrays
         }
 
         [Fact]
-        public void CurveLathe_OpenProfileAndAxis_RevolvesIntoRings()
+        public void CurveLathe_FilledProfileAndAxis_RevolvesIntoRings()
         {
             var app = TestSlide.NewApp();
             var slide = TestSlide.Of(app);
-            var fb = slide.Shapes.BuildFreeform(MsoEditingType.msoEditingAuto, 300, 100);
-            fb.AddNodes(MsoSegmentType.msoSegmentLine, MsoEditingType.msoEditingAuto, 360, 160);
-            fb.AddNodes(MsoSegmentType.msoSegmentLine, MsoEditingType.msoEditingAuto, 340, 260);
-            var profile = fb.ConvertToShape();
-            profile.Fill.Visible = MsoTriState.msoFalse;
+            var profile = slide.Shapes.AddShape(MsoAutoShapeType.msoShapeRectangle, 320, 100, 60, 160);
             var axis = slide.Shapes.AddLine(300, 80, 300, 280);
             Kit.Select(slide, profile, axis);
             var user = new LatheRevolveMeasureOptions();
@@ -120,7 +116,10 @@ namespace EVNERIA.Tests.Shape3DArrays
             int n = CurveGeneratorService.LatheFromSelection(app, user.ToRevolveOptions(), user);
 
             Assert.True(n > 2);
-            Assert.Contains(slide.Shapes.Cast<Shape>(), s => s.Type == MsoShapeType.msoGroup);
+            var group = slide.Shapes.Cast<Shape>().Single(s => s.Type == MsoShapeType.msoGroup);
+            // Rings reach the profile's far edge (80 pt from the axis) and are centred on the axis.
+            Assert.Equal(160f, group.Width, 0);
+            Assert.Equal(300f, group.Left + group.Width / 2, 0);
         }
 
         [Fact]
@@ -140,6 +139,54 @@ namespace EVNERIA.Tests.Shape3DArrays
             Assert.Equal(1, n);
             var rod = slide.Shapes.Cast<Shape>().Last();
             Assert.Equal(MsoTriState.msoTrue, rod.ThreeD.Visible);
+        }
+
+        [Fact]
+        public void CurveSweep_ProfileAlongPath_StacksSlicesOnThePath()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            var fb = slide.Shapes.BuildFreeform(MsoEditingType.msoEditingAuto, 100, 100);
+            fb.AddNodes(MsoSegmentType.msoSegmentLine, MsoEditingType.msoEditingAuto, 250, 160);
+            fb.AddNodes(MsoSegmentType.msoSegmentLine, MsoEditingType.msoEditingAuto, 400, 120);
+            var path = fb.ConvertToShape();
+            path.Fill.Visible = MsoTriState.msoFalse;
+            var profile = slide.Shapes.AddShape(MsoAutoShapeType.msoShapeOval, 20, 20, 30, 30);
+            Kit.Select(slide, path, profile);
+            var options = new CurveSweepOptions();
+            options.EnsureDefaultStops();
+            CurveSweepBindingService.TrySyncBindingsFromSelection(app, options);
+
+            int n = CurveGeneratorService.ProfileSweepFromOptions(app, options);
+
+            Assert.Equal(path.Id, options.PathSourceShapeId);
+            Assert.Equal(profile.Id, options.ProfileSourceShapeId);
+            Assert.True(n > 10);
+            var group = slide.Shapes.Cast<Shape>().Single(s => s.Type == MsoShapeType.msoGroup);
+            Assert.Equal(n, group.GroupItems.Count);
+        }
+
+        [Fact]
+        public void VolumeSelect_InvertThenDelete_KeepsOnlyTheCore()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            var grid = (from y in Enumerable.Range(0, 3) from x in Enumerable.Range(0, 3)
+                        select Kit.Box(slide, 100 + x * 100, 100 + y * 100, 20)).ToArray();
+            Kit.Select(slide, grid);
+
+            using (var form = new VolumeSelectionForm(app))
+            {
+                form.Show();
+                Kit.Find<Button>(form, "选择").PerformClick();
+                Kit.Find<Button>(form, "反选").PerformClick();
+                Assert.Equal(8, app.ActiveWindow.Selection.ShapeRange.Count);
+                Kit.Find<Button>(form, "删除").PerformClick();
+                form.Close();
+            }
+
+            var left = Assert.Single(slide.Shapes.Cast<Shape>());
+            Assert.Equal(grid[4].Name, left.Name);
         }
 
         [Fact]
