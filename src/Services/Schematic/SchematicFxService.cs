@@ -648,7 +648,7 @@ namespace EVNERIA.Services.Schematic
                         refRing = (Ppt.Shape)((dynamic)slide).Shapes.AddShape(MsoShapeOval, refL, refT, refW, refW);
                     dynamic refObj = refRing;
                     refObj.Fill.Visible = MsoFalse;
-                    refObj.Line.ForeColor.RGB = 0xED7D31;
+                    refObj.Line.ForeColor.RGB = 0x317DED;
                     refObj.Line.Weight = 1.5f;
                     SchematicPictureIo.SetTag(refRing, "EVNERIA_SCHEMATIC_LOUPE", "roi");
                 }
@@ -733,10 +733,10 @@ namespace EVNERIA.Services.Schematic
                 dynamic d = sh;
                 d.Fill.Visible = MsoTrue;
                 d.Fill.Solid();
-                d.Fill.ForeColor.RGB = 0xED7D31;
+                d.Fill.ForeColor.RGB = 0x317DED;
                 d.Fill.Transparency = 0.82f;
                 d.Line.Visible = MsoTrue;
-                d.Line.ForeColor.RGB = 0xED7D31;
+                d.Line.ForeColor.RGB = 0x317DED;
                 d.Line.Weight = 1f;
                 d.Line.DashStyle = 4; // msoLineDash
                 SchematicPictureIo.SetTag(sh, "EVNERIA_SCHEMATIC_FX", "cover_safe");
@@ -799,7 +799,7 @@ namespace EVNERIA.Services.Schematic
                 float r = Math.Max(1f, sizePt * (1f + Math.Max(0f, Math.Min(100f, spreadPercent)) / 200f));
                 g.Radius = r;
                 g.Transparency = Math.Max(0f, Math.Min(1f, 1f - opacityPercent / 100f));
-                g.Color.RGB = rgb;
+                g.Color.RGB = System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.FromArgb(rgb)); // rgb is 0xRRGGBB
             }
             catch
             {
@@ -820,7 +820,7 @@ namespace EVNERIA.Services.Schematic
                 // Opacity is scaled by 0.85, and transparency never falls below 0.15. For example,
                 // 100% opacity gives 0.15.
                 g.Transparency = Math.Max(0.15f, Math.Min(1f, 1f - opacityPercent / 100f * 0.85f));
-                g.Color.RGB = rgb;
+                g.Color.RGB = System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.FromArgb(rgb)); // rgb is 0xRRGGBB
             }
             catch { }
         }
