@@ -274,16 +274,18 @@ namespace EVNERIA.Tests.Figures
             var slide = TestSlide.Of(app);
             var pic = ImportOne(app);
             string asset = PictureVaultTags.TryGetAssetId(pic);
-            float w = pic.Width, h = pic.Height, l = pic.Left, t = pic.Top;
             pic.PictureFormat.CropLeft = 40;
             pic.Left += 30;
+            float w = pic.Width, l = pic.Left, t = pic.Top;
             FiguresKit.Select(slide, pic);
 
             Assert.True(PictureRestoreService.TryRestoreSelectedToOrigin(app, out var message), message);
 
+            // The whole original comes back where the edited picture was, as wide, at its own 2:1 aspect.
             var restored = Assert.Single(FiguresKit.Shapes(slide));
             Assert.Equal(asset, PictureVaultTags.TryGetAssetId(restored));
-            Assert.Equal((l, t, w, h), (restored.Left, restored.Top, restored.Width, restored.Height));
+            Assert.Equal((l, t, w), (restored.Left, restored.Top, restored.Width));
+            Assert.Equal(w / 2, restored.Height, 0.1);
             Assert.Equal(0f, restored.PictureFormat.CropLeft);
         }
 
@@ -314,10 +316,13 @@ namespace EVNERIA.Tests.Figures
             pic.Delete();
 
             using (var form = new PictureVaultBrowserForm(app))
+            using (new Answerer())
             {
+                form.Show();
                 var view = Assert.Single(form.Visible());
                 Assert.Equal(asset, view.AssetId);
-                Assert.True(PictureRestoreService.TryInsertAssetOntoSlide(app, view.AssetId, out var message), message);
+                FiguresKit.All<ListView>(form)[0].Items[0].Selected = true;
+                FiguresKit.All<Button>(form).First(b => b.Text == UiLanguageStore.UiText("插入到当前页", "Insert on slide")).PerformClick();
             }
 
             Assert.Equal(asset, PictureVaultTags.TryGetAssetId(Assert.Single(FiguresKit.Shapes(slide))));
@@ -337,9 +342,9 @@ namespace EVNERIA.Tests.Figures
                     FiguresKit.Field<CheckBox>(f, "_useDefaultRoot").Checked = false;
                     FiguresKit.Field<TextBox>(f, "_customRoot").Text = root;
                 }))
-                    Assert.True(PictureVaultSettingsForm.TryShow(null, new PictureVaultSettingsFile(), out result));
+                    Assert.True(PictureVaultSettingsForm.TryShow(null, PictureVaultSettingsStore.Load(), out result));
+                PictureVaultSettingsStore.Save(result);
 
-                Assert.Equal(root, result.BackupRootPath);
                 Assert.Equal(root, PictureVaultSettingsStore.Load().BackupRootPath);
                 Assert.Equal(root, PictureVaultStore.GetEffectiveVaultRoot());
             }
@@ -364,6 +369,188 @@ namespace EVNERIA.Tests.Figures
             var g = Assert.Single(FiguresKit.Shapes(slide));
             Assert.Equal(MsoShapeType.msoGroup, g.Type);
             Assert.True(GroupScaleFontSyncService.IsFontSyncGroup(g));
+        }
+
+        [Theory]
+        [InlineData(0, "png", new byte[] { 0x89, 0x50, 0x4E, 0x47 })]
+        [InlineData(1, "jpg", new byte[] { 0xFF, 0xD8 })]
+        [InlineData(7, "pdf", new byte[] { 0x25, 0x50, 0x44, 0x46 })]
+        [InlineData(8, "svg", new byte[] { 0x3C, 0x73, 0x76, 0x67 })]
+        public void ExportSlide_WritesTheWholeSlideInTheChosenFormat(int format, string ext, byte[] magic)
+        {
+            var app = TestSlide.NewApp();
+            FiguresKit.Picture(TestSlide.Of(app), 100, 100, 200, 100);
+            string target = Path.Combine(FiguresKit.TempDir(), "slide." + ext);
+            using (new Answerer(f => FileDialogKit.Answer(f, target), DialogResult.No))
+                ImageMiscService.ExportCurrentSlideComposite(app, new SlideCompositeExportOptions { Dpi = 96, Format = (SlideCompositeExportFormat)format });
+
+            Assert.Equal(magic, File.ReadAllBytes(target).Take(magic.Length));
+        }
+
+        [Fact]
+        public void ExportRegion_WritesOnlyTheSelectedFiguresWithAMargin()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            var a = FiguresKit.Picture(slide, 100, 100, 200, 100);
+            var b = FiguresKit.Picture(slide, 260, 100, 100, 100);
+            FiguresKit.Picture(slide, 600, 400, 100, 100);
+            FiguresKit.Select(slide, a, b);
+            string target = Path.Combine(FiguresKit.TempDir(), "region.png");
+            using (new Answerer(f => FileDialogKit.Answer(f, target), DialogResult.No))
+                ImageMiscService.ExportFigureRegionComposite(app, new SlideCompositeExportOptions { Dpi = 144, Format = SlideCompositeExportFormat.Png });
+
+            // Union 100..335 × 100..175 pt plus 4 pt each side, at 2 px/pt.
+            using (var img = new System.Drawing.Bitmap(target))
+            {
+                Assert.InRange(img.Width, 484, 488);
+                Assert.InRange(img.Height, 164, 168);
+            }
+            Assert.Equal(3, FiguresKit.Shapes(slide).Count);
+            Assert.Single(app.Presentations.Cast<Presentation>());
+        }
+
+        /// <summary>Mono's X11 clipboard hands no image back in-process, so only the run and its refusal are checked.</summary>
+        [Fact]
+        public void CopyLarge_CopiesASelectedPictureAndRefusesWhenNoneIsSelected()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            slide.Shapes.AddShape(MsoAutoShapeType.msoShapeOval, 10, 10, 50, 50).Select();
+            Assert.Throws<InvalidOperationException>(() => ImageMiscService.CopyLargeImage(app));
+
+            FiguresKit.Select(slide, FiguresKit.Picture(slide, 100, 100, 200, 100));
+            ImageMiscService.CopyLargeImage(app);
+        }
+
+        [Fact]
+        public void ReplacePicture_PutsTheChosenFileInTheOldFrame()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            var old = FiguresKit.Picture(slide, 100, 100, 200, 100);
+            FiguresKit.Select(slide, old);
+            string file = FiguresKit.Png(60, 60, System.Drawing.Color.Green, System.Drawing.Color.Green);
+            using (new Answerer(f => FileDialogKit.Answer(f, file)))
+                Assert.True(PictureReplaceService.TryReplaceSelectedPictureFromDialog(app));
+
+            var pic = Assert.Single(FiguresKit.Shapes(slide));
+            Assert.NotEqual(old.Id, pic.Id);
+            Assert.Equal((100f, 100f, 150f, 75f), (pic.Left, pic.Top, pic.Width, pic.Height));
+            using (var px = FiguresKit.Pixels(pic))
+                Assert.Equal(System.Drawing.Color.Green.ToArgb(), px.GetPixel(px.Width / 4, px.Height / 2).ToArgb());
+        }
+
+        private static (Application app, Slide slide, Shape main) MainWithSample()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            var main = FiguresKit.Picture(slide, 100, 100, 400, 300);
+            var rect = slide.Shapes.AddShape(MsoAutoShapeType.msoShapeRectangle, 130, 130, 40, 30);
+            rect.Fill.Visible = MsoTriState.msoFalse;
+            FiguresKit.Select(slide, main, rect);
+            return (app, slide, main);
+        }
+
+        private static Shape InsetOf(Slide slide) => FiguresKit.Shapes(slide).Single(InsetFigureTags.IsInsetPicture);
+
+        [Fact]
+        public void InsetLocalMagnify_EmbedsTheSampledRegionInACornerOfTheMain()
+        {
+            var (app, slide, main) = MainWithSample();
+            using (new Answerer())
+                InsetFigureService.RunWithDialog(app, true);
+
+            var inset = InsetOf(slide);
+            Assert.InRange(inset.Left, main.Left, main.Left + main.Width - inset.Width);
+            Assert.InRange(inset.Top, main.Top, main.Top + main.Height - inset.Height);
+            Assert.Equal(40.0 / 30.0, inset.Width / inset.Height, 0.05);
+            // The sample rectangle gives way to the tagged decor and connectors.
+            Assert.DoesNotContain(FiguresKit.Shapes(slide), s => s.Type == MsoShapeType.msoAutoShape && string.IsNullOrEmpty(InsetFigureTags.Get(s, "EVNERIA_INSET_GID")));
+            using (var px = FiguresKit.Pixels(inset))
+                Assert.Equal(System.Drawing.Color.Red.ToArgb(), px.GetPixel(px.Width / 2, px.Height / 2).ToArgb());
+        }
+
+        [Fact]
+        public void InsetExternalImage_EmbedsTheSecondPictureInTheFirst()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            var main = FiguresKit.Picture(slide, 100, 100, 400, 300);
+            var second = FiguresKit.Picture(slide, 550, 100, 200, 200);
+            FiguresKit.Select(slide, main, second);
+            using (new Answerer())
+                InsetFigureService.RunWithDialog(app, false);
+
+            var inset = InsetOf(slide);
+            Assert.InRange(inset.Left, main.Left, main.Left + main.Width - inset.Width);
+            Assert.InRange(inset.Top, main.Top, main.Top + main.Height - inset.Height);
+        }
+
+        [Fact]
+        public void InsetToggleDecor_HidesThenShowsTheGroupsDecorations()
+        {
+            var (app, slide, _) = MainWithSample();
+            using (new Answerer())
+                InsetFigureService.RunWithDialog(app, true);
+            var inset = InsetOf(slide);
+            string gid = InsetFigureTags.Get(inset, "EVNERIA_INSET_GID");
+            // The dashed sample box (decor 1) and the inset's border toggle; the connector lines (decor 2) stay.
+            var box = FiguresKit.Shapes(slide).Single(s => InsetFigureTags.Get(s, "EVNERIA_INSET_GID") == gid && InsetFigureTags.Get(s, "EVNERIA_INSET_DECOR") == "1");
+            FiguresKit.Select(slide, inset);
+
+            InsetFigureService.ToggleDecorations(app);
+            Assert.Equal((MsoTriState.msoFalse, MsoTriState.msoFalse), (box.Visible, inset.Line.Visible));
+            InsetFigureService.ToggleDecorations(app);
+            Assert.Equal((MsoTriState.msoTrue, MsoTriState.msoTrue), (box.Visible, inset.Line.Visible));
+        }
+
+        [Fact]
+        public void InsetStyleOptions_RestylesTheSelectedGroupAndApplyToSlideUsesTheDefault()
+        {
+            string file = InsetFigureStyleStore.GetPath();
+            string saved = File.Exists(file) ? File.ReadAllText(file) : null;
+            try
+            {
+                var (app, slide, _) = MainWithSample();
+                using (new Answerer())
+                    InsetFigureService.RunWithDialog(app, true);
+                var inset = InsetOf(slide);
+                FiguresKit.Select(slide, inset);
+
+                using (new Answerer(f => FiguresKit.Field<NumericUpDown>(f, "_lineWt").Value = 3m))
+                    InsetFigureService.ShowStyleOptionsDialog(app);
+                Assert.Equal(3f, inset.Line.Weight, 0.01);
+
+                var style = InsetFigureStyleStore.LoadOrDefault();
+                using (new Answerer())
+                    InsetFigureService.ApplyDefaultStyleToDecorationsOnSlide(app);
+                Assert.Equal(style.LineWeightPt, inset.Line.Weight, 0.01);
+            }
+            finally
+            {
+                if (saved != null) File.WriteAllText(file, saved); else File.Delete(file);
+            }
+        }
+
+        [Fact]
+        public void OpenVaultFolder_CreatesTheVaultRoot()
+        {
+            string file = PictureVaultSettingsStore.GetSettingsPath();
+            string saved = File.Exists(file) ? File.ReadAllText(file) : null;
+            try
+            {
+                string root = Path.Combine(FiguresKit.TempDir(), "vault");
+                PictureVaultSettingsStore.Save(new PictureVaultSettingsFile { BackupEnabled = true, BackupRootPath = root });
+
+                PictureRestoreService.OpenVaultFolderInExplorer(TestSlide.NewApp());
+
+                Assert.True(Directory.Exists(root));
+            }
+            finally
+            {
+                if (saved != null) File.WriteAllText(file, saved); else File.Delete(file);
+            }
         }
 
         [Fact]

@@ -75,23 +75,23 @@ namespace EVNERIA.Tests.OriginJournal
         }
 
         [Fact]
-        public void JournalCheckUpdate_ReadsTheRemoteVersionFromTheStandIn()
+        public async System.Threading.Tasks.Task JournalCheckUpdate_ReadsTheRemoteVersionFromTheStandIn()
         {
             using (var server = new JournalLibraryServer(new[] { "journals.version=2" }))
             {
                 server.Start(OjKit.FreePort());
                 string url = server.BaseUrl + JournalLibraryServer.VersionPath;
 
-                var newer = JournalTemplateStore.CheckRemoteLibraryVersionAsync(url, "1", CancellationToken.None).Result;
+                var newer = await JournalTemplateStore.CheckRemoteLibraryVersionAsync(url, "1", CancellationToken.None);
                 Assert.True(newer.Success);
                 Assert.Equal("2", newer.RemoteVersion);
                 Assert.Contains(" 1", newer.Message);
 
-                var same = JournalTemplateStore.CheckRemoteLibraryVersionAsync(url, "2", CancellationToken.None).Result;
+                var same = await JournalTemplateStore.CheckRemoteLibraryVersionAsync(url, "2", CancellationToken.None);
                 Assert.True(same.Success);
                 Assert.NotEqual(newer.Message, same.Message);
 
-                var missing = JournalTemplateStore.CheckRemoteLibraryVersionAsync(server.BaseUrl + "/nothing", "1", CancellationToken.None).Result;
+                var missing = await JournalTemplateStore.CheckRemoteLibraryVersionAsync(server.BaseUrl + "/nothing", "1", CancellationToken.None);
                 Assert.False(missing.Success);
             }
         }

@@ -153,7 +153,7 @@ namespace EVNERIA.Tests.Shape3DArrays
             path.Fill.Visible = MsoTriState.msoFalse;
             var profile = slide.Shapes.AddShape(MsoAutoShapeType.msoShapeOval, 20, 20, 30, 30);
             Kit.Select(slide, path, profile);
-            var options = new CurveSweepOptions();
+            var options = new CurveSweepOptions { GroupAfter = true };
             options.EnsureDefaultStops();
             CurveSweepBindingService.TrySyncBindingsFromSelection(app, options);
 
