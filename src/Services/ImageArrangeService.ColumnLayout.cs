@@ -323,9 +323,9 @@ namespace EVNERIA.Services
                             rightPartners,
                             left,
                             top,
-                            targetW,
                             colGap,
-                            rowGap);
+                            rowGap,
+                            targetW);
                     // Comparing with the distinct count allows the same shape to appear in more
                     // than one partner row.
                     if (conf == null || conf.Count != centerAll.Distinct().Count())
@@ -378,9 +378,9 @@ namespace EVNERIA.Services
                     band.SidePillarOnLeft,
                     left,
                     top,
-                    targetW,
                     colGap,
                     rowGap,
+                    targetW,
                     pillarHeight);
                 // Every pillar figure must get a rectangle; a partial solution raises an error
                 // rather than moving some figures only.

@@ -19,12 +19,21 @@ namespace Microsoft.Office.Interop.PowerPoint
             try { Clipboard.SetData(Format, "1"); } catch { }
         }
 
-        // A picture another program copied, saved as a PNG file; null when the clipboard holds PowerPoint's copy or no picture.
+        // A picture another program copied, saved as an EMF (vector) or PNG file; null when the clipboard holds PowerPoint's copy or no picture.
         internal static string OtherPicture()
         {
             try
             {
-                if (Clipboard.ContainsData(Format) || !Clipboard.ContainsImage()) return null;
+                if (Clipboard.ContainsData(Format)) return null;
+                var emf = Clipboard.GetData(DataFormats.EnhancedMetafile);
+                var bytes = emf as byte[] ?? (emf is MemoryStream ms ? ms.ToArray() : null);
+                if (bytes != null)
+                {
+                    var emfPath = Path.Combine(Path.GetTempPath(), "clipboard-" + System.Guid.NewGuid().ToString("N") + ".emf");
+                    File.WriteAllBytes(emfPath, bytes);
+                    return emfPath;
+                }
+                if (!Clipboard.ContainsImage()) return null;
                 var path = Path.Combine(Path.GetTempPath(), "clipboard-" + System.Guid.NewGuid().ToString("N") + ".png");
                 using (var img = Clipboard.GetImage()) img.Save(path, ImageFormat.Png);
                 return path;

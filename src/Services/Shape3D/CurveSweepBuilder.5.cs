@@ -122,7 +122,10 @@ namespace EVNERIA.Services.Shape3D
             {
                 // If the shape is still inside a group after reparenting, its Left and Top are not
                 // slide coordinates. Placement then goes through the visual-centre route instead.
-                if (shape.ParentGroup != null)
+                // ParentGroup throws for a shape outside any group.
+                bool inGroup = false;
+                try { inGroup = shape.ParentGroup != null; } catch { }
+                if (inGroup)
                     return TryPlaceSliceCenterOnSlide(shape, slideX, slideY);
 
                 // 根层无父组合：直接设置幻灯片坐标

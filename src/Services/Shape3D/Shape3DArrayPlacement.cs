@@ -121,8 +121,8 @@ namespace EVNERIA.Services.Shape3D
             try
             {
                 // A shape inside a group still reports the slide as its parent, so ParentGroup is
-                // checked first.
-                if (shape.ParentGroup != null) return false;
+                // checked first; it throws for a shape outside any group.
+                try { if (shape.ParentGroup != null) return false; } catch { }
                 var p = shape.Parent as Slide;
                 // Slides are compared by SlideID, not by reference, because separate COM wrappers
                 // for the same slide need not be equal objects.

@@ -99,7 +99,8 @@ namespace EVNERIA.Tests.AiColor
         {
             ColorSchemeStore.Save(new ColorSchemeOptions { Favorites = new List<string> { "#ff0000", "#00FF00" }, Count = 40 });
             var loaded = ColorSchemeStore.LoadOrDefault();
-            Assert.Equal((12, new[] { "#FF0000", "#00FF00" }), (loaded.Count, loaded.Favorites.ToArray()));
+            Assert.Equal(12, loaded.Count);
+            Assert.Equal(new[] { "#FF0000", "#00FF00" }, loaded.Favorites);
             Assert.Equal(new[] { "#FF0000", "#00FF00" }, ColorSchemeImportService.ImportFile(ColorSchemeStore.GetPath()));
 
             File.WriteAllText(ColorSchemeStore.GetPath(), "{ not json");

@@ -38,18 +38,20 @@ namespace EVNERIA.Tests.AiColor
         {
             AiSettingsStore.SaveApiKey(null);
             AiSettingsStore.Save(new AiSettings());
-            using (var answers = new ModalAnswers(f =>
+            // The test button's message box opens inside the fill, so a second answerer (its own timer) closes it.
+            using (var boxes = new ModalAnswers())
+            using (new ModalAnswers(f =>
             {
                 if (!(f is EVNERIA.UI.AiSettingsForm)) return;
-                var boxes = AiColorKit.All<TextBox>(f).Where(t => t.Parent == f).ToList();
-                boxes[0].Text = _server.BaseUrl + "/v1/";
-                boxes[1].Text = "vision-test";
-                boxes[2].Text = "sk-other";
+                var text = AiColorKit.All<TextBox>(f).Where(t => t.Parent == f).ToList();
+                text[0].Text = _server.BaseUrl + "/v1/";
+                text[1].Text = "vision-test";
+                text[2].Text = "sk-other";
                 AiColorKit.All<Button>(f).Single(b => b.Text == "测试连通").PerformClick();
             }))
             {
                 LiteratureFigureToPptService.ShowSettingsDialog(null);
-                Assert.Contains(answers.Messages, m => m.StartsWith("连通成功", StringComparison.Ordinal) && m.EndsWith("OK", StringComparison.Ordinal));
+                Assert.Contains(boxes.Messages, m => m.StartsWith("连通成功", StringComparison.Ordinal) && m.EndsWith("OK", StringComparison.Ordinal));
             }
 
             AiSettingsStore.ResetCache();
@@ -175,7 +177,7 @@ namespace EVNERIA.Tests.AiColor
             var slide = TestSlide.Of(app);
             var pic = AiColorKit.Figure(slide, 400, 200);
             var analysis = LiteratureFigureAnalyzer.ParseOrThrow(@"{ ""figureType"": ""schematic"",
-              ""boxes"": [ { ""x"": 0.1, ""y"": 0.1, ""w"": 0.3, ""h"": 0.2, ""fill"": ""#FF0000"", ""stroke"": ""bad"", ""rounded"": true } ],
+              ""boxes"": [ { ""x"": 0.1, ""y"": 0.1, ""w"": 0.3, ""h"": 0.2, ""fill"": ""#FF0000"", ""stroke"": ""none"", ""rounded"": true } ],
               ""arrows"": [ { ""x1"": 0.1, ""y1"": 0.5, ""x2"": 0.6, ""y2"": 0.5 } ],
               ""texts"": [ { ""text"": ""Cell"", ""x"": 0.5, ""y"": 0.8, ""w"": 0.2, ""h"": 0.05 } ] }");
 

@@ -553,6 +553,55 @@ namespace EVNERIA.Tests.Figures
             }
         }
 
+        [Theory]
+        [InlineData(0)]
+        [InlineData(1)]
+        public void ImportEmf_BreaksApartIntoEditableShapesOrKeepsTheMetafile(int combine)
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            var opts = new PictureImportOptions { PreflightEmfBeforeImport = false, MergeAxisTitlesAfterBreakApart = false, FitToJournalWidthAfterImport = false };
+            var mode = (EmfImportCombineMode)combine;
+            int n;
+            using (new Answerer())
+                n = OriginImportWorkflowService.RunFileImportWithPostProcess(app, new[] { EmfKit.Write() }, opts, mode, new OriginImportPostContext());
+
+            Assert.True(n > 0);
+            var top = Assert.Single(FiguresKit.Shapes(slide));
+            if (mode == EmfImportCombineMode.Group)
+                Assert.Equal(MsoShapeType.msoPicture, top.Type);
+            else
+            {
+                Assert.Equal(MsoShapeType.msoGroup, top.Type);
+                Assert.True(GroupScaleFontSyncService.IsFontSyncGroup(top));
+                Assert.DoesNotContain(top.GroupItems.Cast<Shape>(), s => s.Type == MsoShapeType.msoPicture);
+            }
+        }
+
+        [Fact]
+        public void ArrangeRowFit_TallLeftColumnSpansTheRowsBesideIt()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            var tall = FiguresKit.Picture(slide, 40, 40, 200, 300);
+            var a = FiguresKit.Picture(slide, 200, 40, 200, 140);
+            var a2 = FiguresKit.Picture(slide, 360, 40, 200, 140);
+            var b = FiguresKit.Picture(slide, 200, 160, 200, 140);
+            var b2 = FiguresKit.Picture(slide, 360, 160, 200, 140);
+            FiguresKit.Select(slide, tall, a, a2, b, b2);
+
+            Assert.True(ArrangeStructureWorkflow.TryRunBestMatch(app, RowFit(), out _));
+
+            Assert.Equal((40f, 40f), (tall.Left, tall.Top));
+            Assert.Equal(tall.Top, a.Top, 0.5);
+            Assert.Equal(a.Left, b.Left, 0.5);
+            Assert.Equal(a2.Left, b2.Left, 0.5);
+            Assert.Equal(tall.Left + tall.Width + 14.17, a.Left, 0.5);
+            Assert.Equal(a.Top + a.Height + 14.17, b.Top, 0.5);
+            Assert.Equal(tall.Top + tall.Height, b.Top + b.Height, 1.0);
+            Assert.Equal(453.5, a2.Left + a2.Width - tall.Left, 1.0);
+        }
+
         [Fact]
         public void BlankLayout_SwitchesTheSlideOrInsertsABlankOneAfterIt()
         {

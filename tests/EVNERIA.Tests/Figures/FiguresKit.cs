@@ -123,3 +123,35 @@ namespace EVNERIA.Tests.Figures
         }
     }
 }
+
+namespace EVNERIA.Tests.Figures
+{
+    /// <summary>A 400×300 px EMF (96 dpi) of a rectangle frame and a diagonal line.</summary>
+    internal static class EmfKit
+    {
+        public static string Write()
+        {
+            var recs = new List<int[]>
+            {
+                new[] { 43, 80, 20, 380, 220 },     // EMR_RECTANGLE
+                new[] { 27, 90, 200 },              // EMR_MOVETOEX
+                new[] { 54, 370, 60 },              // EMR_LINETO
+                new[] { 14, 0, 16, 20 },            // EMR_EOF
+            };
+            var ms = new MemoryStream();
+            var w = new BinaryWriter(ms);
+            int total = 88 + recs.Sum(r => (r.Length + 1) * 4);
+            foreach (var v in new[] { 1, 88, 0, 0, 399, 299, 0, 0, 10583, 7937, 0x464D4520, 0x10000, total, recs.Count + 1 }) w.Write(v);
+            w.Write((short)1); w.Write((short)0);
+            foreach (var v in new[] { 0, 0, 0, 960, 960, 254, 254 }) w.Write(v);
+            foreach (var r in recs)
+            {
+                w.Write(r[0]); w.Write((r.Length + 1) * 4);
+                foreach (var v in r.Skip(1)) w.Write(v);
+            }
+            string path = Path.Combine(Path.GetTempPath(), "fig-" + Guid.NewGuid().ToString("N") + ".emf");
+            File.WriteAllBytes(path, ms.ToArray());
+            return path;
+        }
+    }
+}

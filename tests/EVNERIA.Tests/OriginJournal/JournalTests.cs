@@ -36,6 +36,31 @@ namespace EVNERIA.Tests.OriginJournal
             }
         }
 
+        /// <summary>Manage / spec: the editor the (WPF) list window opens; editing the built-in journal saves a user copy.</summary>
+        [Fact]
+        public void JournalEditor_EditingTheBuiltInJournalSavesAUserCopy()
+        {
+            using (Guard())
+            {
+                var builtIn = JournalTemplateStore.GetMergedTemplates().Single();
+                using (var edit = new EVNERIA.UI.JournalTemplateEditorForm(builtIn.DeepClone(), builtIn.IsFromBuiltIn))
+                {
+                    edit.Show();
+                    var field = typeof(EVNERIA.UI.JournalTemplateEditorForm).GetField("_doubleCm", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                    ((System.Windows.Forms.NumericUpDown)field.GetValue(edit)).Value = 18;
+                    ((System.Windows.Forms.Button)edit.AcceptButton).PerformClick();
+                    Assert.Null(edit.ResultEntry.Id);
+                    Assert.True(edit.ResultEntry.IsCustomTemplate);
+                    JournalTemplateStore.UpsertUserTemplate(edit.ResultEntry);
+                }
+
+                var merged = Assert.Single(JournalTemplateStore.GetMergedTemplates());
+                Assert.False(merged.IsFromBuiltIn);
+                Assert.Equal(18, merged.DoubleColumnCm);
+                Assert.Equal(builtIn.TemplateName, merged.TemplateName);
+            }
+        }
+
         [Fact]
         public void JournalImport_ThenExport_UserLibraryRoundTrips()
         {

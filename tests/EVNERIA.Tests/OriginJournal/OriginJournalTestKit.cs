@@ -77,6 +77,36 @@ namespace EVNERIA.Tests.OriginJournal
         }
     }
 
+    /// <summary>Records and closes the message boxes a job shows (a timer ticks inside their modal loop).</summary>
+    internal sealed class MessageAnswerer : IDisposable
+    {
+        private readonly System.Windows.Forms.Timer _timer = new System.Windows.Forms.Timer { Interval = 40 };
+        public readonly List<string> Messages = new List<string>();
+
+        /// <summary>Message boxes get <paramref name="answer"/>; any other modal form has its accept button pressed.</summary>
+        public MessageAnswerer(System.Windows.Forms.DialogResult answer = System.Windows.Forms.DialogResult.OK)
+        {
+            _timer.Tick += (_, __) =>
+            {
+                foreach (var f in System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().Where(f => f.Modal && f.Visible).ToList())
+                {
+                    var text = f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                    Messages.Add(text != null ? (string)text.GetValue(f) : f.Text);
+                    if (text == null && f.AcceptButton is System.Windows.Forms.Button ok)
+                    {
+                        ok.PerformClick();
+                        continue;
+                    }
+                    f.DialogResult = answer;
+                    f.Close();
+                }
+            };
+            _timer.Start();
+        }
+
+        public void Dispose() => _timer.Dispose();
+    }
+
     /// <summary>Keeps the per-user journal files as they were before a test.</summary>
     internal sealed class UserFilesGuard : IDisposable
     {

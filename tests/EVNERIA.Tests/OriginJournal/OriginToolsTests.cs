@@ -39,16 +39,43 @@ namespace EVNERIA.Tests.OriginJournal
             opts.ApplyOriginImportPreset();
             opts.PreflightEmfBeforeImport = false;
 
-            int n = OriginImportWorkflowService.RunOneClickImportFromFiles(app, new[] { path }, opts, new OriginImportPostContext { JournalMaxWidthCm = 17.5 });
+            int n;
+            // A new, unsaved presentation cannot take the import's image-quality setting: PowerPoint's answer is a notice.
+            using (var box = new MessageAnswerer())
+            {
+                n = OriginImportWorkflowService.RunOneClickImportFromFiles(app, new[] { path }, opts, new OriginImportPostContext { JournalMaxWidthCm = 17.5 });
+                Assert.Contains(".pptx", Assert.Single(box.Messages));
+            }
             File.Delete(path);
 
             Assert.True(n > 0);
-            Assert.Empty(slide.Shapes.Cast<Shape>().Where(s => s.Type == MsoShapeType.msoPicture));
+            Assert.DoesNotContain(slide.Shapes.Cast<Shape>(), s => s.Type == MsoShapeType.msoPicture);
             var texts = OjKit.Texts(slide);
             Assert.Contains("Time (s)", texts);
             Assert.DoesNotContain("(s)", texts);
             Assert.Contains("Intensity (a.u.)", texts);
             Assert.Contains(OjKit.AllLeaves(slide), s => s.Type == MsoShapeType.msoFreeform);
+        }
+
+        [Fact]
+        public void OriginPasteVector_ClipboardEmfBecomesEditableShapes()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            string path = WriteOriginEmf();
+            System.Windows.Forms.Clipboard.SetData(System.Windows.Forms.DataFormats.EnhancedMetafile, File.ReadAllBytes(path));
+            File.Delete(path);
+            var opts = PictureImportStore.LoadOrDefault();
+
+            var kind = PictureImportService.DetectClipboardPasteKind();
+            int n;
+            using (new MessageAnswerer())
+                n = PictureImportService.PasteSmartFromClipboard(app, opts, EmfImportCombineMode.Separate, new OriginImportPostContext());
+
+            Assert.Equal(PictureImportService.ClipboardPasteKind.VectorMetafile, kind);
+            Assert.True(n > 0);
+            Assert.DoesNotContain(OjKit.AllLeaves(slide), s => s.Type == MsoShapeType.msoPicture);
+            Assert.Contains("Intensity (a.u.)", OjKit.Texts(slide));
         }
 
         [Fact]
@@ -195,9 +222,11 @@ namespace EVNERIA.Tests.OriginJournal
             slide.Shapes.AddPicture(path, MsoTriState.msoFalse, MsoTriState.msoTrue, 0, 0);
             File.Delete(path);
 
-            var outlined = OriginVectorToolsService.AnalyzeOutlinedTextOnSlide(slide);
-            Assert.True(outlined.LikelyFullyOutlined);
-            Assert.Equal(1, outlined.MetafileShapeCount);
+            using (var box = new MessageAnswerer())
+            {
+                OriginVectorToolsService.ShowOutlinedTextCheckDialog(app);
+                Assert.Contains("疑似整图文字已轮廓化", Assert.Single(box.Messages));
+            }
 
             slide.Shapes[1].Delete();
             OjKit.OriginGraph(slide, new[] { "Time (s)" }, new[] { "Intensity" });

@@ -45,12 +45,12 @@ namespace EVNERIA.Tests.Shape3DArrays
                 {
                     var m = typeof(Connect).GetMethod(name);
                     m.Invoke(connect, new object[] { new PowerPointHost.RibbonControl(name, null, null) });
-                    Log("  shapes after: " + slide.Shapes.Count);
+                    Log("  shapes after: " + slide.Shapes.Count + " :: " + string.Join(", ", slide.Shapes.Cast<Microsoft.Office.Interop.PowerPoint.Shape>().GroupBy(x => x.Type + "/" + x.AutoShapeType + "/" + System.Text.RegularExpressions.Regex.Replace(x.Name, "[0-9]+", "#") + "/vis" + (int)x.Visible).Select(g => g.Key + " x" + g.Count())));
                 }
                 catch (Exception ex) { Log("  EX " + ex.InnerException); }
             };
             Action box = () => Kit.Box(slide, 200, 200, 20).Select();
-            Action ballSpike = () => { var h = Kit.Ball(slide, 300, 200, 120); var sp = Kit.Box(slide, 50, 50, 10); Kit.Select(slide, sp, h); };
+            Action ballSpike = () => { var h = Kit.Ball(slide, 300, 200, 120); var sp = Kit.Box(slide, 50, 50, 10); sp.Height = 40; Kit.Select(slide, sp, h); };
             run("OnShape3DArrayClick", box);
             run("OnShape3DArrayAdvancedClick", box);
             run("On3DArrayAlongLineClick", () => { var l = slide.Shapes.AddLine(50, 400, 600, 380); var b = Kit.Box(slide, 10, 10, 20); Kit.Select(slide, l, b); });

@@ -164,6 +164,7 @@ namespace EVNERIA.Tests.Shape3DArrays
             Assert.True(n > 10);
             var group = slide.Shapes.Cast<Shape>().Single(s => s.Type == MsoShapeType.msoGroup);
             Assert.Equal(n, group.GroupItems.Count);
+            Assert.Equal(3, slide.Shapes.Count);
         }
 
         [Fact]
