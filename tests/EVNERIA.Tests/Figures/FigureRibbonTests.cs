@@ -62,6 +62,14 @@ namespace EVNERIA.Tests.Figures
             c.LblSize_OnChange(Ctl("cbLblSize"), "16");
             c.ChkLblBold_OnAction(Ctl("chkLblBold"), true);
             Assert.Equal("(A)", c.LblTpl_GetItemLabel(Ctl("ddLblTpl"), 0));
+            var picked = System.Drawing.Color.Empty;
+            using (new Answerer(f =>
+            {
+                var swatch = FiguresKit.All<System.Windows.Forms.Button>(f).First(b => b.FlatStyle == System.Windows.Forms.FlatStyle.Flat && b.BackColor.R > 150 && b.BackColor.G < 80);
+                picked = swatch.BackColor;
+                swatch.PerformClick();
+            }))
+                c.LblPickColor_OnAction(Ctl("btnLblPickColor"));
 
             using (var ans = new Answerer())
             {
@@ -72,6 +80,7 @@ namespace EVNERIA.Tests.Figures
             var label = FiguresKit.Shapes(slide).Single(s => s.Tags["EVNERIA_LABEL"] == "1");
             var font = label.TextFrame.TextRange.Font;
             Assert.Equal(("(A)", 16f, MsoTriState.msoTrue), (label.TextFrame.TextRange.Text, font.Size, font.Bold));
+            Assert.Equal(System.Drawing.ColorTranslator.ToOle(picked), font.Color.RGB);
             Assert.Equal(pic.Left + pic.Width, label.Left + label.Width, 0.5);
             Assert.Equal(pic.Top, label.Top, 0.5);
         }
