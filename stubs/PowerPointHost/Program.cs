@@ -22,8 +22,8 @@ namespace PowerPointHost
             }
             try { File.Delete(HostLog.FilePath); } catch (IOException) { }
             HostLog.Write("PowerPointHost " + string.Join(" ", args));
-            Application.EnableVisualStyles();
             LoadOpenCvBesideGdiPlus();
+            Application.EnableVisualStyles();
             Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
             Application.ThreadException += (s, e) => HostLog.Error("UI thread", e.Exception);
             AppDomain.CurrentDomain.UnhandledException += (s, e) => HostLog.Error("unhandled", e.ExceptionObject as Exception ?? new Exception("" + e.ExceptionObject));
@@ -40,6 +40,10 @@ namespace PowerPointHost
         // (RTLD_LAZY | 8), keeps binding its own JPEG code instead of crashing in the other one.
         private static void LoadOpenCvBesideGdiPlus()
         {
+            // OpenCV brings GTK+ 3; Mono's Windows Forms would load GTK+ 2 for theme colours unless
+            // the desktop is named otherwise, and the two abort one process.
+            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DESKTOP_SESSION")))
+                Environment.SetEnvironmentVariable("DESKTOP_SESSION", "KDE");
             var lib = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libOpenCvSharpExtern.so");
             if (Environment.OSVersion.Platform != PlatformID.Unix || !File.Exists(lib))
                 return;

@@ -632,8 +632,8 @@ namespace EVNERIA.Tests.Figures
             Assert.Equal((50f, 60f, 75f), (b.Left, b.Top, b.Width));
         }
 
+        /// <summary>Equal height goes through the ribbon in <see cref="FigureRibbonTests"/>; these are the other sizing branches.</summary>
         [Theory]
-        [InlineData(0)]
         [InlineData(1)]
         [InlineData(2)]
         public void Arrange_LaysTheSelectionOutInColumns(int modeIndex)
@@ -654,7 +654,6 @@ namespace EVNERIA.Tests.Figures
             Assert.Equal(pics[1].Top, pics[2].Top, 1);
             Assert.Equal(20f, pics[0].Left, 1);
             Assert.Equal(30 + Math.Max(pics[1].Height, pics[2].Height) + 14.17, pics[0].Top, 0.1);
-            if (mode == PictureArrangeMode.UniformHeight) Assert.All(pics, p => Assert.Equal(113.39f, p.Height, 1));
             if (mode == PictureArrangeMode.UniformWidth) Assert.All(pics, p => Assert.Equal(170.08f, p.Width, 1));
             if (mode == PictureArrangeMode.OriginalSizeGrid) Assert.Equal(150f, pics[0].Width, 1);
         }

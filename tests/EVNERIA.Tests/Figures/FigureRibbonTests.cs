@@ -116,10 +116,10 @@ namespace EVNERIA.Tests.Figures
         public void ExportSlide_UsesTheFormatAndDpiChosenOnTheRibbon()
         {
             var (app, _, c) = Connected();
-            c.ExportFmt_OnAction(Ctl("ddExportFmt"), null, 1);
+            c.ExportFmt_OnAction(Ctl("ddExportFmt"), null, 3);
             c.ExportDpi_OnChange(Ctl("edExportDpi"), "48");
             Assert.False(c.ChkExportPngTransparent_GetVisible(Ctl("chkExportPngTransparent")));
-            string target = Path.Combine(FiguresKit.TempDir(), "slide.jpg");
+            string target = Path.Combine(FiguresKit.TempDir(), "slide.bmp");
 
             using (new Answerer(f => FileDialogKit.Answer(f, target), System.Windows.Forms.DialogResult.No))
                 c.OnExportSlideClick(Ctl("btnExportSlide"));

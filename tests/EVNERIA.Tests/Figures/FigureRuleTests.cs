@@ -230,6 +230,37 @@ namespace EVNERIA.Tests.Figures
         }
 
         [Fact]
+        public void CleanupDialog_TrimsTheBlackMarginAroundTheSelectedPicture()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            string path = Path.Combine(FiguresKit.TempDir(), "m.png");
+            using (var bmp = new Bitmap(200, 100))
+            using (var g = Graphics.FromImage(bmp))
+            {
+                g.Clear(Color.Black);
+                g.FillRectangle(Brushes.Orange, 40, 20, 120, 60);
+                g.FillEllipse(Brushes.Blue, 60, 30, 40, 40);
+                bmp.Save(path);
+            }
+            FiguresKit.Select(slide, slide.Shapes.AddPicture(path, MsoTriState.msoFalse, MsoTriState.msoTrue, 100, 100));
+
+            using (var form = new PictureCleanupOptionsForm(app))
+            using (new Answerer())
+            {
+                form.Show();
+                FiguresKit.All<Button>(form).First(b => b.Text == UiLanguageStore.UiText("去黑边", "Trim dark borders")).PerformClick();
+            }
+
+            // The trimmed content is fitted back into the old frame.
+            var pic = Assert.Single(FiguresKit.Shapes(slide));
+            Assert.Equal(75f, pic.Height);
+            Assert.Equal(150, pic.Width, 4.0);
+            using (var px = FiguresKit.Pixels(pic))
+                Assert.Equal(Color.Orange.ToArgb(), px.GetPixel(3, 3).ToArgb());
+        }
+
+        [Fact]
         public void VaultBrowser_FiltersByStarAndBySearchText()
         {
             var app = TestSlide.NewApp();

@@ -43,6 +43,27 @@ namespace EVNERIA.Tests.Shape3D
         }
 
         [Fact]
+        public void RandomDistribute_DialogApplyJittersPositionAndSizeOfTheSelection()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            var a = AddBox(slide, 100, 100);
+            var b = AddBox(slide, 400, 300);
+            Select(a, b);
+            var before = new[] { a.Left, a.Top, b.Left, b.Top };
+
+            using (var form = new ShapeRandomizeForm())
+            {
+                using (new DialogDriver(f => DialogDriver.Find<Button>(f, x => x.Text == "应用").PerformClick()))
+                    Assert.Equal(DialogResult.OK, form.ShowDialog());
+                Assert.Equal(2, ShapeRandomizeService.Apply(app, form.Options));
+            }
+
+            Assert.NotEqual(before, new[] { a.Left, a.Top, b.Left, b.Top });
+            Assert.InRange(a.Width, 80 * 0.85f - 0.01f, 80 * 1.15f + 0.01f);
+        }
+
+        [Fact]
         public void TransformStepsDialog_OkSavesTheTypedSteps()
         {
             var saved = Shape3DTransformStepOptionsStore.LoadOrDefault();

@@ -176,8 +176,19 @@ namespace EVNERIA.Tests.Shape3DArrays
         public void SpikeGrowthSettings_ModeSurvivesSaveAndLoad(string name)
         {
             var mode = Parse<SphereSpikeGrowthMode>(name);
-            SphereSpikeGrowthExportOptionsStore.Save(new SphereSpikeGrowthExportOptions { Mode = mode, StartLengthPercent = 80, EndLengthPercent = 50 });
-            var loaded = SphereSpikeGrowthExportOptionsStore.LoadOrDefault();
+            string file = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                "ALVOFEN-LORVARA", "sphere_spike_growth_export.json");
+            byte[] kept = System.IO.File.Exists(file) ? System.IO.File.ReadAllBytes(file) : null;
+            SphereSpikeGrowthExportOptions loaded;
+            try
+            {
+                SphereSpikeGrowthExportOptionsStore.Save(new SphereSpikeGrowthExportOptions { Mode = mode, StartLengthPercent = 80, EndLengthPercent = 50 });
+                loaded = SphereSpikeGrowthExportOptionsStore.LoadOrDefault();
+            }
+            finally
+            {
+                if (kept == null) System.IO.File.Delete(file); else System.IO.File.WriteAllBytes(file, kept);
+            }
             Assert.Equal(mode, loaded.Mode);
             Assert.Equal(80f, loaded.StartLengthPercent);
             Assert.Equal(80f, loaded.EndLengthPercent);

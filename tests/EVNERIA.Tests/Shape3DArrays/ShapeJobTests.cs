@@ -17,7 +17,7 @@ namespace EVNERIA.Tests.Shape3DArrays
     public class ShapeJobTests
     {
         [Fact]
-        public void RotationExport_FourFrames_WritesPngsAndSlides()
+        public void RotationExport_FourFrames_WritesPngsSlidesAndMp4()
         {
             var app = TestSlide.NewApp();
             var slide = TestSlide.Of(app);
@@ -25,15 +25,18 @@ namespace EVNERIA.Tests.Shape3DArrays
             string folder = Path.Combine(Path.GetTempPath(), "s3a_rot_" + Guid.NewGuid().ToString("N"));
             try
             {
+                string mp4 = Path.Combine(folder, "rotation.mp4");
                 var r = Shape3DRotationExportService.Run(app, new Shape3DRotationExportOptions
                 {
                     Axis = RotationAxis.Y, TotalAngleDeg = 360, FrameCount = 4,
-                    CreateSlides = true, ExportPngSequence = true
-                }, folder, null, null);
+                    CreateSlides = true, ExportPngSequence = true, ExportMp4 = true
+                }, folder, null, mp4);
 
                 Assert.Equal(4, r.SlideCount);
                 Assert.Equal(new[] { "rot_001.png", "rot_002.png", "rot_003.png", "rot_004.png" },
-                    Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(x => x));
+                    Directory.GetFiles(folder, "*.png").Select(Path.GetFileName).OrderBy(x => x));
+                Assert.Equal(mp4, r.Mp4Path);
+                Assert.True(new FileInfo(mp4).Length > 0);
                 var pres = app.ActivePresentation;
                 Assert.Equal(4, pres.Slides.Count);
                 Assert.Equal(270f, pres.Slides[4].Shapes[1].ThreeD.RotationY, 1);

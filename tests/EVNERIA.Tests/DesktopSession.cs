@@ -1,6 +1,6 @@
 using System;
 
-namespace EVNERIA.Tests.Figures
+namespace EVNERIA.Tests
 {
     /// <summary>
     /// Unless DESKTOP_SESSION names a non-GTK desktop, Mono's Windows Forms starts GTK+ 2 to read theme colours;
