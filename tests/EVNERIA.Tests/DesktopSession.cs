@@ -1,18 +1,22 @@
 using System;
+using System.IO;
 
 namespace EVNERIA.Tests
 {
-    /// <summary>
-    /// Unless DESKTOP_SESSION names a non-GTK desktop, Mono's Windows Forms starts GTK+ 2 to read theme colours;
-    /// OpenCvSharp's native library brings GTK+ 3, and the two in one process abort it. Set before any form opens.
-    /// </summary>
+    /// <summary>Sets up the test process before any test runs.</summary>
     internal static class DesktopSession
     {
         [System.Runtime.CompilerServices.ModuleInitializer]
-        internal static void AvoidGtk2()
+        internal static void Prepare()
         {
+            // Unless DESKTOP_SESSION names a non-GTK desktop, Mono's Windows Forms starts GTK+ 2 to read theme
+            // colours; OpenCvSharp's native library brings GTK+ 3, and the two in one process abort it.
             if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DESKTOP_SESSION")))
                 Environment.SetEnvironmentVariable("DESKTOP_SESSION", "KDE");
+            // The jobs keep their settings in the user's profile: the tests start from a profile of their own.
+            string profile = Path.Combine(Path.GetTempPath(), "evneria-tests-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(profile, "config"));
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(profile, "data"));
         }
     }
 }
