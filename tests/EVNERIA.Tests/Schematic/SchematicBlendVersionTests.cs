@@ -39,7 +39,8 @@ namespace EVNERIA.Tests.Schematic
         {
             var (app, slide, basePx) = Stack();
             Assert.True(SchematicBlendService.TryParseModeFromControlId(controlId, out var mode));
-            using (new ModalAnswerer())
+            // Full opacity and fill: the panel otherwise starts from the session's last values.
+            using (new ModalAnswerer(f => Field<NumericUpDown>(f, "_opacity").Value = Field<NumericUpDown>(f, "_fill").Value = 100))
                 SchematicBlendService.ShowBlendPanel(app, mode);
 
             var result = SchematicTestKit.Shapes(slide)[1];

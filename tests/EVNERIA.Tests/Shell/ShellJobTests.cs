@@ -123,17 +123,18 @@ namespace EVNERIA.Tests.Shell
                 AppUpdateStore.Save(new AppUpdateState { UpdateManifestUrl = site.BaseUrl + SiteServer.ManifestPath, BackgroundCheckEnabled = false });
                 var connect = ShellKit.Connected(TestSlide.NewApp());
                 var context = SynchronizationContext.Current;
-                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                var ribbonThread = new PostedWork();
+                SynchronizationContext.SetSynchronizationContext(ribbonThread);
                 connect.Ribbon_OnLoad(new RibbonUiRecorder());
                 SynchronizationContext.SetSynchronizationContext(context);
                 string current = AppUpdateService.GetCurrentVersionString();
 
                 File.WriteAllText(manifest, JsonConvert.SerializeObject(new { latestVersion = current }));
-                var latest = ClickAndCollect(connect, 1);
+                var latest = ClickAndCollect(connect, ribbonThread, 1);
                 Assert.Contains(UiLanguageStore.UiText("当前已是最新版本", "You are on the latest version"), latest[0]);
 
                 File.WriteAllText(manifest, JsonConvert.SerializeObject(new { latestVersion = "99.0.0", pageUrl = site.BaseUrl + "/download", releaseNotes = "notes" }));
-                var prompt = ClickAndCollect(connect, 1);
+                var prompt = ClickAndCollect(connect, ribbonThread, 1);
                 Assert.StartsWith("AppUpdatePromptForm", prompt[0]);
                 Assert.Contains("99.0.0", prompt[0]);
                 Assert.NotNull(AppUpdateStore.Load().LastCheckUtc);
@@ -141,8 +142,21 @@ namespace EVNERIA.Tests.Shell
             }
         }
 
-        /// <summary>Clicks "check for updates" and pumps this thread until n modal windows were shown and closed.</summary>
-        private static List<string> ClickAndCollect(Connect connect, int n)
+        /// <summary>The ribbon thread's context: work posted to it waits until this test's thread runs it.</summary>
+        private sealed class PostedWork : SynchronizationContext
+        {
+            private readonly System.Collections.Concurrent.ConcurrentQueue<Action> _queue = new System.Collections.Concurrent.ConcurrentQueue<Action>();
+
+            public override void Post(SendOrPostCallback d, object state) => _queue.Enqueue(() => d(state));
+
+            public void RunPosted()
+            {
+                while (_queue.TryDequeue(out var work)) work();
+            }
+        }
+
+        /// <summary>Clicks "check for updates" and runs the posted work on this thread until n modal windows were shown and closed.</summary>
+        private static List<string> ClickAndCollect(Connect connect, PostedWork ribbonThread, int n)
         {
             using (var boxes = new MessageBoxes())
             {
@@ -150,6 +164,7 @@ namespace EVNERIA.Tests.Shell
                 var until = DateTime.UtcNow.AddSeconds(30);
                 while (boxes.Texts.Count < n && DateTime.UtcNow < until)
                 {
+                    ribbonThread.RunPosted();
                     System.Windows.Forms.Application.DoEvents();
                     Thread.Sleep(20);
                 }
