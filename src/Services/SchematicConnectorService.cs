@@ -48,9 +48,9 @@ namespace EVNERIA.Services
         public SchematicConnectorArrowStyle ArrowStyle { get; set; } = SchematicConnectorArrowStyle.EndTriangle;
         public float ThicknessPt { get; set; } = 22f;
         /// <summary>
-        /// OLE colour order is 0xBBGGRR, so this default holds red 0xB0 and blue 0x2B.
+        /// OLE colour order is 0xBBGGRR, so this default holds red 0x2B and blue 0xB0.
         /// </summary>
-        public int ColorOleRgb { get; set; } = 0x2B6CB0;
+        public int ColorOleRgb { get; set; } = 0xB06C2B;
         /// <summary>
         /// 库 Preset 外观效果。
         /// </summary>

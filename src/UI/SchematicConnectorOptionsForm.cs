@@ -476,12 +476,12 @@ namespace EVNERIA.UI
         {
             int[] presets =
             {
-                0x2B6CB0,
-                0xE67E22,
+                0xB06C2B,
+                0x227EE6,
                 0x333333,
-                0x0D9488,
-                0xB91C1C,
-                0xCAB21D
+                0x88940D,
+                0x1C1CB9,
+                0x1DB2CA
             };
             for (int i = 0; i < presets.Length; i++)
             {
@@ -498,12 +498,12 @@ namespace EVNERIA.UI
         {
             switch (index)
             {
-                case 1: return 0xE67E22;
+                case 1: return 0x227EE6;
                 case 2: return 0x333333;
-                case 3: return 0x0D9488;
-                case 4: return 0xB91C1C;
-                case 5: return 0xCAB21D;
-                default: return 0x2B6CB0;
+                case 3: return 0x88940D;
+                case 4: return 0x1C1CB9;
+                case 5: return 0x1DB2CA;
+                default: return 0xB06C2B;
             }
         }
 

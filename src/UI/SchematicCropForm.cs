@@ -16,6 +16,9 @@ namespace EVNERIA.UI
 
         public string ResultPngPath { get; private set; }
 
+        /// <summary>The crop rectangle as fractions of the image's width and height.</summary>
+        public RectangleF CropFraction { get; private set; }
+
         public SchematicCropForm(string sourcePng)
         {
             Text = "FireLorvara · 裁剪";
@@ -122,6 +125,7 @@ namespace EVNERIA.UI
             using (var cut = _src.Clone(r, PixelFormat.Format32bppArgb))
                 cut.Save(outPath, ImageFormat.Png);
             ResultPngPath = outPath;
+            CropFraction = new RectangleF((float)r.X / _src.Width, (float)r.Y / _src.Height, (float)r.Width / _src.Width, (float)r.Height / _src.Height);
             DialogResult = DialogResult.OK;
             Close();
         }

@@ -76,7 +76,8 @@ namespace EVNERIA.Services.Schematic
             if (shape == null)
                 return order;
             string csv = TryGetTag(shape, TagStack);
-            if (!string.IsNullOrWhiteSpace(csv))
+            // An empty stack tag, as ClearOrder leaves it, is an empty stack.
+            if (csv != null)
             {
                 foreach (string p in csv.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries))
                 {

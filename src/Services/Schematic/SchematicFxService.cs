@@ -125,6 +125,13 @@ namespace EVNERIA.Services.Schematic
                 {
                     if (EVNERIA.UI.OfficeModalHelper.ShowDialog(dlg) != SWF.DialogResult.OK || string.IsNullOrEmpty(dlg.ResultPngPath)) return;
                     var slide = (Ppt.Slide)app.ActiveWindow.View.Slide;
+                    // The box is first cut down to the crop rectangle, so the cropped picture keeps its scale.
+                    var c = dlg.CropFraction;
+                    ((dynamic)pic).LockAspectRatio = MsoFalse;
+                    pic.Left += pic.Width * c.X;
+                    pic.Top += pic.Height * c.Y;
+                    pic.Width *= c.Width;
+                    pic.Height *= c.Height;
                     var np = SchematicPictureIo.ReplacePictureKeepBox(slide, pic, dlg.ResultPngPath, 0, 0, 0, 0);
                     if (np != null)
                     {
@@ -606,10 +613,10 @@ namespace EVNERIA.Services.Schematic
                     }
                 }
 
-                // The callout is 55% of the source's shorter side. It sits at 62% of the source
+                // The callout's side is the sampled side times the zoom. It sits at 62% of the source
                 // width from the left and is lifted by 15% of its own size above the source top,
                 // so it overlaps the upper right corner.
-                float lw = Math.Min(source.Width, source.Height) * 0.55f;
+                float lw = Math.Min(source.Width, source.Height) * roiFraction * zoom;
                 float lx = source.Left + source.Width * 0.62f;
                 float ly = source.Top - lw * 0.15f;
                 Ppt.Shape img = (Ppt.Shape)((dynamic)slide).Shapes.AddPicture(tmp, MsoFalse, MsoTrue, lx, ly, lw, lw);

@@ -97,6 +97,9 @@ namespace EVNERIA.Services.Schematic
             Shape ns = SchematicPictureIo.ReplacePictureKeepBox(slide, pic, p, 0, 0, 0, 0);
             if (ns == null) return;
             SchematicPictureIo.SetTag(ns, TagOriginPath, p);
+            // The restored picture starts with an empty adjustment stack, so no earlier step is
+            // replayed by the next adjustment.
+            SchematicAdjustStackService.ClearOrder(ns);
             if (!string.IsNullOrWhiteSpace(tagOriginId))
             {
                 SchematicPictureIo.SetTag(ns, TagOriginId, tagOriginId);

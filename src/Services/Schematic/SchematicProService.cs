@@ -292,7 +292,7 @@ namespace EVNERIA.Services.Schematic
                 // Opacity is turned into transparency. For example, an opacity of 0.7 gives 0.3,
                 // and values outside 0–1 are clamped.
                 glow.Transparency = Math.Max(0f, Math.Min(1f, 1f - opacity));
-                glow.Color.RGB = rgb;
+                glow.Color.RGB = ColorTranslator.ToOle(Color.FromArgb(rgb)); // rgb is 0xRRGGBB
             }
             catch { /* ignore */ }
         }

@@ -850,18 +850,8 @@ namespace EVNERIA.Services.Shape3D
         {
             if (!TryReadFreeformNodesRaw(shape, out var nodes) || nodes == null || nodes.Count < 2)
             {
-                if (width < 1f)
-                {
-                    // Fixed 80×40 pt extents are used when no nodes are readable. Only the missing
-                    // dimension is replaced.
-                    width = 80f;
-                }
-
-                if (height < 1f)
-                {
-                    height = 40f;
-                }
-
+                // With no readable nodes the extents stay as read, so the box of a straight line
+                // stays on the line.
                 return;
             }
 

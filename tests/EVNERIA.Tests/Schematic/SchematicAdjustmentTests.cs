@@ -119,6 +119,8 @@ namespace EVNERIA.Tests.Schematic
             var pic = Picture(slide);
             Assert.Equal("outer_glow", pic.Tags["EVNERIA_SCHEMATIC_FX"]);
             Assert.Equal(20f, pic.Glow.Radius);
+            // The default cyan 0x66CCFF, in Office's BGR order.
+            Assert.Equal(0xFFCC66, pic.Glow.Color.RGB);
         }
 
         [Fact]
@@ -167,6 +169,7 @@ namespace EVNERIA.Tests.Schematic
 
             var pic = Picture(slide);
             Assert.Equal("restored", pic.Tags["EVNERIA_SCHEMATIC_FX"]);
+            Assert.Empty(SchematicAdjustStackService.LoadOrder(pic));
             using (var after = SchematicTestKit.Pixels(pic))
                 Assert.True(Diff(before, after) < 2);
         }

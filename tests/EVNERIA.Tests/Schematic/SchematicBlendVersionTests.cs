@@ -110,6 +110,7 @@ namespace EVNERIA.Tests.Schematic
             Assert.NotEmpty(added);
             var beam = added.First(s => s.Type == MsoShapeType.msoPicture);
             Assert.True(beam.Left <= 100 && beam.Left + beam.Width >= 500, "the beam spans the line");
+            Assert.InRange(beam.Top + beam.Height / 2, 198f, 202f);
         }
 
         [Fact]

@@ -140,7 +140,8 @@ namespace EVNERIA.Tests.Schematic
         [Fact]
         public void Crop_KeepsTheChosenPixelRect()
         {
-            var (app, slide, _) = SlideWithPicture();
+            var (app, slide, pic) = SlideWithPicture();
+            float l = pic.Left, t = pic.Top, w = pic.Width, h = pic.Height;
             using (new ModalAnswerer(f =>
             {
                 var n = SchematicTestKit.All<NumericUpDown>(f);
@@ -150,7 +151,11 @@ namespace EVNERIA.Tests.Schematic
 
             var cropped = OnlyPicture(slide);
             Assert.Equal("crop", cropped.Tags["EVNERIA_SCHEMATIC_FX"]);
-            // The crop is the green square (in the source's pixels, three times the shown ones), stretched to the box.
+            // The crop is the green square (in the source's pixels, three times the shown ones), framed where it was shown.
+            Assert.Equal(l + w / 3, cropped.Left, 1);
+            Assert.Equal(t + h / 3, cropped.Top, 1);
+            Assert.Equal(w / 3, cropped.Width, 1);
+            Assert.Equal(h / 3, cropped.Height, 1);
             using (var px = SchematicTestKit.Pixels(cropped))
             {
                 Assert.Equal(Color.Lime.ToArgb(), px.GetPixel(2, 2).ToArgb());
@@ -166,10 +171,13 @@ namespace EVNERIA.Tests.Schematic
                 SchematicFxService.RunLoupeDialog(app);
 
             var shapes = SchematicTestKit.Shapes(slide);
-            Assert.Equal("roi", shapes.Single(s => s.Type == MsoShapeType.msoAutoShape).Tags["EVNERIA_SCHEMATIC_LOUPE"]);
+            var roi = shapes.Single(s => s.Type == MsoShapeType.msoAutoShape);
+            Assert.Equal("roi", roi.Tags["EVNERIA_SCHEMATIC_LOUPE"]);
             var lens = shapes.Single(s => s.Type == MsoShapeType.msoGroup);
             var img = lens.GroupItems.Cast<Shape>().Single(s => s.Type == MsoShapeType.msoPicture);
             Assert.Equal("loupe", img.Tags["EVNERIA_SCHEMATIC_FX"]);
+            // The lens shows the marked sample at the default zoom, 2.5.
+            Assert.Equal(roi.Width * 2.5f, img.Width, 1);
             using (var px = SchematicTestKit.Pixels(img))
                 Assert.Equal(Color.Lime.ToArgb(), px.GetPixel(px.Width / 2, px.Height / 2).ToArgb());
         }

@@ -144,6 +144,8 @@ namespace EVNERIA.Tests.Schematic
             Assert.Equal(a.Left + a.Width / 2, line.Left, 1);
             Assert.Equal(b.Left + b.Width / 2, line.Left + line.Width, 1);
             Assert.Equal(a.Top, line.Top, 1);
+            // The default "research blue" is RGB 43,108,176, held in Office's BGR order.
+            Assert.Equal(0xB06C2B, line.Line.ForeColor.RGB);
         }
 
         /// <summary>The arrow list of the connector dialog is cast to the arrow style, so its item order is the style's.</summary>
