@@ -390,6 +390,9 @@ namespace EVNERIA.Services
                     scaledOh[it.Shape] *= s;
                 }
             }
+            // 行高取第三轮后行内最高内容高。
+            foreach (var r in gridRows)
+                colW[r] = items.Where(i => i.Row == r).Max(i => scaledCh[i.Shape]);
 
             // 列间距：取各相邻对「左图右留白 + 右图左留白 + 安全量」的最大值，且不小于 userColGap。
             double g = userColGap;

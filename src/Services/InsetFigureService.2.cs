@@ -64,7 +64,7 @@ namespace EVNERIA.Services
         {
             if (string.IsNullOrEmpty(gid)) return;
             var decs = flat.Where(s => string.Equals(InsetFigureTags.Get(s, "EVNERIA_INSET_GID"), gid, StringComparison.OrdinalIgnoreCase)
-                && InsetFigureTags.Get(s, "EVNERIA_INSET_DECOR") == "1")
+                && !string.IsNullOrEmpty(InsetFigureTags.Get(s, "EVNERIA_INSET_DECOR")))
                 .ToList();
             var insetPics = flat.Where(s => string.Equals(InsetFigureTags.Get(s, "EVNERIA_INSET_GID"), gid, StringComparison.OrdinalIgnoreCase) && InsetFigureTags.IsInsetPicture(s))
                 .ToList();

@@ -131,8 +131,6 @@ namespace EVNERIA.Services
                     /*右图放大视为主图同尺寸整体：在可编辑宽高内放入后整幅平移，与主图完全一致*/
                     TryClampSidePanelToSlide(slide, mLeft, mTop, mainWpt, mainHpt, iw, ih,
                         gapPtSide, ref pos, opt);
-
-                    WarnIfSidePanelExceedsTypicalColumn(mainWpt, gapPtSide, iw);
                 }
                 else if (useRectSample)
                 {

@@ -345,10 +345,10 @@ namespace EVNERIA.Services
                 return;
             }
 
-            ShowDefaultStyleDialog();
+            ShowDefaultStyleDialog(app);
         }
 
-        private static void ShowDefaultStyleDialog()
+        private static void ShowDefaultStyleDialog(Microsoft.Office.Interop.PowerPoint.Application app)
         {
             var current = InsetFigureUserOptions.FromSnapshot(InsetFigureStyleStore.LoadOrDefault());
             using (var d = new EVNERIA.UI.InsetFigureOptionsForm(InsetFigureOptionsFormMode.DefaultStyle, current))
@@ -359,10 +359,9 @@ namespace EVNERIA.Services
                 }
 
                 PersistDefaultStyle(d.UserOptions);
-                // Looks up the running PowerPoint instance, because this path has no application
-                // reference of its own. A failed lookup returns null, and then only the default is
-                // saved.
-                var app = TryGetActivePowerPointApplication();
+                // Looks up the running PowerPoint instance only when no application is handed in. A
+                // failed lookup returns null, and then only the default is saved.
+                app = app ?? TryGetActivePowerPointApplication();
                 if (app?.ActiveWindow?.View?.Slide != null)
                 {
                     var slide = app.ActiveWindow.View.Slide;
@@ -656,14 +655,14 @@ namespace EVNERIA.Services
                 return null;
             }
 
-            // Only inset pictures and role 1 decorations identify a group, so selecting just a
-            // connector or other decoration does not pick that group.
+            // Inset pictures and their tagged decorations (frames, leader lines, connectors)
+            // identify a group.
             if (InsetFigureTags.IsInsetPicture(shape))
             {
                 return InsetFigureTags.Get(shape, "EVNERIA_INSET_GID");
             }
 
-            if (string.Equals(InsetFigureTags.Get(shape, "EVNERIA_INSET_DECOR"), "1", StringComparison.Ordinal))
+            if (!string.IsNullOrEmpty(InsetFigureTags.Get(shape, "EVNERIA_INSET_DECOR")))
             {
                 return InsetFigureTags.Get(shape, "EVNERIA_INSET_GID");
             }

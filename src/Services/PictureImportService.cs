@@ -119,8 +119,6 @@ namespace EVNERIA.Services
             EmfImportCombineMode emfCombineMode,
             OriginImportPostContext emfPostContext)
         {
-            PresentationImageQualityService.EnsureAppliedBeforeImport(app, importOptions);
-
             // A null options object counts as sorting on, the same as "?? true" in
             // ImportToActiveSlide.
             var normalized = NormalizeImportPaths(filePaths, importOptions?.SortByFileName != false);

@@ -70,8 +70,7 @@ namespace EVNERIA.Services
             var height = oldPic.Height;
             var rotation = oldPic.Rotation;
 
-            // Zero stays when the position cannot be read; the later write is then attempted with
-            // zero and its failure ignored.
+            // Zero stays when the position cannot be read; the new picture then stays on top.
             var zPos = 0;
             try
             {
@@ -139,7 +138,10 @@ namespace EVNERIA.Services
 
                 try
                 {
-                    ((dynamic)pic).ZOrderPosition = zPos;
+                    // ZOrderPosition is read-only: the new picture steps back until it takes the old
+                    // one's place.
+                    while (zPos > 0 && pic.ZOrderPosition > zPos)
+                        pic.ZOrder(Microsoft.Office.Core.MsoZOrderCmd.msoSendBackward);
                 }
                 catch
                 {

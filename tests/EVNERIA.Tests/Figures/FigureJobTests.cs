@@ -429,12 +429,16 @@ namespace EVNERIA.Tests.Figures
             var app = TestSlide.NewApp();
             var slide = TestSlide.Of(app);
             var old = FiguresKit.Picture(slide, 100, 100, 200, 100);
+            var above = FiguresKit.Picture(slide, 150, 120, 200, 100);
             FiguresKit.Select(slide, old);
             string file = FiguresKit.Png(60, 60, System.Drawing.Color.Green, System.Drawing.Color.Green);
             using (new Answerer(f => FileDialogKit.Answer(f, file)))
                 Assert.True(PictureReplaceService.TryReplaceSelectedPictureFromDialog(app));
 
-            var pic = Assert.Single(FiguresKit.Shapes(slide));
+            // The new picture keeps the old one's layer, under the picture that was above it.
+            var shapes = FiguresKit.Shapes(slide);
+            var pic = shapes[0];
+            Assert.Equal((2, above.Id), (shapes.Count, shapes[1].Id));
             Assert.NotEqual(old.Id, pic.Id);
             Assert.Equal((100f, 100f, 150f, 75f), (pic.Left, pic.Top, pic.Width, pic.Height));
             using (var px = FiguresKit.Pixels(pic))
@@ -495,14 +499,20 @@ namespace EVNERIA.Tests.Figures
                 InsetFigureService.RunWithDialog(app, true);
             var inset = InsetOf(slide);
             string gid = InsetFigureTags.Get(inset, "EVNERIA_INSET_GID");
-            // The dashed sample box (decor 1) and the inset's border toggle; the connector lines (decor 2) stay.
-            var box = FiguresKit.Shapes(slide).Single(s => InsetFigureTags.Get(s, "EVNERIA_INSET_GID") == gid && InsetFigureTags.Get(s, "EVNERIA_INSET_DECOR") == "1");
-            FiguresKit.Select(slide, inset);
+            // The dashed sample box (decor 1), the leader lines (decor 2) and the inset's border toggle together.
+            var decor = FiguresKit.Shapes(slide).Where(s => InsetFigureTags.Get(s, "EVNERIA_INSET_GID") == gid && !string.IsNullOrEmpty(InsetFigureTags.Get(s, "EVNERIA_INSET_DECOR"))).ToList();
+            Assert.Equal(3, decor.Count);
+            // A leader line selected alone picks its group.
+            FiguresKit.Select(slide, decor.First(s => InsetFigureTags.Get(s, "EVNERIA_INSET_DECOR") == "2"));
 
+            using (new Answerer())
+                InsetFigureService.ToggleDecorations(app);
+            Assert.All(decor, d => Assert.Equal(MsoTriState.msoFalse, d.Visible));
+            Assert.Equal(MsoTriState.msoFalse, inset.Line.Visible);
+            FiguresKit.Select(slide, inset);
             InsetFigureService.ToggleDecorations(app);
-            Assert.Equal((MsoTriState.msoFalse, MsoTriState.msoFalse), (box.Visible, inset.Line.Visible));
-            InsetFigureService.ToggleDecorations(app);
-            Assert.Equal((MsoTriState.msoTrue, MsoTriState.msoTrue), (box.Visible, inset.Line.Visible));
+            Assert.All(decor, d => Assert.Equal(MsoTriState.msoTrue, d.Visible));
+            Assert.Equal(MsoTriState.msoTrue, inset.Line.Visible);
         }
 
         [Fact]
@@ -526,6 +536,12 @@ namespace EVNERIA.Tests.Figures
                 using (new Answerer())
                     InsetFigureService.ApplyDefaultStyleToDecorationsOnSlide(app);
                 Assert.Equal(style.LineWeightPt, inset.Line.Weight, 0.01);
+
+                // With nothing selected the dialog edits the default and restyles the slide's insets.
+                app.ActiveWindow.Selection.Unselect();
+                using (new Answerer(f => FiguresKit.Field<NumericUpDown>(f, "_lineWt").Value = 0.5m))
+                    InsetFigureService.ShowStyleOptionsDialog(app);
+                Assert.Equal(0.5f, inset.Line.Weight, 0.01);
             }
             finally
             {
@@ -630,6 +646,20 @@ namespace EVNERIA.Tests.Figures
 
             Assert.Equal((400f, 300f, 150f), (a.Left, a.Top, a.Width));
             Assert.Equal((50f, 60f, 75f), (b.Left, b.Top, b.Width));
+        }
+
+        [Fact]
+        public void ArrangeContentFrame_EachRowStartsTheRowGapBelowItsTallestPicture()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            var pics = new[] { FiguresKit.Picture(slide, 40, 40, 100, 100), FiguresKit.Picture(slide, 300, 41, 110, 100), FiguresKit.Picture(slide, 40, 250, 110, 100), FiguresKit.Picture(slide, 300, 251, 100, 100) };
+            FiguresKit.Select(slide, pics);
+
+            ImageArrangeService.Arrange(app, new ArrangeOptions { ArrangeMode = PictureArrangeMode.ContentFrameBorderAlign, ColumnGapCm = 0.5, RowGapCm = 0.8, ImageWidthCm = 30 });
+
+            Assert.Equal(pics[2].Top, pics[3].Top, 1);
+            Assert.Equal(22.68, pics[2].Top - Math.Max(pics[0].Top + pics[0].Height, pics[1].Top + pics[1].Height), 0.1);
         }
 
         /// <summary>Equal height goes through the ribbon in <see cref="FigureRibbonTests"/>; these are the other sizing branches.</summary>
