@@ -16,8 +16,8 @@ namespace EVNERIA.Services
         private const int MsoTriStateTrue = -1;
         private const int MsoAutoShapeOval = 9;
         private const int MsoBevelCircle = 3;
-        private const int CameraIsometricLeftDown = 9;
-        private const int CameraOrthographicFront = 10;
+        private const int CameraIsometricLeftDown = 25;
+        private const int CameraOrthographicFront = 19;
         private const int CameraOrthographicTop = 11;
         private const int CameraOrthographicBottom = 12;
 

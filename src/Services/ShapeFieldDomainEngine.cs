@@ -22,8 +22,8 @@ namespace EVNERIA.Services
         private const float GuideFillTransparency = 0.38f;
         private const string GuideTag = "EVNERIA_FIELD_GUIDE";
         private const string HeatTag = "EVNERIA_FIELD_HEAT";
-        private const int MsoCameraIsometricLeftDown = 9;
-        private const int MsoCameraOrthographicFront = 10;
+        private const int MsoCameraIsometricLeftDown = 25;
+        private const int MsoCameraOrthographicFront = 19;
         private const int MsoExtrusionColorCustom = 1;
         private const int MsoMaterialMatte = 3;
         private const int MsoBevelNone = 1;

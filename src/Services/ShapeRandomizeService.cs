@@ -313,11 +313,15 @@ namespace EVNERIA.Services
             float baseCx = s.Left + s.Width / 2f;
             float baseCy = s.Top + s.Height / 2f;
             float baseCz = baseZ;
+            // A shape at least as wide or as tall as the domain has no room on that axis: it fits,
+            // if at all, only on the domain's centre line, so the search below is skipped for it.
+            var box = domain.Primary;
+            bool wide = s.Width >= box.Right - box.Left, tall = s.Height >= box.Bottom - box.Top;
             // Bisects the fraction of the way from the domain centre back to the original centre;
             // 0 puts the shape on the domain centre, 1 leaves it where it was. 18 halvings pin the
             // fraction to within about 1/262144.
             float low = 0f, high = 1f, best = 0f;
-            for (int i = 0; i < 18; i++)
+            for (int i = 0; i < 18 && !wide && !tall; i++)
             {
                 float mid = (low + high) * 0.5f;
                 float tx = domain.CenterX + (baseCx - domain.CenterX) * mid;
@@ -342,13 +346,15 @@ namespace EVNERIA.Services
                 TrySetZ(s, domain.CenterZ + (baseCz - domain.CenterZ) * best);
 
             // The bisection assumes containment only fails further out along the ray; if even the
-            // best fraction does not fit, the shape is centred on the domain as a last resort.
-            if (!domain.ContainsShape(s, true))
+            // best fraction does not fit, or there was no room, the shape cannot fit the domain: on
+            // an axis it is too large for it keeps its own place, on the other it is kept within
+            // the domain's bounds.
+            if (wide || tall || !domain.ContainsShape(s, true))
             {
-                s.Left = domain.CenterX - s.Width / 2f;
-                s.Top = domain.CenterY - s.Height / 2f;
+                s.Left = wide ? baseCx - s.Width / 2f : Math.Max(box.Left, Math.Min(box.Right - s.Width, baseCx - s.Width / 2f));
+                s.Top = tall ? baseCy - s.Height / 2f : Math.Max(box.Top, Math.Min(box.Bottom - s.Height, baseCy - s.Height / 2f));
                 if (domain.IsVolume)
-                    TrySetZ(s, domain.CenterZ);
+                    TrySetZ(s, Math.Max(domain.MinZ, Math.Min(domain.MaxZ, baseCz)));
             }
         }
 

@@ -32,7 +32,7 @@ namespace EVNERIA.Services {
 
                 ApplyCircleBevel(threeD, w);
 
-                TrySetPresetCamera(threeD, 9);
+                TrySetPresetCamera(threeD, 25);
 
                 TrySetPerspective(threeD, 0f);
 

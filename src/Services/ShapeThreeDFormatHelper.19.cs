@@ -26,7 +26,7 @@ internal static partial class ShapeThreeDFormatHelper
             // -1 is msoTrue; setting it after the helper keeps the later property writes from
             // landing on a hidden 3D format.
             threeD.Visible = -1;
-            TrySetPresetCamera(threeD, 9);
+            TrySetPresetCamera(threeD, 25);
             TrySetPerspective(threeD, 0f);
             TryPresetLighting(threeD);
             threeD.PresetMaterial = (int)MsoPresetMaterial.msoMaterialPlastic;
@@ -53,7 +53,7 @@ internal static partial class ShapeThreeDFormatHelper
             Shape3DSelectionHelper.EnsureThreeDVisible(groupOrLeaf);
             dynamic threeD = groupOrLeaf.ThreeD;
             threeD.Visible = -1;
-            TrySetPresetCamera(threeD, 9);
+            TrySetPresetCamera(threeD, 25);
             TrySetPerspective(threeD, 0f);
             TryPresetLighting(threeD);
             threeD.PresetMaterial = (int)MsoPresetMaterial.msoMaterialPlastic;

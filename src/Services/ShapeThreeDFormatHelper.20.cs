@@ -23,7 +23,7 @@ namespace EVNERIA.Services
                 Shape3DSelectionHelper.EnsureThreeDVisible(groupOrLeaf);
                 dynamic three = groupOrLeaf.ThreeD;
                 three.Visible = -1;
-                TrySetPresetCamera(three, 9);
+                TrySetPresetCamera(three, 25);
                 if (!allowPerspective)
                     TrySetPerspective(three, 0f);
                 TryPresetLighting(three);
@@ -35,7 +35,7 @@ namespace EVNERIA.Services
             catch { }
         }
 
-        /// <summary>组合体透视：对整组 ThreeD 设相机与重置旋转（正交 10）。</summary>
+        /// <summary>组合体透视：对整组 ThreeD 设相机与重置旋转（正交 19）。</summary>
         internal static void ApplyPerspectiveEulerGroupScene(Shape groupOrLeaf)
         {
             if (groupOrLeaf == null) return;

@@ -8,7 +8,7 @@ namespace EVNERIA.Services
     internal static partial class ShapeThreeDFormatHelper
     {
         /// <summary>Preset camera used for the one-click sphere scene.</summary>
-        private const int CameraOrthographicFront = 10;
+        private const int CameraOrthographicFront = 19;
 
         /// <summary>
         /// Order matters: camera first, then rotations cleared, perspective zeroed and lighting

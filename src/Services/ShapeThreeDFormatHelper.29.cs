@@ -32,13 +32,13 @@ namespace EVNERIA.Services
 
         private static void ApplySceneDefaults(dynamic threeD, double lightAzimuthDeg, double lightElevationDeg, double ambientLight)
         {
-            TrySetPresetCamera(threeD, 9);
+            TrySetPresetCamera(threeD, 25);
 
             // Only when this host's camera preset writes are reported not to stick, the Euler
             // angles for the same preset are written directly; they come after the preset call so
             // they take the place of whatever it left.
             if (!OfficeThreeDHostCaps.Current.CameraPresetWritesStick &&
-                OfficeThreeDHostCaps.TryGetCameraEulerFallback(9, out var halfRevDyn, out var halfRevX, out var halfRevZ))
+                OfficeThreeDHostCaps.TryGetCameraEulerFallback(25, out var halfRevDyn, out var halfRevX, out var halfRevZ))
             {
                 try
                 {

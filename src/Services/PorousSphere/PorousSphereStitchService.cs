@@ -9,7 +9,7 @@ namespace EVNERIA.Services.PorousSphere
 {
     internal static class PorousSphereStitchService
     {
-        private const int CameraOrthographicFront = 10;
+        private const int CameraOrthographicFront = 19;
         private const int CameraOrthographicTop = 11;
         private const int MsoTriStateFalse = 0;
         private const int MsoTriStateTrue = -1;

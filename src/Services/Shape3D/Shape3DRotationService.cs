@@ -7,13 +7,8 @@ namespace EVNERIA.Services.Shape3D
     internal static class Shape3DRotationService
     {
         private const int MsoTriStateTrue = -1;
-        private const int CameraIsometricLeftDown = 9;
-        private const int CameraOrthographicFront = 10;
-        private const int CameraOrthographicTop = 11;
-        private const int CameraOrthographicBottom = 12;
-        private const int CameraOrthographicLeft = 13;
-        private const int CameraOrthographicRight = 14;
-        private const int CameraOrthographicBack = 15;
+        private const int CameraIsometricLeftDown = 25;
+        private const int CameraOrthographicFront = 19;
 
         internal static int IncrementRotation(Microsoft.Office.Interop.PowerPoint.Application app, float deltaX, float deltaY, float deltaZ)
         {
@@ -197,28 +192,28 @@ namespace EVNERIA.Services.Shape3D
                     pose = new StandardViewPose(CameraIsometricLeftDown, 0f, 0f, false, 35.3f, 45f, 0f);
                     return true;
                 case Shape3DStandardView.Top:
-                    pose = new StandardViewPose(CameraOrthographicTop, 0f, 0f, true, 90f, 0f, 0f);
+                    // Office has no orthographic top, bottom, side or back camera: those views
+                    // turn the orthographic front camera to their angles, the same ones written
+                    // when camera preset writes do not hold.
+                    pose = new StandardViewPose(CameraOrthographicFront, 90f, 0f, true, 90f, 0f, 0f);
                     return true;
                 case Shape3DStandardView.OrthographicFront:
                     pose = new StandardViewPose(CameraOrthographicFront, 0f, 0f, true, 0f, 0f, 0f);
                     return true;
                 case Shape3DStandardView.Front:
-                    // Front, Left, Back and Right all reuse the top orthographic camera and reach
-                    // the side by rotating it 90 or 180 degrees; the fallback angles are the
-                    // orientation written when camera preset writes do not hold.
-                    pose = new StandardViewPose(CameraOrthographicTop, 0f, -90f, true, 0f, -90f, 0f);
+                    pose = new StandardViewPose(CameraOrthographicFront, 0f, -90f, true, 0f, -90f, 0f);
                     return true;
                 case Shape3DStandardView.Left:
-                    pose = new StandardViewPose(CameraOrthographicTop, 90f, 0f, true, 0f, 90f, 0f);
+                    pose = new StandardViewPose(CameraOrthographicFront, 0f, 90f, true, 0f, 90f, 0f);
                     return true;
                 case Shape3DStandardView.Bottom:
-                    pose = new StandardViewPose(CameraOrthographicBottom, 0f, 0f, true, -90f, 0f, 0f);
+                    pose = new StandardViewPose(CameraOrthographicFront, -90f, 0f, true, -90f, 0f, 0f);
                     return true;
                 case Shape3DStandardView.Back:
-                    pose = new StandardViewPose(CameraOrthographicTop, -90f, 0f, true, 0f, 180f, 0f);
+                    pose = new StandardViewPose(CameraOrthographicFront, 0f, 180f, true, 0f, 180f, 0f);
                     return true;
                 case Shape3DStandardView.Right:
-                    pose = new StandardViewPose(CameraOrthographicTop, 0f, 90f, true, 0f, -90f, 0f);
+                    pose = new StandardViewPose(CameraOrthographicFront, 0f, -90f, true, 0f, -90f, 0f);
                     return true;
                 default:
                     pose = default;

@@ -13,10 +13,11 @@ namespace EVNERIA.Services.SphereArray
     internal static class SphereArrayViewApply
     {
         /// <summary>
-        /// Passed to TrySetCamera for the Top preset; tried first through SetPresetCamera, then
+        /// Passed to TrySetCamera for the Top preset (Office has no orthographic top camera; the X
+        /// rotation of 90 turns the front one); tried first through SetPresetCamera, then
         /// assigned to PresetCamera.
         /// </summary>
-        private const int CameraOrthographicTop = 11;
+        private const int CameraOrthographicFront = 19;
 
         /// <summary>
         /// 按 options 当前 PreviewViewPreset 应用视角；若为 Custom 或应用失败，则退回 stored euler。
@@ -78,7 +79,7 @@ namespace EVNERIA.Services.SphereArray
                 case SphereArrayPreviewRenderer.ViewPreset.Top:
                     // Top does not use the standard view; it sets the orthographic camera and an X
                     // rotation of 90 with zero perspective.
-                    return TryApplyBallStickPose(group, CameraOrthographicTop, 90f, 0f, 0f, 0f);
+                    return TryApplyBallStickPose(group, CameraOrthographicFront, 90f, 0f, 0f, 0f);
 
                 case SphereArrayPreviewRenderer.ViewPreset.Bottom:
                     ShapeThreeDFormatHelper.ApplyPlanarBallStickGroupScene(group);

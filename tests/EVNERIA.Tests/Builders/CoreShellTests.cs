@@ -16,6 +16,8 @@ namespace EVNERIA.Tests.Builders
         {
             var app = TestSlide.NewApp();
             var slide = TestSlide.Of(app);
+            // A main window, as the host gives PowerPoint's: the job raises it (user32) before adding shapes.
+            app.HWND = 1;
             CoreShellStyleStore.Save(CoreShellStyleStore.CreateDefault());
 
             using (new ModalAnswerer(f => ModalAnswerer.Click(f, "生成")))

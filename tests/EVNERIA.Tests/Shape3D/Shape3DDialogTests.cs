@@ -47,20 +47,23 @@ namespace EVNERIA.Tests.Shape3D
         {
             var app = TestSlide.NewApp();
             var slide = TestSlide.Of(app);
-            var a = AddBox(slide, 100, 100);
-            var b = AddBox(slide, 400, 300);
-            Select(a, b);
-            var before = new[] { a.Left, a.Top, b.Left, b.Top };
+            // A row: the selection's box is as tall as the shapes, so they have no room up or down.
+            var row = Enumerable.Range(0, 4).Select(i => AddBox(slide, 100 + 130 * i, 220)).ToArray();
+            Select(row);
+            var before = row.Select(s => s.Left).ToArray();
 
             using (var form = new ShapeRandomizeForm())
             {
                 using (new DialogDriver(f => DialogDriver.Find<Button>(f, x => x.Text == "应用").PerformClick()))
                     Assert.Equal(DialogResult.OK, form.ShowDialog());
-                Assert.Equal(2, ShapeRandomizeService.Apply(app, form.Options));
+                form.Options.Seed = 7;
+                Assert.Equal(4, ShapeRandomizeService.Apply(app, form.Options));
             }
 
-            Assert.NotEqual(before, new[] { a.Left, a.Top, b.Left, b.Top });
-            Assert.InRange(a.Width, 80 * 0.85f - 0.01f, 80 * 1.15f + 0.01f);
+            Assert.NotEqual(before, row.Select(s => s.Left).ToArray());
+            Assert.InRange(row[0].Width, 80 * 0.85f - 0.01f, 80 * 1.15f + 0.01f);
+            // Spread along the row, not stacked on the domain's centre.
+            Assert.True(row[3].Left - row[0].Left > 250, string.Join(" ", row.Select(s => s.Left)));
         }
 
         [Fact]

@@ -65,10 +65,16 @@ namespace EVNERIA.Tests.Shape3D
             Assert.Equal(x, a.ThreeD.RotationX, 1);
             Assert.Equal(y, a.ThreeD.RotationY, 1);
             Assert.Equal(z, a.ThreeD.RotationZ, 1);
+            Assert.Equal(MsoPresetCamera.msoCameraIsometricLeftDown, a.ThreeD.PresetCamera);
         }
 
-        [Fact]
-        public void StandardViewTop_SetsTheTopCameraWithoutPerspective()
+        [Theory]
+        // Office has no orthographic top or side camera: each view turns the orthographic front one to its own angles.
+        [InlineData("Top", 90f, 0f)]
+        [InlineData("OrthographicFront", 0f, 0f)]
+        [InlineData("Front", 0f, 270f)]
+        [InlineData("Left", 0f, 90f)]
+        public void StandardView_TurnsTheOrthographicFrontCameraWithoutPerspective(string view, float x, float y)
         {
             var app = TestSlide.NewApp();
             var a = AddBox(TestSlide.Of(app), 100, 100);
@@ -76,11 +82,12 @@ namespace EVNERIA.Tests.Shape3D
             a.ThreeD.Perspective = (MsoTriState)30;
             Select(a);
 
-            Shape3DRotationService.ApplyStandardView(app, Shape3DStandardView.Top);
+            Shape3DRotationService.ApplyStandardView(app, (Shape3DStandardView)System.Enum.Parse(typeof(Shape3DStandardView), view));
 
-            Assert.Equal(11, (int)a.ThreeD.PresetCamera);
+            Assert.Equal(MsoPresetCamera.msoCameraOrthographicFront, a.ThreeD.PresetCamera);
             Assert.Equal(0, (int)a.ThreeD.Perspective);
-            Assert.Equal(0f, a.ThreeD.RotationY, 1);
+            Assert.Equal(x, a.ThreeD.RotationX, 1);
+            Assert.Equal(y, a.ThreeD.RotationY, 1);
         }
 
         [Fact]

@@ -114,7 +114,10 @@ namespace EVNERIA.Tests.Shape3DArrays
             var profile = slide.Shapes.AddShape(MsoAutoShapeType.msoShapeRectangle, 320, 100, 60, 160);
             var axis = slide.Shapes.AddLine(300, 80, 300, 280);
             Kit.Select(slide, profile, axis);
+            app.HWND = 1; // a main window, as the host gives PowerPoint's
             var user = new LatheRevolveMeasureOptions();
+            // The job's dialog binds the selected profile and axis as it opens, raising PowerPoint's window (user32).
+            Assert.True(LatheRevolveBindingService.TryCaptureProfileAndAxisFromSelection(app, user, out _));
 
             int n = CurveGeneratorService.LatheFromSelection(app, user.ToRevolveOptions(), user);
 
