@@ -257,9 +257,11 @@ namespace EVNERIA.Services
                 identity = BuildIdentityFromSnapshot(snap);
             }
 
-            var mode = snap.ShapeCount == 1
-                ? FloatingPanelPresentationMode.SingleObject
-                : FloatingPanelPresentationMode.Multiple;
+            var mode = !s.SmartDynamicSwitch
+                ? FloatingPanelPresentationMode.FixedGeneric
+                : snap.ShapeCount == 1
+                    ? FloatingPanelPresentationMode.SingleObject
+                    : FloatingPanelPresentationMode.Multiple;
 
             EnsureForm();
 

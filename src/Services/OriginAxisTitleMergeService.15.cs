@@ -68,7 +68,7 @@ namespace EVNERIA.Services
 
                 string txt = (f.Text ?? string.Empty).Trim();
                 bool verticalReading = IsVerticalRotation(f.Rotation);
-                bool allInOne = LooksLikeFullyMergedVerticalAxisTitle(txt);
+                bool allInOne = verticalReading && LooksLikeFullyMergedVerticalAxisTitle(txt);
                 // Titles that were not fully merged still qualify when they read vertically, match
                 // the axis keyword and carry a unit bracket or "vs".
                 bool originAxisYFlipAlignedVerticalTitle = verticalReading && VerticalAxisTitleKeywordRegex.IsMatch(txt)

@@ -778,7 +778,7 @@ namespace EVNERIA.Services
                     return 0;
                 }
 
-                return selection.ShapeRange.Count;
+                return selection.HasChildShapeRange ? selection.ChildShapeRange.Count : selection.ShapeRange.Count;
             }
             catch
             {

@@ -432,10 +432,10 @@ namespace EVNERIA.UI
                         BuildBatchToolbar(snap.Category, settings);
                         break;
                     case FloatingPanelPresentationMode.FixedGeneric:
-                        // In fixed mode one shape gets the single layout and any larger count gets
-                        // the batch layout.
+                        // In fixed mode one shape gets the generic single layout and any larger
+                        // count gets the batch layout.
                         if (snap.ShapeCount == 1)
-                            BuildSingle(snap.Category, settings, true);
+                            BuildSingle(snap.Category, settings, false);
                         else
                             BuildBatchToolbar(snap.Category, settings);
 

@@ -86,8 +86,9 @@ namespace EVNERIA.Tests.OriginJournal
             var graph = OjKit.OriginGraph(slide, new[] { "Time (s)" }, new[] { "Intensity" });
             graph.Select();
 
-            OriginVectorToolsService.SelectByKind(app, OriginVectorToolsService.OriginSelectKind.TextOnly, out int matched);
-            Assert.Equal(8, matched);
+            // The count reported is that of the children selected, not of the group holding them.
+            int selected = OriginVectorToolsService.SelectByKind(app, OriginVectorToolsService.OriginSelectKind.TextOnly, out int matched);
+            Assert.Equal((8, 8), (selected, matched));
             var picked = app.ActiveWindow.Selection.ChildShapeRange.Cast<Shape>().ToList();
             Assert.Equal(8, picked.Count);
             Assert.All(picked, s => Assert.Equal(MsoShapeType.msoTextBox, s.Type));
@@ -182,6 +183,10 @@ namespace EVNERIA.Tests.OriginJournal
             var box = OjKit.AllLeaves(slide).Single(s => s.HasTextFrame == MsoTriState.msoTrue && s.TextFrame.TextRange.Text == xTitle);
             var raised = Enumerable.Range(1, xTitle.Length).Where(i => box.TextFrame.TextRange.Characters(i, 1).Font.Superscript == MsoTriState.msoTrue);
             Assert.Equal(xTitle.EndsWith("-1)") ? new[] { xTitle.Length - 2, xTitle.Length - 1 } : new int[0], raised);
+            // The X title stays below the plot; the Y title is centred on the left ticks (centres 60 to 260).
+            var yBox = OjKit.AllLeaves(slide).Single(s => s.HasTextFrame == MsoTriState.msoTrue && s.TextFrame.TextRange.Text == yTitle);
+            Assert.InRange(box.Top, 285, 295);
+            Assert.InRange(yBox.Top + yBox.Height / 2, 150, 170);
         }
 
         [Fact]

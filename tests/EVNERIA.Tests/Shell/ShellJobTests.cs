@@ -224,15 +224,21 @@ namespace EVNERIA.Tests.Shell
             using (new KeptFile(FloatingToolPanelSettingsStore.GetPath(), FloatingToolPanelSettingsStore.ResetCache))
             {
                 var app = TestSlide.NewApp();
-                TestSlide.Of(app).Shapes.AddShape(MsoAutoShapeType.msoShapeRectangle, 100, 100, 80, 60).Select();
+                var cube = TestSlide.Of(app).Shapes.AddShape(MsoAutoShapeType.msoShapeRectangle, 100, 100, 80, 60);
+                cube.ThreeD.Visible = MsoTriState.msoTrue;
+                cube.Select();
                 var connect = ShellKit.Connected(app);
+                IEnumerable<object> Commands(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x.Tag }.Concat(Commands(x)));
 
                 connect.ChkFloatEnable_OnAction(ShellKit.Ctl("chkFloatEnable"), true);
                 Assert.True(connect.ChkFloatEnable_GetPressed(ShellKit.Ctl("chkFloatEnable")));
                 var panel = Panel(connect);
                 Assert.True(panel.Visible);
+                Assert.Contains("threed_depth_plus", Commands(panel));
 
+                // Not specialized by type, a 3D shape gets the generic panel.
                 connect.ChkFloatDyn_OnAction(ShellKit.Ctl("chkFloatDyn"), false);
+                Assert.DoesNotContain("threed_depth_plus", Commands(panel));
                 connect.ChkFloatFollow_OnAction(ShellKit.Ctl("chkFloatFollow"), false);
                 connect.ChkFloatEnable_OnAction(ShellKit.Ctl("chkFloatEnable"), false);
                 Assert.False(panel.Visible);
