@@ -308,10 +308,10 @@ namespace EVNERIA.Services
             {
                 if (f == null) continue;
                 string t = (f.Text ?? string.Empty).Trim();
-                // The first match wins. It is either a title that already looks fully merged, or a
-                // vertically rotated piece that matches a keyword and also holds a '(' or "vs".
-                if (LooksLikeFullyMergedVerticalAxisTitle(t)
-                    || IsVerticalRotation(f.Rotation) && VerticalAxisTitleKeywordRegex.IsMatch(t) && (t.IndexOf('(') >= 0 || t.IndexOf("vs", StringComparison.OrdinalIgnoreCase) >= 0))
+                // The first vertically rotated match wins. It is either a title that already looks
+                // fully merged, or a piece that matches a keyword and also holds a '(' or "vs".
+                if (IsVerticalRotation(f.Rotation) && (LooksLikeFullyMergedVerticalAxisTitle(t)
+                    || VerticalAxisTitleKeywordRegex.IsMatch(t) && (t.IndexOf('(') >= 0 || t.IndexOf("vs", StringComparison.OrdinalIgnoreCase) >= 0)))
                 {
                     axisFrag = f;
                     break;

@@ -206,7 +206,7 @@ namespace EVNERIA.Tests.OriginJournal
         {
             var app = TestSlide.NewApp();
             var slide = TestSlide.Of(app);
-            var graph = OjKit.OriginGraph(slide, new[] { "Time (s)" }, new[] { "Intensity (a.u.)" });
+            var graph = OjKit.OriginGraph(slide, new[] { "Raman shift (cm-1)" }, new[] { "Intensity (a.u.)" });
             var title = OjKit.Leaves(graph).Single(s => s.TextFrame.TextRange.Text == "Intensity (a.u.)");
             title.Top += 60;
             graph.Select();
