@@ -266,6 +266,9 @@ namespace EVNERIA
         {
             try
             {
+                // The two-shape gap label reads the selection, so the ribbon re-reads it; Office
+                // itself defers that re-read.
+                RibbonUi?.InvalidateControl("lblTwoShapeGap");
                 // Selection changes are coalesced through the posted, last-wins path, not handled
                 // in line.
                 PostSelectionRelatedUiWork(Application);

@@ -74,11 +74,6 @@ namespace EVNERIA.Services
                     return;
                 }
 
-                // The calibration is read again here because this method is public and can be
-                // called without RunFromRibbon.
-                double calibratedNmPerPx;
-                SemImageIntrinsicsTags.TryGetNmPerPixel(pic, out calibratedNmPerPx);
-
                 using (Mat bgr = Cv2.ImRead(srcTmp, ImreadModes.Color))
                 {
                     if (bgr == null || bgr.Empty())
@@ -87,6 +82,12 @@ namespace EVNERIA.Services
                             MessageBoxButtons.OK, MessageBoxIcon.Warning);
                         return;
                     }
+
+                    // The calibration is read again here because this method is public and can be
+                    // called without RunFromRibbon. The tags hold nm per source pixel, while the
+                    // high-resolution export has pixels of its own, so the scale is converted.
+                    double calibratedNmPerPx;
+                    SemImageIntrinsicsTags.TryDeriveNmPerPixelForExportedSecondaryPicture(pic, bgr.Width, bgr.Height, out calibratedNmPerPx);
 
                     using (var result = Analyze(bgr, options, calibratedNmPerPx))
                     {

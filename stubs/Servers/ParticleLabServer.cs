@@ -4,9 +4,11 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using OpenCvSharp;
@@ -73,13 +75,15 @@ namespace EVNERIA.StandInServers
                 // The strip may have been downscaled before upload: its pixels are mapped back by full_w / width.
                 double scale = hasFull ? fullW / (double)img.Width : 1.0;
                 double barUm = Dbl(form, "bar_um");
+                string label = string.Empty;
                 var cal = new JObject { ["method"] = "none", ["bar_px"] = 0, ["bar_nm"] = 0.0, ["nm_per_px"] = 0.0 };
                 if (TryFindScaleBar(img, out Rect bar))
                 {
                     int x0 = (int)Math.Round(bar.X * scale), x1 = (int)Math.Round(bar.Right * scale);
                     int y = stripY0 + (int)Math.Round((bar.Y + bar.Height / 2.0) * scale);
-                    double barNm = barUm > 0 ? barUm * 1000.0 : 0.0;
-                    cal["method"] = barNm > 0 ? "contour+bar_um" : "contour";
+                    // Without a length from the client, the label beside the bar gives it.
+                    double barNm = barUm > 0 ? barUm * 1000.0 : ReadBarLabelNm(img, bar, out label);
+                    cal["method"] = barUm > 0 ? "contour+bar_um" : barNm > 0 ? "contour+ocr" : "contour";
                     cal["bar_px"] = x1 - x0;
                     cal["bar_nm"] = barNm;
                     cal["nm_per_px"] = barNm > 0 ? barNm / (x1 - x0) : 0.0;
@@ -93,7 +97,7 @@ namespace EVNERIA.StandInServers
                     ["hw"] = new JArray(h, w),
                     ["crop_hw"] = new JArray(img.Height, img.Width),
                     ["crop_y"] = stripY0,
-                    ["magnification"] = new JObject { ["footer_text"] = string.Empty },
+                    ["magnification"] = new JObject { ["footer_text"] = label },
                     ["calib_key"] = Guid.NewGuid().ToString("N"),
                 });
             }
@@ -124,6 +128,45 @@ namespace EVNERIA.StandInServers
             }
 
             return bar.Width > 0;
+        }
+
+        /// <summary>
+        /// Reads the label around the bar with Tesseract (the bar's colour as dark text on white,
+        /// the bar itself blanked, enlarged) and parses a value with nm, µm or mm; 0 when none is read.
+        /// </summary>
+        private static double ReadBarLabelNm(Mat bgr, Rect bar, out string text)
+        {
+            text = string.Empty;
+            var around = new Rect(bar.X - 2 * bar.Width, bar.Y - bar.Width / 2, bar.Width * 5, bar.Height + bar.Width) & new Rect(0, 0, bgr.Width, bgr.Height);
+            var ring = new Rect(bar.X, bar.Y - bar.Height, bar.Width, bar.Height * 3) & new Rect(0, 0, bgr.Width, bgr.Height);
+            using (var gray = new Mat())
+            using (var crop = new Mat())
+            {
+                Cv2.CvtColor(bgr, gray, ColorConversionCodes.BGR2GRAY);
+                double barSum = Cv2.Sum(new Mat(gray, bar)).Val0, ringSum = Cv2.Sum(new Mat(gray, ring)).Val0;
+                double barLuma = barSum / (bar.Width * bar.Height);
+                double ringLuma = (ringSum - barSum) / Math.Max(1, ring.Width * ring.Height - bar.Width * bar.Height);
+                // Pixels close to the bar's own colour are the label's strokes.
+                Cv2.Threshold(new Mat(gray, around), crop, ringLuma + 0.6 * (barLuma - ringLuma), 255,
+                    barLuma > ringLuma ? ThresholdTypes.BinaryInv : ThresholdTypes.Binary);
+                Cv2.Rectangle(crop, new Rect(bar.X - around.X - 2, bar.Y - around.Y - 2, bar.Width + 4, bar.Height + 4), Scalar.All(255), -1);
+                Cv2.Resize(crop, crop, new Size(0, 0), 2, 2, InterpolationFlags.Lanczos4);
+                string tessData = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tessdata");
+                using (var engine = new Tesseract.TesseractEngine(tessData, "eng", Tesseract.EngineMode.Default))
+                using (var pix = Tesseract.Pix.LoadFromMemory(crop.ImEncode(".png")))
+                {
+                    engine.SetVariable("tessedit_char_whitelist", "0123456789.,nmuµμ ");
+                    using (var page = engine.Process(pix, Tesseract.PageSegMode.SparseText))
+                        text = (page.GetText() ?? string.Empty).Trim();
+                }
+            }
+
+            var m = Regex.Match(text, @"(\d+(?:[.,]\d+)?)\s*(nm|[uµμ]m|mm)", RegexOptions.IgnoreCase);
+            if (!m.Success)
+                return 0;
+            double value = double.Parse(m.Groups[1].Value.Replace(',', '.'), CultureInfo.InvariantCulture);
+            string unit = m.Groups[2].Value.ToLowerInvariant();
+            return value * (unit == "nm" ? 1 : unit == "mm" ? 1e6 : 1e3);
         }
 
         private void Analyze(HttpListenerContext ctx)

@@ -43,7 +43,12 @@ namespace EVNERIA.Services.Schematic
             heightPx = Math.Max(16, Math.Min(12000, heightPx));
             try
             {
-                ((dynamic)shape).Export(tmp, PpShapeFormat.ppShapeFormatPNG, widthPx, heightPx);
+                // Export takes the size of the whole slide in pixels, so it is scaled from the
+                // shape's own size to give the shape widthPx × heightPx.
+                dynamic pageSetup = ((dynamic)shape.Parent).Parent.PageSetup;
+                ((dynamic)shape).Export(tmp, PpShapeFormat.ppShapeFormatPNG,
+                    (int)Math.Round(widthPx * (float)pageSetup.SlideWidth / shape.Width),
+                    (int)Math.Round(heightPx * (float)pageSetup.SlideHeight / shape.Height));
             }
             catch
             {

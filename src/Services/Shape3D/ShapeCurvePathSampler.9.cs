@@ -171,6 +171,16 @@ namespace EVNERIA.Services.Shape3D
                 (shape.Left, shape.Top + shape.Height),
                 (shape.Left, shape.Top)
             };
+            // PowerPoint turns a shape about the centre of its unrotated box, so the corners are
+            // turned the same way.
+            float cx = shape.Left + shape.Width * 0.5f, cy = shape.Top + shape.Height * 0.5f;
+            double ang = shape.Rotation * Math.PI / 180.0;
+            float cos = (float)Math.Cos(ang), sin = (float)Math.Sin(ang);
+            for (var i = 0; i < outline.Count; i++)
+            {
+                float dx = outline[i].X - cx, dy = outline[i].Y - cy;
+                outline[i] = (cx + dx * cos - dy * sin, cy + dx * sin + dy * cos);
+            }
             slidePoints = ResampleClosedPolylineBySpacing(outline, spacingPt);
             return slidePoints != null && slidePoints.Count >= 3;
         }

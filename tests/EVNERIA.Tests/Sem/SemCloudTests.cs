@@ -1,6 +1,8 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using EVNERIA.Services;
 using EVNERIA.Services.SemParticleLab;
@@ -38,9 +40,9 @@ namespace EVNERIA.Tests.Sem
         }
 
         [Theory]
-        [InlineData(10, " nm")]
-        [InlineData(0, " px")]
-        public void CloudParticleAnalysis_OverlayAndStatsFromService(double nmPerPx, string unit)
+        [InlineData(10, " nm", 400)]
+        [InlineData(0, " px", 40)]
+        public void CloudParticleAnalysis_OverlayAndStatsFromService(double nmPerPx, string unit, double median)
         {
             var app = TestSlide.NewApp();
             var slide = TestSlide.Of(app);
@@ -57,6 +59,8 @@ namespace EVNERIA.Tests.Sem
                 Assert.Contains("颗粒数 N = 9", summary);
                 Assert.Contains("D10 / D50 / D90 = ", summary);
                 Assert.Contains(unit, summary);
+                // Discs of 40 source px: the upload keeps the picture's pixels, so the scale fits them.
+                Assert.InRange(double.Parse(Regex.Match(summary, @"中位 = ([\d.]+)").Groups[1].Value, CultureInfo.InvariantCulture), median * 0.9, median * 1.1);
             }
 
             var overlay = slide.Shapes.Cast<Shape>().Single(s => s.Type == Microsoft.Office.Core.MsoShapeType.msoPicture);
@@ -85,15 +89,16 @@ namespace EVNERIA.Tests.Sem
         }
 
         [Fact]
-        public void CloudCalibrate_BarFoundAndScaledByKnownLength()
+        public void CloudCalibrate_BarFoundAndScaledByItsLabel()
         {
             string png = Path.Combine(Path.GetTempPath(), "sem-cloud-" + Guid.NewGuid().ToString("N") + ".png");
             using (var bmp = SemTestKit.SemWithFooter(800, 600, 200, "10 μm"))
                 bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png);
             var client = new SemParticleLabClient();
 
+            // As the add-in calls it: no bar length, the service reads the label.
             string id = client.UploadAsync(png).GetAwaiter().GetResult();
-            var result = client.CalibrateAsync(id, 10).GetAwaiter().GetResult();
+            var result = client.CalibrateAsync(id).GetAwaiter().GetResult();
             File.Delete(png);
 
             Assert.Equal((40, 240, 200, 600, 800), (result.BarX0, result.BarX1, result.BarPx, result.SrcH, result.SrcW));

@@ -1,4 +1,6 @@
+using System.Globalization;
 using System.Linq;
+using System.Text.RegularExpressions;
 using EVNERIA.Services;
 using EVNERIA.UI;
 using Microsoft.Office.Interop.PowerPoint;
@@ -35,6 +37,8 @@ namespace EVNERIA.Tests.Sem
             var stats = shapes.Single(s => s.Type == Microsoft.Office.Core.MsoShapeType.msoTextBox).TextFrame.TextRange.Text;
             Assert.Contains("D10 / D50 / D90 = ", stats);
             Assert.Contains(" nm", stats);
+            // Discs of 40 source px at 10 nm per source px, measured on the high-resolution export.
+            Assert.InRange(double.Parse(Regex.Match(stats, @"中位 = ([\d.]+) nm").Groups[1].Value, CultureInfo.InvariantCulture), 380, 420);
         }
 
         [Theory]

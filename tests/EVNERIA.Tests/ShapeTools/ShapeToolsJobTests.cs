@@ -20,8 +20,18 @@ namespace EVNERIA.Tests.ShapeTools
             var app = TestSlide.NewApp();
             var a = Rect(app, 100, 100, 72, 72);
             var b = Rect(app, 244, 100, 72, 72);
+            var connect = new Connect();
+            Array custom = new object[0];
+            connect.OnConnection(app, NetOffice.Tools.Native.ext_ConnectMode.ext_cm_Startup, null, ref custom);
+            var ribbon = new PowerPointHost.RibbonHost(new PowerPointHost.AddInLoader(connect), () => app.ActiveWindow);
+            ribbon.Build("<customUI onLoad='Ribbon_OnLoad'><ribbon><tabs><tab id='t'><group id='g'>"
+                + "<labelControl id='lblTwoShapeGap' getLabel='LblTwoShapeGap_GetLabel'/></group></tab></tabs></ribbon></customUI>");
 
-            Assert.True(ShapeSpacingHelper.TryRibbonLabelTwoShapes(a, b, out var text));
+            // The label follows the selection as the ribbon re-reads it.
+            Select(app, a, b);
+            System.Windows.Forms.Application.DoEvents();
+            string text = string.Join(" ", All<Label>(ribbon.Tabs).Select(l => l.Text));
+            connect.OnDisconnection(NetOffice.Tools.Native.ext_DisconnectMode.ext_dm_HostShutdown, ref custom);
 
             Assert.Contains("25.4 mm", text);
             Assert.Contains("50.8 mm", text);
@@ -290,6 +300,8 @@ namespace EVNERIA.Tests.ShapeTools
             Assert.Equal(MsoTriState.msoFalse, stroke.Fill.Visible);
             Assert.InRange(stroke.Line.Weight, 3f, 7f);
             Assert.InRange(stroke.Width, 180f, 200f);
+            // The bar is turned along the line, and so is the stroke made from it.
+            Assert.InRange(stroke.Height, 45f, 55f);
         }
 
         [Fact]
