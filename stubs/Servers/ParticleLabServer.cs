@@ -77,7 +77,7 @@ namespace EVNERIA.StandInServers
                 double barUm = Dbl(form, "bar_um");
                 string label = string.Empty;
                 var cal = new JObject { ["method"] = "none", ["bar_px"] = 0, ["bar_nm"] = 0.0, ["nm_per_px"] = 0.0 };
-                if (TryFindScaleBar(img, out Rect bar))
+                if (TryFindScaleBar(img, out Rect bar, out _))
                 {
                     int x0 = (int)Math.Round(bar.X * scale), x1 = (int)Math.Round(bar.Right * scale);
                     int y = stripY0 + (int)Math.Round((bar.Y + bar.Height / 2.0) * scale);
@@ -105,11 +105,13 @@ namespace EVNERIA.StandInServers
 
         /// <summary>
         /// The longest thin horizontal blob (width ≥ 20 px, at least 8 times as wide as high) of
-        /// either polarity after an Otsu threshold.
+        /// either polarity after an Otsu threshold. Its footer is the full-width blob around it that
+        /// reaches the bottom edge below the top (empty when the bar sits on the micrograph itself).
         /// </summary>
-        private static bool TryFindScaleBar(Mat bgr, out Rect bar)
+        private static bool TryFindScaleBar(Mat bgr, out Rect bar, out Rect footer)
         {
             bar = default;
+            var wide = new List<Rect>();
             using (var gray = new Mat())
             using (var bin = new Mat())
             {
@@ -123,10 +125,14 @@ namespace EVNERIA.StandInServers
                         Rect r = Cv2.BoundingRect(c);
                         if (r.Width >= 20 && r.Width >= 8 * r.Height && r.Width < bgr.Width * 0.95 && r.Width > bar.Width)
                             bar = r;
+                        else if (r.Width >= bgr.Width * 0.95)
+                            wide.Add(r);
                     }
                 }
             }
 
+            Rect found = bar;
+            footer = wide.FirstOrDefault(r => r.Y > 0 && r.Bottom == bgr.Height && r.Contains(found));
             return bar.Width > 0;
         }
 
@@ -196,7 +202,7 @@ namespace EVNERIA.StandInServers
         /// <summary>
         /// Otsu threshold (the minority phase counts as particles), external contours, equal-area
         /// diameters; particles below min_rel_d50 × median are dropped. Sizes are in nm when
-        /// nm_per_px is given, else in px.
+        /// nm_per_px is given, else in px. The info footer found with the scale bar is left out.
         /// </summary>
         private JObject RunAnalysis(Mat img, Dictionary<string, string> form, string engine, Stopwatch watch)
         {
@@ -206,11 +212,13 @@ namespace EVNERIA.StandInServers
             double scale = Math.Min(1.0, maxSide / (double)Math.Max(img.Width, img.Height));
             var diameters = new List<double>();
             var kept = new List<Point[]>();
+            TryFindScaleBar(img, out _, out Rect footer);
+            using (var field = new Mat(img, new Rect(0, 0, img.Width, footer.Height > 0 ? footer.Y : img.Height)))
             using (var small = new Mat())
             using (var gray = new Mat())
             using (var bin = new Mat())
             {
-                Cv2.Resize(img, small, new Size(Math.Max(1, (int)(img.Width * scale)), Math.Max(1, (int)(img.Height * scale))), 0, 0, InterpolationFlags.Area);
+                Cv2.Resize(field, small, new Size(Math.Max(1, (int)(field.Width * scale)), Math.Max(1, (int)(field.Height * scale))), 0, 0, InterpolationFlags.Area);
                 Cv2.CvtColor(small, gray, ColorConversionCodes.BGR2GRAY);
                 Cv2.GaussianBlur(gray, gray, new Size(5, 5), 0);
                 Cv2.Threshold(gray, bin, 0, 255, ThresholdTypes.Binary | ThresholdTypes.Otsu);

@@ -48,7 +48,13 @@ namespace EVNERIA.Tests.Sem
             var slide = TestSlide.Of(app);
             Shape pic;
             using (var bmp = SemTestKit.Particles(400, 300, 20, 20, 20, 20, 20, 20, 20, 20, 20))
+            using (var g = System.Drawing.Graphics.FromImage(bmp))
+            {
+                // A light info footer with a dark scale bar under the discs: the service leaves it out of the count.
+                g.FillRectangle(System.Drawing.Brushes.White, 0, 276, 400, 24);
+                g.FillRectangle(System.Drawing.Brushes.Black, 20, 284, 100, 4);
                 pic = SemTestKit.AddPicture(slide, bmp, 60, 100, nmPerPx);
+            }
             int oldId = pic.Id;
             pic.Select();
 
