@@ -18,6 +18,20 @@ namespace EVNERIA.Tests
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(profile, "config"));
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(profile, "data"));
         }
+
+        /// <summary>
+        /// Mono runs a form's posted work (awaits, the ribbon's re-reads) on the thread that made the process's
+        /// first control; the tests run on pool threads, so this test's thread takes that place, as PowerPoint's
+        /// one UI thread would.
+        /// </summary>
+        internal static void ResumeFormAwaitsOnThisThread()
+        {
+            var field = typeof(System.Windows.Forms.WindowsFormsSynchronizationContext).GetField("invoke_control",
+                System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            var control = new System.Windows.Forms.Control();
+            control.CreateControl();
+            field?.SetValue(null, control);
+        }
     }
 }
 

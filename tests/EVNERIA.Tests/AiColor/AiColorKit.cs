@@ -22,18 +22,6 @@ namespace EVNERIA.Tests.AiColor
 
     internal static class AiColorKit
     {
-        /// <summary>
-        /// Mono resumes a form's awaits on the thread that made the process's first control; the tests run
-        /// on pool threads, so this test's thread takes that place, as PowerPoint's one UI thread would.
-        /// </summary>
-        public static void ResumeFormAwaitsOnThisThread()
-        {
-            var field = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static);
-            var control = new Control();
-            control.CreateControl();
-            field?.SetValue(null, control);
-        }
-
         /// <summary>A w×h px picture (0.75 pt/px) at (left, top): white, with the given filled rectangles.</summary>
         public static Shape Figure(Slide slide, int w, int h, params (Rectangle Box, Color Fill)[] panels)
         {

@@ -74,7 +74,7 @@ namespace EVNERIA.Tests.AiColor
             };
             var pic = AiColorKit.Figure(slide, 400, 300, all.Take(panels).ToArray());
             pic.Select();
-            AiColorKit.ResumeFormAwaitsOnThisThread();
+            DesktopSession.ResumeFormAwaitsOnThisThread();
 
             using (new ModalAnswers())
             {

@@ -23,6 +23,7 @@ namespace EVNERIA.Tests.ShapeTools
             var connect = new Connect();
             Array custom = new object[0];
             connect.OnConnection(app, NetOffice.Tools.Native.ext_ConnectMode.ext_cm_Startup, null, ref custom);
+            DesktopSession.ResumeFormAwaitsOnThisThread();
             var ribbon = new PowerPointHost.RibbonHost(new PowerPointHost.AddInLoader(connect), () => app.ActiveWindow);
             ribbon.Build("<customUI onLoad='Ribbon_OnLoad'><ribbon><tabs><tab id='t'><group id='g'>"
                 + "<labelControl id='lblTwoShapeGap' getLabel='LblTwoShapeGap_GetLabel'/></group></tab></tabs></ribbon></customUI>");
