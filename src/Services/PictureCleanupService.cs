@@ -211,14 +211,8 @@ namespace EVNERIA.Services
                     try { newShape.Name = picName; } catch { }
                 }
 
-                try
-                {
-                    ((dynamic)newShape).ZOrderPosition = zIndex;
-                }
-                catch
-                {
-                    // ignore
-                }
+                // ZOrderPosition is read-only: the new picture steps back to the old one's place.
+                ShapeThreeDFormatHelper.TryMatchZOrder(newShape, zIndex);
 
                 // 把幻灯片上原本指向旧图片 Id 的 Tag 改指向新图片。
                 SemShapeTagRebindHelper.RebindEvneriaPictureIdReferences(slide, picId, newShape.Id);

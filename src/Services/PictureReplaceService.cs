@@ -136,17 +136,9 @@ namespace EVNERIA.Services
                     }
                 }
 
-                try
-                {
-                    // ZOrderPosition is read-only: the new picture steps back until it takes the old
-                    // one's place.
-                    while (zPos > 0 && pic.ZOrderPosition > zPos)
-                        pic.ZOrder(Microsoft.Office.Core.MsoZOrderCmd.msoSendBackward);
-                }
-                catch
-                {
-                    // 忽略
-                }
+                // ZOrderPosition is read-only: the new picture steps back until it takes the old
+                // one's place.
+                ShapeThreeDFormatHelper.TryMatchZOrder(pic, zPos);
 
                 // Id-based references must be moved to the new shape before the old one is
                 // deleted.

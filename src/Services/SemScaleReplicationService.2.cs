@@ -111,7 +111,7 @@ namespace EVNERIA.Services
                 {
                     try { np.Name = origName; } catch { }
                 }
-                try { ((dynamic)np).ZOrderPosition = zO; } catch { }
+                ShapeThreeDFormatHelper.TryMatchZOrder(np, zO);
                 // Runs after the name and tags are restored, because the new shape gets a fresh Id
                 // and tags that still hold the old Id must be moved to it.
                 SemShapeTagRebindHelper.RebindEvneriaPictureIdReferences(slide, oldId, np.Id);

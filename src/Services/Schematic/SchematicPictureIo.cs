@@ -337,9 +337,10 @@ namespace EVNERIA.Services.Schematic
             catch
             {
             }
-            // The replacement is added on top of the stack, so its old Z position is reapplied.
-            // The id changes, so references to the old id are rebound next.
-            try { ((dynamic)newShape).ZOrderPosition = origZ; } catch { }
+            // The replacement is added on top of the stack, so it steps back to the old Z position
+            // (ZOrderPosition is read-only). The id changes, so references to the old id are
+            // rebound next.
+            ShapeThreeDFormatHelper.TryMatchZOrder(newShape, origZ);
             try
             {
                 SemShapeTagRebindHelper.RebindEvneriaPictureIdReferences(slide, origId, newShape.Id);

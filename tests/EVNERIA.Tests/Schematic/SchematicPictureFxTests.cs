@@ -141,6 +141,7 @@ namespace EVNERIA.Tests.Schematic
         public void Crop_KeepsTheChosenPixelRect()
         {
             var (app, slide, pic) = SlideWithPicture();
+            var above = slide.Shapes.AddShape(MsoAutoShapeType.msoShapeRectangle, 0, 0, 20, 20);
             float l = pic.Left, t = pic.Top, w = pic.Width, h = pic.Height;
             using (new ModalAnswerer(f =>
             {
@@ -151,6 +152,8 @@ namespace EVNERIA.Tests.Schematic
 
             var cropped = OnlyPicture(slide);
             Assert.Equal("crop", cropped.Tags["EVNERIA_SCHEMATIC_FX"]);
+            // The replaced picture keeps its layer, under the shape that was above it.
+            Assert.Equal((1, 2), (cropped.ZOrderPosition, above.ZOrderPosition));
             // The crop is the green square (in the source's pixels, three times the shown ones), framed where it was shown.
             Assert.Equal(l + w / 3, cropped.Left, 1);
             Assert.Equal(t + h / 3, cropped.Top, 1);
