@@ -85,6 +85,19 @@ namespace Microsoft.Office.Interop.PowerPoint
         public GroupShapes GroupItems => type == MsoShapeType.msoGroup ? new GroupShapes(this) : throw new COMException("This member can only be accessed for a group.");
         public ShapeNodes Nodes => new ShapeNodes(this);
 
+        // The nodes (control points too) in slide points, an n x 2 array counted from 1, as COM hands it over.
+        public dynamic Vertices
+        {
+            get
+            {
+                var abs = ShapeNodes.Absolute(this);
+                if (abs.Count == 0) throw new COMException("This member can only be accessed for a freeform.");
+                var a = Array.CreateInstance(typeof(float), new[] { abs.Count, 2 }, new[] { 1, 1 });
+                for (int i = 0; i < abs.Count; i++) { a.SetValue(abs[i].X, i + 1, 1); a.SetValue(abs[i].Y, i + 1, 2); }
+                return a;
+            }
+        }
+
         public FillFormat Fill => Format<FillFormat>();
         public LineFormat Line => Format<LineFormat>();
         public ShadowFormat Shadow => Format<ShadowFormat>();

@@ -171,6 +171,12 @@ namespace EVNERIA.Tests.Shape3DArrays
             var group = slide.Shapes.Cast<Shape>().Single(s => s.Type == MsoShapeType.msoGroup);
             Assert.Equal(n, group.GroupItems.Count);
             Assert.Equal(3, slide.Shapes.Count);
+            // The slices run from the path's first node to its last, not offset by the path's own Left/Top.
+            var slices = group.GroupItems.Cast<Shape>().OrderBy(s => s.Id).ToList();
+            Assert.Equal(100f, slices[0].Left + slices[0].Width / 2, 0);
+            Assert.Equal(100f, slices[0].Top + slices[0].Height / 2, 0);
+            Assert.Equal(400f, slices[n - 1].Left + slices[n - 1].Width / 2, 0);
+            Assert.Equal(120f, slices[n - 1].Top + slices[n - 1].Height / 2, 0);
         }
 
         [Fact]
