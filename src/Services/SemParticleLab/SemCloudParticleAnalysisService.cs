@@ -96,8 +96,13 @@ namespace EVNERIA.Services.SemParticleLab
                         })
                     .GetAwaiter().GetResult();
 
-                double nmPerPx = existingNm;
-                // Cloud calibration runs only when the picture carries no positive nm/px tag. A
+                // The tags hold nm per source pixel, while the upload may be scaled down to 2560 px,
+                // so the scale sent is converted to the upload's pixels, and back for the tags.
+                int upW, upH;
+                using (var up = System.Drawing.Image.FromFile(tempUpload)) { upW = up.Width; upH = up.Height; }
+                double nmPerPx;
+                SemImageIntrinsicsTags.TryDeriveNmPerPixelForExportedSecondaryPicture(pic, upW, upH, out nmPerPx);
+                // Cloud calibration runs only when no positive nm/px comes from the tags. A
                 // failed or zero calibration leaves nmPerPx at 0, and the analysis still runs and
                 // reports in the service's unit.
                 if (nmPerPx <= 0d)
@@ -119,7 +124,7 @@ namespace EVNERIA.Services.SemParticleLab
                         }
 
                         if (selSrcW > 0 && selSrcH > 0)
-                            SemImageIntrinsicsTags.SetCalibrationTags(pic, nmPerPx, selSrcW, selSrcH, "cloud-semlab-auto");
+                            SemImageIntrinsicsTags.SetCalibrationTags(pic, nmPerPx * upW / selSrcW, selSrcW, selSrcH, "cloud-semlab-auto");
                     }
                 }
 
@@ -161,7 +166,7 @@ namespace EVNERIA.Services.SemParticleLab
                     int jobSrcW, jobSrcH;
                     SemImageIntrinsicsTags.TryGetSourcePixelSize(pic, out jobSrcW, out jobSrcH);
                     if (jobSrcW > 0 && jobSrcH > 0)
-                        SemImageIntrinsicsTags.SetCalibrationTags(pic, job.NmPerPx, jobSrcW, jobSrcH, "cloud-semlab");
+                        SemImageIntrinsicsTags.SetCalibrationTags(pic, job.NmPerPx * upW / jobSrcW, jobSrcW, jobSrcH, "cloud-semlab");
                 }
 
                 if (opts.ReplacePicture)
@@ -192,7 +197,7 @@ namespace EVNERIA.Services.SemParticleLab
                                 int replaceSrcW, replaceSrcH;
                                 SemImageIntrinsicsTags.TryGetSourcePixelSize(pic, out replaceSrcW, out replaceSrcH);
                                 if (replaceSrcW > 0 && replaceSrcH > 0)
-                                    SemImageIntrinsicsTags.SetCalibrationTags(pic, job.NmPerPx, replaceSrcW, replaceSrcH, "cloud-semlab");
+                                    SemImageIntrinsicsTags.SetCalibrationTags(pic, job.NmPerPx * upW / replaceSrcW, replaceSrcW, replaceSrcH, "cloud-semlab");
                             }
                         }
                     }

@@ -40,19 +40,20 @@ namespace EVNERIA.Tests.Sem
         }
 
         [Theory]
-        [InlineData(10, " nm", 400)]
-        [InlineData(0, " px", 40)]
-        public void CloudParticleAnalysis_OverlayAndStatsFromService(double nmPerPx, string unit, double median)
+        [InlineData(10, " nm", 400, 1)]
+        [InlineData(0, " px", 40, 1)]
+        [InlineData(1.25, " nm", 450, 9)]
+        public void CloudParticleAnalysis_OverlayAndStatsFromService(double nmPerPx, string unit, double median, int k)
         {
             var app = TestSlide.NewApp();
             var slide = TestSlide.Of(app);
             Shape pic;
-            using (var bmp = SemTestKit.Particles(400, 300, 20, 20, 20, 20, 20, 20, 20, 20, 20))
+            using (var bmp = SemTestKit.Particles(400 * k, 300 * k, Enumerable.Repeat(20 * k, 9).ToArray()))
             using (var g = System.Drawing.Graphics.FromImage(bmp))
             {
                 // A light info footer with a dark scale bar under the discs: the service leaves it out of the count.
-                g.FillRectangle(System.Drawing.Brushes.White, 0, 276, 400, 24);
-                g.FillRectangle(System.Drawing.Brushes.Black, 20, 284, 100, 4);
+                g.FillRectangle(System.Drawing.Brushes.White, 0, 276 * k, 400 * k, 24 * k);
+                g.FillRectangle(System.Drawing.Brushes.Black, 20 * k, 284 * k, 100 * k, 4 * k);
                 pic = SemTestKit.AddPicture(slide, bmp, 60, 100, nmPerPx);
             }
             int oldId = pic.Id;
@@ -65,12 +66,15 @@ namespace EVNERIA.Tests.Sem
                 Assert.Contains("颗粒数 N = 9", summary);
                 Assert.Contains("D10 / D50 / D90 = ", summary);
                 Assert.Contains(unit, summary);
-                // Discs of 40 source px: the upload keeps the picture's pixels, so the scale fits them.
+                // Discs of 40 × k source px: a 3600 px picture is uploaded at 2560 px, and the scale sent follows it.
                 Assert.InRange(double.Parse(Regex.Match(summary, @"中位 = ([\d.]+)").Groups[1].Value, CultureInfo.InvariantCulture), median * 0.9, median * 1.1);
             }
 
             var overlay = slide.Shapes.Cast<Shape>().Single(s => s.Type == Microsoft.Office.Core.MsoShapeType.msoPicture);
             Assert.NotEqual(oldId, overlay.Id);
+            double tagNm;
+            SemImageIntrinsicsTags.TryGetNmPerPixel(overlay, out tagNm);
+            Assert.Equal(nmPerPx, tagNm, 6);
             Assert.Contains("【云端】引擎 = microsam", slide.Shapes.Cast<Shape>().Single(s => s.Type == Microsoft.Office.Core.MsoShapeType.msoTextBox).TextFrame.TextRange.Text);
         }
 
