@@ -40,6 +40,7 @@ namespace Microsoft.Office.Interop.PowerPoint
         public string AlternativeText { get => Get(""); set => Set(value); }
         public string Title { get => Get(""); set => Set(value); }
         public MsoTriState Visible { get => Get(MsoTriState.msoTrue); set => Set(value); }
+        public bool Locked { get => Get(false); set => Set(value); }
         public MsoTriState LockAspectRatio { get => Get(type == MsoShapeType.msoPicture ? MsoTriState.msoTrue : MsoTriState.msoFalse); set => Set(value); }
         public MsoTriState HorizontalFlip => hflip ? MsoTriState.msoTrue : MsoTriState.msoFalse;
         public MsoTriState VerticalFlip => vflip ? MsoTriState.msoTrue : MsoTriState.msoFalse;

@@ -401,6 +401,27 @@ namespace EVNERIA.Tests.Shell
         }
 
         [Fact]
+        public void LockToggle_FromThePanel_FlipsEachShapesOwnLock()
+        {
+            var app = TestSlide.NewApp();
+            var shapes = TestSlide.Of(app).Shapes;
+            var box = shapes.AddShape(MsoAutoShapeType.msoShapeRectangle, 100, 100, 120, 80);
+            string png = Path.Combine(Path.GetTempPath(), "evneria_lock.png");
+            using (var bmp = new System.Drawing.Bitmap(8, 8))
+                bmp.Save(png);
+            var pic = shapes.AddPicture(png, MsoTriState.msoFalse, MsoTriState.msoTrue, 300, 100);
+            var connect = ShellKit.Connected(app);
+
+            box.Select();
+            connect.DispatchFloatingPanelCommand("lock_toggle");
+            Assert.True(box.Locked);
+
+            shapes.Range(new object[] { 1, 2 }).Select();
+            connect.DispatchFloatingPanelCommand("lock_toggle");
+            Assert.Equal((false, true), (box.Locked, pic.Locked));
+        }
+
+        [Fact]
         public void RibbonTipsAndLanguageList_ComeFromTheEmbeddedData()
         {
             var connect = ShellKit.Connected(TestSlide.NewApp());
