@@ -406,10 +406,7 @@ namespace EVNERIA.Tests.Shell
             var app = TestSlide.NewApp();
             var shapes = TestSlide.Of(app).Shapes;
             var box = shapes.AddShape(MsoAutoShapeType.msoShapeRectangle, 100, 100, 120, 80);
-            string png = Path.Combine(Path.GetTempPath(), "evneria_lock.png");
-            using (var bmp = new System.Drawing.Bitmap(8, 8))
-                bmp.Save(png);
-            var pic = shapes.AddPicture(png, MsoTriState.msoFalse, MsoTriState.msoTrue, 300, 100);
+            var pic = Figures.FiguresKit.Picture(TestSlide.Of(app), 300, 100, 8, 8);
             var connect = ShellKit.Connected(app);
 
             box.Select();
