@@ -191,15 +191,15 @@ namespace EVNERIA.Services.Ai
                         var px2 = (int)Math.Ceiling(Clamp01(p.X + p.W) * iw);
                         var py2 = (int)Math.Ceiling(Clamp01(p.Y + p.H) * ih);
                         // Clamp the start into the image so a panel whose X or Y is at or past 1.0
-                        // still yields a valid origin; e.g. X=1.0 on a 768-px-wide image gives
-                        // px=768, clamped to 767.
-                        px = Math.Max(0, Math.Min(iw - 1, px));
-                        py = Math.Max(0, Math.Min(ih - 1, py));
+                        // still yields a valid origin with room for a 2-px crop; e.g. X=1.0 on a
+                        // 768-px-wide image gives px=768, clamped to 766.
+                        px = Math.Max(0, Math.Min(iw - 2, px));
+                        py = Math.Max(0, Math.Min(ih - 2, py));
                         // Force at least a 2-px crop and keep the far edge inside the image, so a
                         // zero-width or inverted panel from the model never reaches Bitmap.Clone
                         // as an empty or out-of-range rectangle.
-                        px2 = Math.Max(px + 2, Math.Min(iw, px2));
-                        py2 = Math.Max(py + 2, Math.Min(ih, py2));
+                        px2 = Math.Min(iw, Math.Max(px + 2, px2));
+                        py2 = Math.Min(ih, Math.Max(py + 2, py2));
                         var cw = px2 - px;
                         var ch = py2 - py;
 
