@@ -119,7 +119,7 @@ namespace EVNERIA.Services
             }
 
             // 5) 极薄的横条，无论面积
-            if (h < medianArea * 0.002 && ratio > 4.0) return true;
+            if (h < Math.Sqrt(medianArea * 0.002) && ratio > 4.0) return true;
 
             return false;
         }
