@@ -129,9 +129,9 @@ namespace EVNERIA.Services
                 // The strip test is run on one-figure rows, so it drops a partner that is a wide
                 // banner (width ≥ 0.65 of groupW, aspect ≥ 1.8) or that matches the pillar in
                 // height and width; such figures belong in their own row, not beside the pillar.
-                var leftCand = leftAll.Where(s => !RowIsSidePartnerStripOfPillar(new List<Snap> { s }, p, medOthers, groupW))
+                var leftCand = leftAll.Where(s => RowIsSidePartnerStripOfPillar(new List<Snap> { s }, p, medOthers, groupW))
                     .ToList();
-                var rightCand = rightAll.Where(s => !RowIsSidePartnerStripOfPillar(new List<Snap> { s }, p, medOthers, groupW))
+                var rightCand = rightAll.Where(s => RowIsSidePartnerStripOfPillar(new List<Snap> { s }, p, medOthers, groupW))
                     .ToList();
                 if (leftCand.Count < 1 || rightCand.Count < 1 || leftCand.Count + rightCand.Count < 2)
                     continue;
