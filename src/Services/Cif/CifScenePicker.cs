@@ -239,11 +239,11 @@ namespace EVNERIA.Services.Cif
             up = Vector3D.CrossProduct(right, look);
             up.Normalize();
 
-            // FieldOfView is horizontal in WPF, but here tanHalf scales the vertical axis and is
-            // multiplied by aspect for the horizontal one.
+            // FieldOfView is horizontal in WPF, so tanHalf scales the horizontal axis and is
+            // divided by aspect for the vertical one.
             double tanHalf = Math.Tan(camera.FieldOfView * Math.PI / 180.0 * 0.5);
             double aspect = width / height;
-            Vector3D dir = look + right * (nx * tanHalf * aspect) + up * (ny * tanHalf);
+            Vector3D dir = look + right * (nx * tanHalf) + up * (ny * tanHalf / aspect);
             dir.Normalize();
 
             return new Ray3D(camera.Position, dir);
