@@ -150,12 +150,12 @@ namespace EVNERIA.Services.Cif
 
         /// <summary>
         /// Handles a bare axis letter, a coefficient followed by an axis letter ("2x"), or a
-        /// numeric constant. Letters are matched lowercase only.
+        /// numeric constant. Letters are matched without regard to case.
         /// </summary>
         private static bool TryEvalTerm(string term, double x, double y, double z, out double value)
         {
             value = 0;
-            term = term.Trim();
+            term = term.Trim().ToLowerInvariant();
             if (term.Length == 0)
             {
                 return false;
@@ -274,8 +274,8 @@ namespace EVNERIA.Services.Cif
         }
 
         /// <summary>
-        /// Maps into [0,1): -0.25 becomes 0.75 and 1.25 becomes 0.25. Values within 1e-6 of 1
-        /// become 0, so 0.9999995 and 0 give the same dedup key.
+        /// Maps into [0,1): -0.25 becomes 0.75 and 1.25 becomes 0.25. Values that round to 1 at
+        /// four decimals become 0, so 0.99997 and 0 give the same dedup key.
         /// </summary>
         private static double WrapFraction(double v)
         {
@@ -285,7 +285,7 @@ namespace EVNERIA.Services.Cif
                 v += 1.0;
             }
 
-            if (v >= 0.999999)
+            if (v >= 0.99995)
             {
                 v = 0.0;
             }
