@@ -196,6 +196,10 @@ namespace EVNERIA.Services.Cif {
 
             idx++;
             string coordMode = lines[idx].Trim();
+            if (coordMode.StartsWith("S", StringComparison.OrdinalIgnoreCase) && idx + 1 < lines.Count) {
+                idx++;
+                coordMode = lines[idx].Trim();
+            }
             bool cartesian = coordMode.StartsWith("D", StringComparison.OrdinalIgnoreCase) ||
                              coordMode.StartsWith("F", StringComparison.OrdinalIgnoreCase);
             idx++;
@@ -215,7 +219,7 @@ namespace EVNERIA.Services.Cif {
                     if (tok.Count < 3) { continue; }
                     double x = ParseDouble(tok[0], 0), y = ParseDouble(tok[1], 0), z = ParseDouble(tok[2], 0);
                     if (!cartesian) {
-                        Point3D f = CartesianToFractional(new Point3D(x, y, z), a, b, c);
+                        Point3D f = CartesianToFractional(new Point3D(x * scale, y * scale, z * scale), a, b, c);
                         x = f.X;
                         y = f.Y;
                         z = f.Z;
