@@ -33,8 +33,9 @@ internal static class ColorSchemeExportService
         using var bw = new BinaryWriter(ms);
 
         bw.Write(Encoding.ASCII.GetBytes("ASEF"));
-        bw.Write((ushort)1);
-        bw.Write((ushort)0);
+        WriteBigEndian(bw, BitConverter.GetBytes((ushort)1));
+        WriteBigEndian(bw, BitConverter.GetBytes((ushort)0));
+        WriteBigEndian(bw, BitConverter.GetBytes((uint)hexColors.Count));
         for (var i = 0; i < hexColors.Count; i++)
         {
             WriteAseColor(bw, $"Color {i + 1}", hexColors[i]);
@@ -353,19 +354,30 @@ internal static class ColorSchemeExportService
         // The swatch name is UTF-16 big-endian with a terminating null. The name length is written
         // separately below.
         var nameBytes = Encoding.BigEndianUnicode.GetBytes(name + "\0");
-        // The block length counts the name-length field, the name bytes, the colour-model tag and
-        // three 4-byte floats.
-        var blockLen = 4 + nameBytes.Length + 4 + 12;
-        bw.Write((ushort)0x0001);
-        bw.Write((uint)blockLen);
-        bw.Write((ushort)name.Length);
+        // The block length counts the name-length field, the name bytes, the colour-model tag,
+        // three 4-byte floats and the 2-byte colour type.
+        var blockLen = 2 + nameBytes.Length + 4 + 12 + 2;
+        WriteBigEndian(bw, BitConverter.GetBytes((ushort)0x0001));
+        WriteBigEndian(bw, BitConverter.GetBytes((uint)blockLen));
+        WriteBigEndian(bw, BitConverter.GetBytes((ushort)(name.Length + 1)));
         bw.Write(nameBytes);
         // The four-character colour-model tag, including its trailing space. It is followed by the
         // R, G and B values as floats in the 0–1 range.
         bw.Write(Encoding.ASCII.GetBytes("RGB "));
-        bw.Write((float)(color.R / 255.0));
-        bw.Write((float)(color.G / 255.0));
-        bw.Write((float)(color.B / 255.0));
+        WriteBigEndian(bw, BitConverter.GetBytes((float)(color.R / 255.0)));
+        WriteBigEndian(bw, BitConverter.GetBytes((float)(color.G / 255.0)));
+        WriteBigEndian(bw, BitConverter.GetBytes((float)(color.B / 255.0)));
+        WriteBigEndian(bw, BitConverter.GetBytes((ushort)2));
+    }
+
+    private static void WriteBigEndian(BinaryWriter bw, byte[] bytes)
+    {
+        if (BitConverter.IsLittleEndian)
+        {
+            Array.Reverse(bytes);
+        }
+
+        bw.Write(bytes);
     }
 
     /// <summary>
