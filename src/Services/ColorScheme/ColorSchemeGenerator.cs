@@ -158,7 +158,7 @@ namespace EVNERIA.Services.ColorScheme
                 {
                     // With a one-colour first half it takes c0 itself. A one-colour second half
                     // takes the far endpoint (t = 1), so the centre never appears then.
-                    var t = half <= 1 ? 0.0 : i / (double)(half - 1);
+                    var t = i / (double)half;
                     result.Add(ColorSchemeColorUtils.Lerp(c0, center, t));
                 }
                 else
@@ -285,7 +285,7 @@ namespace EVNERIA.Services.ColorScheme
             {
                 if (i < half)
                 {
-                    var t = half <= 1 ? 0.0 : i / (double)(half - 1);
+                    var t = i / (double)half;
                     result.Add(ColorSchemeColorUtils.Lerp(c0, midNeutral, t));
                 }
                 else
@@ -359,8 +359,8 @@ namespace EVNERIA.Services.ColorScheme
         private static List<Color> RotateToEnd(List<Color> colors, int idx)
         {
             // Shift that moves the base to the last slot. For 5 colours with the base at index 1,
-            // shift = 3, so the rotated order starts at old index 3 and the base lands at index 4.
-            var shift = (colors.Count - 1) - idx;
+            // shift = 2, so the rotated order starts at old index 2 and the base lands at index 4.
+            var shift = idx + 1;
             if (shift == 0) return colors;
             // Normalises shift into 0..Count-1 so Skip/Take rotate correctly; Count is at least 1
             // here because ApplyMode returns early on an empty list.
@@ -370,10 +370,10 @@ namespace EVNERIA.Services.ColorScheme
 
         private static List<Color> RotateToCenter(List<Color> colors, int idx)
         {
-            // For 5 colours the centre is index 2; with the base at index 4, shift = -2,
-            // normalised to 3, so the rotated order is 3,4,0,1,2 and the base sits at index 2.
+            // For 5 colours the centre is index 2; with the base at index 4, shift = 2,
+            // so the rotated order is 2,3,4,0,1 and the base sits at index 2.
             var center = colors.Count / 2;
-            var shift = center - idx;
+            var shift = idx - center;
             shift = ((shift % colors.Count) + colors.Count) % colors.Count;
             return colors.Skip(shift).Concat(colors.Take(shift)).ToList();
         }
