@@ -61,6 +61,11 @@ namespace EVNERIA.Services.ColorScheme
 
         public static ColorSchemeUserLibraryFile Load()
         {
+            return Load(false);
+        }
+
+        private static ColorSchemeUserLibraryFile Load(bool throwOnReadError)
+        {
             string path = GetPath();
             if (!File.Exists(path))
             {
@@ -81,7 +86,7 @@ namespace EVNERIA.Services.ColorScheme
                 file.SchemaVersion = CurrentSchemaVersion;
                 return file;
             }
-            catch
+            catch when (!throwOnReadError)
             {
                 return new ColorSchemeUserLibraryFile();
             }
@@ -122,7 +127,7 @@ namespace EVNERIA.Services.ColorScheme
                 throw new ArgumentException("色卡至少需要 1 色。");
             }
 
-            ColorSchemeUserLibraryFile file = Load();
+            ColorSchemeUserLibraryFile file = Load(true);
             // At 50 palettes a new name is refused, but a name already present can still be saved
             // because it replaces that entry.
             if (file.Palettes.Count >= MaxPalettes)
