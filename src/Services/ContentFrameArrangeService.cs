@@ -593,7 +593,7 @@ namespace EVNERIA.Services
             if (slide == null || before == null || after == null || before.Count == 0) return;
             // Built from the final plan, so a label follows the figure's planned outer top-left
             // shift, not its content-box shift.
-            var afterByName = after.ToDictionary(p => p.Shape.Name ?? string.Empty, p => p, StringComparer.OrdinalIgnoreCase);
+            var afterByName = after.ToDictionary(p => p.Shape, p => p);
 
             for (int si = 1; si <= slide.Shapes.Count; si++)
             {
@@ -631,9 +631,9 @@ namespace EVNERIA.Services
                     // A label further than 120 pt, or 55% of the figure width if larger, in
                     // Manhattan distance from the nearest figure centre is left in place.
                     if (nearest == null || near > Math.Max(120.0, nearest.OuterW * 0.55)) continue;
-                    // Matching goes by shape name, case-insensitive, so two arranged figures with
-                    // the same name make ToDictionary throw before any label moves.
-                    if (!afterByName.TryGetValue(nearest.Shape.Name ?? string.Empty, out var pr)) continue;
+                    // Matching goes by the shape object itself, so arranged figures sharing a
+                    // name each keep their own planned offset.
+                    if (!afterByName.TryGetValue(nearest.Shape, out var pr)) continue;
                     double dx = pr.L - nearest.OuterL;
                     double dy = pr.T - nearest.OuterT;
                     // Offsets under 0.2 pt in both axes are ignored, so figures that barely moved
