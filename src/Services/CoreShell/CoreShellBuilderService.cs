@@ -230,11 +230,19 @@ namespace EVNERIA.Services.CoreShell
             {
                 object[] names = new object[shapes.Count];
                 // Grouping by name can match shapes with the same name from an earlier icon on
-                // this slide. The result type is checked, and shape Ids are used as a fallback.
+                // this slide. The matched shapes are checked by Id before grouping, the result type
+                // is checked, and positions found by Id are used as a fallback.
                 for (int i = 0; i < shapes.Count; i++) names[i] = shapes[i].Name;
 
-                Shape grouped = (Shape)((dynamic)slide).Shapes.Range(names).Group();
-                if ((int)((dynamic)grouped).Type == MsoShapeGroup)
+                dynamic range = ((dynamic)slide).Shapes.Range(names);
+                bool ours = (int)range.Count == shapes.Count;
+                for (int i = 1; ours && i <= shapes.Count; i++)
+                {
+                    int id = (int)range.Item(i).Id;
+                    ours = shapes.Exists(s => s.Id == id);
+                }
+                Shape grouped = ours ? (Shape)range.Group() : null;
+                if (grouped != null && (int)((dynamic)grouped).Type == MsoShapeGroup)
                 {
                     try { grouped.Name = "ALVOFEN-CoreShell"; } catch { }
                     return grouped;
@@ -244,9 +252,16 @@ namespace EVNERIA.Services.CoreShell
 
             try
             {
-                float[] ids = new float[shapes.Count];
-                for (int i = 0; i < shapes.Count; i++) ids[i] = shapes[i].Id;
-                return (Shape)((dynamic)slide).Shapes.Range(ids).Group();
+                int[] idx = new int[shapes.Count];
+                dynamic slideShapes = ((dynamic)slide).Shapes;
+                int total = (int)slideShapes.Count;
+                for (int j = 1; j <= total; j++)
+                {
+                    int id = (int)slideShapes.Item(j).Id;
+                    int k = shapes.FindIndex(s => s.Id == id);
+                    if (k >= 0) idx[k] = j;
+                }
+                return (Shape)slideShapes.Range(idx).Group();
             }
             catch
             {
