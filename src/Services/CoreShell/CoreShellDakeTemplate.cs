@@ -15,8 +15,8 @@ namespace EVNERIA.Services.CoreShell
                 float nx = p.x;
                 float ny = p.y;
                 // Rotates clockwise on screen, where y grows downward, by openDegCw.
-                float rx = nx * c + ny * s;
-                float ry = -nx * s + ny * c;
+                float rx = nx * c - ny * s;
+                float ry = nx * s + ny * c;
                 result.Add((cx + rx * radius, cy + ry * radius));
             }
             // Closes the outline by repeating the first point; fewer than three points are left
@@ -134,7 +134,7 @@ namespace EVNERIA.Services.CoreShell
             {
                 float x = pts[i].x - cx;
                 float y = pts[i].y - cy;
-                pts[i] = (cx + x * cos + y * sin, cy - x * sin + y * cos);
+                pts[i] = (cx + x * cos - y * sin, cy + x * sin + y * cos);
             }
         }
         /// <summary>
