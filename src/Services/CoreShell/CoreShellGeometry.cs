@@ -747,7 +747,7 @@ namespace EVNERIA.Services.CoreShell
             {
                 float rx = pts[i].X - cx;
                 float ry = pts[i].Y - cy;
-                pts[i] = (cx + rx * cos + ry * sin, cy - rx * sin + ry * cos);
+                pts[i] = (cx + rx * cos - ry * sin, cy + rx * sin + ry * cos);
             }
         }
 
