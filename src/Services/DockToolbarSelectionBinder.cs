@@ -65,7 +65,7 @@ namespace EVNERIA.Services
             }
         }
 
-        /// <summary>图片亮度：PPT <see cref="PictureFormat.Brightness"/> 约 −1…+1；UI 0～100，50＝PPT 0。</summary>
+        /// <summary>图片亮度：PPT <see cref="PictureFormat.Brightness"/> 约 0…1；UI 0～100，50＝PPT 0.5。</summary>
         internal static bool TryReadPictureBrightnessUi(Application app, out int uiPercent)
         {
             uiPercent = 50;
@@ -209,21 +209,21 @@ namespace EVNERIA.Services
 
         internal static float UiPercentToBrightness(float uiPct)
         {
-            // Rounds and clamps to 0..100 first, then maps 50 to 0, so UI 75 gives (75 - 50) / 50
-            // = 0.5 and UI 0 gives -1.
-            float f = (ClampInt((int)Math.Round(uiPct), 0, 100) - 50f) / 50f;
-            if (f < -1f) return -1f;
+            // Rounds and clamps to 0..100 first, then divides by 100, so UI 50 gives the neutral
+            // 0.5 and UI 0 gives 0.
+            float f = ClampInt((int)Math.Round(uiPct), 0, 100) / 100f;
+            if (f < 0f) return 0f;
             if (f > 1f) return 1f;
             return f;
         }
 
         /// <summary>
-        /// Maps the editor brightness range -1..+1 onto the 0..100 scale, so -1 gives 0, 0 gives 50
-        /// and +1 gives 100; the result is clamped because the read value is not checked.
+        /// Maps the editor brightness range 0..1 onto the 0..100 scale, so 0 gives 0, 0.5 gives 50
+        /// and 1 gives 100; the result is clamped because the read value is not checked.
         /// </summary>
         private static float PowerPointBrightnessToUi(float pptBri)
         {
-            double u = (pptBri + 1f) * 50f;
+            double u = pptBri * 100f;
             return (float)Math.Max(0, Math.Min(100, Math.Round(u)));
         }
 
