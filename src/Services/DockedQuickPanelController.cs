@@ -487,7 +487,7 @@ namespace EVNERIA.Services {
                 var height = Convert.ToDouble(aw.Height);
 
                 /* Late-bound calls to the point-to-pixel conversion methods. */
-                object lateApp = app;
+                object lateApp = aw;
                 var p1 = (int)((dynamic)lateApp).PointsToScreenPixelsX(left);
                 var p2 = (int)((dynamic)lateApp).PointsToScreenPixelsY(top);
                 var p3 = (int)((dynamic)lateApp).PointsToScreenPixelsX(left + width);
