@@ -65,24 +65,34 @@ namespace EVNERIA.Services
             for (int pass = 0; pass < MaxUngroupPasses; pass++)
             {
                 var nextLayer = new List<Microsoft.Office.Interop.PowerPoint.Shape>();
+                var piecesPerShape = new List<List<Microsoft.Office.Interop.PowerPoint.Shape>>();
                 bool changed = false;
                 foreach (var shape in currentLayer)
                 {
                     if (!TryUngroupOnce(shape, out List<Microsoft.Office.Interop.PowerPoint.Shape> children))
                     {
                         nextLayer.Add(shape);
+                        piecesPerShape.Add(new List<Microsoft.Office.Interop.PowerPoint.Shape> { shape });
                         continue;
                     }
 
                     changed = true;
                     nextLayer.AddRange(children);
+                    piecesPerShape.Add(children);
                 }
 
-                // Only checked after a pass that changed something, and the previous layer is
-                // returned so the strip-like split is not kept.
+                // Only checked after a pass that changed something, and the pieces are regrouped
+                // into the previous layer's groupings so the strip-like split is not kept.
                 if (changed && HasExcessiveThinHorizontalFillBands(nextLayer))
                 {
-                    return currentLayer;
+                    try
+                    {
+                        return piecesPerShape.Select(RegroupPieces).ToList();
+                    }
+                    catch
+                    {
+                        return nextLayer;
+                    }
                 }
 
                 currentLayer = nextLayer;
@@ -99,6 +109,25 @@ namespace EVNERIA.Services
 
         internal static bool IsGroupShape(Microsoft.Office.Interop.PowerPoint.Shape shape)
             => IsGroup(shape);
+
+        private static Microsoft.Office.Interop.PowerPoint.Shape RegroupPieces(
+            List<Microsoft.Office.Interop.PowerPoint.Shape> pieces)
+        {
+            if (pieces.Count == 1)
+            {
+                return pieces[0];
+            }
+
+            dynamic slideShapes = ((dynamic)pieces[0]).Parent.Shapes;
+            var ids = new List<int>();
+            foreach (Microsoft.Office.Interop.PowerPoint.Shape s in slideShapes)
+            {
+                ids.Add(s.Id);
+            }
+
+            int[] indices = pieces.Select(p => ids.IndexOf(p.Id) + 1).ToArray();
+            return (Microsoft.Office.Interop.PowerPoint.Shape)slideShapes.Range(indices).Group();
+        }
 
         private static bool HasExcessiveThinHorizontalFillBands(
             IReadOnlyList<Microsoft.Office.Interop.PowerPoint.Shape> shapes)
