@@ -77,7 +77,7 @@ namespace EVNERIA.Services
             double scale = maxWidthPt / measureW;
             shape.Width = (float)(shape.Width * scale);
             shape.Height = (float)(shape.Height * scale);
-            shape.Left = (float)(bboxLeft + (shape.Left - bboxLeft));
+            shape.Left = (float)(bboxLeft + (shape.Left - bboxLeft) * scale);
         }
 
         private static double SolveScaleForMaxWidth(LayoutSnapshot layout, double maxWidthPt)
@@ -353,7 +353,7 @@ namespace EVNERIA.Services
                 // Where a spanning picture sits to the left of this row, the row is laid out after
                 // it instead of from the group's left edge. This keeps rows beside a multi-row
                 // picture from being packed into its column.
-                if (leftSpan != null && !ReferenceEquals(first, leftSpan))
+                if (leftSpan != null && !ReferenceEquals(first, leftSpan) && leftSpan.AnchorRowIndex < rowIndex)
                 {
                     var spanRect = ComputeRect(leftSpan, scale);
                     // The chain starts to the right of the spanning picture's scaled rect, keeping
@@ -371,13 +371,14 @@ namespace EVNERIA.Services
                 ShapeEntry best = null;
                 double bestLeft = double.MaxValue;
                 // Only rows up to this one are searched, and a span counts only if its bottom
-                // reaches at least this row's top, with 1 pt of slack. Of those, the leftmost
-                // wins.
+                // reaches at least this row's top, with 1 pt of slack, and it starts left of the
+                // row's leftmost picture. Of those, the leftmost wins.
+                double rowLeft = _rows[rowIndex].Entries.Min(e => e.Left);
                 for (int i = 0; i <= rowIndex; i++)
                 {
                     foreach (var span in _rows[i].Entries.Where(e => e.IsVerticalSpan))
                     {
-                        if (span.Left < bestLeft && span.AnchorRowIndex <= rowIndex)
+                        if (span.Left < bestLeft && span.Left < rowLeft && span.AnchorRowIndex <= rowIndex)
                         {
                             double spanBottom = span.Top + span.Height;
                             double rowTop = _rows[rowIndex].MinTop;
