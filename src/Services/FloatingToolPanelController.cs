@@ -35,6 +35,7 @@ namespace EVNERIA.Services
         /// value ("err"/"nil") makes the next refresh treat the selection as different.
         /// </summary>
         private string? _selectionIdentityMarker;
+        private string? _dismissedSelectionMarker;
         private FloatingSelectionCategory _lastAppliedCategory = FloatingSelectionCategory.Unknown;
         private FloatingPanelPresentationMode _lastAppliedMode = FloatingPanelPresentationMode.None;
         /// <summary>
@@ -81,8 +82,11 @@ namespace EVNERIA.Services
                     if (!hostUp)
                     {
                         // If the panel is hidden, it comes back only for a real shape selection
-                        // while PowerPoint (or this process) owns the foreground.
-                        if (!IsEmptySelectionIdentity(cur) && TryIsForegroundOwnedBySameProcess(_app))
+                        // while PowerPoint (or this process) owns the foreground, and not for the
+                        // selection on which the user closed it.
+                        if (_dismissedSelectionMarker != null && !string.Equals(cur, _dismissedSelectionMarker, StringComparison.Ordinal))
+                            _dismissedSelectionMarker = null;
+                        if (_dismissedSelectionMarker == null && !IsEmptySelectionIdentity(cur) && TryIsForegroundOwnedBySameProcess(_app))
                             NotifySelectionChanged();
                         return;
                     }
@@ -299,6 +303,7 @@ namespace EVNERIA.Services
                 {
                     try
                     {
+                        _dismissedSelectionMarker = null;
                         _form.Show();
                     }
                     catch
@@ -567,6 +572,7 @@ namespace EVNERIA.Services
                 if (e.CloseReason == CloseReason.UserClosing)
                 {
                     e.Cancel = true;
+                    _dismissedSelectionMarker = BuildSelectionIdentityFingerprint(_app);
                     _form.Hide();
                 }
             };
