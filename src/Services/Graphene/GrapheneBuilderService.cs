@@ -298,7 +298,7 @@ namespace EVNERIA.Services.Graphene
                 return shapes[0];
             }
 
-            // Grouping is tried by name first and then by Id. Duplicate names on the slide can
+            // Grouping is tried by name first and then by collection position. Duplicate names on the slide can
             // make the name range fail or pick other shapes.
             var grouped = TryGroupByNames(slide, shapes);
             if (grouped != null)
@@ -342,12 +342,13 @@ namespace EVNERIA.Services.Graphene
         {
             try
             {
-                // The Ids are passed as a float array so the late-bound Range call takes them as a
-                // numeric index array rather than as names.
+                // The collection positions (z-order positions of top-level shapes) are passed as a
+                // float array so the late-bound Range call takes them as a numeric index array
+                // rather than as names.
                 var ids = new float[shapes.Count];
                 for (var i = 0; i < shapes.Count; i++)
                 {
-                    ids[i] = shapes[i].Id;
+                    ids[i] = shapes[i].ZOrderPosition;
                 }
 
                 dynamic ppSlide = slide;
