@@ -22,12 +22,12 @@ namespace EVNERIA.Services
                 // Stops when the size isn't a usable positive value, so no zero or invalid size is
                 // written.
                 dynamic f = CoercePositiveFontPoints(element.Font.Size);
-                if (!f.HasValue)
+                if (f == null)
                 {
                     return;
                 }
 
-                double pt = (double)f.Value;
+                double pt = (double)f;
                 dynamic fmt = element.Format;
                 dynamic tf2 = fmt.TextFrame2;
                 dynamic tr = tf2.TextRange;
