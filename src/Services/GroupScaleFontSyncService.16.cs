@@ -1,5 +1,6 @@
 using Microsoft.Office.Interop.PowerPoint;
 using Microsoft.Win32;
+using System;
 using System.Windows;
 
 namespace EVNERIA.Services
@@ -40,9 +41,9 @@ namespace EVNERIA.Services
             }
             try
             {
-                // HasTitle is compared with -1, the COM value for true, so any other value skips
-                // the title.
-                if ((int)((dynamic)value).HasTitle == -1)
+                // HasTitle may arrive as a boolean or as the COM value -1 for true; anything false
+                // skips the title.
+                if (Convert.ToBoolean(((dynamic)value).HasTitle))
                 {
                     dynamic axisTitle = ((dynamic)value).AxisTitle;
                     GroupScaleFontSyncService.TryScaleAxisTitleWithTickFallback(value, axisTitle, ratio, 11f, tickFontSize);
@@ -65,7 +66,7 @@ namespace EVNERIA.Services
             try
             {
                 // Series without data labels are left as they are.
-                if ((int)((dynamic)series).HasDataLabels != -1)
+                if (!Convert.ToBoolean(((dynamic)series).HasDataLabels))
                 {
                     return;
                 }
