@@ -245,7 +245,7 @@ namespace EVNERIA.Services
         {
             // Either axis at or above the detection ratio means this is not treated as an undo
             // shrink.
-            if (curW >= tagBaseW * UndoShrinkDetectRatio || curH >= tagBaseH * UndoShrinkDetectRatio)
+            if (s_gestureByShapeId.ContainsKey(shapeId) || curW >= tagBaseW * UndoShrinkDetectRatio || curH >= tagBaseH * UndoShrinkDetectRatio)
                 return false;
 
             float avg = (curW / tagBaseW + curH / tagBaseH) * 0.5f;
@@ -262,7 +262,7 @@ namespace EVNERIA.Services
 
         private static bool TryHealChartFontsAfterUndoShrink(Shape chartShape, int shapeId, float tagBaseW, float tagBaseH, float curW, float curH)
         {
-            if (curW >= tagBaseW * UndoShrinkDetectRatio || curH >= tagBaseH * UndoShrinkDetectRatio)
+            if (s_gestureByShapeId.ContainsKey(shapeId) || curW >= tagBaseW * UndoShrinkDetectRatio || curH >= tagBaseH * UndoShrinkDetectRatio)
                 return false;
 
             float avg = (curW / tagBaseW + curH / tagBaseH) * 0.5f;
