@@ -56,9 +56,9 @@ namespace EVNERIA.Services
                     if (!TryGetChartAxis(chart, xl, grp, out dynamic axis)) continue;
                     try
                     {
-                        // HasTitle is compared as an int, so only -1 (MsoTriState true) counts as
-                        // titled; anything else, or a failed cast, skips the axis.
-                        if ((int)axis.HasTitle != -1) continue;
+                        // HasTitle is read as a boolean (a nonzero tri-state also counts as
+                        // titled); anything else, or a failed conversion, skips the axis.
+                        if (!System.Convert.ToBoolean((object)axis.HasTitle)) continue;
                         var title = axis.AxisTitle;
                         TrySetAutoScaleFontMsoFalse(title);
                     }
