@@ -81,7 +81,7 @@ namespace EVNERIA.Services {
             // ---------------------------
             try
             {
-                if ((int)chart.HasLegend == -1)
+                if (Convert.ToBoolean(chart.HasLegend))
                 {
                     TrySetAutoScaleFontMsoFalse(chart.Legend);
                     TryScaleLegendAllFonts(chart.Legend, ratio, chartTitleFontSize);
