@@ -308,7 +308,7 @@ namespace EVNERIA.Services
 
         /// <summary>
         /// From the third row on, the first row whose right edge crosses past the exclusive image's
-        /// left edge (less the slack) ends the partner rows. The first two rows always count.
+        /// left edge by the slack or more ends the partner rows. The first two rows always count.
         /// </summary>
         private static int DeduceExclusiveRightPartnerRowEndByLeftBoundary(
             IReadOnlyList<List<Shape>> rows,
@@ -329,7 +329,7 @@ namespace EVNERIA.Services
                 double rowRight = rows[i].Max(z => snapByShape[z].Left + snapByShape[z].Width);
                 // Slack of at least 14 pt, so slight overlaps from imprecise placement do not cut
                 // the strip.
-                if (rowRight > exLeft - slack)
+                if (rowRight >= exLeft + slack)
                 {
                     return i;
                 }
