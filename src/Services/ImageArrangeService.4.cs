@@ -452,12 +452,12 @@ namespace EVNERIA.Services
             if (lastMinTopSearch < prevMaxBottom - gapTolFooter)
                 return null;
 
-            double minAllTop = shapes.Min(s => snap[s].Top);
+            double maxAllTop = shapes.Max(s => snap[s].Top);
             double minFooterTop = lastClusterSearch.Min(s => snap[s].Top);
             double footerSlack = Math.Max(28, medianHeightPts * 0.35);
-            // A footer whose top lies more than footerSlack below the topmost shape is rejected.
+            // The footer is rejected if any shape's top lies more than footerSlack below the footer's top.
             // The slack is at least 28 pt or 35% of the median height.
-            if (minFooterTop > minAllTop + footerSlack)
+            if (maxAllTop > minFooterTop + footerSlack)
                 return null;
 
             var footerSet = new HashSet<Shape>(lastClusterSearch);
@@ -476,9 +476,9 @@ namespace EVNERIA.Services
             // shapes.
             double yFooter = tmp.Values.Max(r => r.Top + r.Height) + rowGap;
 
-            // Footer images are laid left to right in order of their original Top.
+            // Footer images are laid left to right in order of their original Left.
             List<Shape> footer = lastClusterSearch
-                .OrderBy(s => snap[s].Top)
+                .OrderBy(s => snap[s].Left)
                 .ToList();
             double aspSumFooter = footer.Sum(s => snap[s].Aspect);
             if (aspSumFooter < 1e-9)
