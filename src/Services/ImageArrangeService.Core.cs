@@ -413,7 +413,7 @@ namespace EVNERIA.Services
             double y = rowTop;
             for (int r = 0; r < bands.Count; r++)
             {
-                double x = gridLeft;
+                double x = pillarOnLeft ? pillarSnap.Left + pillarW + colGap : gridLeft;
                 for (int c = 0; c < nCols; c++)
                 {
                     var s = bands[r][c];
