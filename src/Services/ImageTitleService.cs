@@ -71,7 +71,8 @@ internal static class ImageTitleService
                 {
                     // Grouping is best effort; on failure the caption stays separate but still
                     // tagged and bound.
-                    slide.Shapes.Range(new object[] { pic.Name, tb.Name }).Group();
+                    var ids = slide.Shapes.Cast<Microsoft.Office.Interop.PowerPoint.Shape>().Select(s => s.Id).ToList();
+                    slide.Shapes.Range(new object[] { ids.IndexOf(pic.Id) + 1, ids.IndexOf(tb.Id) + 1 }).Group();
                 }
                 catch { }
             }
