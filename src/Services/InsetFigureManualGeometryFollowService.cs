@@ -82,7 +82,13 @@ namespace EVNERIA.Services
                 return;
             }
 
-            PowerPoint.Slide slide = (PowerPoint.Slide)app.ActiveWindow.View.Slide;
+            PowerPoint.Slide slide = app.ActiveWindow.View.Slide as PowerPoint.Slide;
+            if (slide == null)
+            {
+                ClearTrack();
+                return;
+            }
+
             PowerPoint.Selection sel = null;
             try
             {
