@@ -59,9 +59,9 @@ namespace EVNERIA.Services
                 if ((int)((dynamic)s).Type != 1)
                     return false;
                 int at = Convert.ToInt32(((dynamic)s).AutoShapeType, CultureInfo.InvariantCulture);
-                // Accepts AutoShapeType 1, 2, 5 and 6; any failure reading the COM properties
+                // Accepts AutoShapeType 1, 5, 62 and 63; any failure reading the COM properties
                 // counts as not rect-like.
-                return at == 1 || at == 5 || at == 2 || at == 6;
+                return at == 1 || at == 5 || at == 62 || at == 63;
             }
             catch
             {
