@@ -167,10 +167,10 @@ namespace EVNERIA.Services.Lattice
             var bonds = new List<System.ValueTuple<int, int>>();
             if (opt.KeepSticks)
             {
-                // Bond cut-off is the scaled spacing times a per-kind factor, measured on the
-                // projected 2-D points, so atoms that overlap in projection can be bonded too.
-                float bondMax = spacing * scale * GetBondFactor(opt.Kind);
-                bonds = BuildBondsByDistance(projected, bondMax);
+                // Bond cut-off is the spacing times a per-kind factor, measured between the 3-D
+                // lattice points before projection, so only true neighbours are bonded.
+                float bondMax = spacing * GetBondFactor(opt.Kind);
+                bonds = BuildBondsByDistance3D(raw, spacing, bondMax);
             }
 
             var box = new List<System.ValueTuple<float, float>>();
@@ -186,8 +186,8 @@ namespace EVNERIA.Services.Lattice
         }
 
         /// <summary>
-        /// Multipliers of the spacing for the bond cut-off; e.g. with spacing 42 and scale 1, BCC
-        /// bonds atoms up to 73.5 apart.
+        /// Multipliers of the spacing for the bond cut-off; e.g. with spacing 42, BCC bonds atoms
+        /// up to 44.1 apart.
         /// </summary>
         private static float GetBondFactor(LatticeKind kind)
         {
@@ -197,7 +197,7 @@ namespace EVNERIA.Services.Lattice
                 case LatticeKind.HexagonalClosePacked:
                     return 1.02f;
                 case LatticeKind.BodyCenteredCubic:
-                    return 1.75f;
+                    return 1.05f;
                 case LatticeKind.SpiralArray:
                 case LatticeKind.UniformSurfacePoints:
                 case LatticeKind.RadialLattice:
@@ -450,6 +450,25 @@ namespace EVNERIA.Services.Lattice
                     if (dist2 > maxSq || dist2 <= 0.01f) continue;
                     long key = PackBondKey(i, j);
                     if (!seen.Add(key)) continue;
+                    bonds.Add((i, j));
+                }
+            }
+            return bonds;
+        }
+
+        private static List<System.ValueTuple<int, int>> BuildBondsByDistance3D(List<(float X, float Y, float Z)> points, float spacing, float maxDist)
+        {
+            var bonds = new List<System.ValueTuple<int, int>>();
+            float maxSq = maxDist * maxDist;
+            for (int i = 0; i < points.Count; i++)
+            {
+                for (int j = i + 1; j < points.Count; j++)
+                {
+                    float dx = (points[i].X - points[j].X) * spacing;
+                    float dy = (points[i].Y - points[j].Y) * spacing;
+                    float dz = (points[i].Z - points[j].Z) * spacing;
+                    float dist2 = dx * dx + dy * dy + dz * dz;
+                    if (dist2 > maxSq || dist2 <= 0f) continue;
                     bonds.Add((i, j));
                 }
             }
