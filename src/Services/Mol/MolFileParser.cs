@@ -30,7 +30,8 @@ internal static class MolFileParser
             throw new InvalidOperationException("MOL 文件格式无效。");
 
         MolStructure mol = new MolStructure { Title = lines[0].Trim() };
-        string[] counts = lines[3].Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+        string[] counts = SplitFixedInts(lines[3], 2)
+            ?? lines[3].Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
         if (counts.Length < 2)
             throw new InvalidOperationException("MOL 计数行无效。");
 
@@ -60,7 +61,7 @@ internal static class MolFileParser
         // Bond lines start right after the atom slots, so a skipped atom line shifts nothing.
         for (int i = 0; i < bondCount && line < lines.Length; i++, line++)
         {
-            var bondParts = SplitFixedMolLine(lines[line]);
+            var bondParts = SplitFixedInts(lines[line], 3)?.ToList() ?? SplitFixedMolLine(lines[line]);
             if (bondParts.Count < 3)
                 continue;
 
@@ -99,6 +100,23 @@ internal static class MolFileParser
         }
 
         return line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).ToList();
+    }
+
+    /// <summary>Reads leading 3-wide integer columns; returns null if the line does not fit that layout.</summary>
+    private static string[] SplitFixedInts(string line, int count)
+    {
+        if (line == null || line.Length < count * 3)
+            return null;
+
+        string[] fields = new string[count];
+        for (int i = 0; i < count; i++)
+        {
+            fields[i] = line.Substring(i * 3, 3).Trim();
+            if (!int.TryParse(fields[i], NumberStyles.Integer, CultureInfo.InvariantCulture, out _))
+                return null;
+        }
+
+        return fields;
     }
 
     private static float ParseFloat(string text)
