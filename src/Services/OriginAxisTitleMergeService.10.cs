@@ -44,7 +44,7 @@ namespace EVNERIA.Services
                     continue;
                 var idx = IndexOfFragmentPiece(finalText, piece, searchFrom);
                 if (idx < 0) continue;
-                var len = Math.Min(piece.Length, Math.Max(1, finalText.Length - idx));
+                var len = Math.Min(FragmentPieceSpanLength(finalText, idx, piece), Math.Max(1, finalText.Length - idx));
                 try
                 {
                     var seg = textRange.Characters(idx + 1, len);
@@ -60,6 +60,30 @@ namespace EVNERIA.Services
 
             // 纵轴「质量中心速度」类：仍可能出现 2+，或 1 块但与 Origin 合一起的多（与 Origin 切分不一致）
             return successParts >= 2 || (successParts >= 1 && ordered.Count <= 2);
+        }
+
+        private static int FragmentPieceSpanLength(string haystack, int idx, string needle)
+        {
+            if (idx + needle.Length <= haystack.Length
+                && string.Compare(haystack, idx, needle, 0, needle.Length, StringComparison.OrdinalIgnoreCase) == 0)
+            {
+                return needle.Length;
+            }
+
+            var want = needle.Count(c => !char.IsWhiteSpace(c));
+            var ri = idx;
+            var seen = 0;
+            while (ri < haystack.Length && seen < want)
+            {
+                if (!char.IsWhiteSpace(haystack[ri]))
+                {
+                    seen++;
+                }
+
+                ri++;
+            }
+
+            return ri - idx;
         }
 
         private static int IndexOfFragmentPiece(string haystack, string needle, int start)
