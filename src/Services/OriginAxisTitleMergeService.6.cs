@@ -67,9 +67,10 @@ namespace EVNERIA.Services
 
             if (scope == AxisTitleMergeScope.Vertical)
             {
-                // Vertical-only scope skips the horizontal pass entirely and returns the vertical
-                // result as is.
-                return ApplyDirectSeedVerticalOnly(slide, working, fragments, searchRoots, shapeMap, medianFont, removeNames, added, importScope);
+                // Vertical-only scope skips the horizontal pass entirely and rebuilds the result
+                // from the vertical merge.
+                mergedCount = ApplyDirectSeedVerticalOnly(slide, working, fragments, searchRoots, shapeMap, medianFont, removeNames, added, importScope).Count;
+                return BuildResultAfterMerge(slide, working, removeNames, added, mergedCount, searchRoots);
             }
 
             var bottomRow = SelectBottomAxisTitleRow(fragments, medianFont);
