@@ -58,7 +58,7 @@ namespace EVNERIA.Services
 
             // With no title-like fragment, fall back to the opposite axis size, then to the slide
             // median.
-            if (sizes.Count == 0) return oppositeAxis?.Size ?? (float)medianFontPt;
+            if (sizes.Count == 0) return oppositeAxis != null && oppositeAxis.Size > 0.5f ? oppositeAxis.Size : (float)medianFontPt;
             return (float)Median(sizes.Select(s => (double)s).ToList());
         }
 
