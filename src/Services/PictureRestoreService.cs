@@ -436,6 +436,7 @@ namespace EVNERIA.Services
                 return false;
             }
 
+            SemImageIntrinsicsTags.ClearCalibrationTags(newPic);
             PictureVaultTags.SetAssetId(newPic, assetId);
             ClearPrecalAssetTag(newPic);
             if (presentation != null)
