@@ -105,6 +105,11 @@ namespace EVNERIA.Services
                 // The whole file is read, changed and rewritten inside one lock so in-process
                 // writers do not lose each other's edits.
                 var file = LoadFile();
+                if (file == null)
+                {
+                    return;
+                }
+
                 if (file.Items == null)
                 {
                     file.Items = new List<PictureVaultAssetMeta>();
@@ -145,7 +150,7 @@ namespace EVNERIA.Services
             lock (Gate)
             {
                 var file = LoadFile();
-                if (file.Items == null || file.Items.Count == 0)
+                if (file?.Items == null || file.Items.Count == 0)
                 {
                     return;
                 }
@@ -177,6 +182,11 @@ namespace EVNERIA.Services
                     return (PictureVaultMetaFile)new DataContractJsonSerializer(typeof(PictureVaultMetaFile))
                         .ReadObject(stream) ?? new PictureVaultMetaFile();
                 }
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            {
+                // A file that cannot be read right now yields null so callers do not rewrite it.
+                return null;
             }
             catch
             {
