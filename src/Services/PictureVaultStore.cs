@@ -701,6 +701,7 @@ internal static class PictureVaultStore
         options = options ?? new PictureVaultGcOptions();
         var result = new PictureVaultGcResult();
         var referenced = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var manifestReadFailed = false;
         var manifestsDir = Path.Combine(GetEffectiveVaultRoot(), "manifests");
         if (Directory.Exists(manifestsDir))
         {
@@ -726,6 +727,7 @@ internal static class PictureVaultStore
                 }
                 catch
                 {
+                    manifestReadFailed = true;
                 }
             }
         }
@@ -737,7 +739,7 @@ internal static class PictureVaultStore
             : DateTime.MinValue;
 
         var blobsDir = Path.Combine(GetEffectiveVaultRoot(), "blobs");
-        if (Directory.Exists(blobsDir))
+        if (!manifestReadFailed && Directory.Exists(blobsDir))
         {
             foreach (var path in Directory.EnumerateFiles(blobsDir, "*", SearchOption.AllDirectories))
             {
@@ -1205,13 +1207,13 @@ internal static class PictureVaultStore
                 var json = File.ReadAllText(path, Encoding.UTF8);
                 using var ms = new MemoryStream(Encoding.UTF8.GetBytes(json));
                 var serializer = new DataContractJsonSerializer(typeof(PictureVaultManifest));
-                // A manifest that fails to parse is replaced by an empty one, and the next save
-                // overwrites the file, so its earlier assets and bindings are not kept.
+                // A manifest that cannot be read or parsed raises to the caller, so the file is
+                // not overwritten with an empty manifest.
                 manifest = (PictureVaultManifest)serializer.ReadObject(ms) ?? new PictureVaultManifest();
             }
             catch
             {
-                manifest = new PictureVaultManifest();
+                throw;
             }
         }
         else
