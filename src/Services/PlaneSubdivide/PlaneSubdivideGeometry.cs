@@ -290,24 +290,39 @@ namespace EVNERIA.Services.PlaneSubdivide
                 }
 
                 var p = vertices[v];
+                float bndX = 0, bndY = 0;
+                int bndCount = 0;
+                if (edges != null)
+                {
+                    foreach (var ek in edges)
+                    {
+                        if (edgeFaces[ek].Count != 1) continue;
+                        int a = (int)(ek >> 32);
+                        int b = (int)(ek & 0xffffffff);
+                        bndX += (vertices[a].X + vertices[b].X) * 0.5f;
+                        bndY += (vertices[a].Y + vertices[b].Y) * 0.5f;
+                        bndCount++;
+                    }
+                }
+                if (bndCount > 0)
+                {
+                    updatedOriginal[v] = valence == 1 || bndCount != 2
+                        ? p
+                        : ((p.X + bndX * 0.5f) * 0.5f, (p.Y + bndY * 0.5f) * 0.5f);
+                    continue;
+                }
                 // Standard Catmull-Clark vertex rule (F + 2R + (n-3)P) / n. Example: an interior
-                // grid vertex with valence 4 gets weight 1/4, so P' = (F + 2R + P) / 4. A corner
-                // with valence 1 gets weight -2, so P' = F + 2R - 2P.
-                float itmOriginalWeight = valence > 0 ? ((valence - 3f) / valence) : 0f;
+                // grid vertex with valence 4 gets weight 1, so P' = (F + 2R + P) / 4. Border
+                // vertices use the boundary rule above, and a corner with one face stays put.
+                float itmOriginalWeight = valence > 0 ? (valence - 3f) : 0f;
                 updatedOriginal[v] = (
                     (avgFaceX + 2f * avgMidX + itmOriginalWeight * p.X) / valence,
                     (avgFaceY + 2f * avgMidY + itmOriginalWeight * p.Y) / valence
                 );
             }
 
-            // New positions are written back only after every vertex is computed, because each
-            // vertex rule must read the old neighbour positions rather than ones already moved in
-            // this pass.
-            for (int i = 0; i < updatedOriginal.Length; i++)
-                vertices[i] = updatedOriginal[i];
-
-            // Edge points are built from the updated vertex positions, while face points use the
-            // pre-update positions captured above. Border edges with a single face keep the plain
+            // Edge points are built from the pre-update vertex positions, as are the face points
+            // captured above. Border edges with a single face keep the plain
             // midpoint, and interior edges average both endpoints with the two adjacent face
             // points.
             foreach (var kv in edgeFaces)
@@ -330,6 +345,12 @@ namespace EVNERIA.Services.PlaneSubdivide
                 edgePointByKey[kv.Key] = vertices.Count;
                 vertices.Add((mx, my));
             }
+
+            // New positions are written back only after every vertex is computed, because each
+            // vertex rule must read the old neighbour positions rather than ones already moved in
+            // this pass.
+            for (int i = 0; i < updatedOriginal.Length; i++)
+                vertices[i] = updatedOriginal[i];
 
             int facePointStart = vertices.Count;
             for (int i = 0; i < facePoints.Count; i++)
