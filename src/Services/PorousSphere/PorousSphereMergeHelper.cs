@@ -239,7 +239,7 @@ namespace EVNERIA.Services.PorousSphere
             int outerId = TryReadShapeId(outer);
             int innerId = TryReadShapeId(inner);
 
-            // Both operand orders are tried, each passing its first shape to MergeShapes as the
+            // Both operand orders are tried in the range, each passing outer to MergeShapes as the
             // primary.
             foreach (var order in new (Shape A, Shape B)[] { (outer, inner), (inner, outer) })
             {
@@ -256,14 +256,14 @@ namespace EVNERIA.Services.PorousSphere
                     object merged;
                     try
                     {
-                        merged = mergeTarget.MergeShapes(MsoMergeSubtract, order.A);
+                        merged = mergeTarget.MergeShapes(MsoMergeSubtract, outer);
                     }
                     catch
                     {
                         continue;
                     }
 
-                    var result = ResolveMergeResult(app, slide, merged, beforeIds, order.A, order.B);
+                    var result = ResolveMergeResult(app, slide, merged, beforeIds, outer, inner);
                     if (result != null)
                         return result;
                 }
