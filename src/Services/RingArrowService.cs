@@ -17,7 +17,7 @@ namespace EVNERIA.Services
         private static readonly string StorePath = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ALVOFEN-LORVARA", "ring-arrow-options.txt");
 
-        private const int MsoEditingAuto = 1;
+        private const int MsoEditingAuto = 0;
         private const int MsoSegmentLine = 0;
         private const int MsoFalse = 0;
         private const string TagRingArrow = "EVNERIA_RING_ARROW";
@@ -174,7 +174,7 @@ namespace EVNERIA.Services
                 {
                     var names = new object[created.Count];
                     for (int i = 0; i < created.Count; i++)
-                        names[i] = created[i].Name;
+                        names[i] = created[i].ZOrderPosition;
                     var range = slide.Shapes.Range(names);
                     var grp = range.Group();
                     // Tagging the group is best effort. A failure there must not undo a grouping
