@@ -169,13 +169,15 @@ namespace EVNERIA.Services
                     dynamic para = tr.Paragraphs(i);
                     para.ParagraphFormat.SpaceBefore = spaceBeforePt;
                     para.ParagraphFormat.SpaceAfter = spaceAfterPt;
-                    try { para.ParagraphFormat.LineSpacingRule = lineSpacingRule; } catch { }
+                    // The rule only says whether SpaceWithin counts lines or points, so it is
+                    // written only together with a positive spacing.
+                    try { if (lineSpacing > 0f) para.ParagraphFormat.LineRuleWithin = lineSpacingRule; } catch { }
                     try
                     {
-                        // A line spacing of zero or below leaves the existing spacing unchanged,
-                        // while the spacing rule is still applied.
+                        // A line spacing of zero or below leaves the existing rule and spacing
+                        // unchanged.
                         if (lineSpacing > 0f)
-                            para.ParagraphFormat.LineSpacing = lineSpacing;
+                            para.ParagraphFormat.SpaceWithin = lineSpacing;
                     }
                     catch { }
                 }
