@@ -125,6 +125,7 @@ namespace EVNERIA.Services.Schematic
                 PictureVaultTags.SetSchematicOriginAssetId(pic, newOriginId);
                 SchematicPictureIo.SetTag(pic, TagOriginPath, blobPath);
                 SchematicPictureIo.SetTag(pic, TagOriginId, newOriginId);
+                SchematicPictureIo.SetTag(pic, TagOriginCapture, "hires");
                 // The adjustment order is cleared on both paths, because earlier steps applied to
                 // a different source image.
                 SchematicAdjustStackService.ClearOrder(pic);
