@@ -129,10 +129,12 @@ namespace EVNERIA.Services.Schematic
             var bg = src.GetPixel(0, 0);
             var topRight = src.GetPixel(src.Width - 1, 0);
             var bottomLeft = src.GetPixel(0, src.Height - 1);
-            // Corners are sampled at 0,0, top-right and bottom-left; if all three lie within
-            // distance 30 of each other, the exported image is treated as having a solid
-            // background and foreground is judged by colour difference, otherwise by alpha.
-            bool uniformBackground = ColorDist(bg, topRight) < 30 && ColorDist(bg, bottomLeft) < 30;
+            // Corners are sampled at 0,0, top-right and bottom-left; if all three are not
+            // transparent and lie within distance 30 of each other, the exported image is treated
+            // as having a solid background and foreground is judged by colour difference,
+            // otherwise by alpha.
+            bool uniformBackground = bg.A >= 20 && topRight.A >= 20 && bottomLeft.A >= 20
+                && ColorDist(bg, topRight) < 30 && ColorDist(bg, bottomLeft) < 30;
             for (int y = 0; y < src.Height; y++)
             {
                 int my = y + offsetY;
