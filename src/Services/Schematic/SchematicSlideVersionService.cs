@@ -188,12 +188,22 @@ namespace EVNERIA.Services.Schematic
             // restore can be undone as one step.
             GroupScaleFontSyncService.TryStartNewUndoEntryBeforeRibbonOperation(app);
 
-            // Before the shapes are replaced, the current page is saved as an automatic version
+            // Before the shapes are replaced, a page that has shapes is saved as an automatic version
             // with the eviction prompt turned off. If the page is full at 8 versions, the oldest
             // is removed without asking. Because the size prompt is skipped too, the restore never
-            // stops halfway.
-            SaveCurrentVersion(app, "恢复前", true, false);
-            ReplaceSlideShapesFromArchive(app, slide, v.SlidePptxPath);
+            // stops halfway. The archive is restored from a temp copy, so an eviction cannot remove it.
+            string archiveCopy = Path.Combine(Path.GetTempPath(), "yh-lorvara-slide-ver-" + Guid.NewGuid().ToString("N") + ".pptx");
+            File.Copy(v.SlidePptxPath, archiveCopy, true);
+            try
+            {
+                if (CountShapes(slide) >= 1)
+                    SaveCurrentVersion(app, "恢复前", true, false);
+                ReplaceSlideShapesFromArchive(app, slide, archiveCopy);
+            }
+            finally
+            {
+                try { File.Delete(archiveCopy); } catch { /* ignore */ }
+            }
             return true;
         }
 
