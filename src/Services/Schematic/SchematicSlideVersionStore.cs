@@ -75,7 +75,7 @@ namespace EVNERIA.Services.Schematic
                     list.Add(new SchematicSlideVersionInfo
                     {
                         Id = id,
-                        CreatedUtc = ParseUtc((string)o["createdUtc"]),
+                        CreatedUtc = o["createdUtc"]?.Type == JTokenType.Date ? ((DateTime)o["createdUtc"]).ToUniversalTime() : ParseUtc((string)o["createdUtc"]),
                         Note = (string)o["note"] ?? "",
                         ShapeCount = o.Value<int?>("shapeCount") ?? 0,
                         PictureCount = o.Value<int?>("pictureCount") ?? 0,
