@@ -371,7 +371,7 @@ namespace EVNERIA.Services
         internal static bool HasState(string categoryId, string assetId)
         {
             if (string.IsNullOrEmpty(categoryId) || string.IsNullOrEmpty(assetId)) return false;
-            return Read(categoryId, assetId) != null;
+            try { return Read(categoryId, assetId) != null; } catch { return false; }
         }
 
         private static void Upsert(string categoryId, string id, SnapshotNode tree)
@@ -418,9 +418,10 @@ namespace EVNERIA.Services
                     if (parsed.Value<int?>("version") == SchemaVersion) return parsed;
                 }
             }
-            catch { }
-            // Unreadable or malformed JSON also ends here, so every caller always gets a root with
-            // "version" and an empty "states" object and never sees null.
+            catch { throw; }
+            // Unreadable or malformed JSON throws instead of ending here, so a later save cannot
+            // replace stored states that could not be read; callers reaching this line get a root
+            // with "version" and an empty "states" object and never see null.
             return new JObject { ["version"] = SchemaVersion, ["states"] = new JObject() };
         }
 
