@@ -59,14 +59,18 @@ namespace EVNERIA.Services
                         TryWriteAssetTitle(pasted, displayName);
                     }
                 }
+                else
+                {
+                    return false;
+                }
 
                 // The asset id is read before Delete, because the source shape cannot be read once
                 // it has been deleted.
                 string movedAssetId = Schematic3DAssetStateService.ReadAssetId((Shape)sourceShape);
                 sourceShape.Delete();
 
-                fromPres.Save();
                 toPres.Save();
+                fromPres.Save();
 
                 // This runs after the saves and the delete, so the check only sees the shapes left
                 // on the source slide.
