@@ -603,7 +603,9 @@ namespace EVNERIA.Services
 
                 FileInfo fi = new FileInfo(pptxPath);
                 string raw = File.ReadAllText(indexPath, Encoding.UTF8);
-                JObject root = JObject.Parse(raw);
+                JObject root;
+                using (JsonTextReader reader = new JsonTextReader(new StringReader(raw)) { DateParseHandling = DateParseHandling.None })
+                    root = JObject.Load(reader);
                 long expectLen = root.Value<long?>("pptxLength") ?? -1;
                 string expectTime = root.Value<string>("pptxLastWriteUtc");
                 string nowTime = fi.LastWriteTimeUtc.ToString("o");
