@@ -171,8 +171,8 @@ namespace EVNERIA.Services
         }
 
         /// <summary>
-        /// An unreadable or malformed file yields an empty document, so the next save replaces its
-        /// contents.
+        /// A malformed file yields an empty document, so the next save replaces its contents; a
+        /// failed read is passed to the caller.
         /// </summary>
         private static JObject Load()
         {
@@ -182,7 +182,7 @@ namespace EVNERIA.Services
                 if (File.Exists(path))
                     return JObject.Parse(File.ReadAllText(path, Encoding.UTF8));
             }
-            catch
+            catch (Exception ex) when (!(ex is IOException || ex is UnauthorizedAccessException))
             {
                 // ignore
             }
