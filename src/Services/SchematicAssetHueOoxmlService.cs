@@ -273,9 +273,9 @@ namespace EVNERIA.Services
                 if (pastedRange == null || (int)pastedRange.Count < 1)
                     return false;
 
-                // The presentation is saved as .pptx (OOXML). The hue edit works on the zipped
+                // A copy of the presentation is saved as .pptx (OOXML). The hue edit works on the zipped
                 // slide XML inside that file.
-                doc.SaveAs(_sessionClipPath, PpSaveAsOpenXmlPresentation);
+                doc.SaveCopyAs(_sessionClipPath, PpSaveAsOpenXmlPresentation);
                 return File.Exists(_sessionClipPath);
             }
             catch
