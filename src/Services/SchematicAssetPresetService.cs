@@ -98,7 +98,8 @@ namespace EVNERIA.Services
         public static bool Save(string categoryId, int shapeIndex, SchematicAssetPreset preset, bool global)
         {
             if (preset == null || string.IsNullOrWhiteSpace(preset.Name)) return false;
-            JObject root = Load();
+            JObject root = LoadForWrite();
+            if (root == null) return false;
 
             JArray arr;
             if (global)
@@ -149,7 +150,8 @@ namespace EVNERIA.Services
         public static bool Delete(string categoryId, int shapeIndex, string presetName, bool global)
         {
             if (string.IsNullOrWhiteSpace(presetName)) return false;
-            JObject root = Load();
+            JObject root = LoadForWrite();
+            if (root == null) return false;
 
             JArray arr;
             if (global)
@@ -256,6 +258,22 @@ namespace EVNERIA.Services
                 ["globals"] = new JArray(DefaultGlobals().Select(ToJson)),
                 ["assets"] = new JObject()
             };
+        }
+
+        /// <summary>Like Load, but returns null when an existing file cannot be read or parsed,
+        /// so a write never replaces stored presets with defaults.</summary>
+        private static JObject LoadForWrite()
+        {
+            try
+            {
+                string path = ResolvePath();
+                if (File.Exists(path)) return JObject.Parse(File.ReadAllText(path, Encoding.UTF8));
+            }
+            catch
+            {
+                return null;
+            }
+            return Load();
         }
 
         private static bool Persist(JObject root)
