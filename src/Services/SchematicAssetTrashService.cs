@@ -38,6 +38,7 @@ namespace EVNERIA.Services
         private const int PpSaveAsOpenXmlPresentation = 24;
         private const int PpShapeFormatPng = 2;
         private static readonly object Sync = new object();
+        private static readonly object LoadFailedMarker = new object();
 
         public static string ResolveTrashRoot()
         {
@@ -434,8 +435,8 @@ namespace EVNERIA.Services
         }
 
         /// <summary>
-        /// If the index cannot be read or parsed, an empty index is returned. A later save then
-        /// overwrites the unreadable file with that empty index, dropping its entries.
+        /// If the index cannot be read or parsed, an empty index is returned. That empty index is
+        /// marked so that a later save leaves the unreadable file as it is.
         /// </summary>
         private static JObject LoadIndex()
         {
@@ -447,11 +448,13 @@ namespace EVNERIA.Services
             }
             catch
             {
-                return new JObject
+                var empty = new JObject
                 {
                     ["version"] = SchemaVersion,
                     ["items"] = new JArray()
                 };
+                empty.AddAnnotation(LoadFailedMarker);
+                return empty;
             }
         }
 
@@ -459,6 +462,8 @@ namespace EVNERIA.Services
         {
             try
             {
+                if (root.Annotations<object>().Contains(LoadFailedMarker))
+                    return;
                 // Every save stamps the current schema version, whatever version was loaded.
                 root["version"] = SchemaVersion;
                 var path = IndexPath();
