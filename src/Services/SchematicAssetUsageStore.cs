@@ -22,6 +22,7 @@ namespace EVNERIA.Services
         private const int SchemaVersion = 2;
         private const int MaxRecent = 64;
         private static readonly object Sync = new object();
+        private static bool _lastLoadUnreadable;
 
         /// <summary>
         /// Keys are "categoryId|shapeIndex", so category 3A with shape 5 gives "3A|5". A category
@@ -262,19 +263,28 @@ namespace EVNERIA.Services
 
         private static JObject LoadRoot()
         {
+            _lastLoadUnreadable = false;
             try
             {
                 var path = ResolvePath();
                 if (File.Exists(path))
                 {
-                    // A file that can't be read or parsed, or whose top level isn't an object,
-                    // falls through to a fresh empty root. The next save then overwrites the old
-                    // content.
+                    // A file that can't be parsed, or whose top level isn't an object, falls
+                    // through to a fresh empty root. The next save then overwrites the old
+                    // content. A file that can't be read blocks saving until a later load succeeds.
                     var root = JObject.Parse(File.ReadAllText(path, Encoding.UTF8));
                     EnsureArray(root, "favorites");
                     EnsureArray(root, "recent");
                     return root;
                 }
+            }
+            catch (IOException)
+            {
+                _lastLoadUnreadable = true;
+            }
+            catch (UnauthorizedAccessException)
+            {
+                _lastLoadUnreadable = true;
             }
             catch
             {
@@ -292,6 +302,11 @@ namespace EVNERIA.Services
         private static bool SaveRoot(JObject root, out string error)
         {
             error = null;
+            if (_lastLoadUnreadable)
+            {
+                error = "素材使用记录文件暂时无法读取，未保存。";
+                return false;
+            }
             try
             {
                 // Every save stamps the current SchemaVersion, whatever version the loaded file
