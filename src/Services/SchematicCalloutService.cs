@@ -132,7 +132,10 @@ namespace EVNERIA.Services
                         // have been created and tagged. If grouping fails the two shapes stay
                         // separate and still count as a success.
                         object range = slide.Shapes.Range(new object[] { line.Name, box.Name });
-                        ((dynamic)range).Group();
+                        var grp = (EVNERIA_Shape)((dynamic)range).Group();
+                        SetOrAddTag(grp, TagCallout, "1");
+                        SetOrAddTag(grp, TagCalloutGid, gid);
+                        SetOrAddTag(grp, TagCalloutHostId, hostId);
                     }
                     catch { /* 组合失败时保持两个独立对象 */ }
                 }
