@@ -264,9 +264,9 @@ namespace EVNERIA.Services
             density = Math.Max(12, density);
 
             // The wider case has round caps on the left and right with straight edges top and
-            // bottom, and the taller case turns this sideways. In both cases sampling starts at
-            // angle 0 of a cap and runs clockwise in screen coordinates, which have y pointing
-            // down.
+            // bottom, and the taller case turns this sideways. Sampling starts at angle 0 of the
+            // right cap in the wider case and at angle π/2 of the bottom cap in the taller case,
+            // and runs clockwise in screen coordinates, which have y pointing down.
             if (w >= h)
             {
                 float r = h * 0.5f;
@@ -298,11 +298,11 @@ namespace EVNERIA.Services
                 int arcSeg = Math.Max(6, density / 2);
                 int straightSeg = Math.Max(4, density / 3);
 
-                AppendArc(pts, cx, botCapY, r, 0f, (float)(Math.PI * 0.5), arcSeg, true);
+                AppendArc(pts, cx, botCapY, r, (float)(Math.PI * 0.5), (float)Math.PI, arcSeg, true);
                 AppendLine(pts, leftX, botCapY, leftX, topCapY, straightSeg);
-                AppendArc(pts, cx, topCapY, r, (float)(Math.PI * 0.5), (float)(Math.PI * 1.5), density, true);
+                AppendArc(pts, cx, topCapY, r, (float)Math.PI, (float)(Math.PI * 2.0), density, true);
                 AppendLine(pts, rightX, topCapY, rightX, botCapY, straightSeg);
-                AppendArc(pts, cx, botCapY, r, (float)(-Math.PI * 0.5), 0f, arcSeg, false);
+                AppendArc(pts, cx, botCapY, r, 0f, (float)(Math.PI * 0.5), arcSeg, false);
             }
 
             return pts;
