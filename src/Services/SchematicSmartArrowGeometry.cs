@@ -138,7 +138,7 @@ namespace EVNERIA.Services
                 // Arc shows the sweep over 0 to 270 degrees. Ring kinds show the rotation shifted
                 // by 180, so -180 degrees sits at the left end.
                 float v = (k == SmartArrowPathKind.Arc) ? opt.SweepDeg : (opt.RotationDeg + 180f);
-                float t = Math.Max(0f, Math.Min(1f, v / 270f));
+                float t = Math.Max(0f, Math.Min(1f, v / (k == SmartArrowPathKind.Arc ? 270f : 360f)));
                 list.Add(new PreviewHandle { Kind = PreviewHandleKind.SweepOrRotation, Position = new PointF(box.X + 18f + t * (box.Width - 36f), box.Y + 16f), Tip = k == SmartArrowPathKind.Arc ? "拖：扫角" : "拖：旋转" });
             }
             return list;
@@ -157,7 +157,7 @@ namespace EVNERIA.Services
                 // The bend grows as the handle moves up: the top gives 10.4 cm and the bottom
                 // gives 0.4 cm.
                 case PreviewHandleKind.Bend: opt.BendCm = 0.4f + (1f - v) * 10f; break;
-                case PreviewHandleKind.Thickness: opt.ThicknessPct = 6f + u * 30f; break;
+                case PreviewHandleKind.Thickness: opt.ThicknessPct = 6f + Math.Max(0f, Math.Min(1f, (pos.X - box.X - 14f) / (box.Width * 0.25f))) * 30f; break;
                 case PreviewHandleKind.SweepOrRotation:
                     if (opt.PathKind == SmartArrowPathKind.Arc)
                         opt.SweepDeg = 30f + u * 240f;
