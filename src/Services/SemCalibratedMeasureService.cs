@@ -343,13 +343,15 @@ namespace EVNERIA.Services
             }
             var lx = GetSlideCumulativeLeft(line);
             var ty = GetSlideCumulativeTop(line);
-            x1 = lx;
-            y1 = ty;
-            // Endpoints are the top-left and bottom-right corners of the line's box, so a length
-            // measured from them depends only on Width and Height. For example, a 30 by 40 pt box
-            // gives 50 pt before pixel scaling.
-            x2 = lx + (float)line.Width;
-            y2 = ty + (float)line.Height;
+            bool hf = false, vf = false;
+            try { hf = Convert.ToInt32(line.HorizontalFlip) != 0; vf = Convert.ToInt32(line.VerticalFlip) != 0; } catch { }
+            x1 = hf ? lx + (float)line.Width : lx;
+            y1 = vf ? ty + (float)line.Height : ty;
+            // Endpoints are opposite corners of the line's box, chosen by its flip state, so a
+            // length measured from them depends only on Width and Height. For example, a 30 by 40
+            // pt box gives 50 pt before pixel scaling.
+            x2 = hf ? lx : lx + (float)line.Width;
+            y2 = vf ? ty : ty + (float)line.Height;
             return true;
         }
 
@@ -357,7 +359,7 @@ namespace EVNERIA.Services
         {
             line = null;
             if (sh == null) return false;
-            try { var t = (int)sh.Type; if (t == MsoLineType || t == MsoConnector) { line = sh; return true; } }
+            try { var t = (int)sh.Type; if (t == MsoLineType || Convert.ToInt32(sh.Connector) != 0) { line = sh; return true; } }
             catch { /* ignore */ }
             return false;
         }
