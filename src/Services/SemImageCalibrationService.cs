@@ -649,6 +649,7 @@ internal static class SemImageCalibrationService
                             return;
                         if (!TryManualCalibration(app, ref targetPic, out nmpp, out cropped, out calSource, out refNm, out labelText))
                             return;
+                        detectedLineLenPx = 0;
                         break;
                     }
 
