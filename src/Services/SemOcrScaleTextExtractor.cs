@@ -1279,12 +1279,12 @@ namespace EVNERIA.Services
             // A long digit run glued to a two-decimal μm value is split apart. For example,
             // "123452.50um" becomes "12345 2.50 um ".
             t = Regex.Replace(t, @"(?i)(\d{4,})(\d\.\d{2})(um|u\s*m)\b", "$1 $2 $3 ", RegexOptions.CultureInvariant);
-            // Two digits plus um at the very start are read as a lost decimal point. For example,
-            // "15um" becomes "1.5 um".
+            // Two digits plus um at the very start that are not a common scale value are read as
+            // a lost decimal point. For example, "15um" becomes "1.5 um".
             t = Regex.Replace(t, @"(?i)^(\d{2})(um|u\s*m)\b", m =>
             {
                 if (double.TryParse(m.Groups[1].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out double n) &&
-                    n >= 10 && n <= 99)
+                    n >= 10 && n <= 99 && !IsLikelyScaleBarUmValue(n))
                 {
                     return (n / 10.0).ToString("G3", CultureInfo.InvariantCulture) + " um";
                 }
