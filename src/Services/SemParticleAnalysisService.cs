@@ -524,7 +524,7 @@ namespace EVNERIA.Services
                 }
 
                 Cv2.DistanceTransform(binary255, distNorm, DistanceTypes.L2, DistanceTransformMasks.Mask5);
-                Cv2.Normalize(distNorm, distNorm, 0, 1, NormTypes.MinMax);
+                NormalizeDistancePerComponent(binary255, distNorm);
                 Cv2.Threshold(distNorm, sureFg, 0.35, 255, ThresholdTypes.Binary);
                 sureFg.ConvertTo(sureFg, MatType.CV_8UC1, 1.0, 0.0);
 
@@ -546,6 +546,43 @@ namespace EVNERIA.Services
                 int labelCount;
                 RemapWatershedMarkers(markers, labelsOut, out labelCount);
                 return labelCount;
+            }
+        }
+
+        /// <summary>
+        /// Scales the distance map of each connected foreground region to 0..1 by its own peak, so
+        /// every region gets a seed regardless of the size of other particles.
+        /// </summary>
+        private static void NormalizeDistancePerComponent(Mat binary255, Mat dist)
+        {
+            using (var comp = new Mat())
+            {
+                int n = Cv2.ConnectedComponents(binary255, comp, PixelConnectivity.Connectivity8, MatType.CV_32S);
+                var peak = new float[Math.Max(1, n)];
+                var lab = comp.GetGenericIndexer<int>();
+                var d = dist.GetGenericIndexer<float>();
+                int rows = dist.Rows;
+                int cols = dist.Cols;
+                for (int y = 0; y < rows; y++)
+                {
+                    for (int x = 0; x < cols; x++)
+                    {
+                        int l = lab[y, x];
+                        if (l > 0 && d[y, x] > peak[l])
+                        {
+                            peak[l] = d[y, x];
+                        }
+                    }
+                }
+
+                for (int y = 0; y < rows; y++)
+                {
+                    for (int x = 0; x < cols; x++)
+                    {
+                        int l = lab[y, x];
+                        d[y, x] = l > 0 && peak[l] > 0 ? d[y, x] / peak[l] : 0f;
+                    }
+                }
             }
         }
 
