@@ -121,6 +121,7 @@ namespace EVNERIA.Services.SemParticleLab
 
                 lock (Gate)
                 {
+                    EvictStaleLocked(key);
                     // A key is scheduled only once per session unless a failure removes it, which
                     // keeps repeated SelectionChange polls cheap.
                     if (ScheduledOrDone.Contains(key) || Inflight.ContainsKey(key))
@@ -342,6 +343,7 @@ namespace EVNERIA.Services.SemParticleLab
             {
                 // An entry counts only if it is at most 180 seconds old and its exported PNG still
                 // exists on disk. Otherwise the caller behaves as if nothing was prefetched.
+                EvictStaleLocked(key);
                 if (!Cache.TryGetValue(key, out var c) || c?.Cal == null
                     || (DateTime.UtcNow - c.Utc).TotalSeconds > 180
                     || string.IsNullOrEmpty(c.ExportPath)
@@ -364,8 +366,33 @@ namespace EVNERIA.Services.SemParticleLab
             }
         }
 
+        private static void EvictStaleLocked(string key)
+        {
+            if (!Cache.TryGetValue(key, out var c))
+                return;
+            if (c?.Cal != null && (DateTime.UtcNow - c.Utc).TotalSeconds <= 180
+                && !string.IsNullOrEmpty(c.ExportPath) && File.Exists(c.ExportPath))
+                return;
+            Cache.Remove(key);
+            ScheduledOrDone.Remove(key);
+            if (c == null)
+                return;
+            TryDelete(c.ExportPath);
+            ThreadPool.QueueUserWorkItem(_ =>
+            {
+                try
+                {
+                    c.Client?.PurgeAsync(c.UploadId, c.CalibKey).GetAwaiter().GetResult();
+                }
+                catch
+                {
+                }
+            });
+        }
+
         private static void RunUploadCalibrate(string exportPath, string key)
         {
+            string sourcePath = exportPath;
             string uploadPath = null;
             SemParticleLabClient client = null;
             string uploadId = null;
@@ -461,7 +488,7 @@ namespace EVNERIA.Services.SemParticleLab
                 // The strip file is removed only when it is a separate file from the export. The
                 // export file itself now belongs to the cache, or was already deleted on failure.
                 if (!string.IsNullOrEmpty(uploadPath) &&
-                    !string.Equals(uploadPath, exportPath, StringComparison.OrdinalIgnoreCase))
+                    !string.Equals(uploadPath, sourcePath, StringComparison.OrdinalIgnoreCase))
                 {
                     TryDelete(uploadPath);
                 }
