@@ -73,9 +73,9 @@ namespace EVNERIA.Services.SemParticleLab
                     // --form-string sends the value literally, so a value beginning with '@' or
                     // '<' is not read as a file reference.
                     sb.Append(" --form-string \"");
-                    sb.Append(EscapeFormField(kv.Key));
+                    sb.Append(EscapeArg(kv.Key));
                     sb.Append('=');
-                    sb.Append(EscapeFormField(kv.Value ?? string.Empty));
+                    sb.Append(EscapeArg(kv.Value ?? string.Empty));
                     sb.Append('"');
                 }
             }
@@ -111,7 +111,7 @@ namespace EVNERIA.Services.SemParticleLab
                 "evneria-curl-json-" + Guid.NewGuid().ToString("N") + ".json");
             try
             {
-                File.WriteAllText(tempPath, json ?? "{}", Encoding.UTF8);
+                File.WriteAllText(tempPath, json ?? "{}", new UTF8Encoding(false));
                 string jsonArgs =
                     "--request POST " +
                     "--header \"Content-Type: application/json\" " +
