@@ -79,10 +79,11 @@ namespace EVNERIA.Services
             if (yMids.Count < 5)
                 return false;
 
-            // Sorting is needed for the median. After this, yMids no longer matches xMins/xMaxs by
-            // index, and the helper still reads them by index.
-            yMids.Sort();
-            float medianY = yMids[yMids.Count / 2];
+            // Sorting is needed for the median. A copy is sorted so yMids still matches xMins/xMaxs by
+            // index, since the helper reads them by index.
+            var ySorted = new List<float>(yMids);
+            ySorted.Sort();
+            float medianY = ySorted[ySorted.Count / 2];
             // Ticks are expected on one row: only segments within max(7 px, 20% of the strip
             // height) of the median y count toward the mean line y.
             float yBand = Math.Max(7.0f, roiH * 0.20f);
