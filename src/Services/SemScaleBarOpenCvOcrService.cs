@@ -119,9 +119,12 @@ namespace EVNERIA.Services
                     // tried first.
                     if (tickMinX > w * 0.25f || LastVerticalTickPeakCount > 18)
                     {
-                        if (TryDetectLeftVerticalTickScaleSpan(bgr, botEarly, w, botHEarly, out lengthPx, out p0, out p1)
-                            || TryDetectMmScaleBarUpperRowEndCaps(bgr, botEarly, botHEarly, w, -1f, out lengthPx, out p0, out p1))
+                        if (TryDetectLeftVerticalTickScaleSpan(bgr, botEarly, w, botHEarly, out double metaLen, out Point2f metaP0, out Point2f metaP1)
+                            || TryDetectMmScaleBarUpperRowEndCaps(bgr, botEarly, botHEarly, w, -1f, out metaLen, out metaP0, out metaP1))
                         {
+                            lengthPx = metaLen;
+                            p0 = metaP0;
+                            p1 = metaP1;
                             SetScaleBarDetectDebug(LastVerticalTickPeakCount,
                                 "bottom-bar left mm scale bar (corrected metadata tick)");
                             return true;
@@ -288,9 +291,12 @@ namespace EVNERIA.Services
                     double tickCenterX = (Math.Min(p0.X, p1.X) + Math.Max(p0.X, p1.X)) * 0.5;
                     if (tickMinX > w * 0.25f || tickCenterX > w * 0.42 || LastVerticalTickPeakCount > 18)
                     {
-                        if (TryDetectLeftVerticalTickScaleSpan(bgr, y0, w, th, out lengthPx, out p0, out p1)
-                            || TryDetectMmScaleBarUpperRowEndCaps(bgr, y0, th, w, -1f, out lengthPx, out p0, out p1))
+                        if (TryDetectLeftVerticalTickScaleSpan(bgr, y0, w, th, out double metaLen, out Point2f metaP0, out Point2f metaP1)
+                            || TryDetectMmScaleBarUpperRowEndCaps(bgr, y0, th, w, -1f, out metaLen, out metaP0, out metaP1))
                         {
+                            lengthPx = metaLen;
+                            p0 = metaP0;
+                            p1 = metaP1;
                             SetScaleBarDetectDebug(LastVerticalTickPeakCount, "bottom-bar left mm scale bar (over metadata tick)");
                             return true;
                         }
@@ -310,9 +316,12 @@ namespace EVNERIA.Services
                 double tickCenterX = (Math.Min(p0.X, p1.X) + Math.Max(p0.X, p1.X)) * 0.5;
                 if (tickMinX > w * 0.25f || tickCenterX > w * 0.42 || LastVerticalTickPeakCount > 18)
                 {
-                    if (TryDetectLeftVerticalTickScaleSpan(bgr, secondStripY, w, secondStripH, out lengthPx, out p0, out p1)
-                        || TryDetectMmScaleBarUpperRowEndCaps(bgr, secondStripY, secondStripH, w, -1f, out lengthPx, out p0, out p1))
+                    if (TryDetectLeftVerticalTickScaleSpan(bgr, secondStripY, w, secondStripH, out double metaLen, out Point2f metaP0, out Point2f metaP1)
+                        || TryDetectMmScaleBarUpperRowEndCaps(bgr, secondStripY, secondStripH, w, -1f, out metaLen, out metaP0, out metaP1))
                     {
+                        lengthPx = metaLen;
+                        p0 = metaP0;
+                        p1 = metaP1;
                         SetScaleBarDetectDebug(LastVerticalTickPeakCount, "bottom-bar left mm scale bar (over metadata tick)");
                         return true;
                     }
