@@ -217,7 +217,6 @@ namespace EVNERIA.Services
                     if (string.Equals(shape.Tags.Name(i), name, StringComparison.OrdinalIgnoreCase))
                     {
                         shape.Tags.Delete(shape.Tags.Name(i));
-                        break;
                     }
                 }
                 catch
