@@ -96,8 +96,8 @@ namespace EVNERIA.Services
                         try { dynamic fill = sh.Fill; fill.Visible = (int)MsoTriState.msoTrue; fill.ForeColor.RGB = snap.FillForeColorRgb.Value; }
                         catch { }
                     }
-                    // The outline is styled only when LineVisible is true. When it is null or
-                    // false, the new shape keeps its default line.
+                    // The outline is styled only when LineVisible is true. When it is false the
+                    // outline is hidden, and when it is null the new shape keeps its default line.
                     if (snap.LineVisible == true)
                     {
                         if (snap.AutoShapeLineForeColorRgb.HasValue)
@@ -112,6 +112,10 @@ namespace EVNERIA.Services
                             }
                             catch { }
                         }
+                    }
+                    else if (snap.LineVisible == false)
+                    {
+                        try { ((dynamic)sh.Line).Visible = (int)MsoTriState.msoFalse; } catch { }
                     }
                 }
             }
