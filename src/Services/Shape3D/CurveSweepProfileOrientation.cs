@@ -16,7 +16,7 @@ namespace EVNERIA.Services.Shape3D
         private const int MsoShapeGroup = 6;
         private const int MsoAutoShapeBlockArc = 20;
         private const int MsoAutoShapeDonut = 18;
-        private const int MsoAutoShapePie = 5;
+        private const int MsoAutoShapePie = 142;
         private const float AdjMatchTolerance = 0.06f;
 
         internal static void TryReadProfileFlip(PptShape shape, out bool verticalFlip, out bool horizontalFlip)
@@ -340,10 +340,14 @@ namespace EVNERIA.Services.Shape3D
 
         private static void MirrorBlockArcAdjustmentsHorizontal(ref float adj1, ref float adj2)
         {
-            // Horizontal mirror reflects each end about 0.5 and swaps them. Example: (0.1, 0.3)
-            // becomes (0.7, 0.9), the same as 1 − value, because 0.5 − (x − 0.5) = 1 − x.
-            var mirroredAdj1 = 0.5f - (adj2 - 0.5f);
-            var mirroredAdj2 = 0.5f - (adj1 - 0.5f);
+            // Horizontal mirror reflects each end about 0.25 (90°) and swaps them. Example:
+            // (0.1, 0.3) becomes (0.2, 0.4), that is 0.5 − value, wrapped into the range 0 to 1.
+            var mirroredAdj1 = 0.5f - adj2;
+            var mirroredAdj2 = 0.5f - adj1;
+            if (mirroredAdj1 < 0f)
+                mirroredAdj1 += 1f;
+            if (mirroredAdj2 < 0f)
+                mirroredAdj2 += 1f;
             adj1 = mirroredAdj1;
             adj2 = mirroredAdj2;
         }
