@@ -212,8 +212,7 @@ namespace EVNERIA.Services.Shape3D.Glb
             try
             {
                 var t = (int)((dynamic)shape).Type;
-                if (t == MsoLine ||
-                    t == MsoSmartArt)
+                if (t == MsoLine)
                 {
                     dynamic dynShape = shape;
                     // If the line end points cannot be read, the rod spans the shape's bounding
