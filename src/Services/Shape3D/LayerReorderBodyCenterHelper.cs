@@ -237,10 +237,11 @@ namespace EVNERIA.Services.Shape3D
                 }
 
                 // Equal heights fall back to the current z-order position so the comparison stays
-                // consistent. The direction of the tie-break flips together with invertHeight.
+                // consistent. The frontmost shape sorts first in either direction, so the
+                // send-to-back pass keeps the original order.
                 int aPos = ShapeThreeDFormatHelper.TryReadZOrderPosition(a);
                 int bPos = ShapeThreeDFormatHelper.TryReadZOrderPosition(b);
-                return invertHeight ? bPos.CompareTo(aPos) : aPos.CompareTo(bPos);
+                return bPos.CompareTo(aPos);
             });
 
             // Each shape is sent to the back in sorted order, so the last one sent ends up lowest.
