@@ -23,6 +23,7 @@ namespace EVNERIA.Services.Shape3D
         private const int MarkerDotRgb = 0xFFFFFF;
         private static bool _active;
         private static int _markerGroupId = -1;
+        private static int _markerSlideId = -1;
         private static float _markerX;
         private static float _markerY;
         private static bool _suppressSelection;
@@ -507,6 +508,7 @@ namespace EVNERIA.Services.Shape3D
             // The Id is recorded as a second way to recognise the marker, used when the tag cannot
             // be read.
             _markerGroupId = combined.Id;
+            _markerSlideId = slide.SlideID;
         }
 
         private static void TrySelectMarker(PowerPointApp app)
@@ -614,7 +616,8 @@ namespace EVNERIA.Services.Shape3D
                     }
                 }
 
-                if (_markerGroupId > 0 && shape.Id == _markerGroupId)
+                if (_markerGroupId > 0 && shape.Id == _markerGroupId
+                    && (int)((dynamic)shape).Parent.SlideID == _markerSlideId)
                     return true;
             }
             catch
@@ -663,6 +666,7 @@ namespace EVNERIA.Services.Shape3D
                         ReadMarkerCenter(marker, out _markerX, out _markerY);
                         // The Id is updated in case the user regrouped or the group was recreated.
                         _markerGroupId = marker.Id;
+                        _markerSlideId = slide.SlideID;
                         return;
                     }
                 }
