@@ -47,6 +47,17 @@ namespace EVNERIA.Services.Shape3D.Mesh
             CenterX = cx;
             CenterY = cy;
             CenterZ = Shape3DArrayPlacement.TryReadSceneCenterZ(SourceShape);
+            // A scene Z of 0.01 or less falls back to the ThreeD Z property, as when resolved.
+            if (CenterZ <= 0.01f)
+            {
+                try
+                {
+                    CenterZ = (float)((dynamic)SourceShape.ThreeD).Z;
+                }
+                catch
+                {
+                }
+            }
             float rx, ry, rz;
             Shape3DLocalRotationHelper.TryReadPptAngles(SourceShape, out rx, out ry, out rz);
             RotationX = rx;
@@ -93,7 +104,10 @@ namespace EVNERIA.Services.Shape3D.Mesh
         internal MeshVector3 GetNormal(MeshVector3 localPoint)
         {
             if (Kind == ReferenceGeometryKind.Box)
-                return GetBoxFaceNormal(localPoint);
+                return GetBoxFaceNormal(new MeshVector3(
+                    localPoint.X / Math.Max(0.01f, AxisX),
+                    localPoint.Y / Math.Max(0.01f, AxisY),
+                    localPoint.Z / Math.Max(0.01f, AxisZ)));
 
             // The ellipsoid gradient is x/a², y/b², z/c²; for a sphere of radius 10 the point
             // (10,0,0) gives (0.1,0,0), which normalizes to (1,0,0).
@@ -105,11 +119,11 @@ namespace EVNERIA.Services.Shape3D.Mesh
 
         private static MeshVector3 GetBoxFaceNormal(MeshVector3 localPoint)
         {
-            // Each value is 1 unless that coordinate's magnitude is under 0.01; the ties then go
-            // to X before Y before Z.
-            float ax = Math.Abs(localPoint.X / Math.Max(0.01f, Math.Abs(localPoint.X)));
-            float ay = Math.Abs(localPoint.Y / Math.Max(0.01f, Math.Abs(localPoint.Y)));
-            float az = Math.Abs(localPoint.Z / Math.Max(0.01f, Math.Abs(localPoint.Z)));
+            // The point is given relative to the half-extents; the largest magnitude picks the
+            // face, and ties go to X before Y before Z.
+            float ax = Math.Abs(localPoint.X);
+            float ay = Math.Abs(localPoint.Y);
+            float az = Math.Abs(localPoint.Z);
             if (ax >= ay && ax >= az)
                 return new MeshVector3(localPoint.X >= 0f ? 1f : -1f, 0f, 0f);
             if (ay >= az)
