@@ -61,12 +61,13 @@ namespace EVNERIA.Services.Shape3D.Offline
 
                     if (contrast > 0.001)
                     {
-                        // Stretches around mid-gray 128: contrast 0.12 gives k = 1.162, so 200
-                        // becomes 211.7.
+                        // Stretches around mid-gray 128, scaled by alpha because color is
+                        // premultiplied: contrast 0.12 gives k = 1.162, so opaque 200 becomes 211.7.
                         double k = 1.0 + contrast * 1.35;
-                        r = (r - 128.0) * k + 128.0;
-                        g = (g - 128.0) * k + 128.0;
-                        b = (b - 128.0) * k + 128.0;
+                        double pivot = 128.0 * a / 255.0;
+                        r = (r - pivot) * k + pivot;
+                        g = (g - pivot) * k + pivot;
+                        b = (b - pivot) * k + pivot;
                     }
 
                     if (vignette > 0.001)
@@ -82,9 +83,9 @@ namespace EVNERIA.Services.Shape3D.Offline
                         b *= falloff;
                     }
 
-                    pixels[i + 0] = ClampByte(b);
-                    pixels[i + 1] = ClampByte(g);
-                    pixels[i + 2] = ClampByte(r);
+                    pixels[i + 0] = Math.Min(a, ClampByte(b));
+                    pixels[i + 1] = Math.Min(a, ClampByte(g));
+                    pixels[i + 2] = Math.Min(a, ClampByte(r));
                 }
             }
 
