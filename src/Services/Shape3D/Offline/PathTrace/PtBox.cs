@@ -35,8 +35,8 @@ namespace EVNERIA.Services.Shape3D.Offline.PathTrace
             tExit = 0;
             dir = dir.Normalized();
             PtHit h;
-            // The slab entry is clamped to tMin 1e-6, so from inside the box tNear stays near zero
-            // and the result is close to 0, not the distance to the far wall.
+            // The slab entry is clamped to tMin 1e-6, so from inside the box the slab test reports
+            // the far wall exit instead.
             if (!IntersectSlab(new PtRay(origin, dir), 1e-6, 1e6, out h)) return false;
             tExit = h.T;
             return true;
@@ -52,7 +52,8 @@ namespace EVNERIA.Services.Shape3D.Offline.PathTrace
         {
             hit = default(PtHit);
             double tNear = tMin, tFar = tMax;
-            PtVec3 n = PtVec3.Zero;
+            PtVec3 n = PtVec3.Zero, nExit = PtVec3.Zero;
+            bool entered = false, exited = false;
 
             for (int axis = 0; axis < 3; axis++)
             {
@@ -89,12 +90,19 @@ namespace EVNERIA.Services.Shape3D.Offline.PathTrace
                 {
                     tNear = t0;
                     n = nNear;
+                    entered = true;
                 }
-                if (t1 < tFar) tFar = t1;
+                if (t1 < tFar) { tFar = t1; nExit = nFar; exited = true; }
                 if (tNear > tFar) return false;
             }
-            // tNear starts at tMin, so if no slab raises it, n stays zero and Normalized falls
-            // back to (0,1,0).
+            // tNear starts at tMin, so if no slab raises it the ray starts inside and the far
+            // wall exit is used instead.
+            if (!entered)
+            {
+                if (!exited) return false;
+                tNear = tFar;
+                n = nExit;
+            }
             if (tNear < tMin || tNear > tMax) return false;
             PtVec3 p = ray.At(tNear);
             hit = new PtHit
