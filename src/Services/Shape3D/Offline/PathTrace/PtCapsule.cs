@@ -42,11 +42,14 @@ namespace EVNERIA.Services.Shape3D.Offline.PathTrace
             dir = dir.Normalized();
             // 모재 안에서 표면까지 거리: 전진 탐색
             double tHit = 0;
-            // This marches 64 steps of 0.05 * Radius, up to 3.2 radii, so the answer has 5 percent
-            // of the radius as resolution. A longer capsule returns 3.2 * Radius.
-            for (int i = 1; i <= 64; i++)
+            // This marches steps of 0.05 * Radius, far enough to cross the whole capsule
+            // (axis length plus two radii), so the answer has 5 percent of the radius as resolution.
+            double step = 0.05 * Radius;
+            int steps = System.Math.Max(64,
+                (int)System.Math.Ceiling((System.Math.Sqrt((B - A).LengthSquared) + 2 * Radius) / step) + 1);
+            for (int i = 1; i <= steps; i++)
             {
-                double t = i * 0.05 * Radius;
+                double t = i * step;
                 if (!Contains(origin + dir * t))
                 {
                     tHit = t;
@@ -66,8 +69,8 @@ namespace EVNERIA.Services.Shape3D.Offline.PathTrace
             bool any = false;
             PtHit bestHit = default(PtHit);
             PtHit h;
-            if (_sa.Intersect(ray, tMin, best, out h) && h.T < best) { best = h.T; bestHit = h; any = true; }
-            if (_sb.Intersect(ray, tMin, best, out h) && h.T < best) { best = h.T; bestHit = h; any = true; }
+            if (IntersectCap(_sa, true, ray, tMin, best, out h) && h.T < best) { best = h.T; bestHit = h; any = true; }
+            if (IntersectCap(_sb, false, ray, tMin, best, out h) && h.T < best) { best = h.T; bestHit = h; any = true; }
 
             // 측면 원기둥(무한, 후에 캡 구간으로 클램프)
             PtVec3 ab = B - A;
@@ -86,10 +89,15 @@ namespace EVNERIA.Services.Shape3D.Offline.PathTrace
             double disc = bb * bb - aa * cc;
             if (disc >= 0 && System.Math.Abs(aa) > 1e-12)
             {
-                // Only the nearer side root is tested, so from inside the capsule the side wall is
-                // not found this way.
+                // The nearer side root is tested first; if it does not qualify, the farther root is
+                // used, so from inside the capsule the side wall exit is found.
                 double t = (-bb - System.Math.Sqrt(disc)) / aa;
                 double proj = cab + t * b;
+                if (!(t >= tMin && t < best && proj > 0 && proj < abLen2))
+                {
+                    t = (-bb + System.Math.Sqrt(disc)) / aa;
+                    proj = cab + t * b;
+                }
                 // proj must lie strictly between the ends (0 and abLen2 along the axis); hits
                 // beyond them belong to the end spheres tested above.
                 if (t >= tMin && t < best && proj > 0 && proj < abLen2)
@@ -112,6 +120,22 @@ namespace EVNERIA.Services.Shape3D.Offline.PathTrace
             if (!any) return false;
             hit = bestHit;
             return true;
+        }
+
+        /// <summary>
+        /// An end-sphere crossing counts only on its outer half; one inside the side span lies
+        /// within the capsule, so the sphere's next crossing along the ray is tried instead.
+        /// </summary>
+        private bool IntersectCap(PtSphere cap, bool atA, PtRay ray, double tMin, double tMax, out PtHit hit)
+        {
+            PtVec3 ab = B - A;
+            while (cap.Intersect(ray, tMin, tMax, out hit))
+            {
+                double proj = PtVec3.Dot(hit.Point - A, ab);
+                if (atA ? proj <= 0 : proj >= ab.LengthSquared) return true;
+                tMin = hit.T + 1e-9;
+            }
+            return false;
         }
     }
 }
