@@ -71,10 +71,10 @@ namespace EVNERIA.Services.Shape3D.Polyhedron
 
             try
             {
-                // Shape ids are collected into a float array to build the range passed to Group.
-                var ids = new float[shapes.Count];
+                // Shape ids are mapped to collection positions to build the range passed to Group.
+                var ids = new int[shapes.Count];
                 for (int i = 0; i < shapes.Count; i++)
-                    ids[i] = shapes[i].Id;
+                    ids[i] = ShapeIndex(slide, shapes[i].Id);
 
                 dynamic dynSlide = slide;
                 return (Shape)dynSlide.Shapes.Range(ids).Group();
@@ -85,6 +85,14 @@ namespace EVNERIA.Services.Shape3D.Polyhedron
                 // on the slide.
                 return shapes[0];
             }
+        }
+
+        private static int ShapeIndex(Slide slide, int id)
+        {
+            for (int j = 1; j <= slide.Shapes.Count; j++)
+                if (slide.Shapes[j].Id == id)
+                    return j;
+            throw new InvalidOperationException("Shape not found on slide.");
         }
     }
 }
