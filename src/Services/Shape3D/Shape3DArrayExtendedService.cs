@@ -36,6 +36,10 @@ namespace EVNERIA.Services.Shape3D
             }
             // At least two items are needed so the path's two ends can be reached.
             int n = Math.Max(2, options.Count);
+            if (!options.CopyFill)
+            {
+                n = Math.Min(n, templates.Count);
+            }
             // The selection's bounds are read before anything moves, so clamping and guides are
             // measured against the starting layout.
             ShapeFieldDomainApplyHelper.TryGetAabb(templates, out float baseMinL, out float baseMinT, out float baseMaxR, out float baseMaxB, out float baseCx, out float baseCy);
@@ -222,9 +226,9 @@ namespace EVNERIA.Services.Shape3D
             if (options.GroupAfter && sequence.Count > 1)
             {
                 var p = new List<Shape> { origin };
-                // When copies were made, the origin is grouped with the copies; otherwise it is
-                // grouped with the other selected shapes.
-                var rest = created.Count > 0 ? created : sequence.GetRange(1, sequence.Count - 1);
+                // The origin is grouped with every later shape in the sequence, both copies and
+                // other selected shapes.
+                var rest = sequence.GetRange(1, sequence.Count - 1);
                 Shape3DArrayPlacement.TryGroup(app, p, rest);
             }
             // The count returned leaves out the origin: copies made, or else the selected shapes
