@@ -310,7 +310,7 @@ namespace EVNERIA.Services.Shape3D
                 {
                     ShapeThreeDFormatHelper.TryApplyThreeDPerspective(shape, definition.Perspective);
                 }
-                else
+                else if (!usePerspectiveProjection)
                 {
                     // Parallel presets force perspective to 0 so a previous perspective preset
                     // does not linger.
