@@ -401,7 +401,12 @@ namespace EVNERIA.Services.Shape3D
         {
             try
             {
-                obj[name] = value;
+                ((object)obj).GetType().InvokeMember(
+                    name,
+                    BindingFlags.SetProperty,
+                    null,
+                    (object)obj,
+                    new object[] { value });
                 return true;
             }
             catch
@@ -634,7 +639,12 @@ namespace EVNERIA.Services.Shape3D
         {
             try
             {
-                obj[name] = value;
+                ((object)obj).GetType().InvokeMember(
+                    name,
+                    BindingFlags.SetProperty,
+                    null,
+                    (object)obj,
+                    new object[] { value });
             }
             catch
             {
