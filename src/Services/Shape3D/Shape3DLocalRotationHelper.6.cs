@@ -71,12 +71,17 @@ namespace EVNERIA.Services.Shape3D
                 out rx,
                 out ry);
 
-            // The anchor becomes the new box center, and RotateShapeCore runs without offset
-            // compensation.
+            // RotateShapeCore runs without offset compensation, then the visual center is read
+            // again and the remaining difference is shifted into Left/Top.
             float newCenterX = anchorX + rx;
             float newCenterY = anchorY + ry;
 
-            return RotateShapeCore(shape, deltaX, deltaY, deltaZ, newCenterX, newCenterY, false, false);
+            if (!RotateShapeCore(shape, deltaX, deltaY, deltaZ, newCenterX, newCenterY, false, false))
+                return false;
+            Shape3DVisualCenterHelper.GetVisualCenter(shape, out cx, out cy);
+            shape.Left += newCenterX - cx;
+            shape.Top += newCenterY - cy;
+            return true;
         }
 
         internal static bool ApplyAssemblyMemberTransform(Shape shape, float rotationX, float rotationY, float rotationZ)
