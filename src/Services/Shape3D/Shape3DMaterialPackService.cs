@@ -52,12 +52,19 @@ namespace EVNERIA.Services.Shape3D
             try
             {
                 var itemsJson = new Newtonsoft.Json.Linq.JArray();
+                var usedTokens = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 foreach (var entry in list)
                 {
                     entry.Normalize();
                     // Different Ids can reduce to the same token, for example "a.b" and "ab" both
-                    // become "ab"; the later entry's files then overwrite the earlier ones.
+                    // become "ab"; a numeric suffix then keeps each entry's file names distinct.
                     var safe = SanitizeFileToken(entry.Id);
+                    var baseToken = safe;
+                    var suffix = 2;
+                    while (!usedTokens.Add(safe))
+                    {
+                        safe = baseToken + "_" + suffix++;
+                    }
                     var jsonPath = Path.Combine(matDir, safe + ".json");
                     WriteEntryJson(entry, jsonPath);
                     var thumbPath = Path.Combine(thumbDir, safe + ".png");
