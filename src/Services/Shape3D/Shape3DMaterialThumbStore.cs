@@ -253,10 +253,10 @@ namespace EVNERIA.Services.Shape3D
                 // cannot hide it in the grouped export.
                 try { padded.ZOrder(1); } catch { } // sendToBack
 
-                object[] items = { tmp.Name, shape.Name };
+                object[] items = { ShapeIndex(slide, tmp.Id), ShapeIndex(slide, shape.Id) };
                 // Grouping with the larger pad widens the exported frame to include the margin.
-                // Range is looked up by name, so a duplicate name on the slide may select other
-                // shapes.
+                // Range is looked up by each shape's position on the slide, found from its unique
+                // id, so a repeated shape name cannot select another shape.
                 group = slide.Shapes.Range(items).Group();
                 dynamic g = group;
                 float gw = (float)g.Width, gh = (float)g.Height;
@@ -299,6 +299,14 @@ namespace EVNERIA.Services.Shape3D
                 try { if (group != null) group.Ungroup(); } catch { }
                 try { if (tmp != null) tmp.Delete(); } catch { }
             }
+        }
+
+        private static int ShapeIndex(Microsoft.Office.Interop.PowerPoint.Slide slide, int id)
+        {
+            for (int j = 1; j <= slide.Shapes.Count; j++)
+                if (slide.Shapes[j].Id == id)
+                    return j;
+            return 0;
         }
 
         private static void NormalizeToSquareCard(string rawPath, string outPath, int size)
