@@ -21,6 +21,8 @@ namespace EVNERIA.Services.Shape3D
             if (shapes.Count == 0)
                 throw new System.InvalidOperationException("请先选中要作为「模板」的对象。");
 
+            if (slide.SlideID != _slideId)
+                _referenceShapeId = 0;
             TemplateShapeIds.Clear();
             foreach (var shape in shapes)
                 TemplateShapeIds.Add(shape.Id);
@@ -57,8 +59,10 @@ namespace EVNERIA.Services.Shape3D
             if (bestShape == null || best == null)
                 throw new System.InvalidOperationException("未识别到参考球体；请选中已「一键三维」的圆球。");
 
-            // Templates are left alone, so templates and reference may have been picked on
-            // different slides; only the last slide id is kept.
+            // Templates cached for a different slide are dropped, so the pair always shares
+            // one slide id.
+            if (slide.SlideID != _slideId)
+                TemplateShapeIds.Clear();
             _referenceShapeId = bestShape.Id;
             _slideId = slide.SlideID;
             return best.Radius;
