@@ -302,7 +302,8 @@ namespace EVNERIA.Services.Shape3D {
 
         private static float TryReadFloat(dynamic threeD, string name) {
             try {
-                return (float)threeD[name];
+                object target = threeD;
+                return Convert.ToSingle(target.GetType().InvokeMember(name, System.Reflection.BindingFlags.GetProperty, null, target, null), CultureInfo.InvariantCulture);
             } catch {
                 return 0f;
             }
@@ -310,7 +311,8 @@ namespace EVNERIA.Services.Shape3D {
 
         private static int TryReadInt(dynamic threeD, string name) {
             try {
-                return (int)threeD[name];
+                object target = threeD;
+                return Convert.ToInt32(target.GetType().InvokeMember(name, System.Reflection.BindingFlags.GetProperty, null, target, null), CultureInfo.InvariantCulture);
             } catch {
                 return 0;
             }
