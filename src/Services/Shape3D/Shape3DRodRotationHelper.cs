@@ -29,7 +29,7 @@ namespace EVNERIA.Services.Shape3D
             {
                 dynamic s = shape;
                 int t = (int)s.Type;
-                if (t == MsoLineType || t == MsoConnector) return true;
+                if (t == MsoLineType || IsConnector(shape)) return true;
                 if (t == MsoFreeformType)
                 {
                     // A freeform counts as a line rod only when its fill is not explicitly on. If
@@ -48,7 +48,7 @@ namespace EVNERIA.Services.Shape3D
             {
                 dynamic s = shape;
                 int t = (int)s.Type;
-                if (t == MsoLineType || t == MsoConnector) return true;
+                if (t == MsoLineType || IsConnector(shape)) return true;
                 if (t == MsoFreeformType)
                 {
                     if ((int)s.Fill.Visible != MsoTriStateTrue)
@@ -316,6 +316,16 @@ namespace EVNERIA.Services.Shape3D
 
         #region Internal
 
+        private static bool IsConnector(PowerPointShape shape)
+        {
+            try
+            {
+                dynamic s = shape;
+                return (int)s.Connector == MsoTriStateTrue;
+            }
+            catch { return false; }
+        }
+
         private static bool TryGetLineEndpointDelta(PowerPointShape shape, out float dx, out float dy)
         {
             dx = dy = 0f;
@@ -323,10 +333,10 @@ namespace EVNERIA.Services.Shape3D
             {
                 dynamic s = shape;
                 int type = (int)s.Type;
+                if (IsConnector(shape)) type = MsoLineType;
                 switch (type)
                 {
                     case MsoLineType:
-                    case MsoConnector:
                         break;
                     case MsoFreeformType:
                         if ((int)s.Fill.Visible == MsoTriStateTrue)
