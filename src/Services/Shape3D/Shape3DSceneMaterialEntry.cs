@@ -279,12 +279,13 @@ namespace EVNERIA.Services.Shape3D
             // "mat", so such recipes share one id.
             entry.Id = "builtin-lorvara-" + SanitizeId(recipe.StableKey ?? recipe.Name);
             // A recipe colour wins; a preview colour is suggested only when neither recipe nor
-            // settings supplied one. Lighting 26 or 27 asks for the polished preview.
+            // settings supplied one (settings still at 0 or the default colour). Lighting 26 or 27
+            // asks for the polished preview.
             if (recipe.FillOleRgb != 0)
             {
                 entry.FillOleRgb = recipe.FillOleRgb;
             }
-            else if (entry.FillOleRgb == 0)
+            else if (settings.FillOleRgb == 0 || settings.FillOleRgb == 4485828)
             {
                 var polished = recipe.Lighting == 27 || recipe.Lighting == 26;
                 entry.FillOleRgb = Shape3DMaterialSwatchRenderer.SuggestPreviewFillOle(entry.PresetMaterial, recipeIndex, polished);
