@@ -790,9 +790,8 @@ namespace EVNERIA.Services.Shape3D
                 {
                     var serializer = new DataContractJsonSerializer(typeof(Shape3DSceneMaterialLibraryFile));
                     var file = (Shape3DSceneMaterialLibraryFile)serializer.ReadObject(ms);
-                    // Unreadable JSON, a null payload or a null Entries list all give an empty
-                    // unseeded file. LoadOrCreateSeeded then reseeds it and overwrites the file on
-                    // disk.
+                    // A null payload or a null Entries list gives an empty unseeded file.
+                    // LoadOrCreateSeeded then reseeds it and overwrites the file on disk.
                     if (file?.Entries == null)
                         return CreateEmptyFile();
 
@@ -810,7 +809,7 @@ namespace EVNERIA.Services.Shape3D
             }
             catch
             {
-                return CreateEmptyFile();
+                throw;
             }
         }
 
@@ -934,6 +933,8 @@ namespace EVNERIA.Services.Shape3D
                 if (byId.TryGetValue(imp.Id, out Shape3DSceneMaterialEntry old))
                 {
                     imp.Favorite = old.Favorite || imp.Favorite;
+                    if (byName.TryGetValue(NameKey(old), out Shape3DSceneMaterialEntry stale) && ReferenceEquals(stale, old))
+                        byName.Remove(NameKey(old));
                     // When an imported entry matches only by category and name, it takes over the
                     // existing entry's Id, so the old entry is replaced in byId instead of a
                     // second copy being kept beside it.
