@@ -74,7 +74,8 @@ namespace EVNERIA.Services.Shape3D
                 dispatcher.BeginInvoke(
                     new Action(delegate
                     {
-                        window.HandleHostSelectionChanged(app);
+                        if (window.IsLoaded)
+                            window.HandleHostSelectionChanged(app);
                     }),
                     System.Windows.Threading.DispatcherPriority.Background);
             }
@@ -106,6 +107,10 @@ namespace EVNERIA.Services.Shape3D
 
                 try
                 {
+                    // Off the window's thread the loaded state is checked later on that thread.
+                    if (!window.CheckAccess())
+                        return true;
+
                     // A window that is created but not yet loaded, or already unloaded, counts as
                     // absent.
                     return window.IsLoaded;
