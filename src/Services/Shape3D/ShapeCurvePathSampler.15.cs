@@ -204,7 +204,7 @@ namespace EVNERIA.Services.Shape3D
                 float nextMark = spacingPt - accumulated;
                 // After each placement, prev moves onto the new point and segLen shrinks to the
                 // remaining distance to cur, so u is relative to the shortened segment.
-                for (; nextMark <= segLen; nextMark += spacingPt)
+                for (; nextMark <= segLen; nextMark = spacingPt)
                 {
                     float u = nextMark / segLen;
                     list.Add((prev.Item1 + (cur.Item1 - prev.Item1) * u,
