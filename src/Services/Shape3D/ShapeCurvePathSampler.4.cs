@@ -27,7 +27,7 @@ namespace EVNERIA.Services.Shape3D
                 dynamic freeform = dslide.Shapes.BuildFreeform(0, slidePoints[0].X, slidePoints[0].Y);
                 for (int i = 1; i < slidePoints.Count; i++)
                 {
-                    freeform.AddNodes(0, 2, slidePoints[i].X, slidePoints[i].Y);
+                    freeform.AddNodes(1, 0, slidePoints[i].X, slidePoints[i].Y);
                 }
 
                 Shape shape = (Shape)freeform.ConvertToShape();
@@ -42,7 +42,7 @@ namespace EVNERIA.Services.Shape3D
                     for (int n = 1; n <= (int)dshape.Nodes.Count; n++)
                     {
                         /* 2 = 平滑节点 */
-                        dshape.Nodes[n].EditingType = 2;
+                        dshape.Nodes.SetEditingType(n, 2);
                     }
                 }
                 catch
