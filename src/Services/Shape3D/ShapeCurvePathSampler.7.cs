@@ -120,19 +120,19 @@ namespace EVNERIA.Services.Shape3D
             {
                 p1 = ConvertNodeLocal(
                     shape, curr.SegControl1Local.Value.X, curr.SegControl1Local.Value.Y, mode);
-                // Only P1 is known, so P2 is set by reflecting P1 through P3. This point-reflects
-                // the handle across the end anchor rather than mirroring any tangent.
+                // Only P1 is known, so P2 falls back to two thirds of the chord from P0. This keeps
+                // the segment's end direction arriving from P0.
                 p2 = (
-                    2f * p3.X - p1.X,
-                    2f * p3.Y - p1.Y);
+                    p3.X - (p3.X - p0.X) / 3f,
+                    p3.Y - (p3.Y - p0.Y) / 3f);
                 return;
             }
 
             if (TryReflectSmoothOutgoing(shape, prev, mode, p0, out p1))
             {
                 p2 = (
-                    2f * p3.X - p1.X,
-                    2f * p3.Y - p1.Y);
+                    p3.X - (p3.X - p0.X) / 3f,
+                    p3.Y - (p3.Y - p0.Y) / 3f);
                 return;
             }
 
