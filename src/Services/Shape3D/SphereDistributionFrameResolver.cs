@@ -294,6 +294,8 @@ namespace EVNERIA.Services.Shape3D
             float dot = ClampDot(Dot(s0, target));
 
             MeshVector3 rotated;
+            MeshVector3 rotAxis = new MeshVector3(0f, 0f, 0f);
+            float rotAngle = 0f;
             // Nearly parallel vectors have no stable cross-product axis, so only the length is
             // changed.
             if (dot > 0.9999f)
@@ -305,6 +307,8 @@ namespace EVNERIA.Services.Shape3D
                 // For opposite vectors the cross product is zero, so any perpendicular axis works
                 // for a half turn.
                 var perp = PerpendicularUnit(s0);
+                rotAxis = perp;
+                rotAngle = (float)Math.PI;
                 rotated = RodriguesRotate(sample0, perp, (float)Math.PI);
                 rotated = Scale(rotated, seedLen / Math.Max(0.001f, rotated.Length()));
             }
@@ -312,14 +316,16 @@ namespace EVNERIA.Services.Shape3D
             {
                 var axis = Cross(s0, target).Normalized();
                 float angle = (float)Math.Acos(dot);
+                rotAxis = axis;
+                rotAngle = angle;
                 rotated = RodriguesRotate(sample0, axis, angle);
                 rotated = Scale(rotated, seedLen / Math.Max(0.001f, rotated.Length()));
             }
 
             samples[0] = rotated;
-            // The shared rotation is rebuilt from sample 0's start and end positions, so all three
+            // The shared rotation reuses the axis and angle chosen for sample 0, so all three
             // branches above use one path.
-            var axis2 = Cross(sample0.Normalized(), rotated.Normalized());
+            var axis2 = rotAxis;
             // No rotation happened, as in the parallel case, so the rest are only scaled.
             if (axis2.Length() < 0.0001f)
             {
@@ -331,7 +337,7 @@ namespace EVNERIA.Services.Shape3D
             }
 
             axis2 = axis2.Normalized();
-            float angle2 = (float)Math.Acos(ClampDot(Dot(sample0.Normalized(), rotated.Normalized())));
+            float angle2 = rotAngle;
             for (int i = 1; i < samples.Count; i++)
             {
                 var v = samples[i];
