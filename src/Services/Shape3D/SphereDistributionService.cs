@@ -205,7 +205,7 @@ namespace EVNERIA.Services.Shape3D
                             System.Windows.Forms.Application.DoEvents();
                             // Copies come from the unrotated orientation copy when there is one,
                             // so rotations do not pile up from an already turned template.
-                            var copy = Shape3DArrayPlacement.DuplicateShapeInPlace(orientationCopy ?? template);
+                            var copy = Shape3DArrayPlacement.DuplicateShapeInPlace((ReferenceEquals(template, frame.PrimaryTemplate) ? orientationCopy : null) ?? template);
                             if (copy != null)
                             {
                                 PlaceOne(copy, orientationReference, centerX, centerY, samples[i], options, radialAxis, orientationContext, frame.UsesBottomHeightRadius, stackLeft, stackTop, stackWidth, stackHeight, stackBottomZ, hub);
