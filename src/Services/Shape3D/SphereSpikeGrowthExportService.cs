@@ -517,12 +517,10 @@ namespace EVNERIA.Services.Shape3D
                     float middle;
                     if (hub != null)
                     {
-                        // The resized spike is recentred on the hub's centre, or on its own centre
-                        // when there is no hub. The hub is the same for every spike, so every
-                        // planar spike ends up centred on the hub's centre, not only kept in
-                        // place.
-                        center = hub.Left + hub.Width * 0.5f;
-                        middle = hub.Top + hub.Height * 0.5f;
+                        // The resized spike stays centred on its own centre, so each planar
+                        // spike grows in place around the hub.
+                        center = spike.Left + spike.Width * 0.5f;
+                        middle = spike.Top + spike.Height * 0.5f;
                     }
                     else
                     {
