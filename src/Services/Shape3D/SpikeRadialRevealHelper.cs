@@ -326,11 +326,11 @@ namespace EVNERIA.Services.Shape3D
 
                 leaf.Width = w;
                 leaf.Height = h;
-                // The leaf is re-centred on the hub centre every frame, so a planar leaf whose
-                // centre was not on the hub moves onto it while growing. RestoreLeaf puts Left and
-                // Top back afterwards.
-                leaf.Left = hubCx - w * 0.5f;
-                leaf.Top = hubCy - h * 0.5f;
+                // The leaf's centre moves from the hub centre towards its captured centre by the
+                // same factor, so at full progress it sits at its original position. RestoreLeaf
+                // puts Left and Top back afterwards.
+                leaf.Left = hubCx + (pose.Left + pose.Width * 0.5f - hubCx) * f - w * 0.5f;
+                leaf.Top = hubCy + (pose.Top + pose.Height * 0.5f - hubCy) * f - h * 0.5f;
             }
             catch { }
         }
