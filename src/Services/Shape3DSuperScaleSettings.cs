@@ -12,11 +12,17 @@ namespace EVNERIA.Services
     {
         /// <summary>
         /// Defaults to 1.10 when the file is missing or unreadable, and also when the JSON has no
-        /// factor member, because the initializer runs before deserialization fills the members it
+        /// factor member, because the default is set before deserialization fills the members it
         /// finds.
         /// </summary>
         [DataMember]
         public float Factor { get; set; } = 1.10f;
+
+        [OnDeserializing]
+        private void OnDeserializing(StreamingContext context)
+        {
+            Factor = 1.10f;
+        }
     }
 
     /// <summary>存储路径：%APPDATA%\ALVOFEN-LORVARA\shape-3d-super-scale.json</summary>
