@@ -23,6 +23,14 @@ namespace EVNERIA.Services
 		[DataMember]
 		public float BevelStepPt { get; set; } = 1f;
 
+		[OnDeserializing]
+		private void OnDeserializing(StreamingContext context)
+		{
+			ZStepPt = 1f;
+			DepthStepPt = 1f;
+			BevelStepPt = 1f;
+		}
+
 		/// <summary>
 		/// Gives a separate copy so an edited copy can be changed without altering the stored
 		/// instance until it is saved.
