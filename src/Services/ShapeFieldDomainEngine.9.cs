@@ -120,11 +120,11 @@ namespace EVNERIA.Services
                     var ux = dx * c - dy * s;
                     var uy = dx * s + dy * c;
 
-                    // Type 9 is treated as an elliptical reference: the point is normalised by the
+                    // An oval auto-shape is treated as an elliptical reference: the point is normalised by the
                     // half-axes and tested against the unit circle, with the 1.002 bound allowing
                     // slight overshoot at the rim. Each half-axis is at least 1 so a zero-size
                     // reference cannot divide by zero.
-                    if ((int)((dynamic)Reference).Type == 9)
+                    if ((int)((dynamic)Reference).Type == 1 && (int)((dynamic)Reference).AutoShapeType == 9)
                     {
                         var nx = ux / Math.Max(1f, hw);
                         var ny = uy / Math.Max(1f, hh);
