@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Microsoft.Office.Interop.PowerPoint;
 using EVNERIA.Services.Shape3D;
 
@@ -340,12 +341,12 @@ namespace EVNERIA.Services
             {
                 ShapeThreeDFormatHelper.TryMatchZOrder(created, zOrder);
             }
-            // Outside a group the new outline is moved onto the source position; inside a group
-            // regrouping keeps the layout.
+            // Outside a group the new outline is placed at the bounds of its own points; inside a
+            // group regrouping keeps the layout.
             if (!TrySwapInParentGroup(source, created))
             {
-                created.Left = source.Left;
-                created.Top = source.Top;
+                created.Left = points.Min(p => p.X);
+                created.Top = points.Min(p => p.Y);
             }
 
             // The source is deleted last, only after the replacement exists and has been placed.
