@@ -624,7 +624,7 @@ namespace EVNERIA.Services
             {
                 dynamic lf = shape;
                 var type = (int)lf.Type;
-                if (type == MsoLineType || type == MsoConnector)
+                if (type == MsoLineType || (type != MsoFreeformType && (int)lf.Connector == MsoTriStateTrue))
                 {
                     return true;
                 }
@@ -876,15 +876,23 @@ namespace EVNERIA.Services
             }
             catch
             {
-                // 按名称组合失败时用形状 ID
+                // 按名称组合失败时用形状 ID 查找其位置
                 try
                 {
-                    // The numeric overload of Range takes shape ids here, which are unique on the
-                    // slide.
-                    var ids = new float[shapes.Count];
+                    // The numeric overload of Range takes slide positions, so each shape's unique
+                    // id is mapped to its current position first.
+                    var ids = new int[shapes.Count];
                     for (var i = 0; i < shapes.Count; i++)
                     {
-                        ids[i] = shapes[i].Id;
+                        var id = shapes[i].Id;
+                        for (var j = 1; j <= slide.Shapes.Count; j++)
+                        {
+                            if (slide.Shapes[j].Id == id)
+                            {
+                                ids[i] = j;
+                                break;
+                            }
+                        }
                     }
 
                     return slide.Shapes.Range(ids).Group();
