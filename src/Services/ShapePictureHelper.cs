@@ -96,9 +96,9 @@ namespace EVNERIA.Services
                 if (phObj == null) return false;
 
                 int phType = (int)phObj.Type;
-                // Only these two placeholder types count as holding a picture; any other type, or
+                // Only the picture placeholder type counts as holding a picture; any other type, or
                 // a read failure, gives false.
-                if (phType == 16 || phType == 18)
+                if (phType == 18)
                     return true;
             }
             catch { }
