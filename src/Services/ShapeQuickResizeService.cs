@@ -52,8 +52,17 @@ namespace EVNERIA.Services
                 // Keeps every new size at least 0.1 however small the factor.
                 nw = System.Math.Max(0.1f, nw);
                 nh = System.Math.Max(0.1f, nh);
-                sh.Width = nw;
-                sh.Height = nh;
+                var lockAr = sh.LockAspectRatio;
+                sh.LockAspectRatio = Microsoft.Office.Core.MsoTriState.msoFalse;
+                try
+                {
+                    sh.Width = nw;
+                    sh.Height = nh;
+                }
+                finally
+                {
+                    sh.LockAspectRatio = lockAr;
+                }
                 sh.Left = (float)(cx - nw / 2.0);
                 sh.Top = (float)(cy - nh / 2.0);
             }
