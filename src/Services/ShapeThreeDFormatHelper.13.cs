@@ -25,10 +25,10 @@ namespace EVNERIA.Services
                     (int)MsoEditingType.msoEditingCorner,
                     pts[0].Item1,
                     pts[0].Item2);
-                // Each later node is added as a curve segment with corner editing, running from
-                // the first point in list order.
+                // Each later node is added as a straight line segment, running from the first point
+                // in list order.
                 for (int i = 1; i < pts.Count; i++)
-                    ff.AddNodes((int)MsoSegmentType.msoSegmentCurve, (int)MsoEditingType.msoEditingCorner,
+                    ff.AddNodes((int)MsoSegmentType.msoSegmentLine, (int)MsoEditingType.msoEditingAuto,
                         pts[i].Item1, pts[i].Item2);
                 var shape = (Shape)ff.ConvertToShape();
                 ApplyRodFill(shape, fillRgb);
@@ -102,7 +102,7 @@ namespace EVNERIA.Services
                     pts[0].x,
                     pts[0].yPpt);
                 for (int i = 1; i < pts.Count; i++)
-                    ff.AddNodes((int)MsoSegmentType.msoSegmentCurve, (int)MsoEditingType.msoEditingCorner,
+                    ff.AddNodes((int)MsoSegmentType.msoSegmentLine, (int)MsoEditingType.msoEditingAuto,
                         pts[i].x, pts[i].yPpt);
                 var shape = (Shape)ff.ConvertToShape();
                 ApplyRodFill(shape, fillRgb);
