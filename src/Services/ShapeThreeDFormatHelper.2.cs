@@ -113,7 +113,7 @@ namespace EVNERIA.Services
                     || Math.Abs(snap.RotationY) > 0.75f
                     || Math.Abs(snap.RotationZ) > 0.75f
                     || Math.Abs(snap.Perspective) > 0.75f)
-                    return false;
+                    return true;
             }
 
             return false;
