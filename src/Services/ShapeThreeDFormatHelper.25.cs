@@ -158,7 +158,7 @@ namespace EVNERIA.Services
             {
                 dynamic comShape = shape;
                 // Each call moves the shape one step, so the loops walk it to the target; a target
-                // above the shape count stops only when the call throws.
+                // above the shape count stops once the shape no longer moves.
                 while (shape.ZOrderPosition > zOrderPosition)
                 {
                     comShape.ZOrder(3); // MsoZOrderCmd.msoSendBackward
@@ -166,7 +166,12 @@ namespace EVNERIA.Services
 
                 while (shape.ZOrderPosition < zOrderPosition)
                 {
+                    int before = shape.ZOrderPosition;
                     comShape.ZOrder(2); // MsoZOrderCmd.msoBringForward
+                    if (shape.ZOrderPosition == before)
+                    {
+                        break;
+                    }
                 }
             }
             catch
