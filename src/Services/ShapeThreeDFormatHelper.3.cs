@@ -88,8 +88,8 @@ namespace EVNERIA.Services
                 float cx = oldLeft + oldW * 0.5f;
                 float cy = oldTop + oldH * 0.5f;
                 TrySetSquareSize(shape, nw);
-                shape.Left = cx - nw * 0.5f;
-                shape.Top = cy - nw * 0.5f;
+                shape.Left = cx - shape.Width * 0.5f;
+                shape.Top = cy - shape.Height * 0.5f;
                 TryEnsureOvalAutoShape(shape);
 
                 // A bevel of half the side makes a round profile. Example: side 40 gives bevel 20.
