@@ -69,9 +69,9 @@ namespace EVNERIA.Services
                 try
                 {
                     dynamic dyn = threeD;
-                    // Indexer access on the dynamic object, not a property set by name; any
+                    // Property set by name through late binding; any
                     // exception is swallowed.
-                    dyn[names[i]] = 0f;
+                    ((object)dyn).GetType().InvokeMember(names[i], System.Reflection.BindingFlags.SetProperty, null, (object)dyn, new object[] { 0f });
                 }
                 catch
                 {
@@ -104,7 +104,7 @@ namespace EVNERIA.Services
                 try
                 {
                     dynamic dyn = line;
-                    dyn[names[i]] = (int)MsoLineCapStyle.msoLineCapRound;
+                    ((object)dyn).GetType().InvokeMember(names[i], System.Reflection.BindingFlags.SetProperty, null, (object)dyn, new object[] { (int)MsoLineCapStyle.msoLineCapRound });
                     return;
                 }
                 catch
