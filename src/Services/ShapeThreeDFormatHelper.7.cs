@@ -162,7 +162,7 @@ namespace EVNERIA.Services
                 float srcYaw = (float)Math.Sqrt(dirX * dirX + dirY * dirY);
                 // When the direction is almost parallel to Z it has no usable in-plane angle, so
                 // the capsule is laid horizontally and the later pitch step tilts it.
-                if (srcYaw > 1e-4f)
+                if (srcYaw > 1e-4f && srcYaw * lengthPt >= 0.5f)
                 {
                     rod = InsertRod(
                         slide,
