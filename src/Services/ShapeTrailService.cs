@@ -177,7 +177,7 @@ namespace EVNERIA.Services
 
                 try
                 {
-                    ghost.Name = "TrailGhost_" + i.ToString(CultureInfo.InvariantCulture);
+                    ghost.Name = "TrailGhost_" + gid + "_" + i.ToString(CultureInfo.InvariantCulture);
                     ghost.Tags.Add(TagTrail, "1");
                     ghost.Tags.Add(TagTrailGid, gid);
 
@@ -307,7 +307,7 @@ namespace EVNERIA.Services
             gid = "ST" + Guid.NewGuid().ToString("N").Substring(0, 8);
             try
             {
-                ff.Name = "TrailComet";
+                ff.Name = "TrailComet_" + gid;
                 ff.Tags.Add(TagTrail, "1");
                 ff.Tags.Add(TagTrailGid, gid);
                 host.Tags.Add(TagTrailHost, "1");
