@@ -60,8 +60,8 @@ namespace EVNERIA.Services
     }
 
     /// <summary>
-    /// Shapes are matched by Id. Every shape on the slide is hidden except the selected ones,
-    /// including children inside groups.
+    /// Shapes are matched by Id. Every shape on the slide is hidden except the selected ones and
+    /// the children of selected groups, including children inside other groups.
     /// </summary>
     private static int HideOthersOnSlide(PowerPoint.Slide slide, IReadOnlyList<PowerPoint.Shape> keepVisible)
     {
@@ -71,8 +71,16 @@ namespace EVNERIA.Services
       HashSet<int> intSet = new HashSet<int>();
       foreach (PowerPoint.Shape shape in (IEnumerable<PowerPoint.Shape>) keepVisible)
       {
-        if (shape != null)
-          intSet.Add(shape.Id);
+        if (shape == null)
+          continue;
+        intSet.Add(shape.Id);
+        List<PowerPoint.Shape> children = new List<PowerPoint.Shape>();
+        ShapeVisibilityService.TryAppendGroupChildren(shape, children);
+        foreach (PowerPoint.Shape child in children)
+        {
+          if (child != null)
+            intSet.Add(child.Id);
+        }
       }
       List<PowerPoint.Shape> shapeOnSlide = ShapeVisibilityService.CollectAllShapesOnSlide(slide);
       int num = 0;
