@@ -13,7 +13,8 @@ namespace EVNERIA.Services
     public static void SendBackwardSelection(PowerPoint.Application app) => ShapeZOrderNudgeService.ApplyZOrderToEach(app, 3, "后移一层");
 
     /// <summary>
-    /// Each shape in the selection moves one layer in turn, in selection order. The first failure
+    /// Each shape in the selection moves one layer in turn, starting from the shape nearest the
+    /// direction of the move, so adjacent selected shapes keep their relative order. The first failure
     /// stops the loop, and shapes already moved stay moved.
     /// </summary>
     private static void ApplyZOrderToEach(PowerPoint.Application app, int zCmd, string opName)
@@ -23,9 +24,16 @@ namespace EVNERIA.Services
       PowerPoint.Selection selection = ((PowerPoint._Application) app).ActiveWindow.Selection;
       if (selection.Type != PowerPoint.PpSelectionType.ppSelectionShapes || selection.ShapeRange.Count < 1)
         throw new InvalidOperationException("请选中至少一个对象。");
-      for (int index = 1; index <= selection.ShapeRange.Count; ++index)
+      int count = selection.ShapeRange.Count;
+      PowerPoint.Shape[] shapes = new PowerPoint.Shape[count];
+      for (int i = 0; i < count; ++i)
+        shapes[i] = (PowerPoint.Shape) selection.ShapeRange[(object) (i + 1)];
+      Array.Sort(shapes, (a, b) => zCmd == ZOrderBringForward
+        ? b.ZOrderPosition.CompareTo(a.ZOrderPosition)
+        : a.ZOrderPosition.CompareTo(b.ZOrderPosition));
+      for (int index = 1; index <= count; ++index)
       {
-        PowerPoint.Shape shapeRange = (PowerPoint.Shape) selection.ShapeRange[(object) index];
+        PowerPoint.Shape shapeRange = shapes[index - 1];
         try
         {
           ((dynamic) shapeRange).ZOrder(zCmd);
