@@ -373,9 +373,13 @@ namespace EVNERIA.Services
                 return false;
             }
 
-            // Each bucket is selected in turn, and each call replaces the previous selection, so
-            // with several parent groups only the last successful bucket may remain selected, yet
-            // any single success returns true.
+            // Each group selection replaces the previous one, so shapes spread over several
+            // parent groups are left to the caller's other paths.
+            if (byParentGroup.Count > 1)
+            {
+                return false;
+            }
+
             var anyGroupSuccess = false;
             foreach (var bucket in byParentGroup.Values)
             {
