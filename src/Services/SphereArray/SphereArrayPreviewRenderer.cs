@@ -322,7 +322,7 @@ namespace EVNERIA.Services.SphereArray
                 case ViewPreset.Front:
                     // Axis views are always orthographic (Perspective 0). In BuildCamera,
                     // RotationY -90 puts the camera on -X and 90 puts it on +X.
-                    return new SphereArrayPreviewViewState { RotationX = 0, RotationY = -90, RotationZ = 0, Perspective = 0 };
+                    return new SphereArrayPreviewViewState { RotationX = 0, RotationY = 0, RotationZ = 0, Perspective = 0 };
                 case ViewPreset.Left:
                     return new SphereArrayPreviewViewState { RotationX = 0, RotationY = 270, RotationZ = 0, Perspective = 0 };
                 case ViewPreset.Right:
