@@ -134,7 +134,7 @@ namespace EVNERIA.Services.Spiral
         {
             var list = new List<(float x, float y)>();
             int segments = ResolveFreeformSegments(opt);
-            float direction = opt.Clockwise ? -1f : 1f;
+            float direction = opt.Clockwise ? 1f : -1f;
 
             for (int i = 0; i <= segments; i++)
             {
