@@ -44,7 +44,7 @@ namespace EVNERIA.Services.Spiral
                     // The first point has no predecessor, so its tangent is the forward difference
                     // toward the t = 1/n point.
                     var fwd = SamplePoint(centerX, centerY, opt, Math.Min(1f, 1f / n), phaseRad, sign, totalPitch);
-                    current = WithTangent(current, fwd);
+                    current = WithTangentFromNeighbors(current, current, fwd);
                 }
                 else if (i == n)
                 {
