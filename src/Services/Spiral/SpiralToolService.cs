@@ -371,8 +371,10 @@ namespace EVNERIA.Services.Spiral
                 // at 0.5 pt or more.
                 float cx = shape.Left + shape.Width * 0.5f;
                 float cy = shape.Top + shape.Height * 0.5f;
-                shape.Width = Math.Max(0.5f, shape.Width * factor);
-                shape.Height = Math.Max(0.5f, shape.Height * factor);
+                float newW = Math.Max(0.5f, shape.Width * factor);
+                float newH = Math.Max(0.5f, shape.Height * factor);
+                shape.Width = newW;
+                shape.Height = newH;
                 shape.Left = cx - shape.Width * 0.5f;
                 shape.Top = cy - shape.Height * 0.5f;
             }
