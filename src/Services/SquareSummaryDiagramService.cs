@@ -343,14 +343,14 @@ namespace EVNERIA.Services
                 dynamic dSlide = slide;
                 cutter = (PowerPointShape)dSlide.Shapes.AddShape(
                     MsoOval, cx - cutR, cy - cutR, cutR * 2f, cutR * 2f);
-                // Range selects shapes by name, so the cutter gets a random suffix to keep its
-                // name distinct from others on the slide.
+                // The cutter gets a random suffix to keep its name distinct from others on the
+                // slide.
                 cutter.Name = "SqCut_" + Guid.NewGuid().ToString("N").Substring(0, 6);
                 PrepareFilled(cutter);
                 PrepareFilled(rect);
 
                 // 先选中方格+圆，再布尔运算：MergeShapes(4, rect)
-                var range = slide.Shapes.Range(new object[] { rect.Name, cutter.Name });
+                var range = slide.Shapes.Range(new object[] { rect.ZOrderPosition, cutter.ZOrderPosition });
                 TrySelectRange(app, range);
                 // A short pause follows the selection before MergeShapes is called.
                 Thread.Sleep(30);
