@@ -101,9 +101,18 @@ namespace EVNERIA.Services
                             using (var dist = new Mat())
                             {
                                 Cv2.DistanceTransform(maskFg, dist, DistanceTypes.L2, DistanceTransformMasks.Mask3);
-                                // The mask restricts the search to foreground pixels, where
-                                // distance is the radius to the nearest background.
-                                Cv2.MinMaxLoc(dist, out var minR, out _, out _, out _, maskFg);
+                                // The mask restricts the search to foreground ridge pixels (local
+                                // distance maxima), where distance is the stroke's half-width.
+                                double minR;
+                                using (var ridgeKernel = Cv2.GetStructuringElement(MorphShapes.Rect, new Size(3, 3)))
+                                using (var dilated = new Mat())
+                                using (var ridge = new Mat())
+                                {
+                                    Cv2.Dilate(dist, dilated, ridgeKernel);
+                                    Cv2.Compare(dist, dilated, ridge, CmpTypes.GE);
+                                    Cv2.BitwiseAnd(ridge, maskFg, ridge);
+                                    Cv2.MinMaxLoc(dist, out minR, out _, out _, out _, ridge);
+                                }
                                 if (minR <= 0 || double.IsNaN(minR) || double.IsInfinity(minR))
                                     return null;
 
