@@ -320,11 +320,15 @@ namespace EVNERIA.Services
             }
             catch
             {
-                return false;
+                created = null;
             }
 
             if (created == null)
+            {
+                if (groupChildren != null)
+                    Shape3DGroupRotationHelper.TryRegroup(slide, groupChildren);
                 return false;
+            }
 
             // Only a positive position is applied; zero or less is taken to mean the read failed.
             if (zPos > 0)
