@@ -756,6 +756,19 @@ namespace EVNERIA.Services
             // pictures.
             try
             {
+                // Move the new picture down until it sits just above the old one, so that after the
+                // delete it takes the old stacking position. 3 is msoSendBackward.
+                int targetPos = oldPic.ZOrderPosition;
+                while (ns.ZOrderPosition > targetPos + 1)
+                {
+                    int before = ns.ZOrderPosition;
+                    ((dynamic)ns).ZOrder(3);
+                    if (ns.ZOrderPosition >= before)
+                    {
+                        break;
+                    }
+                }
+
                 oldPic.Delete();
             }
             catch
