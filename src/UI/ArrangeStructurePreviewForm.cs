@@ -878,6 +878,7 @@ namespace EVNERIA.UI
             var idx = SelectedSpanIndex();
             if (!idx.HasValue)
             {
+                RefreshView();
                 _lblEditStatus.Text = "请先选中要设为主图的单元。";
                 return;
             }
@@ -1084,7 +1085,7 @@ namespace EVNERIA.UI
                 }
                 else if (_plan.HasStackedBands)
                 {
-                    _spanEditPanel.Enabled = false;
+                    _spanEditPanel.Enabled = true;
                     if (_lblEditStatus != null)
                     {
                         _lblEditStatus.Text = "通栏组合：顶/底满宽行 + 中间局部侧柱。点「设为主图」将先转为跨格再微调。";
