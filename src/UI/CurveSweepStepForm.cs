@@ -91,6 +91,8 @@ namespace EVNERIA.UI
             {
                 ColumnCount = 1,
                 Dock = DockStyle.Fill,
+                AutoSize = true,
+                AutoSizeMode = AutoSizeMode.GrowAndShrink,
                 Padding = new Padding(0),
             };
             stack.RowStyles.Add(new RowStyle(SizeType.AutoSize));
