@@ -578,7 +578,7 @@ namespace EVNERIA.UI
                 _syncSuppress = true;
                 try
                 {
-                    num.Value = ClampDec(tb.Value, num.Minimum, num.Maximum);
+                    num.Value = ClampDec(ReferenceEquals(tb, _tbLineWeight) ? tb.Value / 10m : tb.Value, num.Minimum, num.Maximum);
                 }
                 finally
                 {
