@@ -379,6 +379,9 @@ namespace EVNERIA.UI
 
             _contextLayoutCacheKey = cacheKey;
 
+            Font staleBannerFont = _contextBannerLabel?.Font;
+            Font staleSpacingFont = _twoShapeSpacingLabel?.Font;
+
             // Flyouts are attached to the form, so they must be removed and disposed separately
             // before a rebuild. Otherwise they would pile up in Controls and in _activeFlyouts.
             HideAndDisposeAllFlyouts();
@@ -393,7 +396,12 @@ namespace EVNERIA.UI
             _flow.SuspendLayout();
             try
             {
+                Control[] staleRows = _flow.Controls.Cast<Control>().ToArray();
                 _flow.Controls.Clear();
+                foreach (Control staleRow in staleRows)
+                    DisposeToolbarControlTree(staleRow);
+                staleBannerFont?.Dispose();
+                staleSpacingFont?.Dispose();
 
                 if (snap == null || snap.ShapeCount == 0)
                 {
@@ -480,6 +488,17 @@ namespace EVNERIA.UI
             catch
             {
             }
+        }
+
+        private void DisposeToolbarControlTree(Control c)
+        {
+            foreach (Control child in c.Controls.Cast<Control>().ToArray())
+                DisposeToolbarControlTree(child);
+            _tip.SetToolTip(c, null);
+            ContextMenuStrip menu = c.ContextMenuStrip;
+            c.ContextMenuStrip = null;
+            menu?.Dispose();
+            c.Dispose();
         }
 
         private void AddContextBanner(FloatingSelectionSnapshot snap, FloatingPanelPresentationMode mode)
