@@ -203,6 +203,7 @@ namespace EVNERIA.UI
             var btnCancel = new Button { Text = "取消", Width = 88, Height = 36, DialogResult = DialogResult.Cancel };
             AcceptButton = btnRun;
             CancelButton = btnCancel;
+            btnCancel.Click += (_, __) => Close();
 
             btnRun.Click += (_, __) =>
             {
