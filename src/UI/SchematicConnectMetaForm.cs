@@ -227,10 +227,21 @@ namespace EVNERIA.UI
 
         private void DrawAnchor(Graphics g, float rx, float ry, Color color, string tag)
         {
-            // Ratios map onto the whole preview area, not onto the scaled thumbnail. On a 424×176
-            // box, (0.5, 0.5) lands at (212, 88).
-            float px = rx * _preview.Width;
-            float py = ry * _preview.Height;
+            // Ratios map onto the scaled, centred thumbnail, or onto the whole preview area when
+            // there is none. On a 424×176 box, (0.5, 0.5) lands at (212, 88).
+            float bx = 0f, by = 0f, bw = _preview.Width, bh = _preview.Height;
+            if (_thumb != null)
+            {
+                float scale = Math.Min(bw / _thumb.Width, bh / _thumb.Height) * 0.9f;
+                float tw = _thumb.Width * scale;
+                float th = _thumb.Height * scale;
+                bx = (bw - tw) / 2f;
+                by = (bh - th) / 2f;
+                bw = tw;
+                bh = th;
+            }
+            float px = bx + rx * bw;
+            float py = by + ry * bh;
             var rect = new RectangleF(px - 6, py - 6, 12, 12);
             using var brush = new SolidBrush(color);
             using var pen = new Pen(Color.White, 2f);
