@@ -413,7 +413,7 @@ namespace EVNERIA.UI
 
             // In colorize mode the channel is forced to Master, so this keeps row 0 equal to the
             // visible values.
-            if (_colorize.Checked)
+            if (_colorize.Checked && _channel.SelectedIndex == i)
             {
                 _hsl[0, 0] = _hsl[i, 0];
                 _hsl[0, 1] = _hsl[i, 1];
@@ -490,6 +490,10 @@ namespace EVNERIA.UI
                     {
                         _syncing = false;
                     }
+
+                    _hsl[0, 0] = 0f;
+                    _hsl[0, 1] = 0f;
+                    _hsl[0, 2] = 0f;
                 }
 
                 _channel.Enabled = true;
