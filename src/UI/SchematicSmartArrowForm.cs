@@ -59,6 +59,7 @@ namespace EVNERIA.UI
         private readonly SchematicSmartArrowPreviewPanel _preview;
 
         private int _fillOle;
+        private SchematicSmartArrowOptions _cornerSource;
         private List<PointF> _selectionSpine;
         private bool _suppressPreset;
         private bool _suppressPreview;
@@ -110,6 +111,7 @@ namespace EVNERIA.UI
             var o = (initial ?? new SchematicSmartArrowOptions()).Clone();
             o.Normalize();
             _fillOle = o.FillOleRgb;
+            _cornerSource = o;
             // The spine is read here, before any control exists, so DrawPreview can already use
             // it. It is read again on Shown and whenever the path kind changes, because the slide
             // selection may differ by then.
@@ -538,6 +540,7 @@ namespace EVNERIA.UI
         /// </summary>
         private void ApplyOptionsToUi(SchematicSmartArrowOptions o, bool fromPreview = false)
         {
+            _cornerSource = o;
             _suppressPreset = true;
             try
             {
@@ -591,8 +594,8 @@ namespace EVNERIA.UI
 
         /// <summary>
         /// This builds a fresh options object from the current controls. Options that have no
-        /// control here, such as RingCornerRadiusPt and CornerFilletPct, keep the type's defaults,
-        /// so a preset's values for them are not carried through.
+        /// control here, such as RingCornerRadiusPt and CornerFilletPct, are taken from the last
+        /// options applied to the dialog, so a preset's or shape's values for them are kept.
         /// </summary>
         private SchematicSmartArrowOptions ReadOptions()
         {
@@ -627,6 +630,8 @@ namespace EVNERIA.UI
                 ClassicRingStyle = _chkClassicRing.Checked,
                 GradientKind = (SmartArrowGradientKind)((EnumItem)_cboGradient.SelectedItem).Value,
                 GroupResult = _chkGroup.Checked,
+                RingCornerRadiusPt = _cornerSource.RingCornerRadiusPt,
+                CornerFilletPct = _cornerSource.CornerFilletPct,
             };
             // The result is normalized, so the preview and the caller get the same clamped values.
             o.Normalize();
