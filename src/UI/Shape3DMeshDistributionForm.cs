@@ -660,6 +660,7 @@ namespace EVNERIA.UI
             if (newReference != null)
             {
                 ApplyReferenceSelection(slide, newReference);
+                _referenceKind.SelectedIndex = (int)ReferenceGeometryResolver.DetectKind(newReference);
             }
 
             RefreshPreview();
@@ -711,6 +712,7 @@ namespace EVNERIA.UI
             {
                 ApplyTemplateSelection(slide, templates);
                 ApplyReferenceSelection(slide, split.SourceShape);
+                _referenceKind.SelectedIndex = (int)ReferenceGeometryResolver.DetectKind(split.SourceShape);
                 return;
             }
 
@@ -741,7 +743,16 @@ namespace EVNERIA.UI
         private void PickTemplateFromSlide()
         {
             // RequireSlide throws InvalidOperationException when no slide view is active.
-            Slide slide = RequireSlide();
+            Slide slide;
+            try
+            {
+                slide = RequireSlide();
+            }
+            catch (InvalidOperationException ex)
+            {
+                MessageBox.Show(this, ex.Message, "FireLorvara", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return;
+            }
             List<Shape> selection = Shape3DMeshDistributionService.NormalizeMeshTemplateSelection(_app);
             if (selection.Count == 0)
             {
@@ -771,7 +782,16 @@ namespace EVNERIA.UI
         /// </summary>
         private void PickReferenceFromSlide()
         {
-            Slide slide = RequireSlide();
+            Slide slide;
+            try
+            {
+                slide = RequireSlide();
+            }
+            catch (InvalidOperationException ex)
+            {
+                MessageBox.Show(this, ex.Message, "FireLorvara", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return;
+            }
             List<Shape> selection = ShapePictureHelper.CollectSelectedShapes(_app);
             selection = Shape3DMeshDistributionService.ExpandSelectedLeaves(selection);
             if (selection.Count == 0)
@@ -799,6 +819,10 @@ namespace EVNERIA.UI
             }
 
             ApplyReferenceSelection(slide, largest);
+            if (_templateShapeIds.Contains(largest.Id))
+            {
+                ApplyTemplateSelection(slide, ResolveTemplateShapes(slide));
+            }
             // The detected kind overwrites whatever the user had chosen in the reference-kind
             // combo box.
             _referenceKind.SelectedIndex = (int)ReferenceGeometryResolver.DetectKind(largest);
