@@ -1014,7 +1014,8 @@ namespace EVNERIA.UI.Wpf
 
         private void SelectedColorPreview_OnClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
-            if (_selectedKind != CifScenePicker.PickKind.Atom || _structure == null || _selectedIndex < 0)
+            if (_selectedKind != CifScenePicker.PickKind.Atom || _structure == null || _selectedIndex < 0
+                || _selectedIndex >= _structure.Atoms.Count)
             {
                 return;
             }
