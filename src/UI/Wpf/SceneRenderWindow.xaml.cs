@@ -41,12 +41,12 @@ namespace EVNERIA.UI.Wpf
         /// </summary>
         private static readonly (string Name, int Ole)[] QuickFillColors =
         {
-            ("蓝", 0x4472C4),
-            ("青", 0x5B9BD5),
-            ("绿", 0x70AD47),
-            ("橙", 0xED7D31),
-            ("红", 0xFF0000),
-            ("紫", 0x7030A0),
+            ("蓝", 0xC47244),
+            ("青", 0xD59B5B),
+            ("绿", 0x47AD70),
+            ("橙", 0x317DED),
+            ("红", 0x0000FF),
+            ("紫", 0xA03070),
             ("灰", 0xA5A5A5),
             ("白", 0xFFFFFF),
         };
@@ -527,6 +527,7 @@ namespace EVNERIA.UI.Wpf
         {
             if (_materialChips == null)
                 return;
+            var wasSyncing = _syncingUi;
             _syncingUi = true;
             try
             {
@@ -535,7 +536,7 @@ namespace EVNERIA.UI.Wpf
             }
             finally
             {
-                _syncingUi = false;
+                _syncingUi = wasSyncing;
             }
         }
 
