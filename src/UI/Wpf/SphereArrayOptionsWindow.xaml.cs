@@ -95,11 +95,11 @@ namespace EVNERIA.UI.Wpf
 
             BuildPresetButtons();
             BuildViewPresetButtons();
-            LoadViewToUi();
             LoadLayerToUi(0);
             WirePreviewInteraction();
 
             _syncingValues = false;
+            LoadViewToUi();
 
             // 首次刷新预览放在窗口加载完成之后。
             Loaded += OnWindowLoaded;
@@ -163,7 +163,9 @@ namespace EVNERIA.UI.Wpf
             if (_editLayerIndex >= count)
             {
                 _editLayerIndex = count - 1;
+                _syncingValues = true;
                 LayerTabs.SelectedIndex = _editLayerIndex;
+                _syncingValues = false;
             }
         }
 
