@@ -12,10 +12,11 @@ namespace EVNERIA.UI {
     /// </summary>
     internal sealed class ZoomableImagePanel : Panel {
         /// <summary>
-        /// The panel owns this image: it is disposed on replace and on panel dispose, whatever
-        /// takeOwnership says.
+        /// When the panel owns this image (takeOwnership), it is disposed on replace and on
+        /// panel dispose.
         /// </summary>
         private Image _image;
+        private bool _ownsImage = true;
         private float _zoom = 1f;
         private PointF _offset = PointF.Empty;
         private bool _panning;
@@ -67,8 +68,9 @@ namespace EVNERIA.UI {
         public void SetImage(Image image, bool takeOwnership = true) {
             // The old image is disposed only when a different one comes in, so passing the same
             // instance again keeps it alive.
-            if (_image != null && !ReferenceEquals(_image, image)) { _image.Dispose(); _image = null; }
+            if (_image != null && !ReferenceEquals(_image, image)) { if (_ownsImage) _image.Dispose(); _image = null; }
             _image = image;
+            _ownsImage = takeOwnership;
             _zoom = 1f;
             _offset = PointF.Empty;
             FitToWindow();
@@ -129,7 +131,7 @@ namespace EVNERIA.UI {
         }
 
         protected override void Dispose(bool disposing) {
-            if (disposing && _image != null) { _image.Dispose(); _image = null; }
+            if (disposing && _image != null) { if (_ownsImage) _image.Dispose(); _image = null; }
             base.Dispose(disposing);
         }
 
