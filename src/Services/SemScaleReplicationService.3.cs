@@ -63,8 +63,8 @@ namespace EVNERIA.Services
                         dynamic para = ((dynamic)tr).Paragraphs(1).ParagraphFormat;
                         s.ParaSpaceBeforePt = (float)(dynamic)para.SpaceBefore;
                         s.ParaSpaceAfterPt = (float)(dynamic)para.SpaceAfter;
-                        s.LineSpacingRule = (int)(dynamic)para.LineSpacingRule;
-                        s.LineSpacing = (float)(dynamic)para.LineSpacing;
+                        s.LineSpacingRule = (int)(dynamic)para.LineRuleWithin;
+                        s.LineSpacing = (float)(dynamic)para.SpaceWithin;
                     }
                     catch
                     {
