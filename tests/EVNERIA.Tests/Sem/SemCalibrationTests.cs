@@ -50,6 +50,15 @@ namespace EVNERIA.Tests.Sem
         }
 
         [Theory]
+        [InlineData("20um", 20000)]
+        [InlineData("15um", 1500)]
+        public void OcrScaleText_TwoDigitMicrometres(string ocr, double nm)
+        {
+            Assert.True(SemOcrScaleTextExtractor.TryExtractBestScaleNanometers(ocr, out double parsed, out _));
+            Assert.Equal(nm, parsed, 6);
+        }
+
+        [Theory]
         [InlineData("")]
         [InlineData("scale")]
         [InlineData("0 nm")]
