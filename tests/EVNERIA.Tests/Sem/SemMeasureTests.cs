@@ -64,6 +64,19 @@ namespace EVNERIA.Tests.Sem
         }
 
         [Fact]
+        public void MeasureAngle_RisingAndFallingLines_RightAngle()
+        {
+            var (app, slide, _) = CalibratedSlide();
+            var a = slide.Shapes.AddLine(150, 150, 180, 180);
+            var b = slide.Shapes.AddLine(150, 180, 180, 150);
+            slide.Shapes.Range(new[] { a.Name, b.Name }).Select();
+
+            SemCalibratedMeasureService.MeasureAngleBetweenTwoLinesAndAnnotate(app);
+
+            Assert.Equal("90.0°  90.0°", Assert.Single(SemTestKit.Measures(slide)).TextFrame.TextRange.Text);
+        }
+
+        [Fact]
         public void MeasureLength_OutsideCalibratedPicture_ExplainsAndAddsNothing()
         {
             var (app, slide, _) = CalibratedSlide();
