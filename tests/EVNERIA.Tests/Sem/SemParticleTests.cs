@@ -64,6 +64,19 @@ namespace EVNERIA.Tests.Sem
         }
 
         [Fact]
+        public void Analyze_SplitTouching_SmallParticleBesideLargeOneKept()
+        {
+            using (var bgr = new Mat(240, 360, MatType.CV_8UC3, Scalar.All(50)))
+            {
+                Cv2.Circle(bgr, new Point(100, 120), 60, Scalar.All(230), -1);
+                Cv2.Circle(bgr, new Point(280, 120), 10, Scalar.All(230), -1);
+
+                using (var result = SemParticleAnalysisService.Analyze(bgr, new SemParticleAnalysisOptions { MinDiameterPx = 8, SplitTouching = true }, 0))
+                    Assert.Equal(2, result.Count);
+            }
+        }
+
+        [Fact]
         public void Analyze_Calibrated_DiametersInNanometres()
         {
             using (var bgr = new Mat(200, 200, MatType.CV_8UC3, new Scalar(40, 40, 40)))
