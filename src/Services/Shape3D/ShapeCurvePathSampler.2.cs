@@ -261,9 +261,9 @@ namespace EVNERIA.Services.Shape3D
             if (curr.SegControl1Local.HasValue)
             {
                 p1 = curr.SegControl1Local.Value;
-                // With only the first handle known, p2 is that handle mirrored through p3; p1
-                // (4,2) and p3 (10,10) give p2 (16,18).
-                p2 = (2f * p3.Item1 - p1.Item1, 2f * p3.Item2 - p1.Item2);
+                // With only the first handle known, p2 falls back to two thirds of the chord from
+                // p0; p0 (1,1) and p3 (10,10) give p2 (7,7).
+                p2 = (p3.Item1 - (p3.Item1 - p0.Item1) / 3f, p3.Item2 - (p3.Item2 - p0.Item2) / 3f);
                 return;
             }
 
@@ -271,7 +271,7 @@ namespace EVNERIA.Services.Shape3D
             {
                 (float, float) prevCtrl = prev.SegControl2Local.Value;
                 p1 = (2f * p0.Item1 - prevCtrl.Item1, 2f * p0.Item2 - prevCtrl.Item2);
-                p2 = (2f * p3.Item1 - p1.Item1, 2f * p3.Item2 - p1.Item2);
+                p2 = (p3.Item1 - (p3.Item1 - p0.Item1) / 3f, p3.Item2 - (p3.Item2 - p0.Item2) / 3f);
                 return;
             }
 
