@@ -734,6 +734,7 @@ namespace EVNERIA.UI
             if (largest != null && selection.Count == 1 && !Shape3DMeshDistributionService.LooksLikeMeshTemplate(largest))
             {
                 ApplyReferenceSelection(slide, largest);
+                _referenceKind.SelectedIndex = (int)ReferenceGeometryResolver.DetectKind(largest);
                 return;
             }
 
