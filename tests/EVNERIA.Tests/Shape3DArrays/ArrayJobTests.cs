@@ -65,6 +65,25 @@ namespace EVNERIA.Tests.Shape3DArrays
         }
 
         [Fact]
+        public void AlongLine_WithoutCopyFill_TwoObjectsSitOnThePathEnds()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            var line = slide.Shapes.AddLine(100, 300, 500, 300);
+            var a = Kit.Box(slide, 50, 50, 20);
+            var b = Kit.Box(slide, 80, 50, 20);
+            Kit.Select(slide, line, a, b);
+
+            int n = Shape3DArrayExtendedService.CreateAlongLine(app,
+                new PathDistributionOptions { Count = 5, CopyFill = false, GroupAfter = false }, groupAfter: false);
+
+            Assert.Equal(2, n);
+            var centers = new[] { a, b }.Select(s => s.Left + s.Width / 2).OrderBy(x => x).ToArray();
+            Assert.Equal(100f, centers[0], 0);
+            Assert.Equal(500f, centers[1], 0);
+        }
+
+        [Fact]
         public void Orbit_FourCopiesAroundZ_SitOneRadiusFromTheCentre()
         {
             var app = TestSlide.NewApp();
@@ -99,6 +118,22 @@ namespace EVNERIA.Tests.Shape3DArrays
             var lefts = slide.Shapes.Cast<Shape>().Select(s => s.Left).OrderBy(x => x).ToArray();
             Assert.Equal(4, lefts.Length);
             Assert.Equal(new[] { 100f, 125f, 150f, 175f }, lefts);
+        }
+
+        [Fact]
+        public void Progressive_TwoSelectedFilledToFour_GroupsAllFour()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            var a = Kit.Box(slide, 100, 200, 20);
+            var b = Kit.Box(slide, 130, 200, 20);
+            Kit.Select(slide, a, b);
+
+            Shape3DArrayExtendedService.CreateProgressive(app,
+                new ProgressiveDistributionOptions { Count = 4, StepXPt = 5, StepYPt = 0, StepZPt = 0, GroupAfter = true });
+
+            var group = Assert.Single(slide.Shapes.Cast<Shape>());
+            Assert.Equal(4, group.GroupItems.Count);
         }
 
         [Fact]
