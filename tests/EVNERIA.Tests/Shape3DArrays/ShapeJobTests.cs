@@ -180,6 +180,14 @@ namespace EVNERIA.Tests.Shape3DArrays
         }
 
         [Fact]
+        public void PathResample_StraightLine_PlacesPointsOneSpacingApart()
+        {
+            var points = ShapeCurvePathSampler.ResamplePolylinePath(new[] { (0f, 0f), (100f, 0f) }, 10f);
+
+            Assert.Equal(Enumerable.Range(0, 11).Select(i => i * 10f), points.Select(p => (float)Math.Round(p.x, 2)));
+        }
+
+        [Fact]
         public void VolumeSelect_InvertThenDelete_KeepsOnlyTheCore()
         {
             var app = TestSlide.NewApp();
