@@ -161,6 +161,21 @@ namespace EVNERIA.Tests.Schematic
         }
 
         [Fact]
+        public void SlideVersions_RestoreOntoEmptyPage()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            slide.Shapes.AddShape(MsoAutoShapeType.msoShapeRectangle, 100, 100, 80, 60).Name = "Box";
+            var v = SchematicSlideVersionService.SaveCurrentVersion(app, "first");
+            SchematicTestKit.Shapes(slide).Single().Delete();
+
+            using (new ModalAnswerer(null, DialogResult.Yes))
+                Assert.True(SchematicSlideVersionService.RestoreVersion(app, v.Id));
+
+            Assert.Equal("Box", Assert.Single(SchematicTestKit.Shapes(slide)).Name);
+        }
+
+        [Fact]
         public void SlideVersionDiff_Rules()
         {
             var app = TestSlide.NewApp();
