@@ -83,6 +83,21 @@ namespace EVNERIA.Tests.Schematic
         }
 
         [Fact]
+        public void Callout_RunAgainOnSelectAll_SkipsTheGroupedCallout()
+        {
+            var (app, slide, a, _) = TwoBoxes();
+            a.Select();
+            using (new ModalAnswerer())
+                SchematicCalloutService.RunWithDialog(app);
+            slide.Shapes.SelectAll();
+            using (new ModalAnswerer())
+                SchematicCalloutService.RunWithDialog(app);
+
+            // Two new callouts, one per box; the first callout's group gets none.
+            Assert.Equal(5, SchematicTestKit.Shapes(slide).Count);
+        }
+
+        [Fact]
         public void Legend_AddsASwatchPerSelectedFill()
         {
             var (app, slide, a, b) = TwoBoxes();
