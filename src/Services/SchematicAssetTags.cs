@@ -50,6 +50,7 @@ public static class SchematicAssetTagService
     private static readonly char[] Separators = { ',', '，', ';', '；' };
     private static Dictionary<string, Color> _colorCache;
     private static readonly object CacheLock = new object();
+    private static bool _colorReadFailed;
 
     public static string ResolvePath()
     {
@@ -244,6 +245,10 @@ public static class SchematicAssetTagService
         }
         // Works on a copy so the cached map stays unchanged until Save replaces it.
         var map = new Dictionary<string, Color>(LoadColors(), StringComparer.OrdinalIgnoreCase);
+        if (_colorReadFailed)
+        {
+            return;
+        }
         var key = tag.Trim();
         // Removing the old key first lets a new spelling of the tag replace the stored one, for
         // example renaming "red" to "Red".
@@ -311,6 +316,10 @@ public static class SchematicAssetTagService
             }
         }
         var loaded = ReadColorsFromDisk();
+        if (_colorReadFailed)
+        {
+            return loaded;
+        }
         lock (CacheLock)
         {
             _colorCache = loaded;
@@ -321,6 +330,7 @@ public static class SchematicAssetTagService
     private static Dictionary<string, Color> ReadColorsFromDisk()
     {
         var result = new Dictionary<string, Color>(StringComparer.OrdinalIgnoreCase);
+        _colorReadFailed = false;
         try
         {
             var path = ResolvePath();
@@ -344,9 +354,14 @@ public static class SchematicAssetTagService
                 }
             }
         }
+        catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+        {
+            // A file that can't be read is neither cached nor saved over.
+            _colorReadFailed = true;
+        }
         catch
         {
-            // A read failure just yields no colors.
+            // A parse failure just yields no colors.
         }
         return result;
     }
