@@ -24,9 +24,9 @@ namespace EVNERIA.Services {
             float? chartTitleFontSize = null;
             try
             {
-                // HasTitle comes back as an Office tri-state, where -1 means true. The title size
-                // is read before any scaling so the legend is given the unscaled value.
-                if ((int)chart.HasTitle == -1 && chart.ChartTitle != null)
+                // HasTitle comes back as a boolean. The title size is read before any scaling so
+                // the legend is given the unscaled value.
+                if (Convert.ToBoolean(chart.HasTitle) && chart.ChartTitle != null)
                 {
                     chartTitleFontSize = CoercePositiveFontPoints(chart.ChartTitle.Font.Size);
                 }
@@ -42,7 +42,7 @@ namespace EVNERIA.Services {
                     bool hasTitle = false;
                     try
                     {
-                        hasTitle = (int)chart.HasTitle == -1;
+                        hasTitle = Convert.ToBoolean(chart.HasTitle);
                     }
                     catch { }
                     // If HasTitle reads false or cannot be read, non-blank title text still counts
