@@ -139,6 +139,32 @@ namespace EVNERIA.Tests.OriginJournal
         }
 
         [Fact]
+        public void GroupScaleFontSync_ShrinkingInTwoStepsScalesTextOncePerStep()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            var graph = OjKit.OriginGraph(slide, new[] { "Time (s)" }, new[] { "Intensity" });
+            GroupScaleFontSyncService.MarkGroupForFontSync(graph);
+            var title = OjKit.Leaves(graph).Single(s => s.HasTextFrame == MsoTriState.msoTrue && s.TextFrame.TextRange.Text == "Time (s)");
+
+            try
+            {
+                graph.Width *= 0.5f;
+                GroupScaleFontSyncService.HandleAfterShapeSizeChange(graph);
+                Thread.Sleep(150);
+                graph.Height *= 0.5f;
+                GroupScaleFontSyncService.HandleAfterShapeSizeChange(graph);
+
+                Assert.Equal(12f * 0.75f * 0.75f, title.TextFrame.TextRange.Font.Size, 1);
+            }
+            finally
+            {
+                // The gesture is still open; its state must not reach other tests' shapes of the same id.
+                GroupScaleFontSyncService.BindHostApplication(null);
+            }
+        }
+
+        [Fact]
         public void GroupScaleFontSync_UntaggedGroupKeepsItsText()
         {
             var app = TestSlide.NewApp();
