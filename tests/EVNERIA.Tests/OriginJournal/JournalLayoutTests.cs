@@ -102,6 +102,30 @@ namespace EVNERIA.Tests.OriginJournal
             }
         }
 
+        [Fact]
+        public void SubmissionPreflight_ThickBitmapStrokesPassTheLineWidthCheck()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            string path = Path.Combine(Path.GetTempPath(), "oj-" + Guid.NewGuid().ToString("N") + ".png");
+            using (var bmp = new Bitmap(400, 300))
+            using (var g = Graphics.FromImage(bmp))
+            using (var pen = new Pen(Color.Black, 12))
+            {
+                g.Clear(Color.White);
+                g.DrawRectangle(pen, 40, 40, 320, 220);
+                g.DrawLine(pen, 40, 150, 360, 150);
+                bmp.Save(path, System.Drawing.Imaging.ImageFormat.Png);
+            }
+            slide.Shapes.AddPicture(path, MsoTriState.msoFalse, MsoTriState.msoTrue, 20, 20, 300);
+            File.Delete(path);
+            var j = new JournalTemplate { MinLineWidthPt = 2 };
+
+            var rep = SubmissionPreflightService.Run(app, j, 600, SlideCompositeExportFormat.Tiff, "TIFF", 0);
+
+            Assert.Equal(SubmissionPreflightSeverity.Pass, rep.Findings.Single(f => f.Category == "嵌入位图线宽").Severity);
+        }
+
         [Theory]
         [InlineData(2, "Pass")]
         [InlineData(5, "Warn")]
