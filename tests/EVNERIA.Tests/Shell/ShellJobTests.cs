@@ -326,6 +326,19 @@ namespace EVNERIA.Tests.Shell
         }
 
         [Fact]
+        public void DockPanel_PictureBrightness_FiftyIsTheNeutralHalf()
+        {
+            var app = TestSlide.NewApp();
+            var pic = Figures.FiguresKit.Picture(TestSlide.Of(app), 100, 100, 8, 8);
+            pic.Select();
+
+            Assert.True(DockToolbarSelectionBinder.TryReadPictureBrightnessUi(app, out int ui));
+            Assert.Equal(50, ui);
+            DockToolbarSelectionBinder.ApplyPictureBrightnessUiToSelection(app, 75);
+            Assert.Equal(0.75f, pic.PictureFormat.Brightness, 3);
+        }
+
+        [Fact]
         public void UiLanguage_SwitchesRibbonLabels()
         {
             var connect = ShellKit.Connected(TestSlide.NewApp());
