@@ -141,6 +141,17 @@ namespace EVNERIA.Tests.AiColor
             Assert.False(ColorSchemeUserLibraryStore.Remove(replaced.Id));
         }
 
+        [Fact]
+        public void UserLibrary_UnreadableFile_NotOverwrittenBySave()
+        {
+            string path = ColorSchemeUserLibraryStore.GetPath();
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, "{ \"Palettes\": [ { \"Name\": \"Kept\"");
+
+            Assert.ThrowsAny<Exception>(() => ColorSchemeUserLibraryStore.Add("New", new[] { "#111111" }));
+            Assert.Equal("{ \"Palettes\": [ { \"Name\": \"Kept\"", File.ReadAllText(path));
+        }
+
         [Theory]
         [InlineData(2, "Ember")]
         [InlineData(0, "Deep sea")]
