@@ -167,7 +167,7 @@ namespace EVNERIA.Services.Shape3D
             try
             {
                 int num = (int)((dynamic)shape).Type;
-                if (num == MsoLineType || num == MsoConnector)
+                if (num == MsoLineType)
                 {
                     return true;
                 }
