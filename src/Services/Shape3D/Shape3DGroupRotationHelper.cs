@@ -135,12 +135,15 @@ namespace EVNERIA.Services.Shape3D
 
             try
             {
-                var names = new object[shapes.Count];
+                var positions = new object[shapes.Count];
                 for (int i = 0; i < shapes.Count; i++)
-                    names[i] = shapes[i].Name;
+                    for (int j = 1; j <= slide.Shapes.Count; j++)
+                        if (slide.Shapes[j].Id == shapes[i].Id)
+                            positions[i] = j;
 
-                // Shapes are re-selected by Name, since Range accepts an array of names.
-                var range = slide.Shapes.Range(names);
+                // Shapes are re-selected by slide position, found from each unique id, since a
+                // repeated name would select another shape.
+                var range = slide.Shapes.Range(positions);
                 return range.Group();
             }
             catch { return null; }
