@@ -106,6 +106,22 @@ namespace EVNERIA.Tests.Shape3D
         }
 
         [Fact]
+        public void FormatCopyPaste_CarriesLightAngle()
+        {
+            var app = TestSlide.NewApp();
+            var src = BevelledBox(app);
+            src.ThreeD.LightAngle = 30;
+            var dst = TestSlide.Of(app).Shapes.AddShape(MsoAutoShapeType.msoShapeOval, 300, 100, 60, 60);
+            Select(src);
+            Shape3DMaterialService.CopyFormat(app);
+            Select(dst);
+
+            Assert.Equal(1, Shape3DMaterialService.PasteFormat(app));
+
+            Assert.Equal(30f, dst.ThreeD.LightAngle, 3);
+        }
+
+        [Fact]
         public void FormatPaste_BeforeAnyCopy_Refuses()
         {
             var app = TestSlide.NewApp();
