@@ -163,5 +163,23 @@ namespace EVNERIA.Tests.Shape3D
                 Shape3DSuperScaleSettingsStore.Save(saved);
             }
         }
+
+        [Fact]
+        public void SuperScaleSettings_FileWithoutFactor_LoadsTheDefaultFactor()
+        {
+            var saved = Shape3DSuperScaleSettingsStore.LoadOrDefault();
+            try
+            {
+                string path = Shape3DSuperScaleSettingsStore.GetPath();
+                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
+                System.IO.File.WriteAllText(path, "{}");
+
+                Assert.Equal(1.10f, Shape3DSuperScaleSettingsStore.LoadOrDefault().Factor, 2);
+            }
+            finally
+            {
+                Shape3DSuperScaleSettingsStore.Save(saved);
+            }
+        }
     }
 }
