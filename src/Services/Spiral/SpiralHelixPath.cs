@@ -27,7 +27,7 @@ namespace EVNERIA.Services.Spiral
             // n below never hit zero.
             opt.Normalize();
             int n = opt.SegmentCount;
-            float sign = opt.Clockwise ? -1f : 1f;
+            float sign = opt.Clockwise ? 1f : -1f;
             float totalPitch = opt.Turns * opt.PitchPerTurnPt;
 
             // Seeds prev with the t=0 point; it is overwritten at i == 0 and only used from i == 1
@@ -130,8 +130,8 @@ namespace EVNERIA.Services.Spiral
             float sign,
             float totalPitch)
         {
-            // With sign -1 for clockwise, theta runs 0 to -2πN plus the phase; e.g. Turns 2, t 0.5
-            // gives -2π.
+            // With sign -1 for counter-clockwise, theta runs 0 to -2πN plus the phase; e.g. Turns
+            // 2, t 0.5 gives -2π.
             float theta = sign * t * opt.Turns * TwoPi + phaseRad;
             float radius = ResolveHelixRadius(opt, t);
 
