@@ -348,7 +348,7 @@ namespace EVNERIA.Services.PlaneSubdivide
 
             try
             {
-                // Grouping by name is tried first. If that throws, the numeric shape Ids are used
+                // Grouping by name is tried first. If that throws, the shapes' collection positions are used
                 // instead.
                 object[] names = new object[shapes.Count];
                 for (int i = 0; i < shapes.Count; i++)
@@ -370,7 +370,7 @@ namespace EVNERIA.Services.PlaneSubdivide
                     float[] ids = new float[shapes.Count];
                     for (int i = 0; i < shapes.Count; i++)
                     {
-                        ids[i] = shapes[i].Id;
+                        ids[i] = shapes[i].ZOrderPosition;
                     }
 
                     dynamic dynSlide = slide;
