@@ -203,7 +203,7 @@ namespace EVNERIA.Services.SphereArray
             if (shapes.Count == 1)
                 return shapes[0];
 
-            // Grouping by names is tried first. The numeric-id range is the fallback, and each
+            // Grouping by names is tried first. The numeric-position range is the fallback, and each
             // result counts only if it reports the group type.
             Shape namedGroup = TryGroupByNames(slide, shapes);
             if (namedGroup != null)
@@ -216,7 +216,7 @@ namespace EVNERIA.Services.SphereArray
             {
                 float[] ids = new float[shapes.Count];
                 for (int i = 0; i < shapes.Count; i++)
-                    ids[i] = shapes[i].Id;
+                    ids[i] = shapes[i].ZOrderPosition;
 
                 dynamic grpObj = ((dynamic)slide).Shapes.Range(ids).Group();
                 Shape group = (Shape)grpObj;
