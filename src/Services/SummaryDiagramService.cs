@@ -785,10 +785,10 @@ namespace EVNERIA.Services
                 object[] ids = new object[shapes.Count];
                 for (int i = 0; i < shapes.Count; i++)
                 {
-                    ids[i] = shapes[i].Id;
+                    ids[i] = shapes[i].ZOrderPosition;
                 }
 
-                // Grouping by Id is tried first; if the host rejects Id arrays, names are used,
+                // Grouping by position is tried first; if the host rejects position arrays, names are used,
                 // though duplicate names could pick the wrong shapes.
                 grouped = slide.Shapes.Range(ids).Group();
             }
