@@ -47,6 +47,15 @@ namespace EVNERIA.Tests.Builders
             Assert.Equal(throws ? 0 : 1, slide.Shapes.Count);
         }
 
+        /// <summary>A 2×2×2 simple cubic cell gets a rod on each of its 12 edges and none across a face.</summary>
+        [Fact]
+        public void Lattice_SimpleCubicBondsOnlyNeighbours()
+        {
+            var scene = LatticeGeometry.Build(new LatticeOptions { Columns = 2, Rows = 2, Layers = 2, KeepSticks = true });
+
+            Assert.Equal(12, scene.Bonds.Count);
+        }
+
         /// <summary>Plane subdivision job, dialog confirmed: a flat 4×4 grid of straight-edged face triangles, rods and vertex spheres.</summary>
         [Fact]
         public void PlaneSubdivide_DialogConfirmed_BuildsStraightFacesRodsAndSpheres()
