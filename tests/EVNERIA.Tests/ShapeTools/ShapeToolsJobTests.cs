@@ -77,6 +77,21 @@ namespace EVNERIA.Tests.ShapeTools
         }
 
         [Fact]
+        public void HideShow_HideOthersKeepsTheSelectedGroupVisible()
+        {
+            var app = TestSlide.NewApp();
+            var a = Rect(app, 10, 10, 20, 20);
+            var b = Rect(app, 40, 10, 20, 20);
+            var c = Rect(app, 70, 10, 20, 20);
+            var group = TestSlide.Of(app).Shapes.Range(new object[] { a.Name, b.Name }).Group();
+            Select(app, group);
+
+            ShapeVisibilityService.Apply(app, ShapeVisibilityMode.HideOthers);
+
+            Assert.Equal(new[] { MsoTriState.msoTrue, MsoTriState.msoTrue, MsoTriState.msoFalse }, new[] { a.Visible, b.Visible, c.Visible });
+        }
+
+        [Fact]
         public void HideShow_ShowAllHiddenShowsEveryHiddenShape()
         {
             var app = TestSlide.NewApp();
