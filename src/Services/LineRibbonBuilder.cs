@@ -79,17 +79,23 @@ namespace EVNERIA.Services
                 return false;
             }
             List<(float, float)> list2 = new List<(float, float)>(sideA2.Count);
-            float num3 = 0f;
             for (int i = 0; i < sideA2.Count; i++)
             {
                 (float Xp, float Yp) tuple = sideA2[i];
                 (float Xp, float Yp) tuple2 = sideB2[i];
                 list2.Add(((tuple.Xp + tuple2.Xp) * 0.5f, (tuple.Yp + tuple2.Yp) * 0.5f));
-                num3 += FloatDist(tuple, tuple2);
             }
-            // Average of paired side distances, floored at 0.75 pt. Example: paired gaps of 4, 6
-            // and 5 over 3 samples give 5 pt.
-            thicknessPt = Math.Max(0.75f, num3 / (float)sideA2.Count);
+            // The outline's area over the centre path's length, floored at 0.75 pt: the sides are
+            // split at the outermost points, often the ends' corners, so paired side distances also
+            // count the offset along the band. Example: a 6 x 190 pt bar gives 6 pt.
+            float area = 0f;
+            for (int i = 0; i < list.Count; i++)
+            {
+                (float Xp, float Yp) a = list[i];
+                (float Xp, float Yp) b = list[(i + 1) % list.Count];
+                area += a.Xp * b.Yp - b.Xp * a.Yp;
+            }
+            thicknessPt = Math.Max(0.75f, Math.Abs(area) * 0.5f / Math.Max(0.001f, ComputePolylineLength(list2)));
             centerPath = ShapeCurvePathSampler.RefineOpenPathForSmoothRibbon(list2, thicknessPt);
             return centerPath != null && centerPath.Count >= 2;
         }
