@@ -846,6 +846,7 @@ namespace EVNERIA.UI
             var idx = SelectedSpanIndex();
             if (!idx.HasValue)
             {
+                RefreshView();
                 _lblEditStatus.Text = "请先在列表中选中一张跨格单元。";
                 return;
             }
@@ -900,6 +901,7 @@ namespace EVNERIA.UI
             var idx = SelectedSpanIndex();
             if (!idx.HasValue)
             {
+                RefreshView();
                 _lblEditStatus.Text = "请先选中单元。";
                 return;
             }
