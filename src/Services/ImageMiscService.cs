@@ -402,10 +402,10 @@ namespace EVNERIA.Services
 
             object[] names = new object[shapeCount];
             for (int i = 1; i <= shapeCount; i++)
-                names[i - 1] = pptSlide.Shapes[i].Name;
+                names[i - 1] = i;
 
-            // A range needs shape names, and all of them are collected so the whole slide exports
-            // as one image. The group is broken up again in the finally block.
+            // Every shape is taken by index, since pasted shapes may share a name, so the whole
+            // slide exports as one image. The group is broken up again in the finally block.
             var group = pptSlide.Shapes.Range(names).Group();
             try
             {
@@ -585,7 +585,7 @@ namespace EVNERIA.Services
 
             var names = new object[n];
             for (int i = 1; i <= n; i++)
-                names[i - 1] = tempSlide.Shapes[i].Name;
+                names[i - 1] = i;
 
             dynamic dynSlide = tempSlide;
             var group = dynSlide.Shapes.Range(names).Group();
