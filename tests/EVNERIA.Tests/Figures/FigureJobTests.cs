@@ -228,6 +228,31 @@ namespace EVNERIA.Tests.Figures
         }
 
         [Fact]
+        public void InsertTitle_GroupsEachCaptionWithItsOwnPicture_EvenWhenTheyShareAName()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            var copy = FiguresKit.Picture(slide, 100, 300, 200, 100);
+            var a = FiguresKit.Picture(slide, 100, 100, 200, 100);
+            var b = FiguresKit.Picture(slide, 400, 100, 200, 100);
+            FiguresKit.Select(slide, a, b);
+            copy.Name = a.Name;
+
+            ImageTitleService.AddTitles(app, new TitleOptions { FontName = "Arial", FontSizePt = 14, Text = "Fig", GroupWithPicture = true });
+
+            var groups = FiguresKit.Shapes(slide).Where(s => s != copy).ToList();
+            Assert.Equal(2, groups.Count);
+            Assert.Equal(MsoShapeType.msoPicture, copy.Type);
+            foreach (var g in groups)
+            {
+                Assert.Equal(MsoShapeType.msoGroup, g.Type);
+                var items = g.GroupItems.Cast<Shape>().ToList();
+                var pic = Assert.Single(items, s => s.Type == MsoShapeType.msoPicture);
+                Assert.Equal(pic.Left, Assert.Single(items, s => s.Tags["EVNERIA_TITLE"] == "1").Left);
+            }
+        }
+
+        [Fact]
         public void WbDeskew_RotatesATiltedBlotLevelAfterConfirmation()
         {
             var app = TestSlide.NewApp();
@@ -595,6 +620,25 @@ namespace EVNERIA.Tests.Figures
         }
 
         [Fact]
+        public void BreakApartEmf_ManyThinFillStripsComeBackAsOneLiveGroup_BesideAnotherGroup()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            FiguresKit.Picture(slide, 500, 10, 40, 40);
+            FiguresKit.Picture(slide, 500, 60, 40, 40);
+            var other = slide.Shapes.Range(new object[] { 1, 2 }).Group();
+            var strips = Enumerable.Range(0, 12).Select(i => new[] { 43, 20, 20 + 20 * i, 380, 23 + 20 * i }).ToList();   // EMR_RECTANGLE
+            var emf = slide.Shapes.AddPicture(EmfKit.Write(strips), MsoTriState.msoFalse, MsoTriState.msoTrue, 50, 50);
+
+            var parts = EmfBreakApartService.BreakApartToEditableShapes(emf);
+
+            var group = Assert.Single(parts);
+            Assert.Equal(new[] { other, group }, FiguresKit.Shapes(slide));
+            Assert.Equal(12, group.GroupItems.Count);
+            Assert.Equal(2, other.GroupItems.Count);
+        }
+
+        [Fact]
         public void ArrangeRowFit_TallLeftColumnSpansTheRowsBesideIt()
         {
             var app = TestSlide.NewApp();
@@ -660,6 +704,24 @@ namespace EVNERIA.Tests.Figures
 
             Assert.Equal(pics[2].Top, pics[3].Top, 1);
             Assert.Equal(22.68, pics[2].Top - Math.Max(pics[0].Top + pics[0].Height, pics[1].Top + pics[1].Height), 0.1);
+        }
+
+        [Fact]
+        public void ArrangeContentFrame_PicturesSharingANameStillTakeTheirLabelsAlong()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            var pics = new[] { FiguresKit.Picture(slide, 40, 40, 100, 100), FiguresKit.Picture(slide, 300, 41, 110, 100), FiguresKit.Picture(slide, 40, 250, 110, 100), FiguresKit.Picture(slide, 300, 251, 100, 100) };
+            FiguresKit.Select(slide, pics);
+            pics[1].Name = pics[0].Name;
+            var label = slide.Shapes.AddTextbox(MsoTextOrientation.msoTextOrientationHorizontal, 40, 250, 20, 20);
+            label.TextFrame.TextRange.Text = "c";
+            float dx = label.Left - pics[2].Left, dy = label.Top - pics[2].Top;
+
+            ImageArrangeService.Arrange(app, new ArrangeOptions { ArrangeMode = PictureArrangeMode.ContentFrameBorderAlign, ColumnGapCm = 0.5, RowGapCm = 0.8, ImageWidthCm = 30 });
+
+            Assert.Equal(pics[2].Left + dx, label.Left, 1);
+            Assert.Equal(pics[2].Top + dy, label.Top, 1);
         }
 
         /// <summary>Equal height goes through the ribbon in <see cref="FigureRibbonTests"/>; these are the other sizing branches.</summary>

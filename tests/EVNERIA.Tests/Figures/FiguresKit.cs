@@ -129,15 +129,17 @@ namespace EVNERIA.Tests.Figures
     /// <summary>A 400×300 px EMF (96 dpi) of a rectangle frame and a diagonal line.</summary>
     internal static class EmfKit
     {
-        public static string Write()
+        public static string Write() => Write(new List<int[]>
         {
-            var recs = new List<int[]>
-            {
-                new[] { 43, 80, 20, 380, 220 },     // EMR_RECTANGLE
-                new[] { 27, 90, 200 },              // EMR_MOVETOEX
-                new[] { 54, 370, 60 },              // EMR_LINETO
-                new[] { 14, 0, 16, 20 },            // EMR_EOF
-            };
+            new[] { 43, 80, 20, 380, 220 },     // EMR_RECTANGLE
+            new[] { 27, 90, 200 },              // EMR_MOVETOEX
+            new[] { 54, 370, 60 },              // EMR_LINETO
+        });
+
+        /// <summary>An EMF of the given records (type, then parameters), closed by EMR_EOF.</summary>
+        public static string Write(List<int[]> records)
+        {
+            var recs = records.Concat(new[] { new[] { 14, 0, 16, 20 } }).ToList();   // EMR_EOF
             var ms = new MemoryStream();
             var w = new BinaryWriter(ms);
             int total = 88 + recs.Sum(r => (r.Length + 1) * 4);
