@@ -23,7 +23,7 @@ namespace EVNERIA.Services.Ai
             {
                 dynamic s = slide;
                 // Width is 10pt per character plus 8, at least 18pt: "a" gives 18, "ab" gives 28.
-                dynamic tb = (Microsoft.Office.Interop.PowerPoint.Shape)s.Shapes.AddTextbox(1, pic.Left + 4f, pic.Top + 2f, Math.Max(18f, text.Length * 10f + 8f), 16f);
+                dynamic tb = (Microsoft.Office.Interop.PowerPoint.Shape)s.Shapes.AddTextbox(MsoTextOrientationHorizontal, pic.Left + 4f, pic.Top + 2f, Math.Max(18f, text.Length * 10f + 8f), 16f);
                 tb.TextFrame.TextRange.Text = text;
                 tb.TextFrame.TextRange.Font.Size = 11f;
                 // Office interop takes -1 for true and 0 for false here.

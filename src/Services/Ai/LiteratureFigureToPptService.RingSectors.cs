@@ -37,11 +37,10 @@ namespace EVNERIA.Services.Ai
                 try
                 {
                     dynamic shapes = slideDyn.Shapes;
-                    // 1 = msoEditingCorner；AddNodes 的 0 = msoSegmentLine
-                    var psh = shapes.BuildFreeform(1, pts[0].X, pts[0].Y);
+                    var psh = shapes.BuildFreeform(MsoEditingCorner, pts[0].X, pts[0].Y);
                     for (int i = 1; i < pts.Count; i++)
                     {
-                        psh.AddNodes(0, 1, pts[i].X, pts[i].Y);
+                        psh.AddNodes(MsoSegmentLine, MsoEditingCorner, pts[i].X, pts[i].Y);
                     }
                     Microsoft.Office.Interop.PowerPoint.Shape sh;
                     sh = (Microsoft.Office.Interop.PowerPoint.Shape)psh.ConvertToShape();

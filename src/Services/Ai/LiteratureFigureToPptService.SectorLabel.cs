@@ -22,7 +22,7 @@ namespace EVNERIA.Services.Ai
                 // Offsetting by half the box centres the label on the sector's mid-radius point.
                 var left = px - w / 2f;
                 var top = py - h / 2f;
-                dynamic shape = (Shape)slideDyn.Shapes.AddTextbox(1, left, top, w, h);
+                dynamic shape = (Shape)slideDyn.Shapes.AddTextbox(MsoTextOrientationHorizontal, left, top, w, h);
                 shape.TextFrame.WordWrap = -1;
                 shape.TextFrame.TextRange.Text = label;
                 shape.TextFrame.TextRange.Font.Size = Math.Max(7f, Math.Min(18f, fontPt));

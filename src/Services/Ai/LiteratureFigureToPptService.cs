@@ -20,7 +20,7 @@ namespace EVNERIA.Services.Ai
         private const int MsoShapeRectangle = 1;
         private const int MsoShapeRoundedRectangle = 5;
         private const int MsoTextOrientationHorizontal = 1;
-        private const int MsoEditingAuto = 1;
+        private const int MsoEditingCorner = 1;
         private const int MsoSegmentLine = 0;
         /// <summary>
         /// Longest image edge, in pixels, used when preparing the image for the API.

@@ -22,7 +22,7 @@ namespace EVNERIA.Services.Ai
                 float h = fontPt * 1.35f;
                 // AddTextbox takes the top-left corner, so half the size is subtracted to centre
                 // on (cx, cy).
-                dynamic lbl = slideDyn.Shapes.AddTextbox(1, cx - w / 2f, cy - h / 2f, w, h);
+                dynamic lbl = slideDyn.Shapes.AddTextbox(MsoTextOrientationHorizontal, cx - w / 2f, cy - h / 2f, w, h);
                 // No wrapping keeps the label on one line.
                 lbl.TextFrame.WordWrap = 0;
                 lbl.TextFrame.AutoSize = 1;

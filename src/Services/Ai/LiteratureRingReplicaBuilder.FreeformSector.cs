@@ -38,9 +38,9 @@ namespace EVNERIA.Services.Ai
             {
                 // Every point is added as a straight segment from the first one, so the outline is
                 // exactly the returned polygon.
-                dynamic ff = slideDyn.Shapes.BuildFreeform(1, pts[0].Item1, pts[0].Item2);
+                dynamic ff = slideDyn.Shapes.BuildFreeform(MsoEditingCorner, pts[0].Item1, pts[0].Item2);
                 for (int i = 1; i < pts.Count; i++)
-                    ff.AddNodes(0, 1, pts[i].Item1, pts[i].Item2);
+                    ff.AddNodes(MsoSegmentLine, MsoEditingCorner, pts[i].Item1, pts[i].Item2);
                 Microsoft.Office.Interop.PowerPoint.Shape shp = (Microsoft.Office.Interop.PowerPoint.Shape)ff.ConvertToShape();
                 dynamic shpDyn = shp;
 

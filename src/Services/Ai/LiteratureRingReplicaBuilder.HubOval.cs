@@ -16,7 +16,7 @@ namespace EVNERIA.Services.Ai
                 // The circle is centred on (cx, cy); for example r = 40 gives an 80-point box
                 // whose left edge is cx - 40.
                 Shape ovalHub = slideDyn.Shapes.AddShape(
-                    9,
+                    MsoShapeOval,
                     cx - r,
                     cy - r,
                     r * 2f,

@@ -45,7 +45,7 @@ namespace EVNERIA.Services.Ai
                 if (matPath == null) return 0;
 
                 Shape pic = slideDyn.Shapes.AddPicture(
-                    matPath, 0, -1,
+                    matPath, MsoFalse, MsoTrue,
                     x - iconSz * 0.5f, y - iconSz * 0.5f, iconSz, iconSz);
                 // Naming or tagging failures are ignored. The picture stays on the slide and still
                 // counts as placed.
@@ -87,7 +87,7 @@ namespace EVNERIA.Services.Ai
 
                 float pic = maxR * (float)iconRNorm * 2f * 0.92f;
                 Shape pic2 = slideDyn.Shapes.AddPicture(
-                    matPath, 0, -1,
+                    matPath, MsoFalse, MsoTrue,
                     cx - pic * 0.5f, cy - pic * 0.58f, pic, pic);
                 try
                 {

@@ -25,7 +25,7 @@ namespace EVNERIA.Services.Ai
                 float h = Math.Max(16f, fontPt * 1.45f);
                 // The box is centred on the polar point by offsetting half its size; 1 is the
                 // horizontal text orientation value.
-                var tb = (Shape)slideDyn.Shapes.AddTextbox(1, pcx - w / 2f, pcy - h / 2f, w, h);
+                var tb = (Shape)slideDyn.Shapes.AddTextbox(MsoTextOrientationHorizontal, pcx - w / 2f, pcy - h / 2f, w, h);
                 dynamic d = tb;
                 d.TextFrame.WordWrap = -1;
                 d.TextFrame.TextRange.Text = label;

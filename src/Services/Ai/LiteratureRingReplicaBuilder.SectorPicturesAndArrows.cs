@@ -16,7 +16,7 @@ namespace EVNERIA.Services.Ai {
         /// </summary>
         private static int PlaceAlignedPicture(dynamic slideDyn, string pngPath, float left, float top, float w, float h, string label) {
             try {
-                Shape shape = slideDyn.Shapes.AddPicture(pngPath, 0, -1, left, top, w, h);
+                Shape shape = slideDyn.Shapes.AddPicture(pngPath, MsoFalse, MsoTrue, left, top, w, h);
                 try {
                     dynamic pic = shape;
                     // Aspect lock is turned off so the size can be reset to exactly w by h,

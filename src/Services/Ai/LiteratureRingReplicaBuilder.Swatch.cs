@@ -27,7 +27,7 @@ namespace EVNERIA.Services.Ai
                 float cy = top + (float)(sw.Y * h);
                 // Circle is positioned by its bounding box, so offset by r to centre it on (cx,
                 // cy).
-                Shape o = slideDyn.Shapes.AddShape(9, cx - r, cy - r, r * 2f, r * 2f);
+                Shape o = slideDyn.Shapes.AddShape(MsoShapeOval, cx - r, cy - r, r * 2f, r * 2f);
                 dynamic osh = o;
                 // An unparseable hex leaves the default fill but still draws the outline and
                 // label.
@@ -49,7 +49,7 @@ namespace EVNERIA.Services.Ai
                 }
 
                 // Label is 60 points wide, centred on cx, starting 2 points below the circle.
-                dynamic lbl = (Shape)slideDyn.Shapes.AddTextbox(1,
+                dynamic lbl = (Shape)slideDyn.Shapes.AddTextbox(MsoTextOrientationHorizontal,
                     cx - 30f, cy + r + 2f, 60f, 14f);
                 lbl.TextFrame.TextRange.Text = sw.Hex.Trim().TrimStart('#');
                 lbl.TextFrame.TextRange.Font.Size = 8f;

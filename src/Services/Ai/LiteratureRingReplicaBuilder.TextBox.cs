@@ -23,7 +23,7 @@ namespace EVNERIA.Services.Ai
                 // stay usable.
                 float fw = (float) Math.Max(24.0, t.W * w);
                 float fh = (float) Math.Max(12.0, t.H * h);
-                dynamic sh = (OfficeInterop.Shape) slideDyn.Shapes.AddTextbox(1, left + (float) (t.X * w), top + (float) (t.Y * h), fw, fh);
+                dynamic sh = (OfficeInterop.Shape) slideDyn.Shapes.AddTextbox(MsoTextOrientationHorizontal, left + (float) (t.X * w), top + (float) (t.Y * h), fw, fh);
                 // Office booleans are tristate, where -1 is true.
                 sh.TextFrame.WordWrap = -1;
                 sh.TextFrame.TextRange.Text = t.Text;

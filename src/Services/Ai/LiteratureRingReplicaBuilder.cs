@@ -9,7 +9,7 @@ namespace EVNERIA.Services.Ai
         private const int MsoTrue = -1;
         private const int MsoShapeOval = 9;
         private const int MsoTextOrientationHorizontal = 1;
-        private const int MsoEditingAuto = 1;
+        private const int MsoEditingCorner = 1;
         private const int MsoSegmentLine = 0;
     }
 }
