@@ -487,11 +487,10 @@ namespace EVNERIA.Services {
                 var height = Convert.ToDouble(aw.Height);
 
                 /* Late-bound calls to the point-to-pixel conversion methods. */
-                object lateApp = aw;
-                var p1 = (int)((dynamic)lateApp).PointsToScreenPixelsX(left);
-                var p2 = (int)((dynamic)lateApp).PointsToScreenPixelsY(top);
-                var p3 = (int)((dynamic)lateApp).PointsToScreenPixelsX(left + width);
-                var p4 = (int)((dynamic)lateApp).PointsToScreenPixelsY(top + height);
+                var p1 = (int)((dynamic)aw).PointsToScreenPixelsX(left);
+                var p2 = (int)((dynamic)aw).PointsToScreenPixelsY(top);
+                var p3 = (int)((dynamic)aw).PointsToScreenPixelsX(left + width);
+                var p4 = (int)((dynamic)aw).PointsToScreenPixelsY(top + height);
 
                 bounds = Rectangle.FromLTRB(Math.Min(p1, p3), Math.Min(p2, p4), Math.Max(p1, p3), Math.Max(p2, p4));
                 return bounds.Width >= 80 && bounds.Height >= 80;
