@@ -200,7 +200,7 @@ namespace EVNERIA.Services.Cif {
                 idx++;
                 coordMode = lines[idx].Trim();
             }
-            bool cartesian = coordMode.StartsWith("D", StringComparison.OrdinalIgnoreCase) ||
+            bool direct = coordMode.StartsWith("D", StringComparison.OrdinalIgnoreCase) ||
                              coordMode.StartsWith("F", StringComparison.OrdinalIgnoreCase);
             idx++;
 
@@ -218,7 +218,7 @@ namespace EVNERIA.Services.Cif {
                     // slots.
                     if (tok.Count < 3) { continue; }
                     double x = ParseDouble(tok[0], 0), y = ParseDouble(tok[1], 0), z = ParseDouble(tok[2], 0);
-                    if (!cartesian) {
+                    if (!direct) {
                         Point3D f = CartesianToFractional(new Point3D(x * scale, y * scale, z * scale), a, b, c);
                         x = f.X;
                         y = f.Y;
