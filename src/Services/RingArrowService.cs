@@ -172,10 +172,10 @@ namespace EVNERIA.Services
             {
                 try
                 {
-                    var names = new object[created.Count];
+                    var positions = new object[created.Count];
                     for (int i = 0; i < created.Count; i++)
-                        names[i] = created[i].ZOrderPosition;
-                    var range = slide.Shapes.Range(names);
+                        positions[i] = created[i].ZOrderPosition;
+                    var range = slide.Shapes.Range(positions);
                     var grp = range.Group();
                     // Tagging the group is best effort. A failure there must not undo a grouping
                     // that succeeded.

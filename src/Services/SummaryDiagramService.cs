@@ -782,15 +782,15 @@ namespace EVNERIA.Services
             MsPowerPoint.Shape grouped = null;
             try
             {
-                object[] ids = new object[shapes.Count];
+                object[] positions = new object[shapes.Count];
                 for (int i = 0; i < shapes.Count; i++)
                 {
-                    ids[i] = shapes[i].ZOrderPosition;
+                    positions[i] = shapes[i].ZOrderPosition;
                 }
 
                 // Grouping by position is tried first; if the host rejects position arrays, names are used,
                 // though duplicate names could pick the wrong shapes.
-                grouped = slide.Shapes.Range(ids).Group();
+                grouped = slide.Shapes.Range(positions).Group();
             }
             catch
             {

@@ -306,7 +306,7 @@ namespace EVNERIA.Services.Graphene
                 return grouped;
             }
 
-            grouped = TryGroupByIds(slide, shapes);
+            grouped = TryGroupByPositions(slide, shapes);
             if (grouped != null)
             {
                 return grouped;
@@ -338,21 +338,21 @@ namespace EVNERIA.Services.Graphene
             }
         }
 
-        private static PPShape TryGroupByIds(Slide slide, IList<PPShape> shapes)
+        private static PPShape TryGroupByPositions(Slide slide, IList<PPShape> shapes)
         {
             try
             {
                 // The collection positions (z-order positions of top-level shapes) are passed as a
                 // float array so the late-bound Range call takes them as a numeric index array
                 // rather than as names.
-                var ids = new float[shapes.Count];
+                var positions = new float[shapes.Count];
                 for (var i = 0; i < shapes.Count; i++)
                 {
-                    ids[i] = shapes[i].ZOrderPosition;
+                    positions[i] = shapes[i].ZOrderPosition;
                 }
 
                 dynamic ppSlide = slide;
-                PPShape group = ppSlide.Shapes.Range(ids).Group();
+                PPShape group = ppSlide.Shapes.Range(positions).Group();
                 return IsGroupShape(group) ? group : null;
             }
             catch

@@ -367,14 +367,14 @@ namespace EVNERIA.Services.PlaneSubdivide
             {
                 try
                 {
-                    float[] ids = new float[shapes.Count];
+                    float[] positions = new float[shapes.Count];
                     for (int i = 0; i < shapes.Count; i++)
                     {
-                        ids[i] = shapes[i].ZOrderPosition;
+                        positions[i] = shapes[i].ZOrderPosition;
                     }
 
                     dynamic dynSlide = slide;
-                    Microsoft.Office.Interop.PowerPoint.Shape grp = (Microsoft.Office.Interop.PowerPoint.Shape)dynSlide.Shapes.Range(ids).Group();
+                    Microsoft.Office.Interop.PowerPoint.Shape grp = (Microsoft.Office.Interop.PowerPoint.Shape)dynSlide.Shapes.Range(positions).Group();
                     return IsGroupShape(grp) ? grp : null;
                 }
                 catch

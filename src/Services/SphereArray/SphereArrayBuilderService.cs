@@ -214,11 +214,11 @@ namespace EVNERIA.Services.SphereArray
 
             try
             {
-                float[] ids = new float[shapes.Count];
+                float[] positions = new float[shapes.Count];
                 for (int i = 0; i < shapes.Count; i++)
-                    ids[i] = shapes[i].ZOrderPosition;
+                    positions[i] = shapes[i].ZOrderPosition;
 
-                dynamic grpObj = ((dynamic)slide).Shapes.Range(ids).Group();
+                dynamic grpObj = ((dynamic)slide).Shapes.Range(positions).Group();
                 Shape group = (Shape)grpObj;
                 if ((int)((dynamic)group).Type == MsoShapeGroup)
                 {
