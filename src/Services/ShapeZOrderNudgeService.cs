@@ -8,9 +8,9 @@ namespace EVNERIA.Services
     private const int ZOrderBringForward = 2;
     private const int ZOrderSendBackward = 3;
 
-    public static void BringForwardSelection(PowerPoint.Application app) => ShapeZOrderNudgeService.ApplyZOrderToEach(app, 2, "前移一层");
+    public static void BringForwardSelection(PowerPoint.Application app) => ShapeZOrderNudgeService.ApplyZOrderToEach(app, ShapeZOrderNudgeService.ZOrderBringForward, "前移一层");
 
-    public static void SendBackwardSelection(PowerPoint.Application app) => ShapeZOrderNudgeService.ApplyZOrderToEach(app, 3, "后移一层");
+    public static void SendBackwardSelection(PowerPoint.Application app) => ShapeZOrderNudgeService.ApplyZOrderToEach(app, ShapeZOrderNudgeService.ZOrderSendBackward, "后移一层");
 
     /// <summary>
     /// Each shape in the selection moves one layer in turn, starting from the shape nearest the
@@ -27,16 +27,16 @@ namespace EVNERIA.Services
       int count = selection.ShapeRange.Count;
       PowerPoint.Shape[] shapes = new PowerPoint.Shape[count];
       for (int i = 0; i < count; ++i)
-        shapes[i] = (PowerPoint.Shape) selection.ShapeRange[(object) (i + 1)];
+        shapes[i] = selection.ShapeRange[i + 1];
       Array.Sort(shapes, (a, b) => zCmd == ZOrderBringForward
         ? b.ZOrderPosition.CompareTo(a.ZOrderPosition)
         : a.ZOrderPosition.CompareTo(b.ZOrderPosition));
       for (int index = 1; index <= count; ++index)
       {
-        PowerPoint.Shape shapeRange = shapes[index - 1];
+        PowerPoint.Shape shape = shapes[index - 1];
         try
         {
-          ((dynamic) shapeRange).ZOrder(zCmd);
+          ((dynamic) shape).ZOrder(zCmd);
         }
         catch (Exception ex)
         {
