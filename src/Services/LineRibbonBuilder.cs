@@ -7,9 +7,9 @@ namespace EVNERIA.Services
 {
     internal static class LineRibbonBuilder
     {
-        private const int MsoEditingAuto = 1;
+        private const int MsoEditingCorner = 1;
 
-        private const int MsoEditingSmooth = 3;
+        private const int MsoEditingSymmetric = 3;
 
         private const int MsoSegmentLine = 0;
 
@@ -47,23 +47,23 @@ namespace EVNERIA.Services
             }
             // The shorter bound side, at least 4 pt, sets the sampling tolerance at 22% of it,
             // kept within 0.35..1.2 pt. Example: a 3 pt side uses 4 * 0.22 = 0.88.
-            float num = Math.Max(4f, Math.Min(shape.Width, shape.Height));
-            float flatnessPt = Math.Max(0.35f, Math.Min(1.2f, num * 0.22f));
+            float minSide = Math.Max(4f, Math.Min(shape.Width, shape.Height));
+            float flatnessPt = Math.Max(0.35f, Math.Min(1.2f, minSide * 0.22f));
             List<(float, float)> flattened;
             if (!ShapeCurvePathSampler.TrySampleFilledShapeOutline(shape, flatnessPt, out flattened) || flattened == null || flattened.Count < 8)
             {
                 return false;
             }
-            List<(float, float)> list = new List<(float, float)>(flattened);
+            List<(float, float)> ring = new List<(float, float)>(flattened);
             // Drops a duplicated closing point so the outline is a ring with no repeated vertex
             // before it is split.
-            if (FloatDist(list[0], list[list.Count - 1]) < 0.05f)
+            if (FloatDist(ring[0], ring[ring.Count - 1]) < 0.05f)
             {
-                list.RemoveAt(list.Count - 1);
+                ring.RemoveAt(ring.Count - 1);
             }
             List<(float, float)> sideA;
             List<(float, float)> sideB;
-            if (!TrySplitRibbonOutline(list, shape, out sideA, out sideB))
+            if (!TrySplitRibbonOutline(ring, shape, out sideA, out sideB))
             {
                 return false;
             }
@@ -71,9 +71,9 @@ namespace EVNERIA.Services
             sideB.Reverse();
             // Both sides are resampled to the same count so index i on one side pairs with index i
             // on the other. The count is clamped to 16..240 from their average length in points.
-            int num2 = Math.Max(16, Math.Min(240, (sideA.Count + sideB.Count) / 2));
-            List<(float, float)> sideA2 = ResamplePolylineToCount(sideA, num2);
-            List<(float, float)> sideB2 = ResamplePolylineToCount(sideB, num2);
+            int sampleCount = Math.Max(16, Math.Min(240, (sideA.Count + sideB.Count) / 2));
+            List<(float, float)> sideA2 = ResamplePolylineToCount(sideA, sampleCount);
+            List<(float, float)> sideB2 = ResamplePolylineToCount(sideB, sampleCount);
             if (sideA2 == null || sideB2 == null || sideA2.Count < 2)
             {
                 return false;
@@ -89,10 +89,10 @@ namespace EVNERIA.Services
             // split at the outermost points, often the ends' corners, so paired side distances also
             // count the offset along the band. Example: a 6 x 190 pt bar gives 6 pt.
             float area = 0f;
-            for (int i = 0; i < list.Count; i++)
+            for (int i = 0; i < ring.Count; i++)
             {
-                (float Xp, float Yp) a = list[i];
-                (float Xp, float Yp) b = list[(i + 1) % list.Count];
+                (float Xp, float Yp) a = ring[i];
+                (float Xp, float Yp) b = ring[(i + 1) % ring.Count];
                 area += a.Xp * b.Yp - b.Xp * a.Yp;
             }
             thicknessPt = Math.Max(0.75f, Math.Abs(area) * 0.5f / Math.Max(0.001f, ComputePolylineLength(list2)));
@@ -108,8 +108,8 @@ namespace EVNERIA.Services
             }
             try
             {
-                // -1 is the true value of the Office tri-state. Only visible fills qualify.
-                if ((int)shape.Fill.Visible != -1)
+                // Only visible fills qualify.
+                if ((int)shape.Fill.Visible != MsoTriStateTrue)
                 {
                     return false;
                 }
@@ -124,17 +124,17 @@ namespace EVNERIA.Services
                 // Any COM failure while reading the fill means the shape is not treated as a band.
                 return false;
             }
-            float val = Math.Max(0.5f, shape.Width);
-            float val2 = Math.Max(0.5f, shape.Height);
-            float num = Math.Min(val, val2);
-            float p = Math.Max(val, val2);
-            if (p < 4f)
+            float width = Math.Max(0.5f, shape.Width);
+            float height = Math.Max(0.5f, shape.Height);
+            float shortSide = Math.Min(width, height);
+            float longSide = Math.Max(width, height);
+            if (longSide < 4f)
             {
                 return false;
             }
             // Near-square bounds (short/long above 0.78) are only accepted with at least 12 nodes,
             // so plain rectangles and ellipses are rejected while curled bands still pass.
-            if (num / p > 0.78f)
+            if (shortSide / longSide > 0.78f)
             {
                 try
                 {
@@ -180,32 +180,32 @@ namespace EVNERIA.Services
             sideB = null;
             // The long axis of the bounds is taken as the band's running direction, so its minimum
             // and maximum mark the two ends.
-            bool flag = shape.Width >= shape.Height;
-            int num = 0;
-            int num2 = 0;
-            float num3 = float.MaxValue;
-            float num4 = float.MinValue;
+            bool alongX = shape.Width >= shape.Height;
+            int minIndex = 0;
+            int maxIndex = 0;
+            float minValue = float.MaxValue;
+            float maxValue = float.MinValue;
             for (int i = 0; i < outline.Count; i++)
             {
-                float num5 = (flag ? outline[i].Xp : outline[i].Yp);
-                if (num5 < num3)
+                float value = (alongX ? outline[i].Xp : outline[i].Yp);
+                if (value < minValue)
                 {
-                    num3 = num5;
-                    num = i;
+                    minValue = value;
+                    minIndex = i;
                 }
-                if (num5 > num4)
+                if (value > maxValue)
                 {
-                    num4 = num5;
-                    num2 = i;
+                    maxValue = value;
+                    maxIndex = i;
                 }
             }
             // A spread under 2 pt along the long axis gives no usable ends.
-            if (Math.Abs(num4 - num3) < 2f)
+            if (Math.Abs(maxValue - minValue) < 2f)
             {
                 return false;
             }
-            sideA = WalkOutline(outline, num, num2);
-            sideB = WalkOutline(outline, num2, num);
+            sideA = WalkOutline(outline, minIndex, maxIndex);
+            sideB = WalkOutline(outline, maxIndex, minIndex);
             return sideA != null && sideB != null;
         }
 
@@ -213,28 +213,28 @@ namespace EVNERIA.Services
         {
             sideA = null;
             sideB = null;
-            int num = 0;
-            int num2 = 0;
-            float num3 = 0f;
+            int firstIndex = 0;
+            int secondIndex = 0;
+            float maxDist = 0f;
             for (int i = 0; i < outline.Count; i++)
             {
                 for (int j = i + 1; j < outline.Count; j++)
                 {
-                    float num4 = FloatDist(outline[i], outline[j]);
-                    if (num4 > num3)
+                    float dist = FloatDist(outline[i], outline[j]);
+                    if (dist > maxDist)
                     {
-                        num3 = num4;
-                        num = i;
-                        num2 = j;
+                        maxDist = dist;
+                        firstIndex = i;
+                        secondIndex = j;
                     }
                 }
             }
-            if (num3 < 3f)
+            if (maxDist < 3f)
             {
                 return false;
             }
-            sideA = WalkOutline(outline, num, num2);
-            sideB = WalkOutline(outline, num2, num);
+            sideA = WalkOutline(outline, firstIndex, secondIndex);
+            sideB = WalkOutline(outline, secondIndex, firstIndex);
             return sideA != null && sideB != null;
         }
 
@@ -244,16 +244,16 @@ namespace EVNERIA.Services
             {
                 return false;
             }
-            float num = ComputePolylineLength(sideA);
-            float num2 = ComputePolylineLength(sideB);
-            float num3 = num + num2;
-            if (num3 < 4f)
+            float lengthA = ComputePolylineLength(sideA);
+            float lengthB = ComputePolylineLength(sideB);
+            float total = lengthA + lengthB;
+            if (total < 4f)
             {
                 return false;
             }
             // Sides whose lengths differ by more than 38% of their sum are taken as a bad split.
             // Example: 100 and 50 give 50/150 = 0.33, which is accepted.
-            return Math.Abs(num - num2) / num3 <= 0.38f;
+            return Math.Abs(lengthA - lengthB) / total <= 0.38f;
         }
 
         private static List<(float Xp, float Yp)> WalkOutline(IReadOnlyList<(float Xp, float Yp)> outline, int fromIndex, int toIndex)
@@ -266,24 +266,24 @@ namespace EVNERIA.Services
             // Indices are normalized into 0..count-1, which also handles negatives.
             fromIndex = ((fromIndex % count) + count) % count;
             toIndex = ((toIndex % count) + count) % count;
-            List<(float, float)> list = new List<(float, float)>();
-            int num = fromIndex;
+            List<(float, float)> side = new List<(float, float)>();
+            int index = fromIndex;
             // At most count + 1 steps, so a walk from an index to itself wraps once and covers the
             // whole ring. Both returned sides include the split points at each end.
             for (int i = 0; i <= count; i++)
             {
-                list.Add(outline[num]);
-                if (num == toIndex)
+                side.Add(outline[index]);
+                if (index == toIndex)
                 {
                     break;
                 }
-                num = (num + 1) % count;
+                index = (index + 1) % count;
             }
-            if (list.Count < 2)
+            if (side.Count < 2)
             {
                 return null;
             }
-            return list;
+            return side;
         }
 
         private static List<(float Xp, float Yp)> ResamplePolylineToCount(IReadOnlyList<(float Xp, float Yp)> polyline, int targetCount)
@@ -292,43 +292,43 @@ namespace EVNERIA.Services
             {
                 return null;
             }
-            float[] array = new float[polyline.Count];
-            array[0] = 0f;
+            float[] cumulative = new float[polyline.Count];
+            cumulative[0] = 0f;
             for (int i = 1; i < polyline.Count; i++)
             {
-                array[i] = array[i - 1] + FloatDist(polyline[i - 1], polyline[i]);
+                cumulative[i] = cumulative[i - 1] + FloatDist(polyline[i - 1], polyline[i]);
             }
-            float num = array[polyline.Count - 1];
-            if (num < 0.01f)
+            float totalLength = cumulative[polyline.Count - 1];
+            if (totalLength < 0.01f)
             {
                 return null;
             }
-            List<(float, float)> list = new List<(float, float)>(targetCount)
+            List<(float, float)> result = new List<(float, float)>(targetCount)
             {
                 polyline[0]
             };
-            int num2 = 0;
+            int segment = 0;
             // The first and last points are copied exactly, so the resampled path keeps the
             // original endpoints.
             for (int j = 1; j < targetCount - 1; j++)
             {
-                float num3 = num * (float)j / (float)(targetCount - 1);
-                // num2 only moves forward because the targets increase, so the whole resample is a
+                float target = totalLength * (float)j / (float)(targetCount - 1);
+                // segment only moves forward because the targets increase, so the whole resample is a
                 // single pass over the segments.
-                while (num2 + 1 < array.Length && array[num2 + 1] < num3)
+                while (segment + 1 < cumulative.Length && cumulative[segment + 1] < target)
                 {
-                    num2++;
+                    segment++;
                 }
-                float num4 = array[num2];
-                float num5 = array[Math.Min(num2 + 1, array.Length - 1)];
+                float segStart = cumulative[segment];
+                float segEnd = cumulative[Math.Min(segment + 1, cumulative.Length - 1)];
                 // A zero-length segment gives t = 0 rather than dividing by zero.
-                float num6 = ((num5 > num4) ? ((num3 - num4) / (num5 - num4)) : 0f);
-                (float Xp, float Yp) tuple = polyline[num2];
-                (float Xp, float Yp) tuple2 = polyline[Math.Min(num2 + 1, polyline.Count - 1)];
-                list.Add((tuple.Xp + (tuple2.Xp - tuple.Xp) * num6, tuple.Yp + (tuple2.Yp - tuple.Yp) * num6));
+                float t = ((segEnd > segStart) ? ((target - segStart) / (segEnd - segStart)) : 0f);
+                (float Xp, float Yp) p0 = polyline[segment];
+                (float Xp, float Yp) p1 = polyline[Math.Min(segment + 1, polyline.Count - 1)];
+                result.Add((p0.Xp + (p1.Xp - p0.Xp) * t, p0.Yp + (p1.Yp - p0.Yp) * t));
             }
-            list.Add(polyline[polyline.Count - 1]);
-            return list;
+            result.Add(polyline[polyline.Count - 1]);
+            return result;
         }
 
         private static float ComputePolylineLength(IReadOnlyList<(float Xp, float Yp)> path)
@@ -337,12 +337,12 @@ namespace EVNERIA.Services
             {
                 return 0f;
             }
-            float num = 0f;
+            float length = 0f;
             for (int i = 1; i < path.Count; i++)
             {
-                num += FloatDist(path[i - 1], path[i]);
+                length += FloatDist(path[i - 1], path[i]);
             }
-            return num;
+            return length;
         }
 
         internal static List<(float Xp, float Yp)> BuildClosedRibbonOutline(IReadOnlyList<(float Xp, float Yp)> centerPath, float widthStartPt, float widthEndPt)
@@ -355,62 +355,62 @@ namespace EVNERIA.Services
             widthStartPt = Math.Max(0.5f, widthStartPt);
             widthEndPt = Math.Max(0.5f, widthEndPt);
             int count = centerPath.Count;
-            float[] array = new float[count];
-            array[0] = 0f;
+            float[] cumulative = new float[count];
+            cumulative[0] = 0f;
             for (int i = 1; i < count; i++)
             {
-                array[i] = array[i - 1] + FloatDist(centerPath[i - 1], centerPath[i]);
+                cumulative[i] = cumulative[i - 1] + FloatDist(centerPath[i - 1], centerPath[i]);
             }
-            float num = array[count - 1];
+            float totalLength = cumulative[count - 1];
             // A path with under 0.01 pt of total length would divide by zero in the width
             // fraction.
-            if (num < 0.01f)
+            if (totalLength < 0.01f)
             {
                 return null;
             }
-            List<(float, float)> list = new List<(float, float)>(count);
-            List<(float, float)> list2 = new List<(float, float)>(count);
+            List<(float, float)> left = new List<(float, float)>(count);
+            List<(float, float)> right = new List<(float, float)>(count);
             for (int j = 0; j < count; j++)
             {
-                (float tx, float ty) tuple = ComputeSmoothedTangent(centerPath, j);
-                float num2 = (float)Math.Sqrt(tuple.tx * tuple.tx + tuple.ty * tuple.ty);
+                (float tx, float ty) tangent = ComputeSmoothedTangent(centerPath, j);
+                float tangentLength = (float)Math.Sqrt(tangent.tx * tangent.tx + tangent.ty * tangent.ty);
                 // For a zero-length tangent, a horizontal direction is used in its place so the
                 // normal stays defined.
-                if (num2 < 1E-05f)
+                if (tangentLength < 1E-05f)
                 {
-                    tuple = (tx: 1f, ty: 0f);
-                    num2 = 1f;
+                    tangent = (tx: 1f, ty: 0f);
+                    tangentLength = 1f;
                 }
-                float num3 = tuple.tx / num2;
+                float unitX = tangent.tx / tangentLength;
                 // Normal is the tangent rotated a quarter turn: (-ty, tx) after normalizing.
                 // Adding it offsets one side, subtracting offsets the other.
-                float num4 = -(tuple.ty / num2);
-                float num5 = num3;
-                float num6 = array[j] / num;
+                float normalX = -(tangent.ty / tangentLength);
+                float normalY = unitX;
+                float fraction = cumulative[j] / totalLength;
                 // Half-width is linearly interpolated by arc-length fraction. Example: start 4,
                 // end 2, halfway along gives (4 + (2 - 4) * 0.5) * 0.5 = 1.5 pt either side of the
                 // center.
-                float num7 = (widthStartPt + (widthEndPt - widthStartPt) * num6) * 0.5f;
-                (float Xp, float Yp) tuple2 = centerPath[j];
-                list.Add((tuple2.Xp + num4 * num7, tuple2.Yp + num5 * num7));
-                list2.Add((tuple2.Xp - num4 * num7, tuple2.Yp - num5 * num7));
+                float halfWidth = (widthStartPt + (widthEndPt - widthStartPt) * fraction) * 0.5f;
+                (float Xp, float Yp) c = centerPath[j];
+                left.Add((c.Xp + normalX * halfWidth, c.Yp + normalY * halfWidth));
+                right.Add((c.Xp - normalX * halfWidth, c.Yp - normalY * halfWidth));
             }
             // Each side is refined separately. When refining returns null, the raw offsets are
             // kept.
-            list = ShapeCurvePathSampler.RefineOpenPathForSmoothRibbon(list, widthStartPt) ?? list;
-            list2 = ShapeCurvePathSampler.RefineOpenPathForSmoothRibbon(list2, widthStartPt) ?? list2;
-            List<(float, float)> list3 = new List<(float, float)>(list.Count + list2.Count + 1);
-            list3.AddRange(list);
+            left = ShapeCurvePathSampler.RefineOpenPathForSmoothRibbon(left, widthStartPt) ?? left;
+            right = ShapeCurvePathSampler.RefineOpenPathForSmoothRibbon(right, widthStartPt) ?? right;
+            List<(float, float)> outline = new List<(float, float)>(left.Count + right.Count + 1);
+            outline.AddRange(left);
             // The second side is appended in reverse so the outline runs out along one edge and
             // back along the other without crossing itself.
-            for (int num8 = list2.Count - 1; num8 >= 0; num8--)
+            for (int k = right.Count - 1; k >= 0; k--)
             {
-                list3.Add(list2[num8]);
+                outline.Add(right[k]);
             }
             // Repeats the first point so the outline is explicitly closed.
             // SmoothClosedRibbonOutline strips this again before smoothing.
-            list3.Add(list3[0]);
-            return list3;
+            outline.Add(outline[0]);
+            return outline;
         }
 
         private static List<(float Xp, float Yp)> SmoothClosedRibbonOutline(IReadOnlyList<(float Xp, float Yp)> outline, float ribbonWidthPt)
@@ -421,22 +421,22 @@ namespace EVNERIA.Services
                 // one.
                 return (outline as List<(float, float)>) ?? new List<(float, float)>(outline);
             }
-            List<(float, float)> list = new List<(float, float)>(outline);
-            if (FloatDist(list[0], list[list.Count - 1]) < 0.05f)
+            List<(float, float)> ring = new List<(float, float)>(outline);
+            if (FloatDist(ring[0], ring[ring.Count - 1]) < 0.05f)
             {
-                list.RemoveAt(list.Count - 1);
+                ring.RemoveAt(ring.Count - 1);
             }
             // Tolerance is 14% of the band width, kept within 0.1..0.24 pt. Example: a 1 pt band
             // uses 0.14 pt.
             float flatnessPt = Math.Max(0.1f, Math.Min(0.24f, ribbonWidthPt * 0.14f));
-            List<(float, float)> list2 = ShapeCurvePathSampler.SampleCatmullInkPath(list, flatnessPt);
-            if (list2 == null || list2.Count < 4)
+            List<(float, float)> smoothed = ShapeCurvePathSampler.SampleCatmullInkPath(ring, flatnessPt);
+            if (smoothed == null || smoothed.Count < 4)
             {
-                return list;
+                return ring;
             }
             // Closes the smoothed ring again for the freeform.
-            list2.Add(list2[0]);
-            return list2;
+            smoothed.Add(smoothed[0]);
+            return smoothed;
         }
 
         private static (float tx, float ty) ComputeSmoothedTangent(IReadOnlyList<(float Xp, float Yp)> points, int index)
@@ -453,40 +453,40 @@ namespace EVNERIA.Services
             }
             if (index >= points.Count - 1)
             {
-                int index2 = points.Count - 1;
-                return (tx: points[index2].Xp - points[index2 - 1].Xp + (points[index2 - 1].Xp - points[index2 - 2].Xp) * 0.35f, ty: points[index2].Yp - points[index2 - 1].Yp + (points[index2 - 1].Yp - points[index2 - 2].Yp) * 0.35f);
+                int last = points.Count - 1;
+                return (tx: points[last].Xp - points[last - 1].Xp + (points[last - 1].Xp - points[last - 2].Xp) * 0.35f, ty: points[last].Yp - points[last - 1].Yp + (points[last - 1].Yp - points[last - 2].Yp) * 0.35f);
             }
-            (float Xp, float Yp) tuple = points[index - 1];
-            (float Xp, float Yp) tuple2 = points[index + 1];
+            (float Xp, float Yp) prev = points[index - 1];
+            (float Xp, float Yp) next = points[index + 1];
             // A central difference across both neighbors, not normalized. The caller divides by
             // its length.
-            return (tx: tuple2.Xp - tuple.Xp, ty: tuple2.Yp - tuple.Yp);
+            return (tx: next.Xp - prev.Xp, ty: next.Yp - prev.Yp);
         }
 
         private static (float tx, float ty) ComputeTangent(IReadOnlyList<(float Xp, float Yp)> points, int index)
         {
             if (index <= 0)
             {
-                (float Xp, float Yp) tuple = points[0];
-                (float Xp, float Yp) tuple2 = points[1];
-                return (tx: tuple2.Xp - tuple.Xp, ty: tuple2.Yp - tuple.Yp);
+                (float Xp, float Yp) first = points[0];
+                (float Xp, float Yp) second = points[1];
+                return (tx: second.Xp - first.Xp, ty: second.Yp - first.Yp);
             }
             if (index >= points.Count - 1)
             {
-                (float Xp, float Yp) tuple3 = points[points.Count - 2];
-                (float Xp, float Yp) tuple4 = points[points.Count - 1];
-                return (tx: tuple4.Xp - tuple3.Xp, ty: tuple4.Yp - tuple3.Yp);
+                (float Xp, float Yp) beforeLast = points[points.Count - 2];
+                (float Xp, float Yp) last = points[points.Count - 1];
+                return (tx: last.Xp - beforeLast.Xp, ty: last.Yp - beforeLast.Yp);
             }
-            (float Xp, float Yp) tuple5 = points[index - 1];
-            (float Xp, float Yp) tuple6 = points[index + 1];
-            return (tx: tuple6.Xp - tuple5.Xp, ty: tuple6.Yp - tuple5.Yp);
+            (float Xp, float Yp) prev = points[index - 1];
+            (float Xp, float Yp) next = points[index + 1];
+            return (tx: next.Xp - prev.Xp, ty: next.Yp - prev.Yp);
         }
 
         private static float FloatDist((float, float) a, (float, float) b)
         {
-            float num = b.Item1 - a.Item1;
-            float num2 = b.Item2 - a.Item2;
-            return (float)Math.Sqrt(num * num + num2 * num2);
+            float dx = b.Item1 - a.Item1;
+            float dy = b.Item2 - a.Item2;
+            return (float)Math.Sqrt(dx * dx + dy * dy);
         }
 
         private static global::Microsoft.Office.Interop.PowerPoint.Shape TryCreateSmoothClosedFreeform(global::Microsoft.Office.Interop.PowerPoint.Slide slide, IReadOnlyList<(float Xp, float Yp)> vertices, int fillRgb)
@@ -497,26 +497,26 @@ namespace EVNERIA.Services
             }
             try
             {
-                // Editing type 1 = MsoEditingAuto. Nodes are then added as line segments (0) with
-                // smooth editing (3), matching the Mso constants above.
-                dynamic val = ((dynamic)slide).Shapes.BuildFreeform(1, vertices[0].Xp, vertices[0].Yp);
+                // The first node is a corner node. The others are added as line segments with
+                // symmetric editing.
+                dynamic builder = ((dynamic)slide).Shapes.BuildFreeform(MsoEditingCorner, vertices[0].Xp, vertices[0].Yp);
                 for (int i = 1; i < vertices.Count; i++)
                 {
-                    val.AddNodes(0, 3, vertices[i].Xp, vertices[i].Yp);
+                    builder.AddNodes(MsoSegmentLine, MsoEditingSymmetric, vertices[i].Xp, vertices[i].Yp);
                 }
-                global::Microsoft.Office.Interop.PowerPoint.Shape shape = (global::Microsoft.Office.Interop.PowerPoint.Shape)val.ConvertToShape();
-                dynamic val2 = shape;
+                global::Microsoft.Office.Interop.PowerPoint.Shape shape = (global::Microsoft.Office.Interop.PowerPoint.Shape)builder.ConvertToShape();
+                dynamic filled = shape;
                 // The fill is made visible and solid and the outline line hidden, so only the
                 // filled band shows.
-                val2.Fill.Visible = -1;
-                val2.Fill.Solid();
-                val2.Fill.ForeColor.RGB = fillRgb;
-                val2.Line.Visible = 0;
+                filled.Fill.Visible = MsoTriStateTrue;
+                filled.Fill.Solid();
+                filled.Fill.ForeColor.RGB = fillRgb;
+                filled.Line.Visible = MsoTriStateFalse;
                 return shape;
             }
             catch
             {
-                // When smooth nodes fail, the fallback builds the same outline with auto-edited
+                // When symmetric nodes fail, the fallback builds the same outline with corner
                 // nodes.
                 return TryCreateClosedFreeformFallback(slide, vertices, fillRgb);
             }
@@ -526,17 +526,17 @@ namespace EVNERIA.Services
         {
             try
             {
-                dynamic val = ((dynamic)slide).Shapes.BuildFreeform(1, vertices[0].Xp, vertices[0].Yp);
+                dynamic builder = ((dynamic)slide).Shapes.BuildFreeform(MsoEditingCorner, vertices[0].Xp, vertices[0].Yp);
                 for (int i = 1; i < vertices.Count; i++)
                 {
-                    val.AddNodes(0, 1, vertices[i].Xp, vertices[i].Yp);
+                    builder.AddNodes(MsoSegmentLine, MsoEditingCorner, vertices[i].Xp, vertices[i].Yp);
                 }
-                global::Microsoft.Office.Interop.PowerPoint.Shape shape = (global::Microsoft.Office.Interop.PowerPoint.Shape)val.ConvertToShape();
-                dynamic val2 = shape;
-                val2.Fill.Visible = -1;
-                val2.Fill.Solid();
-                val2.Fill.ForeColor.RGB = fillRgb;
-                val2.Line.Visible = 0;
+                global::Microsoft.Office.Interop.PowerPoint.Shape shape = (global::Microsoft.Office.Interop.PowerPoint.Shape)builder.ConvertToShape();
+                dynamic filled = shape;
+                filled.Fill.Visible = MsoTriStateTrue;
+                filled.Fill.Solid();
+                filled.Fill.ForeColor.RGB = fillRgb;
+                filled.Line.Visible = MsoTriStateFalse;
                 return shape;
             }
             catch
