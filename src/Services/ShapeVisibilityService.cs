@@ -68,55 +68,55 @@ namespace EVNERIA.Services
       // Without a selection this would hide the whole slide, so an empty selection throws instead.
       if (keepVisible == null || keepVisible.Count == 0)
         throw new InvalidOperationException("请先在幻灯片上选中要保留显示的对象。");
-      HashSet<int> intSet = new HashSet<int>();
+      HashSet<int> keepIds = new HashSet<int>();
       foreach (PowerPoint.Shape shape in (IEnumerable<PowerPoint.Shape>) keepVisible)
       {
         if (shape == null)
           continue;
-        intSet.Add(shape.Id);
+        keepIds.Add(shape.Id);
         List<PowerPoint.Shape> children = new List<PowerPoint.Shape>();
         ShapeVisibilityService.TryAppendGroupChildren(shape, children);
         foreach (PowerPoint.Shape child in children)
         {
           if (child != null)
-            intSet.Add(child.Id);
+            keepIds.Add(child.Id);
         }
       }
       List<PowerPoint.Shape> shapeOnSlide = ShapeVisibilityService.CollectAllShapesOnSlide(slide);
-      int num = 0;
+      int hidden = 0;
       foreach (PowerPoint.Shape shape in shapeOnSlide)
       {
         // A hidden group is counted once, and then each of its children is counted again if it was
         // visible.
-        if (shape != null && !intSet.Contains(shape.Id) && ShapeVisibilityService.TrySetVisible(shape, false))
-          ++num;
+        if (shape != null && !keepIds.Contains(shape.Id) && ShapeVisibilityService.TrySetVisible(shape, false))
+          ++hidden;
       }
-      return num;
+      return hidden;
     }
 
     private static int ShowAllHiddenOnSlide(PowerPoint.Slide slide)
     {
       List<PowerPoint.Shape> shapeOnSlide = ShapeVisibilityService.CollectAllShapesOnSlide(slide);
-      int num = 0;
+      int shown = 0;
       foreach (PowerPoint.Shape shape in shapeOnSlide)
       {
         if (ShapeVisibilityService.TrySetVisible(shape, true))
-          ++num;
+          ++shown;
       }
-      return num;
+      return shown;
     }
 
     private static int HideShapes(IReadOnlyList<PowerPoint.Shape> shapes, bool visible)
     {
       if (shapes == null || shapes.Count == 0)
         throw new InvalidOperationException("请先在幻灯片上选中要隐藏的对象。");
-      int num = 0;
+      int changed = 0;
       foreach (PowerPoint.Shape shape in (IEnumerable<PowerPoint.Shape>) shapes)
       {
         if (ShapeVisibilityService.TrySetVisible(shape, visible))
-          ++num;
+          ++changed;
       }
-      return num;
+      return changed;
     }
 
     internal static bool TryApplyVisible(PowerPoint.Shape shape, bool visible) => ShapeVisibilityService.TrySetVisible(shape, visible);
@@ -131,12 +131,12 @@ namespace EVNERIA.Services
         return false;
       try
       {
-        int num = visible ? -1 : 0;
+        int state = visible ? -1 : 0;
         // Visible is read through dynamic because grouped and placeholder shapes may not bind
         // cleanly through the interop interface.
-        if ((int) ((dynamic) shape).Visible == num)
+        if ((int) ((dynamic) shape).Visible == state)
           return false;
-        ((dynamic) shape).Visible = num;
+        ((dynamic) shape).Visible = state;
         return true;
       }
       catch

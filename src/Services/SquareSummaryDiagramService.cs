@@ -700,46 +700,46 @@ namespace EVNERIA.Services
                         string key = kv[0].Trim();
                         string val = kv[1].Trim();
 
-                        float num;
+                        float number;
                         if (key.Equals("WidthPt", StringComparison.OrdinalIgnoreCase)
-                            && float.TryParse(val, NumberStyles.Float, CultureInfo.InvariantCulture, out num))
+                            && float.TryParse(val, NumberStyles.Float, CultureInfo.InvariantCulture, out number))
                         {
-                            opt.WidthPt = num;
+                            opt.WidthPt = number;
                         }
                         else if (key.Equals("HeightPt", StringComparison.OrdinalIgnoreCase)
-                            && float.TryParse(val, NumberStyles.Float, CultureInfo.InvariantCulture, out num))
+                            && float.TryParse(val, NumberStyles.Float, CultureInfo.InvariantCulture, out number))
                         {
-                            opt.HeightPt = num;
+                            opt.HeightPt = number;
                         }
                         else if (key.Equals("SpacingPt", StringComparison.OrdinalIgnoreCase)
-                            && float.TryParse(val, NumberStyles.Float, CultureInfo.InvariantCulture, out num))
+                            && float.TryParse(val, NumberStyles.Float, CultureInfo.InvariantCulture, out number))
                         {
-                            opt.SpacingPt = num;
+                            opt.SpacingPt = number;
                         }
                         else if (key.Equals("CornerRadiusPt", StringComparison.OrdinalIgnoreCase)
-                            && float.TryParse(val, NumberStyles.Float, CultureInfo.InvariantCulture, out num))
+                            && float.TryParse(val, NumberStyles.Float, CultureInfo.InvariantCulture, out number))
                         {
-                            opt.CornerRadiusPt = num;
+                            opt.CornerRadiusPt = number;
                         }
                         else if (key.Equals("CenterSizePt", StringComparison.OrdinalIgnoreCase)
-                            && float.TryParse(val, NumberStyles.Float, CultureInfo.InvariantCulture, out num))
+                            && float.TryParse(val, NumberStyles.Float, CultureInfo.InvariantCulture, out number))
                         {
-                            opt.CenterSizePt = num;
+                            opt.CenterSizePt = number;
                         }
                         else if (key.Equals("RingThicknessPt", StringComparison.OrdinalIgnoreCase)
-                            && float.TryParse(val, NumberStyles.Float, CultureInfo.InvariantCulture, out num))
+                            && float.TryParse(val, NumberStyles.Float, CultureInfo.InvariantCulture, out number))
                         {
-                            opt.RingThicknessPt = num;
+                            opt.RingThicknessPt = number;
                         }
                         else if (key.Equals("GapWidthPt", StringComparison.OrdinalIgnoreCase)
-                            && float.TryParse(val, NumberStyles.Float, CultureInfo.InvariantCulture, out num))
+                            && float.TryParse(val, NumberStyles.Float, CultureInfo.InvariantCulture, out number))
                         {
-                            opt.GapWidthPt = num;
+                            opt.GapWidthPt = number;
                         }
                         else if (key.Equals("RotationDeg", StringComparison.OrdinalIgnoreCase)
-                            && float.TryParse(val, NumberStyles.Float, CultureInfo.InvariantCulture, out num))
+                            && float.TryParse(val, NumberStyles.Float, CultureInfo.InvariantCulture, out number))
                         {
-                            opt.RotationDeg = num;
+                            opt.RotationDeg = number;
                         }
                         else if (key.Equals("RoundedRingCaps", StringComparison.OrdinalIgnoreCase)
                             && bool.TryParse(val, out bool rc))
@@ -752,9 +752,9 @@ namespace EVNERIA.Services
                             opt.RingLayers = rl;
                         }
                         else if (key.Equals("RingLayerGapPt", StringComparison.OrdinalIgnoreCase)
-                            && float.TryParse(val, NumberStyles.Float, CultureInfo.InvariantCulture, out num))
+                            && float.TryParse(val, NumberStyles.Float, CultureInfo.InvariantCulture, out number))
                         {
-                            opt.RingLayerGapPt = num;
+                            opt.RingLayerGapPt = number;
                         }
                         else if (key.Equals("GroupResult", StringComparison.OrdinalIgnoreCase)
                             && bool.TryParse(val, out bool gr))
