@@ -269,13 +269,13 @@ namespace EVNERIA.Services
             }
 
             corridor = Math.Max(1, Math.Min(corridorSpan, corridor));
-            var colW = new double[rowCount];
+            var rowHeights = new double[rowCount];
 
-            // colW[r]：第 r 行的行高，初始取行内最大内容高度。
+            // rowHeights[r]：第 r 行的行高，初始取行内最大内容高度。
             for (int r = 0; r < rowCount; r++)
             {
                 var arr = items.Where(i => i.Row == r).ToList();
-                colW[r] = arr.Count == 0 ? 1.0 : arr.Max(i => i.ContentH);
+                rowHeights[r] = arr.Count == 0 ? 1.0 : arr.Max(i => i.ContentH);
             }
 
             // 按行高等比缩放每张图，记录缩放后的内容宽高与外框宽高。
@@ -288,8 +288,8 @@ namespace EVNERIA.Services
                 // Scales the whole figure uniformly so its content height equals the row's tallest
                 // content, keeping aspect ratio. For example, content 50 pt in a 100 pt row gives
                 // scale 2.
-                double scale = colW[it.Row] / Math.Max(1e-6, it.ContentH);
-                scaledCh[it.Shape] = colW[it.Row];
+                double scale = rowHeights[it.Row] / Math.Max(1e-6, it.ContentH);
+                scaledCh[it.Shape] = rowHeights[it.Row];
                 scaledCw[it.Shape] = it.ContentW * scale;
                 scaledOw[it.Shape] = Math.Max(2.0, it.OuterW * scale);
                 scaledOh[it.Shape] = Math.Max(2.0, it.OuterH * scale);
@@ -325,7 +325,7 @@ namespace EVNERIA.Services
                 var row_ = items.Where(i => i.Row == r).ToList();
                 if (row_.Count == 0) continue;
                 double rowMaxContentH = row_.Max(i => scaledCh[i.Shape]);
-                colW[r] = rowMaxContentH;
+                rowHeights[r] = rowMaxContentH;
                 foreach (var it in row_)
                 {
                     double oldContentH = Math.Max(1e-6, scaledCh[it.Shape]);
@@ -362,7 +362,7 @@ namespace EVNERIA.Services
                 var row_ = items.Where(i => i.Row == r).ToList();
                 if (row_.Count == 0) continue;
                 double rowMaxContentH = row_.Max(i => scaledCh[i.Shape]);
-                colW[r] = rowMaxContentH;
+                rowHeights[r] = rowMaxContentH;
                 foreach (var it in row_)
                 {
                     double oldContentH = Math.Max(1e-6, scaledCh[it.Shape]);
@@ -392,7 +392,7 @@ namespace EVNERIA.Services
             }
             // 行高取第三轮后行内最高内容高。
             foreach (var r in gridRows)
-                colW[r] = items.Where(i => i.Row == r).Max(i => scaledCh[i.Shape]);
+                rowHeights[r] = items.Where(i => i.Row == r).Max(i => scaledCh[i.Shape]);
 
             // 列间距：取各相邻对「左图右留白 + 右图左留白 + 安全量」的最大值，且不小于 userColGap。
             double g = userColGap;
@@ -428,7 +428,7 @@ namespace EVNERIA.Services
             for (int c = 0; c < maxCount; c++)
                 colWidths[c] *= scaleAll;
             for (int r = 0; r < rowCount; r++)
-                colW[r] *= scaleAll;
+                rowHeights[r] *= scaleAll;
             g *= scaleAll;
             h *= scaleAll;
             // After shrinking, gaps stay at least the scaled user gap.
@@ -454,7 +454,7 @@ namespace EVNERIA.Services
             var rowTS = new double[rowCount];
             rowTS[0]  = startContentT;
             for (int r = 1; r < rowCount; r++)
-                rowTS[r] = rowTS[r - 1] + colW[r - 1] + h;
+                rowTS[r] = rowTS[r - 1] + rowHeights[r - 1] + h;
 
             var planned = new List<Planned>(items.Count);
             foreach (var it in items)
@@ -520,7 +520,7 @@ namespace EVNERIA.Services
                     double aspect = x.OuterH / Math.Max(1e-6, x.OuterW);
                     double ow = rowRange;
                     double oh = Math.Max(2.0, ow * aspect);
-                    var prior = planned.Where(p => rowly(items, p, ri)).ToList();
+                    var prior = planned.Where(p => IsFromEarlierRow(items, p, ri)).ToList();
                     // Placed below the lowest figure from any earlier row, plus the row gap of at
                     // least 2 pt. Several single rows after the grid can therefore stack, because
                     // each sees the previous one in planned.
@@ -536,7 +536,7 @@ namespace EVNERIA.Services
             return planned;
         }
 
-        private static bool rowly(List<Item> items, Planned p, int r)
+        private static bool IsFromEarlierRow(List<Item> items, Planned p, int r)
         {
             var x = items.FirstOrDefault(y => ReferenceEquals(y.Shape, p.Shape));
             return x != null && x.Row < r;
