@@ -400,13 +400,13 @@ namespace EVNERIA.Services
                 return;
             }
 
-            object[] names = new object[shapeCount];
+            object[] indices = new object[shapeCount];
             for (int i = 1; i <= shapeCount; i++)
-                names[i - 1] = i;
+                indices[i - 1] = i;
 
             // Every shape is taken by index, since pasted shapes may share a name, so the whole
             // slide exports as one image. The group is broken up again in the finally block.
-            var group = pptSlide.Shapes.Range(names).Group();
+            var group = pptSlide.Shapes.Range(indices).Group();
             try
             {
                 group.Export(path, PpShapeFormat.ppShapeFormatPNG, wPx, hPx, PpExportMode.ppRelativeToSlide);
@@ -583,12 +583,12 @@ namespace EVNERIA.Services
                 return;
             }
 
-            var names = new object[n];
+            var indices = new object[n];
             for (int i = 1; i <= n; i++)
-                names[i - 1] = i;
+                indices[i - 1] = i;
 
             dynamic dynSlide = tempSlide;
-            var group = dynSlide.Shapes.Range(names).Group();
+            var group = dynSlide.Shapes.Range(indices).Group();
             // The group stays as it is, because the temporary presentation is closed without
             // saving.
             group.Export(path, PpShapeFormatSvg, 0, 0, PpExportMode.ppRelativeToSlide);
