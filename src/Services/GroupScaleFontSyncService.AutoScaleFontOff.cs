@@ -30,7 +30,7 @@ namespace EVNERIA.Services
             {
                 // Only the primary group retries with the one-argument overload; a missing
                 // secondary axis simply fails.
-                if (axisGroup == 1)
+                if (axisGroup == XlAxisGroupPrimary)
                 {
                     try
                     {
@@ -47,8 +47,8 @@ namespace EVNERIA.Services
         {
             if (chart == null) return;
             // Each type and group pair is probed; absent axes throw and are skipped.
-            var axisTypes = new[] { 1, 2, 3 };
-            var axisGroups = new[] { 1, 2 };
+            var axisTypes = new[] { XlAxisCategory, XlAxisValue, XlAxisSeries };
+            var axisGroups = new[] { XlAxisGroupPrimary, XlAxisGroupSecondary };
             foreach (var xl in axisTypes)
             {
                 foreach (var grp in axisGroups)

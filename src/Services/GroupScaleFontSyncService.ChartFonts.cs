@@ -67,14 +67,14 @@ namespace EVNERIA.Services {
             // ---------------------------
             // X/Y 轴标题与刻度标签字号
             // ---------------------------
-            TryScaleChartAxisFontsForAxisGroup(chart, 1, 1, ratio);
+            TryScaleChartAxisFontsForAxisGroup(chart, XlAxisCategory, XlAxisGroupPrimary, ratio);
             // Each pair is axis type 1 to 3 with axis group 1 and 2; absent axes fail inside the
             // helper.
-            TryScaleChartAxisFontsForAxisGroup(chart, 1, 2, ratio);
-            TryScaleChartAxisFontsForAxisGroup(chart, 2, 1, ratio);
-            TryScaleChartAxisFontsForAxisGroup(chart, 2, 2, ratio);
-            TryScaleChartAxisFontsForAxisGroup(chart, 3, 1, ratio);
-            TryScaleChartAxisFontsForAxisGroup(chart, 3, 2, ratio);
+            TryScaleChartAxisFontsForAxisGroup(chart, XlAxisCategory, XlAxisGroupSecondary, ratio);
+            TryScaleChartAxisFontsForAxisGroup(chart, XlAxisValue, XlAxisGroupPrimary, ratio);
+            TryScaleChartAxisFontsForAxisGroup(chart, XlAxisValue, XlAxisGroupSecondary, ratio);
+            TryScaleChartAxisFontsForAxisGroup(chart, XlAxisSeries, XlAxisGroupPrimary, ratio);
+            TryScaleChartAxisFontsForAxisGroup(chart, XlAxisSeries, XlAxisGroupSecondary, ratio);
 
             // ---------------------------
             // 图例字号

@@ -53,7 +53,7 @@ namespace EVNERIA.Services
                 var t = (int)sh.Type;
                 // Groups are walked to the leaves. GroupItems is 1-based, and a group itself never
                 // restores.
-                if (t == 6) // msoGroup
+                if (t == MsoGroupType)
                 {
                     int n = (int)sh.GroupItems.Count;
                     for (int i = 1; i <= n; i++)
@@ -62,7 +62,7 @@ namespace EVNERIA.Services
                 }
                 var hc = (int)sh.HasChart;
                 // -1 is the Office true value, so only chart hosts are restored.
-                if (hc == -1)
+                if (hc == MsoTrue)
                     RestoreLinkAutoUpdateIfTracked(root);
             }
             catch { }
@@ -125,7 +125,7 @@ namespace EVNERIA.Services
             try
             {
                 dynamic sh = shp;
-                if ((int)sh.HasChart != -1) return;
+                if ((int)sh.HasChart != MsoTrue) return;
                 dynamic ch = sh.Chart;
                 if (ch == null) return;
                 // The link is suspended before any font change, so an automatic update cannot

@@ -14,7 +14,7 @@ namespace EVNERIA.Services
                 dynamic s = shp;
                 // Office reports true as -1 (msoTrue), so any other value means the shape has no
                 // text frame.
-                if ((int)s.HasTextFrame != -1) return false;
+                if ((int)s.HasTextFrame != MsoTrue) return false;
                 dynamic tf2;
 
                 if (useTextFrame2)
@@ -34,7 +34,7 @@ namespace EVNERIA.Services
                 }
 
                 if (tf2 == null) return false;
-                if ((int)tf2.HasText != -1) return false;
+                if ((int)tf2.HasText != MsoTrue) return false;
 
                 dynamic tr = tf2.TextRange;
                 float oldSize = (float)tr.Font.Size;
