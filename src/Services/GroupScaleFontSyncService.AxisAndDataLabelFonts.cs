@@ -9,7 +9,7 @@ namespace EVNERIA.Services
     {
         private static void TryScaleChartAxisFontsForAxisGroup(dynamic chart, int xlAxisType, int axisGroup, float ratio)
         {
-            if (!GroupScaleFontSyncService.TryGetChartAxis(chart, xlAxisType, axisGroup, out dynamic value))
+            if (!GroupScaleFontSyncService.TryGetChartAxis(chart, xlAxisType, axisGroup, out dynamic axis))
             {
                 return;
             }
@@ -17,7 +17,7 @@ namespace EVNERIA.Services
             {
                 // Turning off auto-scale first keeps the chart from resizing fonts on its own
                 // after the explicit change.
-                GroupScaleFontSyncService.TrySetAutoScaleFontMsoFalse(value);
+                GroupScaleFontSyncService.TrySetAutoScaleFontMsoFalse(axis);
             }
             catch
             {
@@ -27,14 +27,14 @@ namespace EVNERIA.Services
             float? tickFontSize = null;
             try
             {
-                tickFontSize = GroupScaleFontSyncService.CoercePositiveFontPoints(((dynamic)value).TickLabels.Font.Size);
+                tickFontSize = GroupScaleFontSyncService.CoercePositiveFontPoints(axis.TickLabels.Font.Size);
             }
             catch
             {
             }
             try
             {
-                GroupScaleFontSyncService.TryScaleFontSizeProperty(((dynamic)value).TickLabels.Font, ratio);
+                GroupScaleFontSyncService.TryScaleFontSizeProperty(axis.TickLabels.Font, ratio);
             }
             catch
             {
@@ -43,10 +43,10 @@ namespace EVNERIA.Services
             {
                 // HasTitle may arrive as a boolean or as the COM value -1 for true; anything false
                 // skips the title.
-                if (Convert.ToBoolean(((dynamic)value).HasTitle))
+                if (Convert.ToBoolean(axis.HasTitle))
                 {
-                    dynamic axisTitle = ((dynamic)value).AxisTitle;
-                    GroupScaleFontSyncService.TryScaleAxisTitleWithTickFallback(value, axisTitle, ratio, 11f, tickFontSize);
+                    dynamic axisTitle = axis.AxisTitle;
+                    GroupScaleFontSyncService.TryScaleAxisTitleWithTickFallback(axis, axisTitle, ratio, 11f, tickFontSize);
                 }
             }
             catch
@@ -66,11 +66,11 @@ namespace EVNERIA.Services
             try
             {
                 // Series without data labels are left as they are.
-                if (!Convert.ToBoolean(((dynamic)series).HasDataLabels))
+                if (!Convert.ToBoolean(series.HasDataLabels))
                 {
                     return;
                 }
-                GroupScaleFontSyncService.TryScaleFontSizeProperty(((dynamic)series).DataLabels.Font, ratio);
+                GroupScaleFontSyncService.TryScaleFontSizeProperty(series.DataLabels.Font, ratio);
             }
             catch
             {

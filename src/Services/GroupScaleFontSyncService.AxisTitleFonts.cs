@@ -86,21 +86,21 @@ namespace EVNERIA.Services
             }
 
             // Example: 10pt with ratio 1.5 gives 15pt.
-            float other = beforeMirror.Value * ratio;
-            if (float.IsNaN(other) || float.IsInfinity(other))
+            float scaled = beforeMirror.Value * ratio;
+            if (float.IsNaN(scaled) || float.IsInfinity(scaled))
             {
                 return;
             }
 
             // The result is kept between 4pt and 400pt, so 2pt with ratio 0.5 becomes 4pt.
-            float other2 = Math.Max(4f, Math.Min(400f, other));
+            float clamped = Math.Max(4f, Math.Min(400f, scaled));
             // A result that differs from the starting size by under 0.001pt is not written.
-            if (Math.Abs(other2 - beforeMirror.Value) < 0.001f)
+            if (Math.Abs(clamped - beforeMirror.Value) < 0.001f)
             {
                 return;
             }
 
-            ApplyClampedFontToChartRichText(axisTitle, other2);
+            ApplyClampedFontToChartRichText(axisTitle, clamped);
         }
     }
 }

@@ -21,12 +21,12 @@ namespace EVNERIA.Services
 
                 // Clamp to 4–400 pt; e.g. 12 pt × 50 = 600 becomes 400, and 6 pt × 0.5 = 3 becomes
                 // 4.
-                float nv = Math.Max(4f, Math.Min(400f, next));
+                float clamped = Math.Max(4f, Math.Min(400f, next));
                 // A clamped size equal to the current one counts as no change, so callers get
                 // false and nothing is written.
-                if (Math.Abs(nv - cur) < 0.001f) return false;
+                if (Math.Abs(clamped - cur) < 0.001f) return false;
 
-                f.Size = nv;
+                f.Size = clamped;
                 return true;
             }
             catch { return false; }

@@ -161,9 +161,9 @@ namespace EVNERIA.Services
                 {
                     // Reads the old instance before it is cleared, because the paused link updates
                     // can only be restored through it.
-                    var s4 = s_hostApplication?.ActiveWindow?.View?.Slide as Slide;
-                    if (s4 != null)
-                        TryRestoreAllSuspendedChartLinkAutoUpdatesFromSlide(s4);
+                    var slide = s_hostApplication?.ActiveWindow?.View?.Slide as Slide;
+                    if (slide != null)
+                        TryRestoreAllSuspendedChartLinkAutoUpdatesFromSlide(slide);
                 }
                 catch
                 {
