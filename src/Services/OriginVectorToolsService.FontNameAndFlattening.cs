@@ -13,7 +13,7 @@ namespace EVNERIA.Services
             {
                 // Office tri-state values are compared as int because msoTrue is -1, so any other
                 // value (false, mixed) skips the legacy text path.
-                if ((int)shape.HasTextFrame == -1 && (int)shape.TextFrame.HasText == -1)
+                if ((int)shape.HasTextFrame == MsoTrue && (int)shape.TextFrame.HasText == MsoTrue)
                 {
                     shape.TextFrame.TextRange.Font.Name = fontName;
                     changed = true;
@@ -25,7 +25,7 @@ namespace EVNERIA.Services
             try
             {
                 var tf2 = shape.TextFrame2;
-                if (tf2 != null && (int)tf2.HasText == -1)
+                if (tf2 != null && (int)tf2.HasText == MsoTrue)
                 {
                     tf2.TextRange.Font.Name = fontName;
                     changed = true;

@@ -14,19 +14,19 @@ namespace EVNERIA.Services
         /// </summary>
         private static bool TrySetShapeFontSize(Shape shape, float sizePt)
         {
-            bool flag = false;
+            bool applied = false;
             try
             {
-                dynamic val = shape;
+                dynamic dynamicShape = shape;
                 // Office COM booleans are MsoTriState, where true is -1 (msoTrue), so the check
                 // compares against -1 rather than 1.
-                if ((int)val.HasTextFrame == -1)
+                if ((int)dynamicShape.HasTextFrame == MsoTrue)
                 {
-                    dynamic val2 = val.TextFrame;
-                    if ((int)val2.HasText == -1)
+                    dynamic textFrame = dynamicShape.TextFrame;
+                    if ((int)textFrame.HasText == MsoTrue)
                     {
-                        val2.TextRange.Font.Size = sizePt;
-                        flag = true;
+                        textFrame.TextRange.Font.Size = sizePt;
+                        applied = true;
                     }
                 }
             }
@@ -37,18 +37,17 @@ namespace EVNERIA.Services
             // is true if either attempt worked.
             try
             {
-                dynamic val3 = shape;
-                dynamic val4 = val3.TextFrame2;
-                if (val4 != null && (int)val4.HasText == -1)
+                dynamic textFrame2 = ((dynamic)shape).TextFrame2;
+                if (textFrame2 != null && (int)textFrame2.HasText == MsoTrue)
                 {
-                    val4.TextRange.Font.Size = sizePt;
-                    flag = true;
+                    textFrame2.TextRange.Font.Size = sizePt;
+                    applied = true;
                 }
             }
             catch
             {
             }
-            return flag;
+            return applied;
         }
     }
 }

@@ -21,7 +21,7 @@ namespace EVNERIA.Services
                     // Office reports a visible line as msoTrue, which is -1; any other value,
                     // including mixed, skips the shape, and a shape whose Line can't be read falls
                     // through to the empty catch.
-                    if (ln == null || (int)ln.Visible != -1) continue;
+                    if (ln == null || (int)ln.Visible != MsoTrue) continue;
                     double w = Convert.ToDouble(ln.Weight, System.Globalization.CultureInfo.CurrentCulture);
                     // The 0.01 pt margin keeps widths that only fall short by rounding from being
                     // listed: with minPt 0.5, a 0.495 pt line passes and 0.48 pt is listed.

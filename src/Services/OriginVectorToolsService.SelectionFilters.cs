@@ -38,8 +38,8 @@ namespace EVNERIA.Services
             {
                 dynamic s = shape;
                 // Office tri-state values use -1 for true, so any other value means no text frame.
-                if ((int)s.HasTextFrame != -1) return false;
-                return (int)s.TextFrame.HasText == -1;
+                if ((int)s.HasTextFrame != MsoTrue) return false;
+                return (int)s.TextFrame.HasText == MsoTrue;
             }
             catch
             {
@@ -53,7 +53,7 @@ namespace EVNERIA.Services
             try
             {
                 // msoLine = 9
-                return (int)shape.Type == 9;
+                return (int)shape.Type == MsoLineType;
             }
             catch
             {
@@ -68,10 +68,9 @@ namespace EVNERIA.Services
             {
                 int t = (int)shape.Type;
                 // Freeforms and lines count as paths only once the text check above has passed.
-                if (t == 5 || t == 9) return true; // msoFreeform / msoLine
-                if (t == 1)
+                if (t == MsoFreeformType || t == MsoLineType) return true;
+                if (t == MsoAutoShapeType)
                 {
-                    // msoAutoShape
                     return !HasEditableText(shape);
                 }
                 return false;
@@ -106,7 +105,7 @@ namespace EVNERIA.Services
                 dynamic s = shape;
                 // Fill type 1 is the solid fill type; gradients, patterns and hidden fills return
                 // false.
-                if ((int)s.Fill.Visible == -1 && (int)s.Fill.Type == 1)
+                if ((int)s.Fill.Visible == MsoTrue && (int)s.Fill.Type == MsoFillSolid)
                 {
                     rgb = (int)s.Fill.ForeColor.RGB;
                     return true;

@@ -36,9 +36,9 @@ namespace EVNERIA.Services
                 dynamic shapeObj = shape;
                 // Office tri-state flags report true as -1, so only -1 counts; any other value
                 // skips the shape.
-                if ((int)shapeObj.HasTextFrame == -1)
+                if ((int)shapeObj.HasTextFrame == MsoTrue)
                 {
-                    if ((int)shapeObj.TextFrame.HasText == -1)
+                    if ((int)shapeObj.TextFrame.HasText == MsoTrue)
                     {
                         var fontSize = Convert.ToDouble(shapeObj.TextFrame.TextRange.Font.Size, CultureInfo.CurrentCulture);
                         // Non-positive sizes are skipped. The 0.01 margin absorbs rounding: with
@@ -61,7 +61,7 @@ namespace EVNERIA.Services
                 dynamic shapeObj = shape;
                 var textFrame2 = shapeObj.TextFrame2;
                 // The null check covers shapes that return no TextFrame2.
-                if (textFrame2 != null && (int)textFrame2.HasText == -1)
+                if (textFrame2 != null && (int)textFrame2.HasText == MsoTrue)
                 {
                     var size = Convert.ToDouble(textFrame2.TextRange.Font.Size, CultureInfo.CurrentCulture);
                     if (size > 0 && size + 0.01 < minPt)
