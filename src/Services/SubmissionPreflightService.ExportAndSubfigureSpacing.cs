@@ -15,7 +15,6 @@ namespace EVNERIA.Services
     {
         private static bool TryHasGradientFill(Shape shape)
         {
-            const int msoFillGradient = 3;
             try
             {
                 dynamic target = shape;
@@ -23,8 +22,8 @@ namespace EVNERIA.Services
                 // Late binding through dynamic means a shape without a usable Fill throws here,
                 // and the catch reports no gradient.
                 return target.Fill != null &&
-                       (int)target.Fill.Visible == -1 &&
-                       (int)target.Fill.Type == msoFillGradient;
+                       (int)target.Fill.Visible == MsoTrue &&
+                       (int)target.Fill.Type == MsoFillGradient;
             }
             catch
             {

@@ -19,7 +19,7 @@ namespace EVNERIA.Services
                 dynamic shapeObject = shape;
                 // Office reports Visible as an MsoTriState, where -1 is true; any other value
                 // means no outline to check.
-                if (shapeObject.Line == null || (int)shapeObject.Line.Visible != -1)
+                if (shapeObject.Line == null || (int)shapeObject.Line.Visible != MsoTrue)
                 {
                     return;
                 }

@@ -11,7 +11,7 @@ namespace EVNERIA.Services
                 dynamic target = shape;
                 // Office reports true as msoTrue (-1), so a mixed or false state, a null Shadow,
                 // or any exception counts as no shadow.
-                return target.Shadow != null && (int)target.Shadow.Visible == -1;
+                return target.Shadow != null && (int)target.Shadow.Visible == MsoTrue;
             }
             catch
             {
@@ -25,7 +25,7 @@ namespace EVNERIA.Services
             {
                 dynamic target = shape;
                 // Same rule for 3-D: only msoTrue (-1) counts.
-                return target.ThreeD != null && (int)target.ThreeD.Visible == -1;
+                return target.ThreeD != null && (int)target.ThreeD.Visible == MsoTrue;
             }
             catch
             {

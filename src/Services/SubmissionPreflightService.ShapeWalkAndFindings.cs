@@ -29,7 +29,7 @@ namespace EVNERIA.Services
                     // Type is read through dynamic and cast to int; type 6 is treated as a group
                     // and its members are walked too. Any failure here only skips the descent, and
                     // the shape itself is already added.
-                    if ((int)((dynamic)shape).Type == 6)
+                    if ((int)((dynamic)shape).Type == MsoGroup)
                     {
                         AppendAllGroupItems(shape.GroupItems, list);
                     }
@@ -55,7 +55,7 @@ namespace EVNERIA.Services
                 {
                     // Groups nested inside groups are followed recursively, so the list is
                     // depth-first with each group before its members.
-                    if ((int)((dynamic)item).Type == 6)
+                    if ((int)((dynamic)item).Type == MsoGroup)
                     {
                         AppendAllGroupItems(item.GroupItems, list);
                     }
@@ -103,7 +103,7 @@ namespace EVNERIA.Services
                 dynamic dynamicShape = shape;
                 // Office reports true as -1, so both flags must equal -1; a shape without a text
                 // frame would throw on TextFrame, which is why HasTextFrame is tested first.
-                return (int)dynamicShape.HasTextFrame == -1 && (int)dynamicShape.TextFrame.HasText == -1
+                return (int)dynamicShape.HasTextFrame == MsoTrue && (int)dynamicShape.TextFrame.HasText == MsoTrue
                     ? dynamicShape.TextFrame.TextRange.Text ?? string.Empty
                     : string.Empty;
             }

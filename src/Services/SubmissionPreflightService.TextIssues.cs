@@ -20,8 +20,8 @@ namespace EVNERIA.Services
  {
  dynamic dynShape = shape;
  // Office reports true as -1 (msoTrue), so the flags are compared with -1 rather than 1.
- var hasTextFrame = (int)dynShape.HasTextFrame == -1 && dynShape.TextFrame != null;
- if (hasTextFrame && (int)dynShape.TextFrame.HasText == -1)
+ var hasTextFrame = (int)dynShape.HasTextFrame == MsoTrue && dynShape.TextFrame != null;
+ if (hasTextFrame && (int)dynShape.TextFrame.HasText == MsoTrue)
  {
  var range = dynShape.TextFrame.TextRange;
  if (range?.Font != null)
@@ -42,7 +42,7 @@ namespace EVNERIA.Services
  {
  dynamic dynShape = shape;
  var tf2 = dynShape.TextFrame2;
- if (tf2 != null && (int)tf2.HasText == -1 && tf2.TextRange?.Font != null)
+ if (tf2 != null && (int)tf2.HasText == MsoTrue && tf2.TextRange?.Font != null)
  {
  var fontName = Convert.ToString(tf2.TextRange.Font.Name, CultureInfo.CurrentCulture) ?? string.Empty;
  if (!string.IsNullOrWhiteSpace(fontName))
