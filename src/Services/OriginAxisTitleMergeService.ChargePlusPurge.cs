@@ -14,7 +14,6 @@ namespace EVNERIA.Services
         /// </summary>
         private static void TryPurgeChargePlusShapeTree(Shape shape, IReadOnlyList<TextFragment> chargedTitles, double medianFont)
         {
-            const int msoGroup = 6;
             const int msoFalse = 0;
 
             if (shape == null)
@@ -26,7 +25,7 @@ namespace EVNERIA.Services
             {
                 // The shape is read through dynamic here and below, so a missing member also fails
                 // at run time and is caught by the outer handler.
-                if ((int)((dynamic)shape).Type == msoGroup)
+                if ((int)((dynamic)shape).Type == MsoGroupShapeType)
                 {
                     // Children are copied into a list before recursing, so a deletion further down
                     // never changes the GroupItems collection while it is being enumerated.

@@ -18,7 +18,7 @@ namespace EVNERIA.Services
             {
                 // HasTextFrame is an Office tri-state; only -1 (msoTrue) counts, so msoFalse (0)
                 // and mixed values are rejected.
-                if ((int)(dynamic)shape.HasTextFrame != -1) return false;
+                if ((int)(dynamic)shape.HasTextFrame != MsoTriStateTrue) return false;
 
                 string text = null;
                 try

@@ -60,7 +60,7 @@ namespace EVNERIA.Services
             {
                 dynamic d = sh;
                 // Type 6 shapes are only recursed into; a group itself is never a candidate.
-                if ((int)d.Type == 6)
+                if ((int)d.Type == MsoGroupShapeType)
                 {
                     var count = (int)d.GroupItems.Count;
                     for (var i = 1; i <= count; i++)

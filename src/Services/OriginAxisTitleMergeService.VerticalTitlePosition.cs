@@ -105,9 +105,6 @@ namespace EVNERIA.Services
 
         private static Shape TryFindVerticalAxisTitleShapeByTag(Slide slide, IReadOnlyList<Shape> searchRoots)
         {
-            // Numeric value of the group shape type, compared against the late-bound Type
-            // property.
-            const int MsoGroupShapeType = 6;
             Shape best = null;
             void Walk(Shape sh)
             {
