@@ -40,49 +40,49 @@ namespace EVNERIA.Services
         {
         }
     }
-    string text2 = ConvertUnicodeExponentsToComSuperscriptAscii(s);
+    string asciiText = ConvertUnicodeExponentsToComSuperscriptAscii(s);
     // The text is normalized only when the conversion changed something and a base font exists to
     // restyle it with.
-    if (!string.Equals(text2, s, StringComparison.Ordinal) && baseFont != null)
+    if (!string.Equals(asciiText, s, StringComparison.Ordinal) && baseFont != null)
     {
-        s = TryNormalizeAxisTitleExponentText(textRange, text2, baseFont);
+        s = TryNormalizeAxisTitleExponentText(textRange, asciiText, baseFont);
     }
     else
     {
-        s = text2;
+        s = asciiText;
     }
     // The body font is captured again because normalizing may have rewritten the text the first
     // capture was taken from.
     baseFont = CaptureAxisTitleBodyFont(textRange, s, baseFont);
-    string[] array = new string[1] { "-1" };
-    foreach (string text3 in array)
+    string[] exponentPatterns = new string[1] { "-1" };
+    foreach (string pattern in exponentPatterns)
     {
-        int num = 0;
-        while (num < s.Length)
+        int searchFrom = 0;
+        while (searchFrom < s.Length)
         {
-            int num2 = s.IndexOf(text3, num, StringComparison.Ordinal);
-            if (num2 < 0)
+            int hit = s.IndexOf(pattern, searchFrom, StringComparison.Ordinal);
+            if (hit < 0)
             {
                 break;
             }
-            if (ShouldApplyUnitExponentSuperscript(s, num2, text3.Length))
+            if (ShouldApplyUnitExponentSuperscript(s, hit, pattern.Length))
             {
                 try
                 {
-                    ApplySuperscriptRunFont(textRange, num2, text3, exponentFont, baseFont);
+                    ApplySuperscriptRunFont(textRange, hit, pattern, exponentFont, baseFont);
                 }
                 catch
                 {
                 }
             }
             // The search resumes after the match, so every "-1" is checked, not just the first.
-            num = num2 + text3.Length;
+            searchFrom = hit + pattern.Length;
         }
     }
-    MatchCollection matchCollection = IonChargePlusRunRegex.Matches(s);
-    foreach (Match item in matchCollection)
+    MatchCollection chargeRuns = IonChargePlusRunRegex.Matches(s);
+    foreach (Match match in chargeRuns)
     {
-        if (!item.Success || item.Length < 2)
+        if (!match.Success || match.Length < 2)
         {
             continue;
         }
@@ -90,7 +90,7 @@ namespace EVNERIA.Services
         {
             // Only the final character of the match, the "+", is raised; matches shorter than two
             // characters are skipped.
-            int start = item.Index + item.Length - 1;
+            int start = match.Index + match.Length - 1;
             ApplySuperscriptRunFont(textRange, start, "+", exponentFont, baseFont);
         }
         catch

@@ -23,11 +23,11 @@ namespace EVNERIA.Services
             if (slide == null || merged == null || pool == null) return;
             try
             {
-                dynamic M = merged;
-                double mx = M.Left, my = M.Top;
-                double mr = mx + (double)M.Width, mb = my + (double)M.Height;
-                dynamic TR = merged.TextFrame.TextRange;
-                string merT = (TR.Text as string ?? string.Empty).Trim();
+                dynamic dynMerged = merged;
+                double mx = dynMerged.Left, my = dynMerged.Top;
+                double mr = mx + (double)dynMerged.Width, mb = my + (double)dynMerged.Height;
+                dynamic titleRange = merged.TextFrame.TextRange;
+                string merT = (titleRange.Text as string ?? string.Empty).Trim();
                 // Titles shorter than three characters are left alone, so no fragment is consumed
                 // for them.
                 if (merT.Length < 3) return;
@@ -49,10 +49,10 @@ namespace EVNERIA.Services
                     {
                         // Font profile is captured before the text is replaced, because assigning
                         // Text resets the run formatting.
-                        dynamic cap = CaptureFontProfileFromTextRange(TR);
-                        TR.Text = fixedTitle;
-                        if (cap != null) ApplyFontProfile(TR, cap);
-                        ApplySuperscriptToExponentRuns(TR, fixedTitle, null, cap);
+                        dynamic cap = CaptureFontProfileFromTextRange(titleRange);
+                        titleRange.Text = fixedTitle;
+                        if (cap != null) ApplyFontProfile(titleRange, cap);
+                        ApplySuperscriptToExponentRuns(titleRange, fixedTitle, null, cap);
                         merT = fixedTitle;
                     }
                     // The fragment is removed even when the title text was left unchanged.

@@ -74,13 +74,13 @@ namespace EVNERIA.Services
                 // Without a seed, the whole band is accepted only if it holds three or more pieces
                 // that look like stacked letters or join into a Y-title string, and it passes the
                 // import gate.
-                var glyphy = OrderVerticalAxisTitleFragments(source);
-                var title = string.Join(" ", glyphy.Select(f => f.Text ?? string.Empty).Where(t => t.Length > 0));
-                if (glyphy.Count >= 3 &&
-                    (LooksLikeStackedVerticalTitleLetters(glyphy) || TextLooksLikeVerticalAxisTitleCombined(title)) &&
-                    ClusterPassesImportAxisTitleGate(glyphy, horizontal: false))
+                var orderedBand = OrderVerticalAxisTitleFragments(source);
+                var title = string.Join(" ", orderedBand.Select(f => f.Text ?? string.Empty).Where(t => t.Length > 0));
+                if (orderedBand.Count >= 3 &&
+                    (LooksLikeStackedVerticalTitleLetters(orderedBand) || TextLooksLikeVerticalAxisTitleCombined(title)) &&
+                    ClusterPassesImportAxisTitleGate(orderedBand, horizontal: false))
                 {
-                    return glyphy;
+                    return orderedBand;
                 }
 
                 return null;
