@@ -14,9 +14,9 @@ namespace EVNERIA.Services
             // Interop 환경에서 프리젠테이션 창을 확실히 활성화
             try
             {
-                dynamic appN = ((dynamic)pres).Windows;
+                dynamic windows = ((dynamic)pres).Windows;
                 // Office collections are 1-based; a presentation with no windows is skipped.
-                if (appN != null && appN.Count >= 1) appN[1].Activate();
+                if (windows != null && windows.Count >= 1) windows[1].Activate();
             }
             catch { }
         }

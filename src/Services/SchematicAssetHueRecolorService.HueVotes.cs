@@ -17,9 +17,9 @@ namespace EVNERIA.Services
                 // and line are skipped.
                 if ((int)shape.Type == 6)
                 {
-                    int num = (int)shape.GroupItems.Count;
+                    int itemCount = (int)shape.GroupItems.Count;
                     // Group items are indexed from 1.
-                    for (int i = 1; i <= num; i++)
+                    for (int i = 1; i <= itemCount; i++)
                     {
                         CollectHueVotes(shape.GroupItems[i], ref sinSum, ref cosSum, ref weightSum);
                     }
@@ -27,42 +27,42 @@ namespace EVNERIA.Services
                 }
                 try
                 {
-                    dynamic value = shape.Fill;
-                    if ((int)value.Visible != 0)
+                    dynamic fill = shape.Fill;
+                    if ((int)fill.Visible != 0)
                     {
-                        int num2 = (int)value.Type;
-                        if (num2 == 3)
+                        int fillType = (int)fill.Type;
+                        if (fillType == 3)
                         {
-                            dynamic value2 = value.GradientStops;
-                            int num3 = (int)value2.Count;
-                            for (int j = 1; j <= num3; j++)
+                            dynamic stops = fill.GradientStops;
+                            int stopCount = (int)stops.Count;
+                            for (int j = 1; j <= stopCount; j++)
                             {
-                                float num4 = 1f;
+                                float stopOpacity = 1f;
                                 try
                                 {
                                     // Opacity is one minus transparency; if reading it throws, the
                                     // stop votes at full weight 1.
-                                    num4 = 1f - (float)value2[j].Transparency;
+                                    stopOpacity = 1f - (float)stops[j].Transparency;
                                 }
                                 catch
                                 {
                                 }
                                 // Weights are clamped at zero so an out-of-range transparency
                                 // cannot subtract votes.
-                                VoteOle((int)value2[j].Color.RGB, (float)Math.Max(0f, num4), ref sinSum, ref cosSum, ref weightSum);
+                                VoteOle((int)stops[j].Color.RGB, (float)Math.Max(0f, stopOpacity), ref sinSum, ref cosSum, ref weightSum);
                             }
                         }
-                        else if (num2 == 1)
+                        else if (fillType == 1)
                         {
-                            float num5 = 1f;
+                            float opacity = 1f;
                             try
                             {
-                                num5 = 1f - (float)value.Transparency;
+                                opacity = 1f - (float)fill.Transparency;
                             }
                             catch
                             {
                             }
-                            VoteOle((int)value.ForeColor.RGB, (float)Math.Max(0f, num5), ref sinSum, ref cosSum, ref weightSum);
+                            VoteOle((int)fill.ForeColor.RGB, (float)Math.Max(0f, opacity), ref sinSum, ref cosSum, ref weightSum);
                         }
                     }
                 }
@@ -73,10 +73,10 @@ namespace EVNERIA.Services
                 {
                     // Outline colour is read even when the fill failed, but it votes at a fixed
                     // weight of 0.35, so a line counts for about a third of an opaque fill.
-                    dynamic value3 = shape.Line;
-                    if ((int)value3.Visible != 0)
+                    dynamic outline = shape.Line;
+                    if ((int)outline.Visible != 0)
                     {
-                        VoteOle((int)value3.ForeColor.RGB, 0.35f, ref sinSum, ref cosSum, ref weightSum);
+                        VoteOle((int)outline.ForeColor.RGB, 0.35f, ref sinSum, ref cosSum, ref weightSum);
                     }
                 }
                 catch

@@ -354,16 +354,16 @@ namespace EVNERIA.Services
 
         private static bool TryExportShapeClip(PowerPointApp app, Shape src, string clipPath)
         {
-            dynamic petty = null;
+            dynamic clipPres = null;
             try
             {
                 dynamic target = app;
-                petty = target.Presentations.Add(MsoFalse);
+                clipPres = target.Presentations.Add(MsoFalse);
                 // A new presentation may already contain slides, so all of them are removed. This
                 // leaves the clip as exactly one blank slide holding the pasted shape.
-                while ((int)petty.Slides.Count > 0)
-                    petty.Slides[1].Delete();
-                var slide = petty.Slides.Add(1, PpLayoutBlank);
+                while ((int)clipPres.Slides.Count > 0)
+                    clipPres.Slides[1].Delete();
+                var slide = clipPres.Slides.Add(1, PpLayoutBlank);
                 // Copy and Paste go through the system clipboard, so the clipboard contents are
                 // replaced. DoEvents lets the clipboard settle before the paste.
                 src.Copy();
@@ -374,7 +374,7 @@ namespace EVNERIA.Services
                 // The 3D state is attached to the pasted copy under the "other" category, whatever
                 // category the shape came from.
                 Schematic3DAssetStateService.CopyLibraryState("other", src, (Shape)range[1]);
-                petty.SaveAs(clipPath, PpSaveAsOpenXmlPresentation);
+                clipPres.SaveAs(clipPath, PpSaveAsOpenXmlPresentation);
                 return File.Exists(clipPath);
             }
             catch
@@ -383,7 +383,7 @@ namespace EVNERIA.Services
             }
             finally
             {
-                SchematicArrowLibrary.TryCloseWithoutSavePublic(petty);
+                SchematicArrowLibrary.TryCloseWithoutSavePublic(clipPres);
             }
         }
 

@@ -644,49 +644,49 @@ internal sealed class HueSpectrumComparePanel : Panel
         // m lifts every channel so that the largest one equals v. With s = 1, m is 0.
         var m = v - c;
         float r;
-        float gCmp;
-        float bBlue;
+        float g;
+        float b;
         if (h < 60f)
         {
             r = c;
-            gCmp = x;
-            bBlue = 0f;
+            g = x;
+            b = 0f;
         }
         else if (h < 120f)
         {
             r = x;
-            gCmp = c;
-            bBlue = 0f;
+            g = c;
+            b = 0f;
         }
         else if (h < 180f)
         {
             r = 0f;
-            gCmp = c;
-            bBlue = x;
+            g = c;
+            b = x;
         }
         else if (h < 240f)
         {
             r = 0f;
-            gCmp = x;
-            bBlue = c;
+            g = x;
+            b = c;
         }
         else if (h < 300f)
         {
             r = x;
-            gCmp = 0f;
-            bBlue = c;
+            g = 0f;
+            b = c;
         }
         else
         {
             r = c;
-            gCmp = 0f;
-            bBlue = x;
+            g = 0f;
+            b = x;
         }
 
         return Color.FromArgb(
             (int)Math.Round((r + m) * 255f),
-            (int)Math.Round((gCmp + m) * 255f),
-            (int)Math.Round((bBlue + m) * 255f));
+            (int)Math.Round((g + m) * 255f),
+            (int)Math.Round((b + m) * 255f));
     }
 }
 

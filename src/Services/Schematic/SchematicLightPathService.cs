@@ -704,9 +704,9 @@ namespace EVNERIA.Services.Schematic
             // points of this segment. That sizes the pixel scan box for the widest part of a
             // converging or lens profile.
             float maxScale = Math.Max(WidthScaleAt(opt, pathT0), Math.Max(WidthScaleAt(opt, pathT1), WidthScaleAt(opt, 0.5f * (pathT0 + pathT1))));
-            for (int ptSc = 1; ptSc <= 4; ptSc++)
+            for (int sample = 1; sample <= 4; sample++)
             {
-                float tZ = pathT0 + (pathT1 - pathT0) * (ptSc / 5f);
+                float tZ = pathT0 + (pathT1 - pathT0) * (sample / 5f);
                 maxScale = Math.Max(maxScale, WidthScaleAt(opt, tZ));
             }
 
