@@ -67,14 +67,14 @@ namespace EVNERIA.Services.Schematic
             // Each slide holds at most 8 versions, the same figure used in the status text. Before
             // a save that would exceed it, the oldest version by CreatedUtc is evicted. If the
             // user declines the prompt, nothing is written and the method returns null.
-            if (existing.Count >= 8)
+            if (existing.Count >= SchematicSlideVersionStore.MaxVersionsPerSlide)
             {
                 SchematicSlideVersionInfo oldest = existing.OrderBy(v => v.CreatedUtc).First();
                 if (confirmEvictOldest &&
                     MessageBox.Show(string.Format(
                             CultureInfo.CurrentCulture,
                             "本页已存满 {0} 版。继续将删除最旧一版：\n{1}\n\n是否继续？",
-                            8,
+                            SchematicSlideVersionStore.MaxVersionsPerSlide,
                             FormatVersionCaption(oldest)),
                         "FireLorvara",
                         MessageBoxButtons.YesNo,
@@ -237,16 +237,16 @@ namespace EVNERIA.Services.Schematic
             if (inPptx && onDisk)
                 return string.Format(CultureInfo.CurrentCulture,
                     "本页 {0}/{1} 版 · 约 {2} · 已嵌入文稿 · 请记得保存 PPT",
-                    n, 8,
+                    n, SchematicSlideVersionStore.MaxVersionsPerSlide,
                     FormatBytes(EstimateSlideVersionsBytes(docGuid, slideId)));
             if (inPptx)
                 return string.Format(CultureInfo.CurrentCulture,
                     "本页 {0}/{1} 版 · 约 {2} · 已嵌入（文稿未保存到磁盘）",
-                    n, 8,
+                    n, SchematicSlideVersionStore.MaxVersionsPerSlide,
                     FormatBytes(EstimateSlideVersionsBytes(docGuid, slideId)));
             return string.Format(CultureInfo.CurrentCulture,
                 "本页 {0}/{1} 版 · 约 {2} · 仅本机缓存",
-                n, 8,
+                n, SchematicSlideVersionStore.MaxVersionsPerSlide,
                 FormatBytes(EstimateSlideVersionsBytes(docGuid, slideId)));
         }
 
