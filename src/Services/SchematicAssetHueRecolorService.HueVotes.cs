@@ -49,7 +49,7 @@ namespace EVNERIA.Services
                                 }
                                 // Weights are clamped at zero so an out-of-range transparency
                                 // cannot subtract votes.
-                                VoteOle((int)stops[j].Color.RGB, (float)Math.Max(0f, stopOpacity), ref sinSum, ref cosSum, ref weightSum);
+                                VoteOle((int)stops[j].Color.RGB, Math.Max(0f, stopOpacity), ref sinSum, ref cosSum, ref weightSum);
                             }
                         }
                         else if (fillType == 1)
@@ -62,7 +62,7 @@ namespace EVNERIA.Services
                             catch
                             {
                             }
-                            VoteOle((int)fill.ForeColor.RGB, (float)Math.Max(0f, opacity), ref sinSum, ref cosSum, ref weightSum);
+                            VoteOle((int)fill.ForeColor.RGB, Math.Max(0f, opacity), ref sinSum, ref cosSum, ref weightSum);
                         }
                     }
                 }
