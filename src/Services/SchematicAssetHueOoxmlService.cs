@@ -134,7 +134,7 @@ namespace EVNERIA.Services
                 if (!TryShiftSrgbHueInPptx(preparedPath, hueDelta))
                     return false;
 
-                doc = ((dynamic)app).Presentations.Open(preparedPath, 0, 0, 0);
+                doc = ((dynamic)app).Presentations.Open(preparedPath, MsoFalse, MsoFalse, MsoFalse);
                 // The clip holds exactly one pasted graphic on its only slide, so the first shape
                 // of the first slide is the recolored copy.
                 dynamic src = doc.Slides[1].Shapes[1];

@@ -111,7 +111,7 @@ namespace EVNERIA.Services
             try
             {
                 dynamic target = app;
-                presentation = target.Presentations.Open(path, 0, 0, 0);
+                presentation = target.Presentations.Open(path, MsoFalse, MsoFalse, MsoFalse);
                 var slide = presentation.Slides[1];
                 var count = (int)slide.Shapes.Count;
                 Directory.CreateDirectory(ResolveTrashRoot());

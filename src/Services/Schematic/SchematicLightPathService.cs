@@ -289,7 +289,7 @@ namespace EVNERIA.Services.Schematic
 
                     try
                     {
-                        if ((int)shape.Fill.Visible == 0)
+                        if ((int)shape.Fill.Visible == MsoFalse)
                             isGlass = true;
                     }
                     catch
