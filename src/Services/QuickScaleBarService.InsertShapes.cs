@@ -105,7 +105,7 @@ namespace EVNERIA.Services
             {
                 // The label is centred on the line's midpoint; with x1=100, lengthPt=50 and width
                 // 20, left = 100 + 25 − 10 = 115.
-                left = x1 + lengthPt / 2f - (float)textBox.Width / 2f;
+                left = x1 + lengthPt / 2f - textBox.Width / 2f;
             }
             else
             {
@@ -117,7 +117,7 @@ namespace EVNERIA.Services
                 if (left < bs.Left) { left = bs.Left; }
                 // The right clamp runs after the left clamp, so if the label is wider than the
                 // bounds, its right edge is aligned and its left edge may go past bs.Left.
-                float maxL = bs.Left + bs.Width - (float)textBox.Width;
+                float maxL = bs.Left + bs.Width - textBox.Width;
                 if (left > maxL) { left = maxL; }
             }
             else
@@ -126,7 +126,7 @@ namespace EVNERIA.Services
                 dynamic par2 = ((dynamic)slide).Parent;
                 float slideW = (float)par2.PageSetup.SlideWidth;
                 if (left < 0f) { left = 0f; }
-                float maxL = slideW - (float)textBox.Width;
+                float maxL = slideW - textBox.Width;
                 if (left > maxL) { left = maxL; }
             }
             textBox.Left = left;

@@ -231,8 +231,8 @@ namespace EVNERIA.Services
             float absBoxH;
             try
             {
-                absBoxW = Math.Max(8f, (float)box.Width);
-                absBoxH = Math.Max(8f, (float)box.Height);
+                absBoxW = Math.Max(8f, box.Width);
+                absBoxH = Math.Max(8f, box.Height);
             }
             catch
             {
@@ -326,7 +326,7 @@ namespace EVNERIA.Services
             {
                 line.Width = len;
                 line.Left = anchor.X1;
-                float lh = (float)line.Height;
+                float lh = line.Height;
                 // A horizontal line may report zero height. The line weight is then used to centre
                 // it on the anchor row.
                 if (lh < 0.01f) lh = lw;
@@ -336,11 +336,11 @@ namespace EVNERIA.Services
 
             // The label is set up after the line so its bottom sits on the anchor's text baseline.
             // It is clamped horizontally to the picture but not vertically.
-            box.Top = anchor.TextBottom - (float)box.Height;
-            float left = anchor.X1 + len / 2f - (float)box.Width / 2f;
+            box.Top = anchor.TextBottom - box.Height;
+            float left = anchor.X1 + len / 2f - box.Width / 2f;
             var pb = GetPictureSlideBounds(pic);
             if (left < pb.Left) left = pb.Left;
-            float maxL = pb.Left + pb.Width - (float)box.Width;
+            float maxL = pb.Left + pb.Width - box.Width;
             if (left > maxL) left = maxL;
             box.Left = left;
         }
@@ -385,16 +385,16 @@ namespace EVNERIA.Services
             {
                 line.Width = len;
                 line.Left = anchor.X1;
-                float lh = (float)line.Height;
+                float lh = line.Height;
                 if (lh < 0.01f) lh = lw;
                 line.Top = anchor.LineY - lh / 2f;
             }
             catch { /* ignore */ }
-            box.Top = anchor.TextBottom - (float)box.Height;
-            float left = anchor.X1 + len / 2f - (float)box.Width / 2f;
+            box.Top = anchor.TextBottom - box.Height;
+            float left = anchor.X1 + len / 2f - box.Width / 2f;
             var pb = GetPictureSlideBounds(pic);
             if (left < pb.Left) left = pb.Left;
-            float maxL = pb.Left + pb.Width - (float)box.Width;
+            float maxL = pb.Left + pb.Width - box.Width;
             if (left > maxL) left = maxL;
             box.Left = left;
             try { PersistQuickScaleRelativeAnchorsFromPictureLayout(pic, line, box); }

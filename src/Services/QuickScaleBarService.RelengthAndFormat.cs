@@ -411,7 +411,7 @@ namespace EVNERIA.Services
             {
                 // The current length is floored at 2 pt so the proportional step below never
                 // starts from zero.
-                currentLenPt = Math.Max(2f, (float)line.Width);
+                currentLenPt = Math.Max(2f, line.Width);
             }
             catch
             {
@@ -646,7 +646,7 @@ namespace EVNERIA.Services
             {
                 line.Width = len;
                 line.Left = b.X1;
-                float lh = (float)line.Height;
+                float lh = line.Height;
                 if (lh < 0.01f)
                 {
                     lh = lineW;
@@ -667,7 +667,7 @@ namespace EVNERIA.Services
             // depends on them.
             ApplyPlainTextBoxForScaleLabel(box, text, labelW);
             box.Top = b.TextBottom - box.Height;
-            float labelWf = (float)box.Width;
+            float labelWf = box.Width;
             // The label is centred on the bar, then clamped inside the picture's horizontal
             // bounds.
             float xLab = b.X1 + len / 2f - labelWf / 2f;
@@ -1018,7 +1018,7 @@ namespace EVNERIA.Services
             {
                 line.Width = lenPt;
                 line.Left = b.X1;
-                float lh = (float)line.Height;
+                float lh = line.Height;
                 if (lh < 0.01f)
                 {
                     lh = lw;
@@ -1032,15 +1032,15 @@ namespace EVNERIA.Services
 
             try
             {
-                box.Top = b.TextBottom - (float)box.Height;
-                float xMid = b.X1 + lenPt / 2f - (float)box.Width / 2f;
+                box.Top = b.TextBottom - box.Height;
+                float xMid = b.X1 + lenPt / 2f - box.Width / 2f;
                 var bc = GetPictureSlideBounds(pic);
                 if (xMid < bc.Left)
                 {
                     xMid = bc.Left;
                 }
 
-                float cap = bc.Left + bc.Width - (float)box.Width;
+                float cap = bc.Left + bc.Width - box.Width;
                 if (xMid > cap)
                 {
                     xMid = cap;

@@ -110,9 +110,9 @@ namespace EVNERIA.Services
                 return;
             }
             if (!IsEllipseOrCircleLike(ell, out var _)) { MessageBox.Show("选区中未找到椭圆/圆。", ProductBrand.Caption("测径"), MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
-            float cxW = GetSlideCumulativeLeft(ell) + (float)ell.Width * 0.5f, cyW = GetSlideCumulativeTop(ell) + (float)ell.Height * 0.5f;
+            float cxW = GetSlideCumulativeLeft(ell) + ell.Width * 0.5f, cyW = GetSlideCumulativeTop(ell) + ell.Height * 0.5f;
             if (!TryResolveCalibratedPictureForPoint(slide, cxW, cyW, out var picObj, out var nmpp, out _, out _)) return;
-            if (!MapSlideSizeToSamplePixels(picObj, (float)ell.Width, (float)ell.Height, out var wpx, out var hpx)) return;
+            if (!MapSlideSizeToSamplePixels(picObj, ell.Width, ell.Height, out var wpx, out var hpx)) return;
             // Math.Max(0, …) keeps Sqrt from returning NaN if a product comes out negative.
             double wNm = wpx * nmpp, hNm = hpx * nmpp, ar = wNm * 0.5, br = hNm * 0.5, dEll = 2.0 * Math.Sqrt(Math.Max(0, ar * br));
             string txt;
@@ -345,13 +345,13 @@ namespace EVNERIA.Services
             var ty = GetSlideCumulativeTop(line);
             bool hf = false, vf = false;
             try { hf = Convert.ToInt32(line.HorizontalFlip) != 0; vf = Convert.ToInt32(line.VerticalFlip) != 0; } catch { }
-            x1 = hf ? lx + (float)line.Width : lx;
-            y1 = vf ? ty + (float)line.Height : ty;
+            x1 = hf ? lx + line.Width : lx;
+            y1 = vf ? ty + line.Height : ty;
             // Endpoints are opposite corners of the line's box, chosen by its flip state, so a
             // length measured from them depends only on Width and Height. For example, a 30 by 40
             // pt box gives 50 pt before pixel scaling.
-            x2 = hf ? lx : lx + (float)line.Width;
-            y2 = vf ? ty : ty + (float)line.Height;
+            x2 = hf ? lx : lx + line.Width;
+            y2 = vf ? ty : ty + line.Height;
             return true;
         }
 
@@ -386,7 +386,7 @@ namespace EVNERIA.Services
             object? o = sh;
             // Left is summed up the Parent chain while the parent is a Shape, so nested groups add
             // their offsets. The walk stops at the slide.
-            while (o is global::Microsoft.Office.Interop.PowerPoint.Shape s) { x += (float)s.Left; o = s.Parent; }
+            while (o is global::Microsoft.Office.Interop.PowerPoint.Shape s) { x += s.Left; o = s.Parent; }
             return x;
         }
 
@@ -395,7 +395,7 @@ namespace EVNERIA.Services
             float y = 0;
             object? o = sh;
             // Same chain walk as for Left, applied to Top.
-            while (o is global::Microsoft.Office.Interop.PowerPoint.Shape s) { y += (float)s.Top; o = s.Parent; }
+            while (o is global::Microsoft.Office.Interop.PowerPoint.Shape s) { y += s.Top; o = s.Parent; }
             return y;
         }
 
@@ -407,7 +407,7 @@ namespace EVNERIA.Services
             {
                 // A Rotation read that throws counts as rotated, so uncertain shapes are refused
                 // rather than mis-measured. Angles within ±0.1° count as zero.
-                try { if (Math.Abs((float)s.Rotation) > EpsilonRot) return false; } catch { return false; }
+                try { if (Math.Abs(s.Rotation) > EpsilonRot) return false; } catch { return false; }
                 o = s.Parent;
             }
             return true;
@@ -495,8 +495,8 @@ namespace EVNERIA.Services
             if (sh == null) return false;
             if (!IsRotationFreeChain(sh))
             { l = t = w = h = 0; return false; }
-            w = (float)sh.Width;
-            h = (float)sh.Height;
+            w = sh.Width;
+            h = sh.Height;
             l = GetSlideCumulativeLeft(sh);
             t = GetSlideCumulativeTop(sh);
             // A box of 0.01 pt or less on either side counts as failure. Callers then never divide

@@ -83,8 +83,8 @@ namespace EVNERIA.UI.Wpf
                 // yet.
                 double w = ActualWidth > 1 ? ActualWidth : Width > 1 ? Width : 420;
                 double h = ActualHeight > 1 ? ActualHeight : 180;
-                int sx0 = win.PointsToScreenPixelsX((float)pic.Left);
-                int sy0 = win.PointsToScreenPixelsY((float)pic.Top);
+                int sx0 = win.PointsToScreenPixelsX(pic.Left);
+                int sy0 = win.PointsToScreenPixelsY(pic.Top);
                 int sx1 = win.PointsToScreenPixelsX((float)(pic.Left + pic.Width));
                 int sy1 = win.PointsToScreenPixelsY((float)(pic.Top + pic.Height));
                 // An empty or inverted screen rectangle means the picture is not usefully on
