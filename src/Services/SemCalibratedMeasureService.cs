@@ -16,7 +16,6 @@ namespace EVNERIA.Services
     internal static class SemCalibratedMeasureService
     {
         private const int MsoLineType = 9;
-        private const int MsoConnector = 24;
         private const int MsoAutoShape = 1;
         private const int MsoShapeGroup = 6;
         private const int MsoAutoShapeOval = 9;
