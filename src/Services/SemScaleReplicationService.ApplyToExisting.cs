@@ -40,7 +40,7 @@ namespace EVNERIA.Services
             {
                 switch (snap.ShapeType)
                 {
-                    case 9:
+                    case MsoLine:
                         float x1 = L;
                         float y1 = T + h / 2f;
                         float x2 = L + w;
@@ -94,7 +94,7 @@ namespace EVNERIA.Services
                         }
                         catch { }
                         break;
-                    case 1: // msoAutoShape
+                    case MsoAutoShape:
                         if (snap.AutoShapeType.HasValue)
                         {
                             sh.Left = L;
@@ -108,7 +108,7 @@ namespace EVNERIA.Services
                                 try
                                 {
                                     dynamic df = sh.Fill;
-                                    df.Visible = -1; // msoTrue
+                                    df.Visible = MsoTrue;
                                     df.ForeColor.RGB = snap.FillForeColorRgb.Value;
                                 }
                                 catch { }
@@ -123,7 +123,7 @@ namespace EVNERIA.Services
                                     try
                                     {
                                         dynamic dln = sh.Line;
-                                        dln.Visible = -1; // msoTrue
+                                        dln.Visible = MsoTrue;
                                         dln.ForeColor.RGB = snap.AutoShapeLineForeColorRgb.Value;
                                         if (snap.AutoShapeLineWeight.HasValue)
                                             dln.Weight = snap.AutoShapeLineWeight.Value * s;

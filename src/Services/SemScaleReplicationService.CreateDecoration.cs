@@ -29,7 +29,7 @@ namespace EVNERIA.Services
             Shape sh = null;
             try
             {
-                if (snap.ShapeType == 9)
+                if (snap.ShapeType == MsoLine)
                 {
                     // 用直线近似当前 LineSegment。
                     // Approximate the captured LineSegment with a straight PowerPoint line,
@@ -85,7 +85,7 @@ namespace EVNERIA.Services
                     ScaleLabelTextFormatHelper.ApplyParagraphFormat(sh, sb, sa, snap.LineSpacingRule, snap.LineSpacing);
                     sh.Rotation = snap.Rotation;
                 }
-                else if (snap.ShapeType == 1 && snap.AutoShapeType.HasValue)
+                else if (snap.ShapeType == MsoAutoShape && snap.AutoShapeType.HasValue)
                 {
                     // Width and height are at least 2pt, so a box captured with zero size still
                     // appears.

@@ -40,7 +40,7 @@ namespace EVNERIA.Services
             SetTagSafe(sh, TagSemShapeT, snap.ShapeType.ToString(CultureInfo.InvariantCulture));
             SetTagSafe(sh, TagSemRot, snap.Rotation.ToString(CultureInfo.InvariantCulture));
 
-            if (snap.ShapeType == 9)
+            if (snap.ShapeType == MsoLine)
             {
                 if (snap.LineWeight.HasValue)
                     SetTagSafe(sh, TagSemLw, snap.LineWeight.Value.ToString(CultureInfo.InvariantCulture));
@@ -56,7 +56,7 @@ namespace EVNERIA.Services
                 SetTagSafe(sh, TagSemLsr, snap.LineSpacingRule.ToString(CultureInfo.InvariantCulture));
                 SetTagSafe(sh, TagSemLsv, snap.LineSpacing.ToString(CultureInfo.InvariantCulture));
             }
-            else if (snap.ShapeType == 1 && snap.AutoShapeType.HasValue)
+            else if (snap.ShapeType == MsoAutoShape && snap.AutoShapeType.HasValue)
             {
                 SetTagSafe(sh, TagSemAst, snap.AutoShapeType.Value.ToString(CultureInfo.InvariantCulture));
                 if (snap.FillForeColorRgb.HasValue)
@@ -127,7 +127,7 @@ namespace EVNERIA.Services
             if (float.TryParse(rotS, NumberStyles.Float, CultureInfo.InvariantCulture, out var rot))
                 snap.Rotation = rot;
 
-            if (st == 9)
+            if (st == MsoLine)
             {
                 var lw = GetTag(sh, TagSemLw);
                 if (!string.IsNullOrEmpty(lw) &&
@@ -157,7 +157,7 @@ namespace EVNERIA.Services
                 float.TryParse(GetTag(sh, TagSemLsv), NumberStyles.Float, CultureInfo.InvariantCulture, out var lsv);
                 snap.LineSpacing = lsv;
             }
-            else if (st == 1)
+            else if (st == MsoAutoShape)
             {
                 int.TryParse(GetTag(sh, TagSemAst), NumberStyles.Integer, CultureInfo.InvariantCulture, out var ast);
                 // An auto-shape type of 0 or below, including a missing tag, leaves AutoShapeType
@@ -247,7 +247,7 @@ namespace EVNERIA.Services
                 {
                     // Type 6 marks a group; its members are added after the group itself, depth
                     // first, so a list holds both the group and every nested item.
-                    if ((int)((dynamic)sh).Type == 6)
+                    if ((int)((dynamic)sh).Type == MsoGroup)
                         AppendSemGroupRecursive(sh.GroupItems, dest);
                 }
                 catch
@@ -266,7 +266,7 @@ namespace EVNERIA.Services
                 dest.Add(sh);
                 try
                 {
-                    if ((int)((dynamic)sh).Type == 6)
+                    if ((int)((dynamic)sh).Type == MsoGroup)
                         AppendSemGroupRecursive(sh.GroupItems, dest);
                 }
                 catch

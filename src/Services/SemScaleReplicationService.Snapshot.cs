@@ -74,7 +74,7 @@ namespace EVNERIA.Services
                         s.LineSpacing = 0f;
                     }
                 }
-                else if (t == 1)
+                else if (t == MsoAutoShape)
                 {
                     s.AutoShapeType = (int)(dynamic)((dynamic)sh).AutoShapeType;
                     try
@@ -82,14 +82,14 @@ namespace EVNERIA.Services
                         object fill = ((dynamic)sh).Fill;
                         // -1 is the Office true value; a hidden fill leaves the colour null so no
                         // fill is applied later.
-                        if ((int)(dynamic)((dynamic)fill).Visible == -1)
+                        if ((int)(dynamic)((dynamic)fill).Visible == MsoTrue)
                             s.FillForeColorRgb = (((dynamic)((dynamic)fill).ForeColor).RGB as int?);
                     }
                     catch { s.FillForeColorRgb = null; }
                     try
                     {
                         object ln = ((dynamic)sh).Line;
-                        s.LineVisible = (int)(dynamic)((dynamic)ln).Visible == -1;
+                        s.LineVisible = (int)(dynamic)((dynamic)ln).Visible == MsoTrue;
                         // Colour and weight are only read for a visible outline, so a hidden one
                         // keeps them null.
                         if (s.LineVisible == true)
@@ -103,7 +103,7 @@ namespace EVNERIA.Services
                         s.LineVisible = false;
                     }
                 }
-                else if (t == 9)
+                else if (t == MsoLine)
                 {
                     // Type 9 has no local catch: failing to read its colour, weight or dash style
                     // discards the snapshot.
