@@ -33,8 +33,7 @@ namespace EVNERIA.Services
                 var sh0 = decors[0];
                 try
                 {
-                    // 6 = msoGroup
-                    if ((int)sh0.Type == 6)
+                    if ((int)sh0.Type == MsoGroupType)
                     {
                         for (var i = 1; i <= sh0.GroupItems.Count; i++)
                         {
@@ -43,10 +42,9 @@ namespace EVNERIA.Services
                             // falls through and may still be picked as the box if it carries the
                             // text tag.
                             var c = sh0.GroupItems[i];
-                            // 9 = msoLine
                             if (line == null
                                 && (string.Equals(GetTag(c, TagKind), KindLine, StringComparison.Ordinal)
-                                    || (int)c.Type == 9))
+                                    || (int)c.Type == MsoLineType))
                             {
                                 line = c;
                                 continue;
@@ -91,9 +89,8 @@ namespace EVNERIA.Services
                     var t = (int)sh.Type;
                     if (line == null)
                     {
-                        // 9 = msoLine
                         if (string.Equals(GetTag(sh, TagKind), KindLine, StringComparison.Ordinal)
-                            || t == 9)
+                            || t == MsoLineType)
                         {
                             line = sh;
                             continue;
@@ -427,8 +424,7 @@ namespace EVNERIA.Services
 
                 try
                 {
-                    // 6 = msoGroup
-                    if ((int)sh.Type == 6)
+                    if ((int)sh.Type == MsoGroupType)
                     {
                         CollectPictureShapeIds(sh.GroupItems, ids);
                     }
@@ -473,8 +469,7 @@ namespace EVNERIA.Services
 
                 try
                 {
-                    // 6 = msoGroup
-                    if ((int)sh.Type == 6)
+                    if ((int)sh.Type == MsoGroupType)
                     {
                         CollectPictureShapeIds(sh.GroupItems, ids);
                     }
@@ -520,8 +515,7 @@ namespace EVNERIA.Services
 
                 try
                 {
-                    // 6 = msoGroup
-                    if ((int)sh.Type == 6)
+                    if ((int)sh.Type == MsoGroupType)
                     {
                         CollectAllShapeIds(sh.GroupItems, ids);
                     }
@@ -563,8 +557,7 @@ namespace EVNERIA.Services
 
                 try
                 {
-                    // 6 = msoGroup
-                    if ((int)sh.Type == 6)
+                    if ((int)sh.Type == MsoGroupType)
                     {
                         CollectAllShapeIds(sh.GroupItems, ids);
                     }

@@ -490,8 +490,7 @@ namespace EVNERIA.Services
                 {
                     // The group is moved only if the shape is still a real group. A tagged shape
                     // that has been ungrouped is skipped.
-                    const int msoGroup = 6;
-                    if ((int)((dynamic)grp).Type == msoGroup)
+                    if ((int)((dynamic)grp).Type == MsoGroupType)
                         PositionScaleBarGroupOnPicture(pic, grp);
                 }
                 catch

@@ -172,8 +172,7 @@ namespace EVNERIA.Services
             {
                 try
                 {
-                    // 6 = msoGroup
-                    if ((int)((dynamic)g).Type == 6)
+                    if ((int)((dynamic)g).Type == MsoGroupType)
                     {
                         PositionScaleBarGroupOnPicture(pic, g);
                     }
@@ -203,8 +202,7 @@ namespace EVNERIA.Services
                     try
                     {
                         int type = (int)((dynamic)s).Type;
-                        // 9 = msoLine
-                        if (line == null && type == 9)
+                        if (line == null && type == MsoLineType)
                         {
                             line = s;
                         }

@@ -14,7 +14,6 @@ namespace EVNERIA.Services
     /// </summary>
     internal static partial class QuickScaleBarService
     {
-        private const int QsbShapeTypeGroup = 6;
         private const int QsbZOrderBringToFront = 0;
 
         private static void SetTagSafe(Shape shape, string name, string value)
@@ -54,7 +53,7 @@ namespace EVNERIA.Services
                 {
                     // Type is read through dynamic; a failure here still leaves the shape in the
                     // list, only its children are skipped.
-                    if ((int)((dynamic)sh).Type == QsbShapeTypeGroup)
+                    if ((int)((dynamic)sh).Type == MsoGroupType)
                         AppendGroupShapesRecursive(sh.GroupItems, dest);
                 }
                 catch { }
@@ -71,7 +70,7 @@ namespace EVNERIA.Services
                 dest.Add(sh);
                 try
                 {
-                    if ((int)((dynamic)sh).Type == QsbShapeTypeGroup)
+                    if ((int)((dynamic)sh).Type == MsoGroupType)
                         AppendGroupShapesRecursive(sh.GroupItems, dest);
                 }
                 catch { }
@@ -213,7 +212,7 @@ namespace EVNERIA.Services
                     return;
                 try
                 {
-                    if ((int)((dynamic)single).Type == QsbShapeTypeGroup)
+                    if ((int)((dynamic)single).Type == MsoGroupType)
                     {
                         ((dynamic)single).ZOrder(QsbZOrderBringToFront);
                         return;
