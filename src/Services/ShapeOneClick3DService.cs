@@ -15,7 +15,6 @@ namespace EVNERIA.Services
     {
         private const int MsoAutoShape = 1;
         private const int MsoLineType = 9;
-        private const int MsoConnector = 24;
         private const int MsoFreeformType = 5;
         private const int MsoShapeGroup = 6;
         private const int MsoAutoShapeOval = 9;

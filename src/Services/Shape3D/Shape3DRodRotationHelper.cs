@@ -11,7 +11,6 @@ namespace EVNERIA.Services.Shape3D
     {
         private const int MsoAutoShape = 1;
         private const int MsoLineType = 9;
-        private const int MsoConnector = 24;
         private const int MsoFreeformType = 5;
         private const int MsoTriStateTrue = -1;
 

@@ -4,7 +4,6 @@ namespace EVNERIA.Services.Shape3D.Glb
     {
         private const int MsoAutoShape = 1;
         private const int MsoLine = 9;
-        private const int MsoSmartArt = 24;
         private const int MsoShapeOval = 9;
 
         internal static bool TryBuild(
