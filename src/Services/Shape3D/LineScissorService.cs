@@ -140,15 +140,15 @@ namespace EVNERIA.Services.Shape3D
             }
             try
             {
-                int num = (int)((dynamic)shape).Type;
-                if (num == 1)
+                int type = (int)((dynamic)shape).Type;
+                if (type == MsoAutoShapeType)
                 {
                     return shape.Width >= 2f && shape.Height >= 2f;
                 }
-                if (num == MsoFreeformType)
+                if (type == MsoFreeformType)
                 {
-                    List<ValueTuple<float, float>> list;
-                    return ShapeCurvePathSampler.TryReadOutlineCornerLoop(shape, out list) && list != null && list.Count >= 3;
+                    List<ValueTuple<float, float>> corners;
+                    return ShapeCurvePathSampler.TryReadOutlineCornerLoop(shape, out corners) && corners != null && corners.Count >= 3;
                 }
             }
             catch
@@ -166,12 +166,12 @@ namespace EVNERIA.Services.Shape3D
             }
             try
             {
-                int num = (int)((dynamic)shape).Type;
-                if (num == MsoLineType)
+                int type = (int)((dynamic)shape).Type;
+                if (type == MsoLineType)
                 {
                     return true;
                 }
-                if (num != 5)
+                if (type != MsoFreeformType)
                 {
                     return false;
                 }
@@ -181,8 +181,8 @@ namespace EVNERIA.Services.Shape3D
                 {
                     return false;
                 }
-                List<ValueTuple<float, float>> list;
-                return OpenPathEditGeometry.TryReadOpenPath(shape, out list);
+                List<ValueTuple<float, float>> path;
+                return OpenPathEditGeometry.TryReadOpenPath(shape, out path);
             }
             catch
             {
@@ -216,57 +216,57 @@ namespace EVNERIA.Services.Shape3D
                 // own picker.
                 return TryPickVertexBreakTargetAtMarker(slide, cutX, cutY, out target, lenientPick);
             }
-            float num = float.MaxValue;
-            Microsoft.Office.Interop.PowerPoint.Shape shape = null;
+            float bestDist = float.MaxValue;
+            Microsoft.Office.Interop.PowerPoint.Shape best = null;
             for (int i = 1; i <= slide.Shapes.Count; i++)
             {
-                Microsoft.Office.Interop.PowerPoint.Shape shape2;
+                Microsoft.Office.Interop.PowerPoint.Shape candidate;
                 try
                 {
                     // A shape that cannot be fetched by index is skipped, not fatal.
-                    shape2 = slide.Shapes[i];
+                    candidate = slide.Shapes[i];
                 }
                 catch
                 {
                     continue;
                 }
-                if (IsScissorMarker(shape2))
+                if (IsScissorMarker(candidate))
                 {
                     continue;
                 }
-                Microsoft.Office.Interop.PowerPoint.Shape shape3;
-                if (!TryResolveScissorTarget(shape2, out shape3))
+                Microsoft.Office.Interop.PowerPoint.Shape resolved;
+                if (!TryResolveScissorTarget(candidate, out resolved))
                 {
                     continue;
                 }
-                float num2;
-                if (!TryDistanceProbeToTargetPath(shape3, cutX, cutY, out num2))
+                float dist;
+                if (!TryDistanceProbeToTargetPath(resolved, cutX, cutY, out dist))
                 {
                     continue;
                 }
                 // Tolerance is always computed in Cut mode here, whatever mode was requested.
-                float num3 = ResolveHitTolerance(shape3, LineScissorMode.Cut);
+                float tolerance = ResolveHitTolerance(resolved, LineScissorMode.Cut);
                 if (lenientPick)
                 {
                     // Lenient picking widens the tolerance to 85% of the shape's larger side.
                     // Example: a 200×10 line accepts a point up to 170 pt from its path.
-                    num3 = Math.Max(num3, Math.Max(shape3.Width, shape3.Height) * 0.85f);
+                    tolerance = Math.Max(tolerance, Math.Max(resolved.Width, resolved.Height) * 0.85f);
                 }
-                if (num2 > num3)
+                if (dist > tolerance)
                 {
                     continue;
                 }
-                if (num2 < num)
+                if (dist < bestDist)
                 {
-                    num = num2;
-                    shape = shape3;
+                    bestDist = dist;
+                    best = resolved;
                 }
             }
-            if (shape == null)
+            if (best == null)
             {
                 return false;
             }
-            target = shape;
+            target = best;
             return true;
         }
 
@@ -280,43 +280,43 @@ namespace EVNERIA.Services.Shape3D
             {
                 return false;
             }
-            float num = probeX;
-            float num2 = probeY;
+            float refX = probeX;
+            float refY = probeY;
             if (preferShapeCenter)
             {
-                num = target.Left + target.Width * 0.5f;
-                num2 = target.Top + target.Height * 0.5f;
+                refX = target.Left + target.Width * 0.5f;
+                refY = target.Top + target.Height * 0.5f;
             }
             if (mode == LineScissorMode.BreakVertex)
             {
                 // A closed outline snaps to its nearest corner with no distance limit (MaxValue
                 // tolerance, trustSelection true). The corner loop is re-read so the index can be
                 // range-checked against it.
-                if (TryResolveClosedOutlineBreakCorner(target, num, num2, float.MaxValue, true, out int num3) && ShapeCurvePathSampler.TryReadOutlineCornerLoop(target, out var list) && list != null && num3 >= 0 && num3 < list.Count)
+                if (TryResolveClosedOutlineBreakCorner(target, refX, refY, float.MaxValue, true, out int cornerIndex) && ShapeCurvePathSampler.TryReadOutlineCornerLoop(target, out var corners) && corners != null && cornerIndex >= 0 && cornerIndex < corners.Count)
                 {
-                    probeX = list[num3].Item1;
-                    probeY = list[num3].Item2;
+                    probeX = corners[cornerIndex].Item1;
+                    probeY = corners[cornerIndex].Item2;
                     return true;
                 }
                 // An open polyline snaps only to interior vertices (index 1 to Count-2). Endpoints
                 // are skipped because breaking there would leave nothing on one side.
-                if (ShapeCurvePathSampler.TryReadOpenPolylineControlPoints(target, out var list2) && list2 != null && list2.Count >= 3)
+                if (ShapeCurvePathSampler.TryReadOpenPolylineControlPoints(target, out var vertices) && vertices != null && vertices.Count >= 3)
                 {
-                    float num4 = float.MaxValue;
+                    float bestDist = float.MaxValue;
                     // Starts at 1, the first interior vertex, so with exactly 3 vertices the
                     // middle one is chosen even if every distance were equal.
-                    int num5 = 1;
-                    for (int i = 1; i <= list2.Count - 2; i++)
+                    int bestIndex = 1;
+                    for (int i = 1; i <= vertices.Count - 2; i++)
                     {
-                        float num6 = Dist(list2[i].Item1, list2[i].Item2, num, num2);
-                        if (num6 < num4)
+                        float dist = Dist(vertices[i].Item1, vertices[i].Item2, refX, refY);
+                        if (dist < bestDist)
                         {
-                            num4 = num6;
-                            num5 = i;
+                            bestDist = dist;
+                            bestIndex = i;
                         }
                     }
-                    probeX = list2[num5].Item1;
-                    probeY = list2[num5].Item2;
+                    probeX = vertices[bestIndex].Item1;
+                    probeY = vertices[bestIndex].Item2;
                     return true;
                 }
             }
@@ -324,10 +324,10 @@ namespace EVNERIA.Services.Shape3D
             // clamped onto the straight segment or projected onto the curve.
             if (TryGetStraightCutEndpoints(target, out var x2, out var y2, out var x4, out var y4))
             {
-                ProjectOntoSegment(x2, y2, x4, y4, num, num2, out probeX, out probeY);
+                ProjectOntoSegment(x2, y2, x4, y4, refX, refY, out probeX, out probeY);
                 return true;
             }
-            if (OpenPathEditGeometry.TryReadOpenPath(target, out var controlVertices) && OpenPathEditGeometry.TryProjectProbe(controlVertices, num, num2, out var _, out probeX, out probeY, out var _))
+            if (OpenPathEditGeometry.TryReadOpenPath(target, out var controlVertices) && OpenPathEditGeometry.TryProjectProbe(controlVertices, refX, refY, out var _, out probeX, out probeY, out var _))
             {
                 return true;
             }
@@ -342,69 +342,69 @@ namespace EVNERIA.Services.Shape3D
         private static bool TryPickVertexBreakTargetAtMarker(Microsoft.Office.Interop.PowerPoint.Slide slide, float cutX, float cutY, out Microsoft.Office.Interop.PowerPoint.Shape target, bool lenientPick)
         {
             target = null;
-            float num = float.MaxValue;
-            Microsoft.Office.Interop.PowerPoint.Shape shape = null;
+            float bestDist = float.MaxValue;
+            Microsoft.Office.Interop.PowerPoint.Shape best = null;
             for (int i = 1; i <= slide.Shapes.Count; i++)
             {
-                Microsoft.Office.Interop.PowerPoint.Shape shape2;
+                Microsoft.Office.Interop.PowerPoint.Shape candidate;
                 try
                 {
-                    shape2 = slide.Shapes[i];
+                    candidate = slide.Shapes[i];
                 }
                 catch
                 {
                     continue;
                 }
-                if (IsScissorMarker(shape2))
+                if (IsScissorMarker(candidate))
                 {
                     continue;
                 }
-                Microsoft.Office.Interop.PowerPoint.Shape shape3;
-                if (!TryResolveVertexBreakTarget(shape2, out shape3))
+                Microsoft.Office.Interop.PowerPoint.Shape resolved;
+                if (!TryResolveVertexBreakTarget(candidate, out resolved))
                 {
                     continue;
                 }
                 // Stays MaxValue when neither measure succeeds; the check below then drops the
                 // shape.
-                float num2 = float.MaxValue;
-                if (IsClosedOutlineBreakLeaf(shape3) && ShapeCurvePathSampler.TryReadOutlineCornerLoop(shape3, out List<ValueTuple<float, float>> list) && list != null)
+                float dist = float.MaxValue;
+                if (IsClosedOutlineBreakLeaf(resolved) && ShapeCurvePathSampler.TryReadOutlineCornerLoop(resolved, out List<ValueTuple<float, float>> corners) && corners != null)
                 {
-                    for (int j = 0; j < list.Count; j++)
+                    for (int j = 0; j < corners.Count; j++)
                     {
-                        num2 = Math.Min(num2, Dist(list[j].Item1, list[j].Item2, cutX, cutY));
+                        dist = Math.Min(dist, Dist(corners[j].Item1, corners[j].Item2, cutX, cutY));
                     }
                 }
-                else if (!TryDistanceProbeToTargetPath(shape3, cutX, cutY, out num2) && ShapeCurvePathSampler.TryReadOpenPolylineControlPoints(shape3, out var list2) && list2 != null)
+                else if (!TryDistanceProbeToTargetPath(resolved, cutX, cutY, out dist) && ShapeCurvePathSampler.TryReadOpenPolylineControlPoints(resolved, out var vertices) && vertices != null)
                 {
-                    for (int k = 0; k < list2.Count; k++)
+                    for (int k = 0; k < vertices.Count; k++)
                     {
-                        num2 = Math.Min(num2, Dist(list2[k].Item1, list2[k].Item2, cutX, cutY));
+                        dist = Math.Min(dist, Dist(vertices[k].Item1, vertices[k].Item2, cutX, cutY));
                     }
                 }
-                if (float.IsInfinity(num2) || num2 >= float.MaxValue)
+                if (float.IsInfinity(dist) || dist >= float.MaxValue)
                 {
                     continue;
                 }
                 // Tolerance is the larger of the break hit tolerance and the vertex pick
                 // tolerance, so thick 3D rods stay easy to hit near corners.
-                float num3 = Math.Max(ResolveHitTolerance(shape3, LineScissorMode.BreakVertex), ResolveVertexPickTolerance(shape3));
+                float tolerance = Math.Max(ResolveHitTolerance(resolved, LineScissorMode.BreakVertex), ResolveVertexPickTolerance(resolved));
                 if (lenientPick)
                 {
-                    num3 = Math.Max(num3, Math.Max(shape3.Width, shape3.Height) * 0.85f);
+                    tolerance = Math.Max(tolerance, Math.Max(resolved.Width, resolved.Height) * 0.85f);
                 }
                 // Tolerance and nearest tests are merged here, so an out-of-range shape can never
                 // displace a closer valid one.
-                if (num2 <= num3 && num2 < num)
+                if (dist <= tolerance && dist < bestDist)
                 {
-                    num = num2;
-                    shape = shape3;
+                    bestDist = dist;
+                    best = resolved;
                 }
             }
-            if (shape == null)
+            if (best == null)
             {
                 return false;
             }
-            target = shape;
+            target = best;
             return true;
         }
 
@@ -443,13 +443,13 @@ namespace EVNERIA.Services.Shape3D
             {
                 throw new InvalidOperationException("无法定位线条所在幻灯片。");
             }
-            float num = ResolveHitTolerance(target, mode);
+            float tolerance = ResolveHitTolerance(target, mode);
             // A new undo entry is opened only after validation and just before any slide change,
             // so a rejected request adds nothing to the undo stack.
             GroupScaleFontSyncService.TryStartNewUndoEntryBeforeRibbonOperation(app);
             if (mode == LineScissorMode.BreakVertex)
             {
-                return BreakAtNearestInternalVertex(slide, target, cutX, cutY, num, trustSelection);
+                return BreakAtNearestInternalVertex(slide, target, cutX, cutY, tolerance, trustSelection);
             }
             // Lines, connectors and freeforms whose interior vertices sit on the chord are handled
             // as single segments; only real curves reach the freeform path code below.
@@ -467,11 +467,11 @@ namespace EVNERIA.Services.Shape3D
             }
             // The projection supplies only the distance check; the insert and split calls below
             // receive the raw cut point, not the projected one.
-            if (!OpenPathEditGeometry.TryProjectProbe(controlVertices, cutX, cutY, out var segmentIndex, out var px, out var py, out var num2))
+            if (!OpenPathEditGeometry.TryProjectProbe(controlVertices, cutX, cutY, out var segmentIndex, out var px, out var py, out var dist))
             {
                 throw new InvalidOperationException("剪刀十字离路径过远，请把它拖到圆棍上再试。");
             }
-            if (!trustSelection && num2 > num)
+            if (!trustSelection && dist > tolerance)
             {
                 throw new InvalidOperationException("剪刀十字离路径过远，请把它拖到圆棍上再试。");
             }
@@ -507,16 +507,16 @@ namespace EVNERIA.Services.Shape3D
             int rgb = ShapeEx.TryReadLineRgb(line);
             float weight = ReadLineWeight(line);
             bool threeD = Shape3DSelectionHelper.TryIsThreeDVisible(line);
-            Microsoft.Office.Interop.PowerPoint.Shape shape = slide.Shapes.AddLine(x1, y1, mx, my);
-            Microsoft.Office.Interop.PowerPoint.Shape shape2 = slide.Shapes.AddLine(mx, my, x2, y2);
-            ApplyLineStyle(shape, rgb, weight);
-            ApplyLineStyle(shape2, rgb, weight);
+            Microsoft.Office.Interop.PowerPoint.Shape first = slide.Shapes.AddLine(x1, y1, mx, my);
+            Microsoft.Office.Interop.PowerPoint.Shape second = slide.Shapes.AddLine(mx, my, x2, y2);
+            ApplyLineStyle(first, rgb, weight);
+            ApplyLineStyle(second, rgb, weight);
             if (threeD)
             {
                 // The rod diameter is never below 8 pt, so thin lines still give a visible 3D rod.
-                float num = Math.Max(weight, 8f);
-                ShapeEx.ApplyLineRod(shape, num, Dist(x1, y1, mx, my), 0.0, 45.0, 0.45, true, true);
-                ShapeEx.ApplyLineRod(shape2, num, Dist(mx, my, x2, y2), 0.0, 45.0, 0.45, true, true);
+                float diameter = Math.Max(weight, 8f);
+                ShapeEx.ApplyLineRod(first, diameter, Dist(x1, y1, mx, my), 0.0, 45.0, 0.45, true, true);
+                ShapeEx.ApplyLineRod(second, diameter, Dist(mx, my, x2, y2), 0.0, 45.0, 0.45, true, true);
             }
             ShapeEx.TryDeleteShape(line);
             return 2;
@@ -537,27 +537,27 @@ namespace EVNERIA.Services.Shape3D
             }
             int rgb = ShapeEx.TryReadLineRgb(line);
             float weight = ReadLineWeight(line);
-            bool num = Shape3DSelectionHelper.TryIsThreeDVisible(line);
+            bool threeD = Shape3DSelectionHelper.TryIsThreeDVisible(line);
             // Read before the source is deleted; that deletion changes z-order positions.
-            int num2 = ShapeEx.TryReadZOrderPosition(line);
-            List<ValueTuple<float, float>> list = new List<ValueTuple<float, float>>
+            int zOrder = ShapeEx.TryReadZOrderPosition(line);
+            List<ValueTuple<float, float>> points = new List<ValueTuple<float, float>>
             {
                 new ValueTuple<float, float>(x1, y1),
                 new ValueTuple<float, float>(mx, my),
                 new ValueTuple<float, float>(x2, y2)
             };
-            Microsoft.Office.Interop.PowerPoint.Shape shape = ShapeCurvePathSampler.TryCreateOpenPolylineFreeform(slide, list);
+            Microsoft.Office.Interop.PowerPoint.Shape shape = ShapeCurvePathSampler.TryCreateOpenPolylineFreeform(slide, points);
             if (shape == null)
             {
                 throw new InvalidOperationException("无法在线条上新增顶点。");
             }
             ApplyLineStyle(shape, rgb, weight);
-            if (num)
+            if (threeD)
             {
-                float num3 = Math.Max(weight, 8f);
-                ShapeEx.ApplyLineRod(shape, num3, ShapeCurvePathSampler.ComputePolylineLength(list), 0.0, 45.0, 0.45, true, true);
+                float diameter = Math.Max(weight, 8f);
+                ShapeEx.ApplyLineRod(shape, diameter, ShapeCurvePathSampler.ComputePolylineLength(points), 0.0, 45.0, 0.45, true, true);
             }
-            ShapeEx.TryMatchZOrder(shape, num2);
+            ShapeEx.TryMatchZOrder(shape, zOrder);
             ShapeEx.TryDeleteShape(line);
             return 1;
         }
@@ -619,10 +619,10 @@ namespace EVNERIA.Services.Shape3D
             }
             if (TryResolveBreakNodeAtProbe(target, probeX, probeY, hitTolerance, trustSelection, out var breakNodeIndex))
             {
-                int num = OpenPathEditGeometry.SplitAtExistingNode(target, breakNodeIndex);
-                if (num > 0)
+                int pieces = OpenPathEditGeometry.SplitAtExistingNode(target, breakNodeIndex);
+                if (pieces > 0)
                 {
-                    return num;
+                    return pieces;
                 }
             }
             // A trusted two-point line has no interior vertex, so it is cut straight at the probe
@@ -649,29 +649,29 @@ namespace EVNERIA.Services.Shape3D
             {
                 return false;
             }
-            float num = float.MaxValue;
-            int num2 = 0;
+            float bestDist = float.MaxValue;
+            int bestNode = 0;
             for (int i = 1; i <= vertices.Count - 2; i++)
             {
-                ValueTuple<float, float> valueTuple = vertices[i];
-                float num3 = Dist(valueTuple.Item1, valueTuple.Item2, probeX, probeY);
-                if (num3 < num)
+                ValueTuple<float, float> vertex = vertices[i];
+                float dist = Dist(vertex.Item1, vertex.Item2, probeX, probeY);
+                if (dist < bestDist)
                 {
-                    num = num3;
+                    bestDist = dist;
                     // Offset by one: list index i maps to node number i+1.
-                    num2 = i + 1;
+                    bestNode = i + 1;
                 }
             }
-            if (num2 < 2)
+            if (bestNode < 2)
             {
                 return false;
             }
-            float num4 = Math.Max(hitTolerance, ResolveVertexPickTolerance(shape));
-            if (!trustSelection && num > num4)
+            float tolerance = Math.Max(hitTolerance, ResolveVertexPickTolerance(shape));
+            if (!trustSelection && bestDist > tolerance)
             {
                 return false;
             }
-            breakNodeIndex = num2;
+            breakNodeIndex = bestNode;
             return true;
         }
 
@@ -682,41 +682,41 @@ namespace EVNERIA.Services.Shape3D
         private static bool TryResolveClosedOutlineBreakCorner(Microsoft.Office.Interop.PowerPoint.Shape shape, float probeX, float probeY, float hitTolerance, bool trustSelection, out int cornerIndex)
         {
             cornerIndex = 0;
-            List<ValueTuple<float, float>> list;
-            if (!IsClosedOutlineBreakLeaf(shape) || !ShapeCurvePathSampler.TryReadOutlineCornerLoop(shape, out list) || list == null || list.Count < 3)
+            List<ValueTuple<float, float>> corners;
+            if (!IsClosedOutlineBreakLeaf(shape) || !ShapeCurvePathSampler.TryReadOutlineCornerLoop(shape, out corners) || corners == null || corners.Count < 3)
             {
                 return false;
             }
-            float num = float.MaxValue;
-            float num2 = float.MaxValue;
-            int num3 = 0;
-            for (int i = 0; i < list.Count; i++)
+            float bestDist = float.MaxValue;
+            float secondDist = float.MaxValue;
+            int bestIndex = 0;
+            for (int i = 0; i < corners.Count; i++)
             {
-                float num4 = Dist(list[i].Item1, list[i].Item2, probeX, probeY);
-                if (num4 < num)
+                float dist = Dist(corners[i].Item1, corners[i].Item2, probeX, probeY);
+                if (dist < bestDist)
                 {
-                    num2 = num;
-                    num = num4;
-                    num3 = i;
+                    secondDist = bestDist;
+                    bestDist = dist;
+                    bestIndex = i;
                 }
-                else if (num4 < num2)
+                else if (dist < secondDist)
                 {
-                    num2 = num4;
+                    secondDist = dist;
                 }
             }
-            if (Math.Abs(num - num2) <= 0.75f)
+            if (Math.Abs(bestDist - secondDist) <= 0.75f)
             {
-                num3 = ResolveTiedCornerIndex(list, probeX, probeY, num);
+                bestIndex = ResolveTiedCornerIndex(corners, probeX, probeY, bestDist);
             }
-            float num5 = Math.Max(hitTolerance, ResolveVertexPickTolerance(shape));
+            float tolerance = Math.Max(hitTolerance, ResolveVertexPickTolerance(shape));
             // The tolerance is widened to 55% of the larger side. Example: a 100×60 rectangle
             // accepts a probe up to 55 pt from a corner.
-            num5 = Math.Max(num5, Math.Max(shape.Width, shape.Height) * 0.55f);
-            if (!trustSelection && num > num5)
+            tolerance = Math.Max(tolerance, Math.Max(shape.Width, shape.Height) * 0.55f);
+            if (!trustSelection && bestDist > tolerance)
             {
                 return false;
             }
-            cornerIndex = num3;
+            cornerIndex = bestIndex;
             return true;
         }
 
@@ -728,16 +728,16 @@ namespace EVNERIA.Services.Shape3D
         private static int ResolveTiedCornerIndex(IReadOnlyList<ValueTuple<float, float>> corners, float probeX, float probeY, float targetDist)
         {
             int result = 0;
-            float num = float.MaxValue;
-            float num2 = float.MaxValue;
+            float bestY = float.MaxValue;
+            float bestX = float.MaxValue;
             for (int i = 0; i < corners.Count; i++)
             {
-                ValueTuple<float, float> valueTuple = corners[i];
-                if (!(Math.Abs(Dist(valueTuple.Item1, valueTuple.Item2, probeX, probeY) - targetDist) > 0.75f) && (valueTuple.Item2 < num - 0.01f || (Math.Abs(valueTuple.Item2 - num) <= 0.01f && valueTuple.Item1 < num2 - 0.01f)))
+                ValueTuple<float, float> corner = corners[i];
+                if (!(Math.Abs(Dist(corner.Item1, corner.Item2, probeX, probeY) - targetDist) > 0.75f) && (corner.Item2 < bestY - 0.01f || (Math.Abs(corner.Item2 - bestY) <= 0.01f && corner.Item1 < bestX - 0.01f)))
                 {
                     result = i;
-                    num = valueTuple.Item2;
-                    num2 = valueTuple.Item1;
+                    bestY = corner.Item2;
+                    bestX = corner.Item1;
                 }
             }
             return result;
@@ -750,15 +750,15 @@ namespace EVNERIA.Services.Shape3D
             {
                 throw new InvalidOperationException("开放折线至少需要 3 个顶点才能全部断开。");
             }
-            int num = ShapeEx.TryReadZOrderPosition(source);
-            List<Microsoft.Office.Interop.PowerPoint.Shape> list = new List<Microsoft.Office.Interop.PowerPoint.Shape>(nodes.Count - 1);
+            int zOrder = ShapeEx.TryReadZOrderPosition(source);
+            List<Microsoft.Office.Interop.PowerPoint.Shape> pieces = new List<Microsoft.Office.Interop.PowerPoint.Shape>(nodes.Count - 1);
             for (int i = 0; i < nodes.Count - 1; i++)
             {
-                List<ValueTuple<float, float>> list2 = new List<ValueTuple<float, float>> { nodes[i], nodes[i + 1] };
-                Microsoft.Office.Interop.PowerPoint.Shape shape = CreateOutlineRodFromPath(slide, source, list2);
-                if (shape == null)
+                List<ValueTuple<float, float>> segment = new List<ValueTuple<float, float>> { nodes[i], nodes[i + 1] };
+                Microsoft.Office.Interop.PowerPoint.Shape piece = CreateOutlineRodFromPath(slide, source, segment);
+                if (piece == null)
                 {
-                    foreach (Microsoft.Office.Interop.PowerPoint.Shape item in list)
+                    foreach (Microsoft.Office.Interop.PowerPoint.Shape item in pieces)
                     {
                         ShapeEx.TryDeleteShape(item);
                     }
@@ -766,11 +766,11 @@ namespace EVNERIA.Services.Shape3D
                 }
                 // Piece i goes to z-position source+i, so the pieces stack in path order where the
                 // source was.
-                ShapeEx.TryMatchZOrder(shape, num + i);
-                list.Add(shape);
+                ShapeEx.TryMatchZOrder(piece, zOrder + i);
+                pieces.Add(piece);
             }
             ShapeEx.TryDeleteShape(source);
-            return list.Count;
+            return pieces.Count;
         }
 
         private static int CreateEdgeRodsFromClosedOutline(Microsoft.Office.Interop.PowerPoint.Slide slide, Microsoft.Office.Interop.PowerPoint.Shape source, int startCornerIndex)
@@ -785,29 +785,29 @@ namespace EVNERIA.Services.Shape3D
             // Wraps any index, negatives included, into 0..count-1. Example: count 4 and index -1
             // give 3.
             startCornerIndex = (startCornerIndex % count + count) % count;
-            int arg = ShapeEx.TryReadZOrderPosition(source);
-            List<Microsoft.Office.Interop.PowerPoint.Shape> list = new List<Microsoft.Office.Interop.PowerPoint.Shape>(count);
+            int zOrder = ShapeEx.TryReadZOrderPosition(source);
+            List<Microsoft.Office.Interop.PowerPoint.Shape> pieces = new List<Microsoft.Office.Interop.PowerPoint.Shape>(count);
             for (int i = 0; i < count; i++)
             {
                 // Edge i runs from corner start+i to the next corner. The last edge wraps back to
                 // the start corner, so count corners make count pieces.
-                ValueTuple<float, float> valueTuple = corners[(startCornerIndex + i) % count];
-                ValueTuple<float, float> valueTuple2 = corners[(startCornerIndex + i + 1) % count];
-                List<ValueTuple<float, float>> list2 = new List<ValueTuple<float, float>> { valueTuple, valueTuple2 };
-                Microsoft.Office.Interop.PowerPoint.Shape shape = CreateOutlineRodFromPath(slide, source, list2);
-                if (shape == null)
+                ValueTuple<float, float> edgeStart = corners[(startCornerIndex + i) % count];
+                ValueTuple<float, float> edgeEnd = corners[(startCornerIndex + i + 1) % count];
+                List<ValueTuple<float, float>> edge = new List<ValueTuple<float, float>> { edgeStart, edgeEnd };
+                Microsoft.Office.Interop.PowerPoint.Shape piece = CreateOutlineRodFromPath(slide, source, edge);
+                if (piece == null)
                 {
-                    foreach (Microsoft.Office.Interop.PowerPoint.Shape item in list)
+                    foreach (Microsoft.Office.Interop.PowerPoint.Shape item in pieces)
                     {
                         ShapeEx.TryDeleteShape(item);
                     }
                     throw new InvalidOperationException("无法生成断开后的轮廓线条。");
                 }
-                ShapeEx.TryMatchZOrder(shape, arg + i);
-                list.Add(shape);
+                ShapeEx.TryMatchZOrder(piece, zOrder + i);
+                pieces.Add(piece);
             }
             ShapeEx.TryDeleteShape(source);
-            return list.Count;
+            return pieces.Count;
         }
 
         /// <summary>
@@ -830,8 +830,8 @@ namespace EVNERIA.Services.Shape3D
             {
                 // Weight is read from the new shape, which already carries the style copied from
                 // the template.
-                float num = Math.Max(ReadLineWeight(shape), 8f);
-                ShapeEx.ApplyLineRod(shape, num, ShapeCurvePathSampler.ComputePolylineLength(path), 0.0, 45.0, 0.45, true, true);
+                float diameter = Math.Max(ReadLineWeight(shape), 8f);
+                ShapeEx.ApplyLineRod(shape, diameter, ShapeCurvePathSampler.ComputePolylineLength(path), 0.0, 45.0, 0.45, true, true);
             }
             return shape;
         }
@@ -840,19 +840,19 @@ namespace EVNERIA.Services.Shape3D
         {
             // A line colour of 0 makes the code use the fill colour instead, so an outline-less
             // filled shape still gives coloured rods.
-            int num = ShapeEx.TryReadLineRgb(template);
-            if (num == 0)
+            int rgb = ShapeEx.TryReadLineRgb(template);
+            if (rgb == 0)
             {
-                num = ShapeEx.TryReadFillRgb(template);
+                rgb = ShapeEx.TryReadFillRgb(template);
             }
-            float num2 = ReadLineWeight(template);
+            float weight = ReadLineWeight(template);
             // Weights under 0.85 pt are replaced by 6% of the template's smaller side, at least
             // 1.25. Example: an 80×40 shape gives 2.4 pt.
-            if (num2 < 0.85f)
+            if (weight < 0.85f)
             {
-                num2 = Math.Max(1.25f, Math.Min(template.Width, template.Height) * 0.06f);
+                weight = Math.Max(1.25f, Math.Min(template.Width, template.Height) * 0.06f);
             }
-            ApplyLineStyle(created, num, num2);
+            ApplyLineStyle(created, rgb, weight);
         }
 
         /// <summary>
@@ -861,19 +861,19 @@ namespace EVNERIA.Services.Shape3D
         /// </summary>
         private static float ResolveVertexPickTolerance(Microsoft.Office.Interop.PowerPoint.Shape shape)
         {
-            float num = ReadLineWeight(shape);
-            bool num2 = Shape3DSelectionHelper.TryIsThreeDVisible(shape);
-            float num3 = 28f;
-            if (num2)
+            float weight = ReadLineWeight(shape);
+            bool threeD = Shape3DSelectionHelper.TryIsThreeDVisible(shape);
+            float tolerance = 28f;
+            if (threeD)
             {
-                num3 = Math.Max(num3, num * 0.55f + 36f);
-                num3 = Math.Max(num3, Math.Max(shape.Width, shape.Height) * 0.18f);
+                tolerance = Math.Max(tolerance, weight * 0.55f + 36f);
+                tolerance = Math.Max(tolerance, Math.Max(shape.Width, shape.Height) * 0.18f);
             }
             else
             {
-                num3 = Math.Max(num3, num * 2.5f + 12f);
+                tolerance = Math.Max(tolerance, weight * 2.5f + 12f);
             }
-            return num3;
+            return tolerance;
         }
 
         private static bool IsScissorMarker(Microsoft.Office.Interop.PowerPoint.Shape shape)
@@ -913,25 +913,25 @@ namespace EVNERIA.Services.Shape3D
         /// </summary>
         private static bool TryClampStraightCut(float x1, float y1, float x2, float y2, ref float mx, ref float my)
         {
-            float num = Dist(x1, y1, x2, y2);
-            float num2 = ResolveEndpointMargin(num);
-            if (num <= num2 * 2f + 0.5f)
+            float length = Dist(x1, y1, x2, y2);
+            float margin = ResolveEndpointMargin(length);
+            if (length <= margin * 2f + 0.5f)
             {
                 return false;
             }
             ProjectOntoSegment(x1, y1, x2, y2, mx, my, out mx, out my);
-            float num3 = x2 - x1;
-            float num4 = y2 - y1;
-            float num5 = num3 * num3 + num4 * num4;
-            if (num5 < 0.0001f)
+            float dx = x2 - x1;
+            float dy = y2 - y1;
+            float lengthSquared = dx * dx + dy * dy;
+            if (lengthSquared < 0.0001f)
             {
                 return false;
             }
-            float num6 = ((mx - x1) * num3 + (my - y1) * num4) / num5;
+            float t = ((mx - x1) * dx + (my - y1) * dy) / lengthSquared;
             // Parameter clamp. Example: length 500 and margin 6 limit t to 0.012–0.988.
-            num6 = Math.Max(num2 / num, Math.Min(1f - num2 / num, num6));
-            mx = x1 + num3 * num6;
-            my = y1 + num4 * num6;
+            t = Math.Max(margin / length, Math.Min(1f - margin / length, t));
+            mx = x1 + dx * t;
+            my = y1 + dy * t;
             return true;
         }
 
@@ -942,20 +942,20 @@ namespace EVNERIA.Services.Shape3D
         private static float ResolveHitTolerance(Microsoft.Office.Interop.PowerPoint.Shape shape, LineScissorMode mode)
         {
             float weight = ReadLineWeight(shape);
-            bool num = Shape3DSelectionHelper.TryIsThreeDVisible(shape);
-            float num2 = ((mode == LineScissorMode.BruteForceNearest) ? 120f : 96f);
-            if (num)
+            bool threeD = Shape3DSelectionHelper.TryIsThreeDVisible(shape);
+            float tolerance = ((mode == LineScissorMode.BruteForceNearest) ? 120f : 96f);
+            if (threeD)
             {
-                float num3 = weight * 0.5f;
-                float num4 = weight * 0.55f;
-                num2 = Math.Max(num2, num3 + num4 + 48f);
-                num2 = Math.Max(num2, Math.Max(shape.Width, shape.Height) * 0.62f);
+                float halfWeight = weight * 0.5f;
+                float rodReach = weight * 0.55f;
+                tolerance = Math.Max(tolerance, halfWeight + rodReach + 48f);
+                tolerance = Math.Max(tolerance, Math.Max(shape.Width, shape.Height) * 0.62f);
             }
             else
             {
-                num2 = Math.Max(num2, weight * 2.5f + 20f);
+                tolerance = Math.Max(tolerance, weight * 2.5f + 20f);
             }
-            return num2;
+            return tolerance;
         }
 
         /// <summary>
@@ -977,19 +977,19 @@ namespace EVNERIA.Services.Shape3D
 
         private static void ProjectOntoSegment(float ax, float ay, float bx, float by, float mx, float my, out float px, out float py)
         {
-            float num = bx - ax;
-            float num2 = by - ay;
-            float num3 = num * num + num2 * num2;
-            if (num3 < 0.0001f)
+            float dx = bx - ax;
+            float dy = by - ay;
+            float lengthSquared = dx * dx + dy * dy;
+            if (lengthSquared < 0.0001f)
             {
                 px = ax;
                 py = ay;
                 return;
             }
-            float num4 = ((mx - ax) * num + (my - ay) * num2) / num3;
-            num4 = Math.Max(0f, Math.Min(1f, num4));
-            px = ax + num * num4;
-            py = ay + num2 * num4;
+            float t = ((mx - ax) * dx + (my - ay) * dy) / lengthSquared;
+            t = Math.Max(0f, Math.Min(1f, t));
+            px = ax + dx * t;
+            py = ay + dy * t;
         }
 
         /// <summary>
@@ -1004,15 +1004,15 @@ namespace EVNERIA.Services.Shape3D
             steps = Math.Max(8, steps);
             for (int i = 0; i <= steps; i++)
             {
-                float num = (float)i / (float)steps;
-                float num2 = ax + (bx - ax) * num;
-                float num3 = ay + (by - ay) * num;
-                float num4 = Dist(num2, num3, mx, my);
-                if (num4 < dist)
+                float t = (float)i / steps;
+                float sx = ax + (bx - ax) * t;
+                float sy = ay + (by - ay) * t;
+                float sampleDist = Dist(sx, sy, mx, my);
+                if (sampleDist < dist)
                 {
-                    dist = num4;
-                    px = num2;
-                    py = num3;
+                    dist = sampleDist;
+                    px = sx;
+                    py = sy;
                 }
             }
         }
@@ -1094,8 +1094,8 @@ namespace EVNERIA.Services.Shape3D
             y1 = path[0].Item2;
             x2 = path[path.Count - 1].Item1;
             y2 = path[path.Count - 1].Item2;
-            float num = Dist(x1, y1, x2, y2);
-            if (num < 0.35f)
+            float length = Dist(x1, y1, x2, y2);
+            if (length < 0.35f)
             {
                 return false;
             }
@@ -1103,11 +1103,11 @@ namespace EVNERIA.Services.Shape3D
             {
                 return true;
             }
-            float num2 = Math.Max(0.85f, num * 0.012f);
+            float tolerance = Math.Max(0.85f, length * 0.012f);
             for (int i = 1; i < path.Count - 1; i++)
             {
                 ProjectOntoSegment(x1, y1, x2, y2, path[i].Item1, path[i].Item2, out var px, out var py);
-                if (Dist(px, py, path[i].Item1, path[i].Item2) > num2)
+                if (Dist(px, py, path[i].Item1, path[i].Item2) > tolerance)
                 {
                     return false;
                 }
@@ -1143,9 +1143,9 @@ namespace EVNERIA.Services.Shape3D
 
         private static float Dist(float x1, float y1, float x2, float y2)
         {
-            float num = x2 - x1;
-            float num2 = y2 - y1;
-            return (float)Math.Sqrt((double)(num * num + num2 * num2));
+            float dx = x2 - x1;
+            float dy = y2 - y1;
+            return (float)Math.Sqrt(dx * dx + dy * dy);
         }
 
         /// <summary>
