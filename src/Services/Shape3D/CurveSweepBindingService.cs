@@ -778,12 +778,12 @@ namespace EVNERIA.Services.Shape3D
             options.ProfileReferenceHeightPt = profile.Height;
             options.ProfileReferenceRotationDeg = profile.Rotation;
 
-            bool vFilp, hFilp;
+            bool vFlip, hFlip;
             // The return value is ignored. The flip flags are stored as TryReadProfileFlip left
             // them.
-            CurveSweepProfileOrientation.TryReadProfileFlip(profile, out vFilp, out hFilp);
-            options.ProfileReferenceVerticalFlip = vFilp;
-            options.ProfileReferenceHorizontalFlip = hFilp;
+            CurveSweepProfileOrientation.TryReadProfileFlip(profile, out vFlip, out hFlip);
+            options.ProfileReferenceVerticalFlip = vFlip;
+            options.ProfileReferenceHorizontalFlip = hFlip;
         }
     }
 }

@@ -37,12 +37,12 @@ namespace EVNERIA.Services.Shape3D
             {
                 // The shape calls go through dynamic COM dispatch. The catch turns any interop
                 // failure into a null result, so no marker is left half-styled and returned.
-                dynamic slideDynFix = slide;
+                dynamic dynSlide = slide;
                 const float markerDiameterPt = 28f;
                 const float markerInsetPt = 14f;
                 // The 14pt inset is half the 28pt diameter, so the oval is centred on the station
                 // point rather than having its top-left corner there.
-                var sh = (Shape)slideDynFix.Shapes.AddShape((int)MsoAutoShapeType.msoShapeOval, dcx - markerInsetPt, dcy - markerInsetPt, markerDiameterPt, markerDiameterPt);
+                var sh = (Shape)dynSlide.Shapes.AddShape((int)MsoAutoShapeType.msoShapeOval, dcx - markerInsetPt, dcy - markerInsetPt, markerDiameterPt, markerDiameterPt);
                 dynamic dsh = sh;
                 // Every marker gets the same name, so repeated calls create several shapes with
                 // that name.

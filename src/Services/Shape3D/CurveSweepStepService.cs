@@ -97,12 +97,12 @@ namespace EVNERIA.Services.Shape3D
             ShapeCurvePathSampler.TryEvaluateAtArcLength(_session.Plan.Path, 0f, out float sampledX, out float sampledY);
 
             var marker = _session.Plan.PathShape;
-            float burger = 4f;
+            float minMarkerAreaPt = 4f;
             float prof = _session.Plan.Options?.ProfileReferenceWidthPt
                 ?? (_session.ProfileShape != null ? _session.ProfileShape.Width : 12f);
             // The evaluation area is at least 4 pt; with no reference width and no profile it
             // falls back to 12 pt.
-            float markerArea = Math.Max(burger, prof);
+            float markerArea = Math.Max(minMarkerAreaPt, prof);
             if (!ShapeCurvePathSampler.TryEvaluateStationOnPathShape(marker, markerArea, 0f, out float markerX, out float markerY))
             {
                 markerX = sampledX;

@@ -60,15 +60,15 @@ namespace EVNERIA.Services.Shape3D
                     return false;
                 if ((int)sd.ThreeD.Visible == (int)MsoTriState.msoTrue)
                 {
-                    float wiseDepth = 0f;
-                    wiseDepth = Math.Max(wiseDepth, (float)sd.ThreeD.Depth);
+                    float extrusionDepth = 0f;
+                    extrusionDepth = Math.Max(extrusionDepth, (float)sd.ThreeD.Depth);
 
-                    float wiseBevelTopDepth = 0f;
-                    wiseBevelTopDepth = Math.Max(wiseBevelTopDepth, (float)sd.ThreeD.BevelTopDepth);
+                    float bevelTopDepth = 0f;
+                    bevelTopDepth = Math.Max(bevelTopDepth, (float)sd.ThreeD.BevelTopDepth);
 
                     // Counts as solid when extrusion exceeds 1.5 points or the top bevel exceeds a
                     // fifth of the width; e.g. a 100-wide shape needs a bevel deeper than 20.
-                    if (wiseDepth > 1.5f || wiseBevelTopDepth > shape.Width * 0.2f)
+                    if (extrusionDepth > 1.5f || bevelTopDepth > shape.Width * 0.2f)
                         return true;
                 }
             }

@@ -390,10 +390,10 @@ namespace EVNERIA.Services.Shape3D
             // control, control, anchor. For example, 7 points give 2 curves.
             if (slidePts.Count >= 4 && (slidePts.Count - 1) % 3 == 0)
             {
-                var bezln = new List<SlideFreeformSegment>();
+                var bezierSegments = new List<SlideFreeformSegment>();
                 for (int i = 0; i + 3 < slidePts.Count; i += 3)
                 {
-                    bezln.Add(new SlideFreeformSegment
+                    bezierSegments.Add(new SlideFreeformSegment
                     {
                         IsLine = false,
                         P0 = slidePts[i],
@@ -404,9 +404,9 @@ namespace EVNERIA.Services.Shape3D
                     });
                 }
 
-                if (bezln.Count >= 1)
+                if (bezierSegments.Count >= 1)
                 {
-                    segments = bezln;
+                    segments = bezierSegments;
                     return true;
                 }
             }
