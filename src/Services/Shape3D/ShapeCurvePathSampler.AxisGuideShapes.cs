@@ -24,7 +24,7 @@ namespace EVNERIA.Services.Shape3D
                 if (TryHasVisibleFill(s)) return false;
                 int t = (int)s.Type;
                 if (t != 9 && t != 24 && t != 5 && t != 1) return false;
-                bool strokeOk = (int)s.Line.Visible == -1;
+                bool strokeOk = (int)s.Line.Visible == MsoTriStateTrue;
                 // A visible fill has already returned false, so this is always true once reached
                 // and the Line.Visible check does not change the outcome.
                 return strokeOk || !TryHasVisibleFill(s);
@@ -59,7 +59,7 @@ namespace EVNERIA.Services.Shape3D
                 dynamic s = shape;
                 // Only freeform shapes are read as node paths here; other types fall through to
                 // bbox-based endpoint logic.
-                if ((int)s.Type != 5) // msoFreeform
+                if ((int)s.Type != MsoFreeformType)
                     return false;
                 var nodes = new List<ValueTuple<float, float>>();
                 if (!TryReadFreeformNodes(shape, nodes) || nodes.Count < 2) return false;
@@ -153,7 +153,7 @@ namespace EVNERIA.Services.Shape3D
                 if (TryHasVisibleFill(s)) return false;
                 int t = (int)s.Type;
                 if (t != 9 && t != 24 && t != 5 && t != 1) return false;
-                bool strokeOk = (int)s.Line.Visible == -1;
+                bool strokeOk = (int)s.Line.Visible == MsoTriStateTrue;
                 return strokeOk || !TryHasVisibleFill(s);
             }
             catch { return false; }

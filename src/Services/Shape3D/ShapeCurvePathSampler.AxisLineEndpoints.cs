@@ -28,7 +28,7 @@ namespace EVNERIA.Services.Shape3D
                     int tRaw = (int)shape.Type;
                     // Any other type that has a fill is rejected here; if reading Type throws, the
                     // check falls through to the geometry test.
-                    if (tRaw == 9 || tRaw == MsoConnector)
+                    if (tRaw == MsoLineType || tRaw == MsoConnector)
                     {
                         // 直线/连接符：可跳过「实心填充」强判，继续按几何匹配轴线
                     }
@@ -88,7 +88,7 @@ namespace EVNERIA.Services.Shape3D
             try
             {
                 int raw = (int)shape.Type;
-                if (raw == 9 || raw == MsoConnector)
+                if (raw == MsoLineType || raw == MsoConnector)
                 {
                     return false;
                 }
@@ -142,7 +142,7 @@ namespace EVNERIA.Services.Shape3D
             try
             {
                 int raw = (int)shape.Type;
-                if (raw != 9 && raw != MsoConnector)
+                if (raw != MsoLineType && raw != MsoConnector)
                 {
                     return false;
                 }

@@ -109,8 +109,8 @@ namespace EVNERIA.Services.Shape3D
                     dynamic dup = duplicate;
                     // Office tri-state values: 0 hides the fill and -1 (true) shows the outline,
                     // leaving only the curve visible.
-                    dup.Fill.Visible = 0;
-                    dup.Line.Visible = -1;
+                    dup.Fill.Visible = MsoTriStateFalse;
+                    dup.Line.Visible = MsoTriStateTrue;
                     return duplicate;
                 }
                 catch

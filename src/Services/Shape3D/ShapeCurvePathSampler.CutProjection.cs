@@ -24,17 +24,17 @@ namespace EVNERIA.Services.Shape3D
                 dynamic dslide = slide;
                 // The first argument 0 and the editing and segment codes passed to AddNodes are
                 // passed through unchanged; every point after the first becomes one node.
-                dynamic freeform = dslide.Shapes.BuildFreeform(0, slidePoints[0].X, slidePoints[0].Y);
+                dynamic freeform = dslide.Shapes.BuildFreeform(MsoEditingAuto, slidePoints[0].X, slidePoints[0].Y);
                 for (int i = 1; i < slidePoints.Count; i++)
                 {
-                    freeform.AddNodes(1, 0, slidePoints[i].X, slidePoints[i].Y);
+                    freeform.AddNodes(MsoSegmentCurve, MsoEditingAuto, slidePoints[i].X, slidePoints[i].Y);
                 }
 
                 Shape shape = (Shape)freeform.ConvertToShape();
                 dynamic dshape = shape;
                 // Fill is hidden and the line shown, so the result draws as an open stroke.
-                dshape.Fill.Visible = 0;
-                dshape.Line.Visible = -1;
+                dshape.Fill.Visible = MsoTriStateFalse;
+                dshape.Line.Visible = MsoTriStateTrue;
                 try
                 {
                     // Node indices are 1-based; a failure while smoothing nodes is ignored so the
@@ -42,7 +42,7 @@ namespace EVNERIA.Services.Shape3D
                     for (int n = 1; n <= (int)dshape.Nodes.Count; n++)
                     {
                         /* 2 = 平滑节点 */
-                        dshape.Nodes.SetEditingType(n, 2);
+                        dshape.Nodes.SetEditingType(n, MsoEditingSmooth);
                     }
                 }
                 catch

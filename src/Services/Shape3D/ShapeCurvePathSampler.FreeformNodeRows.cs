@@ -30,7 +30,7 @@ namespace EVNERIA.Services.Shape3D
             try
             {
                 // Freeform only
-                if ((int)((dynamic)shape).Type != 5)
+                if ((int)((dynamic)shape).Type != MsoFreeformType)
                     return false;
             }
             catch
@@ -146,7 +146,7 @@ namespace EVNERIA.Services.Shape3D
             if (rows == null || rows.Count == 0)
                 return;
 
-            if (segmentType == 1)
+            if (segmentType == MsoSegmentCurve)
             {
                 // For a curve node the anchor is the last row; with 3 rows the order is control 1,
                 // control 2, anchor, e.g. [(0,0),(5,5),(10,0)] gives anchor (10,0).
@@ -250,12 +250,12 @@ namespace EVNERIA.Services.Shape3D
         /// </summary>
         private static bool ShouldInterpolateAsCurve(ParsedFreeformNode prev, ParsedFreeformNode curr)
         {
-            if (curr.SegmentType == 1)
+            if (curr.SegmentType == MsoSegmentCurve)
                 return true;
 
             // Checked before control points and editing type, so a corner line segment stays
             // straight even if control points were parsed.
-            if (curr.EditingType == 1 && curr.SegmentType == 0)
+            if (curr.EditingType == MsoEditingCorner && curr.SegmentType == MsoSegmentLine)
                 return false;
 
             if (curr.SegControl1Local.HasValue || curr.SegControl2Local.HasValue)
@@ -266,7 +266,7 @@ namespace EVNERIA.Services.Shape3D
 
             // An Auto node on a line segment is still curved; any other editing type that reaches
             // here gives a straight segment.
-            return curr.SegmentType == 0 && curr.EditingType == 0;
+            return curr.SegmentType == MsoSegmentLine && curr.EditingType == MsoEditingAuto;
         }
 
         #endregion

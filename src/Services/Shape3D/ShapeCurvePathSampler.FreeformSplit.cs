@@ -39,7 +39,7 @@ namespace EVNERIA.Services.Shape3D
                 var first = prepared[0];
                 dynamic sp = slide;
                 dynamic shapes = sp.Shapes;
-                dynamic ff = shapes.BuildFreeform(1, first.P0.Item1, first.P0.Item2);
+                dynamic ff = shapes.BuildFreeform(MsoEditingCorner, first.P0.Item1, first.P0.Item2);
 
                 // Each segment adds only its end point P3. Its start is the previous end, which
                 // validation has already checked.
@@ -47,19 +47,19 @@ namespace EVNERIA.Services.Shape3D
                 {
                     if (seg.IsLine)
                     {
-                        ff.AddNodes(0, 1, seg.P3.Item1, seg.P3.Item2);
+                        ff.AddNodes(MsoSegmentLine, MsoEditingCorner, seg.P3.Item1, seg.P3.Item2);
                     }
                     else
                     {
-                        ff.AddNodes(1, 1, seg.P1.Item1, seg.P1.Item2, seg.P2.Item1, seg.P2.Item2, seg.P3.Item1, seg.P3.Item2);
+                        ff.AddNodes(MsoSegmentCurve, MsoEditingCorner, seg.P1.Item1, seg.P1.Item2, seg.P2.Item1, seg.P2.Item2, seg.P3.Item1, seg.P3.Item2);
                     }
                 }
 
                 Shape result = (Shape)ff.ConvertToShape();
                 dynamic ffShape = result;
                 // The curve is open, so the fill is hidden and only the outline is shown.
-                ffShape.Fill.Visible = 0;
-                ffShape.Line.Visible = -1;
+                ffShape.Fill.Visible = MsoTriStateFalse;
+                ffShape.Line.Visible = MsoTriStateTrue;
                 return result;
             }
             catch

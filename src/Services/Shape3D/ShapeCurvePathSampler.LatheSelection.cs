@@ -232,7 +232,7 @@ namespace EVNERIA.Services.Shape3D
                 dynamic dyn = shape;
                 var type = (int)dyn.Type;
                 // Type 9 and connectors are lines and never count as a filled section.
-                if (type == 9 || type == MsoConnector)
+                if (type == MsoLineType || type == MsoConnector)
                     return false;
                 if (MatchesVerticalAxisGuideGeometry(shape))
                     return false;
@@ -290,7 +290,7 @@ namespace EVNERIA.Services.Shape3D
             {
                 dynamic dyn = shape;
                 // Type 6 is a group; groups are expanded recursively into their leaves.
-                isGroup = (int)dyn.Type == 6;
+                isGroup = (int)dyn.Type == MsoShapeGroup;
             }
             catch
             {
@@ -381,7 +381,7 @@ namespace EVNERIA.Services.Shape3D
                 var type = (int)dyn.Type;
                 // Only line and connector types have endpoints that lie on opposite corners of the
                 // bounding box.
-                if (type != 9 && type != MsoConnector)
+                if (type != MsoLineType && type != MsoConnector)
                     return false;
 
                 float d1X = 0f;
@@ -393,14 +393,14 @@ namespace EVNERIA.Services.Shape3D
                     // A flip of -1 (msoTrue) means the line runs the other way across its box. The
                     // matching endpoint coordinates are swapped, and if the flips cannot be read
                     // the line is taken as unflipped.
-                    if ((int)dyn.HorizontalFlip == -1)
+                    if ((int)dyn.HorizontalFlip == MsoTriStateTrue)
                     {
                         var t = d1X;
                         d1X = d2X;
                         d2X = t;
                     }
 
-                    if ((int)dyn.VerticalFlip == -1)
+                    if ((int)dyn.VerticalFlip == MsoTriStateTrue)
                     {
                         var t = d1Y;
                         d1Y = d2Y;

@@ -16,7 +16,7 @@ namespace EVNERIA.Services.Shape3D
             try
             {
                 dynamic nodes = shape.Nodes;
-                if (segmentType == 1)
+                if (segmentType == MsoSegmentCurve)
                 {
                     float x1, y1, x2, y2, x3, y3;
                     if (TryBuildCurveInsertLocalArgsFromRaw(shape, nodeSegIndex, localX, localY, out x1, out y1, out x2, out y2, out x3, out y3))

@@ -12,7 +12,7 @@ namespace EVNERIA.Services.Shape3D
             if (shape == null) return false;
             try
             {
-                if ((int)shape.Type == 6) // msoGroup
+                if ((int)shape.Type == MsoShapeGroup)
                 {
                     foreach (var child in EnumerateLeafShapes(shape))
                     {

@@ -350,8 +350,8 @@ namespace EVNERIA.Services.Shape3D
                 Shape converted = (Shape)ff.ConvertToShape();
                 dynamic shp = converted;
                 // The fill is hidden so that only the open stroke is visible; -1 is msoTrue.
-                shp.Fill.Visible = 0;
-                shp.Line.Visible = -1;
+                shp.Fill.Visible = MsoTriStateFalse;
+                shp.Line.Visible = MsoTriStateTrue;
                 return converted;
             }
             catch

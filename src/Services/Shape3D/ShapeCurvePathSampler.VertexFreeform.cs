@@ -71,8 +71,8 @@ namespace EVNERIA.Services.Shape3D
                 Shape shape = (Shape)builder.ConvertToShape();
                 dynamic dShape = shape;
                 // -1 is msoTrue and 0 msoFalse for these COM properties.
-                dShape.Fill.Visible = 0;
-                dShape.Line.Visible = -1;
+                dShape.Fill.Visible = MsoTriStateFalse;
+                dShape.Line.Visible = MsoTriStateTrue;
                 return shape;
             }
             catch
