@@ -10,7 +10,7 @@ namespace EVNERIA.Services
     /// </summary>
     internal static class LocalMagnifyConnectorBuilder
     {
-        private const int MsoEditingAuto = 1;
+        private const int MsoEditingCorner = 1;
         private const int MsoSegmentLine = 0;
         private const int MsoTriStateTrue = -1;
         private const int RasterLongEdge = 1100;
@@ -522,7 +522,7 @@ namespace EVNERIA.Services
             {
                 dynamic dynSlide = slide;
                 dynamic freeShape = dynSlide.Shapes.BuildFreeform(
-                    MsoEditingAuto,
+                    MsoEditingCorner,
                     path[0].X,
                     path[0].Y);
                 // Each traced contour point becomes one straight segment.

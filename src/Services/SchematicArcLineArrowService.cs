@@ -12,7 +12,7 @@ namespace EVNERIA.Services
     internal static class SchematicArcLineArrowService
     {
         private static readonly string StorePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ALVOFEN-LORVARA", "schematic-arc-line-arrow-options.txt");
-        private const int MsoEditingAuto = 1;
+        private const int MsoEditingCorner = 1;
         private const int MsoSegmentLine = 0;
         private const int MsoArrowheadTriangle = 2;
         private const int MsoArrowheadNarrow = 1;
@@ -139,8 +139,8 @@ namespace EVNERIA.Services
                 // Late binding is used so the freeform calls go through IDispatch rather than the
                 // typed interop signatures.
                 dynamic dynSlide = slide;
-                var freeform = dynSlide.Shapes.BuildFreeform(MsoEditingAuto, pts[0].X, pts[0].Y);
-                for (int i = 1; i < pts.Length; i++) freeform.AddNodes(MsoSegmentLine, MsoEditingAuto, pts[i].X, pts[i].Y);
+                var freeform = dynSlide.Shapes.BuildFreeform(MsoEditingCorner, pts[0].X, pts[0].Y);
+                for (int i = 1; i < pts.Length; i++) freeform.AddNodes(MsoSegmentLine, MsoEditingCorner, pts[i].X, pts[i].Y);
                 shape = (PowerPoint.Shape)freeform.ConvertToShape();
             }
             catch

@@ -15,7 +15,7 @@ namespace EVNERIA.Services
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ALVOFEN-LORVARA", "schematic-loop-arrow-options.txt");
 
         /// <summary>自由曲线节点参数固定为数值：编辑类型=1，线段类型=0。</summary>
-        private const int MsoEditingAuto = 1;
+        private const int MsoEditingCorner = 1;
 
         private const int MsoSegmentLine = 0;
 
@@ -122,7 +122,7 @@ namespace EVNERIA.Services
                 dynamic d = slide;
                 // Late binding through dynamic passes the numeric editing and segment types
                 // straight to BuildFreeform and AddNodes.
-                dynamic builder = d.Shapes.BuildFreeform(MsoEditingAuto, pts[0].X, pts[0].Y);
+                dynamic builder = d.Shapes.BuildFreeform(MsoEditingCorner, pts[0].X, pts[0].Y);
                 for (int i = 1; i < pts.Count; i++)
                     builder.AddNodes(MsoSegmentLine, 1, pts[i].X, pts[i].Y);
                 return (Shape)builder.ConvertToShape();

@@ -13,7 +13,7 @@ namespace EVNERIA.Services
     /// <summary>智能箭头：在幻灯片上生成、就地编辑箭头，并保存上次使用的参数。</summary>
     internal static class SchematicSmartArrowService
     {
-        private const int MsoEditingAuto = 1;
+        private const int MsoEditingCorner = 1;
         private const int MsoSegmentLine = 0;
         private const int MsoShapeGroup = 6;
         private const int MsoShapeLine = 9;
@@ -751,10 +751,10 @@ namespace EVNERIA.Services
             try
             {
                 dynamic sl = slide;
-                dynamic ffObj = sl.Shapes.BuildFreeform(MsoEditingAuto, pts[0].X, pts[0].Y);
+                dynamic ffObj = sl.Shapes.BuildFreeform(MsoEditingCorner, pts[0].X, pts[0].Y);
                 for (int i = 1; i < pts.Count; i++)
                 {
-                    ffObj.AddNodes(MsoSegmentLine, MsoEditingAuto, pts[i].X, pts[i].Y);
+                    ffObj.AddNodes(MsoSegmentLine, MsoEditingCorner, pts[i].X, pts[i].Y);
                 }
 
                 return (PowerPoint.Shape)ffObj.ConvertToShape();

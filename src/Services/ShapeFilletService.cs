@@ -16,7 +16,7 @@ namespace EVNERIA.Services
         private const int MsoAutoShapeRoundRect = 5;
         private const int MsoBevelCircle = 3;
         private const int MsoTriStateTrue = -1;
-        private const int MsoEditingAuto = 1;
+        private const int MsoEditingCorner = 1;
         private const int MsoSegmentLine = 0;
         private const float PointsPerCm = 28.346457f;
 
@@ -318,10 +318,10 @@ namespace EVNERIA.Services
             try
             {
                 dynamic dynSlide = slide;
-                dynamic freeform = dynSlide.Shapes.BuildFreeform(MsoEditingAuto, points[0].X, points[0].Y);
+                dynamic freeform = dynSlide.Shapes.BuildFreeform(MsoEditingCorner, points[0].X, points[0].Y);
                 for (int i = 1; i < points.Count; i++)
                 {
-                    freeform.AddNodes(MsoSegmentLine, MsoEditingAuto, points[i].X, points[i].Y);
+                    freeform.AddNodes(MsoSegmentLine, MsoEditingCorner, points[i].X, points[i].Y);
                 }
 
                 // If building the freeform fails, nothing has been changed and the source shape is

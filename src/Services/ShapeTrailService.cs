@@ -18,7 +18,7 @@ namespace EVNERIA.Services
         private const string TagTrailHost = "EVNERIA_SHAPE_TRAIL_HOST";
         private const string TagTrailGid = "EVNERIA_SHAPE_TRAIL_GID";
 
-        private const int MsoEditingAuto = 1;
+        private const int MsoEditingCorner = 1;
         private const int MsoSegmentLine = 0;
         private const int MsoFalse = 0;
         private const int MsoSendToBack = 1;
@@ -289,7 +289,7 @@ namespace EVNERIA.Services
                 object shapes = host.Parent;
                 // BuildFreeform is reached through the host's parent with late binding, so the
                 // freeform is created on the same slide as the host.
-                dynamic f = ((dynamic)shapes).Shapes.BuildFreeform(MsoEditingAuto, points[0].X, points[0].Y);
+                dynamic f = ((dynamic)shapes).Shapes.BuildFreeform(MsoEditingCorner, points[0].X, points[0].Y);
                 for (int bi = 1; bi < points.Count; bi++)
                 {
                     f.AddNodes(MsoSegmentLine, 1, points[bi].X, points[bi].Y);

@@ -19,7 +19,7 @@ namespace EVNERIA.Services
         private const int MsoMergeUnion    = 1;
         private const int MsoMergeFragment = 5;
 
-        private const int MsoEditingAuto = 1;
+        private const int MsoEditingCorner = 1;
         private const int MsoSegmentLine = 0;
 
         private const string TagGid = "EVNERIA_TAIJI_GID";
@@ -713,9 +713,9 @@ namespace EVNERIA.Services
             {
                 // Late binding is used for the freeform builder; every node is a straight segment,
                 // so curve smoothness comes from the 109-point density.
-                object ff = ((dynamic)slide).Shapes.BuildFreeform(MsoEditingAuto, pts[0].x, pts[0].y);
+                object ff = ((dynamic)slide).Shapes.BuildFreeform(MsoEditingCorner, pts[0].x, pts[0].y);
                 for (var i = 1; i < pts.Count; i++)
-                    ((dynamic)ff).AddNodes(MsoSegmentLine, MsoEditingAuto, pts[i].x, pts[i].y);
+                    ((dynamic)ff).AddNodes(MsoSegmentLine, MsoEditingCorner, pts[i].x, pts[i].y);
                 return (Shape)((dynamic)ff).ConvertToShape();
             }
             catch

@@ -11,7 +11,7 @@ namespace EVNERIA.Services.BuiltinModeler;
 internal static class BuiltinModelerService
 {
     private const int MsoShapeOval = 9;
-    private const int MsoEditingAuto = 1;
+    private const int MsoEditingCorner = 1;
     private const int MsoSegmentLine = 0;
     private const int MsoMaterialMatte = 1;
 
@@ -294,11 +294,11 @@ internal static class BuiltinModelerService
             }
 
             dynamic dynSlide = slide;
-            var ff = dynSlide.Shapes.BuildFreeform(MsoEditingAuto, x0, y0);
-            ff.AddNodes(MsoSegmentLine, MsoEditingAuto, x1, y1);
-            ff.AddNodes(MsoSegmentLine, MsoEditingAuto, x2, y2);
+            var ff = dynSlide.Shapes.BuildFreeform(MsoEditingCorner, x0, y0);
+            ff.AddNodes(MsoSegmentLine, MsoEditingCorner, x1, y1);
+            ff.AddNodes(MsoSegmentLine, MsoEditingCorner, x2, y2);
             // Repeating the first node closes the outline before conversion.
-            ff.AddNodes(MsoSegmentLine, MsoEditingAuto, x0, y0);
+            ff.AddNodes(MsoSegmentLine, MsoEditingCorner, x0, y0);
             var shape = (Shape)ff.ConvertToShape();
             dynamic shp = shape;
             shp.Fill.Visible = -1;

@@ -12,7 +12,7 @@ namespace EVNERIA.Services.PlaneSubdivide
     /// </summary>
     internal static class PlaneSubdivideFaceBuilder
     {
-        private const int MsoEditingAuto = 1;
+        private const int MsoEditingCorner = 1;
         private const int MsoSegmentLine = 0;
         private const int MaxTriangles = 2400;
 
@@ -112,12 +112,12 @@ namespace EVNERIA.Services.PlaneSubdivide
             try
             {
                 dynamic slideDyn = slide;
-                dynamic freeform = slideDyn.Shapes.BuildFreeform(MsoEditingAuto, x0, y0);
-                freeform.AddNodes(MsoSegmentLine, MsoEditingAuto, x1, y1);
-                freeform.AddNodes(MsoSegmentLine, MsoEditingAuto, x2, y2);
+                dynamic freeform = slideDyn.Shapes.BuildFreeform(MsoEditingCorner, x0, y0);
+                freeform.AddNodes(MsoSegmentLine, MsoEditingCorner, x1, y1);
+                freeform.AddNodes(MsoSegmentLine, MsoEditingCorner, x2, y2);
                 // The last node returns to the first point so the freeform closes and can be
                 // filled.
-                freeform.AddNodes(MsoSegmentLine, MsoEditingAuto, x0, y0);
+                freeform.AddNodes(MsoSegmentLine, MsoEditingCorner, x0, y0);
 
                 PptShape shape = (PptShape)freeform.ConvertToShape();
                 dynamic dyn = shape;

@@ -15,7 +15,7 @@ namespace EVNERIA.Services.PorousSphere
         /// dynamic.
         /// </summary>
         private const int MsoShapeOval = 9;
-        private const int MsoEditingAuto = 1;
+        private const int MsoEditingCorner = 1;
         private const int MsoSegmentLine = 0;
         private const int MsoTriStateTrue = -1;
         private const int MsoTriStateFalse = 0;
@@ -391,7 +391,7 @@ namespace EVNERIA.Services.PorousSphere
                 // drawn over the content. The offset does not matter because every copy gets an
                 // absolute Left and Top afterwards.
                 dynamic template = shapesColl.BuildFreeform(
-                    MsoEditingAuto,
+                    MsoEditingCorner,
                     -8000f + p0.Item1 * halfSide,
                     -8000f + p0.Item2 * halfSide);
 

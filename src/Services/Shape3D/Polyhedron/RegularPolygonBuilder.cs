@@ -11,7 +11,7 @@ namespace EVNERIA.Services.Shape3D.Polyhedron
     /// </summary>
     internal static class RegularPolygonBuilder
     {
-        private const int MsoEditingAuto = 1;
+        private const int MsoEditingCorner = 1;
         private const int MsoSegmentLine = 0;
         private const int MsoTrue = -1;
         private const int MsoFalse = 0;
@@ -64,11 +64,11 @@ namespace EVNERIA.Services.Shape3D.Polyhedron
                 dynamic shapes = ((dynamic)slide).Shapes;
                 // 自由曲线起点为首顶点 → ConvertToShape 后屏幕坐标即为设定的绝对坐标
                 dynamic builder = shapes.BuildFreeform(
-                    MsoEditingAuto, vertices[0].X, vertices[0].Y);
+                    MsoEditingCorner, vertices[0].X, vertices[0].Y);
                 // Only the N-1 remaining vertices are added here, because the first one is the
                 // freeform start point.
                 for (int i = 1; i < vertices.Count; i++)
-                    builder.AddNodes(MsoSegmentLine, MsoEditingAuto, vertices[i].X, vertices[i].Y);
+                    builder.AddNodes(MsoSegmentLine, MsoEditingCorner, vertices[i].X, vertices[i].Y);
 
                 Shape s = (Shape)builder.ConvertToShape();
                 dynamic shape = s;
