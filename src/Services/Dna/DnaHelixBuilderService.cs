@@ -44,26 +44,41 @@ namespace EVNERIA.Services.Dna
             DnaHelixStyleStore.Save(options);
             // Called before any shape is created so the whole build lands in its own undo step.
             GroupScaleFontSyncService.TryStartNewUndoEntryBeforeRibbonOperation(app);
-            Shape group = GenerateOnSlide(window.View.Slide, options);
+            var model = new List<Shape>();
+            Shape group = GenerateOnSlide(window.View.Slide, options, model);
             if (group == null)
             {
                 throw new InvalidOperationException("DNA 生成失败：未产出有效形状。");
             }
 
-            // The offline render works on the current selection, so the group must be selected
-            // first.
-            ShapeThreeDFormatHelper.TrySelectShape(group);
+            // The offline render works on the current selection, so the whole model (the group, or
+            // every rod when they stay ungrouped) must be selected first.
+            try
+            {
+                var names = new object[model.Count];
+                for (int i = 0; i < model.Count; i++)
+                {
+                    names[i] = model[i].Name;
+                }
+
+                ((dynamic)window.View.Slide).Shapes.Range(names).Select();
+            }
+            catch
+            {
+                ShapeThreeDFormatHelper.TrySelectShape(group);
+            }
+
             if (options.OutputMode != DnaHelixOutputMode.EditableShapes)
             {
-                TryOfflineRenderSelection(app, options, group);
+                TryOfflineRenderSelection(app, options, model);
             }
         }
 
         /// <summary>
-        /// A render failure is reported and leaves the editable group in place; the group is
+        /// A render failure is reported and leaves the editable model in place; the model is
         /// deleted only after the picture was inserted and the mode asks for the render alone.
         /// </summary>
-        private static void TryOfflineRenderSelection(Application app, DnaHelixOptions opt, Shape group)
+        private static void TryOfflineRenderSelection(Application app, DnaHelixOptions opt, List<Shape> model)
         {
             var render = new OfflineRenderOptions
             {
@@ -104,24 +119,28 @@ namespace EVNERIA.Services.Dna
                 return;
             }
 
-            if (opt.OutputMode == DnaHelixOutputMode.OfflineRenderOnly && group != null)
+            if (opt.OutputMode == DnaHelixOutputMode.OfflineRenderOnly)
             {
-                try
+                foreach (Shape shape in model)
                 {
-                    group.Delete();
-                }
-                catch
-                {
-                    // 忽略
+                    try
+                    {
+                        shape.Delete();
+                    }
+                    catch
+                    {
+                        // 忽略
+                    }
                 }
             }
         }
 
         /// <summary>
         /// Works on a normalised clone, so the caller's options are never changed; a null opt falls
-        /// back to the saved style.
+        /// back to the saved style. When given, created receives the whole model: the group, or
+        /// every rod when they stay ungrouped.
         /// </summary>
-        internal static Shape GenerateOnSlide(Slide slide, DnaHelixOptions opt)
+        internal static Shape GenerateOnSlide(Slide slide, DnaHelixOptions opt, List<Shape> created = null)
         {
             if (slide == null)
             {
@@ -169,7 +188,7 @@ namespace EVNERIA.Services.Dna
             }
 
             // With grouping off or failed and more than one shape, group stays null, so the 3D
-            // preparation steps are skipped and the first rod is returned.
+            // preparation steps are skipped and the first rod is returned; created gets every rod.
             if (group == null && shapes.Count == 1)
             {
                 group = shapes[0];
@@ -189,6 +208,7 @@ namespace EVNERIA.Services.Dna
                 }
             }
 
+            created?.AddRange(group != null ? new List<Shape> { group } : shapes);
             return group ?? shapes[0];
         }
 
