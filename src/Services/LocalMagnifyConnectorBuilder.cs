@@ -357,7 +357,7 @@ namespace EVNERIA.Services
             sampleC = magnifyC = default;
             sampleR = magnifyR = 0f;
             sampleCircle = opt.LocalSampleUseCircle;
-            magnifyCircle = opt.LocalSampleUseCircle;
+            magnifyCircle = opt.LocalMagnifyUseCircle;
 
             sampleC = Center(rL, rT, rW, rH);
             magnifyC = Center(iL, iT, iW, iH);

@@ -517,6 +517,29 @@ namespace EVNERIA.Tests.Figures
         }
 
         [Fact]
+        public void CalloutMagnify_RoundSampleSquareInset_LinesEndOnTheInsetsCorners()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            FiguresKit.Select(slide, FiguresKit.Picture(slide, 100, 100, 400, 300));
+            var opt = new InsetFigureUserOptions { LocalSampleCenterXPercent = 30, LocalSampleCenterYPercent = 50, LocalMagnifyDirectionDeg = 0, LocalMagnifyDistancePt = 150, LocalMagnifyOuterScalePercent = 150, LocalMagnifyUseCircle = false, LocalConnectorStyle = LocalMagnifyConnectorStyle.DoubleLine };
+            using (new Answerer())
+                InsetFigureService.RunCalloutLocalMagnify(app, slide, opt);
+
+            // The sample keeps the default round shape; the inset is square.
+            var frame = FiguresKit.Shapes(slide).Single(s => s.Type == MsoShapeType.msoAutoShape && s.AutoShapeType == MsoAutoShapeType.msoShapeRoundedRectangle);
+            var lines = FiguresKit.Shapes(slide).Where(s => InsetFigureTags.Get(s, "EVNERIA_INSET_DECOR") == "2").ToList();
+            Assert.Equal(2, lines.Count);
+            foreach (var l in lines)
+            {
+                float x = l.HorizontalFlip == MsoTriState.msoTrue ? l.Left : l.Left + l.Width;
+                float y = l.VerticalFlip == MsoTriState.msoTrue ? l.Top : l.Top + l.Height;
+                Assert.Equal(frame.Left, x, 0.5);
+                Assert.True(Math.Abs(y - frame.Top) < 0.5 || Math.Abs(y - frame.Top - frame.Height) < 0.5, $"{y} not at {frame.Top} or {frame.Top + frame.Height}");
+            }
+        }
+
+        [Fact]
         public void InsetToggleDecor_HidesThenShowsTheGroupsDecorations()
         {
             var (app, slide, _) = MainWithSample();
