@@ -113,6 +113,7 @@ namespace EVNERIA.Services
                     ex);
             }
 
+            var oldDeleted = false;
             try
             {
                 try
@@ -156,6 +157,7 @@ namespace EVNERIA.Services
                 // Deleting only after every rebind step means a failure above leaves the original
                 // picture in place.
                 oldPic.Delete();
+                oldDeleted = true;
                 // Runs after the delete so scale bars follow the pictures that remain.
                 QuickScaleBarService.SyncQuickScaleBarsToPictures(slide);
                 try
@@ -169,10 +171,11 @@ namespace EVNERIA.Services
 
                 return pic;
             }
-            catch
+            catch when (!oldDeleted)
             {
-                // Removes the half-built replacement on any failure, then rethrows so the caller
-                // sees the original error.
+                // Removes the half-built replacement on a failure before the old picture is
+                // deleted, then rethrows so the caller sees the original error. Once the old one
+                // is gone the new one stays, so the slide never loses the picture.
                 try
                 {
                     pic.Delete();
