@@ -122,9 +122,6 @@ namespace EVNERIA.Services
             var layout = PictureVaultEmfHelper.ResolveRestoreLayout(target, blobPath);
             var docId = target.Id;
             QuickScaleBarService.DeleteQuickScaleDecorationsForPicture(slide, docId);
-            // An EMF restore may have left several top-level parts carrying this asset id. All of
-            // them are removed before re-importing so no duplicates stay on the slide.
-            PictureVaultEmfHelper.DeleteTopLevelShapesWithAssetId(slide, assetId);
 
             var options = PictureImportStore.LoadOrDefault();
             var restored = PictureImportService.RestoreEmfFromVaultAt(slide, blobPath,
@@ -134,6 +131,10 @@ namespace EVNERIA.Services
                 message = UiLanguageStore.UiText("恢复 EMF 原始图失败。", "Failed to restore EMF original.");
                 return false;
             }
+            // An EMF restore may have left several top-level parts carrying this asset id. All of
+            // them are removed once the re-import has produced shapes, which carry no asset id
+            // yet, so no duplicates stay on the slide and a failed re-import leaves them in place.
+            PictureVaultEmfHelper.DeleteTopLevelShapesWithAssetId(slide, assetId);
 
             if (presentation != null)
             {
