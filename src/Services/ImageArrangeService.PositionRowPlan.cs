@@ -245,11 +245,11 @@ namespace EVNERIA.Services
                 wBudget = Math.Max(wBudget, 12.0);
                 if (rowUnornii.Count >= 2)
                 {
-                    double sumWNat = rowUnornii.Sum(s => ShapeWidthPt(s));
+                    double sumWNat = rowUnornii.Sum(s => ShapeWidthPt(s) / Math.Max(ShapeHeightPt(s), 1e-6));
                     // For a row scaled to one common height h, each width is h times its aspect
-                    // ratio. The natural widths are summed as given, and the budget minus gaps is
-                    // divided by that sum. For example, a budget of 500 pt, two gaps of 10 pt and
-                    // natural widths totalling 240 give 2.0.
+                    // ratio. The aspects are summed, and the budget minus gaps is divided by that
+                    // sum. For example, a budget of 500 pt, two gaps of 10 pt and aspects
+                    // totalling 2.4 give 200 pt.
                     double hRefRow = (wBudget - (rowUnornii.Count - 1) * colGap) / sumWNat;
                     hNatRef.Add(hRefRow);
                 }

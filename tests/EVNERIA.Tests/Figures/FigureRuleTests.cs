@@ -118,6 +118,23 @@ namespace EVNERIA.Tests.Figures
             Assert.True(bottom[0].Top >= top.Max(p => p.Top + p.Height));
         }
 
+        private static ArrangeOptions RowFit3() => new ArrangeOptions { ArrangeMode = PictureArrangeMode.PositionRowFitTotalWidth, Columns = 3, ImageWidthCm = 16, ColumnGapCm = 0.5, RowGapCm = 0.5, RowBandRelativeTolerance = 0.1, AdaptiveRowBandTolerance = true };
+
+        [Fact]
+        public void ArrangeRowFit_ARowOfTwoTakesOneHeightThatFillsTheTotalWidth()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            var a = FiguresKit.Picture(slide, 20, 20, 200, 100);
+            var b = FiguresKit.Picture(slide, 300, 22, 100, 100);
+            FiguresKit.Select(slide, a, b);
+
+            ImageArrangeService.Arrange(app, RowFit3());
+
+            Assert.All(new[] { a, b }, p => Assert.Equal((453.5 - 14.17) / 3, p.Height, 0.5));
+            Assert.Equal(20 + 453.5, b.Left + b.Width, 1.0);
+        }
+
         [Theory]
         [InlineData("2,2, 3", new[] { 2, 2, 3 })]
         [InlineData("1；x，0 4", new[] { 1, 4 })]
