@@ -616,11 +616,10 @@ namespace EVNERIA.Services
                         double maxH_T = RowAtomicAna();
                         if (dualSidePillars && pillarLeft != null && pillarRight != null)
                         {
-                            // This ratio is height over width, the inverse of the aspect used in
-                            // the balance loop above. Changing either place changes the pillar
-                            // widths this pass produces.
-                            double rL = ShapeHeightPt(pillarLeft) / Math.Max(ShapeWidthPt(pillarLeft), 1e-6);
-                            double rR = ShapeHeightPt(pillarRight) / Math.Max(ShapeWidthPt(pillarRight), 1e-6);
+                            // This ratio is width over height, the same aspect as in the balance
+                            // loop above, so each pillar keeps its proportions.
+                            double rL = ShapeWidthPt(pillarLeft) / Math.Max(ShapeHeightPt(pillarLeft), 1e-6);
+                            double rR = ShapeWidthPt(pillarRight) / Math.Max(ShapeHeightPt(pillarRight), 1e-6);
                             double twLf = maxH_T * rL;
                             double twRf = maxH_T * rR;
                             var whL0 = targetWh[pillarLeft];

@@ -135,6 +135,21 @@ namespace EVNERIA.Tests.Figures
             Assert.Equal(20 + 453.5, b.Left + b.Width, 1.0);
         }
 
+        [Fact]
+        public void ArrangeRowFit_PillarsOnBothSidesKeepTheirProportions()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            var left = FiguresKit.Picture(slide, 20, 20, 160, 300);
+            var right = FiguresKit.Picture(slide, 540, 20, 160, 300);
+            var mid = new[] { FiguresKit.Picture(slide, 200, 20, 150, 100), FiguresKit.Picture(slide, 370, 20, 150, 100), FiguresKit.Picture(slide, 200, 140, 150, 100), FiguresKit.Picture(slide, 370, 140, 150, 100) };
+            FiguresKit.Select(slide, mid.Concat(new[] { left, right }).ToArray());
+
+            ImageArrangeService.Arrange(app, RowFit3());
+
+            Assert.All(new[] { left, right }, p => Assert.Equal(160.0 / 300, p.Width / p.Height, 2));
+        }
+
         [Theory]
         [InlineData("2,2, 3", new[] { 2, 2, 3 })]
         [InlineData("1；x，0 4", new[] { 1, 4 })]
