@@ -638,7 +638,7 @@ namespace EVNERIA.Services
                         }
                         else
                         {
-                            double sr = ShapeHeightPt(exclusiveSideCol) / Math.Max(ShapeWidthPt(exclusiveSideCol), 1e-6);
+                            double sr = ShapeWidthPt(exclusiveSideCol) / Math.Max(ShapeHeightPt(exclusiveSideCol), 1e-6);
                             double wN = maxH_T * sr;
                             var whE0 = targetWh[exclusiveSideCol];
                             if (Math.Abs(wN - whE0.w) > 0.35 || Math.Abs(maxH_T - whE0.h) > 0.35)

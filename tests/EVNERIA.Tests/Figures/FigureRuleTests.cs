@@ -150,6 +150,20 @@ namespace EVNERIA.Tests.Figures
             Assert.All(new[] { left, right }, p => Assert.Equal(160.0 / 300, p.Width / p.Height, 2));
         }
 
+        [Fact]
+        public void ArrangeRowFit_ALeftColumnBesideTwoRowsKeepsItsProportions()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            var side = FiguresKit.Picture(slide, 20, 20, 300, 400);
+            var rest = new[] { FiguresKit.Picture(slide, 200, 20, 200, 150), FiguresKit.Picture(slide, 420, 20, 200, 150), FiguresKit.Picture(slide, 200, 200, 200, 150), FiguresKit.Picture(slide, 420, 200, 200, 150) };
+            FiguresKit.Select(slide, new[] { side }.Concat(rest).ToArray());
+
+            ImageArrangeService.Arrange(app, RowFit3());
+
+            Assert.Equal(0.75, side.Width / side.Height, 2);
+        }
+
         [Theory]
         [InlineData("2,2, 3", new[] { 2, 2, 3 })]
         [InlineData("1；x，0 4", new[] { 1, 4 })]
