@@ -89,6 +89,15 @@ namespace EVNERIA.Services
 
             var rows = ClusterRows(items, topTol);
             if (rows.Count == 0) rows.Add(items);
+            // By name, the rows and their counts still come from the positions, but the pictures
+            // fill the places in name order.
+            if (options.SortMode == PictureSortMode.ByName)
+            {
+                int next = 0;
+                foreach (var r in rows)
+                    for (int k = 0; k < r.Count; k++)
+                        r[k] = items[next++];
+            }
             AssignRowCols(rows);
 
             // When any row holds two or more figures, single-figure rows drop their insets.

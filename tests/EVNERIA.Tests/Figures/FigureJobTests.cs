@@ -724,6 +724,22 @@ namespace EVNERIA.Tests.Figures
             Assert.Equal(pics[2].Top + dy, label.Top, 1);
         }
 
+        [Fact]
+        public void ArrangeContentFrame_ByNameFillsThePlacesInNameOrder()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            var pics = new[] { FiguresKit.Picture(slide, 40, 40, 100, 100), FiguresKit.Picture(slide, 300, 41, 100, 100) };
+            pics[0].Name = "Fig b";
+            pics[1].Name = "Fig a";
+            FiguresKit.Select(slide, pics);
+
+            ImageArrangeService.Arrange(app, new ArrangeOptions { ArrangeMode = PictureArrangeMode.ContentFrameBorderAlign, SortMode = PictureSortMode.ByName, ColumnGapCm = 0.5, RowGapCm = 0.8, ImageWidthCm = 30 });
+
+            Assert.Equal(40f, pics[1].Left, 1);
+            Assert.Equal(pics[1].Left + pics[1].Width + 14.17, pics[0].Left, 1);
+        }
+
         /// <summary>Equal height goes through the ribbon in <see cref="FigureRibbonTests"/>; these are the other sizing branches.</summary>
         [Theory]
         [InlineData(1)]
