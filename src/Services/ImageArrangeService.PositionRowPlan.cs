@@ -245,11 +245,11 @@ namespace EVNERIA.Services
                 wBudget = Math.Max(wBudget, 12.0);
                 if (rowUnornii.Count >= 2)
                 {
-                    double sumWNat = rowUnornii.Sum(s => ShapeWidthPt(s));
+                    double sumWNat = rowUnornii.Sum(s => ShapeWidthPt(s) / Math.Max(ShapeHeightPt(s), 1e-6));
                     // For a row scaled to one common height h, each width is h times its aspect
-                    // ratio. The natural widths are summed as given, and the budget minus gaps is
-                    // divided by that sum. For example, a budget of 500 pt, two gaps of 10 pt and
-                    // natural widths totalling 240 give 2.0.
+                    // ratio. The aspects are summed, and the budget minus gaps is divided by that
+                    // sum. For example, a budget of 500 pt, two gaps of 10 pt and aspects
+                    // totalling 2.4 give 200 pt.
                     double hRefRow = (wBudget - (rowUnornii.Count - 1) * colGap) / sumWNat;
                     hNatRef.Add(hRefRow);
                 }
@@ -616,11 +616,10 @@ namespace EVNERIA.Services
                         double maxH_T = RowAtomicAna();
                         if (dualSidePillars && pillarLeft != null && pillarRight != null)
                         {
-                            // This ratio is height over width, the inverse of the aspect used in
-                            // the balance loop above. Changing either place changes the pillar
-                            // widths this pass produces.
-                            double rL = ShapeHeightPt(pillarLeft) / Math.Max(ShapeWidthPt(pillarLeft), 1e-6);
-                            double rR = ShapeHeightPt(pillarRight) / Math.Max(ShapeWidthPt(pillarRight), 1e-6);
+                            // This ratio is width over height, the same aspect as in the balance
+                            // loop above, so each pillar keeps its proportions.
+                            double rL = ShapeWidthPt(pillarLeft) / Math.Max(ShapeHeightPt(pillarLeft), 1e-6);
+                            double rR = ShapeWidthPt(pillarRight) / Math.Max(ShapeHeightPt(pillarRight), 1e-6);
                             double twLf = maxH_T * rL;
                             double twRf = maxH_T * rR;
                             var whL0 = targetWh[pillarLeft];
@@ -639,7 +638,7 @@ namespace EVNERIA.Services
                         }
                         else
                         {
-                            double sr = ShapeHeightPt(exclusiveSideCol) / Math.Max(ShapeWidthPt(exclusiveSideCol), 1e-6);
+                            double sr = ShapeWidthPt(exclusiveSideCol) / Math.Max(ShapeHeightPt(exclusiveSideCol), 1e-6);
                             double wN = maxH_T * sr;
                             var whE0 = targetWh[exclusiveSideCol];
                             if (Math.Abs(wN - whE0.w) > 0.35 || Math.Abs(maxH_T - whE0.h) > 0.35)

@@ -118,6 +118,52 @@ namespace EVNERIA.Tests.Figures
             Assert.True(bottom[0].Top >= top.Max(p => p.Top + p.Height));
         }
 
+        private static ArrangeOptions RowFit3() => new ArrangeOptions { ArrangeMode = PictureArrangeMode.PositionRowFitTotalWidth, Columns = 3, ImageWidthCm = 16, ColumnGapCm = 0.5, RowGapCm = 0.5, RowBandRelativeTolerance = 0.1, AdaptiveRowBandTolerance = true };
+
+        [Fact]
+        public void ArrangeRowFit_ARowOfTwoTakesOneHeightThatFillsTheTotalWidth()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            var a = FiguresKit.Picture(slide, 20, 20, 200, 100);
+            var b = FiguresKit.Picture(slide, 300, 22, 100, 100);
+            FiguresKit.Select(slide, a, b);
+
+            ImageArrangeService.Arrange(app, RowFit3());
+
+            Assert.All(new[] { a, b }, p => Assert.Equal((453.5 - 14.17) / 3, p.Height, 0.5));
+            Assert.Equal(20 + 453.5, b.Left + b.Width, 1.0);
+        }
+
+        [Fact]
+        public void ArrangeRowFit_PillarsOnBothSidesKeepTheirProportions()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            var left = FiguresKit.Picture(slide, 20, 20, 160, 300);
+            var right = FiguresKit.Picture(slide, 540, 20, 160, 300);
+            var mid = new[] { FiguresKit.Picture(slide, 200, 20, 150, 100), FiguresKit.Picture(slide, 370, 20, 150, 100), FiguresKit.Picture(slide, 200, 140, 150, 100), FiguresKit.Picture(slide, 370, 140, 150, 100) };
+            FiguresKit.Select(slide, mid.Concat(new[] { left, right }).ToArray());
+
+            ImageArrangeService.Arrange(app, RowFit3());
+
+            Assert.All(new[] { left, right }, p => Assert.Equal(160.0 / 300, p.Width / p.Height, 2));
+        }
+
+        [Fact]
+        public void ArrangeRowFit_ALeftColumnBesideTwoRowsKeepsItsProportions()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            var side = FiguresKit.Picture(slide, 20, 20, 300, 400);
+            var rest = new[] { FiguresKit.Picture(slide, 200, 20, 200, 150), FiguresKit.Picture(slide, 420, 20, 200, 150), FiguresKit.Picture(slide, 200, 200, 200, 150), FiguresKit.Picture(slide, 420, 200, 200, 150) };
+            FiguresKit.Select(slide, new[] { side }.Concat(rest).ToArray());
+
+            ImageArrangeService.Arrange(app, RowFit3());
+
+            Assert.Equal(0.75, side.Width / side.Height, 2);
+        }
+
         [Theory]
         [InlineData("2,2, 3", new[] { 2, 2, 3 })]
         [InlineData("1；x，0 4", new[] { 1, 4 })]
