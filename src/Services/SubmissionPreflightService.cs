@@ -26,13 +26,15 @@ namespace EVNERIA.Services
             report.HeaderLine = journal != null
                 ? string.Format(CultureInfo.CurrentCulture, "期刊模板: {0}", journal.TemplateName ?? journal.Id ?? "未命名")
                 : "未选择期刊模板";
-            if (app == null || app.ActivePresentation == null)
+            // With no presentation open the host throws rather than returning null.
+            Presentation prs = null;
+            try { prs = app?.ActivePresentation; } catch { }
+            if (prs == null)
             {
                 report.Findings.Add(Mk(SubmissionPreflightSeverity.Fail, "文档", "未检测到活动演示文稿。", string.Empty));
                 return report;
             }
 
-            var prs = app.ActivePresentation;
             var slide = TryGetCurrentSlide(app);
             if (slide == null)
             {

@@ -103,6 +103,14 @@ namespace EVNERIA.Tests.OriginJournal
         }
 
         [Fact]
+        public void SubmissionPreflight_NoPresentationOpenIsReported()
+        {
+            var rep = SubmissionPreflightService.Run(new Microsoft.Office.Interop.PowerPoint.Application(), Generic(), 600, SlideCompositeExportFormat.Tiff, "TIFF", 0);
+
+            Assert.Equal(("文档", SubmissionPreflightSeverity.Fail), (rep.Findings.Single().Category, rep.Findings.Single().Severity));
+        }
+
+        [Fact]
         public void SubmissionPreflight_ThickBitmapStrokesPassTheLineWidthCheck()
         {
             var app = TestSlide.NewApp();
