@@ -60,9 +60,9 @@ namespace EVNERIA.Services
         /// <summary>当前有选中形状时返回第一个形状；否则返回空。</summary>
         internal static Microsoft.Office.Interop.PowerPoint.Shape TryReadSingleSelectedShape(Microsoft.Office.Interop.PowerPoint.Application app)
         {
-            if (app?.ActiveWindow?.Selection == null) return null;
             try
             {
+                if (app?.ActiveWindow?.Selection == null) return null;
                 var sel = app.ActiveWindow.Selection;
                 // Only a shape selection counts; text or slide selections yield null.
                 if (sel.Type != Microsoft.Office.Interop.PowerPoint.PpSelectionType.ppSelectionShapes || sel.ShapeRange.Count < 1)

@@ -170,6 +170,21 @@ namespace EVNERIA.Tests.ShapeTools
             Assert.Equal((ShapeTrailStyle)expected, opt.Style);
         }
 
+        [Fact]
+        public void MergeResult_FoundWhenNoDocumentWindowIsOpen()
+        {
+            var app = new Microsoft.Office.Interop.PowerPoint.Application();
+            var slide = app.Presentations.Add(MsoTriState.msoFalse).Slides.Add(1, PpSlideLayout.ppLayoutBlank);
+            var a = slide.Shapes.AddShape(MsoAutoShapeType.msoShapeRectangle, 10, 10, 50, 50);
+            var b = slide.Shapes.AddShape(MsoAutoShapeType.msoShapeOval, 40, 10, 50, 50);
+            var before = new HashSet<int> { a.Id, b.Id };
+            a.Delete();   // the merge replaced both with a new shape
+            b.Delete();
+            var merged = slide.Shapes.AddShape(MsoAutoShapeType.msoShapeRectangle, 10, 10, 80, 50);
+
+            Assert.Equal(merged.Id, ShapeMergeHostHelper.TryResolve(app, slide, null, before, a, b).Id);
+        }
+
         [Theory]
         [InlineData(300f, 50f, 9f, 280f, 40f, 8f)]
         [InlineData(5f, 3f, -1f, 20f, 8f, 0f)]
