@@ -80,10 +80,10 @@ namespace EVNERIA.UI
             bottom.Controls.Add(_ok);
             var bodyWrap = new Panel { Dock = DockStyle.Fill, Padding = new Padding(12, 10, 12, 0) };
             bodyWrap.Controls.Add(tabs);
-            // The bottom-docked panel is added before the fill panel. Docking then reserves the
-            // bottom strip first, and the tabs fill what remains.
-            Controls.Add(bottom);
+            // The fill panel is added before the bottom-docked panel. Docking runs from the last
+            // control added, so the bottom strip is reserved first and the tabs fill what remains.
             Controls.Add(bodyWrap);
+            Controls.Add(bottom);
             AcceptButton = _ok;
             CancelButton = _cancel;
             UiTheme.ApplyFormChrome(this);

@@ -267,6 +267,17 @@ namespace EVNERIA.Tests.Shell
             }
         }
 
+        [Fact]
+        public void FloatingPanel_SettingsDialog_ButtonStripLeavesTheTabsWhole()
+        {
+            using (var dlg = new FloatingToolbarSettingsForm())
+            {
+                var body = dlg.Controls.Cast<Control>().Single(c => c.Controls.OfType<TabControl>().Any());
+                var strip = dlg.Controls.OfType<FlowLayoutPanel>().Single();
+                Assert.True(body.Bottom <= strip.Top, body.Bounds + " / " + strip.Bounds);
+            }
+        }
+
         private static FloatingToolPanelForm Panel(Connect connect)
         {
             object controller = typeof(Connect).GetField("_floatingUi", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(connect);
