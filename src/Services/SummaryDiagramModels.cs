@@ -147,6 +147,10 @@ namespace EVNERIA.Services
 
         internal SummaryDiagramOptions Clone()
         {
+            // Normalizes this instance in place before copying, so Clone mutates the source as
+            // well as returning a clamped copy. The layers are deep-copied, so edits to the
+            // clone's layers never reach the original.
+            NormalizeLayers();
             var o = new SummaryDiagramOptions
             {
                 LayerCount = LayerCount,
@@ -162,10 +166,6 @@ namespace EVNERIA.Services
                     : null,
                 Layers = new List<SummaryDiagramLayerOptions>()
             };
-            // Normalizes this instance in place before copying, so Clone mutates the source as
-            // well as returning a clamped copy. The layers are deep-copied, so edits to the
-            // clone's layers never reach the original.
-            NormalizeLayers();
             foreach (var L in Layers)
                 o.Layers.Add(new SummaryDiagramLayerOptions
                 {
