@@ -74,15 +74,15 @@ namespace EVNERIA.Services
                 // Options are saved before any shape is touched, so they are remembered even if
                 // creation below throws.
                 Save(opt);
+                CreateAt(app, slide, opt, rCx, rCy, rGid);
                 if (doomed != null && doomed.Count > 0)
                 {
                     // The old arrow is deleted only after the dialog is confirmed. Cancelling
-                    // leaves it untouched. Deletion happens before creation, so if creation then
-                    // fails the old arrow is gone.
+                    // leaves it untouched. Deletion happens after creation, so a path taken from
+                    // the selection still finds the selected arrow, and if creation fails the old
+                    // arrow stays.
                     DeleteShapes(doomed);
                 }
-
-                CreateAt(app, slide, opt, rCx, rCy, rGid);
             }
         }
 

@@ -66,6 +66,29 @@ namespace EVNERIA.Tests.Schematic
         }
 
         [Fact]
+        public void SmartArrow_EditingOneBuiltFromASelectedLine_RebuildsIt()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            slide.Shapes.AddLine(100, 300, 500, 200).Select();
+            using (new ModalAnswerer(f =>
+            {
+                var path = SchematicFormKit.Field<ComboBox>(f, "_cboPath");
+                path.SelectedIndex = path.Items.Cast<object>().ToList().FindIndex(i => i.ToString() == "从选区路径");
+            }))
+                SchematicSmartArrowService.RunWithDialog(app);
+            var arrow = SchematicTestKit.Shapes(slide)[1];
+            string gid = arrow.Tags[SchematicSmartArrowTagStore.TagGid];
+            arrow.Select();
+            using (new ModalAnswerer())
+                SchematicSmartArrowService.RunWithDialog(app);
+
+            // The old arrow gives way to one rebuilt along the selection, under the same id.
+            var rebuilt = SchematicTestKit.Shapes(slide).Skip(1).Single();
+            Assert.Equal(gid, rebuilt.Tags[SchematicSmartArrowTagStore.TagGid]);
+        }
+
+        [Fact]
         public void Callout_AddsLineAndBoxBesideTheHost()
         {
             var (app, slide, a, _) = TwoBoxes();
