@@ -446,8 +446,17 @@ namespace EVNERIA.Services.Schematic
                     else
                         SchematicPictureIo.GaussianBlurInPlace(mat, sigma);
                 }, fxTag: irisSides > 0 ? "dof" : "blur",
-                   adjustKind: "blur",
-                   adjust: new Dictionary<string, string> { ["sigma"] = sRaw });
+                   adjustKind: irisSides > 0 ? "lens_blur" : "blur",
+                   // The replay runs instead of op, so an iris is stored as a lens-blur entry in
+                   // its iris code (3 is 12 sides, 2 is 5, 1 is 8, 0 is 6).
+                   adjust: irisSides > 0
+                       ? new Dictionary<string, string>
+                       {
+                           ["radius"] = sRaw,
+                           ["iris"] = (irisSides == 12 ? 3 : irisSides == 5 ? 2 : irisSides == 8 ? 1 : 0).ToString(CultureInfo.InvariantCulture),
+                           ["spec"] = "15"
+                       }
+                       : new Dictionary<string, string> { ["sigma"] = sRaw });
                 if (np != null)
                     SchematicPictureIo.SetTag(np, "EVNERIA_SCHEMATIC_BLUR_SIGMA", sig);
             }

@@ -80,6 +80,24 @@ namespace EVNERIA.Tests.Schematic
         }
 
         [Fact]
+        public void Dof_OtherPicturesGetTheIrisBlurThatEndsAtItsRadius()
+        {
+            var (app, slide, fg) = SlideWithPicture();
+            SchematicTestKit.AddPicture(slide, 400, 80);
+            fg.Select();
+            using (new ModalAnswerer(SkipVersionThen(f => SchematicTestKit.Find<NumericUpDown>(f).Value = 12)))
+                SchematicFxService.RunDofDialog(app);
+
+            // The green square starts at x 40. A 12 px iris on the three-times source reaches 4 px out of it; a
+            // Gaussian of 12 reaches further.
+            using (var px = SchematicTestKit.Pixels(SchematicTestKit.Shapes(slide).Single(s => s.Left > 300)))
+            {
+                Assert.True(px.GetPixel(38, 45).G > 80, "green bleeds out of the square's edge");
+                Assert.True(px.GetPixel(34, 45).G < 45, "but not past the iris");
+            }
+        }
+
+        [Fact]
         public void Mask_WholeMaskDesaturated_TurnsPictureGrey()
         {
             var (app, slide, pic) = SlideWithPicture();
