@@ -94,8 +94,8 @@ namespace EVNERIA.Services
                 int zO = 1;
                 try { zO = ((dynamic)pic).ZOrderPosition; } catch { }
                 // Every value needed later (id, bounds, name, tags, z-order) is read above,
-                // because the shape cannot be read once it is deleted.
-                pic.Delete();
+                // because the shape cannot be read once it is deleted. It is deleted only after
+                // the cropped picture is in, so a failed insert keeps the original.
                 // New size fits the cropped pixels inside the old box without distortion. Example:
                 // old box 400x300 (0.75), crop 1000x600 (0.6); 0.6 < 0.75, so width stays 400 and
                 // height becomes 240.
@@ -106,6 +106,7 @@ namespace EVNERIA.Services
                 else { npw = pw; nph = npw * ar; }
 
                 Shape np = (Shape)((dynamic)slide).Shapes.AddPicture(tmp3, 0, -1, pl, pt, npw, nph);
+                pic.Delete();
                 ApplyPictureTagSnapshot(np, snap);
                 if (!string.IsNullOrEmpty(origName))
                 {
