@@ -11,6 +11,7 @@ namespace EVNERIA.Services
         private sealed class SemScaleTemplate
         {
             public int RefPictureId { get; set; }
+            public int RefSlideId { get; set; }
             public float RefPicWidthPt { get; set; }
             public float RefPicHeightPt { get; set; }
             public double CropLeft { get; set; }

@@ -440,6 +440,7 @@ namespace EVNERIA.Services
             _template = new SemScaleTemplate
             {
                 RefPictureId = refPic.Id,
+                RefSlideId = ((Microsoft.Office.Interop.PowerPoint.Slide)app.ActiveWindow.View.Slide).SlideID,
                 RefPicWidthPt = refPic.Width,
                 RefPicHeightPt = refPic.Height,
                 CropLeft = cl,
@@ -621,8 +622,9 @@ namespace EVNERIA.Services
             foreach (Microsoft.Office.Interop.PowerPoint.Shape pic in targets)
             {
                 // The reference picture is skipped and not counted. A result of 0 therefore means
-                // only the reference was among the targets.
-                if (pic.Id == _template.RefPictureId)
+                // only the reference was among the targets. Shape Ids repeat across slides, so the
+                // slide is compared too.
+                if (pic.Id == _template.RefPictureId && slide.SlideID == _template.RefSlideId)
                 {
                     continue;
                 }

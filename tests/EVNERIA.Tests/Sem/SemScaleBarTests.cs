@@ -134,6 +134,21 @@ namespace EVNERIA.Tests.Sem
         }
 
         [Fact]
+        public void CaptureThenApply_OnNextSlide_PictureWithReferenceIdGetsBar()
+        {
+            var (app, slide, pic, line, text) = SlideWithBar();
+            slide.Shapes.Range(new[] { pic.Name, line.Name, text.Name }).Select();
+            SemScaleReplicationService.CaptureFromSelection(app);
+            var next = app.ActivePresentation.Slides.Add(2, PpSlideLayout.ppLayoutBlank);
+            app.ActiveWindow.View.GotoSlide(2);
+            using (var bmp = SemTestKit.Particles(400, 300, 30))
+                Assert.Equal(pic.Id, SemTestKit.AddPicture(next, bmp, 100, 100).Id);
+
+            Assert.Equal(1, SemScaleReplicationService.ApplyToSelectionOrWholeSlide(app, out _));
+            Assert.Single(next.Shapes.Cast<Shape>(), s => s.Type == Microsoft.Office.Core.MsoShapeType.msoLine);
+        }
+
+        [Fact]
         public void Capture_PictureOnly_RefusedWithReason()
         {
             var (app, _, pic, _, _) = SlideWithBar();
