@@ -335,8 +335,10 @@ namespace EVNERIA.Services.Shape3D
             var resampled = new List<(float X, float Y)>();
             // A vertex count of 3k+1 (4, 7, 10...) is read as chained cubic Bezier segments,
             // anchor, control, control, anchor, each sharing its end anchor with the next segment;
-            // any other count is treated as a plain polyline.
-            if (verts.Count >= 4 && (verts.Count - 1) % 3 == 0)
+            // any other count, or a freeform whose nodes are all line segments, is treated as a
+            // plain polyline.
+            if (verts.Count >= 4 && (verts.Count - 1) % 3 == 0
+                && !(TryCollectFreeformSegmentNodes(shape, out var nodeRows) && nodeRows.TrueForAll(n => n.SegmentType == MsoSegmentLine)))
             {
                 for (int n = 0; n + 3 < verts.Count; n += 3)
                 {

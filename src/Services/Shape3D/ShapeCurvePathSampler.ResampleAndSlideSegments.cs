@@ -387,8 +387,10 @@ namespace EVNERIA.Services.Shape3D
                 return false;
 
             // A vertex count of 3n + 1 is read as n cubic Béziers that share endpoints: anchor,
-            // control, control, anchor. For example, 7 points give 2 curves.
-            if (slidePts.Count >= 4 && (slidePts.Count - 1) % 3 == 0)
+            // control, control, anchor. For example, 7 points give 2 curves. A freeform whose
+            // nodes are all line segments has no control points, so its vertices stay corners.
+            if (slidePts.Count >= 4 && (slidePts.Count - 1) % 3 == 0
+                && !(TryCollectFreeformSegmentNodes(shape, out var nodeRows) && nodeRows.TrueForAll(n => n.SegmentType == MsoSegmentLine)))
             {
                 var bezierSegments = new List<SlideFreeformSegment>();
                 for (int i = 0; i + 3 < slidePts.Count; i += 3)

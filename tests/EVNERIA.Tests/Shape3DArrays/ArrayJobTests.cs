@@ -84,6 +84,29 @@ namespace EVNERIA.Tests.Shape3DArrays
         }
 
         [Fact]
+        public void AlongLine_FourVertexPolyline_PlacesCopiesOnItsCorners()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            var b = slide.Shapes.BuildFreeform(MsoEditingType.msoEditingCorner, 100, 300);
+            b.AddNodes(MsoSegmentType.msoSegmentLine, MsoEditingType.msoEditingCorner, 200, 100);
+            b.AddNodes(MsoSegmentType.msoSegmentLine, MsoEditingType.msoEditingCorner, 300, 300);
+            b.AddNodes(MsoSegmentType.msoSegmentLine, MsoEditingType.msoEditingCorner, 400, 100);
+            var path = b.ConvertToShape();
+            var box = Kit.Box(slide, 50, 50, 20);
+            Kit.Select(slide, path, box);
+
+            int n = Shape3DArrayExtendedService.CreateAlongLine(app,
+                new PathDistributionOptions { Count = 4, GroupAfter = false }, groupAfter: false);
+
+            Assert.Equal(4, n);
+            var centers = slide.Shapes.Cast<Shape>().Where(s => s.Type != MsoShapeType.msoFreeform)
+                .Select(s => (x: s.Left + s.Width / 2, y: s.Top + s.Height / 2)).OrderBy(c => c.x).ToArray();
+            var corners = new[] { (x: 100f, y: 300f), (x: 200f, y: 100f), (x: 300f, y: 300f), (x: 400f, y: 100f) };
+            Assert.All(corners.Zip(centers, (k, c) => Math.Max(Math.Abs(k.x - c.x), Math.Abs(k.y - c.y))), d => Assert.InRange(d, 0f, 2f));
+        }
+
+        [Fact]
         public void Orbit_FourCopiesAroundZ_SitOneRadiusFromTheCentre()
         {
             var app = TestSlide.NewApp();
