@@ -198,6 +198,29 @@ namespace EVNERIA.Tests.Shape3DArrays
         }
 
         [Fact]
+        public void ReferenceSphere_VolumeSurfaceDenseBias_PushesCopiesFurtherOutTheFurtherItGoes()
+        {
+            double MeanDistance(float bias)
+            {
+                var app = TestSlide.NewApp();
+                var slide = TestSlide.Of(app);
+                var reference = Kit.Ball(slide, 300, 200, 120);
+                var template = Kit.Box(slide, 50, 50, 10);
+                Shape3DMeshDistributionService.CreateFromOptions(app, new EVNERIA.Services.Shape3D.Mesh.MeshDistributionOptions
+                {
+                    SlideId = slide.SlideID, ReferenceShapeId = reference.Id, TemplateShapeIds = { template.Id },
+                    Mode = EVNERIA.Services.Shape3D.Mesh.MeshDistributionMode.Volume,
+                    Pattern = EVNERIA.Services.Shape3D.Mesh.MeshDistributionPattern.Random,
+                    Count = 40, DensityBias = bias, UseRandomSeed = true, RandomSeed = 7, GroupAfter = false
+                });
+                return slide.Shapes.Cast<Shape>().Skip(2)
+                    .Average(s => Math.Sqrt(Math.Pow(s.Left + s.Width / 2 - 300, 2) + Math.Pow(s.Top + s.Height / 2 - 200, 2)));
+            }
+
+            Assert.True(MeanDistance(1f) > MeanDistance(0.6f));
+        }
+
+        [Fact]
         public void SpikeNormalDebug_CopiesTemplateAroundTheHub()
         {
             var app = TestSlide.NewApp();

@@ -652,12 +652,12 @@ namespace EVNERIA.Services.Shape3D.Mesh
             {
                 float r = p.Length();
                 float t = radius > 0.01f ? r / radius : 0f;
-                // The exponent ranges from 2.5 at bias 0 down to 0.95 at bias 1. Powers above 1
-                // pull points toward the centre. For example, t = 0.5 with bias 0 gives 0.5^2.5,
-                // about 0.18.
+                // The exponent ranges from 2.5 at bias 0 down to 0.35 at bias 1. Powers above 1
+                // pull points toward the centre, powers below 1 push them toward the surface. For
+                // example, t = 0.5 with bias 0 gives 0.5^2.5, about 0.18.
                 double exponent = bias < 0.5f
                     ? 1.5 + (0.5 - bias) * 2.0
-                    : 0.35 + (bias - 0.5) * 1.2;
+                    : 0.95 - (bias - 0.5) * 1.2;
                 float warped = (float)Math.Pow(t, exponent);
                 // The point is rescaled along its own direction so only its distance from the
                 // centre changes; the floor on r keeps points at the centre from dividing by zero.
