@@ -221,6 +221,27 @@ namespace EVNERIA.Tests.Shape3DArrays
         }
 
         [Fact]
+        public void ReferenceSphere_VolumeLattice_UpperHalfReachesTheOuterShell()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            var reference = Kit.Ball(slide, 300, 200, 120);
+            var template = Kit.Box(slide, 50, 50, 10);
+            Shape3DMeshDistributionService.CreateFromOptions(app, new EVNERIA.Services.Shape3D.Mesh.MeshDistributionOptions
+            {
+                SlideId = slide.SlideID, ReferenceShapeId = reference.Id, TemplateShapeIds = { template.Id },
+                Mode = EVNERIA.Services.Shape3D.Mesh.MeshDistributionMode.Volume,
+                Pattern = EVNERIA.Services.Shape3D.Mesh.MeshDistributionPattern.PoissonDisk,
+                Region = EVNERIA.Services.Shape3D.Mesh.MeshDistributionRegion.UpperHemisphere,
+                Count = 40, GroupAfter = false
+            });
+
+            // A point of the upper half ball beyond 0.85 of the radius (51 pt) from the centre, seen from the front.
+            Assert.Contains(slide.Shapes.Cast<Shape>().Skip(2),
+                s => Math.Sqrt(Math.Pow(s.Left + s.Width / 2 - 300, 2) + Math.Pow(s.Top + s.Height / 2 - 200, 2)) > 51);
+        }
+
+        [Fact]
         public void SpikeNormalDebug_CopiesTemplateAroundTheHub()
         {
             var app = TestSlide.NewApp();

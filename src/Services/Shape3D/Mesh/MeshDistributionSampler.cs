@@ -292,9 +292,10 @@ namespace EVNERIA.Services.Shape3D.Mesh
                 double u = (i + 0.5) / count;
                 double phi = Math.Acos(1.0 - 2.0 * u);
                 double theta = goldenAngle * i;
-                // The radius grows with the same u that sets latitude, so the index order runs
-                // from the centre outward while sweeping from one pole to the other.
-                float r = radius * (float)Math.Pow(u, 1.0 / 3.0);
+                // The radius takes its own even steps (by the square root of 2), apart from the u
+                // that sets latitude and the golden-angle longitude, so every latitude reaches
+                // from the centre out to the surface.
+                float r = radius * (float)Math.Pow((i * Math.Sqrt(2.0) + 0.5) % 1.0, 1.0 / 3.0);
                 float x = (float)(r * Math.Sin(phi) * Math.Cos(theta));
                 float z = (float)(r * Math.Sin(phi) * Math.Sin(theta));
                 float y = (float)(r * Math.Cos(phi));
