@@ -404,12 +404,11 @@ namespace EVNERIA.Services.Shape3D.Mesh
 
         internal static List<MeshDistributionSamplePoint> SamplePreview(MeshDistributionSampleRequest request, int maxCount = 120)
         {
-            if (request == null)
+            if (request == null || request.Geometry == null)
                 return new List<MeshDistributionSamplePoint>();
 
-            // The clone keeps the caller's request unchanged. Without geometry there is nothing to
-            // clone, so the original request is modified in place.
-            var previewRequest = request.Geometry?.CloneRequest(request) ?? request;
+            // The clone keeps the caller's request unchanged.
+            var previewRequest = request.Geometry.CloneRequest(request);
             // The preview always holds at least 2 and at most maxCount points. For example, 500
             // becomes 120 and 0 becomes 2. Overlap is forced on so the preview skips the
             // separation pass.
