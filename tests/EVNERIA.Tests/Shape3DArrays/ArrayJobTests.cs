@@ -84,6 +84,29 @@ namespace EVNERIA.Tests.Shape3DArrays
         }
 
         [Fact]
+        public void AlongLine_FourVertexPolyline_PlacesCopiesOnItsCorners()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            var b = slide.Shapes.BuildFreeform(MsoEditingType.msoEditingCorner, 100, 300);
+            b.AddNodes(MsoSegmentType.msoSegmentLine, MsoEditingType.msoEditingCorner, 200, 100);
+            b.AddNodes(MsoSegmentType.msoSegmentLine, MsoEditingType.msoEditingCorner, 300, 300);
+            b.AddNodes(MsoSegmentType.msoSegmentLine, MsoEditingType.msoEditingCorner, 400, 100);
+            var path = b.ConvertToShape();
+            var box = Kit.Box(slide, 50, 50, 20);
+            Kit.Select(slide, path, box);
+
+            int n = Shape3DArrayExtendedService.CreateAlongLine(app,
+                new PathDistributionOptions { Count = 4, GroupAfter = false }, groupAfter: false);
+
+            Assert.Equal(4, n);
+            var centers = slide.Shapes.Cast<Shape>().Where(s => s.Type != MsoShapeType.msoFreeform)
+                .Select(s => (x: s.Left + s.Width / 2, y: s.Top + s.Height / 2)).OrderBy(c => c.x).ToArray();
+            var corners = new[] { (x: 100f, y: 300f), (x: 200f, y: 100f), (x: 300f, y: 300f), (x: 400f, y: 100f) };
+            Assert.All(corners.Zip(centers, (k, c) => Math.Max(Math.Abs(k.x - c.x), Math.Abs(k.y - c.y))), d => Assert.InRange(d, 0f, 2f));
+        }
+
+        [Fact]
         public void Orbit_FourCopiesAroundZ_SitOneRadiusFromTheCentre()
         {
             var app = TestSlide.NewApp();
@@ -172,6 +195,50 @@ namespace EVNERIA.Tests.Shape3DArrays
             int n = Shape3DMeshDistributionService.CreateFromOptions(app, options);
 
             Assert.Equal(8, n);
+        }
+
+        [Fact]
+        public void ReferenceSphere_VolumeSurfaceDenseBias_PushesCopiesFurtherOutTheFurtherItGoes()
+        {
+            double MeanDistance(float bias)
+            {
+                var app = TestSlide.NewApp();
+                var slide = TestSlide.Of(app);
+                var reference = Kit.Ball(slide, 300, 200, 120);
+                var template = Kit.Box(slide, 50, 50, 10);
+                Shape3DMeshDistributionService.CreateFromOptions(app, new EVNERIA.Services.Shape3D.Mesh.MeshDistributionOptions
+                {
+                    SlideId = slide.SlideID, ReferenceShapeId = reference.Id, TemplateShapeIds = { template.Id },
+                    Mode = EVNERIA.Services.Shape3D.Mesh.MeshDistributionMode.Volume,
+                    Pattern = EVNERIA.Services.Shape3D.Mesh.MeshDistributionPattern.Random,
+                    Count = 40, DensityBias = bias, UseRandomSeed = true, RandomSeed = 7, GroupAfter = false
+                });
+                return slide.Shapes.Cast<Shape>().Skip(2)
+                    .Average(s => Math.Sqrt(Math.Pow(s.Left + s.Width / 2 - 300, 2) + Math.Pow(s.Top + s.Height / 2 - 200, 2)));
+            }
+
+            Assert.True(MeanDistance(1f) > MeanDistance(0.6f));
+        }
+
+        [Fact]
+        public void ReferenceSphere_VolumeLattice_UpperHalfReachesTheOuterShell()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            var reference = Kit.Ball(slide, 300, 200, 120);
+            var template = Kit.Box(slide, 50, 50, 10);
+            Shape3DMeshDistributionService.CreateFromOptions(app, new EVNERIA.Services.Shape3D.Mesh.MeshDistributionOptions
+            {
+                SlideId = slide.SlideID, ReferenceShapeId = reference.Id, TemplateShapeIds = { template.Id },
+                Mode = EVNERIA.Services.Shape3D.Mesh.MeshDistributionMode.Volume,
+                Pattern = EVNERIA.Services.Shape3D.Mesh.MeshDistributionPattern.PoissonDisk,
+                Region = EVNERIA.Services.Shape3D.Mesh.MeshDistributionRegion.UpperHemisphere,
+                Count = 40, GroupAfter = false
+            });
+
+            // A point of the upper half ball beyond 0.85 of the radius (51 pt) from the centre, seen from the front.
+            Assert.Contains(slide.Shapes.Cast<Shape>().Skip(2),
+                s => Math.Sqrt(Math.Pow(s.Left + s.Width / 2 - 300, 2) + Math.Pow(s.Top + s.Height / 2 - 200, 2)) > 51);
         }
 
         [Fact]

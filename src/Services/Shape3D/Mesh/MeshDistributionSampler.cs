@@ -292,9 +292,10 @@ namespace EVNERIA.Services.Shape3D.Mesh
                 double u = (i + 0.5) / count;
                 double phi = Math.Acos(1.0 - 2.0 * u);
                 double theta = goldenAngle * i;
-                // The radius grows with the same u that sets latitude, so the index order runs
-                // from the centre outward while sweeping from one pole to the other.
-                float r = radius * (float)Math.Pow(u, 1.0 / 3.0);
+                // The radius takes its own even steps (by the square root of 2), apart from the u
+                // that sets latitude and the golden-angle longitude, so every latitude reaches
+                // from the centre out to the surface.
+                float r = radius * (float)Math.Pow((i * Math.Sqrt(2.0) + 0.5) % 1.0, 1.0 / 3.0);
                 float x = (float)(r * Math.Sin(phi) * Math.Cos(theta));
                 float z = (float)(r * Math.Sin(phi) * Math.Sin(theta));
                 float y = (float)(r * Math.Cos(phi));
@@ -403,12 +404,11 @@ namespace EVNERIA.Services.Shape3D.Mesh
 
         internal static List<MeshDistributionSamplePoint> SamplePreview(MeshDistributionSampleRequest request, int maxCount = 120)
         {
-            if (request == null)
+            if (request == null || request.Geometry == null)
                 return new List<MeshDistributionSamplePoint>();
 
-            // The clone keeps the caller's request unchanged. Without geometry there is nothing to
-            // clone, so the original request is modified in place.
-            var previewRequest = request.Geometry?.CloneRequest(request) ?? request;
+            // The clone keeps the caller's request unchanged.
+            var previewRequest = request.Geometry.CloneRequest(request);
             // The preview always holds at least 2 and at most maxCount points. For example, 500
             // becomes 120 and 0 becomes 2. Overlap is forced on so the preview skips the
             // separation pass.
@@ -652,12 +652,12 @@ namespace EVNERIA.Services.Shape3D.Mesh
             {
                 float r = p.Length();
                 float t = radius > 0.01f ? r / radius : 0f;
-                // The exponent ranges from 2.5 at bias 0 down to 0.95 at bias 1. Powers above 1
-                // pull points toward the centre. For example, t = 0.5 with bias 0 gives 0.5^2.5,
-                // about 0.18.
+                // The exponent ranges from 2.5 at bias 0 down to 0.35 at bias 1. Powers above 1
+                // pull points toward the centre, powers below 1 push them toward the surface. For
+                // example, t = 0.5 with bias 0 gives 0.5^2.5, about 0.18.
                 double exponent = bias < 0.5f
                     ? 1.5 + (0.5 - bias) * 2.0
-                    : 0.35 + (bias - 0.5) * 1.2;
+                    : 0.95 - (bias - 0.5) * 1.2;
                 float warped = (float)Math.Pow(t, exponent);
                 // The point is rescaled along its own direction so only its distance from the
                 // centre changes; the floor on r keeps points at the centre from dividing by zero.
