@@ -201,7 +201,7 @@ namespace EVNERIA.Services.Shape3D
                     pose = new StandardViewPose(CameraOrthographicFront, 0f, 0f, true, 0f, 0f, 0f);
                     return true;
                 case Shape3DStandardView.Front:
-                    pose = new StandardViewPose(CameraOrthographicFront, 0f, -90f, true, 0f, -90f, 0f);
+                    pose = new StandardViewPose(CameraOrthographicFront, 0f, 0f, true, 0f, 0f, 0f);
                     return true;
                 case Shape3DStandardView.Left:
                     pose = new StandardViewPose(CameraOrthographicFront, 0f, 90f, true, 0f, 90f, 0f);

@@ -72,7 +72,7 @@ namespace EVNERIA.Tests.Shape3D
         // Office has no orthographic top or side camera: each view turns the orthographic front one to its own angles.
         [InlineData("Top", 90f, 0f)]
         [InlineData("OrthographicFront", 0f, 0f)]
-        [InlineData("Front", 0f, 270f)]
+        [InlineData("Front", 0f, 0f)]
         [InlineData("Left", 0f, 90f)]
         public void StandardView_TurnsTheOrthographicFrontCameraWithoutPerspective(string view, float x, float y)
         {
@@ -88,6 +88,27 @@ namespace EVNERIA.Tests.Shape3D
             Assert.Equal(0, (int)a.ThreeD.Perspective);
             Assert.Equal(x, a.ThreeD.RotationX, 1);
             Assert.Equal(y, a.ThreeD.RotationY, 1);
+        }
+
+        [Fact]
+        public void StandardViewFront_WhereCameraPresetsDoNotStick_FacesTheFrontNotTheRight()
+        {
+            var app = TestSlide.NewApp();
+            var a = AddBox(TestSlide.Of(app), 100, 100);
+            a.ThreeD.RotationY = 40;
+            Select(a);
+            EVNERIA.Services.OfficeThreeDHostCaps.SetForTests(EVNERIA.Services.OfficeThreeDCapabilities.AssumedWps());
+            try
+            {
+                Shape3DRotationService.ApplyStandardView(app, Shape3DStandardView.Front);
+            }
+            finally
+            {
+                EVNERIA.Services.OfficeThreeDHostCaps.ResetForTests();
+            }
+
+            Assert.Equal(0f, Signed(a.ThreeD.RotationX), 1);
+            Assert.Equal(0f, Signed(a.ThreeD.RotationY), 1);
         }
 
         [Fact]
