@@ -69,20 +69,11 @@ namespace EVNERIA.Services.Shape3D
 
         /// <summary>
         /// 返回该 shape 在 Slide 画布中的绝对视觉中心。
-        /// 若 shape 位于组内，需沿 ParentGroup 链累加各级组容器的 Left/Top，直到抵达顶层 Slide。
+        /// 组内子形状的 Left/Top 本身即为 Slide 坐标，无需再累加组容器的 Left/Top。
         /// </summary>
         internal static void GetSlideVisualCenter(Shape shape, out float slideX, out float slideY)
         {
             GetVisualCenter(shape, out slideX, out slideY);
-            var parent = TryGetParentGroup(shape);
-            // Each enclosing group's Left/Top is added in turn, walking outward until no parent
-            // remains.
-            while (parent != null)
-            {
-                slideX += parent.Left;
-                slideY += parent.Top;
-                parent = TryGetParentGroup(parent);
-            }
         }
 
         /// <summary>
@@ -94,8 +85,8 @@ namespace EVNERIA.Services.Shape3D
             if (shape == null) return;
             GetSlideVisualCenter(shape, out var cx, out var cy);
             // The shape moves by the full remaining offset. A centre at 105 with an anchor at 100
-            // shifts Left by -5. Group offsets are already included in cx/cy, so only this shape
-            // moves.
+            // shifts Left by -5. A grouped shape's Left/Top are slide positions too, so only this
+            // shape moves.
             shape.Left += slideAnchorX - cx;
             shape.Top += slideAnchorY - cy;
         }

@@ -30,6 +30,27 @@ namespace EVNERIA.Tests.Shape3D
         }
 
         [Fact]
+        public void CenterAlign_MovesTheShapesOfASelectedGroupOntoTheReferenceCentre()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            var big = AddBox(slide, 100, 100, 120, 120);
+            var a = AddBox(slide, 400, 300, 40, 40);
+            var b = AddBox(slide, 500, 300, 40, 40);
+            var group = slide.Shapes.Range(new object[] { a.Name, b.Name }).Group();
+            Select(big, group);
+
+            Assert.Equal(2, Shape3DCenterAlignService.AlignToReference(app, Shape3DCenterAlignService.AlignAxes.X | Shape3DCenterAlignService.AlignAxes.Y));
+
+            // A grouped shape's Left/Top are slide positions, as PowerPoint reports them.
+            foreach (var s in new[] { a, b })
+            {
+                Assert.Equal(160f, s.Left + s.Width / 2, 1);
+                Assert.Equal(160f, s.Top + s.Height / 2, 1);
+            }
+        }
+
+        [Fact]
         public void CenterAlign_WithOneShape_Refuses()
         {
             var app = TestSlide.NewApp();
