@@ -182,22 +182,9 @@ namespace EVNERIA.Services.Shape3D
 
         private static void SlideToShapeLocal(Shape shape, float slideX, float slideY, out float localX, out float localY)
         {
+            // A grouped shape's Left/Top are slide positions too, so no group offset is removed.
             float px = slideX;
             float py = slideY;
-
-            try
-            {
-                // Group offsets are removed walking outward through every parent group; a failure
-                // stops the walk and keeps the offsets removed so far.
-                Shape grp = shape.ParentGroup;
-                while (grp != null)
-                {
-                    px -= grp.Left;
-                    py -= grp.Top;
-                    grp = grp.ParentGroup;
-                }
-            }
-            catch { }
 
             try
             {

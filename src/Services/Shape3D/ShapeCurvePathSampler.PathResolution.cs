@@ -191,7 +191,7 @@ namespace EVNERIA.Services.Shape3D
             FreeformNodeCoordMode mode)
         {
             // Node coordinates may already be on the slide, may be offsets from the shape's
-            // slide-axis top-left (which includes parent group offsets), or may be shape-local.
+            // slide-axis top-left, or may be shape-local.
             // Unknown modes are handled as shape-local.
             switch (mode)
             {
@@ -384,7 +384,7 @@ namespace EVNERIA.Services.Shape3D
 
         /// <summary>
         /// 取路径在幻灯片上的第一锚点（墨水紧包围盒左上角 P0）。
-        /// 注意：不能用 TryGetShapeSlideAxisBounds 的 Left/Top（含 ParentGroup 垫片偏移）。
+        /// 注意：不能用 TryGetShapeSlideAxisBounds 的 Left/Top（外框角，未必是路径第一点）。
         /// </summary>
         internal static bool TryGetPathInkAnchorOnSlide(Shape shape, out float x, out float y)
         {
@@ -793,23 +793,9 @@ namespace EVNERIA.Services.Shape3D
             float h = 0f;
             try
             {
+                // A grouped shape's Left/Top are slide positions already; no group offset is added.
                 left = shape.Left;
                 top = shape.Top;
-            }
-            catch
-            {
-                // ignore
-            }
-
-            try
-            {
-                // Parent group Left/Top values are added on top of the shape's own Left/Top. This
-                // yields the slide bounds the rest of this class works with.
-                for (Shape p = shape.ParentGroup; p != null; p = p.ParentGroup)
-                {
-                    left += p.Left;
-                    top += p.Top;
-                }
             }
             catch
             {

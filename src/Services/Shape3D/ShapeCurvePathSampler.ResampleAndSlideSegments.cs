@@ -273,7 +273,7 @@ namespace EVNERIA.Services.Shape3D
         }
 
         /// <summary>
-        /// 形状本地点 → 幻灯片绝对坐标（Rotation + 所有父 Left/Top）。
+        /// 形状本地点 → 幻灯片绝对坐标（Rotation；组内子形状的 Left/Top 本身即为 Slide 坐标）。
         /// </summary>
         private static void LocalToSlide(Shape shape, float localX, float localY,
             out float slideX, out float slideY)
@@ -284,8 +284,8 @@ namespace EVNERIA.Services.Shape3D
         private static void ShapeLocalToSlide(Shape shape, float localX, float localY,
             out float slideX, out float slideY)
         {
-            // Node coordinates are offsets from the shape's own top-left corner; the rotation and
-            // the parent offsets are applied after this.
+            // Node coordinates are offsets from the shape's own top-left corner, which is a slide
+            // position even inside a group; the rotation is applied after this.
             slideX = shape.Left + localX;
             slideY = shape.Top + localY;
 
@@ -312,21 +312,6 @@ namespace EVNERIA.Services.Shape3D
                 }
             }
             catch { /* 无旋转属性的类型 */ }
-
-            try
-            {
-                // Each enclosing group's Left/Top is added once, walking outward until ParentGroup
-                // is null. Shapes that are not in a group throw or return null, and both cases are
-                // absorbed here.
-                var parent = shape.ParentGroup;
-                while (parent != null)
-                {
-                    slideX += parent.Left;
-                    slideY += parent.Top;
-                    parent = parent.ParentGroup;
-                }
-            }
-            catch { }
         }
 
         /// <summary>按弧长均匀重采样折线（幻灯片绝对坐标）。</summary>

@@ -65,6 +65,30 @@ namespace EVNERIA.Tests.Shape3DArrays
         }
 
         [Fact]
+        public void AlongLine_PathLineInAGroup_EndsOnThePathEnds()
+        {
+            var app = TestSlide.NewApp();
+            var slide = TestSlide.Of(app);
+            var line = slide.Shapes.AddLine(100, 300, 500, 300);
+            var label = slide.Shapes.AddShape(MsoAutoShapeType.msoShapeRectangle, 280, 320, 40, 20);
+            var group = slide.Shapes.Range(new object[] { line.Name, label.Name }).Group();
+            var box = Kit.Box(slide, 50, 50, 20);
+            Kit.Select(slide, group, box);
+
+            int n = Shape3DArrayExtendedService.CreateAlongLine(app,
+                new PathDistributionOptions { Count = 5, GroupAfter = false }, groupAfter: false);
+
+            // A grouped line's Left/Top are slide positions, as PowerPoint reports them.
+            Assert.Equal(5, n);
+            var centers = slide.Shapes.Cast<Shape>().Where(s => s.Type != MsoShapeType.msoGroup)
+                .Select(s => (x: s.Left + s.Width / 2, y: s.Top + s.Height / 2)).OrderBy(c => c.x).ToArray();
+            Assert.Equal(5, centers.Length);
+            Assert.Equal(100f, centers[0].x, 0);
+            Assert.Equal(500f, centers[4].x, 0);
+            Assert.All(centers, c => Assert.Equal(300f, c.y, 0));
+        }
+
+        [Fact]
         public void AlongLine_WithoutCopyFill_TwoObjectsSitOnThePathEnds()
         {
             var app = TestSlide.NewApp();
