@@ -392,8 +392,9 @@ namespace EVNERIA.Services
         {
             if (slide == null || target == null) return;
             // A reference ID of 0 means there is no reference. The picture never inherits from
-            // itself.
-            if (!SemScaleReplicationService.TryGetCaptureReferencePictureId(out var refId) || refId == 0) return;
+            // itself. Shape Ids repeat across slides, so only the reference's slide is searched.
+            if (!SemScaleReplicationService.TryGetCaptureReferencePictureId(out var refId, out var refSlideId) || refId == 0) return;
+            if (slide.SlideID != refSlideId) return;
             if (refId == target.Id) return;
             var refPic = ShapePictureHelper.FindShapeById(slide, refId);
             double nm;

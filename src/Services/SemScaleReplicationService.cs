@@ -589,10 +589,11 @@ namespace EVNERIA.Services
             return sh != null && string.Equals(GetTag(sh, TagSemLayout), "1", StringComparison.Ordinal);
         }
 
-        /// <summary>最近一次采集时参考图的形状 ID。</summary>
-        public static bool TryGetCaptureReferencePictureId(out int refPictureId)
+        /// <summary>最近一次采集时参考图的形状 ID 及其幻灯片 ID。</summary>
+        public static bool TryGetCaptureReferencePictureId(out int refPictureId, out int refSlideId)
         {
             refPictureId = 0;
+            refSlideId = 0;
             // An Id of 0 is treated as meaning no capture has happened.
             if (_template == null || _template.RefPictureId == 0)
             {
@@ -600,6 +601,7 @@ namespace EVNERIA.Services
             }
 
             refPictureId = _template.RefPictureId;
+            refSlideId = _template.RefSlideId;
             return true;
         }
 

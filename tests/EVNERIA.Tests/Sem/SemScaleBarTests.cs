@@ -149,6 +149,25 @@ namespace EVNERIA.Tests.Sem
         }
 
         [Fact]
+        public void CaptureThenApply_OnNextSlide_NoCalibrationFromOtherPictureWithReferenceId()
+        {
+            var (app, slide, pic, line, text) = SlideWithBar();
+            slide.Shapes.Range(new[] { pic.Name, line.Name, text.Name }).Select();
+            SemScaleReplicationService.CaptureFromSelection(app);
+            var next = app.ActivePresentation.Slides.Add(2, PpSlideLayout.ppLayoutBlank);
+            app.ActiveWindow.View.GotoSlide(2);
+            Shape target;
+            using (var bmp = SemTestKit.Particles(200, 150, 30))
+                Assert.Equal(pic.Id, SemTestKit.AddPicture(next, bmp, 20, 100, 50).Id);
+            using (var bmp = SemTestKit.Particles(400, 300, 30))
+                target = SemTestKit.AddPicture(next, bmp, 300, 100);
+            target.Select();
+
+            Assert.Equal(1, SemScaleReplicationService.ApplyToSelectionOrWholeSlide(app, out _));
+            Assert.Equal(75f, next.Shapes.Cast<Shape>().Single(s => s.Type == Microsoft.Office.Core.MsoShapeType.msoLine).Width, 1);
+        }
+
+        [Fact]
         public void Capture_PictureOnly_RefusedWithReason()
         {
             var (app, _, pic, _, _) = SlideWithBar();
